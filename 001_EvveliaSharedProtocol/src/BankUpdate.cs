@@ -1,0 +1,6 @@
+using MemoryPack;
+
+namespace Evvelia.Shared.Protocol;
+
+[MemoryPackable]
+public partial record BankUpdate(ItemSlotInfo[] Slots) : IMessage;

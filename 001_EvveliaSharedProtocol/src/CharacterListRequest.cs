@@ -1,0 +1,6 @@
+using MemoryPack;
+
+namespace Evvelia.Shared.Protocol;
+
+[MemoryPackable(GenerateType.Object)]
+public partial record CharacterListRequest() : IMessage;

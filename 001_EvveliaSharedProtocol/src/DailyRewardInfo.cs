@@ -1,0 +1,23 @@
+using MemoryPack;
+
+namespace Evvelia.Shared.Protocol;
+
+/// <summary>
+/// The pending daily-login reward the server has chosen for this
+/// character: gold, xp and items.
+/// </summary>
+[MemoryPackable]
+public partial record DailyRewardInfo(
+    [property: MemoryPackOrder(0)] long Gold,
+    [property: MemoryPackOrder(1)] long Xp,
+    [property: MemoryPackOrder(2)] QuestRewardItem[] Items)
+{
+    /// <summary>
+    /// Items is serialized after Gold and Xp by MemoryPackOrder; changing these numbers changes the
+    /// wire layout.
+    /// </summary>
+    static DailyRewardInfo()
+    {
+        MemoryPackFormatterProvider.Register<DailyRewardInfo>();
+    }
+}

@@ -1,0 +1,6 @@
+using MemoryPack;
+
+namespace Evvelia.Shared.Protocol;
+
+[MemoryPackable]
+public partial record InstanceLeave: IMessage;

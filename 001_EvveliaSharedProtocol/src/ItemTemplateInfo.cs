@@ -1,0 +1,26 @@
+using MemoryPack;
+
+namespace Evvelia.Shared.Protocol;
+
+/// <summary>
+/// 아이템 정적 템플릿 DTO.
+/// </summary>
+[MemoryPackable]
+public partial record ItemTemplateInfo(
+    string Id,
+    string Name,
+    string Description,
+    ItemType Type,
+    EquipSlot Slot,
+    ItemRarity Rarity,
+    CharacterClass[] Classes,
+    int LevelReq,
+    ItemStatsInfo Stats,
+    int MaxStack,
+    long BuyPrice,
+    long SellPrice,
+    ConsumableInfo? Use,
+    string Color,
+    CosmeticInfo? Cosmetic = null,
+    float MountSpeed = 0,
+    int BagSlots = 0);

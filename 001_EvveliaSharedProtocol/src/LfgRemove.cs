@@ -1,0 +1,5 @@
+using MemoryPack;
+namespace Evvelia.Shared.Protocol;
+
+[MemoryPackable]
+public partial record LfgRemove : IMessage;

@@ -1,0 +1,18 @@
+using MemoryPack;
+
+namespace Evvelia.Shared.Protocol;
+
+/// <summary>Каталог ресурсов для зоны.</summary>
+[MemoryPackable]
+public partial record ResourceInfo(
+    string Id,
+    string Name,
+    string ItemId,
+    int Min,
+    int Max,
+    string ProfessionId,
+    int MinSkill,
+    float ChannelSeconds,
+    float RespawnSeconds,
+    int Xp
+);

@@ -1,0 +1,6 @@
+using MemoryPack;
+
+namespace Evvelia.Shared.Protocol;
+
+[MemoryPackable]
+public partial record StationInfo(string Id, string Name, string ProfessionId, string[] NpcIds);
