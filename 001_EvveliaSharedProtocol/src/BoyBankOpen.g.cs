@@ -7,7 +7,7 @@ namespace Evvelia.Shared.Protocol;
 public partial record BoyBankOpen : IMessage
 {
     public
-    BoyBankOpen(long BankerId, long BoyId, string BoyName, int Tabs, int TabSlots, long Gold, ItemSlotInfo[] Slots, global::Evvelia.Shared.Protocol.BoyRank Rank, int WithdrawsLeft, long GoldLeft
+    BoyBankOpen(long BankerId, long BoyId, string BoyName, int Tabs, int TabSlots, long Gold, ItemSlotInfo[] Slots, global::Evvelia.Shared.BoyRank Rank, int WithdrawsLeft, long GoldLeft
     ) : base()
     {
         this.BankerId = BankerId;
@@ -29,7 +29,7 @@ public partial record BoyBankOpen : IMessage
     public int TabSlots { get; init; }
     public long Gold { get; init; }
     public ItemSlotInfo[] Slots { get; init; }
-    public global::Evvelia.Shared.Protocol.BoyRank Rank { get; init; }
+    public global::Evvelia.Shared.BoyRank Rank { get; init; }
     public int WithdrawsLeft { get; init; }
     public long GoldLeft { get; init; }
 }

@@ -16,22 +16,6 @@ public partial record SkillUsed(long CasterId, string SkillId, long TargetId, Ve
 
 // ---- S→C ----
 
-[JsonConverter(typeof(JsonStringEnumConverter))]
-public enum CombatEventKind : byte
-{
-    /// <summary>
-    /// Binary form carries the byte value, so Damage is 0, Heal 1 and Miss 2; inserting or
-    /// reordering members changes what older peers decode. JSON carries the name instead, so
-    /// renaming a member breaks JSON readers.
-    /// </summary>
-    Damage,
-    Heal,
-    /// <summary>
-    /// Add new kinds after this member to keep existing byte values stable.
-    /// </summary>
-    Miss,
-}
-
 /// <summary>
 /// Server → clients: a combat resolution. <paramref name="Amount"/> is damage or heal;
 /// <paramref name="Kind"/> distinguishes Damage/Heal/Miss; <paramref name="TargetHp"/> is the

@@ -12,19 +12,7 @@ namespace Evvelia.Shared.Protocol;
 [MemoryPackable]
 public partial record CraftItem(
     [property: MemoryPackOrder(0)] string RecipeId,
-    [property: MemoryPackOrder(1)] int Count) : IMessage
-{
-    /// <summary>
-    /// The static constructor runs before the first use of the type, so the formatter is registered
-    /// before any CraftItem is serialized or deserialized.
-    /// </summary>
-    static CraftItem()
-    {
-        // MemoryPackOrder fixes each field's wire position, so reordering or renumbering
-        // properties breaks compatibility with peers built from the old layout.
-        MemoryPackFormatterProvider.Register<CraftItem>();
-    }
-}
+    [property: MemoryPackOrder(1)] int Count) : IMessage;
 
 /// <summary>
 /// Server's response when a player successfully crafts. Sent Server ->
@@ -39,16 +27,7 @@ public partial record CraftResult(
     [property: MemoryPackOrder(1)] int Crafted,
     [property: MemoryPackOrder(2)] string ItemId,
     [property: MemoryPackOrder(3)] int Quantity,
-    [property: MemoryPackOrder(4)] long Gold) : IMessage
-{
-    /// <summary>
-    /// Registration happens once per type, on first access, not per message.
-    /// </summary>
-    static CraftResult()
-    {
-        MemoryPackFormatterProvider.Register<CraftResult>();
-    }
-}
+    [property: MemoryPackOrder(4)] long Gold) : IMessage;
 
 /// <summary>
 /// Server's response when a craft attempt fails. Sent Server -> Client.
@@ -58,13 +37,4 @@ public partial record CraftResult(
 [MemoryPackable]
 public partial record CraftError(
     [property: MemoryPackOrder(0)] string RecipeId,
-    [property: MemoryPackOrder(1)] string Code) : IMessage
-{
-    /// <summary>
-    /// Code travels as a plain string; the serializer places no limit on its values.
-    /// </summary>
-    static CraftError()
-    {
-        MemoryPackFormatterProvider.Register<CraftError>();
-    }
-}
+    [property: MemoryPackOrder(1)] string Code) : IMessage;

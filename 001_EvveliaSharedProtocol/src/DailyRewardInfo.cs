@@ -10,14 +10,4 @@ namespace Evvelia.Shared.Protocol;
 public partial record DailyRewardInfo(
     [property: MemoryPackOrder(0)] long Gold,
     [property: MemoryPackOrder(1)] long Xp,
-    [property: MemoryPackOrder(2)] QuestRewardItem[] Items)
-{
-    /// <summary>
-    /// Items is serialized after Gold and Xp by MemoryPackOrder; changing these numbers changes the
-    /// wire layout.
-    /// </summary>
-    static DailyRewardInfo()
-    {
-        MemoryPackFormatterProvider.Register<DailyRewardInfo>();
-    }
-}
+    [property: MemoryPackOrder(2)] QuestRewardItem[] Items);

@@ -20,7 +20,6 @@ public enum AchievementCategory : byte
 }
 
 public enum MoveState : byte { Idle = 0, Walk, Run }
-public enum EncounterState : byte { Pending = 0, Engaged, Defeated }
 public enum WorldEventNoticeKind : byte { Warning = 1, Started, Wave, BossSpawned, BossDefeated, Ended }
 public enum WorldEventPhase : byte { Idle = 0, Warning, Active }
 

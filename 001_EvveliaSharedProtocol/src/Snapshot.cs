@@ -8,6 +8,8 @@ namespace Evvelia.Shared.Protocol;
 public partial record SnapshotPacked(long Tick, uint AckSeq, byte[] Data) : IMessage
 {
     public Snapshot Unpack() => new(Tick, AckSeq, SnapshotPacking.Unpack(Data));
+
+    public static SnapshotPacked Pack(Snapshot s) => new(s.Tick, s.AckSeq, SnapshotPacking.Pack(s.Entities));
 }
 
 public static class SnapshotPacking
@@ -51,6 +53,26 @@ public static class SnapshotPacking
             offset += 9;
         }
         return states.ToArray();
+    }
+
+    /// <summary>The inverse of <see cref="Unpack"/>: a varint id, then x, y+20, z, yaw and state.</summary>
+    public static byte[] Pack(ReadOnlySpan<EntityState> states)
+    {
+        var buf = new byte[states.Length * MaxStateBytes];
+        int offset = 0;
+        foreach (var st in states)
+        {
+            ulong id = (ulong)st.EntityId;
+            while (id >= 0x80) { buf[offset++] = (byte)(id | 0x80); id >>= 7; }
+            buf[offset++] = (byte)id;
+            BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(offset), Quantize(st.Position.X, 0f));
+            BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(offset + 2), Quantize(st.Position.Y, -20f));
+            BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(offset + 4), Quantize(st.Position.Z, 0f));
+            BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(offset + 6), (ushort)(int)MathF.Round(st.Rotation * RotationScale));
+            buf[offset + 8] = (byte)st.State;
+            offset += 9;
+        }
+        return buf[..offset];
     }
 
     private static ushort Quantize(float v, float origin)

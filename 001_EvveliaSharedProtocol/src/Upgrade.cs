@@ -1,6 +1,5 @@
 using System;
 using MemoryPack;
-using Evvelia.Shared.Models;
 
 namespace Evvelia.Shared.Protocol;
 

@@ -21,7 +21,6 @@ public enum QuestStepType : byte
     Kill = 1, Collect, Talk, Goto, Interact,
     Escort, Defend, Equip, UseItem, OpenUi,
 }
-public enum QuestEventKind : byte { Started = 1, Wave, Succeeded, Failed, Waiting }
 public enum QuestOfferStatus : byte { Available = 1, InProgress, ReadyToComplete }
 /// <summary>
 /// Unlike the quest states, marker zero means no marker, so a default value shows nothing.
@@ -48,7 +47,6 @@ public enum Side : byte { None = 0, AkBoylar = 1, BozkurtBoylari = 2 }
 public enum WarPhase : byte { Idle = 0, Active = 1 }
 public enum WarEventKind : byte { Started = 1, Ended, PointCaptured, PointNeutral }
 public enum BossEventKind : byte { Engaged = 1, Phase, Summon, Reset, Defeated }
-public enum FeedbackKind : byte { Feedback = 1, Bug }
 public enum SkillTarget : byte { Enemy = 1, Ally, Self, Ground }
 public enum CombatEventKind : byte { Hit = 1, Crit, Miss, Heal, Dodge, Absorb }
 /// <summary>
