@@ -8,6 +8,7 @@ public enum TradeStatus : byte
     Requested = 1,
     Open,
     Locked,
+    Cancelled = 4,
 }
 
 /// <summary>

@@ -21,7 +21,8 @@ public partial record SplitStack(int FromSlot, int ToSlot, int Quantity) : IMess
 public partial record EquipItem(int BagSlot) : IMessage;
 
 /// <summary>
-/// Request to unequip an item to the bag.
+/// Request to unequip an item to the bag. A <paramref name="BagSlot"/> of -1 lets the server pick
+/// the first free slot.
 /// </summary>
 [MemoryPackable]
-public partial record UnequipItem(EquipSlot Slot, int BagSlot) : IMessage;
+public partial record UnequipItem(EquipSlot Slot, int BagSlot = -1) : IMessage;

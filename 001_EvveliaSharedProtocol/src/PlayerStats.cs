@@ -22,5 +22,8 @@ public partial record PlayerStats(
     int FreePoints,
     long ResetCost,
     float HealPercent,
-    long San = 0
+    long San = 0,
+    // One entry per skill slot: the queued rank, 0 when nothing is queued. Kept last because
+    // MemoryPack writes members in declaration order and only allows adding at the end.
+    int[]? QueueRanks = null
 ) : IMessage;

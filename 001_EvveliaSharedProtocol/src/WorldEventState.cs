@@ -11,3 +11,6 @@ public partial record WorldEventState(
     byte Boss,
     int Contribution,       // the receiving player's contribution
     string[] Sites) : IMessage;        // labels of the event's sites
+
+/// <summary>The boss of a world event, carried as a byte in <see cref="WorldEventState.Boss"/>.</summary>
+public enum WorldEventBossState : byte { None = 0, Fighting, Downed }

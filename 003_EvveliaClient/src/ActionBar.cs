@@ -113,6 +113,7 @@ public partial class ActionBar : VBoxContainer
     /// slots 0 and 1.
     /// </summary>
     public ActionSlot Slot(int i) => i < PotionHpIndex ? _slots[i] : _potions[i - PotionHpIndex];
+    public ActionSlot Potion(bool hp) => _potions[hp ? 0 : 1];
 
     public bool SecondBarVisible => _row2Panel.Visible;
 

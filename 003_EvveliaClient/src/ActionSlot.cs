@@ -1,8 +1,7 @@
 using System;
 using Godot;
-using Evvelia.Client.Net;
 using Evvelia.Shared.Protocol;
-using Texts = Evvelia.Client.Net.Packets.Texts;
+using Texts = Evvelia.Client.Texts;
 
 namespace Evvelia.Client;
 
@@ -145,7 +144,7 @@ void fragment() {
             StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
             Material = _iconMat,
         };
-        _tex.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect, offset: 3);
+        _tex.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect, margin: 3);
         AddChild(_tex);
 
         _initials = HudStyle.Text("", Math.Max(12, size / 3), new Color("f3d58a"));
@@ -159,11 +158,11 @@ void fragment() {
         _sweepShader ??= new Shader { Code = SweepShader };
         _mat = new ShaderMaterial { Shader = _sweepShader };
         _overlay = new ColorRect { Material = _mat, MouseFilter = MouseFilterEnum.Ignore, Color = Colors.White };
-        _overlay.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect, offset: 2);
+        _overlay.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect, margin: 2);
         AddChild(_overlay);
 
         _lockShade = new ColorRect { Color = new Color(.05f, .05f, .06f, .7f), MouseFilter = MouseFilterEnum.Ignore, Visible = false };
-        _lockShade.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect, offset: 2);
+        _lockShade.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect, margin: 2);
         AddChild(_lockShade);
         _lock = HudStyle.Bold("", 10, new Color("d9d2c0"), 4);
         _lock.HorizontalAlignment = HorizontalAlignment.Center;
@@ -201,7 +200,7 @@ void fragment() {
         _count = HudStyle.Bold("", 11, Colors.White, 3);
         _count.HorizontalAlignment = HorizontalAlignment.Right;
         _count.VerticalAlignment = VerticalAlignment.Bottom;
-        _count.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect, offset: 3);
+        _count.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect, margin: 3);
         _count.OffsetBottom = -1;
         AddChild(_count);
 
@@ -416,7 +415,7 @@ void fragment() {
         _marks.QueueRedraw();
     }
 
-    public void SetState(float cdRemaining, float cdTotal, float gcdRemaining, bool noMana, bool outOfRange, bool noTarget, bool unusable)
+    public void SetState(float cdRemaining, float cdTotal, float gcdRemaining, bool noMana, bool outOfRange = false, bool noTarget = false, bool unusable = false)
     {
         if (_ref.IsEmpty)
             return;

@@ -30,11 +30,11 @@ public partial class AnimShots : Node3D
 
     static readonly (CharacterClass Cls, string File, string Clip, float At, string[] All)[] Classes =
     {
-        (CharacterClass.Warrior, "96_alp_silahli", "Attack_Melee", .4f,
+        (CharacterClass.Alp, "96_alp_silahli", "Attack_Melee", .4f,
             new[] { "Idle", "Walk", "Run", "Attack_Melee", "Attack_Melee2", "Attack_Heavy", "Attack_Lunge", "Attack_Slam", "Shout", "Block", "Dodge", "Hit", "Death", "Jump_Start", "Jump", "Jump_Land" }),
-        (CharacterClass.Archer, "97_mergen_silahli", "Bow_Draw", .85f,
+        (CharacterClass.Mergen, "97_mergen_silahli", "Bow_Draw", .85f,
             new[] { "Idle", "Walk", "Run", "Attack_Shoot", "Bow_Draw", "Attack_Power", "Dodge_Back", "Dodge", "Hit", "Death", "Jump_Start", "Jump", "Jump_Land" }),
-        (CharacterClass.Mage, "98_kam_silahli", "Attack_Cast", .45f,
+        (CharacterClass.Kam, "98_kam_silahli", "Attack_Cast", .45f,
             new[] { "Idle", "Walk", "Run", "Attack_Cast", "Cast_1H", "Cast_1H_B", "Cast_Hold", "Cast_Hold_2H", "Cast_Area", "Cast_Heal", "Cast_2H", "Hit", "Death", "Jump_Start", "Jump", "Jump_Land" }),
     };
 
@@ -113,7 +113,7 @@ public partial class AnimShots : Node3D
         Shutdown.Quit(GetTree());
     }
 
-    Avatar Player(CharacterClass cls, Vector3 at, Side side = Side.Kok)
+    Avatar Player(CharacterClass cls, Vector3 at, Side side = Side.AkBoylar)
     {
         // The id given to the summary is already incremented, so it is one more than the avatar's
         // own id.
@@ -130,8 +130,8 @@ public partial class AnimShots : Node3D
     /// silahlar kında (biri atlı).</summary>
     async Task Tiers()
     {
-        var tiers = new[] { ItemRarity.Common, ItemRarity.Rare, ItemRarity.Epic, ItemRarity.Unique };
-        var classes = new[] { CharacterClass.Warrior, CharacterClass.Archer, CharacterClass.Mage };
+        var tiers = new[] { ItemRarity.Common, ItemRarity.Rare, ItemRarity.Epic, ItemRarity.Legendary };
+        var classes = new[] { CharacterClass.Alp, CharacterClass.Mergen, CharacterClass.Kam };
         var poses = new[] { "Block", "Bow_Draw", "Cast_Hold" };
         var temp = new List<(Avatar Av, string Anim)>();
 
@@ -141,9 +141,9 @@ public partial class AnimShots : Node3D
                 // Each class row is 2.6 m farther back and 0.35 m further right, so the rows
                 // overlap less from the camera.
                 Vector3 p = new(X0 + Spacing + i * 1.4f + c * 0.35f, 0, Z0 - c * 2.6f);
-                // Warrior tiers Epic and Unique use Side.Bey, while lower tiers and other classes
-                // use Side.Kok.
-                Avatar a = Player(classes[c], p, classes[c] == CharacterClass.Warrior && i >= 2 ? Side.Bey : Side.Kok);
+                // Warrior tiers Epic and Unique use Side.BozkurtBoylari, while lower tiers and other classes
+                // use Side.AkBoylar.
+                Avatar a = Player(classes[c], p, classes[c] == CharacterClass.Alp && i >= 2 ? Side.BozkurtBoylari : Side.AkBoylar);
                 a.ForceGear(tiers[i], tiers[i]);
                 temp.Add((a, poses[c]));
             }
@@ -157,9 +157,9 @@ public partial class AnimShots : Node3D
         var rest = new List<Avatar>();
         for (int i = 0; i < 4; i++)
         {
-            CharacterClass cls = i == 3 ? CharacterClass.Archer : classes[i];
+            CharacterClass cls = i == 3 ? CharacterClass.Mergen : classes[i];
             Avatar a = Player(cls, new Vector3(X0 + Spacing + i * 1.6f, 0, Z0),
-                              i == 0 ? Side.Bey : Side.Kok);
+                              i == 0 ? Side.BozkurtBoylari : Side.AkBoylar);
             a.HoldWeapons(false);
             a.Rotation = new Vector3(0, -.6f, 0);
             // Only the fourth figure, an extra Archer, is mounted.
@@ -202,7 +202,7 @@ public partial class AnimShots : Node3D
     /// arkadan, yakından ve hareket pozlarında.</summary>
     async Task ArmorShots()
     {
-        var classes = new[] { CharacterClass.Warrior, CharacterClass.Archer, CharacterClass.Mage };
+        var classes = new[] { CharacterClass.Alp, CharacterClass.Mergen, CharacterClass.Kam };
 
         Vector2 f0 = FlatSpot();
         float x0 = f0.X - 4, z0 = f0.Y;
@@ -211,7 +211,7 @@ public partial class AnimShots : Node3D
         {
             for (int i = 0; i < 8; i++)
             {
-                Side side = i < 4 ? Side.Kok : Side.Bey;
+                Side side = i < 4 ? Side.AkBoylar : Side.BozkurtBoylari;
                 Vector3 p = new(x0 + i * 1.05f + (i >= 4 ? .4f : 0), 0, z0);
                 Unit(classes[c], p, side, i % 4);
                 Mark($"{i % 4}", p + new Vector3(0, 2.25f, 0), i < 4 ? new Color("cfe8ff") : new Color("ffb4a0"));
@@ -229,7 +229,7 @@ public partial class AnimShots : Node3D
             Vector3 p = new(x0 + i * 1.2f, 0, z0);
             // Yaw π+0.5 turns the back of each figure toward the camera, which sits at -z. Each
             // class appears twice, Kok at tier 2 and Bey at tier 3.
-            Unit(classes[i / 2], p, i % 2 == 0 ? Side.Kok : Side.Bey, 2 + i % 2, 3.6415927f);
+            Unit(classes[i / 2], p, i % 2 == 0 ? Side.AkBoylar : Side.BozkurtBoylari, 2 + i % 2, 3.6415927f);
         }
         await Frames(3);
         foreach (Node n in temp) if (n is Avatar a) a.FreezeClip("Idle", .3f);
@@ -241,7 +241,7 @@ public partial class AnimShots : Node3D
         for (int s = 0; s < 6; s++)
         {
             Vector3 q = new(x0 + s * .95f, 0, z0);
-            Unit(classes[s / 2], q, s % 2 == 0 ? Side.Kok : Side.Bey, 3);
+            Unit(classes[s / 2], q, s % 2 == 0 ? Side.AkBoylar : Side.BozkurtBoylari, 3);
         }
         await Frames(3);
         foreach (Node n in temp) if (n is Avatar av) av.FreezeClip("Idle", .3f);
@@ -250,13 +250,13 @@ public partial class AnimShots : Node3D
         Clear();
 
         // Hareket pozları.
-        (CharacterClass, string, float)[] poses = [(CharacterClass.Warrior, "Run", .3f), (CharacterClass.Warrior, "Attack_Heavy", .5f),
-            (CharacterClass.Archer, "Run", .55f), (CharacterClass.Archer, "Bow_Draw", .85f),
-            (CharacterClass.Mage, "Run", .3f), (CharacterClass.Mage, "Cast_Area", .5f)];
+        (CharacterClass, string, float)[] poses = [(CharacterClass.Alp, "Run", .3f), (CharacterClass.Alp, "Attack_Heavy", .5f),
+            (CharacterClass.Mergen, "Run", .55f), (CharacterClass.Mergen, "Bow_Draw", .85f),
+            (CharacterClass.Kam, "Run", .3f), (CharacterClass.Kam, "Cast_Area", .5f)];
         for (int i = 0; i < poses.Length; i++)
         {
             (CharacterClass cls, string anim, _) = poses[i];
-            Avatar av = Unit(cls, new Vector3(x0 + i * 1.3f, 0, z0), i % 2 == 0 ? Side.Kok : Side.Bey, 1 + i % 3, 2.4415927f);
+            Avatar av = Unit(cls, new Vector3(x0 + i * 1.3f, 0, z0), i % 2 == 0 ? Side.AkBoylar : Side.BozkurtBoylari, 1 + i % 3, 2.4415927f);
             if (anim is "Attack_Heavy" or "Bow_Draw" or "Cast_Area") av.HoldWeapons(true);
         }
         await Frames(3);
@@ -279,7 +279,7 @@ public partial class AnimShots : Node3D
                 0 => ItemRarity.Common,
                 1 => ItemRarity.Rare,
                 2 => ItemRarity.Epic,
-                _ => ItemRarity.Unique,
+                _ => ItemRarity.Legendary,
             };
             a.ForceGear(rarity, rarity);
             a.HoldWeapons(false);
@@ -516,7 +516,7 @@ public partial class AnimShots : Node3D
         Vector2 f0 = FlatSpot();
         float x0 = f0.X - 3, z0 = f0.Y;
         var temp = new List<Node>();
-        var classes = new[] { CharacterClass.Warrior, CharacterClass.Archer, CharacterClass.Mage };
+        var classes = new[] { CharacterClass.Alp, CharacterClass.Mergen, CharacterClass.Kam };
         Vector3 mid;
 
         // Body 0 and 1 are used as the male and female keys here. k gives the file suffix "_kadin"
@@ -525,7 +525,7 @@ public partial class AnimShots : Node3D
         {
             string k = body == 1 ? "_kadin" : "";
             for (int i = 0; i < 3; i++)
-                Hero(classes[i], i == 1 ? Side.Bey : Side.Kok, new Vector3(x0 + i * .62f, 0, z0), MathF.PI + (i - 1) * .55f, -1, false, body);
+                Hero(classes[i], i == 1 ? Side.BozkurtBoylari : Side.AkBoylar, new Vector3(x0 + i * .62f, 0, z0), MathF.PI + (i - 1) * .55f, -1, false, body);
             await Frames(3);
             Freeze();
             mid = Drop(new Vector3(x0 + .62f, 0, z0));
@@ -537,7 +537,7 @@ public partial class AnimShots : Node3D
             if (body == 1)
             {
                 for (int i = 0; i < 3; i++)
-                    Hero(classes[i], i == 1 ? Side.Bey : Side.Kok, new Vector3(x0 + i * .62f, 0, z0), MathF.PI + (i - 1) * .55f, 2, false, body);
+                    Hero(classes[i], i == 1 ? Side.BozkurtBoylari : Side.AkBoylar, new Vector3(x0 + i * .62f, 0, z0), MathF.PI + (i - 1) * .55f, 2, false, body);
                 await Frames(3);
                 Freeze();
                 // This reuses mid and face from the bare-head shot, so the headgear shot has the
@@ -546,18 +546,18 @@ public partial class AnimShots : Node3D
                 Clear();
             }
             for (int i = 0; i < 3; i++)
-                Hero(classes[i], Side.Kok, new Vector3(x0 + i * 1.15f, 0, z0), 2.6415927f, -1, false, body);
+                Hero(classes[i], Side.AkBoylar, new Vector3(x0 + i * 1.15f, 0, z0), 2.6415927f, -1, false, body);
             for (int i = 0; i < 3; i++)
-                Hero(classes[i], Side.Bey, new Vector3(x0 + 3.7f + i * 1.15f, 0, z0), 3.6415927f, 1, false, body);
+                Hero(classes[i], Side.BozkurtBoylari, new Vector3(x0 + 3.7f + i * 1.15f, 0, z0), 3.6415927f, 1, false, body);
             await Frames(3);
             Freeze();
             mid = Drop(new Vector3(x0 + 3.3f, 0, z0));
             await Shot("231_karakter_boy" + k + "_" + Suffix, mid + new Vector3(0, Spacing, 5.6f), mid + new Vector3(0, .95f, 0), mid);
             Clear();
             for (int i = 0; i < 3; i++)
-                Hero(classes[i], Side.Kok, new Vector3(x0 + i * 1.1f, 0, z0), .35f, -1, false, body);
+                Hero(classes[i], Side.AkBoylar, new Vector3(x0 + i * 1.1f, 0, z0), .35f, -1, false, body);
             for (int i = 0; i < 3; i++)
-                Hero(classes[i], Side.Kok, new Vector3(x0 + 3.6f + i * 1.1f, 0, z0), -.35f, 3, false, body);
+                Hero(classes[i], Side.AkBoylar, new Vector3(x0 + 3.6f + i * 1.1f, 0, z0), -.35f, 3, false, body);
             await Frames(3);
             Freeze();
             mid = Drop(new Vector3(x0 + 3, 0, z0));
@@ -568,7 +568,7 @@ public partial class AnimShots : Node3D
         string[] clsName = { "alp", "mergen", "kam" };
         for (int ci = 0; ci < 3; ci++)
         {
-            Side side = ci == 1 ? Side.Bey : Side.Kok;
+            Side side = ci == 1 ? Side.BozkurtBoylari : Side.AkBoylar;
             for (int n = 0; n < 4; n++)
             {
                 // Each tier n puts a body-0 and a body-1 figure 0.75 m apart, and the pairs are
@@ -590,7 +590,7 @@ public partial class AnimShots : Node3D
                 for (int t = 0; t < 4; t++)
                 {
                     Vector3 p = Drop(new Vector3(x0 + 3, 0, z0));
-                    Avatar av = Hero(classes[cs], cs == 1 ? Side.Bey : Side.Kok, p, MathF.PI, t, false, body);
+                    Avatar av = Hero(classes[cs], cs == 1 ? Side.BozkurtBoylari : Side.AkBoylar, p, MathF.PI, t, false, body);
                     await Frames(3);
                     Freeze();
                     // Sheet row cs*2+body gives 6 rows for 3 classes × 2 bodies, and column t
@@ -611,7 +611,7 @@ public partial class AnimShots : Node3D
                 foreach (byte body in new byte[] { 0, 1 })
                 {
                     Vector3 p = Drop(new Vector3(x0 + 3, 0, z0));
-                    Avatar av = Hero(classes[cx], cx == 1 ? Side.Bey : Side.Kok, p, 2.8415928f, cy, false, body);
+                    Avatar av = Hero(classes[cx], cx == 1 ? Side.BozkurtBoylari : Side.AkBoylar, p, 2.8415928f, cy, false, body);
                     await Frames(3);
                     Freeze();
                     var (ratio, clip) = await MeasureStance(stance, av, p, $"{clsName[cx]} kademe {cy} {(body == 1 ? "kadın" : "erkek")}", cx * 2 + body, cy, body == 1);
@@ -660,7 +660,7 @@ public partial class AnimShots : Node3D
         Clear();
 
         for (int i = 0; i < 3; i++)
-            Hero(classes[i], i == 0 ? Side.Bey : Side.Kok, new Vector3(x0 + i * 1f, 0, z0), 2.7915928f, 2, true, 0);
+            Hero(classes[i], i == 0 ? Side.BozkurtBoylari : Side.AkBoylar, new Vector3(x0 + i * 1f, 0, z0), 2.7915928f, 2, true, 0);
         await Frames(3);
         Freeze("Idle", .4f);
         mid = Drop(new Vector3(x0 + 1, 0, z0));
@@ -712,7 +712,7 @@ public partial class AnimShots : Node3D
         Clear();
 
         for (int i = 0; i < 4; i++)
-            Hero(CharacterClass.Mage, i < 2 ? Side.Kok : Side.Bey, new Vector3(x0 + i * 1f, 0, z0), 2.3561945f + i * .3f, i == 0 ? -1 : i, false, 0);
+            Hero(CharacterClass.Kam, i < 2 ? Side.AkBoylar : Side.BozkurtBoylari, new Vector3(x0 + i * 1f, 0, z0), 2.3561945f + i * .3f, i == 0 ? -1 : i, false, 0);
         await Frames(3);
         Freeze("Walk", .35f);
         mid = Drop(new Vector3(x0 + Spacing, 0, z0));
@@ -749,7 +749,7 @@ public partial class AnimShots : Node3D
             {
                 1 => ItemRarity.Rare,
                 2 => ItemRarity.Epic,
-                3 => ItemRarity.Unique,
+                3 => ItemRarity.Legendary,
                 _ => ItemRarity.Common,
             };
             a.ForceGear(rarity, rarity);

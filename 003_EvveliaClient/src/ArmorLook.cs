@@ -46,7 +46,7 @@ public static class Armor
     {
         [ItemRarity.Common] = 0,
         [ItemRarity.Rare] = 1,
-        [ItemRarity.Unique] = 2,
+        [ItemRarity.Epic] = 2,
         [ItemRarity.Legendary] = 3,
     };
 
@@ -128,7 +128,7 @@ public static class Armor
         // Glow is never below Unique: with no tier-3 piece, or only a Common or Rare tier-3 piece,
         // the look still carries Unique. It only rises above Unique when a tier-3 piece is of
         // higher rarity.
-        return new ArmorLook(t[0], t[1], t[2], t[3], best >= ItemRarity.Unique ? best : ItemRarity.Unique);
+        return new ArmorLook(t[0], t[1], t[2], t[3], best >= ItemRarity.Epic ? best : ItemRarity.Epic);
     }
 
     // ---- Sahte-oyuncu gölgeleri (gerçek katalog: id+path indeksiyle) ----
@@ -198,18 +198,18 @@ public static class Armor
             // than four come in, the remaining slots stay uninitialised in the stackalloc buffer.
             if (++n == 4) break;
         }
-        return new ArmorLook(t[0], t[1], t[2], t[3], best >= ItemRarity.Unique ? best : ItemRarity.Unique);
+        return new ArmorLook(t[0], t[1], t[2], t[3], best >= ItemRarity.Epic ? best : ItemRarity.Epic);
     }
 
     /// <summary>Kam yolunun efsane zırh tarafı: Kam-Kara → boz, Kam-Ak → ak; diğerleri yok.</summary>
     public static string RegaliaSide(CharacterClass cls, string pathId) =>
-        cls != CharacterClass.Shaman ? null : pathId switch { "kam_kara" => "boz", "kam_ak" => "ak", _ => null };
+        cls != CharacterClass.Kam ? null : pathId switch { "kam_kara" => "boz", "kam_ak" => "ak", _ => null };
 
     /// <summary>Sınıfın zırh kiti dosyası.</summary>
     public static string KitPath(CharacterClass cls) => Dir + "zirh_" + (cls switch
     {
-        CharacterClass.Archer => "mergen",
-        CharacterClass.Shaman => "kam",
+        CharacterClass.Mergen => "mergen",
+        CharacterClass.Kam => "kam",
         _ => "alp",
     }) + ".glb";
 
@@ -220,7 +220,7 @@ public static class Armor
         string kit = KitPath(cls);
         IReadOnlyList<string> names = Models.KitModelNames(kit);
         // Any side other than Boz uses the "ak" models.
-        string sideTag = side == Side.Boz ? "boz" : "ak";
+        string sideTag = side == Side.BozkurtBoylari ? "boz" : "ak";
         string regalia = RegaliaSide(cls, pathId);
         StandardMaterial3D glowMat = null;
         for (int i = 0; i < 4; i++)
@@ -261,7 +261,7 @@ public static class Armor
                 }
                 // The body slot is index 1, and only body pieces are reshaped. The flag is set
                 // just for a shaman's tier-3 body.
-                if (i == 1) Models.FemaleShape(model, bone, piece, cls == CharacterClass.Shaman && tier == 3);
+                if (i == 1) Models.FemaleShape(model, bone, piece, cls == CharacterClass.Kam && tier == 3);
                 // If attaching fails, the piece is freed so no orphan node leaks. On success the
                 // parent is recorded, since that is the node added to the model.
                 if (!Models.AttachToBone(model, bone, piece, Models.FitPiece(model, bone, at)))
@@ -294,7 +294,7 @@ public static class Armor
     /// <summary>Zırhın örttüğü beden parçalarını gizler (başlık varken saç/kapüşon, gövde varken omuzluk).</summary>
     private static void HideCovered(Node3D model, ArmorLook look, CharacterClass cls)
     {
-        Models.HideLegs(model, cls == CharacterClass.Shaman && look.Body >= 0);
+        Models.HideLegs(model, cls == CharacterClass.Kam && look.Body >= 0);
         foreach (var mi in model.FindChildren("*", "MeshInstance3D", true, false).Cast<MeshInstance3D>())
         {
             string n = mi.Name.ToString();

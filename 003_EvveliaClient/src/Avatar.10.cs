@@ -176,15 +176,15 @@ public partial class Avatar : Node3D
     public static ItemRarity RarityForLevel(int level) => level switch
     {
         < 5 => ItemRarity.Common,
-        < 12 => ItemRarity.Magic,
+        < 12 => ItemRarity.Good,
         < 20 => ItemRarity.Rare,
-        _ => ItemRarity.Unique,
+        _ => ItemRarity.Epic,
     };
 
     private static int Tier(ItemRarity r) => r switch
     {
         ItemRarity.Common => 0,
-        ItemRarity.Magic => 1,
+        ItemRarity.Good => 1,
         _ => 2,
     };
 
@@ -227,7 +227,7 @@ public partial class Avatar : Node3D
         var t = Tier(main); var ot = Tier(off);
         switch (cls)
         {
-            case CharacterClass.Archer:
+            case CharacterClass.Mergen:
             {
                 var bow = Piece($"yay_{t}", main, "yay_isik");
                 if (bow != null)
@@ -240,7 +240,7 @@ public partial class Avatar : Node3D
                 }
                 break;
             }
-            case CharacterClass.Mage:
+            case CharacterClass.Kam:
             {
                 var staff = Piece($"asa_{t}", main, "asa_isik");
                 if (staff != null) Add(root, staff, "hand_r", RightGrip, "spine_03", StaffOnBackKam, false, true);
@@ -254,7 +254,7 @@ public partial class Avatar : Node3D
                 var block = Piece($"kin_{Math.Min(t, 1)}", main);
                 if (block != null) Add(root, block, null, default, "pelvis", SwordAtHip, true);
                 // Mirror model's face texture — when mirrored, left hand shows enemy's Baykuş side.
-                var face = Side == Shared.Side.Boz ? "kalkan_yuz_boz" : "kalkan_yuz_ak";
+                var face = Side == Shared.Side.BozkurtBoylari ? "kalkan_yuz_boz" : "kalkan_yuz_ak";
                 var shield = Piece($"kalkan_{ot}", off, "kalkan_isik", face);
                 if (shield != null) Add(root, shield, "hand_l", ShieldGrip, "spine_03", ShieldOnBack);
                 break;
@@ -525,18 +525,18 @@ public partial class Avatar : Node3D
     {
         if (_modelRoot == null) return;
         if (IsSanAgasi || TemplateId.Contains("bekcisi", StringComparison.Ordinal))
-            BuildGear(CharacterClass.Melee, ItemRarity.Rare, ItemRarity.Rare);
+            BuildGear(CharacterClass.Alp, ItemRarity.Rare, ItemRarity.Rare);
         else if (TemplateId.Contains("kartalci", StringComparison.Ordinal))
-            BuildGear(CharacterClass.Archer, ItemRarity.Magic, ItemRarity.Magic);
+            BuildGear(CharacterClass.Mergen, ItemRarity.Good, ItemRarity.Good);
     }
 
     /// <summary>Does structure in question provide cover — crosshair reticle follows this ward.</summary>
-    private bool IsWardTemplate => Kind == EntityKind.Structure
+    private bool IsWardTemplate => Kind == EntityKind.Monster
         && TemplateId is "balikci_ciragi" or "kirmizi_ip_tuzagi";
 
     private void ApplyFriendlyLook()
     {
-        if (Kind != EntityKind.Structure || _nameplate == null) return;
+        if (Kind != EntityKind.Monster || _nameplate == null) return;
         // Boss and ordinary hostile structures get different name tints.
         _nameColor = _friendly ? Ui.FriendlyNameColor : (IsBoss ? new Color("ff9a5a") : new Color("f08c7a"));
         _baseNameColor = _nameColor;

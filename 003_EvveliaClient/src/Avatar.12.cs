@@ -36,6 +36,15 @@ public partial class Avatar : Node3D
         };
     }
 
+    void AddProp(string kit, string name, Vector3 pos, int yawDeg, float scale)
+    {
+        var p = Models.Prop(kit, name, scale, keepShadow: true);
+        if (p == null) return;
+        p.Position = pos;
+        p.RotationDegrees = new Vector3(0, yawDeg, 0);
+        _visual.AddChild(p);
+    }
+
     void AddSocketProp(string model, Vector3 pos, float yawDeg, float scale = 1)
     {
         var p = Models.Prop("res://assets/props/fantasy_props.glb",

@@ -22,7 +22,7 @@ public partial class Avatar : Node3D
     public bool Dead { get; private set; }
     public bool IsLocal { get; private set; }
     /// <summary>Dünya bossu mu (şablon kimliğine göre).</summary>
-    public bool IsBoss => Kind == EntityKind.Mob && TemplateId is "tepegoz" or "kemik_bekcisi" or "yek_anasi" or "kizil_ana" or "kara_ayaz" or "erlik_yasavulu" or "yalmavuz_han" or "ulu_karakus";
+    public bool IsBoss => Kind == EntityKind.Monster && TemplateId is "tepegoz" or "kemik_bekcisi" or "yek_anasi" or "kizil_ana" or "kara_ayaz" or "erlik_yasavulu" or "yalmavuz_han" or "ulu_karakus";
     /// <summary>Şablona göre gövde yarıçapı.</summary>
     public float BodyRadius => TemplateId switch
         {
@@ -97,7 +97,7 @@ public partial class Avatar : Node3D
     /// <summary>
     /// 255 is outside the rarities in use, so the first gear update always counts as a change.
     /// </summary>
-    private (ItemRarity, ItemRarity) _gearRarity = ((ItemRarity)255, (ItemRarity)255);
+    private (ItemRarity Main, ItemRarity Off) _gearRarity = ((ItemRarity)255, (ItemRarity)255);
     private int _handR = -1;
 
     public bool Friendly
@@ -152,7 +152,7 @@ public partial class Avatar : Node3D
     /// NPCs are never hostile here.
     /// </summary>
     public bool IsHostileTo(Side mySide)
-        => (Kind == EntityKind.Mob && !Friendly)
+        => (Kind == EntityKind.Monster && !Friendly)
            || (Kind == EntityKind.Player && Side != mySide && Side != Side.None);
 
     /// <summary>

@@ -111,7 +111,7 @@ public partial class Avatar : Node3D
             else BuildMerchant();
             _nameColor = new Color("9fe3a0");
         }
-        else if (kind == EntityKind.AreaLoot)
+        else if (kind == EntityKind.Loot)
         {
             if (!BuildLootModel()) BuildLoot();
             _nameColor = new Color("ffd36b");
@@ -307,7 +307,7 @@ public partial class Avatar : Node3D
     /// </summary>
     private void AddStall()
     {
-        var id = Side == Side.BotGuild ? "tezgah_boz" : "tezgah_ak";
+        var id = Side == Side.BozkurtBoylari ? "tezgah_boz" : "tezgah_ak";
         var tezgah = Models.Prop("res://assets/custom/m27.glb", id, 1f, true);
         if (tezgah != null)
         {
@@ -327,7 +327,7 @@ public partial class Avatar : Node3D
     /// <summary>
     /// Any side other than AkGuild gets the red trim, including sides that are neither guild.
     /// </summary>
-    private static Color SideTrim(Side side) => side != Side.AkGuild
+    private static Color SideTrim(Side side) => side != Side.AkBoylar
         ? new Color("b8352d")    // kırmızı
         : new Color("6fb0e0");   // mavi
 
@@ -336,8 +336,8 @@ public partial class Avatar : Node3D
     {
         // Here only BotGuild gets the light body with red trim; every other side gets grey with
         // blue.
-        var body = side == Side.BotGuild ? new Color("eef0f2") : new Color("7c7f84");
-        var trim = side == Side.BotGuild ? new Color("b8352d") : new Color("6fb0e0");
+        var body = side == Side.BozkurtBoylari ? new Color("eef0f2") : new Color("7c7f84");
+        var trim = side == Side.BozkurtBoylari ? new Color("b8352d") : new Color("6fb0e0");
         Height = 1.8f;
         _visual.AddChild(new MeshInstance3D
         {
@@ -369,14 +369,14 @@ public partial class Avatar : Node3D
         var fur = Mat(new Color("2e2f33"), 0.95f);
         var belly = Mat(new Color("1c1c1f"), 0.95f);
         var ember = new StandardMaterial3D { AlbedoColor = new Color("ff2a1a"), EmissionEnabled = true, Emission = new Color("ff2a1a"), EmissionEnergyMultiplier = 2.5f, ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded };
-        Box(new Vector3(0.50f, 0.45f, 1.15f), new Vector3(0, 0.62f, 0.05f), fur);   // gövde
-        Box(new Vector3(0.40f, 0.38f, 0.42f), new Vector3(0, 0.82f, -0.68f), fur);  // kafa
-        Box(new Vector3(0.24f, 0.2f, 0.30f), new Vector3(0, 0.74f, -0.98f), belly); // burun
-        Box(new Vector3(0.10f, 0.18f, 0.08f), new Vector3(-0.13f, 1.08f, -0.62f), belly); // kulaklar (uzak)
-        Box(new Vector3(0.10f, 0.18f, 0.08f), new Vector3(0.13f, 1.08f, -0.62f), belly);  // kulaklar (yakın)
-        Box(new Vector3(0.12f, 0.12f, 0.55f), new Vector3(0, 0.7f, 0.82f), fur, new Vector3(35, 0, 0)); // kuyruk
+        AddBox(new Vector3(0.50f, 0.45f, 1.15f), new Vector3(0, 0.62f, 0.05f), fur);   // gövde
+        AddBox(new Vector3(0.40f, 0.38f, 0.42f), new Vector3(0, 0.82f, -0.68f), fur);  // kafa
+        AddBox(new Vector3(0.24f, 0.2f, 0.30f), new Vector3(0, 0.74f, -0.98f), belly); // burun
+        AddBox(new Vector3(0.10f, 0.18f, 0.08f), new Vector3(-0.13f, 1.08f, -0.62f), belly); // kulaklar (uzak)
+        AddBox(new Vector3(0.10f, 0.18f, 0.08f), new Vector3(0.13f, 1.08f, -0.62f), belly);  // kulaklar (yakın)
+        AddBox(new Vector3(0.12f, 0.12f, 0.55f), new Vector3(0, 0.7f, 0.82f), fur, new Vector3(35, 0, 0)); // kuyruk
         var legParts = new[] { (-0.17f, -0.38f), (0.17f, -0.38f), (-0.17f, 0.42f), (0.17f, 0.42f) };
-        foreach (var (lx, lz) in legParts) Box(new Vector3(0.12f, 0.45f, 0.12f), new Vector3(lx, 0.22f, lz), belly);
+        foreach (var (lx, lz) in legParts) AddBox(new Vector3(0.12f, 0.45f, 0.12f), new Vector3(lx, 0.22f, lz), belly);
         foreach (var ex in new[] { -0.10f, 0.10f })
             _visual.AddChild(new MeshInstance3D { Mesh = new SphereMesh { Radius = 0.045f, Height = 0.09f }, MaterialOverride = ember, Position = new Vector3(ex, 0.9f, -0.895f) });
     }
@@ -388,13 +388,13 @@ public partial class Avatar : Node3D
         _visual.AddChild(new MeshInstance3D
         {
             Mesh = new SphereMesh { Radius = 0.55f, Height = 1.1f },
-            MaterialOverride = Glow("7fd46a", 0.55f, 1.2f), Position = new Vector3(0, 1.35f, 0),
+            MaterialOverride = GlowMaterial("7fd46a", 0.55f, 1.2f), Position = new Vector3(0, 1.35f, 0),
             CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
         });
         _visual.AddChild(new MeshInstance3D
         {
             Mesh = new SphereMesh { Radius = 0.25f, Height = 0.5f },
-            MaterialOverride = Glow("d8ff9a", 0.9f, 2.5f), Position = new Vector3(0, 1.35f, 0),
+            MaterialOverride = GlowMaterial("d8ff9a", 0.9f, 2.5f), Position = new Vector3(0, 1.35f, 0),
         });
         // küçük yan kütleler
         for (int i = 0; i < 3; i++)
@@ -404,7 +404,7 @@ public partial class Avatar : Node3D
             _visual.AddChild(new MeshInstance3D
             {
                 Mesh = new SphereMesh { Radius = r, Height = r * 2 },
-                MaterialOverride = Glow("5aa84a", 0.4f, 0.8f),
+                MaterialOverride = GlowMaterial("5aa84a", 0.4f, 0.8f),
                 Position = new Vector3(0.05f * i, 0.8f - i * 0.25f, 0.12f * i),
                 CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
             });

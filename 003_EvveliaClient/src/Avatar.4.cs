@@ -1,6 +1,5 @@
 using System;
 using Godot;
-using Evvelia.Client.Core;
 using Evvelia.Shared;
 using Evvelia.Shared.Protocol;
 
@@ -224,18 +223,18 @@ public partial class Avatar : Node3D
     {
         string text = Kind switch
         {
-            EntityKind.Mob => IsBoss ? $"{DisplayName}\nPatron · Sv {Level}"
+            EntityKind.Monster => IsBoss ? $"{DisplayName}\nPatron · Sv {Level}"
                 : _friendly || IsWardTemplate ? $"{DisplayName}\nKorunan · Sv {Level}"
                 : $"{DisplayName}\nSv {Level}",
-            EntityKind.Shrine => $"{DisplayName}\nKullan (sağ tık)",
+            EntityKind.WorldObject => $"{DisplayName}\nKullan (sağ tık)",
             EntityKind.Npc => IsSmith ? $"{DisplayName}\nDemirci (sağ tık)"
                 : IsSanAgasi ? $"{DisplayName}\nŞan Ağası (sağ tık)"
                 : IsBanker ? $"{DisplayName}\nAmbarcı (sağ tık)"
                 : IsPost ? $"{DisplayName}\nUlak (sağ tık)"
                 : $"{DisplayName}\nTüccar (sağ tık)",
             EntityKind.QuestGiver => $"{DisplayName}\nGörev veren (sağ tık)",
-            EntityKind.Gate => $"{DisplayName}\nGeçit (sağ tık)",
-            EntityKind.Node => Texts.NodePlate(DisplayName, NodeAvailable),
+            EntityKind.Portal => $"{DisplayName}\nGeçit (sağ tık)",
+            EntityKind.ResourceNode => Texts.NodePlate(DisplayName, NodeAvailable),
             EntityKind.Projectile => DisplayName,
             _ => BoyName != null ? $"{DisplayName} <{BoyName}>\n{Texts.ClassName(Class)} · Sv {Level}"
                 : $"{DisplayName}\n{Texts.ClassName(Class)} · Sv {Level}",
@@ -329,7 +328,7 @@ public partial class Avatar : Node3D
                 var omuz = (Vector3)back;
                 var arkRot = Basis.FromEuler(new Vector3(-0.16f, 0f, 0f));
                 // Kamda şerit sırttan biraz daha geride durur.
-                float arkEk = Class == CharacterClass.Mystic ? -0.08f : 0f;
+                float arkEk = Class == CharacterClass.Kam ? -0.08f : 0f;
                 // When the spine bone exists, the cape follows it. Otherwise it is placed at 0.8
                 // of Height behind the body and stays still.
                 if (Models.AttachToBone(rig, "spine_03", m,
@@ -378,10 +377,10 @@ public partial class Avatar : Node3D
 
     private void AddForge()
     {
-        yw("WeaponStand", new Vector3(-1.4f, 0f, 0.9f), 160f, 1f);
-        yw("Cauldron", new Vector3(1.3f, 0f, 0.8f), 0f, 0.9f);
-        yw("Chain_Coil", new Vector3(0.4f, 0f, 1.3f), 30f, 1f);
-        yw("Torch_Metal", new Vector3(1.9f, 0f, -0.2f), 0f, 1f);
+        AddSocketProp("WeaponStand", new Vector3(-1.4f, 0f, 0.9f), 160f, 1f);
+        AddSocketProp("Cauldron", new Vector3(1.3f, 0f, 0.8f), 0f, 0.9f);
+        AddSocketProp("Chain_Coil", new Vector3(0.4f, 0f, 1.3f), 30f, 1f);
+        AddSocketProp("Torch_Metal", new Vector3(1.9f, 0f, -0.2f), 0f, 1f);
         var rig = _visual;
         var fire = new OmniLight3D
         {
@@ -396,10 +395,10 @@ public partial class Avatar : Node3D
     /// </summary>
     private void AddSanBanner()
     {
-        yx("Banner_1_Cloth", new Vector3(-1.2f, 0f, 1.1f), 180f, 1.1f);   // sancak bezleri
-        yx("Banner_1_Cloth", new Vector3(1.2f, 0f, 1.1f), 180f, 1.1f);
-        yx("Chest_Wood", new Vector3(0f, 0f, 1.4f), 180f, 0.9f);
-        yx("Coin_Pile", new Vector3(0.1f, 0.62f, 1.4f), 0f, 1.2f);       // sandık üstünde
+        AddFantasyProp("Banner_1_Cloth", new Vector3(-1.2f, 0f, 1.1f), 180f, 1.1f);   // sancak bezleri
+        AddFantasyProp("Banner_1_Cloth", new Vector3(1.2f, 0f, 1.1f), 180f, 1.1f);
+        AddFantasyProp("Chest_Wood", new Vector3(0f, 0f, 1.4f), 180f, 0.9f);
+        AddFantasyProp("Coin_Pile", new Vector3(0.1f, 0.62f, 1.4f), 0f, 1.2f);       // sandık üstünde
     }
 
     /// <summary>
@@ -479,7 +478,7 @@ public partial class Avatar : Node3D
     public void SetTargeted(bool on, bool hostile)
     {
         ApplyTargetLook(on, hostile);
-        if (Kind == EntityKind.Shrine) SetObjectHighlight(on);   // parıltı "X'i hedefle" göstergesi
+        if (Kind == EntityKind.WorldObject) SetObjectHighlight(on);   // parıltı "X'i hedefle" göstergesi
     }
 
     public void SetDead(bool dead)
@@ -562,16 +561,16 @@ public partial class Avatar : Node3D
         _marker.Visible = m != QuestMarker.None;
         // "!" marks quests that can be taken (including low-level and story ones). "?" marks the
         // rest.
-        _marker.Text = m is QuestMarker.Available or QuestMarker.LowLevel or QuestMarker.Story ? "!" : "?";
+        _marker.Text = m is QuestMarker.Available or QuestMarker.LowLevel or QuestMarker.Objective ? "!" : "?";
         _marker.Modulate = m switch
         {
             QuestMarker.InProgress or QuestMarker.LowLevel => new Color("a8a8a0"),
-            QuestMarker.Story => HudStyle.GoldBright,
+            QuestMarker.Objective => HudStyle.GoldBright,
             _ => new Color("ffd21a"),
         };
-        _marker.OutlineModulate = m == QuestMarker.Story
+        _marker.OutlineModulate = m == QuestMarker.Objective
             ? HudStyle.BronzeDark : new Color(0.15f, 0.08f, 0f, 0.95f);
-        UpdateObjectGlow(m == QuestMarker.Story);
+        UpdateObjectGlow(m == QuestMarker.Objective);
     }
 
     public void SetEnraged(bool on)
@@ -606,9 +605,9 @@ public partial class Avatar : Node3D
             _attackAlt = !_attackAlt;
             clip = _attackAlt && _anim.Has("Attack2") ? "Attack2" : "Attack";
         }
-        else if (heal || Class == CharacterClass.Mystic)
+        else if (heal || Class == CharacterClass.Kam)
             clip = "Attack_Cast";
-        else if (Class == CharacterClass.Archer)
+        else if (Class == CharacterClass.Mergen)
             clip = "Attack_Shoot";
         else
         {

@@ -113,7 +113,7 @@ public partial class Avatar
     private void ProcessFooting(double delta)
     {
         if (!(Kind == EntityKind.Player || Kind == EntityKind.Npc || Kind == EntityKind.Monster
-            || Kind == EntityKind.Mount) || TemplateId == "cor") return;
+            || Kind == EntityKind.Merchant) || TemplateId == "cor") return;
         var p = GlobalPosition;
         float grad = WorldBuilder.Gradient(p.X, p.Z);
         float settle = _anim != null ? SettleCorpse((float)delta) : 0f;
@@ -142,7 +142,7 @@ public partial class Avatar
             || (IsLocal ? (GameSettings.ShowOwnNameplate && GameSettings.ShowNameplates)
                         : GameSettings.ShowNameplates);
         ProcessPlate();
-        if (Kind == EntityKind.LootDrop) ProcessLootScale();
+        if (Kind == EntityKind.Loot) ProcessLootScale();
         if (_speech is { Visible: true })
         {
             _speechLeft -= delta;
@@ -181,7 +181,7 @@ public partial class Avatar
         if (_m24Aura != null) _m24Aura.Visible = !Dead;
         ProcessObjectGlow(delta);
         if (_castName != null) { _castLeft = Math.Max(0, _castLeft - delta); _castLabel.Text = $"» {_castName} {_castLeft:0.0} sn"; }
-        if (Kind == EntityKind.LootDrop)
+        if (Kind == EntityKind.Loot)
         {
             _bob += (float)delta;
             _visual.Position = new Vector3(0, HitStopSeconds + Mathf.Sin(_bob * 3f) * HitStopSeconds, 0);
@@ -208,7 +208,7 @@ public partial class Avatar
     public static bool BlobsOff { get; set; }
 
     private bool IsLiving => Kind == EntityKind.Player || Kind == EntityKind.Npc
-        || Kind == EntityKind.Monster || Kind == EntityKind.Mount;
+        || Kind == EntityKind.Monster || Kind == EntityKind.Merchant;
 
     public static void ApplyQualityAll()
     {
@@ -369,7 +369,7 @@ public partial class Avatar
     {
         _etek.Clear();
         _etekApplied = false;
-        if (Class != CharacterClass.Warrior || _modelRoot == null) return;
+        if (Class != CharacterClass.Alp || _modelRoot == null) return;
         if (_modelRoot.FindChildren("*", "Skeleton3D", true, false).FirstOrDefault() is not Skeleton3D skel) return;
         _etekSkel = skel;
         foreach (var node in _armorNodes)
@@ -587,7 +587,7 @@ public partial class Avatar
     {
         // Ignored until the loot effects exist, and when the rarity is unchanged, so the effects
         // are not rebuilt needlessly.
-        if (Kind != EntityKind.LootDrop || r == _lootRarity || _lootFx == null) return;
+        if (Kind != EntityKind.Loot || r == _lootRarity || _lootFx == null) return;
         _lootRarity = r;
         BuildLootFx();
     }

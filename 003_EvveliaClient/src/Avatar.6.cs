@@ -47,7 +47,7 @@ public partial class Avatar : Node3D
         float haloStrength = _lootRarity switch
         {
             ItemRarity.Common => 0.8f,
-            ItemRarity.Uncommon => 0.9f,
+            ItemRarity.Good => 0.9f,
             ItemRarity.Rare => 0.95f,
             _ => 1f,
         };
@@ -395,10 +395,10 @@ public partial class Avatar : Node3D
                     new Transform3D(Basis.FromEuler(new Vector3(0f, 0f, 0.1f), EulerOrder.Yxz),
                         pelvis + new Vector3(-0.2f, 0.02f, 0.04f)));
         }
-        PlaceCrate("ambar_sandik", new Vector3(1.45f, 0f, 0.5f), -25f, 1.25f);
+        AddM23Prop("ambar_sandik", new Vector3(1.45f, 0f, 0.5f), -25f, 1.25f);
         // The second chest sits on top of the first, at 0.98 m, and is smaller.
-        PlaceCrate("ambar_sandik", new Vector3(1.4f, 0.98f, 0.5f), -5f, 0.85f);
-        PlaceCrate("ambar_sandik", new Vector3(-1.5f, 0f, 0.6f), 28f, 1f);
+        AddM23Prop("ambar_sandik", new Vector3(1.4f, 0.98f, 0.5f), -5f, 0.85f);
+        AddM23Prop("ambar_sandik", new Vector3(-1.5f, 0f, 0.6f), 28f, 1f);
     }
 
     // Kızıl Ana's aura: a glowing ground ring and disc, a red light and rising embers.

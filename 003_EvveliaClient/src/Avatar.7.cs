@@ -62,7 +62,7 @@ public partial class Avatar
 	/// <summary>Binek geçişi.</summary>
 	public void SetMount(string mountId)
 	{
-		if (Kind != EntityKind.Bilge || mountId == MountId) return;
+		if (Kind != EntityKind.Player || mountId == MountId) return;
 		if (_dismountT >= 0f) RemoveHorse();              // iniş sürerken önce eski atı kaldır
 		if (MountId != null) {
 			if (mountId == null) StartDismount(); else RemoveHorse();
@@ -91,7 +91,7 @@ public partial class Avatar
 		horse.RotationDegrees = new Vector3(0, 180f, 0);
 		// Yalnız bu atın donu ve tarafın eyeri görünür; ak don karartılır.
 		string keep = CoatNode(mountId);
-		string saddle = Side == Side.Boz ? "Eyer_boz" : "Eyer_ak";
+		string saddle = Side == Side.BozkurtBoylari ? "Eyer_boz" : "Eyer_ak";
 		foreach (MeshInstance3D mi in horse.FindChildren("*", "MeshInstance3D", true, false).Cast<MeshInstance3D>()) {
 			mi.Visible = mi.Name == keep || mi.Name == saddle;
 			if (mi.Visible && mi.Name == "At_ak") DimCoat(mi);
@@ -119,7 +119,7 @@ public partial class Avatar
 			_mountT = 0f;
 			horse.Position = new Vector3(0.9f, 0f, 0f);
 			if (NearCamera(60f)) Vfx.Cloud(
-				GlobalPosition + GlobalBasis * new Vector3(0.9f, 0f, 0f), Vfx.DustSmoke);
+				GlobalPosition + GlobalBasis * new Vector3(0.9f, 0f, 0f), Vfx.DustSmoke, 1f, 8);
 		}
 		if (_anim != null) _anim.Riding = true;
 		// Toynak tozu.
@@ -179,7 +179,7 @@ public partial class Avatar
 			if (_dismountT >= 1f) {
 				// İniş bitti: bir toz bulutu.
 				if (NearCamera(60f))
-					Vfx.Cloud(_horse.GlobalPosition, Vfx.DustSmoke);
+					Vfx.Cloud(_horse.GlobalPosition, Vfx.DustSmoke, 1f, 8);
 				_modelRoot.Transform = Standing;
 				RemoveHorse();
 			}
@@ -274,7 +274,7 @@ public partial class Avatar
 		{
 			var lib = ap.GetAnimationLibrary("");
 			if (lib == null || !lib.HasAnimation(clip)) return default;
-			return Gait.Measure(lib.GetAnimation(clip), skel, root);
+			return Gait.Measure(skel, root, lib.GetAnimation(clip));
 		}
 
 		Gait.Info walk = MeasureGait("Walk"), gallop = MeasureGait("Gallop");
@@ -287,7 +287,7 @@ public partial class Avatar
 		Gait.Step[] ScanHooves(string clip)
 		{
 			Godot.Animation anim = ap.GetAnimationLibrary("").GetAnimation(clip);
-			return Gait.Steps(anim, skel, root);
+			return Gait.Steps(skel, root, anim);
 		}
 		_horseWalkSteps = ScanHooves("Walk");
 		_horseGallopSteps = ScanHooves("Gallop");
@@ -375,7 +375,7 @@ public partial class Avatar
 	/// <summary>Kaynak tükenince parçacık patlaması.</summary>
 	public void GatherBurst()
 	{
-		if (Kind != EntityKind.Resource) return;
+		if (Kind != EntityKind.ResourceNode) return;
 		if (_gatherBurst == null) {
 			Color tint = TemplateId switch {
 				"sifali_ot" => new Color("7cc05a"),
@@ -452,14 +452,14 @@ public partial class Avatar
 				Vector3 off = new Vector3(rng.RandfRange(-0.12f, 0.12f), 0f, rng.RandfRange(-0.12f, 0.12f));
 				Vector3 tilt = new(rng.RandfRange(-0.25f, 0.25f), 0f, rng.RandfRange(-0.25f, 0.25f));
 				var st = new Node3D { Position = c0 + off, Rotation = tilt };
-				st.AddChild(Part(new CylinderMesh { TopRadius = 0.012f, BottomRadius = 0.018f, Height = h, RadialSegments = 4, Rings = 1 }, stemMat, yOff: h * 0.5f));
+				st.AddChild(Part(new CylinderMesh { TopRadius = 0.012f, BottomRadius = 0.018f, Height = h, RadialSegments = 4, Rings = 1 }, stemMat, y: h * 0.5f));
 				for (int p = 0; p < 5; p++) {
 					float a = Mathf.Tau * p / 5f;
 					var petal = Part(new SphereMesh { Radius = 0.035f, Height = 0.03f, RadialSegments = 5, Rings = 2 }, petalMat);
 					petal.Position = new Vector3(Mathf.Cos(a) * 0.04f, h, Mathf.Sin(a) * 0.04f);
 					st.AddChild(petal);
 				}
-				st.AddChild(Part(new SphereMesh { Radius = 0.025f, Height = 0.04f, RadialSegments = 5, Rings = 2 }, centerMat, yOff: h + 0.01f));
+				st.AddChild(Part(new SphereMesh { Radius = 0.025f, Height = 0.04f, RadialSegments = 5, Rings = 2 }, centerMat, y: h + 0.01f));
 				_nodeFull.AddChild(st);
 			}
 		}

@@ -225,9 +225,9 @@ public partial class Avatar
                     return WorldText.Role.Post;
                 }
                 return Models.IsHorseTrader(TemplateId) ? WorldText.Role.HorseTrader : WorldText.Role.Merchant;
-            case EntityKind.Quest:
+            case EntityKind.QuestGiver:
                 return WorldText.Role.Quest;
-            case EntityKind.Object:
+            case EntityKind.WorldObject:
                 return WorldText.Role.Object;
             case EntityKind.Portal:
                 return WorldText.Role.Portal;
@@ -304,7 +304,7 @@ public partial class Avatar
         // While the avatar is targeted, the target overlay wins, so hovering does not change the
         // ring or the overlay.
         if (!_targeted && _modelRoot != null
-            && (Kind is EntityKind.Player or EntityKind.Mob or EntityKind.Npc or EntityKind.Quest))
+            && (Kind is EntityKind.Player or EntityKind.Monster or EntityKind.Npc or EntityKind.QuestGiver))
         {
             Look.SetOverlay(_modelRoot, on
                 ? Overlay(IsInteractiveKind ? HudStyle.MarkObject
@@ -346,8 +346,8 @@ public partial class Avatar
     /// interactive.
     /// </summary>
     private bool IsInteractiveKind => Kind is EntityKind.Npc
-        or (>= EntityKind.Quest and <= EntityKind.Object);
-    private bool IsHostileLook => Kind == EntityKind.Mob && !Friendly && !IsWardTemplate;
+        or (>= EntityKind.QuestGiver and <= EntityKind.WorldObject);
+    private bool IsHostileLook => Kind == EntityKind.Monster && !Friendly && !IsWardTemplate;
     /// <summary>
     /// Under LowCost, only hostile mobs keep a base overlay and everyone else gets none. Without
     /// LowCost, every avatar keeps the full overlay.

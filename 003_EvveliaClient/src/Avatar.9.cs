@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using Evvelia.ClientCore.Combat;
-using Evvelia.ClientCore.Simulation;
 using Evvelia.Shared;
 
 namespace Evvelia.Client;
@@ -119,7 +117,7 @@ public partial class Avatar : Node3D
         // hedefin ismi en üst katmana alınır
         UpdatePlatePriority();
         ApplyRing();
-        if (_modelRoot != null && Kind is EntityKind.Player or EntityKind.Mob or EntityKind.Boss or EntityKind.WorldObject)
+        if (_modelRoot != null && Kind is EntityKind.Player or EntityKind.Monster or EntityKind.WorldObject)
         {
             Look.SetOverlay(_modelRoot, on
                 ? Overlay(hostile ? HudStyle.MarkHostile : HudStyle.MarkFriendly, false) ?? Look.CharacterOverlay(true, hostile)
@@ -203,7 +201,7 @@ public partial class Avatar : Node3D
         }
         if (_nameplate.Visible)
         {
-            bool small = Kind is EntityKind.Resource or EntityKind.GroundItem;
+            bool small = Kind is EntityKind.ResourceNode or EntityKind.Loot;
             float scale = WorldText.ClampScale(vp, _nameplate.GlobalPosition,
                 _nameplate.FontSize * _nameplate.PixelSize, 11f, small ? StompShakeDistance : 15f, out float dist);
             // Scale is written only on changes above 0.4 %, so tiny camera moves do not touch the
@@ -511,8 +509,8 @@ public partial class Avatar : Node3D
                 Models.AttachToBone(model, "pelvis", tube,
                     new Transform3D(Basis.FromEuler(new Vector3(0f, Mathf.Pi / 2f, 0f)), pelvis + new Vector3(-0.2f, 0.04f, 0.08f)));
         }
-        PlacePostProp("ulak_istasyon", new Vector3(MountBlend, 0f, -2.5f), 0f, 1f);
-        PlacePostProp("ulak_direk", new Vector3(-2.5f, 0f, 0.3f), 15f, 1f);
+        AddUlakProp("ulak_istasyon", new Vector3(MountBlend, 0f, -2.5f), 0f, 1f);
+        AddUlakProp("ulak_direk", new Vector3(-2.5f, 0f, 0.3f), 15f, 1f);
         Node3D falcon = Models.Prop("res://assets/custom/ulak.glb", "ulak_sahin", 1f, true);
         if (falcon != null)
         {

@@ -227,6 +227,52 @@ public partial class Avatar : Node3D
     private const float ScabbardCounter = 0.7f;
     private MeshInstance3D? _objGlow;
     private float _objGlowT;
+    private static readonly System.Collections.Generic.Queue<Avatar> MergeQueue = new();
+    private static ulong _mergeDrainFrame = ulong.MaxValue;
+    private static readonly System.Collections.Generic.Dictionary<string, ArrayMesh> MergeCache = new();
+    private static readonly System.Collections.Generic.Dictionary<(ulong, int), Godot.Collections.Array> ArraysCache = new();
+    private static readonly System.Collections.Generic.Dictionary<(ulong, ulong, ulong), int[]?> RemapCache = new();
+    /// <summary>Avatars in the tree; declutter works over this set.</summary>
+    private static readonly System.Collections.Generic.HashSet<Avatar> Plated = new();
+    /// <summary>Screen rects placed by the last declutter pass, and their owners at the same index.</summary>
+    private static readonly System.Collections.Generic.List<Rect2> PlacedPlates = new();
+    private static readonly System.Collections.Generic.List<Avatar> PlacedOwners = new();
+    private static readonly System.Collections.Generic.List<(Avatar A, float Dist, Rect2 R, float PxPerM)> PlateCands = new();
+    private static ulong _declutterFrame = ulong.MaxValue;
+    /// <summary>Target/hover overlays by colour, hover, foe shade and value cap (null = shaders missing).</summary>
+    private static readonly System.Collections.Generic.Dictionary<(Color, bool, float, float), ShaderMaterial?> Overlays = new();
+    private static StandardMaterial3D? _deadMat;
+    /// <summary>Grey death tone for bodies without a skeleton.</summary>
+    private static StandardMaterial3D DeadMaterial => _deadMat ??= new StandardMaterial3D { AlbedoColor = new Color("5c5b58"), Roughness = 1f };
+    /// <summary>Tests: loot markers keep their base size.</summary>
+    public static bool LootScaleOff { get; set; }
+    /// <summary>Hoof beats are looked ahead by this many frames, so the sound lands with the hoof.</summary>
+    private const float HoofLead = 1.5f;
+    /// <summary>Rider root on the horse's seat node (the seat marks the rider's root).</summary>
+    private static readonly Vector3 RiderOffset = Vector3.Zero;
+    /// <summary>A pole, rod or axe held in the right fist, shaft along the forearm.</summary>
+    private static readonly Basis PoleInHand = Basis.FromEuler(new Vector3(0, 0, -Mathf.Pi / 2 + 0.4f), EulerOrder.Yxz);
+    /// <summary>Weapon grips in the hand bone's rest frame (bow in the left fist, sword or staff in
+    /// the right, shield strapped on the left forearm).</summary>
+    private static readonly Transform3D LeftGrip = new(Basis.FromEuler(new Vector3(0, 0, Mathf.Pi / 2)), new Vector3(0.02f, 0.08f, 0.02f));
+    private static readonly Transform3D RightGrip = new(Basis.FromEuler(new Vector3(0, 0, -Mathf.Pi / 2)), new Vector3(-0.02f, 0.08f, 0.02f));
+    private static readonly Transform3D ShieldGrip = new(Basis.FromEuler(new Vector3(0, Mathf.Pi / 2, 0)), new Vector3(0.06f, 0.02f, 0f));
+    /// <summary>Bow string in the bow's space: the limb tips and the string's rest point between
+    /// them, behind the grip (the draw pulls towards −Z).</summary>
+    private static readonly Vector3 KneeUp = new(0f, 0.62f, -0.1f);
+    private static readonly Vector3 KneeDown = new(0f, -0.5f, -0.1f);
+    private static readonly Vector3 StringRest = new(0f, 0.06f, -0.1f);
+    /// <summary>Glint colours of the resource nodes.</summary>
+    private static readonly System.Collections.Generic.Dictionary<string, Color> NodeColors = new()
+    {
+        ["sifali_ot"] = new Color("b8f08a"),
+        ["demir_cevheri"] = new Color("ffc080"),
+        ["kayin_odunu"] = new Color("f0d8a8"),
+        ["kara_tas"] = new Color("b898ff"),
+    };
+
+    /// <summary>The monster template (empty for every other kind).</summary>
+    public string MonsterTemplate => Kind == EntityKind.Monster ? TemplateId : "";
 
     /// <summary>Son uygulanan görünüm (yoksa null).</summary>
     public GearLook? Appearance => _look;
@@ -237,7 +283,7 @@ public partial class Avatar : Node3D
     /// seviyeye göre varsayılan donanım giydirilir.</summary>
     public void SetAppearance(GearLook? look)
     {
-        if (_modelRoot is null || Kind != EntityKind.Human || IsLocal) return;
+        if (_modelRoot is null || Kind != EntityKind.Player || IsLocal) return;
         _look = look;
         ArmorLook? ok = look is null ? null : Armor.FromLook(look);
         if (ok is null)
@@ -274,14 +320,14 @@ public partial class Avatar : Node3D
     {
         // The rebuild is skipped only when both the armour and the path it was dressed with are
         // unchanged.
-        if (_modelRoot is not null && Kind == EntityKind.Human && _armorLook == look && _dressedPath == _armorPath)
+        if (_modelRoot is not null && Kind == EntityKind.Player && _armorLook == look && _dressedPath == _armorPath)
             return; // gereksiz yeniden kurmadan kaçın
         Redress(look);
     }
 
     private void Redress(ArmorLook look)
     {
-        if (_modelRoot is null || Kind != EntityKind.Human) return;
+        if (_modelRoot is null || Kind != EntityKind.Player) return;
         // The merged mesh holds the old armour's vertices, so it must be taken apart before new
         // armour nodes go on.
         UnmergeLow(); // eski birleşik görünümü sök

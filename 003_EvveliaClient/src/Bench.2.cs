@@ -26,7 +26,7 @@ public partial class Bench : Node3D
         for (int i = 0; i < 10; i++)
         {
             long id = _id++;
-            var player = Avatar.Create(new EntityInfo(id, $"Yiğit {i + 1}", Side.Friendly, classes[i], 20, new Vec3(0f, 0f, 0f), 0f,
+            var player = Avatar.Create(new EntityInfo(id, $"Yiğit {i + 1}", Side.AkBoylar, classes[i], 20, new Vec3(0f, 0f, 0f), 0f,
                 MoveState.Idle, EntityKind.Player, "", 100, 100, null, 0, null, null, null, null, 0, 0), false, 0);
             player.SetPartyMember(i < 4);
             bool melee = classes[i] == CharacterClass.Alp;
@@ -52,7 +52,7 @@ public partial class Bench : Node3D
         };
 
         int step = 0;
-        var timer = new Timer { WaitTime = 0.1, Autostart = true };
+        var timer = new Godot.Timer { WaitTime = 0.1, Autostart = true };
         world.AddChild(timer);
         timer.Timeout += () =>
         {
@@ -111,7 +111,7 @@ public partial class Bench : Node3D
 
         int shown = avatars.Count(a => a.PlateShown && a.PlateVisibleNow);
         var partyRings = avatars.Where(a => a.InMyParty && a.SideRingVisible).ToList();
-        int enemyRings = avatars.Count(a => a.Kind == EntityKind.Mob && a.SideRingVisible);
+        int enemyRings = avatars.Count(a => a.Kind == EntityKind.Monster && a.SideRingVisible);
         var grayDiffs = new List<float>();
         var cam = GetViewport().GetCamera3D();
         if (cam != null)
@@ -140,6 +140,20 @@ public partial class Bench : Node3D
             "[bench] levha_grup {0} gorunen={1} yerlesen={2} cakisan={3} parti_halka={4} dusman_halka={5} parti_halka_gri_fark={6}",
             name, shown, plates.Count, overlapping, partyRings.Count, enemyRings,
             grayDiffs.Count > 0 ? grayDiffs[grayDiffs.Count / 2].ToString("F2", Ci) : "-"));
+    }
+
+    /// <summary>
+    /// Avatarın ayağından `dir` yönünde halka yarıçapının `scale` katı uzaktaki yer noktasının
+    /// karedeki gri parlaklığı; nokta kameranın arkasında ya da karenin dışındaysa null.
+    /// </summary>
+    private static float? RingBrightness(Image img, Camera3D cam, Avatar avatar, float radius, Vector3 dir, float scale)
+    {
+        var at = avatar.GlobalPosition + dir * radius * scale;
+        if (cam.IsPositionBehind(at)) return null;
+        var p = cam.UnprojectPosition(at);
+        int x = (int)p.X, y = (int)p.Y;
+        if (x < 0 || y < 0 || x >= img.GetWidth() || y >= img.GetHeight()) return null;
+        return Gray(img.GetPixel(x, y));
     }
 
     private async Task RecordIdle(Node3D world, string name)
@@ -282,22 +296,22 @@ public partial class Bench : Node3D
     {
         var camp = new (string Template, string Name, EntityKind Kind, float X, float Z)[]
         {
-            ("tuccar_kutlu_bay", "Tüccar Kutlu Bay", EntityKind.Vendor, 72f, 58f),
+            ("tuccar_kutlu_bay", "Tüccar Kutlu Bay", EntityKind.Merchant, 72f, 58f),
             ("ak_ayaz_ata", "Ayaz Ata", EntityKind.QuestGiver, 57f, 71f),
             ("ak_kam_isil_ana", "Kam Işıl Ana", EntityKind.QuestGiver, 71f, 73f),
-            ("san_agasi_alpagu", "Şan Ağası Alpagu", EntityKind.Vendor, 80f, 72f),
+            ("san_agasi_alpagu", "Şan Ağası Alpagu", EntityKind.Merchant, 80f, 72f),
             ("ak_coban_bozkir", "At Çobanı Bozkır", EntityKind.QuestGiver, 55f, 63f),
             ("ak_toren_beyi", "Töre Beyi Atmaca", EntityKind.QuestGiver, 64f, 69.5f),
-            ("ak_ambarci_saruk", "Ambarcı Saruk Ata", EntityKind.Vendor, 70f, 54f),
-            ("ak_ulak_capar", "Ulak Çapar", EntityKind.Vendor, 66f, 58f),
-            ("demirci_kuyas_usta", "Demirci Kuyaş Usta", EntityKind.Vendor, 58f, 54f),
+            ("ak_ambarci_saruk", "Ambarcı Saruk Ata", EntityKind.Merchant, 70f, 54f),
+            ("ak_ulak_capar", "Ulak Çapar", EntityKind.Merchant, 66f, 58f),
+            ("demirci_kuyas_usta", "Demirci Kuyaş Usta", EntityKind.Merchant, 58f, 54f),
         };
         foreach (var npc in camp)
         {
             // Each camp character is turned to face the point (55, 53).
             float yaw = Formulas.YawFromDirection(55f - npc.X, 53f - npc.Z);
             long id = _id++;
-            var avatar = Avatar.Create(new EntityInfo(id, npc.Name, Side.Friendly, CharacterClass.None, 10, new Vec3(npc.X, 0f, npc.Z), yaw,
+            var avatar = Avatar.Create(new EntityInfo(id, npc.Name, Side.AkBoylar, CharacterClass.None, 10, new Vec3(npc.X, 0f, npc.Z), yaw,
                 MoveState.Idle, npc.Kind, npc.Template, 100, 100, null, 0, null, null, null, null, 0, 0), false, 0);
             avatar.Position = new Vector3(npc.X, 0f, npc.Z);
             avatar.Rotation = new Vector3(0f, yaw, 0f);
@@ -306,7 +320,7 @@ public partial class Bench : Node3D
             {
                 // The marker follows the parity of _id after this avatar took its id, so quest
                 // givers alternate between Available and Complete in spawn order.
-                avatar.SetQuestMarker(_id % 2 == 0 ? QuestMarker.Available : QuestMarker.Complete);
+                avatar.SetQuestMarker(_id % 2 == 0 ? QuestMarker.Available : QuestMarker.ReadyToTurnIn);
             }
         }
     }
@@ -340,8 +354,8 @@ public partial class Bench : Node3D
     private Avatar Spawn(Node3D world, string name, string template, float x, float z, int level, float rot)
     {
         long id = _id++;
-        var avatar = Avatar.Create(new EntityInfo(id, name, Side.Enemy, CharacterClass.None, level, new Vec3(x, 0f, z), rot,
-            MoveState.Idle, EntityKind.Mob, template, 100, 100, null, 0, null, null, null, null, 0, 0), false, 0);
+        var avatar = Avatar.Create(new EntityInfo(id, name, Side.None, CharacterClass.None, level, new Vec3(x, 0f, z), rot,
+            MoveState.Idle, EntityKind.Monster, template, 100, 100, null, 0, null, null, null, null, 0, 0), false, 0);
         avatar.Position = new Vector3(x, 0f, z);
         avatar.Rotation = new Vector3(0f, rot, 0f);
         world.AddChild(avatar);

@@ -87,11 +87,36 @@ public partial class Bench
         }
         grey.SavePng(Path.Combine(Dir, Prefix + "yagmur_karakter_gri_" + tag + ".png"));
         withChars.SavePng(Path.Combine(Dir, Prefix + "yagmur_karakter_" + tag + ".png"));
-        float charTypical = Typical(charLum);
-        float ringTypical = Typical(ringLum);
+        float charTypical = Median(charLum);
+        float ringTypical = Median(ringLum);
         // The returned values are the absolute separation between the character and ring typical
         // values, the typical luminance change, and the two raw typical values.
-        return (Mathf.Abs(charTypical - ringTypical), Typical(diffs), charTypical, ringTypical);
+        return (Mathf.Abs(charTypical - ringTypical), Median(diffs), charTypical, ringTypical);
+    }
+
+    /// <summary>
+    /// Hava görünümlerinde gün döngüsünün yağmur, sis, sis yoğunluğu ve güneş değerleri yazdırılır;
+    /// yagmur_karakter'de ayrıca karakterlerin çevresinden ayrılması yağmurda ve yağmur kesilince
+    /// ölçülür, sonra yağmur geri açılır.
+    /// </summary>
+    private async Task MeasureWeather(Node3D world, string name, DayNight daynight)
+    {
+        GD.Print(string.Format(Ci, "[bench] hava {0} yagmur={1:F2} sis={2:F2} sis_yogunlugu={3:F4} gunes={4:F2}",
+            name, daynight.Rain, daynight.WeatherFog, daynight.Env.FogDensity, daynight.Sun.LightEnergy));
+        if (name != "yagmur_karakter") return;
+        // Separation saves its frames but does not make the folder.
+        DirAccess.MakeDirRecursiveAbsolute(Dir);
+        (float, float, float, float) wet = await Separation(world, "yagmur");
+        // Vector3.Zero keeps the cave share of the last update, so only the weather changes.
+        Hava.ForceRain = 0f;
+        daynight.Update(0, Vector3.Zero);
+        // A few frames let the rain particles and wet materials follow the clock.
+        for (int i = 0; i < 10; i++) await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+        (float, float, float, float) dry = await Separation(world, "kuru");
+        Hava.ForceRain = 1f;
+        daynight.Update(0, Vector3.Zero);
+        GD.Print(string.Format(Ci, "[bench] yagmur_karakter ayrım yağmurda {0:F3} (karakter {1:F2}, çevre {2:F2}, değişim {3:F3}), kuru {4:F3} (karakter {5:F2}, çevre {6:F2}, değişim {7:F3})",
+            wet.Item1, wet.Item3, wet.Item4, wet.Item2, dry.Item1, dry.Item3, dry.Item4, dry.Item2));
     }
 
     /// <summary>
@@ -164,7 +189,7 @@ public partial class Bench
         _skillCasters.Clear();
         foreach ((CharacterClass cls, float x, float z) in new[] { (CharacterClass.Alp, 124.4f, 182.6f), (CharacterClass.Mergen, 122.6f, 181.2f), (CharacterClass.Kam, 129.6f, 181f) })
         {
-            Avatar caster = Avatar.CreateLocal(_id++, new CharacterSummary(_id, "Ölçek", Side.Gok, cls, 20, 1, null, null, 0), 0);
+            Avatar caster = Avatar.CreateLocal(_id++, new CharacterSummary(_id, "Ölçek", Side.AkBoylar, cls, 20, 1, null, null, 0), 0);
             caster.Position = new Vector3(x, 0f, z);
             // Each caster is turned to face the first wolf's position (126.5, 186.5).
             caster.Rotation = new Vector3(0f, Formulas.YawFromDirection(126.5f - x, 186.5f - z), 0f);
@@ -421,4 +446,68 @@ public partial class Bench
         // ellipse flattening, clamped to 0.1–1. A camera directly above returns 1.
         return Mathf.Clamp((_cam.UnprojectPosition(g + toCam.Normalized() * radius) - _cam.UnprojectPosition(g)).Length() / rpx, 0.1f, 1f);
     }
+
+    /// <summary>Günlükteki sayılar her dilde noktalı yazılır.</summary>
+    private static readonly IFormatProvider Ci = CultureInfo.InvariantCulture;
+
+    /// <summary>
+    /// Şeritte oynatılan yetenekler: her sınıfın ilk dördü, Alp, Mergen, Kam sırasıyla (RecordSkills
+    /// dörtlük gruplarla zamanlar ve üç sınıfı adıyla arar).
+    /// </summary>
+    private static readonly (CharacterClass Class, string[] Skills)[] FirstFour =
+    {
+        (CharacterClass.Alp, new[] { "alp_yarma", "alp_kilic_kasirgasi", "alp_bozkurt_hamlesi", "alp_kurt_kani" }),
+        (CharacterClass.Mergen, new[] { "mergen_cifte_ok", "mergen_kartal_gozu", "mergen_zehirli_uc", "mergen_ok_yagmuru" }),
+        (CharacterClass.Kam, new[] { "kam_ruh_cagirma", "kam_erlik_zinciri", "kam_kara_yel", "kam_ulgen_isigi" }),
+    };
+
+    /// <summary>İki rengin en çok ayrılan kanalındaki fark (0..1).</summary>
+    private static float Diff(Color a, Color b) =>
+        Mathf.Max(Mathf.Abs(a.R - b.R), Mathf.Max(Mathf.Abs(a.G - b.G), Mathf.Abs(a.B - b.B)));
+
+    /// <summary>
+    /// Hedefin ekrandaki pikselleri: avatarın görünen örgüleri bir kare düz macenta (_key) basılır,
+    /// o kare okunur ve malzemeler geri konur. Önünde başka bir şey duran kısım maskeye girmez.
+    /// </summary>
+    private async Task<bool[]> KeyMask(Avatar target)
+    {
+        _key ??= new ShaderMaterial { Shader = new Shader { Code =
+            "shader_type spatial;\nrender_mode unshaded, fog_disabled, shadows_disabled;\nvoid fragment() { ALBEDO = vec3(1.0, 0.0, 1.0); }\n" } };
+        List<MeshInstance3D> meshes = target.FindChildren("*", "MeshInstance3D", true, false).Cast<MeshInstance3D>().Where(m => m.IsVisibleInTree()).ToList();
+        List<Material> saved = meshes.Select(m => m.MaterialOverride).ToList();
+        foreach (MeshInstance3D m in meshes) m.MaterialOverride = _key;
+        await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+        await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
+        Image keyed = ((Texture2D)GetViewport().GetTexture()).GetImage();
+        // The target may have freed a piece meanwhile; only the ones still alive get their
+        // material back.
+        for (int i = 0; i < meshes.Count; i++)
+        {
+            if (GodotObject.IsInstanceValid(meshes[i])) meshes[i].MaterialOverride = saved[i];
+        }
+        int w = keyed.GetWidth(), h = keyed.GetHeight();
+        bool[] mask = new bool[w * h];
+        for (int v = 0; v < w * h; v++)
+        {
+            Color c = keyed.GetPixel(v % w, v / w);
+            mask[v] = c.R > 0.85f && c.B > 0.85f && c.G < 0.15f;
+        }
+        return mask;
+    }
+
+    /// <summary>
+    /// Adı `node` olan ve çiziliyor olan yayıcılar: gizliler ve görünürlük menzili kameradan (at)
+    /// daha kısa olanlar sayılmaz. Kardeş adları çakışınca Godot adı süslediği için desen geniştir.
+    /// </summary>
+    private static int CountEmitters(Node3D world, Vector3 at, string node) =>
+        world.FindChildren("*" + node + "*", "GeometryInstance3D", true, false).Cast<GeometryInstance3D>()
+            .Count(g => g.IsVisibleInTree() && (g.VisibilityRangeEnd <= 0f || g.GlobalPosition.DistanceTo(at) <= g.VisibilityRangeEnd));
+
+    /// <summary>
+    /// Akan lav yarığı: gölgelendiricisiyle çizilen (dokusu akan) bir LavYarigi örgüsü, kameradan
+    /// (at) 60 m içinde. Gölgelendirici yoksa yarık kutulardan yapılır ve akmaz.
+    /// </summary>
+    private static bool IsCrackFlow(MeshInstance3D m, Vector3 at) =>
+        m.Name.ToString() == "LavYarigi" && m.MaterialOverride is ShaderMaterial && m.IsVisibleInTree()
+        && (m.GlobalTransform * m.GetAabb()).GetCenter().DistanceTo(at) < 60f;
 }

@@ -11,7 +11,7 @@ namespace Evvelia.Client;
 
 public partial class Bench : Node3D
 {
-    private async Task RunMountCloseUp(Node3D world)
+    private async Task RecordMount(Node3D world)
     {
         if (_mount is null) return;
         DirAccess.MakeDirRecursiveAbsolute(Dir);
@@ -259,9 +259,9 @@ public partial class Bench : Node3D
             GD.Print(string.Format(inv, "[bench] binek_yakin toynak kayması {0}: ortanca %{1:F0} (örnek {2})", n, Median(liste) * 100f, liste.Count));
         GD.Print(string.Format(inv, "[bench] binek_yakin geçiş karesi {0}, ak at kaplama değer p99 %{1:F0} (dikdörtgen, eyer ve çiçek dahil %{3:F0}), güneşe bakan sağrı kaplama p99 %{4:F0}, şerit {2} kare",
             blendFrames, sifirAride * 100f, frames.Count, saydamDolgu * 100f, dayanma * 100f));
-
-        // The upper median: for an even count it takes the higher of the two middle values. An
-        // empty list gives NaN.
-        static float Median(List<float> x) => x.Count == 0 ? float.NaN : x.OrderBy(v => v).ElementAt(x.Count / 2);
     }
+
+    // The upper median: for an even count it takes the higher of the two middle values. An
+    // empty list gives NaN.
+    private static float Median(List<float> x) => x.Count == 0 ? float.NaN : x.OrderBy(v => v).ElementAt(x.Count / 2);
 }

@@ -10,6 +10,9 @@ namespace Evvelia.Client;
 
 public partial class Bench : Node3D
 {
+    /// <summary>Net --bench ile kurup köke ekler; ölçüm hemen başlar ve bitince oyun kapanır.</summary>
+    public override void _Ready() => Run();
+
     async void Run()
     {
         // Vsync off and MaxFps 0 leave frame pacing uncapped, so the measured times reflect
@@ -35,7 +38,7 @@ public partial class Bench : Node3D
             Hava.ForceRain = view.Name is "evvelia_yagmur" or "yagmur_karakter" or "savas_yagmur" ? 1f : 0f;
             Hava.ForceFog = view.Name == "evvelia_sis" ? 1f : 0f;
             var daynight = WorldBuilder.Build(world);
-            daynight.SetTime(view.Hour);
+            daynight.SetTime(view.Hour, 7200);
             GameSettings.ApplyToScene(this);
             var extras = Extras(world, view);
             // When Extras supplies a pose, it overrides the preset camera origin and target, so it

@@ -87,7 +87,7 @@ public static class BoyWarTexts
 
     public static string RankName(BoyRank r) => r switch
     {
-        BoyRank.Hakan => "Han",
+        BoyRank.Han => "Han",
         BoyRank.Bey => "Bey",
         BoyRank.Er => "Er",
         _ => "",
@@ -165,7 +165,7 @@ public static class BoyWarTexts
     /// Side.None means the war ended without a winner.
     /// </summary>
     public static string Winner(Side side) => side == Side.None ? "Berabere" : $"Kazanan: {Texts.SideName(side)}";
-    public static string ShortSide(Side s) => s switch { Side.Ak => "Ak", Side.Bozkurt => "Bozkurt", _ => "—" };
+    public static string ShortSide(Side s) => s switch { Side.AkBoylar => "Ak", Side.BozkurtBoylari => "Bozkurt", _ => "—" };
     public static string SanGained(long amount, long total) => $"+{amount} Şan (toplam {total})";
 
     /// <summary>

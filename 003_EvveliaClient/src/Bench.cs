@@ -51,7 +51,7 @@ public partial class Bench : Node3D
         var run = FlatRun();
         // _id++ hands the old value to CreateLocal, while the summary gets the new value, so the
         // two ids differ by one. This pattern is repeated throughout the class.
-        var de = Avatar.CreateLocal(_id++, new CharacterSummary(_id, "Binici", Side.Divan, CharacterClass.Savasci, 20, 1, null, null), 0);
+        var de = Avatar.CreateLocal(_id++, new CharacterSummary(_id, "Binici", Side.AkBoylar, CharacterClass.Alp, 20, 1, null, null), 0);
         de.Position = run;
         world.AddChild(de);
         de.HideBar();
@@ -213,12 +213,12 @@ public partial class Bench : Node3D
         {
             Spawn(world, "Yedi Başlı Yalmavuz", "yalmavuz_han", 128, 24, 25, 0.25f).SetTargeted(true, true);
             Spawn(world, "Çığ Devi", "cig_devi", 112, 34, 24, 0.6f);
-            var au = Avatar.CreateLocal(_id++, new CharacterSummary(_id, "Ölçek", Side.Divan, CharacterClass.Savasci, 25, 1, null, null), 0);
+            var au = Avatar.CreateLocal(_id++, new CharacterSummary(_id, "Ölçek", Side.AkBoylar, CharacterClass.Alp, 25, 1, null, null), 0);
             world.AddChild(au); au.Position = new Vector3(119, 0, 42); au.Rotation = new Vector3(0, 0.9f * Mathf.Pi, 0);
         }
         else if (v is { Name: "yayla" })
         {
-            var ma = Avatar.CreateLocal(_id++, new CharacterSummary(_id, "Ölçek", Side.Divan, CharacterClass.Mergen, 21, 1, null, null), 0);
+            var ma = Avatar.CreateLocal(_id++, new CharacterSummary(_id, "Ölçek", Side.AkBoylar, CharacterClass.Mergen, 21, 1, null, null), 0);
             world.AddChild(ma); ma.Position = new Vector3(125, 0, 204); ma.Rotation = new Vector3(0, 171f * Mathf.Pi / 180, 0);
             Spawn(world, "Kar Kurdu", "kar_kurdu", 129, 196, 20, 2.6f).SetTargeted(true, true);
         }
@@ -241,10 +241,10 @@ public partial class Bench : Node3D
         if (v.Name == "yetenek_seridi") { SkillStripDemo(world); return null; }
         if (v.Name == "sinif_bekleme")
         {
-            var cls = new[] { CharacterClass.Savasci, CharacterClass.Mergen, CharacterClass.Binici };
+            var cls = new[] { CharacterClass.Alp, CharacterClass.Mergen, CharacterClass.Kam };
             for (var i = 0; i < 3; i++)
             {
-                var de = Avatar.CreateLocal(_id++, new CharacterSummary(_id, "Ölçek", Side.Divan, cls[i], 20, 1, null, null), 0);
+                var de = Avatar.CreateLocal(_id++, new CharacterSummary(_id, "Ölçek", Side.AkBoylar, cls[i], 20, 1, null, null), 0);
                 de.Position = new Vector3(69.6f + i * 2f, 0, 80);
                 de.Rotation = new Vector3(0, Formulas.YawFromDirection(-1, 0.8f), 0);
                 world.AddChild(de);
@@ -256,7 +256,7 @@ public partial class Bench : Node3D
             {
                 ("demirci_kuyas_usta", "Demirci Kuyaş Usta", EntityKind.Npc),
                 ("tuccar_kutlu_bay", "Tüccar Kutlu Bay", EntityKind.Npc),
-                ("ak_kam_isil_ana", "Kam Işıl Ana", EntityKind.Kam),
+                ("ak_kam_isil_ana", "Kam Işıl Ana", EntityKind.QuestGiver),
                 ("san_agasi_alpagu", "Şan Ağası Alpagu", EntityKind.Npc),
             };
             for (var i = 0; i < rows.Length; i++)
@@ -265,7 +265,7 @@ public partial class Bench : Node3D
                 const float fz = 80f;
                 // Each NPC turns to face the point (72.4, 76.4).
                 var fyaw = Formulas.YawFromDirection(72.4f - fx, 76.4f - fz);
-                var en = Avatar.Create(new EntityInfo(_id++, rows[i].name, Side.Divan, default,
+                var en = Avatar.Create(new EntityInfo(_id++, rows[i].name, Side.AkBoylar, default,
                     10, new Vec3(fx, 0f, fz), fyaw, MoveState.Idle, rows[i].kind, rows[i].id, 100, 100,
                     null, 0), false);
                 en.Position = new Vector3(fx, 0f, fz);
@@ -285,12 +285,12 @@ public partial class Bench : Node3D
         }
         else if (v.Name == "yagmur_karakter")
         {
-            var classes = new[] { CharacterClass.Savasci, CharacterClass.Mergen, CharacterClass.Binici };
+            var classes = new[] { CharacterClass.Alp, CharacterClass.Mergen, CharacterClass.Kam };
             for (var i = 0; i < 3; i++)
             {
                 var at = new Vector3(103.6f + i * 2f, 0, 100.2f + (i == 1 ? -0.8f : 0f));
                 at.Y = WorldBuilder.GroundAt(at.X, at.Z);
-                KarakterDemo.Hero(world, classes[i], Side.Divan, at, 171f * Mathf.Pi / 180, 10, i == 1 ? (byte)1 : (byte)0);
+                KarakterDemo.Hero(world, classes[i], Side.AkBoylar, at, 171f * Mathf.Pi / 180, 10, i == 1 ? (byte)1 : (byte)0);
             }
         }
         else if (v.Name == "karakter_kalabalik")
@@ -299,10 +299,10 @@ public partial class Bench : Node3D
         }
         else if (v.Name == "yakin_yurt")
         {
-            var cls = new[] { CharacterClass.Savasci, CharacterClass.Mergen, CharacterClass.Binici };
+            var cls = new[] { CharacterClass.Alp, CharacterClass.Mergen, CharacterClass.Kam };
             for (var i = 0; i < 3; i++)
             {
-                var de = Avatar.CreateLocal(_id++, new CharacterSummary(_id, "Ölçek", i == 1 ? Side.Golge : Side.Divan, cls[i], 20, 1, null, null), 0);
+                var de = Avatar.CreateLocal(_id++, new CharacterSummary(_id, "Ölçek", i == 1 ? Side.BozkurtBoylari : Side.AkBoylar, cls[i], 20, 1, null, null), 0);
                 de.Position = new Vector3(73.5f - i * 1.6f, 0, 77.5f + i * 0.9f);
                 de.Rotation = new Vector3(0, Mathf.Pi * (1.1f + i * 0.1f), 0);
                 world.AddChild(de);
@@ -311,14 +311,14 @@ public partial class Bench : Node3D
         }
         else if (v.Name.StartsWith("evvelia", System.StringComparison.Ordinal))
         {
-            var yn = Avatar.CreateLocal(_id++, new CharacterSummary(_id, "Ölçek", Side.Divan, CharacterClass.Savasci, 5, 1, null, null), 0);
+            var yn = Avatar.CreateLocal(_id++, new CharacterSummary(_id, "Ölçek", Side.AkBoylar, CharacterClass.Alp, 5, 1, null, null), 0);
             yn.Position = new Vector3(126, 0, 180); yn.Rotation = new Vector3(0, 0.8f * Mathf.Pi, 0);
             world.AddChild(yn);
             Spawn(world, "Kara Kurt", "kara_kurt", 129.5f, 184.5f, 3, -2.4f).SetTargeted(true, true);
         }
         else if (v.Name.StartsWith("yurt", System.StringComparison.Ordinal))
         {
-            var yn = Avatar.CreateLocal(_id++, new CharacterSummary(_id, "Ölçek", Side.Divan, CharacterClass.Binici, 5, 1, null, null), 0);
+            var yn = Avatar.CreateLocal(_id++, new CharacterSummary(_id, "Ölçek", Side.AkBoylar, CharacterClass.Kam, 5, 1, null, null), 0);
             yn.Position = new Vector3(76, 0, 80); yn.Rotation = new Vector3(0, 1.2f * Mathf.Pi, 0);
             world.AddChild(yn);
         }
@@ -338,7 +338,7 @@ public partial class Bench : Node3D
         m.SetShaderParameter("progress", 0.8f);
         world.AddChild(ring);
 
-        var de = Avatar.CreateLocal(_id++, new CharacterSummary(_id, "Ölçek", Side.Divan, CharacterClass.Savasci, 20, 1, null, null), 0);
+        var de = Avatar.CreateLocal(_id++, new CharacterSummary(_id, "Ölçek", Side.AkBoylar, CharacterClass.Alp, 20, 1, null, null), 0);
         de.Position = c + new Vector3(6.2f, 0, -2.4f);
         // Re-grounds the hero after the X/Z offset, because the offset was added at the boss's
         // height.
@@ -375,7 +375,7 @@ public partial class Bench : Node3D
         mb.SetShaderParameter("progress", 0.25f);
         world.AddChild(back);
 
-        var de = Avatar.CreateLocal(_id++, new CharacterSummary(_id, "Ölçek", Side.Divan, CharacterClass.Savasci, 20, 1, null, null), 0);
+        var de = Avatar.CreateLocal(_id++, new CharacterSummary(_id, "Ölçek", Side.AkBoylar, CharacterClass.Alp, 20, 1, null, null), 0);
         de.Position = c + new Vector3(4.2f, 0, 2.5f);
         de.Rotation = new Vector3(0, Mathf.Pi / 4, 0);
         world.AddChild(de);
@@ -387,9 +387,9 @@ public partial class Bench : Node3D
     private void CombatDemo(Node3D world)
     {
         Vfx.Init(world);
-        var alp = Fighter(CharacterClass.Savasci, 126.5f, 182.5f, 135f * Mathf.Pi / 180);
+        var alp = Fighter(CharacterClass.Alp, 126.5f, 182.5f, 135f * Mathf.Pi / 180);
         var mergen = Fighter(CharacterClass.Mergen, 122.5f, 181f, 144f * Mathf.Pi / 180);
-        var kam = Fighter(CharacterClass.Binici, 123.5f, 178.5f, 144f * Mathf.Pi / 180);
+        var kam = Fighter(CharacterClass.Kam, 123.5f, 178.5f, 144f * Mathf.Pi / 180);
         var w1 = Spawn(world, "Kara Kurt", "kara_kurt", 128.6f, 185f, 3, -2.4f);
         var w2 = Spawn(world, "Kara Kurt", "kara_kurt", 131.5f, 186.5f, 3, -2.4f);
         var w3 = Spawn(world, "Kara Kurt", "kara_kurt", 130, 189.5f, 3, -2.6f);
@@ -397,7 +397,7 @@ public partial class Bench : Node3D
         // Ticks every 0.16 s. step starts at 0 and is post-incremented, so tick 0 does nothing and
         // the scripted beats run on ticks 1 to 8. Later ticks fall through the switch, and the
         // timer keeps running.
-        var t = new Timer { WaitTime = 0.16, Autostart = true };
+        var t = new Godot.Timer { WaitTime = 0.16, Autostart = true };
         world.AddChild(t);
         t.Timeout += () =>
         {
@@ -417,11 +417,30 @@ public partial class Bench : Node3D
 
         Avatar Fighter(CharacterClass cls, float x, float z, float yaw)
         {
-            var de = Avatar.CreateLocal(_id++, new CharacterSummary(_id, "Ölçek", Side.Divan, cls, 20, 1, null, null), 0);
+            var de = Avatar.CreateLocal(_id++, new CharacterSummary(_id, "Ölçek", Side.AkBoylar, cls, 20, 1, null, null), 0);
             de.Position = new Vector3(x, 0, z);
             de.Rotation = new Vector3(0, yaw, 0);
             world.AddChild(de);
             return de;
+        }
+    }
+
+    /// <summary>
+    /// Ganimet görünümü — dört nadirlikte yere düşmüş ganimet. Savaşta ölen iki kurdun (w1, w2)
+    /// arasına ve önüne, değilse yol kıyısında açık bir sıraya konur.
+    /// </summary>
+    private void LootDemo(Node3D world, bool combat)
+    {
+        var rarities = new[] { ItemRarity.Common, ItemRarity.Rare, ItemRarity.Epic, ItemRarity.Legendary };
+        for (var i = 0; i < rarities.Length; i++)
+        {
+            var at = combat ? new Vector3(127.8f + i * 1.3f, 0, 183.6f + i * 0.7f) : new Vector3(123f + i * 2.4f, 0, 184f);
+            var loot = Avatar.Create(new EntityInfo(_id++, "Ganimet", Side.None, CharacterClass.None, 1, new Vec3(at.X, 0f, at.Z), 0f,
+                MoveState.Idle, EntityKind.Loot, "", 1, 1, null, 0), false);
+            loot.Position = at;
+            world.AddChild(loot);
+            // As on a spawn from the server: the rarity is set once the loot is in the scene.
+            loot.SetLootRarity(rarities[i]);
         }
     }
 

@@ -16,8 +16,8 @@ public partial class CharacterSelect : Control, INetHandler
     /// into them.
     /// </summary>
     private static readonly CharacterClass[] Classes =
-    { CharacterClass.Queen, CharacterClass.Warrior, CharacterClass.Ranger };
-    private static readonly Side[] Sides = { Side.Roseofheaven, Side.Roseofhell };
+    { CharacterClass.Kam, CharacterClass.Alp, CharacterClass.Mergen };
+    private static readonly Side[] Sides = { Side.AkBoylar, Side.BozkurtBoylari };
     private static readonly byte[] Bodies = { 0, 1 };
 
     private readonly List<Godot.Button> _sideButtons = new();

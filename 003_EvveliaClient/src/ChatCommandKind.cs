@@ -1,6 +1,4 @@
 using Godot;
-using Evvelia.Shared.Data;
-using Evvelia.Shared.Messages;
 
 namespace Evvelia.Client
 {

@@ -5,7 +5,7 @@ namespace Evvelia.Client;
 
 public readonly record struct ChatCommand(
     ChatCommandKind Kind,
-    ChatChannel Channel = ChatChannel.Local,
+    ChatChannel Channel = ChatChannel.Say,
     string Text = "",
     string? Target = null);
 
@@ -38,7 +38,7 @@ public static class ChatCommands
         // Plain text goes to the current tab. The saved target is attached only on the Private
         // tab, and Message rejects Private without one.
         if (raw[0] != '/')
-            return Message(current, raw, current == ChatChannel.Private ? currentTarget : null);
+            return Message(current, raw, current == ChatChannel.Whisper ? currentTarget : null);
 
         var space = raw.IndexOf(' ');
         // Lowercasing uses the Turkish culture so "/HAYKIR" maps to "haykır" (dotless ı) and
@@ -51,13 +51,13 @@ public static class ChatCommands
         switch (cmd)
         {
             case "söz" or "soz" or "say" or "s":
-                return Channel(ChatChannel.Local, rest);
+                return Channel(ChatChannel.Say, rest);
             case "haykır" or "haykir" or "yell" or "h" or "y":
-                return Channel(ChatChannel.Yell, rest);
+                return Channel(ChatChannel.Shout, rest);
             case "side" or "taraf" or "t":
                 return Channel(ChatChannel.Side, rest);
             case "boy" or "guild" or "b":
-                return Channel(ChatChannel.Guild, rest);
+                return Channel(ChatChannel.Boy, rest);
             case "parti" or "party" or "p":
                 return Channel(ChatChannel.Party, rest);
             // The first word of rest is the target. With no message text the tab switches to
@@ -66,30 +66,30 @@ public static class ChatCommands
             {
                 var (to, text) = Split(rest);
                 if (to.Length == 0) return Err("Kullanım: /f <ad> <mesaj>");
-                if (text.Length > 0) return Message(ChatChannel.Private, text, to);
-                return new ChatCommand(ChatCommandKind.SetChannel, ChatChannel.Private, "", to);
+                if (text.Length > 0) return Message(ChatChannel.Whisper, text, to);
+                return new ChatCommand(ChatCommandKind.SetChannel, ChatChannel.Whisper, "", to);
             }
             case "yanıtla" or "yanitla" or "r":
                 if (string.IsNullOrEmpty(lastWhisperer)) return Err("Henüz sana fısıldayan olmadı.");
-                if (rest.Length > 0) return Message(ChatChannel.Private, rest, lastWhisperer);
-                return new ChatCommand(ChatCommandKind.SetChannel, ChatChannel.Private, "", lastWhisperer);
+                if (rest.Length > 0) return Message(ChatChannel.Whisper, rest, lastWhisperer);
+                return new ChatCommand(ChatCommandKind.SetChannel, ChatChannel.Whisper, "", lastWhisperer);
             case "invite" or "davet":
                 return rest.Length > 0
-                    ? new ChatCommand(ChatCommandKind.Invite, ChatChannel.Local, "", Split(rest).to)
+                    ? new ChatCommand(ChatCommandKind.Invite, ChatChannel.Say, "", Split(rest).to)
                     : Err("Kullanım: /davet <ad>");
             case "takas" or "trade":
                 return rest.Length > 0
-                    ? new ChatCommand(ChatCommandKind.Trade, ChatChannel.Local, "", Split(rest).to)
+                    ? new ChatCommand(ChatCommandKind.Trade, ChatChannel.Say, "", Split(rest).to)
                     : Err("Kullanım: /takas <ad>");
             case "ayrıl" or "ayril" or "leave":
                 return new ChatCommand(ChatCommandKind.Leave);
             case "friend" or "arkadaş" or "arkadas":
                 return rest.Length > 0
-                    ? new ChatCommand(ChatCommandKind.FriendAdd, ChatChannel.Local, "", Split(rest).to)
+                    ? new ChatCommand(ChatCommandKind.FriendAdd, ChatChannel.Say, "", Split(rest).to)
                     : Err("Kullanım: /arkadaş <ad>");
             case "sil" or "unfriend":
                 return rest.Length > 0
-                    ? new ChatCommand(ChatCommandKind.FriendRemove, ChatChannel.Local, "", Split(rest).to)
+                    ? new ChatCommand(ChatCommandKind.FriendRemove, ChatChannel.Say, "", Split(rest).to)
                     : Err("Kullanım: /sil <ad>");
             case "gm":
                 return rest.Length > 0
@@ -123,7 +123,7 @@ public static class ChatCommands
         var clean = ChatRules.Sanitize(msg);
         if (clean.Length == 0) return new ChatCommand(ChatCommandKind.None);
         if (clean.Length > 200) return Err(Texts.ChatError("too_long"));
-        if (ch == ChatChannel.Private && string.IsNullOrWhiteSpace(target))
+        if (ch == ChatChannel.Whisper && string.IsNullOrWhiteSpace(target))
             return Err("Kullanım: /f <ad> <mesaj>");
         return new ChatCommand(ChatCommandKind.Send, ch, clean, target);
     }

@@ -26,7 +26,7 @@ public partial class ChatUi : Control
     private static readonly (string Label, ChatChannel? Channel)[] Filters =
     [
         ("Hepsi", null), ("Söz", ChatChannel.Say), ("Haykırış", ChatChannel.Shout),
-        ("Taraf", ChatChannel.Side), ("Boy", ChatChannel.Class),
+        ("Taraf", ChatChannel.Side), ("Boy", ChatChannel.Boy),
         ("Parti", ChatChannel.Party), ("Fısıltı", ChatChannel.Whisper), ("Sistem", ChatChannel.System),
     ];
     public static readonly Color PartyColor = new("6fd6ff");
@@ -47,7 +47,7 @@ public partial class ChatUi : Control
     public static Color ChannelColor(ChatChannel c) => c switch
     {
         ChatChannel.Say => new Color("ece6d0"), ChatChannel.Shout => new Color("ff9a5c"),
-        ChatChannel.Side => new Color("a8dc8c"), ChatChannel.Class => BoyColor,
+        ChatChannel.Side => new Color("a8dc8c"), ChatChannel.Boy => BoyColor,
         ChatChannel.Party => PartyColor, ChatChannel.Whisper => new Color("e79cf0"), _ => new Color("ffd36b"),
     };
 

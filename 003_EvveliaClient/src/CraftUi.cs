@@ -265,7 +265,7 @@ public partial class CraftUi : CanvasLayer
             col.MouseFilter = Control.MouseFilterEnum.Pass;
             col.AddThemeConstantOverride("separation", 1);
             var head = new HBoxContainer();
-            var name = Ui.Label(p.Name, 14, p.Kind == ProfessionKind.Gatherer ? new Color("b8e0a0") : new Color("f0d890"));
+            var name = Ui.Label(p.Name, 14, p.Kind == ProfessionKind.Gather ? new Color("b8e0a0") : new Color("f0d890"));
             name.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             name.MouseFilter = Control.MouseFilterEnum.Ignore;
             head.AddChild(name);
@@ -298,7 +298,7 @@ public partial class CraftUi : CanvasLayer
         if (catalog == null) return;
         // Only crafting professions appear in the list; gathering professions are shown only in
         // the top strip.
-        foreach (var p in catalog.Professions.Where(p => p.Kind == ProfessionKind.Crafter))
+        foreach (var p in catalog.Professions.Where(p => p.Kind == ProfessionKind.Craft))
         {
             var recipes = catalog.Recipes.Where(r => r.ProfessionId == p.Id).OrderBy(r => r.MinSkill).ToList();
             if (recipes.Count == 0) continue;

@@ -147,10 +147,10 @@ public partial class DayNight : Node
         }
 
         // Hava: dünya saatine göre deterministik desen.
-        var (rain, fog) = Hava.At(
+        var (rain, haze) = Hava.At(
             Hava.DayKey(Time.GetUnixTimeFromSystem(), Hour, _dayLength), Hour);
         Rain = rain;
-        WeatherFog = fog;
+        WeatherFog = haze;
         // Weather fades out inside the cave. The raw Hava values are overwritten, so Rain and
         // WeatherFog expose the dampened values.
         Rain *= 1f - CaveFactor;

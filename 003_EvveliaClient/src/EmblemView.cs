@@ -17,7 +17,7 @@ public partial class EmblemView : Control
         set { _class = value; TooltipText = Texts.ClassName(value); QueueRedraw(); }
     }
 
-    public EmblemView() : this(CharacterClass.Warrior, 48f) { }
+    public EmblemView() : this(CharacterClass.Alp, 48f) { }
     public EmblemView(CharacterClass cls, float size)
     {
         CustomMinimumSize = new Vector2(size, size);

@@ -33,34 +33,34 @@ public static class EquipGlyphs
                 L(0.16f, 0.75f, 0.84f, 0.75f);
                 L(0.50f, 0.28f, 0.50f, 0.16f);
                 break;
-            case EquipSlot.Chest:
+            case EquipSlot.Body:
                 // V boyun + omuz kavisleri + orta çizgi
                 L(0.20f, 0.18f, 0.40f, 0.12f); L(0.60f, 0.12f, 0.80f, 0.18f);
                 L(0.40f, 0.12f, 0.50f, 0.32f); L(0.60f, 0.12f, 0.50f, 0.32f);
                 L(0.20f, 0.18f, 0.24f, 0.90f); L(0.80f, 0.18f, 0.76f, 0.90f);
                 L(0.24f, 0.90f, 0.76f, 0.90f); L(0.50f, 0.32f, 0.50f, 0.90f);
                 break;
-            case EquipSlot.Gloves:
+            case EquipSlot.Hands:
                 // Avuç çerçevesi + dört parmak + başparmak
                 L(0.30f, 0.90f, 0.30f, 0.45f); L(0.70f, 0.90f, 0.70f, 0.45f);
                 L(0.30f, 0.90f, 0.70f, 0.90f); L(0.34f, 0.45f, 0.34f, 0.18f);
                 L(0.46f, 0.45f, 0.46f, 0.12f); L(0.58f, 0.45f, 0.58f, 0.15f);
                 L(0.70f, 0.45f, 0.70f, 0.22f); L(0.30f, 0.60f, 0.14f, 0.42f);
                 break;
-            case EquipSlot.Boots:
+            case EquipSlot.Feet:
                 // Konç + taban + burun
                 L(0.30f, 0.12f, 0.30f, 0.70f); L(0.55f, 0.12f, 0.55f, 0.60f);
                 L(0.30f, 0.70f, 0.22f, 0.86f); L(0.22f, 0.86f, 0.86f, 0.86f);
                 L(0.86f, 0.86f, 0.82f, 0.70f); L(0.82f, 0.70f, 0.55f, 0.60f);
                 break;
-            case EquipSlot.Amulet:
+            case EquipSlot.Neck:
                 // Zincir + pandantif
                 ci.DrawArc(P(0.5f, 0.2f), sx * 0.34f, 0.15f, Mathf.Pi - 0.15f, 14, c, w, true);
                 ci.DrawCircle(P(0.5f, 0.68f), sx * 0.09f, c);
                 break;
             // Both ring slots share a single glyph.
-            case EquipSlot.RingA:
-            case EquipSlot.RingB:
+            case EquipSlot.Ring1:
+            case EquipSlot.Ring2:
                 ci.DrawArc(P(0.5f, 0.58f), sx * 0.26f, 0f, Mathf.Tau, 18, c, w, true);
                 L(0.42f, 0.30f, 0.50f, 0.20f); L(0.50f, 0.20f, 0.58f, 0.30f);
                 break;
@@ -81,7 +81,7 @@ public static class EquipGlyphs
                 L(0.24f, 0.62f, 0.46f, 0.86f);   // Balçak
                 L(0.16f, 0.94f, 0.28f, 0.82f);   // Kabza ucu
                 break;
-            case EquipSlot.Shield:
+            case EquipSlot.Offhand:
                 // Kalkan: üst kenar + iki yan iniş + sivri alt
                 L(0.20f, 0.18f, 0.80f, 0.18f);
                 L(0.20f, 0.18f, 0.22f, 0.55f); L(0.80f, 0.18f, 0.78f, 0.55f);

@@ -30,7 +30,7 @@ public partial class FeedbackForm : CenterContainer
     /// The two toggle buttons share a ButtonGroup, so exactly one is pressed and reading _bug alone
     /// is enough.
     /// </summary>
-    public FeedbackKind Kind => _bug.ButtonPressed ? FeedbackKind.Bug : FeedbackKind.Suggestion;
+    public FeedbackKind Kind => _bug.ButtonPressed ? FeedbackKind.Bug : FeedbackKind.Request;
 
     /// <summary>Son aksiyon sonucu ("Gönderiliyor…" / "✓ Kaydedildi…" / "✕ …").</summary>
     public string StatusText => _status.Text;

@@ -46,7 +46,7 @@ public partial class HelpWindow : CenterContainer
         // QueueFree removes the old rows only at frame end, but they sit in old columns that are
         // freed too, so nothing is shown twice.
         foreach (var child in _cols.GetChildren()) child.QueueFree();
-        var groups = Keybinds.Groups().ToList();
+        var groups = Keybinds.Groups(ActionBarLayout.PerBar).ToList();
         // The left column gets all groups but the last two, with at least one. With 5 groups: 3
         // left, 2 right; with 1 group: 1 left, right empty.
         int half = System.Math.Max(1, groups.Count - 2);

@@ -300,7 +300,7 @@ void fragment() {
         _topRight.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.TopRight, Control.LayoutPresetMode.Minsize, 12);
     }
 
-    public void ToggleDebug() => _infoPanel.Visible = !_infoPanel.Visible;
+    public void ToggleDebug() => DevConfig.HudDebug = _infoPanel.Visible = !_infoPanel.Visible;
 
     public void RequestLogout() => LogoutRequested?.Invoke();
 
@@ -350,7 +350,7 @@ void fragment() {
         var portrait = new HBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
         portrait.AddThemeConstantOverride("separation", 10);
         panel.AddChild(portrait);
-        _emblem = new EmblemView(CharacterClass.Warrior, 62) { MouseFilter = Control.MouseFilterEnum.Ignore, SizeFlagsVertical = Control.SizeFlags.ShrinkCenter };
+        _emblem = new EmblemView(CharacterClass.Alp, 62) { MouseFilter = Control.MouseFilterEnum.Ignore, SizeFlagsVertical = Control.SizeFlags.ShrinkCenter };
         portrait.AddChild(_emblem);
 
         var text = new VBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };

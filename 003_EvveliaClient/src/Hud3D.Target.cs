@@ -23,4 +23,4 @@ public sealed record NodeTargetView(
     string State,
     Color StateColor,
     string Detail,
-    string Warning);
+    string? Warning = null);

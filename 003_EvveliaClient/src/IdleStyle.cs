@@ -1,8 +1,5 @@
 using Godot;
 using Evvelia.ClientCore;
-using Evvelia.Shared.Data;
-using Evvelia.Shared.Math;
-using Evvelia.Shared.Messages;
 
 namespace Evvelia.Client
 {

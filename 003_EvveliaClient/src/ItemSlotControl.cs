@@ -235,7 +235,7 @@ public partial class ItemSlotControl : PanelContainer
         bool hasItem = Item.HasValue && Template != null;
         // An empty slot uses rarity 0 and a 1 px bronze border.
         ItemRarity rarity = (ItemRarity)(hasItem ? Template!.Rarity : (byte)0);
-        int w = hasItem ? (rarity switch { ItemRarity.Uncommon or ItemRarity.Rare => 2, ItemRarity.Epic => 3, _ => 1 }) : 1;
+        int w = hasItem ? (rarity switch { ItemRarity.Good or ItemRarity.Rare => 2, ItemRarity.Epic => 3, _ => 1 }) : 1;
         _box.BorderWidthTop = _box.BorderWidthBottom = _box.BorderWidthRight = _box.BorderWidthLeft
             = _hover ? Math.Max(2, w) : w;
         _box.BorderColor = _hover ? HudStyle.GoldBright : hasItem ? ItemState.RarityColor(rarity) : HudStyle.BronzeDark;
@@ -252,10 +252,10 @@ public partial class ItemSlotControl : PanelContainer
         bool hasItem = Item.HasValue && Template != null;
 
         // Uncommon ve üstü eşyada nadirlik renginde hale.
-        if (hasItem && (byte)Template!.Rarity >= (byte)ItemRarity.Uncommon && HudStyle.Glow != null)
+        if (hasItem && (byte)Template!.Rarity >= (byte)ItemRarity.Good && HudStyle.Glow != null)
         {
             var glowColor = ItemState.RarityColor(Template.Rarity);
-            glowColor.A = Template.Rarity == ItemRarity.Uncommon ? 0.35f : 0.6f;
+            glowColor.A = Template.Rarity == ItemRarity.Good ? 0.35f : 0.6f;
             DrawTextureRect(HudStyle.Glow!, rect, false, glowColor);
         }
 

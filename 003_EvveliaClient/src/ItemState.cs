@@ -156,8 +156,8 @@ public sealed class ItemState
 
     private static int TypeOrder(ItemType t) => t switch
     {
-        ItemType.Weapon => 0, ItemType.Armor => 1, ItemType.Mount => 2, ItemType.Scroll => 3,
-        ItemType.Potion => 4, ItemType.Material => 5, ItemType.Quest => 6, _ => 7,
+        ItemType.Weapon => 0, ItemType.Armor => 1, ItemType.Mount => 2, ItemType.Consumable => 3,
+        ItemType.Material => 5, ItemType.Quest => 6, _ => 7,
     };
 
     /// <summary>Inventory sort order: the primary key; ties fall back to type, rarity, level, name and upgrade.</summary>
@@ -182,9 +182,9 @@ public sealed class ItemState
             {
                 SortMode.Rarity => -(int)(x.tmpl?.Rarity ?? ItemRarity.Common),  // rarest first
                 SortMode.Level => -(x.tmpl?.LevelReq ?? 0),                      // highest level first
-                _ => TypeOrder(x.tmpl?.Type ?? ItemType.Misc),
+                _ => TypeOrder(x.tmpl?.Type ?? ItemType.Junk),
             })
-            .ThenBy(x => TypeOrder(x.tmpl?.Type ?? ItemType.Misc))               // tie: by type
+            .ThenBy(x => TypeOrder(x.tmpl?.Type ?? ItemType.Junk))               // tie: by type
             .ThenByDescending(x => (int)(x.tmpl?.Rarity ?? ItemRarity.Common))   // tie: rarer
             .ThenByDescending(x => x.tmpl?.LevelReq ?? 0)                        // tie: higher level
             .ThenBy(x => x.tmpl?.Name ?? x.stack.TemplateId, StringComparer.Create(new CultureInfo("tr-TR"), false))
@@ -216,9 +216,9 @@ public sealed class ItemState
         if (t.Slot == EquipSlot.None) return null;
         // Rings share slots 8 and 9: a free ring slot replaces nothing,
         // with both worn the left one is shown.
-        if (t.Slot is EquipSlot.RingLeft or EquipSlot.RingRight)
-            return Equipment[(int)EquipSlot.RingLeft] is not null && Equipment[(int)EquipSlot.RingRight] is not null
-                ? Equipment[(int)EquipSlot.RingLeft]
+        if (t.Slot is EquipSlot.Ring1 or EquipSlot.Ring2)
+            return Equipment[(int)EquipSlot.Ring1] is not null && Equipment[(int)EquipSlot.Ring2] is not null
+                ? Equipment[(int)EquipSlot.Ring1]
                 : null;
         // Relies on EquipSlot values matching equipment array indices; a value of EquipSlots or
         // more would throw.
@@ -310,7 +310,7 @@ public sealed class ItemState
 
     public static Godot.Color RarityColor(ItemRarity r) => r switch
     {
-        ItemRarity.Uncommon => new Godot.Color("4fc25a"),
+        ItemRarity.Good => new Godot.Color("4fc25a"),
         ItemRarity.Rare => new Godot.Color("4a8fe8"),
         ItemRarity.Epic => new Godot.Color("b45cf0"),
         _ => new Godot.Color("a8a8a0"),   // Common
@@ -372,7 +372,7 @@ public sealed class ItemState
 
     /// <summary>An item's tooltip: name, upgraded stats, the smith's odds for the next level when the smith is
     /// open, use effects, requirements, sell price and the right-click hint.</summary>
-    public static string Tooltip(ItemTemplateInfo t, int quantity, bool shopOpen, bool actionHint = true,
+    public static string Tooltip(ItemTemplateInfo t, int quantity, bool shopOpen = false, bool actionHint = true,
         int upgrade = 0, Evvelia.Shared.Protocol.UpgradeRulesInfo? rules = null, bool smithOpen = false)
     {
         var lines = new System.Collections.Generic.List<string>
@@ -427,7 +427,7 @@ public sealed class ItemState
                 : t.Type == ItemType.Mount ? "Sağ tık: binek yuvasına tak · " + Keybinds.Label(GameAction.Mount) + ": bin / in"
                 : shopOpen ? "Sağ tık: sat"
                 : t.Type is ItemType.Weapon or ItemType.Armor ? "Sağ tık: tak"
-                : t.Type is ItemType.Potion or ItemType.Scroll ? "Sağ tık: kullan"
+                : t.Type is ItemType.Consumable ? "Sağ tık: kullan"
                 : t.Type == ItemType.Material ? "Demirci yükseltmede kullanır" : "");
         }
         // Blank entries, like the empty hint for other types, are dropped here rather than at each

@@ -342,7 +342,7 @@ public static class ItemTooltip
 				=> ClassOk(t, ctx) ? ("Sağ tık: tak", HudStyle.TextLight) : ("Kullanamazsın", Worse),
 			ItemType.Consumable or ItemType.Cosmetic
 				=> ("Sağ tık: kullan", HudStyle.TextLight),
-			ItemType.Crafting
+			ItemType.Material
 				=> ("Demirci yükseltmede kullanır", HudStyle.Muted),
 			ItemType.Quest
 				=> ("Görev eşyası", new Color("ffd75e")),

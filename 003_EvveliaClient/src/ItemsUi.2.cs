@@ -186,13 +186,13 @@ public partial class ItemsUi : CanvasLayer
     {
         // Draws above layers 0 and 1, so the HUD covers the game view.
         Layer = 2;
-        _root = new Control { MouseFilter = MouseFilterEnum.Ignore, Theme = HudStyle.GameTheme };
-        _root.SetAnchorsPreset(LayoutPreset.FullRect);
+        _root = new Control { MouseFilter = Control.MouseFilterEnum.Ignore, Theme = HudStyle.GameTheme };
+        _root.SetAnchorsPreset(Control.LayoutPreset.FullRect);
         AddChild(_root);
 
         // ---- player status strip (always visible) ----
-        var strip = new TrimPanel(8, 3) { MouseFilter = MouseFilterEnum.Ignore, Name = "Cuzdan" };
-        var itemRow = new HBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
+        var strip = new TrimPanel(8, 3) { MouseFilter = Control.MouseFilterEnum.Ignore, Name = "Cuzdan" };
+        var itemRow = new HBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
         itemRow.AddThemeConstantOverride("separation", 6);
         itemRow.AddChild(new CoinIcon(HudStyle.GoldText, false) { TooltipText = "Akçe" });
         _goldHud = HudStyle.Bold("", 13, HudStyle.GoldText, outline: 3);
@@ -201,14 +201,14 @@ public partial class ItemsUi : CanvasLayer
         _sanHud = HudStyle.Bold("", 13, SanColor, outline: 3);
         _sanHud.Name = "SanHud";
         itemRow.AddChild(_sanHud);
-        itemRow.AddChild(new Control { CustomMinimumSize = new Vector2(8, 0), MouseFilter = MouseFilterEnum.Ignore });
+        itemRow.AddChild(new Control { CustomMinimumSize = new Vector2(8, 0), MouseFilter = Control.MouseFilterEnum.Ignore });
         strip.AddChild(itemRow);
         _root.AddChild(strip);
         strip.GrowHorizontal = Control.GrowDirection.Begin;
         strip.GrowVertical = Control.GrowDirection.Begin;
         // Anchored to the bottom-right corner with a margin of 10, growing up and to the left as
         // gold and honour get longer.
-        strip.SetAnchorsAndOffsetsPreset(LayoutPreset.BottomRight, LayoutPresetMode.Minsize, 10);
+        strip.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.BottomRight, Control.LayoutPresetMode.Minsize, 10);
 
         BuildInventory();
         BuildCharacter();
@@ -264,8 +264,8 @@ public partial class ItemsUi : CanvasLayer
     public static bool Matches(BagFilter f, ItemType t) => f switch
     {
         BagFilter.Gear => t is ItemType.Weapon or ItemType.Armor or ItemType.Trinket,
-        BagFilter.Consumable => t is ItemType.Consumable or ItemType.Experience,
-        BagFilter.Material => t is ItemType.Material or ItemType.Gem,
+        BagFilter.Consumable => t is ItemType.Consumable,
+        BagFilter.Material => t is ItemType.Material,
         BagFilter.Quest => t == ItemType.Quest,
         _ => true,
     };
@@ -332,8 +332,8 @@ public partial class ItemsUi : CanvasLayer
         // ---- count + fill ----
         _freeSlots = HudStyle.Bold("", 11, HudStyle.Muted);
         _freeSlots.VerticalAlignment = VerticalAlignment.Center;
-        _fill = new FillStrip { CustomMinimumSize = new Vector2(HudStyle.Px(80), HudStyle.Px(6)), SizeFlagsVertical = SizeFlags.ShrinkCenter };
-        var sort = new MenuButton { Text = "Sırala", FocusMode = FocusModeEnum.None, Flat = false,
+        _fill = new FillStrip { CustomMinimumSize = new Vector2(HudStyle.Px(80), HudStyle.Px(6)), SizeFlagsVertical = Control.SizeFlags.ShrinkCenter };
+        var sort = new MenuButton { Text = "Sırala", FocusMode = Control.FocusModeEnum.None, Flat = false,
                                     Name = "Sirala", TooltipText = "Çantayı sırala",
                                     CustomMinimumSize = new Vector2(0, HudStyle.Px(32)) };
         sort.AddThemeFontSizeOverride("font_size", 11);
@@ -388,7 +388,7 @@ public partial class ItemsUi : CanvasLayer
         b.AddChild(tabRow);
 
         // ---- the bag itself, in its own scroll ----
-        var inset = new PanelContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        var inset = new PanelContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         inset.AddThemeStyleboxOverride("panel", HudStyle.Well(5));
         _bagScroll = new ScrollContainer { HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled,
                                            Name = "CantaKaydir" };
@@ -417,21 +417,21 @@ public partial class ItemsUi : CanvasLayer
         yard.AddChild(new CoinIcon(HudStyle.GoldText, false) { TooltipText = "Akçe" });
         _invGold = HudStyle.Bold("", 13, HudStyle.GoldText);
         _invGold.TooltipText = "Akçe";
-        _invGold.MouseFilter = MouseFilterEnum.Pass;
+        _invGold.MouseFilter = Control.MouseFilterEnum.Pass;
         yard.AddChild(_invGold);
         yard.AddChild(new Control { CustomMinimumSize = new Vector2(6, 0) });
         yard.AddChild(new CoinIcon(SanColor, true) { TooltipText = "Şan" });
         _invSan = HudStyle.Bold("", 13, SanColor);
         _invSan.TooltipText = "Şan (sınır savaşlarından)";
-        _invSan.MouseFilter = MouseFilterEnum.Pass;
-        _invSan.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+        _invSan.MouseFilter = Control.MouseFilterEnum.Pass;
+        _invSan.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         yard.AddChild(_invSan);
-        _sellJunk = new Button { Text = "Değersizleri sat", FocusMode = FocusModeEnum.None, Name = "DegersizleriSat",
+        _sellJunk = new Button { Text = "Değersizleri sat", FocusMode = Control.FocusModeEnum.None, Name = "DegersizleriSat",
                                  Visible = false };
         _sellJunk.AddThemeFontSizeOverride("font_size", 11);
         _sellJunk.Pressed += ConfirmSellJunk;
         yard.AddChild(_sellJunk);
-        var trash = new DropZone { Ui = this, FocusMode = FocusModeEnum.None,
+        var trash = new DropZone { Ui = this, FocusMode = Control.FocusModeEnum.None,
                                     TooltipText = "Yok etmek için eşyayı buraya sürükle (onay sorulur)", Name = "YokEt",
                                     CustomMinimumSize = new Vector2(HudStyle.Px(32), HudStyle.Px(32)) };
         yard.AddChild(trash);
@@ -453,7 +453,7 @@ public partial class ItemsUi : CanvasLayer
         body.AddChild(_lootGold);
         _lootList = new VBoxContainer();
         body.AddChild(_lootList);
-        var takeAll = HudStyle.Primary(new Button { Text = "Hepsini al", FocusMode = FocusModeEnum.None });
+        var takeAll = HudStyle.Primary(new Button { Text = "Hepsini al", FocusMode = Control.FocusModeEnum.None });
         takeAll.Pressed += TakeAllLoot;
         body.AddChild(takeAll);
     }

@@ -419,7 +419,7 @@ public partial class ItemsUi : CanvasLayer
         }
         // Items below Linked rarity, or worthless ones that Sell will refuse anyway, skip the
         // confirmation.
-        if (t.Rarity < ItemRarity.Linked || t.SellPrice <= 0)
+        if (t.Rarity < ItemRarity.Rare || t.SellPrice <= 0)
         {
             Sell(bagSlot);
             return;
@@ -528,7 +528,7 @@ public partial class ItemsUi : CanvasLayer
         {
             Net.I.Send(new UnequipItem((EquipSlot)slot.Index));
         }
-        else if (t.Type == ItemType.Shard)
+        else if (t.Type == ItemType.Mount)
         {
             Net.I.Send(new EquipItem(slot.Index));
         }
@@ -548,7 +548,7 @@ public partial class ItemsUi : CanvasLayer
                 Net.I.Send(new EquipItem(slot.Index), LiteNetLib.DeliveryMethod.ReliableOrdered);
             }
         }
-        else if (t.Type is ItemType.Consumable or ItemType.Wood)
+        else if (t.Type is ItemType.Consumable or ItemType.Cosmetic)
         {
             Use(slot.Index);
         }

@@ -5,7 +5,7 @@ using System;
 using Evvelia.ClientCore;
 using Evvelia.Client;
 using Evvelia.Shared.Protocol;
-using GameAction = Evvelia.ClientCore.GameAction;
+using GameAction = Evvelia.Client.GameAction;
 
 namespace Evvelia.Client;
 
@@ -82,7 +82,7 @@ public partial class ItemsUi : CanvasLayer
 
     public string UnusableReason(ItemTemplateInfo t)
     {
-        if (t.Type is not (ItemType.Silah or ItemType.Zırh)) return null;
+        if (t.Type is not (ItemType.Weapon or ItemType.Armor)) return null;
         // Returns the first letter of the first allowed class's name as a short marker.
         if (t.Classes.Length > 0 && !t.Classes.Contains(Class)) return Texts.ClassName(t.Classes[0])[..1];
         // A Level of 0 skips the level check.
@@ -204,7 +204,7 @@ public partial class ItemsUi : CanvasLayer
         if (State.At(container, slot) is not { } item) return;
         var template = State.Template(item.TemplateId);
         if (template is null) return;
-        if (template.Type is not (ItemType.Silah or ItemType.Zırh))
+        if (template.Type is not (ItemType.Weapon or ItemType.Armor))
         {
             Notice?.Invoke("Yalnızca silah ve zırh yükseltilir.", true);
             return;
@@ -376,10 +376,10 @@ public partial class ItemsUi : CanvasLayer
         _smithPending = false;
         string name = State.Template(r.TemplateId)?.Name ?? r.TemplateId;
         _smithResult.Text = Texts.UpgradeOutcome(r, name);
-        bool ok = r.Outcome == UpgradeOutcome.Upgraded;
+        bool ok = r.Outcome == UpgradeOutcome.Success;
         _smithResult.AddThemeColorOverride("font_color", ok ? new Color("ffd36b") : Ui.Error);
         Flash(ok ? new Color(1f, 0.83f, 0.35f) :
-            r.Outcome == UpgradeOutcome.Destroyed ? new Color(0.6f, 0.08f, 0.05f) : new Color(0.85f, 0.25f, 0.2f),
+            r.Outcome == UpgradeOutcome.Downgraded ? new Color(0.6f, 0.08f, 0.05f) : new Color(0.85f, 0.25f, 0.2f),
             ok);
         RefreshSmith();
     }

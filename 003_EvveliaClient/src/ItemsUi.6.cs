@@ -59,6 +59,16 @@ public partial class LimitMeter : HBoxContainer
 
     public string Text => _label.Text;
 
+    /// <summary>The bar's own draw: a well, the remaining share filled, a thin frame.</summary>
+    void DrawBar()
+    {
+        var rect = new Rect2(Vector2.Zero, _bar.Size);
+        _bar.DrawRect(rect, HudStyle.WellBg);
+        if (_ratio > 0)
+            _bar.DrawRect(new Rect2(1, 1, (rect.Size.X - 2) * _ratio, rect.Size.Y - 2), _color);
+        _bar.DrawRect(rect, _empty ? HudStyle.Bad : HudStyle.BronzeDark, false, 1);
+    }
+
     /// <summary><paramref name="left"/> or <paramref name="max"/> below 0 means there is no limit.</summary>
     public void Set(long left, long max, string suffix)
     {

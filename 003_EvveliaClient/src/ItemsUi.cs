@@ -95,7 +95,7 @@ public partial class ItemsUi : CanvasLayer
             // was open; withdrawals are sent as a negative delta.
             if (spin.Value >= 1 && BankerId != 0)
             {
-                Network.Send(new BankMoneyDeltaRequest(BankerId,
+                Net.I.Send(new BoyBankGold(BankerId,
                     deposit ? (long)spin.Value : -(long)spin.Value));
             }
         };
@@ -232,7 +232,7 @@ public partial class ItemsUi : CanvasLayer
     {
         var doll = new HBoxContainer { CustomMinimumSize = new Vector2(HudStyle.Px(500), 0), Alignment = BoxContainer.AlignmentMode.Center };
         doll.AddThemeConstantOverride("separation", 8);
-        doll.AddChild(SlotColumn(new[] { EquipSlot.Head, EquipSlot.Chest, EquipSlot.Hands, EquipSlot.Feet }, false));
+        doll.AddChild(SlotColumn(new[] { EquipSlot.Head, EquipSlot.Body, EquipSlot.Hands, EquipSlot.Feet }, false));
         var middle = new VBoxContainer();
         middle.AddThemeConstantOverride("separation", HudStyle.Px(10));
         _previewHolder = new PanelContainer { CustomMinimumSize = new Vector2(HudStyle.Px(240), HudStyle.Px(380)) };
@@ -240,11 +240,11 @@ public partial class ItemsUi : CanvasLayer
         middle.AddChild(_previewHolder);
         var hands = new HBoxContainer { Alignment = BoxContainer.AlignmentMode.Center };
         hands.AddThemeConstantOverride("separation", HudStyle.Px(10));
-        hands.AddChild(EquipSlotControl(EquipSlot.MainHand));
-        hands.AddChild(EquipSlotControl(EquipSlot.SecondHand));
+        hands.AddChild(EquipSlotControl(EquipSlot.Weapon));
+        hands.AddChild(EquipSlotControl(EquipSlot.Offhand));
         middle.AddChild(hands);
         doll.AddChild(middle);
-        doll.AddChild(SlotColumn(new[] { EquipSlot.Necklace, EquipSlot.Ring, EquipSlot.Belt, EquipSlot.Mount }, true));
+        doll.AddChild(SlotColumn(new[] { EquipSlot.Neck, EquipSlot.Ring1, EquipSlot.Ring2, EquipSlot.Mount }, true));
         return doll;
     }
 
@@ -426,7 +426,7 @@ public partial class ItemsUi : CanvasLayer
         {
             var piece = State.Equipment[(byte)slot];
             // The second-hand slot is marked unavailable when the class has no item for it.
-            controlSlot.Unavailable = slot == EquipSlot.SecondHand && !ClassUsesSlot(EquipSlot.SecondHand);
+            controlSlot.Unavailable = slot == EquipSlot.Offhand && !ClassUsesSlot(EquipSlot.Offhand);
             controlSlot.Set(piece, State.Template(piece?.TemplateId));
         }
         _score.Text = $"Ekipman puanı {EquipScore()}";

@@ -406,6 +406,50 @@ public partial class ItemsUi
         _boyGold.Text = $"Boy akçesi: {d.Gold}";
     }
 
+    // -------- Durum (sınama ve dünya okur) --------
+
+    /// <summary>The last boy bank the server opened; null before any.</summary>
+    public BoyBankOpen? BoyOpen => _boyOpen;
+    public bool BoyViewOpen => _boyPanel is { Visible: true };
+    /// <summary>The status card's title while it shows, "" while the content does.</summary>
+    public string BoyStateShown => _boyState is { Visible: true } ? _boyStateTitle.Text : "";
+    /// <summary>Ledger lines shown (the empty-ledger placeholder is not a line).</summary>
+    public int BoyLogRows => _boyLog?.GetChildren().OfType<PanelContainer>().Count(r => !r.IsQueuedForDeletion()) ?? 0;
+
+    /// <summary>
+    /// The grid shows one tab of 40 slots; the item array holds the tabs back to back, so grid
+    /// index 5 on tab 1 is slot 45.
+    /// </summary>
+    private int BoySlot(int index) => _boyTab * _boySlots.Length + index;
+
+    /// <summary>One ledger line: who, what, how long ago; every second line is shaded.</summary>
+    private PanelContainer LogRow(BoyBankLogEntry e, bool alt)
+    {
+        var row = new PanelContainer();
+        row.AddThemeStyleboxOverride("panel", HudStyle.Flat(alt ? new Color(1f, 0.9f, 0.7f, 0.05f) : new Color(0, 0, 0, 0),
+            new Color(0, 0, 0, 0), 0, 2, 6, 2));
+        var line = new HBoxContainer();
+        line.AddThemeConstantOverride("separation", 8);
+        row.AddChild(line);
+        var who = HudStyle.Bold(e.Name, 11, HudStyle.TextLight, 0);
+        who.CustomMinimumSize = new Vector2(HudStyle.Px(140), 0);
+        line.AddChild(who);
+        var item = State.Template(e.TemplateId)?.Name ?? e.TemplateId;
+        var (what, color) = e.Action switch
+        {
+            BoyBankAction.Deposit => ($"koydu: {item} ×{e.Quantity}", HudStyle.Good),
+            BoyBankAction.Withdraw => ($"aldı: {item} ×{e.Quantity}", HudStyle.TextLight),
+            BoyBankAction.GoldIn => ($"akçe koydu: {e.Gold}", HudStyle.GoldText),
+            BoyBankAction.GoldOut => ($"akçe çekti: {e.Gold}", HudStyle.GoldText),
+            _ => ("", HudStyle.Muted),
+        };
+        var whatLabel = Ui.Label(what, 11, color);
+        whatLabel.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
+        line.AddChild(whatLabel);
+        line.AddChild(Ui.Label(Ago(e.AgoSeconds), 11, HudStyle.Muted));
+        return row;
+    }
+
     private static string RankGlyph(BoyRank r) => r switch
     {
         BoyRank.Han => "♛",

@@ -10,20 +10,20 @@ public static class KarakterDemo
     /// <summary>Kalabalığın arkasına dizilen NPC'ler (model, görünen ad, varlık türü).</summary>
     public static readonly (string Model, string Nick, EntityKind Type)[] Npcs =
     {
-        ("tuccar_kutlu_bay", "Tüccar Kutlu Bay", EntityKind.Seller),
-        ("tuccar_ayaz_hatun", "Tüccar Ayaz Hatun", EntityKind.Seller),
-        ("san_agasi_alpagu", "Şan Ağası Alpagu", EntityKind.Seller),
-        ("demirci_kuyas_usta", "Demirci Kuyaş Usta", EntityKind.Seller),
-        ("ak_yilkici_tarpan", "Yılkıcı Tarpan", EntityKind.Seller),
-        ("ak_ambarci_saruk", "Ambarcı Saruk Ata", EntityKind.Seller),
-        ("ak_ulak_capar", "Ulak Çapar", EntityKind.Seller),
-        ("ak_ayaz_ata", "Ayaz Ata", EntityKind.Mount),
-        ("ak_kam_isil_ana", "Kam Işıl Ana", EntityKind.Mount),
-        ("boz_kara_boke", "Kara Böke", EntityKind.Mount),
-        ("boz_kam_tolun_hatun", "Kam Tolun Hatun", EntityKind.Mount),
-        ("ak_toren_beyi", "Töre Beyi Atmaca", EntityKind.Mount),
-        ("ak_coban_bozkir", "At Çobanı Bozkır", EntityKind.Mount),
-        ("yayla_kartalci", "Kartalcı Doğan", EntityKind.Mount),
+        ("tuccar_kutlu_bay", "Tüccar Kutlu Bay", EntityKind.Merchant),
+        ("tuccar_ayaz_hatun", "Tüccar Ayaz Hatun", EntityKind.Merchant),
+        ("san_agasi_alpagu", "Şan Ağası Alpagu", EntityKind.Merchant),
+        ("demirci_kuyas_usta", "Demirci Kuyaş Usta", EntityKind.Merchant),
+        ("ak_yilkici_tarpan", "Yılkıcı Tarpan", EntityKind.Merchant),
+        ("ak_ambarci_saruk", "Ambarcı Saruk Ata", EntityKind.Merchant),
+        ("ak_ulak_capar", "Ulak Çapar", EntityKind.Merchant),
+        ("ak_ayaz_ata", "Ayaz Ata", EntityKind.QuestGiver),
+        ("ak_kam_isil_ana", "Kam Işıl Ana", EntityKind.QuestGiver),
+        ("boz_kara_boke", "Kara Böke", EntityKind.QuestGiver),
+        ("boz_kam_tolun_hatun", "Kam Tolun Hatun", EntityKind.QuestGiver),
+        ("ak_toren_beyi", "Töre Beyi Atmaca", EntityKind.QuestGiver),
+        ("ak_coban_bozkir", "At Çobanı Bozkır", EntityKind.QuestGiver),
+        ("yayla_kartalci", "Kartalcı Doğan", EntityKind.QuestGiver),
     };
 
     /// <summary>Sentetik varlık kimlikleri — 9000'den başlar.</summary>
@@ -34,14 +34,14 @@ public static class KarakterDemo
     {
         // Side comes only from the model prefix: any model not starting with "boz_" counts as Ak,
         // whatever the entity type.
-        var side = n.Model.StartsWith("boz_", StringComparison.Ordinal) ? Side.Boz : Side.Ak;
+        var side = n.Model.StartsWith("boz_", StringComparison.Ordinal) ? Side.BozkurtBoylari : Side.AkBoylar;
         // Every call consumes a fresh id from the shared counter, so NPCs and players built here
         // never collide with each other. They start at 9000 and are never reset.
         var info = new Shared.Protocol.EntityInfo(_id++, n.Nick, side, default(CharacterClass), 10,
             new Shared.Protocol.Vec3(at.X, at.Y, at.Z), yaw, Shared.Protocol.MoveState.Idle, n.Type, n.Model, 100, 100, null);
-        // parallaxLab is false for every demo entity. The transform is set after creation, so the
+        // isLocal is false for every demo entity. The transform is set after creation, so the
         // position and yaw given here win over whatever Create applied from the info.
-        var npc = Avatar.Create(info, parallaxLab: false);
+        var npc = Avatar.Create(info, isLocal: false);
         npc.Position = at;
         npc.Rotation = new Vector3(0, yaw, 0);
         parent.AddChild(npc);
@@ -69,7 +69,7 @@ public static class KarakterDemo
         // body type rather than a named prefab.
         var info = new Shared.Protocol.EntityInfo(_id++, name, side, cls, level,
             new Shared.Protocol.Vec3(at.X, at.Y, at.Z), yaw, Shared.Protocol.MoveState.Idle, EntityKind.Player, "", 100, 100, null);
-        var avatar = Avatar.Create(info, parallaxLab: false, bodyType);
+        var avatar = Avatar.Create(info, isLocal: false, bodyType);
         avatar.Position = at;
         avatar.Rotation = new Vector3(0, yaw, 0);
         parent.AddChild(avatar);
@@ -91,12 +91,12 @@ public static class KarakterDemo
             // Indices 0–2 are Ak and 3–5 are Boz, and each side gets Alp, Mergen and Kam in that
             // order. Odd indices use body type 1 and even indices are party members, so both
             // bodies and both party states appear on each side.
-            var m = Remote(world, classes[i % 3], i < 3 ? Side.Ak : Side.Boz,
+            var m = Remote(world, classes[i % 3], i < 3 ? Side.AkBoylar : Side.BozkurtBoylari,
                 at, Mathf.Pi, 10, (byte)(i % 2 == 1 ? 1 : 0), $"Yiğit {i + 1}", i % 2 == 0);
             // Ak wears armour tier 1 on all four slots and Boz wears tier 2, so the sides are told
             // apart by gear.
             var t = (sbyte)(i < 3 ? 1 : 2);
-            m.SetArmor(new ArmorLook(t, t, t, t, Shared.ItemRarity.Ornate));
+            m.SetArmor(new ArmorLook(t, t, t, t, Shared.ItemRarity.Good));
         }
         for (var i = 0; i < Npcs.Length; i++)
         {

@@ -24,7 +24,7 @@ public static class KarakterEk
         // itself.
         var dussList = new System.Collections.Generic.List<Godot.Node>();
         var cn = cls switch { CharacterClass.Mergen => "mergen", CharacterClass.Kam => "kam", _ => "alp" };
-        var gm = side == Side.Boz ? "boz" : "ak";
+        var gm = side == Side.BozkurtBoylari ? "boz" : "ak";
         var pre = "ek_" + cn + "_";
         var hair = Models.PlayerHair(cls);
         // A negative look value means that slot has no armour. "female" needs both body type 1 and
@@ -55,7 +55,7 @@ public static class KarakterEk
             // Bones missing from this skeleton are skipped silently.
             if (restR == null) continue;
             var rest = restR.GetValueOrDefault();
-            var piece = Models.Prop(Kit, full, cast: true);
+            var piece = Models.Prop(Kit, full, keepShadow: true);
             if (piece == null) continue;
             piece.Name = "Ek_" + full;
             foreach (var mesh in piece.FindChildren("*", "MeshInstance3D", true, false).Cast<MeshInstance3D>())

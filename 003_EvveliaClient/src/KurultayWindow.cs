@@ -19,12 +19,12 @@ public partial class KurultayWindow : CanvasLayer
 {
     public static readonly (LfgActivity Kind, string Name, string Icon)[] Activities =
     {
-        (LfgActivity.Mission, "Görev",    "lfg_gorev"),
-        (LfgActivity.Dungeon, "Zindan",   "lfg_zindan"),
-        (LfgActivity.WorldBoss, "Kızıl Ana", "lfg_kizil_ana"),
-        (LfgActivity.RaidBoss, "Patron",  "lfg_patron"),
-        (LfgActivity.Pvp, "Savaş",    "lfg_savas"),
-        (LfgActivity.Event, "Olay",    "lfg_olay"),
+        (LfgActivity.Gorev, "Görev",    "lfg_gorev"),
+        (LfgActivity.Zindan, "Zindan",   "lfg_zindan"),
+        (LfgActivity.KizilAna, "Kızıl Ana", "lfg_kizil_ana"),
+        (LfgActivity.Patron, "Patron",  "lfg_patron"),
+        (LfgActivity.Savas, "Savaş",    "lfg_savas"),
+        (LfgActivity.Olay, "Olay",    "lfg_olay"),
     };
 
     /// <summary>Etkinlik türünün Türkçe adı.</summary>
@@ -53,7 +53,7 @@ public partial class KurultayWindow : CanvasLayer
     /// <summary>Şu an hangi etkinlik süzülüyor (Any = hepsi).</summary>
     private LfgActivity _filter;
     /// <summary>Şu an hangi türde ilan verilecek (seçilmediğinde: Görev).</summary>
-    private LfgActivity _postActivity = LfgActivity.Mission;
+    private LfgActivity _postActivity = LfgActivity.Gorev;
     private readonly List<Button> _filterChips = new();
     private readonly List<Button> _postChips = new();
     /// <summary>Geri sayım etiketleri ve ilanın düşeceği an.</summary>
@@ -87,7 +87,7 @@ public partial class KurultayWindow : CanvasLayer
         // ── Süzgeç ──
         var filters = new HBoxContainer { Name = "KurultaySuzgec" };
         filters.AddThemeConstantOverride("separation", 4);
-        filters.AddChild(FilterChip(LfgActivity.Any, "Hepsi", ""));
+        filters.AddChild(FilterChip(LfgActivity.None, "Hepsi", ""));
         foreach (var (kind, name, icon) in Activities) filters.AddChild(FilterChip(kind, name, icon));
         content.AddChild(filters);
 
@@ -179,8 +179,8 @@ public partial class KurultayWindow : CanvasLayer
 
         // Passing false skips the network request at build time; the first refresh comes when the
         // window is opened through Toggle.
-        SelectFilter(LfgActivity.Any, false);
-        SelectPost(LfgActivity.Mission);
+        SelectFilter(LfgActivity.None, false);
+        SelectPost(LfgActivity.Gorev);
         _win.Visible = false;
         WindowManager.Register(_win, "kurultay", WindowDock.Left, header, () => _win.Visible = false,
             h => _win.CustomMinimumSize = new Vector2(HudStyle.Px(700), Mathf.Min(HudStyle.Px(620), h)));
@@ -360,7 +360,7 @@ public partial class KurultayWindow : CanvasLayer
         {
             // The wording depends on whether any filter is narrowing the list, so the player is
             // told to widen the filter only when a filter is set.
-            var empty = Ui.Label(_filter == LfgActivity.Any && !_myLevel.ButtonPressed
+            var empty = Ui.Label(_filter == LfgActivity.None && !_myLevel.ButtonPressed
                 ? "Şu an başka ilan yok. Kendi ilanını aşağıdan ver; görenler sana fısıldar."
                 : "Bu süzgeçle ilan yok. Süzgeci genişlet ya da kendi ilanını ver.", 12, HudStyle.Muted);
             empty.HorizontalAlignment = HorizontalAlignment.Center;
@@ -371,7 +371,7 @@ public partial class KurultayWindow : CanvasLayer
         }
 
         _count.Text = $"{shown} ilan"
-            + (_filter != LfgActivity.Any ? " · " + ActivityName(_filter) : "")
+            + (_filter != LfgActivity.None ? " · " + ActivityName(_filter) : "")
             + (_myLevel.ButtonPressed ? $" · Sv {Level()}" : "");
         _remove.Disabled = list.Mine is null;
         _send.Text = list.Mine is null ? "İlan ver" : "Güncelle";

@@ -45,7 +45,7 @@ public partial class Login : Control, INetHandler
         col.AddChild(_user);
 
         col.AddChild(Ui.Label("Parola", 14, Ui.Muted));
-        _pass = Ui.Field($"en az {8} karakter", "", isSecret: true);
+        _pass = Ui.Field($"en az {8} karakter", "", secret: true);
         // Enter in the password box logs in; OnLogin's busy check keeps repeated presses from
         // sending more requests.
         _pass.TextSubmitted += _ => OnLogin();

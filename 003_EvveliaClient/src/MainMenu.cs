@@ -228,6 +228,17 @@ public partial class MainMenu : Node3D
         return center;
     }
 
+    /// <summary>Emeği geçenlerin altındaki teknik satır: motor, .NET ve protokol sürümü.</summary>
+    private static string TechInfo
+    {
+        get
+        {
+            var v = Engine.GetVersionInfo();
+            return $"\n\n[color=#{Ui.Muted.ToHtml(false)}]Godot {v["major"].AsInt32()}.{v["minor"].AsInt32()}.{v["patch"].AsInt32()}" +
+                $" · .NET {Environment.Version} · protokol 24[/color]";
+        }
+    }
+
     public override void _UnhandledInput(InputEvent e)
     {
         // Escape closes only the credits here. The settings window handles its own closing.
@@ -292,6 +303,38 @@ public static class Credits
             return "# Emeği Geçenler\n\nATTRIBUTION.md bulunamadı.";
         using var reader = new StreamReader(s);
         return reader.ReadToEnd();
+    }
+
+    /// <summary>
+    /// The markdown of the credits file as RichTextLabel BBCode: headings, list items, table rows
+    /// (cells joined by a middle dot, alignment rows dropped), **bold**, `code` and links. Square
+    /// brackets in the text are escaped first, so they never read as tags.
+    /// </summary>
+    public static string ToBbcode(string markdown)
+    {
+        var sb = new System.Text.StringBuilder();
+        foreach (var raw in markdown.Replace("\r\n", "\n").Split('\n'))
+        {
+            var l = raw.TrimEnd();
+            if (IsAlignmentRow(l)) continue;
+            if (l.StartsWith("### ", StringComparison.Ordinal)) l = "[b]" + Inline(l[4..]) + "[/b]";
+            else if (l.StartsWith("## ", StringComparison.Ordinal)) l = "[font_size=19][b]" + Inline(l[3..]) + "[/b][/font_size]";
+            else if (l.StartsWith("# ", StringComparison.Ordinal)) l = "[font_size=24][b]" + Inline(l[2..]) + "[/b][/font_size]";
+            else if (l.StartsWith("- ", StringComparison.Ordinal) || l.StartsWith("* ", StringComparison.Ordinal)) l = "  • " + Inline(l[2..]);
+            else if (l.StartsWith('|'))
+                l = string.Join("  ·  ", System.Linq.Enumerable.Select(l.Trim('|', ' ').Split('|'), c => Inline(c.Trim())));
+            else l = Inline(l);
+            sb.Append(l).Append('\n');
+        }
+        return sb.ToString().TrimEnd('\n');
+    }
+
+    private static string Inline(string s)
+    {
+        s = s.Replace("[", "\u0001").Replace("]", "[rb]").Replace("\u0001", "[lb]");
+        s = System.Text.RegularExpressions.Regex.Replace(s, @"\[lb\](.+?)\[rb\]\((.+?)\)", "[url=$2]$1[/url]");
+        s = System.Text.RegularExpressions.Regex.Replace(s, @"\*\*(.+?)\*\*", "[b]$1[/b]");
+        return System.Text.RegularExpressions.Regex.Replace(s, @"`(.+?)`", "[code]$1[/code]");
     }
 
     // '|' ile başlayan ve tüm hücreleri yalnız '-'/':' olan (ya da boş) satır

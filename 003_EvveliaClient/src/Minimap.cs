@@ -30,7 +30,7 @@ public partial class Minimap : Control
     public Vector2 Player { get; set; }
     public float PlayerYaw { get; set; }
     public Vector2 CameraForward { get; set; } = new(0, -1);
-    public Side MySide { get; set; } = Side.Ak;
+    public Side MySide { get; set; } = Side.AkBoylar;
     /// <summary>World position and kind of each point-of-interest marker.</summary>
     public List<(Vector2 World, MapMarker Kind)> Markers { get; } = [];
     /// <summary>True for the enlarged full-map view.</summary>
@@ -608,7 +608,7 @@ public partial class Minimap : Control
                 return;
             case MapMarker.Player:
                 DrawCircle(p, 4f, outline);
-                DrawCircle(p, 3f, MySide == Side.Ak ? new Color("9fc8ec") : new Color("e08a6a"));
+                DrawCircle(p, 3f, MySide == Side.AkBoylar ? new Color("9fc8ec") : new Color("e08a6a"));
                 return;
             case MapMarker.Loot:
                 DrawCircle(p, 3.5f, outline);

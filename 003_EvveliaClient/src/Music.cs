@@ -1,5 +1,4 @@
 using Godot;
-using Evvelia.Shared.Math;
 
 namespace Evvelia.Client
 {

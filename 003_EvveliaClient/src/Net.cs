@@ -118,7 +118,7 @@ public partial class Net : Node
         };
 
         var last = ClientSettings.Load();
-        ServerUrl = last.Url;
+        ServerUrl = last.ServerUrl;
         Username = last.Username;
 
         int u = System.Array.IndexOf(args, "--server");
@@ -415,7 +415,7 @@ public partial class Net : Node
         if (c != null && c.IsConnected) c.Send(message, method);
     }
 
-    public void ReturnToLogin(string notice, bool isError)
+    public void ReturnToLogin(string notice, bool isError = false)
     {
         CloseConnection();
         LoginNotice = notice;

@@ -415,8 +415,8 @@ public partial class PathWindow : CanvasLayer
 
     /// <summary>Yolun hangi sınıfa ait olduğu: kimliğin önekinden.</summary>
     private static CharacterClass ClassOf(PathInfo p) =>
-        p.Id.StartsWith("mergen", StringComparison.Ordinal) ? CharacterClass.Archer :
-        p.Id.StartsWith("kam", StringComparison.Ordinal) ? CharacterClass.Cleric : CharacterClass.Warrior;
+        p.Id.StartsWith("mergen", StringComparison.Ordinal) ? CharacterClass.Mergen :
+        p.Id.StartsWith("kam", StringComparison.Ordinal) ? CharacterClass.Kam : CharacterClass.Alp;
 
     private static Label Wrap(string text, Color color, int size = 0, float minWidth = 270)
     {

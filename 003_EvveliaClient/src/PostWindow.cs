@@ -401,7 +401,7 @@ public partial class PostWindow : CanvasLayer
                 // twice.
                 if (items.Bag[i] is not { } s || _attach.Contains(i)) continue;
                 var t = items.Template(s.TemplateId);
-                if (t == null || t.Type == ItemType.Mount || t.Type == ItemType.Title) continue;
+                if (t == null || t.Type == ItemType.Mount || t.Type == ItemType.Quest) continue;
                 _pick.AddItem($"{t.Name}{(s.Upgrade > 0 ? $" +{s.Upgrade}" : "")} ×{s.Quantity}", i);
             }
         }
@@ -445,7 +445,7 @@ public partial class PostWindow : CanvasLayer
         if (Items is not { } items || bagSlot < 0 || bagSlot >= items.BagCapacity) return false;
         if (items.Bag[bagSlot] is not { } s) return false;
         var t = items.Template(s.TemplateId);
-        return t != null && t.Type != ItemType.Mount && t.Type != ItemType.Title
+        return t != null && t.Type != ItemType.Mount && t.Type != ItemType.Quest
             && !_attach.Contains(bagSlot) && _attach.Count < ULAK_CAP;
     }
 
@@ -511,7 +511,7 @@ public partial class PostWindow : CanvasLayer
         // The slot number is not range-checked here; slots come from _attach, and only TryAttach
         // and DemoCompose add to it, both after CanAttach.
         return Items is { } items && items.Bag[slot] is { } s && items.Template(s.TemplateId) is { } t
-            && t.Type != ItemType.Mount && t.Type != ItemType.Title;
+            && t.Type != ItemType.Mount && t.Type != ItemType.Quest;
     }
 
     /// <summary>Pencereyi verilen örnek mektuplarla açar.</summary>

@@ -92,7 +92,7 @@ public partial class QuestEventBar : PanelContainer
 		_waves = ev.Waves > 0 ? ev.Waves : step?.Waves ?? 0;
 		_wave = ev.Wave;
 
-		if (ev.Kind == Shared.QuestEventKind.Wave)
+		if (ev.Kind == QuestEventKind.FloorDefenceWaveBegan)
 		{
 			// Parti süresi bellidir — en iyi tahminde sabitlenir
 			_duration = defense ? Math.Max(step?.Duration ?? 0, ev.SecondsLeft) : 0;
@@ -107,14 +107,14 @@ public partial class QuestEventBar : PanelContainer
 		_text.Text = ev.Text;
 		_text.AddThemeColorOverride("font_color", ev.Kind switch
 		{
-			Shared.QuestEventKind.Failed => HudStyle.Bad,
-			Shared.QuestEventKind.Cleared => HudStyle.Good,
-			Shared.QuestEventKind.Victory => HudStyle.GoldText,
+			QuestEventKind.FloorDefenceEliminated => HudStyle.Bad,
+			QuestEventKind.WaveCleared => HudStyle.Good,
+			QuestEventKind.QuestCompleted => HudStyle.GoldText,
 			_ => HudStyle.TextLight,
 		});
-		_hideIn = ev.Kind is Shared.QuestEventKind.Cleared or Shared.QuestEventKind.Failed ? 3 : -1;
+		_hideIn = ev.Kind is QuestEventKind.WaveCleared or QuestEventKind.FloorDefenceEliminated ? 3 : -1;
 		// Cleared fills every wave so all pips show as passed during the hide delay.
-		if (ev.Kind == Shared.QuestEventKind.Cleared)
+		if (ev.Kind == QuestEventKind.WaveCleared)
 			_wave = _waves;
 
 		Visible = true;

@@ -274,7 +274,7 @@ public partial class QuestUi : CanvasLayer
         {
             _offerSelected = offer.Quests.OrderBy(q => q.Status switch
             {
-                QuestOfferStatus.Completed => 0, QuestOfferStatus.Available => 1, _ => 2
+                QuestOfferStatus.ReadyToComplete => 0, QuestOfferStatus.Available => 1, _ => 2
             }).FirstOrDefault()?.Quest.Id;
             // Reward indices belong to one quest, so a new selection must not inherit the old
             // pick.
@@ -323,7 +323,7 @@ public partial class QuestUi : CanvasLayer
         if (sel is not null)
         {
             var q = sel.Quest;
-            var done = sel.Status == QuestOfferStatus.Completed;
+            var done = sel.Status == QuestOfferStatus.ReadyToComplete;
             Header(_offerDetail, q);
             // Once the quest is ready to hand in, the completion text replaces the offer text,
             // unless it is empty.
@@ -331,7 +331,7 @@ public partial class QuestUi : CanvasLayer
             Steps(_offerDetail, q, Active.FirstOrDefault(a => a.Quest.Id == q.Id));
             // Reward choices are listed for available and completed quests, but radio buttons only
             // appear when handing in.
-            Rewards(_offerDetail, q.Rewards, chooser: sel.Status is QuestOfferStatus.Available or QuestOfferStatus.Completed, selectable: done);
+            Rewards(_offerDetail, q.Rewards, chooser: sel.Status is QuestOfferStatus.Available or QuestOfferStatus.ReadyToComplete, selectable: done);
 
             switch (sel.Status)
             {
@@ -342,7 +342,7 @@ public partial class QuestUi : CanvasLayer
                     _offerButtons.AddChild(accept);
                     break;
                 }
-                case QuestOfferStatus.Completed:
+                case QuestOfferStatus.ReadyToComplete:
                 {
                     var turnIn = HudStyle.Primary(new Button { Text = "Teslim et", FocusMode = Control.FocusModeEnum.None });
                     var needsChoice = q.Rewards.Choices.Length > 0;
@@ -385,7 +385,7 @@ public partial class QuestUi : CanvasLayer
     public bool PressTurnIn(string questId)
     {
         var offer = Offer;
-        var sel = offer?.Quests.FirstOrDefault(q => q.Quest.Id == questId && q.Status == QuestOfferStatus.Completed);
+        var sel = offer?.Quests.FirstOrDefault(q => q.Quest.Id == questId && q.Status == QuestOfferStatus.ReadyToComplete);
         if (sel is null) return false;
         // The shortcut skips the chooser. When a choice is required and none has been made, index
         // 0 is sent instead of -1.
@@ -551,7 +551,7 @@ public partial class QuestUi : CanvasLayer
                 var row = new HBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
                 row.AddThemeConstantOverride("separation", 6);
                 row.AddChild(Outline(Ui.Label("   • " + StepLine(st, Counter(e, i)), 13, new Color("ece6d2"))));
-                if (st.Type == QuestStepType.ReachLocation && st.Positions.Length > 0)
+                if (st.Type == QuestStepType.Goto && st.Positions.Length > 0)
                 {
                     // Pusula oku (ayak üstü kalemlerinde olduğu gibi): "yön" düz ok değil artık.
                     var arrow = new DirArrow { CustomMinimumSize = new Vector2(18, 18), MouseFilter = MouseFilterEnum.Ignore };
@@ -586,7 +586,7 @@ public partial class QuestUi : CanvasLayer
 
     /// <summary>Adım satırı + var ise tek tıklamalık somut öneri (KL-E3, 15 §2.2).</summary>
     private static string StepLine(QuestStepInfo st, int counter) =>
-        (st.Type is QuestStepType.KillMonster or QuestStepType.CollectItems or QuestStepType.PlantBoxes
+        (st.Type is QuestStepType.Kill or QuestStepType.Collect or QuestStepType.Interact
             ? $"{st.Text} {Math.Min(counter, st.Count)}/{st.Count}" : st.Text) + StepHint(st);
 
     // --- ayak üstü bildirimler (M23a) -----------------------------------
@@ -669,7 +669,7 @@ public partial class QuestUi : CanvasLayer
             if (entry is null)
             {
                 // Planting steps show no count here, while StepLine includes them.
-                line = st.Type is QuestStepType.KillMonster or QuestStepType.CollectItems
+                line = st.Type is QuestStepType.Kill or QuestStepType.Collect
                     ? $"{st.Text} ({st.Count})" : st.Text;
                 color = Ui.TextColor;
             }
@@ -784,12 +784,12 @@ public partial class QuestUi : CanvasLayer
     /// <summary>Aktif görev satırının sonuna tek dokunuşluk idare yardımcısı.</summary>
     private static string StepHint(QuestStepInfo st) => st.Type switch
     {
-        QuestStepType.TalkToNpc => "  (" + Keybinds.Label(GameAction.Interact) + " / sağ tık)",
-        QuestStepType.UseUiElement => UiKey(st.TargetId) is { } k ? "  (" + Keybinds.Label(k) + ")" : "",
-        QuestStepType.UseItemInWorld => "  (çantada sağ tık)",
-        QuestStepType.PlantBoxes => "  (sağ tık / çubuk)",
-        QuestStepType.Stay => "  (yakınında kal)",
-        QuestStepType.SeriesEncounter => st.Waves > 0 ? $"  ({st.Waves} dalga)" : "",
+        QuestStepType.Talk => "  (" + Keybinds.Label(GameAction.Interact) + " / sağ tık)",
+        QuestStepType.OpenUi => UiKey(st.TargetId) is { } k ? "  (" + Keybinds.Label(k) + ")" : "",
+        QuestStepType.UseItem => "  (çantada sağ tık)",
+        QuestStepType.Interact => "  (sağ tık / çubuk)",
+        QuestStepType.Escort => "  (yakınında kal)",
+        QuestStepType.Defend => st.Waves > 0 ? $"  ({st.Waves} dalga)" : "",
         _ => "",
     };
 
@@ -807,7 +807,7 @@ public partial class QuestUi : CanvasLayer
     private void AddNearbyGivers()
     {
         // Only available, hand-in and locked givers are listed, at most the six nearest.
-        var list = NearbyGivers?.Invoke().Where(g => g.State is QuestMarker.Available or QuestMarker.TurnIn or QuestMarker.Unreachable)
+        var list = NearbyGivers?.Invoke().Where(g => g.State is QuestMarker.Available or QuestMarker.ReadyToTurnIn or QuestMarker.LowLevel)
             .OrderBy(g => g.Dist).Take(6).ToList();
         if (list is null || list.Count == 0) return;
         _logList.AddChild(new HSeparator());
@@ -817,7 +817,7 @@ public partial class QuestUi : CanvasLayer
             var row = new HBoxContainer { Name = "Yakin_" + g.Name };
             row.AddThemeConstantOverride("separation", 6);
             row.AddChild(MarkerGlyph(g.State));
-            var l = Ui.Label($"{ItemTooltip.Fit(g.Name, 18)} · {g.Dist:0} m", 13, g.State == QuestMarker.Unreachable ? Ui.Muted : Ui.TextColor);
+            var l = Ui.Label($"{ItemTooltip.Fit(g.Name, 18)} · {g.Dist:0} m", 13, g.State == QuestMarker.LowLevel ? Ui.Muted : Ui.TextColor);
             l.TooltipText = MarkerText(g.State);    // satır da okunur (efsane tek-kaynak)
             l.MouseFilter = MouseFilterEnum.Pass;
             row.AddChild(l);
@@ -831,9 +831,9 @@ public partial class QuestUi : CanvasLayer
     /// <summary>Tek simgenin alternatif metni (renk tek anlam değil — kural 5).</summary>
     private static string MarkerText(QuestMarker m) => m switch
     {
-        QuestMarker.Available => "Alınabilir görev var", QuestMarker.Unreachable => "Görev var ama seviyen biraz düşük (yakında alabilirsin)",
-        QuestMarker.TurnIn => "Teslim edilecek görev var", QuestMarker.Progress => "Görev sürüyor",
-        QuestMarker.ObjectClickable => "Görev nesnesi: kullan", _ => "",
+        QuestMarker.Available => "Alınabilir görev var", QuestMarker.LowLevel => "Görev var ama seviyen biraz düşük (yakında alabilirsin)",
+        QuestMarker.ReadyToTurnIn => "Teslim edilecek görev var", QuestMarker.InProgress => "Görev sürüyor",
+        QuestMarker.Objective => "Görev nesnesi: kullan", _ => "",
     };
 
     /// <summary>! / ? imzası (tek-kaynak): sarı alınabilir ve teslim,
@@ -841,8 +841,8 @@ public partial class QuestUi : CanvasLayer
     private static Label MarkerGlyph(QuestMarker m)
     {
         // "?" is used for hand-in and in-progress; everything else gets "!".
-        var glyph = m is QuestMarker.Progress or QuestMarker.TurnIn ? "?" : "!";
-        var color = m switch { QuestMarker.Progress or QuestMarker.Unreachable => new Color("a8a8a0"), QuestMarker.ObjectClickable => HudStyle.GoldBright, _ => new Color("ffd21a") };
+        var glyph = m is QuestMarker.InProgress or QuestMarker.ReadyToTurnIn ? "?" : "!";
+        var color = m switch { QuestMarker.InProgress or QuestMarker.LowLevel => new Color("a8a8a0"), QuestMarker.Objective => HudStyle.GoldBright, _ => new Color("ffd21a") };
         var l = HudStyle.Bold(glyph, 17, color, 4);
         l.CustomMinimumSize = new Vector2(14, 0); l.HorizontalAlignment = HorizontalAlignment.Center;
         l.TooltipText = MarkerText(m);
@@ -858,9 +858,9 @@ public partial class QuestUi : CanvasLayer
         flow.AddThemeConstantOverride("h_separation", 14);
         foreach (var (s, t) in new (QuestMarker S, string T)[]
         {
-            (QuestMarker.Available, "alınabilir"), (QuestMarker.Unreachable, "seviyen biraz düşük"),
-            (QuestMarker.TurnIn, "teslim et"), (QuestMarker.Progress, "sürüyor"),
-            (QuestMarker.ObjectClickable, "görev nesnesi (F)"),
+            (QuestMarker.Available, "alınabilir"), (QuestMarker.LowLevel, "seviyen biraz düşük"),
+            (QuestMarker.ReadyToTurnIn, "teslim et"), (QuestMarker.InProgress, "sürüyor"),
+            (QuestMarker.Objective, "görev nesnesi (F)"),
         })
         {
             var row = new HBoxContainer();
@@ -948,9 +948,9 @@ public partial class QuestUi : CanvasLayer
         _logDetail.AddChild(Ui.Title("Hedef", 16, Ui.Accent));
         var goal = d.Kind switch
         {
-            DailyTaskKind.KillMonster => d.TargetName + " öldür",
-            DailyTaskKind.GatherResource => d.TargetId == "any" ? "Herhangi bir kaynak topla" : d.TargetName + " topla",
-            DailyTaskKind.CraftItem => d.TargetId == "any" ? "Herhangi bir şey üret" : d.TargetName + " üret",
+            DailyTaskKind.Kill => d.TargetName + " öldür",
+            DailyTaskKind.Gather => d.TargetId == "any" ? "Herhangi bir kaynak topla" : d.TargetName + " topla",
+            DailyTaskKind.Craft => d.TargetId == "any" ? "Herhangi bir şey üret" : d.TargetName + " üret",
             _ => d.TargetName,
         };
         _logDetail.AddChild(Ui.Label($"{goal} {Math.Min(d.Progress, d.Count)}/{d.Count}{(done ? "  — tamam" : "")}", 15, done ? Ui.Ok : Ui.TextColor));

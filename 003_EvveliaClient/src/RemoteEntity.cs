@@ -84,7 +84,7 @@ public sealed class RemoteEntity
             // Extrapolation goes at most 0.05 s past the last sample; when renderTime is before t0
             // it is 0.
             float back = (float)Math.Clamp(renderTime - t0, 0.0, MaxExtrapolate);
-            var extrap = (s0 != MoveState.Stand && _samples.Count == 1) ? p0 + _velocity * back : p0;
+            var extrap = (s0 != MoveState.Idle && _samples.Count == 1) ? p0 + _velocity * back : p0;
             Apply(extrap, y0, s0, dt);
             return;
         }
@@ -110,7 +110,7 @@ public sealed class RemoteEntity
         _samples.Clear();
         _velocity = Vector3.Zero;
         _shownYaw = yaw;
-        Apply(pos, yaw, MoveState.Stand, 0f);
+        Apply(pos, yaw, MoveState.Idle, 0f);
     }
 
     /// <summary>Hedef yöne, dt ile sınırlı üstel dönüş.</summary>

@@ -28,7 +28,7 @@ public partial class RoleIcon : Control
         // Any other role draws nothing.
         switch (_cls)
         {
-            case CharacterClass.Warrior:
+            case CharacterClass.Alp:
             {
                 // kalkan silüeti: düz üst kenar, sivri alt, ortada koyu artı
                 var card = new[] { c + new Vector2(-0.36f, -0.40f) * s, c + new Vector2(0.36f, -0.40f) * s,
@@ -39,7 +39,7 @@ public partial class RoleIcon : Control
                 DrawLine(c + new Vector2(-0.24f, -0.08f) * s, c + new Vector2(0.24f, -0.08f) * s, dark, 2f);
                 break;
             }
-            case CharacterClass.Archer:
+            case CharacterClass.Mergen:
             {
                 // yay + gerili tel + ok
                 DrawArc(c + new Vector2(-0.12f, 0f) * s, 0.40f * s, -1.2f, 1.2f, 20, col, 3f);
@@ -53,7 +53,7 @@ public partial class RoleIcon : Control
                     c + new Vector2(0.32f, 0.08f) * s }, col); // ok başı
                 break;
             }
-            case CharacterClass.Mage:
+            case CharacterClass.Kam:
             {
                 // The fill uses the icon colour at 0.35 alpha, then an opaque rim and cross go
                 // over it.

@@ -299,7 +299,7 @@ public sealed class Scatter
 					if (kind.VisibleTo > 0f)
 					{
 						// Grass follows the player's own distance setting; everything else keeps its fixed distance.
-						float to = kind == Grass ? GameSettings.GrassValues.far : kind.VisibleTo;
+						float to = kind == Grass ? GameSettings.GrassValues.Range : kind.VisibleTo;
 						if (kind == Grass) node.SetMeta("grass", true);
 						node.VisibilityRangeEnd = to;
 						node.VisibilityRangeEndMargin = to * (kind.Shadows ? 0.1f : 0.15f);

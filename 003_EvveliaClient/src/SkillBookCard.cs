@@ -97,9 +97,9 @@ public partial class SkillBookCard : PanelContainer
                 SizeFlagsVertical = SizeFlags.ShrinkCenter,
             };
             _progress.AddThemeStyleboxOverride("background",
-                HudStyle.Flat(HudStyle.WellBg, HudStyle.BronzeDark, 1, 2, radius: 0));
+                HudStyle.Flat(HudStyle.WellBg, HudStyle.BronzeDark, 1, radius: 0));
             _progress.AddThemeStyleboxOverride("fill",
-                HudStyle.Flat(HudStyle.Gold, new Color(0, 0, 0, 0), 0, 2, radius: 0));
+                HudStyle.Flat(HudStyle.Gold, new Color(0, 0, 0, 0), 0, radius: 0));
             bar.AddChild(_progress);
             _left = ItemTooltip.Label("", 10, HudStyle.Muted);
             bar.AddChild(_left);

@@ -180,7 +180,7 @@ public static class SkillFx
                 return 0;
             case "fortress":
                 Vfx.Shield(caster, caster.Height, tone.Lerp(Vfx.ShieldBlue, 0.4f), size: 1.8f);
-                Vfx.GroundRing(caster.GlobalPosition, Vfx.Taunt, r);
+                Vfx.GroundRing(caster.GlobalPosition, Vfx.Taunt, r, 0.55f);
                 Vfx.Stomp(caster.GlobalPosition, tone, 2.5f);
                 return 0.1f;
             case "taunt":

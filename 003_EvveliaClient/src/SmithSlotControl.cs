@@ -59,7 +59,7 @@ public partial class SmithSlotControl : PanelContainer
             // to the rarity colour.
             _box.BorderColor = item!.Value.Upgrade > 0 ? ItemState.UpgradeColor(item.Value.Upgrade) : ItemState.RarityColor(t!.Rarity);
             _plus.AddThemeColorOverride("font_color", ItemState.UpgradeColor(item.Value.Upgrade));
-            TooltipText = ItemState.Tooltip(t!, 1, upgrade: item.Value.Upgrade, upgrades: Ui.State.Upgrades);
+            TooltipText = ItemState.Tooltip(t!, 1, upgrade: item.Value.Upgrade, rules: Ui.State.Upgrades);
         }
         else
         {

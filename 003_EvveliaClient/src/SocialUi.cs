@@ -220,7 +220,7 @@ public partial class SocialUi : CanvasLayer
             if (Party is null || !IsLeader) return;
             // Only toggles between Free and RoundRobin; any other mode the server sends also
             // switches to Free.
-            var next = Party.LootMode == PartyLootMode.Free ? PartyLootMode.RoundRobin : PartyLootMode.Free;
+            var next = Party.LootMode == PartyLootMode.FreeForAll ? PartyLootMode.RoundRobin : PartyLootMode.FreeForAll;
             Net.I.Send(new PartySetLootMode(next));
         };
         titleRow.AddChild(_lootButton);
@@ -404,9 +404,9 @@ public partial class SocialUi : CanvasLayer
 
     public static Godot.Color ClassColor(CharacterClass c) => c switch
     {
-        CharacterClass.Warrior => new Color("a8462f"),
-        CharacterClass.Archer => new Color("4f7a35"),
-        CharacterClass.Mage => new Color("5a4a9a"),
+        CharacterClass.Alp => new Color("a8462f"),
+        CharacterClass.Mergen => new Color("4f7a35"),
+        CharacterClass.Kam => new Color("5a4a9a"),
         _ => new Color("555555"),
     };
 
@@ -625,7 +625,7 @@ public partial class SocialUi : CanvasLayer
             info.AddThemeConstantOverride("separation", 0);
             info.AddChild(Ui.Label(f.Name, 15, f.Online ? Ui.TextColor : Ui.Muted));
             info.AddChild(Ui.Label($"{Texts.ClassName(f.Class)} · Sv {f.Level} · {Texts.SideName(f.Side)}",
-                12, f.Side == Side.Yellow ? new Color("8fbfdf") : new Color("d0877f")));
+                12, f.Side == Side.AkBoylar ? new Color("8fbfdf") : new Color("d0877f")));
             row.AddChild(info);
             if (f.Online)
             {

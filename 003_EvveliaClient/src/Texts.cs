@@ -46,7 +46,7 @@ public static class Texts
     /// <summary>
     /// Every kind other than Gathering reads as production.
     /// </summary>
-    public static string ProfessionKindName(ProfessionKind k) => k == ProfessionKind.Gathering ? "Toplama" : "Üretim";
+    public static string ProfessionKindName(ProfessionKind k) => k == ProfessionKind.Gather ? "Toplama" : "Üretim";
     public static string ProfessionLevelUp(string name, int level) => $"{name} {level}. seviyeye çıktı!";
     public static string CraftDone(string item, int quantity) =>
         quantity > 1 ? $"Üretildi: {item} ×{quantity}" : $"Üretildi: {item}";
@@ -95,8 +95,8 @@ public static class Texts
 
     public static string SideName(Side s) => s switch
     {
-        Side.Ak => "Ak Boylar",
-        Side.Bozkurt => "Bozkurt Boyları",
+        Side.AkBoylar => "Ak Boylar",
+        Side.BozkurtBoylari => "Bozkurt Boyları",
         _ => s.ToString(),
     };
 
@@ -239,11 +239,11 @@ public static class Texts
 
     public static string StatName(StatType s) => s switch
     {
-        StatType.Strength => "Güç",
-        StatType.Dexterity => "Çeviklik",
-        StatType.Vitality => "Dayanıklılık",
-        StatType.Spirit => "Ruh",
-        StatType.Intelligence => "Bilgelik",
+        StatType.Guc => "Güç",
+        StatType.Ceviklik => "Çeviklik",
+        StatType.Dayaniklilik => "Dayanıklılık",
+        StatType.Ruh => "Ruh",
+        StatType.Bilgelik => "Bilgelik",
         _ => s.ToString(),
     };
 
@@ -253,11 +253,11 @@ public static class Texts
     /// </summary>
     public static string StatHint(StatType s, bool main) => s switch
     {
-        StatType.Strength => (main ? "Saldırı +%1, " : "") + "zırh +0,5 (puan başına)",
-        StatType.Dexterity => (main ? "Saldırı +%1, " : "") + "kritik +%0,1 (puan başına)",
-        StatType.Vitality => "Can +10 (puan başına)",
-        StatType.Spirit => (main ? "Saldırı +%1, " : "") + "iyileştirme ve kalkan gücü +%0,5 (puan başına)",
-        StatType.Intelligence => "Mana +8 (puan başına)",
+        StatType.Guc => (main ? "Saldırı +%1, " : "") + "zırh +0,5 (puan başına)",
+        StatType.Ceviklik => (main ? "Saldırı +%1, " : "") + "kritik +%0,1 (puan başına)",
+        StatType.Dayaniklilik => "Can +10 (puan başına)",
+        StatType.Ruh => (main ? "Saldırı +%1, " : "") + "iyileştirme ve kalkan gücü +%0,5 (puan başına)",
+        StatType.Bilgelik => "Mana +8 (puan başına)",
         _ => "",
     };
 
@@ -323,7 +323,7 @@ public static class Texts
     public static string SkillTargetName(SkillTarget t) => t switch
     {
         SkillTarget.Enemy => "düşman",
-        SkillTarget.Friendly => "dost (hedef yoksa kendin)",
+        SkillTarget.Ally => "dost (hedef yoksa kendin)",
         SkillTarget.Self => "kendin",
         SkillTarget.Ground => "yer (alan)",
         _ => t.ToString(),
@@ -369,10 +369,11 @@ public static class Texts
 
     public static string Rarity(ItemRarity r) => r switch
     {
-        ItemRarity.Siradan => "Sıradan",
-        ItemRarity.Iyi => "İyi",
-        ItemRarity.Nadir => "Nadir",
-        ItemRarity.Destansi => "Destansı",
+        ItemRarity.Common => "Sıradan",
+        ItemRarity.Good => "İyi",
+        ItemRarity.Rare => "Nadir",
+        ItemRarity.Epic => "Destansı",
+        ItemRarity.Legendary => "Efsanevi",
         _ => r.ToString(),
     };
 
@@ -381,25 +382,26 @@ public static class Texts
         ItemType.Weapon => "Silah",
         ItemType.Armor => "Zırh",
         ItemType.Consumable => "Kullanılabilir",
-        ItemType.Loot => "Ganimet (satılık)",
+        ItemType.Junk => "Ganimet (satılık)",
         ItemType.Quest => "Görev eşyası",
         ItemType.Material => "Malzeme (Demirci)",
         ItemType.Cosmetic => "Kozmetik",
         ItemType.Mount => "Binek",
-        ItemType.Container => "Torba",
+        ItemType.Pouch => "Torba",
+        ItemType.Trinket => "Takı",
         _ => t.ToString(),
     };
 
     public static string SlotName(EquipSlot s) => s switch
     {
         EquipSlot.Head => "Baş",
-        EquipSlot.Chest => "Gövde",
+        EquipSlot.Body => "Gövde",
         EquipSlot.Hands => "Eller",
-        EquipSlot.Legs => "Ayaklar",
+        EquipSlot.Feet => "Ayaklar",
         EquipSlot.Weapon => "Silah",
-        EquipSlot.OffHand => "İkincil el",
-        EquipSlot.Amulet => "Kolye",
-        EquipSlot.Ring => "Yüzük",
+        EquipSlot.Offhand => "İkincil el",
+        EquipSlot.Neck => "Kolye",
+        EquipSlot.Ring1 => "Yüzük",
         EquipSlot.Ring2 => "Yüzük",
         EquipSlot.Mount => "Binek",
         _ => "",
@@ -427,11 +429,13 @@ public static class Texts
     {
         ChatChannel.Say => "Söz",
         ChatChannel.Shout => "Haykırış",
-        ChatChannel.Faction => "Taraf",
+        ChatChannel.Side => "Taraf",
         ChatChannel.Boy => "Boy",
         ChatChannel.Party => "Parti",
         ChatChannel.Whisper => "Fısıltı",
         ChatChannel.System => "Sistem",
+        ChatChannel.Combat => "Savaş",
+        ChatChannel.Npc => "NPC",
         _ => c.ToString(),
     };
 
@@ -550,21 +554,21 @@ public static class Texts
     {
         QuestOfferStatus.Available => "Alınabilir",
         QuestOfferStatus.InProgress => "Sürüyor",
-        QuestOfferStatus.ReadyToTurnIn => "Teslim edilebilir",
+        QuestOfferStatus.ReadyToComplete => "Teslim edilebilir",
         _ => s.ToString(),
     };
     public static string StepTypeName(QuestStepType t) => t switch
     {
         QuestStepType.Kill => "Öldür",
-        QuestStepType.Gather => "Topla",
+        QuestStepType.Collect => "Topla",
         QuestStepType.Talk => "Konuş",
-        QuestStepType.Travel => "Git",
+        QuestStepType.Goto => "Git",
         QuestStepType.UseItem => "Kullan",
         QuestStepType.Escort => "Eşlik et",
         QuestStepType.Defend => "Savun",
         QuestStepType.Equip => "Kuşan",
-        QuestStepType.UseSkill => "Kullan",
-        QuestStepType.Open => "Aç",
+        QuestStepType.Interact => "Kullan",
+        QuestStepType.OpenUi => "Aç",
         _ => t.ToString(),
     };
     public static string QuestAccepted(string title) => $"Görev alındı: {title}";
@@ -581,9 +585,9 @@ public static class Texts
     {
         BossEventKind.Engaged => "savaşa girdi",
         BossEventKind.Phase => "yeni aşama",
-        BossEventKind.AddsSpawned => "yardım çağırdı",
+        BossEventKind.Summon => "yardım çağırdı",
         BossEventKind.Reset => "sıfırlandı",
-        BossEventKind.Killed => "yenildi",
+        BossEventKind.Defeated => "yenildi",
         _ => k.ToString(),
     };
 
@@ -1022,8 +1026,8 @@ public static class Texts
 
     public static string SideLore(Side s) => s switch
     {
-        Side.Ak => "Ak Boylar, ak tuğun gölgesinde Ötüken'in kuzeybatı eteğinde yurt tutar. Göğe ve töreye bağlıdırlar; ak keçe yurtları, gök mavisi kaftanları ve altın işlemeleriyle tanınırlar.",
-        Side.Bozkurt => "Bozkurt Boyları, soylarını Asena'ya bağlar ve güneydoğu eteğinde kurt totemlerinin altında toplanır. Kızıl sancakları, boz keçeleri ve sert savaşçılarıyla bilinirler.",
+        Side.AkBoylar => "Ak Boylar, ak tuğun gölgesinde Ötüken'in kuzeybatı eteğinde yurt tutar. Göğe ve töreye bağlıdırlar; ak keçe yurtları, gök mavisi kaftanları ve altın işlemeleriyle tanınırlar.",
+        Side.BozkurtBoylari => "Bozkurt Boyları, soylarını Asena'ya bağlar ve güneydoğu eteğinde kurt totemlerinin altında toplanır. Kızıl sancakları, boz keçeleri ve sert savaşçılarıyla bilinirler.",
         _ => "",
     };
 
@@ -1058,8 +1062,8 @@ public static class Texts
     /// </summary>
     public static string EncounterState(Shared.Protocol.EncounterState s) => s switch
     {
-        Shared.Protocol.EncounterState.Engaged => "savaşta",
-        Shared.Protocol.EncounterState.Cleared => "temizlendi",
+        Shared.Protocol.EncounterState.InCombat => "savaşta",
+        Shared.Protocol.EncounterState.Success => "temizlendi",
         _ => "bekliyor",
     };
 

@@ -23,7 +23,7 @@ public partial class TradeUi : CanvasLayer
 
     /// <summary>Açık takas; kapalıyken null.</summary>
     public TradeState Current { get; private set; }
-    public bool IsOpen => Current is { Status: TradeStatus.Open or TradeStatus.Confirm };
+    public bool IsOpen => Current is { Status: TradeStatus.Open or TradeStatus.Locked };
 
     public bool WindowVisible => _win.Visible;
     public bool InviteVisible => _invitePanel.Visible;
@@ -288,9 +288,9 @@ public partial class TradeUi : CanvasLayer
         _lock.Disabled = s.Mine.Locked || s.Status != TradeStatus.Open;
         _lock.Text = s.Mine.Locked ? "Kilitlendi" : "Kilitle";
         _lock.TooltipText = s.Mine.Locked ? "Teklifler kilitli. Bir değişiklik iki kilidi de açar." : "Gördüğün iki teklifi kilitle.";
-        _confirm.Disabled = s.Status != TradeStatus.Confirm || s.Mine.Confirmed;
+        _confirm.Disabled = s.Status != TradeStatus.Locked || s.Mine.Confirmed;
         _confirm.Text = s.Mine.Confirmed ? "Onaylandı" : "Onayla";
-        _confirm.TooltipText = s.Status == TradeStatus.Confirm ? "İkiniz de onaylayınca takas yapılır." : "Önce ikiniz de kilitlemelisiniz.";
+        _confirm.TooltipText = s.Status == TradeStatus.Locked ? "İkiniz de onaylayınca takas yapılır." : "Önce ikiniz de kilitlemelisiniz.";
     }
 
     private void Fill(TradeSlot[] slots, TradeItemInfo[] items)
@@ -334,7 +334,7 @@ public partial class TradeUi : CanvasLayer
 
     /// <summary>Takasa konabilen eşya: yasak türlerden değil ve satış fiyatı var.</summary>
     public static bool Tradeable(ItemTemplateInfo t)
-        => t != null && t.Type is not (ItemType.Quest or ItemType.Debrief) && t.SellPrice > 0;
+        => t != null && t.Type is not (ItemType.Quest or ItemType.Mount) && t.SellPrice > 0;
 
     /// <summary>Teklifte = bej; takasa konmaz = soluk.</summary>
     public Color BagTint(int bagSlot)
@@ -418,7 +418,7 @@ public partial class TradeUi : CanvasLayer
 
     public void Confirm()
     {
-        if (Current is { Status: TradeStatus.Confirm } && !Current.Mine.Confirmed)
+        if (Current is { Status: TradeStatus.Locked } && !Current.Mine.Confirmed)
             Net.I.Send(new TradeConfirm(Current.Revision), DeliveryMethod.ReliableOrdered);
     }
 

@@ -72,7 +72,7 @@ public partial class Tutorial : PanelContainer
     {
         MouseFilter = MouseFilterEnum.Pass;
         Theme = HudStyle.GameTheme;
-        AddThemeStyleboxOverride("panel", HudStyle.WindowBox(contentMargin: 12));
+        AddThemeStyleboxOverride("panel", HudStyle.WindowBox(12, 12));
         CustomMinimumSize = new Vector2(Width, 0);
         SetAnchorsPreset(LayoutPreset.TopLeft);
 

@@ -343,11 +343,11 @@ public static class Ui
     public static Label Status()
         => new() { AutowrapMode = TextServer.AutowrapMode.WordSmart, CustomMinimumSize = new Vector2(320, 0) };
 
-    public static void SetStatus(Label l, string text, bool error = false)
+    public static void SetStatus(Label l, string text, bool isError = false)
     {
         l.Text = text;
         // An override is set every time, so the colour always follows the error flag of the latest
         // call.
-        l.AddThemeColorOverride("font_color", error ? Error : Muted);
+        l.AddThemeColorOverride("font_color", isError ? Error : Muted);
     }
 }

@@ -469,7 +469,7 @@ public static class Vfx
     /// light). The flight follows the target and arcs up on the way. <paramref name="delay"/>
     /// holds the head hidden until the cast telegraph is over.</summary>
     public static void Projectile(Vector3 from, Node3D target, float targetHeight, Color c,
-        bool orb, bool heavy = false, float delay = 0f)
+        bool orb = false, bool heavy = false, float delay = 0f)
     {
         if (!Admit(_root)) return;
         // The target is re-read on every step, so the shot follows a moving body; the aim height
@@ -642,15 +642,15 @@ public static class Vfx
     }
 
     /// <summary>A protective dome around a defender, held for <paramref name="duration"/>
-    /// seconds.</summary>
-    public static void Shield(Node3D target, float height, Color c, float duration)
+    /// seconds; <paramref name="size"/> scales it, and without a colour it is shield blue.</summary>
+    public static void Shield(Node3D target, float height, Color? c = null, float duration = 1.2f, float size = 1f)
     {
         if (!Admit(target)) return;
-        var m = MeshFx(Sphere, AddMesh, c, 4);
+        var m = MeshFx(Sphere, AddMesh, c ?? ShieldBlue, 4);
         Track(target, m, duration + .1f);
         m.Position = Vector3.Up * height * .5f;
         // XZ is the larger of 1.3 and height * .7, so short bodies still get a full dome.
-        m.Scale = new Vector3(Mathf.Max(1.3f, height * 0.7f), height * 1.15f, Mathf.Max(1.3f, height * .7f));
+        m.Scale = new Vector3(Mathf.Max(1.3f, height * 0.7f), height * 1.15f, Mathf.Max(1.3f, height * .7f)) * size;
         Animate(m, duration);
     }
 

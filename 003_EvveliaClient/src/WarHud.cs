@@ -21,13 +21,13 @@ public partial class WarHud : CanvasLayer
 
     public static Color SideColor(Side s) => s switch
     {
-        Side.Ak => AkColor,
-        Side.Bozkurt => BozkurtColor,
+        Side.AkBoylar => AkColor,
+        Side.BozkurtBoylari => BozkurtColor,
         _ => NeutralColor,
     };
 
     public WarState? State { get; private set; }
-    public bool Active => State?.Phase == WarPhase.InProgress;
+    public bool Active => State?.Phase == WarPhase.Active;
     public bool ScoreboardVisible => _board.Visible;
 
     /// <summary>Üst çubuğun (sayaç/nokta) ekranda işgal ettiği en alttaki y konumu; yoksa 0.</summary>
@@ -98,7 +98,7 @@ public partial class WarHud : CanvasLayer
         var score = new HBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore, Alignment = BoxContainer.AlignmentMode.Center };
         score.AddThemeConstantOverride("separation", 14);
         box.AddChild(score);
-        score.AddChild(Ui.Label(Texts.SideName(Side.Ak), 14, AkColor));
+        score.AddChild(Ui.Label(Texts.SideName(Side.AkBoylar), 14, AkColor));
         _scoreAk = Ui.Title("0", 26, AkColor);
         score.AddChild(_scoreAk);
         _timer = Ui.Title("00:00", 22, new Color("f2e6c0"));
@@ -107,7 +107,7 @@ public partial class WarHud : CanvasLayer
         score.AddChild(_timer);
         _scoreBoz = Ui.Title("0", 26, BozkurtColor);
         score.AddChild(_scoreBoz);
-        score.AddChild(Ui.Label(Texts.SideName(Side.Bozkurt), 14, BozkurtColor));
+        score.AddChild(Ui.Label(Texts.SideName(Side.BozkurtBoylari), 14, BozkurtColor));
         foreach (var child in score.GetChildren())
         {
             if (child is Label l) l.VerticalAlignment = VerticalAlignment.Center;
@@ -339,7 +339,7 @@ public partial class WarHud : CanvasLayer
     private void UpdateTop()
     {
         if (State is null) { _column.Visible = false; return; }
-        bool live = State.Phase == WarPhase.InProgress;
+        bool live = State.Phase == WarPhase.Active;
         _panel.Visible = live;
         var lines = new List<string>();
         if (live)
@@ -386,7 +386,7 @@ public partial class WarHud : CanvasLayer
     {
         // Markers are drawn only during an active battle that has points, and only when there is a
         // 3D camera.
-        if (State is not { Phase: WarPhase.InProgress, Points.Length: > 0 }) return;
+        if (State is not { Phase: WarPhase.Active, Points.Length: > 0 }) return;
         var cam = _markers.GetViewport()?.GetCamera3D();
         if (cam is null) return;
 

@@ -254,7 +254,7 @@ public partial class World : Node3D, INetHandler
                 target = alive;
             }
         }
-        Vector3 fieldGoal = MySide == Side.Emrehan ? new Vector3(397, 0, 420)
+        Vector3 fieldGoal = MySide == Side.BozkurtBoylari ? new Vector3(397, 0, 420)
                                                    : new Vector3(115, 0, 92);
         Vector3 goal = target?.Position ?? fieldGoal;
         float stop = 2.0f;
@@ -291,21 +291,20 @@ public partial class World : Node3D, INetHandler
                 if (_mp < s.ManaCost) continue;
                 bool fits = s.Target switch
                 {
-                    SkillTarget.Ground => _hp < _maxHp / 2,
-                    SkillTarget.Target or SkillTarget.Point => dist <= s.Range,
-                    SkillTarget.Passive => at.IconShots && s.Effects.All(e => e.Type == "buff_damage"),
+                    SkillTarget.Enemy or SkillTarget.Ground => dist <= s.Range,
+                    SkillTarget.Self => at.IconShots && s.Effects.All(e => e.Type == "buff_damage"),
                     _ => false,
                 };
                 if (!fits) continue;
-                if (s.Target == SkillTarget.Point) SendSkill(s, 0, ToNet(target.Position));
+                if (s.Target == SkillTarget.Ground) SendSkill(s, 0, ToNet(target.Position));
                 else UseSkillSlot(i);
                 at.Log($"Yetenek: {s.Name}");
-                if (at.IconShots && s.Target != SkillTarget.Passive && ++_smokeCombatCasts == 2)
+                if (at.IconShots && s.Target != SkillTarget.Self && ++_smokeCombatCasts == 2)
                 {
                     at.ShotOnce("80_hud_savas", 0.7);
                     at.UiShot("120_cubuk_savas", 0.35);
                 }
-                if (at.IconShots && s.Target == SkillTarget.Passive && ++_smokeSelfCasts == 3)
+                if (at.IconShots && s.Target == SkillTarget.Self && ++_smokeSelfCasts == 3)
                 {
                     _tutorial?.QueueFree(); _tutorial = null;
                     at.ShotOnce("34_yetenek_cubugu", 0.9);
@@ -334,7 +333,7 @@ public partial class World : Node3D, INetHandler
         if (_smokeLootId == 0)
         {
             var crate = _remotes.Values.Select(r => r.Avatar)
-                .Where(a => a.Kind == EntityKind.GroundLoot).OrderBy(a => a.Position.DistanceTo(_pos)).FirstOrDefault();
+                .Where(a => a.Kind == EntityKind.Loot).OrderBy(a => a.Position.DistanceTo(_pos)).FirstOrDefault();
             if (crate is null) return null;
             _smokeLootId = crate.EntityId;
             at.Log($"Ganimet görüldü: #{crate.EntityId}, uzaklık {crate.Position.DistanceTo(_pos):0.0} m");

@@ -22,14 +22,14 @@ public partial class World {
 		}
 
 		Avatar? merchant = _remotes.Values
-			.Select(r => r.Avatar).Where(a => a.Kind == EntityKind.NpcVendor
+			.Select(r => r.Avatar).Where(a => a.Kind == EntityKind.Merchant
 				&& !a.IsSmith && !a.IsSanAgasi && !a.IsBanker)
 			.OrderBy(a => a.Position.DistanceTo(_pos)).FirstOrDefault();
 		// Next advances the step and sets the earliest time the following step may run. The check
 		// against _smokeWaitUntil below holds every step until then.
 		void Next(double wait) { _smokeShopStep++; _smokeWaitUntil = _smokeTime + wait; }
 
-		Vector3 banker = MySide == Side.Secelu ? new Vector3(440f, 0f, 454f) : new Vector3(72f, 0f, 58f);
+		Vector3 banker = MySide == Side.BozkurtBoylari ? new Vector3(440f, 0f, 454f) : new Vector3(72f, 0f, 58f);
 		Vector3 npc = (merchant?.Position ?? banker) - _pos;
 		npc.Y = 0;
 		// A pending bank walk point takes priority over the merchant. The player steers toward it
@@ -61,7 +61,7 @@ public partial class World {
 				// The slot indices are collected into a list before selling, so changes to the bag
 				// during Sell do not alter the sequence being iterated.
 				foreach (int slot in Enumerable.Range(0, _items.Bag.Length)
-					.Where(i => _items.Bag[i] is { } sS && _items.Template(sS.TemplateId) is { Type: ItemType.Currency, SellPrice: > 0 }).ToList()) {
+					.Where(i => _items.Bag[i] is { } sS && _items.Template(sS.TemplateId) is { Type: ItemType.Junk, SellPrice: > 0 }).ToList()) {
 					at.Log($"Sat: {_items.Template(_items.Bag[slot]!.Value.TemplateId)!.Name}×{_items.Bag[slot]!.Value.Quantity}");
 					_itemsUi.Sell(slot);
 				}
@@ -76,7 +76,7 @@ public partial class World {
 				if (at.ArmorMode) SmokeArmorBuy(at);
 				// The price is 0 when there is no shop or it has no kimiz entry. In that case the
 				// purchase is skipped and the gold and price are logged.
-				long kimPrice = _itemsUi.Shop?.Items.FirstOrDefault(i => i.TemplateId == "kimiz")?.Price ?? 0;
+				long kimPrice = _itemsUi.Shop?.Items.FirstOrDefault(i => i.TemplateId == "kimiz").Price ?? 0;
 				if (kimPrice > 0 && _items.Gold >= kimPrice) {
 					at.Log($"Al: Kımız ({kimPrice} akçe)");
 					_itemsUi.Buy("kimiz", 1);
@@ -100,7 +100,7 @@ public partial class World {
 					_smokeTooltipShot = true;
 					List<ItemSlotControl> bagSlots = _itemsUi.FindChildren("*", nameof(PanelContainer), true, false)
 						.OfType<ItemSlotControl>()
-						.Where(c => c.IsBag && c.IsVisibleInTree() && c.Template is { Type: ItemType.Silah })
+						.Where(c => c.IsBag && c.IsVisibleInTree() && c.Template is { Type: ItemType.Weapon })
 						.ToList();
 					ItemSlotControl? slot = bagSlots.FirstOrDefault(c => c.Template.Id.Contains("asa", StringComparison.Ordinal))
 						?? bagSlots.FirstOrDefault();
@@ -136,7 +136,7 @@ public partial class World {
 				_smokeStatsBefore = _statsCount;
 				// The default is -1, so "no match" stays distinct from bag slot 0.
 				int last = Enumerable.Range(0, _items.Bag.Length).FirstOrDefault(i => _items.Bag[i] is { } sE
-					&& _items.Template(sE.TemplateId) is { Type: ItemType.Silah or ItemType.Zirh } t
+					&& _items.Template(sE.TemplateId) is { Type: ItemType.Weapon or ItemType.Armor } t
 					&& (t.Classes.Length == 0 || t.Classes.Contains(_enter.Character.Class))
 					&& t.LevelReq <= _level, -1);
 				if (last >= 0) {
@@ -152,13 +152,13 @@ public partial class World {
 					at.Log("Takılacak eşya yok: silah çıkarılıp yeniden takılıyor");
 					// The right-hand item is removed, and step 5 then equips the first weapon
 					// found in the bag.
-					Net.I.Send(new UnequipItem(EquipSlot.RightHand, -1), DeliveryMethod.ReliableOrdered);
+					Net.I.Send(new UnequipItem(EquipSlot.Weapon, -1), DeliveryMethod.ReliableOrdered);
 					Next(1.0);
 				}
 				break;
 			case 5: // çantadaki silah yeniden takılır
 				int weapon = Enumerable.Range(0, _items.Bag.Length).FirstOrDefault(i => _items.Bag[i] is { } sS
-					&& _items.Template(sS.TemplateId) is { Type: ItemType.Silah }, -1);
+					&& _items.Template(sS.TemplateId) is { Type: ItemType.Weapon }, -1);
 				if (weapon >= 0) {
 					_smokeEquipped = _items.Template(_items.Bag[weapon]!.Value.TemplateId)!.Name;
 					Net.I.Send(new EquipItem(weapon), DeliveryMethod.ReliableOrdered);
@@ -393,12 +393,16 @@ public partial class World {
 		int z = Net.I.Entered?.ZoneId ?? 0;
 		var members = new[] {
 			DemoMember(me, _enter.Character.Name, _enter.Character.Class, 100, true, true, 0),
-			DemoMember(me + 1, "Aybüke", CharacterClass.Hekim, 46, true, false, 0),
-			DemoMember(me + 2, "Toygar", CharacterClass.Han, 0, true, false, 0),
-			DemoMember(me + 3, "Börte", CharacterClass.Büyücü, 88, false, false, 0),
-			DemoMember(me + 4, "Kürşat", CharacterClass.Han, 70, false, false, z + 1),
+			DemoMember(me + 1, "Aybüke", CharacterClass.Kam, 46, true, false, 0),
+			DemoMember(me + 2, "Toygar", CharacterClass.Alp, 0, true, false, 0),
+			DemoMember(me + 3, "Börte", CharacterClass.Kam, 88, false, false, 0),
+			DemoMember(me + 4, "Kürşat", CharacterClass.Alp, 70, false, false, z + 1),
 		};
 		// Five members are injected, the number the "905_parti_5" shot is taken with.
-		_social.SetParty(new PartyUpdate(1, me, PartyLootMode.Serbest, members));
+		_social.SetParty(new PartyUpdate(1, me, PartyLootMode.FreeForAll, members));
 	}
+
+	// Zone 0 means the player's own zone; HP is given in percent of 100.
+	private PartyMemberInfo DemoMember(long id, string name, CharacterClass cls, int hpPct, bool online, bool leader, int zone) =>
+		new(id, 0, name, cls, _level, hpPct, 100, 100, 100, online, zone == 0, leader, zone == 0 ? Net.I.Entered?.ZoneId ?? 0 : zone);
 }

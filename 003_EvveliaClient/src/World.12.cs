@@ -95,7 +95,7 @@ public partial class World : Node3D, INetHandler
             _smokeJumpCorrections = _corrections; _smokeJumpStepAt = _smokeTime;
             // The run direction is an angle in radians: 3.927 is about 5π/4 and 0.785 about π/4,
             // so the two sides run in opposite diagonal directions on the ground plane.
-            float dir = MySide == Side.Civil ? 3.927f : 0.785f;
+            float dir = MySide == Side.BozkurtBoylari ? 3.927f : 0.785f;
             _smokeJumpRunDir = new Vector3(Mathf.Cos(dir), 0, Mathf.Sin(dir));
         }
         if (_smokeTime - _smokePhaseStart > 90)
@@ -257,7 +257,7 @@ public partial class World : Node3D, INetHandler
         var items = _items.Catalog.Keys.Take(3).ToArray();
         // An index beyond the catalog size yields an empty item id, so the demo mails still build
         // when the catalog has fewer than three items.
-        ItemSlotInfo Att(int i, int q) => new(ItemContainer.Inventory, i, Guid.NewGuid(),
+        ItemSlotInfo Att(int i, int q) => new(ItemContainer.Bag, i, Guid.NewGuid(),
             items.Length > i ? items[i] : "", q, 0);
         return new[]
         {
@@ -297,10 +297,10 @@ public partial class World : Node3D, INetHandler
         if (_smokeMailStepAt < 0) _smokeMailStepAt = _smokeTime;
         double t = _smokeTime - _smokeMailStepAt;
         var side = _enter.Character.Side;
-        float tx = side == Side.Civil ? 443.5f : 68.5f;
-        float tz = side == Side.Civil ? 451.5f : 55.5f;
-        float hx = side == Side.Civil ? 442f : 74f;
-        float hz = side == Side.Civil ? 448f : 64f;
+        float tx = side == Side.BozkurtBoylari ? 443.5f : 68.5f;
+        float tz = side == Side.BozkurtBoylari ? 451.5f : 55.5f;
+        float hx = side == Side.BozkurtBoylari ? 442f : 74f;
+        float hz = side == Side.BozkurtBoylari ? 448f : 64f;
         switch (_smokeMailStep)
         {
             case 0:
@@ -313,7 +313,7 @@ public partial class World : Node3D, INetHandler
                 {
                     if (at.Screenshots && _smokeMailSub == 0)
                     {
-                        _smokeMailSub = 1; _camera.Yaw = side == Side.Civil ? -0.235f : 2.906f; _camera.Distance = 5.5f; _camera.Pitch = 0.16f;
+                        _smokeMailSub = 1; _camera.Yaw = side == Side.BozkurtBoylari ? -0.235f : 2.906f; _camera.Distance = 5.5f; _camera.Pitch = 0.16f;
                         at.UiShot("170_ulak_npc", 1.2);
                         _smokeMailHold = _smokeTime + 2.4;
                     }

@@ -8,7 +8,6 @@ using LiteNetLib;
 using LiteNetLib.Utils;
 using Evvelia.ClientCore;
 using Evvelia.Shared;
-using Evvelia.Shared.Net;
 using Evvelia.Shared.Protocol;
 
 namespace Evvelia.Client;
@@ -214,8 +213,8 @@ public partial class World : Node3D, INetHandler
                         // Red aims 225° (3.927 rad) from its base at (448, 448), and the other
                         // side aims 45° (0.785 rad) from (64, 64). In both cases the target lies
                         // 75 m out toward the map centre, so the ride has open ground.
-                        float angle = MySide == Side.Red ? 3.927f : 0.785f;
-                        return (MySide == Side.Red ? new Vector3(448, 0, 448) : new Vector3(64, 0, 64))
+                        float angle = MySide == Side.BozkurtBoylari ? 3.927f : 0.785f;
+                        return (MySide == Side.BozkurtBoylari ? new Vector3(448, 0, 448) : new Vector3(64, 0, 64))
                             + new Vector3(Mathf.Cos(angle), 0, Mathf.Sin(angle)) * 75f - _pos;
                     }
 
@@ -371,9 +370,9 @@ public partial class World : Node3D, INetHandler
         _smokeLootFarBusy = false;
     }
 
-    private Vector3 QuestGiverHint => MySide == Side.Red
+    private Vector3 QuestGiverHint => MySide == Side.BozkurtBoylari
         ? new Vector3(455, 0, 441) : new Vector3(57, 0, 71);
-    private string QuestGiverTemplate => MySide == Side.Red ? "boz_kara_boke" : "ak_ayaz_ata";
+    private string QuestGiverTemplate => MySide == Side.BozkurtBoylari ? "boz_kara_boke" : "ak_ayaz_ata";
 
     private Avatar? SmokeGiver()
         => _remotes.Values.Select(r => r.Avatar).Where(a => a.Kind == EntityKind.QuestGiver && a.TemplateId == QuestGiverTemplate)
@@ -484,7 +483,7 @@ public partial class World : Node3D, INetHandler
                     TrackerShot(at);
                 }
 
-                if (active.State == QuestState.Complete)
+                if (active.State == QuestState.ReadyToComplete)
                 {
                     at.Log($"Görev hazır: {active.Quest.Title} [{string.Join(",", active.Counters)}]");
                     SelectTarget(0);
@@ -557,7 +556,7 @@ public partial class World : Node3D, INetHandler
             _smokeFeedbackSent = true;
             _smokeFeedbackAt = _smokeTime;
             _menus.OpenFeedback();
-            _menus.Feedback.Fill(FeedbackKind.Suggestion, "Duman testi (--quest): geri bildirim formu menüden gönderildi.");
+            _menus.Feedback.Fill(FeedbackKind.Request, "Duman testi (--quest): geri bildirim formu menüden gönderildi.");
             _smokeFeedbackFocus = _menus.Feedback.FocusName; // ilk odak
             at.UiShot("155_geri_bildirim_tema", 0.05);
             return true;

@@ -97,6 +97,15 @@ public partial class World : Node3D, INetHandler
             $"karakter={chLast.Name} süre={_smokeTime:0.0}sn");
     }
 
+    /// <summary>The name an avatar goes by in --frame and --target: its template id, or for
+    /// players (who have none) the name the server sent.</summary>
+    private static string WireName(Avatar a) => a.TemplateId.Length > 0 ? a.TemplateId : a.DisplayName;
+
+    /// <summary>The nearest known avatar with this wire name; null when none is in view.</summary>
+    private Avatar? FollowedAvatar(string name) =>
+        _remotes.Values.Select(r => r.Avatar).Where(a => WireName(a) == name)
+            .OrderBy(a => a.GlobalPosition.DistanceTo(_pos)).FirstOrDefault();
+
     /// <summary>The bag's contents, summed per template id.</summary>
     private Dictionary<string, int> SmokeBagCounts() =>
         _items.Bag.Where(s => s.HasValue).GroupBy(s => s!.Value.TemplateId)
@@ -126,7 +135,7 @@ public partial class World : Node3D, INetHandler
         TradeState? s = _trade.Current;
         // Keep the last non-idle state, because after the close the current state is idle or gone
         // and SmokeTradeVerify needs the final offers.
-        if (s is not null && s.Status != TradeStatus.Idle) _smokeTradeLast = s;
+        if (s is not null && s.Status != TradeStatus.Cancelled) _smokeTradeLast = s;
         bool requester = at.TradeWith is not null;
         // A close before the exchange completed means a stale id or a cancel: fail the transcript line
         // the moment the exchange is gone.
@@ -172,7 +181,7 @@ public partial class World : Node3D, INetHandler
                 return null;
             case 1:
                 TradeState? o = _trade.Current;
-                if (o is null || o.Status == TradeStatus.Idle || _smokeTime < _smokeTradeNext) return null;
+                if (o is null || o.Status == TradeStatus.Cancelled || _smokeTime < _smokeTradeNext) return null;
                 if (requester)
                 {
                     // Order matters: the item is offered first and the 4 gold after it. Each
@@ -214,7 +223,7 @@ public partial class World : Node3D, INetHandler
                     // The requester locks only after the partner has put in gold, and not before
                     // the screenshot hold runs out. Otherwise its lock would clear the warning
                     // border too soon.
-                    if (o.Status == TradeStatus.Negotiating && !o.Mine.Locked && o.Theirs.Gold > 0
+                    if (o.Status == TradeStatus.Open && !o.Mine.Locked && o.Theirs.Gold > 0
                         && _smokeTime >= _smokeTradeLockHold)
                     {
                         at.Log($"Kilitle (r{o.Revision})");
@@ -239,11 +248,11 @@ public partial class World : Node3D, INetHandler
                     // Until the bump the accepter's gold must be 2, and 3 after it.
                     long want = _smokeTradeBumped ? 3 : 2;
                     if (o.Mine.Gold != want) { _trade.SetGold(want); SmokeTradeWait(0.5); return null; }
-                    if (_smokeTradeBumped && o.Status == TradeStatus.Negotiating && !o.Mine.Locked && o.Theirs.Items.Length > 0)
+                    if (_smokeTradeBumped && o.Status == TradeStatus.Open && !o.Mine.Locked && o.Theirs.Items.Length > 0)
                     { at.Log($"Kilitle (r{o.Revision})"); _trade.Lock(); SmokeTradeWait(1.0); return null; }
                 }
                 // Both roles confirm once the trade reaches Confirming, once per second at most.
-                if (o.Status == TradeStatus.Confirming && !o.Mine.Confirmed)
+                if (o.Status == TradeStatus.Locked && !o.Mine.Confirmed)
                 {
                     at.Log($"Onayla (r{o.Revision})");
                     _trade.Confirm();
@@ -327,7 +336,7 @@ public partial class World : Node3D, INetHandler
         Gm($"/gm seviye {name} 12");
         Gm($"/gm akçe {name} 600");
         // Give the side's opening quest, then hide the tutorial banner so it does not cover the screens.
-        Gm($"/gm görev {name} {(_enter.Character.Side == Side.Ak ? "ak_kurt_sinamasi" : "bozkurt_kurt_sinamasi")}");
+        Gm($"/gm görev {name} {(_enter.Character.Side == Side.AkBoylar ? "ak_kurt_sinamasi" : "bozkurt_kurt_sinamasi")}");
         // Six seconds lets the quest welcome and the mail arrive before the first screenshot.
         await Wait(6.0);                       // quest welcome + the mail arriving
         if (_tutorial is not null) _tutorial.Visible = false;
@@ -413,10 +422,10 @@ public partial class World : Node3D, INetHandler
     }
 
     /// <summary>Where the smith stands on this side's map, for walking there before it is in view.</summary>
-    private Vector3 SmithHint => MySide != Side.Bozkurt ? new Vector3(58f, 0f, 54f) : new Vector3(454f, 0f, 458f);
+    private Vector3 SmithHint => MySide != Side.BozkurtBoylari ? new Vector3(58f, 0f, 54f) : new Vector3(454f, 0f, 458f);
 
     /// <summary>Where the san ağası stands on this side's map.</summary>
-    private Vector3 SanAgasiHint => MySide != Side.Bozkurt ? new Vector3(80f, 0f, 72f) : new Vector3(432f, 0f, 440f);
+    private Vector3 SanAgasiHint => MySide != Side.BozkurtBoylari ? new Vector3(80f, 0f, 72f) : new Vector3(432f, 0f, 440f);
 
     private Avatar? SmokeNpc(Func<Avatar, bool> which) =>
         _remotes.Values.Select(r => r.Avatar).FirstOrDefault(which);

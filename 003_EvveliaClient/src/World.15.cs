@@ -164,9 +164,9 @@ public partial class World : Node3D, INetHandler
         // The nearest ordinary mob is chosen each tick. Smith, Şan Ağası, banker and post NPCs are
         // excluded.
         var near = _remotes.Values.Select(r => r.Avatar)
-            .Where(a => a.Kind == EntityKind.Mob && !a.IsSmith && !a.IsSanAgasi && !a.IsBanker && !a.IsPost)
+            .Where(a => a.Kind == EntityKind.Merchant && !a.IsSmith && !a.IsSanAgasi && !a.IsBanker && !a.IsPost)
             .OrderBy(a => a.Position.DistanceTo(_pos)).FirstOrDefault();
-        var move = MySide == Side.Ruzgarli
+        var move = MySide == Side.BozkurtBoylari
             ? new Vector3(440, 0, 454)
             : new Vector3(72, 0, 58);
         // Steps 0 through 3 need a mob within 4.2 units. Until then the phase walks toward it, or

@@ -41,7 +41,7 @@ public partial class World : Node3D, INetHandler
                 if (map != 2)
                     throw new InvalidOperationException($"Erlik'in Eşiği bekleniyordu (harita {map})");
                 // Sunucu Sarığ Kam'ı ve geçidi göndermiş olmalı — aksi hâlde test yargı veremez.
-                bool queen = await WaitFor(() => _remotes.Values.Any(r => r.Avatar.Kind == EntityKind.Mob && r.Avatar.TemplateId == "erlik_sarig_kam")
+                bool queen = await WaitFor(() => _remotes.Values.Any(r => r.Avatar.Kind == EntityKind.QuestGiver && r.Avatar.TemplateId == "erlik_sarig_kam")
                                                  && _remotes.Values.Count(r => r.Avatar.Kind == EntityKind.Portal) >= 1, SmokeChatSeconds);
                 at.Log($"Eşik: Sarığ Kam {(queen ? "görüldü" : "GÖRÜLMEDİ")}, geçitler: " +
                     string.Join(", ", _remotes.Values.Where(r => r.Avatar.Kind == EntityKind.Portal).Select(r => r.Avatar.DisplayName)));
@@ -211,7 +211,7 @@ public partial class World : Node3D, INetHandler
             case ChatCommandKind.Feedback:
                 // Son sohbet satırları kanıt olarak eklenir.
                 Net.I.Send(new FeedbackSubmit(
-                    cmd.Target == "hata" ? FeedbackKind.Bug : FeedbackKind.Suggestion,
+                    cmd.Target == "hata" ? FeedbackKind.Bug : FeedbackKind.Request,
                     cmd.Text, "protokol 24", Chat.RecentPlain(20)), LiteNetLib.DeliveryMethod.ReliableOrdered);
                 break;
             case ChatCommandKind.Help:
@@ -322,8 +322,8 @@ public partial class World : Node3D, INetHandler
             ChatChannel.System => "[Sistem] " + text,
             ChatChannel.Say => $"{Name(m.SenderName)}: {text}",
             ChatChannel.Shout => $"{Name(m.SenderName)} haykırıyor: {text}",
-            ChatChannel.Faction => $"[Taraf] {Name(m.SenderName)}: {text}",
-            ChatChannel.Local => $"[Boy] {Name(m.SenderName)}: {text}",
+            ChatChannel.Side => $"[Taraf] {Name(m.SenderName)}: {text}",
+            ChatChannel.Boy => $"[Boy] {Name(m.SenderName)}: {text}",
             ChatChannel.Party => $"[Parti] {Name(m.SenderName)}: {text}",
             ChatChannel.Whisper => m.TargetName != null && mine
                 ? $"{Name(m.TargetName)} adlı kişiye: {text}"

@@ -17,7 +17,7 @@ public partial class World
             case TradeInvite inv:
                 _trade.ShowInvite(inv);
                 Chat.System(Texts.TradeInviteText(inv.FromName));
-                Sfx.Ui("ui_click", volume: -6f, pitch: 1.0f);
+                Sfx.Ui("ui_click", volumeDb: -6f, pitch: 1.0f);
                 SmokeLog($"Takas isteği geldi: {inv.FromName} ({inv.Seconds:0} sn)");
                 return true;
 
@@ -72,12 +72,12 @@ public partial class World
         // A state counts as opening when it is past Negotiating and either no trade was shown, it
         // belongs to a different trade id, or the shown trade was still negotiating. So the open
         // line, inventory and sound fire once per trade, not on every later revision.
-        bool opening = s.Status != TradeStatus.Negotiating
-            && (before == null || before.TradeId != s.TradeId || before.Status == TradeStatus.Negotiating);
+        bool opening = s.Status != TradeStatus.Requested
+            && (before == null || before.TradeId != s.TradeId || before.Status == TradeStatus.Requested);
 
         // The requested line is written only for the first Negotiating state, when nothing was
         // shown before; later negotiating revisions stay quiet.
-        if (s.Status == TradeStatus.Negotiating && before == null)
+        if (s.Status == TradeStatus.Requested && before == null)
             Chat.System(Texts.TradeRequested(s.PartnerName));
 
         // SetState returning true is counted as a reset; this counter only feeds statistics and
@@ -213,22 +213,22 @@ public partial class World
         foreach (var r in _remotes.Values)
         {
             var a = r.Avatar;
-            if (a.Dead && a.Kind != EntityKind.LootBag) continue; // the dead stay off the map, loot bags excepted
+            if (a.Dead && a.Kind != EntityKind.Loot) continue; // the dead stay off the map, loot bags excepted
             var p = new Vector2(a.Position.X, a.Position.Z);
             var mark = a.Kind switch
             {
-                EntityKind.Monster => a.IsBoss ? MapMarker.Boss : MapMarker.Monster,
+                EntityKind.Monster => a.IsBoss ? MapMarker.Boss : MapMarker.Hostile,
                 EntityKind.Npc => MapMarker.Merchant,
-                EntityKind.QuestNpc => a.Marker switch
+                EntityKind.QuestGiver => a.Marker switch
                 {
                     QuestMarker.Available => MapMarker.QuestAvailable,
-                    QuestMarker.Ready => MapMarker.QuestReady,
+                    QuestMarker.ReadyToTurnIn => MapMarker.QuestReady,
                     _ => MapMarker.QuestGiver,
                 },
-                EntityKind.LootBag => MapMarker.Loot,
-                EntityKind.Node => a.NodeAvailable ? MapMarker.Resource : null,
-                EntityKind.Player => a.InMyParty ? MapMarker.Ally
-                    : IsHostile(a) ? MapMarker.Monster : MapMarker.Leader,
+                EntityKind.Loot => MapMarker.Loot,
+                EntityKind.ResourceNode => a.NodeAvailable ? MapMarker.Resource : null,
+                EntityKind.Player => a.InMyParty ? MapMarker.Party
+                    : IsHostile(a) ? MapMarker.Hostile : MapMarker.Player,
                 _ => null as MapMarker?,
             };
             if (mark is { } m) map.Markers.Add((p, m));
@@ -240,7 +240,7 @@ public partial class World
         {
             // Quests ready to turn in, and step indices outside the Steps array, are skipped so
             // the index below cannot throw.
-            if (e.State == QuestState.ReadyToTurnIn || e.Step < 0 || e.Step >= e.Quest.Steps.Length)
+            if (e.State == QuestState.ReadyToComplete || e.Step < 0 || e.Step >= e.Quest.Steps.Length)
                 continue;
             var step = e.Quest.Steps[e.Step];
             if (step.Type != QuestStepType.Kill) continue;
@@ -365,7 +365,7 @@ public partial class World
 
     private void VfxCombat(CombatEvent ce, Avatar target)
     {
-        if (ce.Kind is CombatEventKind.Evade or CombatEventKind.CrowdControl) return;
+        if (ce.Kind is CombatEventKind.Dodge or CombatEventKind.CrowdControl) return;
 
         if (ce.Kind == CombatEventKind.Heal)
         {
@@ -409,7 +409,7 @@ public partial class World
         {
             // Basic hits spark only for non-player sources, warriors and crits, so other player
             // classes' auto attacks stay spark-free.
-            if (src is null || src.Kind != EntityKind.Player || src.Class == CharacterClass.Warrior || crit)
+            if (src is null || src.Kind != EntityKind.Player || src.Class == CharacterClass.Alp || crit)
                 Vfx.HitSpark(Chest(target), dir, crit ? Vfx.War
                     : src is { Kind: EntityKind.Player } ? Vfx.Blade : Vfx.Claw, crit);
         }
@@ -435,7 +435,7 @@ public partial class World
         float dur = Mathf.Clamp(aa.Duration, 0.5f, 4f);
         switch (aa.AuraType)
         {
-            case "shield": Vfx.Shield(a, a.Height); break;
+            case "shield": Vfx.Shield(a, a.Height, Vfx.ShieldBlue, dur); break;
             case "buff":   Vfx.Motes(a, a.Height, Vfx.War, 10); break;
             case "hot":    Vfx.Motes(a, a.Height, Vfx.Heal, 10); break;
             case "stun":    Vfx.StunOn(a, a.Height, Mathf.Min(dur, 3f)); break;
@@ -497,11 +497,11 @@ public partial class World
                 {
                     // Control and world-boss announcements stay up 6 seconds and play the horn;
                     // other events stay 4 seconds.
-                    _warHud.Announce(ev.Text, col, ev.Kind is WarEventKind.Control or WarEventKind.WorldBoss ? 6 : 4);
+                    _warHud.Announce(ev.Text, col, ev.Kind is WarEventKind.PointCaptured or WarEventKind.WorldBoss ? 6 : 4);
                     Chat.Add(ChatChannel.System,
                         $"[color=#{col.ToHtml(false)}][b]Sınır Savaşı:[/b] {ChatUi.Escape(ev.Text)}[/color]");
                 }
-                if (ev.Kind is WarEventKind.Control or WarEventKind.WorldBoss) Sfx.Ui("war_horn", -4f);
+                if (ev.Kind is WarEventKind.PointCaptured or WarEventKind.WorldBoss) Sfx.Ui("war_horn", -4f);
                 else Sfx.Ui("ui_click", -8f);
                 SmokeLog($"Savaş olayı: {ev.Kind} {ev.Side} {ev.PointId}");
                 return true;

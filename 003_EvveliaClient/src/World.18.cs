@@ -40,7 +40,7 @@ public partial class World : Node3D, INetHandler
             // transition into Done announces a kill, so repeated updates for an already cleared
             // encounter stay silent. The first InstanceInfo never announces anything.
             for (var i = 0; i < ii.Encounters.Length && i < old.Encounters.Length; i++)
-                if (ii.Encounters[i].State == EncounterState.Done && old.Encounters[i].State != EncounterState.Done)
+                if (ii.Encounters[i].State == EncounterState.Success && old.Encounters[i].State != EncounterState.Success)
                 {
                     _hud.Emote(ii.Encounters[i].Name + " temizlendi!", 4);
                     Sfx.Ui("ui_quest_complete", -5);
@@ -60,12 +60,12 @@ public partial class World : Node3D, INetHandler
         {
             var (mark, color) = e.State switch
             {
-                EncounterState.Active => ("⚔", new Color("ff9a6a")),
-                EncounterState.Done => ("✓", new Color("7ee07a")),
+                EncounterState.InCombat => ("⚔", new Color("ff9a6a")),
+                EncounterState.Success => ("✓", new Color("7ee07a")),
                 _ => ("○", Ui.TextColor),
             };
             // Cleared encounters drop the alive/total count.
-            var label = Ui.Label($"{mark} {e.Name}  {(e.State == EncounterState.Done ? "" : $"{e.Alive}/{e.Total}")}", 14, color);
+            var label = Ui.Label($"{mark} {e.Name}  {(e.State == EncounterState.Success ? "" : $"{e.Alive}/{e.Total}")}", 14, color);
             label.TooltipText = $"{e.Name}: {Texts.EncounterState(e.State)}" + (e.Boss.Length > 0 ? $" · patron: {e.Boss}" : "");
             label.MouseFilter = Control.MouseFilterEnum.Pass;
             _encounterList.AddChild(label);
@@ -133,7 +133,7 @@ public partial class World : Node3D, INetHandler
 
     private string ZoneSummary()
     {
-        var emp = _instance != null ? "   Zindan: " + string.Join(" ", _instance.Encounters.Select(e => e.State == EncounterState.Done ? "✓" : e.State == EncounterState.Active ? "⚔" : "○")) : "";
+        var emp = _instance != null ? "   Zindan: " + string.Join(" ", _instance.Encounters.Select(e => e.State == EncounterState.Success ? "✓" : e.State == EncounterState.InCombat ? "⚔" : "○")) : "";
         return $"Bölge: {GameConstants.ZoneName(_enter.ZoneId)} (#{_enter.ZoneId}, harita {Net.I.MapId})   Bölge değişimi: {Net.I.ZoneChanges}{emp}   Kesme: {_kicks}";
     }
 }

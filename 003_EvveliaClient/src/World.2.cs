@@ -73,7 +73,7 @@ public partial class World : Node3D, INetHandler
     {
         BoyInfo? boy = _boyWin.Boy;
         // Only the ranks from Sergeant to Leader may invite.
-        bool rank = boy != null && _boyWin.MyRank is >= BoyRank.Sergeant and <= BoyRank.Leader;
+        bool rank = boy != null && _boyWin.MyRank is >= BoyRank.Han and <= BoyRank.Bey;
         return rank && !boy!.Members.Any(m => SocialUi.NameEquals(m.Name, name));
     }
 
@@ -257,7 +257,7 @@ public partial class World : Node3D, INetHandler
                     if (_groundSkill != null)
                         CancelGround();
                     // Toplanacak şifalı ot / maden: strike it instead of walking onto it.
-                    else if (PickEntity(rb.Position) is { Kind: EntityKind.Plant } plant) TryGather(plant);
+                    else if (PickEntity(rb.Position) is { Kind: EntityKind.ResourceNode } plant) TryGather(plant);
                     // Overland object: right-click "Kullan" uses it from range.
                     else if (PickEntity(rb.Position) is { Kind: EntityKind.WorldObject } obj)
                         Net.I.Send(new ObjectUse(obj.EntityId), NetDelivery.ReliableOrdered);

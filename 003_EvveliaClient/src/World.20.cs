@@ -26,7 +26,7 @@ public partial class World : Node3D, INetHandler
     /// </summary>
     double _bossHideAt = -1;
     // --- Cast çubuğu ---
-    readonly Dictionary<long, (string Skill, double Start, float Duration, bool Fires)> _casts = new();
+    readonly Dictionary<long, (string Skill, double Start, float Total, bool Interruptible)> _casts = new();
     /// <summary>
     /// -1 means no entity's cast bar is currently shown.
     /// </summary>
@@ -37,6 +37,10 @@ public partial class World : Node3D, INetHandler
     readonly Dictionary<long, List<AuraView>> _auraViewBuf = new();
 
     // --- Savaş istemci durumu ---
+    /// <summary>
+    /// Health starts at 1/1, not 0/0, so any hp/maxHp ratio stays defined before the first vitals
+    /// arrive.
+    /// </summary>
     int _hp = 1, _maxHp = 1;
     readonly Dictionary<string, double> _cooldownUntil = new();
     readonly Dictionary<long, List<AuraState>> _auras = new();
@@ -51,7 +55,7 @@ public partial class World : Node3D, INetHandler
     readonly CraftState _craft = new();
 
     // --- Toplama düğümleri ---
-    readonly Dictionary<long, (long Owner, string Item, double EndsAt, double Show)> _gathers = new();
+    readonly Dictionary<long, (long Node, string Item, double EndsAt, double Show)> _gathers = new();
     /// <summary>
     /// Set ten seconds in the past so the first gather request is not held back by a cooldown
     /// check.
@@ -62,6 +66,9 @@ public partial class World : Node3D, INetHandler
 
     // --- Uzaktaki varlıklar + istemci tahmini ---
     readonly Dictionary<long, RemoteEntity> _remotes = new();
+    /// <summary>
+    /// A value of 1 is the neutral speed. Multiplying by it leaves the base speed unchanged.
+    /// </summary>
     float _speedMultiplier = 1f;
     /// <summary>
     /// Positions sent to the server, keyed by sequence number, so a reply can be compared with
@@ -73,6 +80,10 @@ public partial class World : Node3D, INetHandler
     /// must be tested with double.IsNaN.
     /// </summary>
     double _renderOffset = double.NaN;
+    /// <summary>
+    /// This is the assumed server tick rate until another value is set. It must stay above zero if
+    /// it is used as a divisor.
+    /// </summary>
     int _tickRate = 20;
     readonly Dictionary<string, FireBeacon> _beacons = new();
     double _fireStopAt = -10;
@@ -117,6 +128,9 @@ public partial class World : Node3D, INetHandler
     double _smokeMailStepAt = -1;
     string _smokeMailError = "";
     string _smokeFireStop = "-";
+    /// <summary>
+    /// A value of -1 means no action bar slot has been chosen yet.
+    /// </summary>
     int _smokeMountBarSlot = -1;
     int _smokePreviewGear = -1;
     string _smokeRideClip = "";
@@ -129,7 +143,7 @@ public partial class World : Node3D, INetHandler
     string _smokeUpLog = "";
 
     // --- Sohbet kanalı ---
-    ChatChannel _chatChannel = ChatChannel.Normal;
+    ChatChannel _chatChannel = ChatChannel.Say;
 
     // --- Takas smoke ---
     string _tradeLastError = "";
@@ -213,7 +227,7 @@ public partial class World : Node3D, INetHandler
     /// the flat plane; _enter must be set.
     /// </summary>
     bool IsMobTargetingMe(Avatar a)
-        => a.Kind == EntityKind.Mob && !a.Dead
+        => a.Kind == EntityKind.Monster && !a.Dead
            && _targetOf.TryGetValue(a.EntityId, out var target) && target == _enter!.EntityId
            && FlatDistance.FlatDistanceTo(a.Position, _pos) < 25f;
 

@@ -2,10 +2,7 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using Godot;
 using Evvelia.Shared;
-using Evvelia.Shared.Net;
 using Evvelia.Shared.Protocol;
-using Evvelia.Client.UI;
-using Evvelia.Client.Assets;
 
 namespace Evvelia.Client;
 
@@ -16,7 +13,7 @@ public partial class World
     /// Each call runs one stage of a three-stage run keyed by at.Zone4Stage; a portal use reloads
     /// the zone, and the next stage picks up from the stored stage value.
     /// </summary>
-    async Task DoZone4()
+    async Task Zone4Step(AutoTest at)
     {
         await Wait(2.0);
         int map = Net.I.MapId;

@@ -117,7 +117,7 @@ public partial class World : Node3D, INetHandler
 				if (_casts.Remove(su.CasterId) && su.CasterId == _targetId) _castShownFor = -1;
 				EndTelegraph(su.CasterId, 0.45, su.SkillId);
 				AudioSkillUsed(su);
-				AtImpact(lead, () => VfxSkill(su));
+				AtImpact(lead, () => VfxSkillUsed(su));
 				if (su.CasterId != myId) break;
 				// A cast that completes clears the cast bar and already started the GCD in
 				// CastStart. An instant skill starts the GCD here.
@@ -144,7 +144,7 @@ public partial class World : Node3D, INetHandler
 				if (se.SkillId == "attack") SetAutoAttack(false);
 				// An empty skill id with invalid_target means the current target itself is no
 				// longer valid, so the selection is dropped.
-				if (se.SkillId == "" && se.Code == "invalid_target") { Find(_targetId)?.SetTargeted(false); _targetId = 0; }
+				if (se.SkillId == "" && se.Code == "invalid_target") { Find(_targetId)?.SetTargeted(false, false); _targetId = 0; }
 				SmokeLog($"Yetenek hatası: '{se.SkillId}' {se.Code}");
 				break;
 
@@ -197,7 +197,7 @@ public partial class World : Node3D, INetHandler
 	{
 		var myId = _enter!.EntityId;
 		_combatEvents++;
-		if (ce.SourceId == myId && ce.Kind is CombatEventKind.Hit or CombatEventKind.CriticalHit)
+		if (ce.SourceId == myId && ce.Kind is CombatEventKind.Hit or CombatEventKind.Crit)
 			_hitsDealt++;
 		if (ce.TargetId == myId) _hp = ce.TargetHp;
 		// Yetenek vurunca uyarı alanı kapansın.
@@ -222,7 +222,7 @@ public partial class World : Node3D, INetHandler
 			// The target avatar can be freed during the delay, for example by despawning before
 			// impact.
 			if (!IsInstanceValid(target)) return;             // hâlâ gerçek nesne mi
-			if (ce.Kind is CombatEventKind.Hit or CombatEventKind.CriticalHit
+			if (ce.Kind is CombatEventKind.Hit or CombatEventKind.Crit
 				&& ce.TargetHp > 0)
 				target.PlayHit();
 			else if (ce.Kind == CombatEventKind.Dodge)
@@ -270,7 +270,7 @@ public partial class World : Node3D, INetHandler
 			case CombatEventKind.Hit:
 				FloatingText.Spawn(this, at, ce.Amount.ToString(), ce.TargetId == a ? FloatKind.Hit : FloatKind.Normal, scale);
 				break;
-			case CombatEventKind.CriticalHit:
+			case CombatEventKind.Crit:
 				FloatingText.Spawn(this, at, $"{ce.Amount}!", FloatKind.Crit, scale);
 				break;
 			case CombatEventKind.Heal:
@@ -294,8 +294,8 @@ public partial class World : Node3D, INetHandler
 		// message for a corpse does not replay them.
 		if (deadNode is { Dead: false } && deadNode.Kind == EntityKind.Monster)
 		{
-			deadNode.HitFlash();
-			Vfx.DeathDust(deadNode.GlobalPosition, deadNode.Height, deadNode.BodyRadius);
+			deadNode.HitFlash(false);
+			Vfx.DeathDust(deadNode.GlobalPosition, deadNode.Height, deadNode.BodyRadius, false);
 		}
 		deadNode?.SetDead(true);
 		AudioDeath(d, deadNode);
@@ -303,7 +303,7 @@ public partial class World : Node3D, INetHandler
 		// A dead caster's cast is cleared without the interrupted text. Resetting to -1 makes the
 		// next frame blank the target cast bar.
 		if (_casts.Remove(d.EntityId) && d.EntityId == _targetId) _castShownFor = -1;   // öldü, iptal değil
-		EndTelegraph(d.EntityId);
+		EndTelegraph(d.EntityId, 0.15);
 		_targetOf.Remove(d.EntityId);
 		// Otomatik saldırı ölen hedefe gitmesin.
 		if (d.EntityId == _targetId && _autoAttack) SetAutoAttack(false);
@@ -417,10 +417,10 @@ public partial class World : Node3D, INetHandler
 			chainHp = o is { MaxHp: > 0 } ? (int)(1000L * o.Hp / o.MaxHp) : -1;
 		}
 		// Node targets change key twice a second. This forces a redraw so the frame can animate.
-		var frame = t == null ? 0 : t.Kind == EntityKind.Node ? (int)(now * 2) : 0;   // seçiliyken titre
+		var frame = t == null ? 0 : t.Kind == EntityKind.ResourceNode ? (int)(now * 2) : 0;   // seçiliyken titre
 		// The frame is rebuilt only when this tuple changes, not on every frame.
 		var key = t == null ? default
-			: (t.EntityId, t.Hp, t.MaxHp, t.Dead, t.Level, chainTarget, chainHp, (t.IsBoss && _hud!.BossVisible, frame));
+			: (t.EntityId, t.Hp, t.MaxHp, t.Dead, t.Level, chainTarget, chainHp, t.IsBoss && _hud!.BossVisible, frame);
 		if (key != _targetKey)
 		{
 			_targetKey = key;
@@ -435,13 +435,13 @@ public partial class World : Node3D, INetHandler
 				{
 					EntityKind.Monster => t.IsBoss ? $"Patron · Sv {t.Level}" : $"Sv {t.Level}",
 					EntityKind.Npc => "Görev veren",
-					EntityKind.Vendor => "Tüccar",
-					EntityKind.Node => NodeTargetSub(t),
+					EntityKind.Merchant => "Tüccar",
+					EntityKind.ResourceNode => NodeTargetSub(t),
 					_ => $"{Texts.ClassName(t.Class)} · Sv {t.Level}",
 				};
 				var chainNode = chainTarget == 0 ? null : Find(chainTarget);
 				var chain = chainTarget == 0 ? null : chainTarget == _enter!.EntityId ? "sen" : chainNode?.DisplayName;
-				_hud!.SetTarget(t.Kind == EntityKind.Node
+				_hud!.SetTarget(t.Kind == EntityKind.ResourceNode
 					? new TargetView(t.DisplayName, sub, 0, 1, false, false, null, NodeTarget(t))
 					: new TargetView(t.DisplayName, sub, t.Hp, t.MaxHp,
 						IsHostile(t), t.Dead, chain, null, chainHp >= 0 ? chainHp / 1000f : -1,
@@ -509,7 +509,7 @@ public partial class World : Node3D, INetHandler
 				var cd = (float)System.Math.Max(0, _cooldownUntil.GetValueOrDefault(s.Id) - now);
 				// Mana kilidi seçimden bağımsız (s.99/114).
 				var noMana = _mp < s.ManaCost;
-				var targeted = s.Target == SkillTarget.Monster;
+				var targeted = s.Target == SkillTarget.Enemy;
 				// The +1 gives the same range slack as the ground circle. MinRange applies only
 				// when it is above 0.
 				var targetTooFar = targeted && hasHostile && (dist > s.Range + 1f || s.MinRange > 0 && dist < s.MinRange);

@@ -6,7 +6,6 @@ using LiteNetLib;
 using System.Linq;
 using Evvelia.Shared;
 using Evvelia.Shared.Collision;
-using Evvelia.Shared.GameRules;
 using Evvelia.Shared.Protocol;
 
 namespace Evvelia.Client;
@@ -176,16 +175,16 @@ public partial class World : Node3D, INetHandler
                 if (upd2 is { } vk)
                 {
                     _questUi.SetDailies(_craft.Dailies, _craft.DailyResetAt);
-                    var t = vk.New;
+                    var t = vk.Now;
                     // The completion flash and sound play only on the transition to done, not on
                     // every later progress message.
-                    if (CraftState.DailyDone(t) && !CraftState.DailyDone(vk.Old))
+                    if (CraftState.DailyDone(t) && !CraftState.DailyDone(vk.Was))
                     {
                         _hud.Flash(Texts.DailyDone(t.Title), 5);
                         Chat.System(Texts.DailyDone(t.Title));
                         PlayEvent("daily_done");
                     }
-                    else if (t.Progress != vk.Old.Progress)
+                    else if (t.Progress != vk.Was.Progress)
                         _hud.Flash($"{t.Title}: {Math.Min(t.Progress, t.Count)}/{t.Count}", 2.5);
                     SmokeLog($"Günlük iş ilerlemesi: {t.Title} {t.Progress}/{t.Count}");
                 }
@@ -294,7 +293,7 @@ public partial class World : Node3D, INetHandler
         else if (_gatherNode == node.EntityId) (status, color) = ("Topluyorsun…", Ui.Ok);
         else if (busy) (status, color) = (Texts.NodeGatheringOther(key), Ui.HpLowColor);
         else (status, color) = (Texts.NodeGatherable(key), Ui.Ok);
-        if (tpl == null) return new NodeTargetView(status, color, "");
+        if (tpl == null) return new NodeTargetView(status, color, "", null);
         var item = _items.Template(tpl.ItemId)?.Name ?? tpl.ItemId;
         var profName = _craft.Profession(tpl.ProfessionId)?.Name ?? tpl.ProfessionId;
         var level = _craft.Level(tpl.ProfessionId);
@@ -482,7 +481,7 @@ public partial class World : Node3D, INetHandler
         AddChild(_player);
 
         _camera = new OrbitCamera();
-        if (c.Side == Side.Outlander) _camera.Yaw = Mathf.Pi / 4;
+        if (c.Side == Side.BozkurtBoylari) _camera.Yaw = Mathf.Pi / 4;
         AddChild(_camera);
         _camera.MakeCurrent();
         // The camera is settled on the start position so it does not swing in from the origin.

@@ -31,7 +31,7 @@ public partial class World : Node3D, INetHandler
                     // A repeated spawn for a known id replaces the old avatar, so there is never a
                     // second node for one entity.
                     if (_remotes.Remove(info.EntityId, out RemoteEntity old)) old.Avatar.QueueFree();
-                    RemoteEntity remote = new (info, Avatar.Create(info));
+                    RemoteEntity remote = new (info, Avatar.Create(info, false));
                     AddChild(remote.Avatar);
                     _remotes[info.EntityId] = remote;
                     if (info.Kind == EntityKind.Loot) remote.Avatar.SetLootRarity((ItemRarity)info.Rarity);
@@ -373,14 +373,14 @@ public partial class World : Node3D, INetHandler
                 _beaconRoot.AddChild(beacon);
                 _beacons[f.Id] = beacon;
             }
-            // The list sync always uses fresh: false. Only a discovery message sets fresh: true.
-            beacon.SetLit(f.Discovered, fresh: false);
+            // The list sync always uses animate: false. Only a discovery message sets animate: true.
+            beacon.SetLit(f.Discovered, animate: false);
         }
     }
 
     private void OnFireDiscovered(FireDiscovered d)
     {
-        if (_beacons.TryGetValue(d.FireId, out FireBeacon b)) b.SetLit(true, fresh: true);
+        if (_beacons.TryGetValue(d.FireId, out FireBeacon b)) b.SetLit(true, animate: true);
         UlakIcons.PlayEvent("fire_discover");
     }
 
@@ -458,7 +458,7 @@ public partial class World : Node3D, INetHandler
         {
             case "zipla": TryJump(); break;                    // BDM-11 v1.6-EK-2
             case "etkilesim": Interact(); break;               // BDM-10
-            case "oto_saldiri": SetAutoAttack(!_autoAttack, announce: true); break; // BYR-139
+            case "oto_saldiri": SetAutoAttack(!_autoAttack, send: true); break; // BYR-139
             case "hedef": CycleTarget(); break;                // BDM-12
             case "binek": ToggleMount(); break;                // BYR-104
         }
@@ -480,12 +480,12 @@ public partial class World : Node3D, INetHandler
         foreach (RemoteEntity r in _remotes.Values)
         {
             Avatar a = r.Avatar;
-            if (a.Kind != EntityKind.Prop) continue;
+            if (a.Kind != EntityKind.WorldObject) continue;
             float d = new Vector2(a.Position.X - _pos.X, a.Position.Z - _pos.Z).Length();
             // Only props within 4.4 m on the ground plane are candidates.
             if (d > 4.4f) continue;
             // Objects with an interact marker come first; distance breaks ties.
-            float s = d - (a.Marker == Evvelia.Shared.QuestMarker.Interact ? 100f : 0);
+            float s = d - (a.Marker == Evvelia.Shared.QuestMarker.Objective ? 100f : 0);
             if (s < score) { score = s; best = a; }
         }
         if (best != null) { Net.I.Send(new ObjectUse(best.EntityId), DeliveryMethod.ReliableOrdered); return; }
@@ -502,9 +502,9 @@ public partial class World : Node3D, INetHandler
             State = _items, Name = "Esyalar",
             Class = _enter.Character.Class, MainStat = _enter.Character.Class switch
             {
-                CharacterClass.Siechen => Evvelia.Shared.StatType.Agility,
-                CharacterClass.Kerei => Evvelia.Shared.StatType.Vitality,
-                _ => Evvelia.Shared.StatType.Strength,
+                CharacterClass.Mergen => Evvelia.Shared.StatType.Ceviklik,
+                CharacterClass.Kam => Evvelia.Shared.StatType.Ruh,
+                _ => Evvelia.Shared.StatType.Guc,
             }, Side = _enter.Character.Side, CharacterName = _enter.Character.Name,
         };
         _itemsUi.Notice += (text, error) => { if (error) _hud.Error(text); else _hud.Flash(text); };

@@ -234,7 +234,7 @@ public partial class World : Node3D, INetHandler
         Sfx.Ui(success ? "upgrade_success" : "upgrade_fail", success ? -3 : -6);
         var at = _player.GlobalPosition + Vector3.Up * (_player.Height + 1.2f);
         FloatingText.Spawn(this, at,
-            success ? $"+{r.To} {name}" : r.Outcome == UpgradeOutcome.Destroy ? $"+{r.To}…" : "Olmadı…",
+            success ? $"+{r.To} {name}" : r.Outcome == UpgradeOutcome.Downgraded ? $"+{r.To}…" : "Olmadı…",
             success ? new Color("ffd36b") : Ui.Error, 40, 2.2f);
         if (success) _hud.Flash(Texts.UpgradeOutcome(r, name), 3); else _hud.Error(Texts.UpgradeOutcome(r, name), 3);
         SmokeLog($"Yükseltme: {name} +{r.From} → +{r.To} ({r.Outcome}, olasılık %{r.Chance * 100:0})");
@@ -257,6 +257,10 @@ public partial class World : Node3D, INetHandler
         return Formulas.JumpBlockedReason(_dead, _player.Jumping, server, _tickRate, _castSkill != null,
             Aura(auras, "stun") > now, Aura(auras, "root") > now);
     }
+
+    /// <summary>When the latest aura of this type runs out (Clock time); 0 when there is none.</summary>
+    private static double Aura(List<AuraState>? auras, string type) =>
+        auras?.Where(a => a.Type == type).Select(a => a.ExpiresAt).DefaultIfEmpty(0).Max() ?? 0;
 
     private bool TryJump()
     {

@@ -301,7 +301,7 @@ public partial class World : Node3D, INetHandler
         foreach (var r in _remotes.Values)
         {
             var av = r.Avatar;
-            if (av.Kind is not (EntityKind.Npc or EntityKind.NpcMerchant)) continue;
+            if (av.Kind is not (EntityKind.Npc or EntityKind.Merchant)) continue;
             var sq = new Vector2(av.Position.X - _pos.X, av.Position.Z - _pos.Z).LengthSquared();
             // Each accepted NPC tightens the bound, so the last one kept is the closest; an equal
             // distance later in the loop replaces an earlier one.

@@ -112,7 +112,7 @@ public partial class World : Node3D, INetHandler
                 foreach (var m in mm.Markers)
                     _markers[m.NpcEntityId] = m.Marker;
                 foreach (var r in _remotes.Values)
-                    if (r.Avatar.Kind is EntityKind.NamedNpc or EntityKind.DuragNpc)
+                    if (r.Avatar.Kind is EntityKind.QuestGiver or EntityKind.Npc)
                         r.Avatar.SetQuestMarker(_markers.GetValueOrDefault(r.Avatar.EntityId));
                 return true;
             case BossEvent be:
@@ -127,7 +127,7 @@ public partial class World : Node3D, INetHandler
     /// player's side is shown as friendly.</summary>
     private void OnQuestGiverSpawned(Avatar a)
     {
-        if (a.Kind is EntityKind.NamedNpc or EntityKind.DuragNpc)
+        if (a.Kind is EntityKind.QuestGiver or EntityKind.Npc)
             a.SetQuestMarker(_markers.GetValueOrDefault(a.EntityId));
         if (a.Kind == EntityKind.Npc && _wardIds.Contains(a.EntityId))
             a.Friendly = true;
@@ -187,7 +187,7 @@ public partial class World : Node3D, INetHandler
     /// with their flat distance from the player.</summary>
     private IEnumerable<(string Name, QuestMarker Marker, float Distance)> NearbyGivers()
         => _remotes.Values.Select(r => r.Avatar)
-            .Where(a => a.Kind == EntityKind.NamedNpc && a.Marker != QuestMarker.None)
+            .Where(a => a.Kind == EntityKind.QuestGiver && a.Marker != QuestMarker.None)
             .Select(a => (a.DisplayName, a.Marker,
                 Dist: new Vector2(a.Position.X - _pos.X, a.Position.Z - _pos.Z).Length()));
 
@@ -195,10 +195,10 @@ public partial class World : Node3D, INetHandler
     /// null for the windows the message does not cover.</summary>
     private static UiPanel? PanelOf(string windowId) => windowId switch
     {
-        "canta" => UiPanel.Inventory,
+        "canta" => UiPanel.Bag,
         "karakter" => UiPanel.Character,
-        "yetenek_kitabi" => UiPanel.Skillbook,
-        "gorev_gunlugu" => UiPanel.QuestDiary,
+        "yetenek_kitabi" => UiPanel.SkillBook,
+        "gorev_gunlugu" => UiPanel.QuestLog,
         "zanaat" => UiPanel.Crafting,
         _ => null,
     };
@@ -271,20 +271,20 @@ public partial class World : Node3D, INetHandler
             case QuestStepEvent ev:
             {
                 // A ward on your side: friendly in the world too, until the step ends or fails.
-                if (ev.Kind == QuestEventKind.Begin) { _wardIds.Add(ev.WardEntityId); if (Find(ev.WardEntityId) is { } announced) announced.Friendly = true; }
+                if (ev.Kind == QuestEventKind.FloorDefenceStarted) { _wardIds.Add(ev.WardEntityId); if (Find(ev.WardEntityId) is { } announced) announced.Friendly = true; }
                 // Removing the id keeps later spawns of that entity from being marked friendly.
-                if (ev.Kind is QuestEventKind.End or QuestEventKind.Fail) _wardIds.Remove(ev.WardEntityId);
+                if (ev.Kind is QuestEventKind.QuestCompleted or QuestEventKind.FloorDefenceEliminated) _wardIds.Remove(ev.WardEntityId);
                 // The step's own sounds, by event kind.
                 PlayStepEvent(ev.Kind switch
                 {
-                    QuestEventKind.Begin => "quest_start",
-                    QuestEventKind.Escort => "quest_wave",
-                    QuestEventKind.End => "quest_success",
-                    QuestEventKind.Fail => "quest_fail",
+                    QuestEventKind.StepBegan => "quest_start",
+                    QuestEventKind.WaveBegan => "quest_wave",
+                    QuestEventKind.QuestCompleted => "quest_success",
+                    QuestEventKind.FloorDefenceEliminated => "quest_fail",
                     _ => "",
                 });
                 // A failed step also shows its reason on the HUD.
-                if (ev.Kind == QuestEventKind.Fail) _hud.Error(ev.Text, 4d);
+                if (ev.Kind == QuestEventKind.FloorDefenceEliminated) _hud.Error(ev.Text, 4d);
                 // The ward bar reads the ward entity's own hp.
                 var hotWardId = ev.WardEntityId;
                 // The bar gets a lookup rather than a snapshot so it can read the ward's hp each

@@ -30,7 +30,7 @@ namespace Evvelia.Client
             if (_sbStepAt < 0.0) _sbStepAt = _smokeTime;
             double into = _smokeTime - _sbStepAt;
             string me = _enter.Character.Name;
-            bool ak = _enter.Character.Side != Side.Boz;
+            bool ak = _enter.Character.Side != Side.BozkurtBoylari;
             switch (_sbStep)
             {
                 case 0:
@@ -286,8 +286,8 @@ namespace Evvelia.Client
                 case 1:
                     if (_smokeTime < _sbHold) break;
                     if (Once())
-                        _kurultay.SmokePost(LfgActivity.Dungeon, Math.Max(1, myLevel - 1), Math.Min(25, myLevel + 5), "Duman: Erlik'in Zindanı için şifacı aranıyor");
-                    if (_kurultay.List?.Mine is { Activity: LfgActivity.Dungeon, CharacterId: var mc } mine && mc == me)
+                        _kurultay.SmokePost(LfgActivity.Zindan, Math.Max(1, myLevel - 1), Math.Min(25, myLevel + 5), "Duman: Erlik'in Zindanı için şifacı aranıyor");
+                    if (_kurultay.List?.Mine is { Activity: LfgActivity.Zindan, CharacterId: var mc } mine && mc == me)
                     {
                         if (at.Screenshots)
                         {
@@ -301,7 +301,7 @@ namespace Evvelia.Client
                     break;
                 case 2: // Süzgeç: yalnız Zindan ilanları; kendi ilanım görünür.
                     if (_smokeTime < _sbHold) break;
-                    if (Once()) _kurultay.SmokeFilter(LfgActivity.Dungeon, true);
+                    if (Once()) _kurultay.SmokeFilter(LfgActivity.Zindan, true);
                     if (_sbLfgLists > _sbItemsBefore && _kurultay.List is { } l0)
                     {
                         if (l0.Listings.Any(x => x.CharacterId == me)) Next();
@@ -314,7 +314,7 @@ namespace Evvelia.Client
                     if (_sbLfgLists > _sbItemsBefore && _kurultay.List is { } l1)
                     {
                         // Kendi ilanımdan başka Zindan ilanı görünmemeli.
-                        if (l1.Listings.All(x => x.CharacterId == me || x.Activity != LfgActivity.Dungeon) && l1.Mine is not null) Next();
+                        if (l1.Listings.All(x => x.CharacterId == me || x.Activity != LfgActivity.Zindan) && l1.Mine is not null) Next();
                         else SmokeLfgFinish(at, "Patron süzgecinde Zindan ilanı göründü");
                     }
                     else if (into > 5.0) SmokeLfgFinish(at, "süzgeç cevabı gelmedi");
@@ -350,12 +350,12 @@ namespace Evvelia.Client
         {
             var demo = new LfgListing[]
             {
-                new(9001, "Aybüke", CharacterClass.Degnekci, 14, LfgActivity.Territory, 12, 18, "Kızıl Ana'ya iki vurucu, hemen çıkıyoruz", 3, 1520f),
-                new(9002, "Toygar", CharacterClass.Yigit, 16, LfgActivity.Dungeon, 14, 20, "Ön safım, şifacı arıyorum", 1, 610f),
-                new(9003, "Kayrak", CharacterClass.Kam, 11, LfgActivity.Quest, 9, 13, "Tepegöz Mağarası görevleri", 2, 1745f),
-                new(9004, "Çiğdem", CharacterClass.Degnekci, 20, LfgActivity.Pvp, 18, 25, "Sınır savaşı akşam; boy dışından da gelin", 5, 230f),
+                new(9001, "Aybüke", CharacterClass.Kam, 14, LfgActivity.KizilAna, 12, 18, "Kızıl Ana'ya iki vurucu, hemen çıkıyoruz", 3, 1520f),
+                new(9002, "Toygar", CharacterClass.Alp, 16, LfgActivity.Zindan, 14, 20, "Ön safım, şifacı arıyorum", 1, 610f),
+                new(9003, "Kayrak", CharacterClass.Kam, 11, LfgActivity.Gorev, 9, 13, "Tepegöz Mağarası görevleri", 2, 1745f),
+                new(9004, "Çiğdem", CharacterClass.Kam, 20, LfgActivity.Savas, 18, 25, "Sınır savaşı akşam; boy dışından da gelin", 5, 230f),
                 new(9005, "Sarıca", CharacterClass.Kam, 15, LfgActivity.Other, 12, 25, "", 1, 1290f),
-                new(9006, "Bilgin", CharacterClass.Yigit, 22, LfgActivity.Patron, 20, 25, "Ulu Karakuş", 4, 900f),
+                new(9006, "Bilgin", CharacterClass.Alp, 22, LfgActivity.Patron, 20, 25, "Ulu Karakuş", 4, 900f),
             };
             // When my listing is given, it heads the demo rows and is also set as Mine.
             return new LfgList(mine is { } m ? [m, .. demo] : demo, mine);
@@ -371,7 +371,7 @@ namespace Evvelia.Client
         List<EntryPoint> CameraEntryPoints()
         {
             // The Boz side faces 45° and the other side faces 225°.
-            float routeYaw = _enter.Character.Side == Side.Boz ? MathF.PI * 0.25f : MathF.PI * 1.25f;
+            float routeYaw = _enter.Character.Side == Side.BozkurtBoylari ? MathF.PI * 0.25f : MathF.PI * 1.25f;
             var points = new List<EntryPoint> { new("giriş", _pos, routeYaw, _yaw) };
             var malzeme = WorldBuilder.Layout.Respawn;
             // The respawn is read as an x,z pair, and the ground height is sampled there. The same
@@ -475,8 +475,8 @@ namespace Evvelia.Client
                 at.Finish(false, $"M27-05 {shot} karesi: {v}");
         }
 
-        string KamTemplate => MySide != Side.Boz ? "ak_kam_isil_ana" : "boz_kam_tolun_hatun";
-        Vector3 KamHint => MySide != Side.Boz ? new Vector3(71f, 0f, 73f) : new Vector3(441f, 0f, 439f);
-        Vector3[] HerbHints => MySide != Side.Boz ? [new(130f, 0f, 38f), new(38f, 0f, 130f)] : [new(382f, 0f, 474f), new(474f, 0f, 382f)];
+        string KamTemplate => MySide != Side.BozkurtBoylari ? "ak_kam_isil_ana" : "boz_kam_tolun_hatun";
+        Vector3 KamHint => MySide != Side.BozkurtBoylari ? new Vector3(71f, 0f, 73f) : new Vector3(441f, 0f, 439f);
+        Vector3[] HerbHints => MySide != Side.BozkurtBoylari ? [new(130f, 0f, 38f), new(38f, 0f, 130f)] : [new(382f, 0f, 474f), new(474f, 0f, 382f)];
     }
 }

@@ -77,7 +77,7 @@ public partial class World
                 if (node is null || !node.NodeAvailable || _smokeBadNodes.ContainsKey(_smokeNode))
                 {
                     node = _remotes.Values.Select(r => r.Avatar)
-                        .Where(a => a is not null && a.Kind == EntityKind.Node && a.NodeAvailable && a.TemplateId == SmokeHerb
+                        .Where(a => a is not null && a.Kind == EntityKind.ResourceNode && a.NodeAvailable && a.TemplateId == SmokeHerb
                             && (!_smokeBadNodes.TryGetValue(a.EntityId, out var until) || _smokeTime > until))
                         .OrderBy(a => FlatDistance.FlatDistanceTo(a.Position, _pos))
                         .FirstOrDefault();
@@ -264,12 +264,12 @@ public partial class World
     /// </summary>
     private Vector3? SmokeDefend(AutoTest at)
     {
-        Avatar? hostile = _remotes.Values.Select(r => r.Avatar).Where(a => a.Kind == EntityKind.Mob && !a.Dead && _targetOf.TryGetValue(a.EntityId, out var t) && t == _enter!.EntityId && FlatDistance.FlatDistanceTo(a.Position, _pos) < 25).OrderBy(a => FlatDistance.FlatDistanceTo(a.Position, _pos)).FirstOrDefault();
+        Avatar? hostile = _remotes.Values.Select(r => r.Avatar).Where(a => a.Kind == EntityKind.Monster && !a.Dead && _targetOf.TryGetValue(a.EntityId, out var t) && t == _enter!.EntityId && FlatDistance.FlatDistanceTo(a.Position, _pos) < 25).OrderBy(a => FlatDistance.FlatDistanceTo(a.Position, _pos)).FirstOrDefault();
         if (hostile is null)
         {
             // With no attacker left, auto-attack is turned off, but only if the current target is
             // a mob.
-            if (_autoAttack && Find(_targetId) is { Kind: EntityKind.Mob })
+            if (_autoAttack && Find(_targetId) is { Kind: EntityKind.Monster })
             {
                 SetAutoAttack(false, true);
             }
@@ -498,7 +498,7 @@ public partial class World
                 // the before and after slot counts.
                 _smokeBagBefore = _items.BagCapacity;
                 var pouch = _itemsUi.FindChildren("*", "PanelContainer", true, false).OfType<ItemSlotControl>()
-                    .FirstOrDefault(c => c.IsBag && c.Template?.Type == ItemType.Bag);
+                    .FirstOrDefault(c => c.IsBag && c.Template?.Type == ItemType.Pouch);
                 if (pouch is not null)
                 {
                     _itemsUi.OnSlotRightClick(pouch);
@@ -524,6 +524,37 @@ public partial class World
             }
         }
     }
+
+    /// <summary>Before the UI shot series: item windows closed, the pointer off every slot and
+    /// the tutorial strip removed, so each shot shows only its own window.</summary>
+    private void UiShotPrepare()
+    {
+        _itemsUi!.CloseAll();
+        HoverAt(new Vector2(4, 4));
+        _tutorial?.QueueFree(); _tutorial = null;
+    }
+
+    /// <summary>Runs once the filter has been applied: logs how many bag stacks it keeps lit.</summary>
+    private void AfterBagFilterShot()
+    {
+        var filter = _itemsUi!.Filter;
+        int kept = _items.Bag.Count(s => s.HasValue && _items.Template(s.Value.TemplateId) is { } t && ItemsUi.Matches(filter, t.Type));
+        Net.I.AutoTest?.Log($"Çanta süzgeci {filter}: {kept}/{_items.BagItemCount} eşya seçili");
+    }
+
+    /// <summary>A bag item whose slot is already worn, so its tooltip shows the comparison.</summary>
+    private bool IsComparableGear(ItemSlotControl c) => c.Template is { } t && _items.EquippedFor(t) is not null;
+
+    /// <summary>An item the given class may not use (its class list leaves the class out).</summary>
+    private static bool UnusableByClass(ItemSlotControl c, CharacterClass cls) =>
+        c.IsVisibleInTree() && c.Template is { } t && t.Classes.Length > 0 && !t.Classes.Contains(cls);
+
+    /// <summary>Moves the pointer to a screen point with a real motion event, so hover tooltips open
+    /// and close as they would under the mouse.</summary>
+    private void HoverAt(Vector2 at) =>
+        GetViewport().PushInput(new InputEventMouseMotion { Position = at, GlobalPosition = at }, false);
+
+    private float BankerDistance(Avatar a) => FlatDistance.FlatDistanceTo(a.Position, _pos);
 
     private void InteractMerchantAgain()
     {

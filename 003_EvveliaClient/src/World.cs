@@ -24,6 +24,10 @@ namespace Evvelia.Client
 
         private int _telegraphsShown;
 
+        /// <summary>
+        /// A value of 0 means no boss is being tracked. Entity ids are compared against it, so 0 must
+        /// never be a real id.
+        /// </summary>
         private long _bossId;
         private int _bossPhase;
         private bool _bossEnraged;
@@ -34,12 +38,17 @@ namespace Evvelia.Client
         private (long, int, int, bool, int, long, int, bool, int) _targetKey;
 
         private SkillBook _skillBook;
-        private PlayerStats _stats;
+        /// <summary>
+        /// Mana starts at 0/0, so a ratio on it needs a zero check.
+        /// </summary>
         private int _mp;
         private int _maxMp;
-        private int _level;
+        private int _level = 1;
         private long _xp;
         private long _xpToNext;
+        /// <summary>
+        /// A value of 0 means no target.
+        /// </summary>
         private long _targetId;
         private bool _autoAttack;
         private bool _dead;
@@ -65,6 +74,9 @@ namespace Evvelia.Client
         private Func<long, IReadOnlyList<AuraView>> _partyAuraFn;
 
         private CraftUi _craftUi;
+        /// <summary>
+        /// A value of 0 means no node is being gathered.
+        /// </summary>
         private long _gatherNode;
         private long _pendingGather;
         private int _gatherStarts;
@@ -90,6 +102,10 @@ namespace Evvelia.Client
         // Authoritative-ish state, interpolated/reconciled.
         private Vector3 _pos;
         private float _yaw;
+        /// <summary>
+        /// This and _lastSentState start on the same state. A movement send keyed on a state change
+        /// will then not fire on the first frame.
+        /// </summary>
         private MoveState _state;
         private Vector3 _pendingCorrection;
 
@@ -98,6 +114,9 @@ namespace Evvelia.Client
         private double _sendTimer, _sinceLastSend;
         private Vector3 _lastSentPos;
         private float _lastSentYaw;
+        /// <summary>
+        /// Compared with _state to detect transitions that need a send.
+        /// </summary>
         private MoveState _lastSentState;
 
         private int _corrections, _snapshots;
@@ -366,6 +385,54 @@ namespace Evvelia.Client
         {
         }
 
+        /// <summary>Destan Defteri ve dünya olaylarının ağ mesajları.</summary>
+        private bool OnAchievementMessage(IMessage message)
+        {
+            SmokeDestanObserve(message);
+            switch (message)
+            {
+                case AchievementList list:
+                    _achWindow.SetList(list);
+                    return true;
+                case AchievementUnlocked u:
+                {
+                    // An open book asks for the list again, so the new entry and its title show at once.
+                    if (_achWindow.WindowVisible) Net.I.Send(new AchievementListRequest(), LiteNetLib.DeliveryMethod.ReliableOrdered);
+                    var title = u.Title is { Length: > 0 } t ? $" · unvan «{t}»" : "";
+                    _hud.Flash($"Başarım: {u.Name}{title}", 4);
+                    Chat.Add(ChatChannel.System, $"[color=#{AchievementColor.ToHtml(false)}][b]Destan:[/b] {ChatUi.Escape(u.Name)} (+{u.Points} puan" +
+                        (u.San > 0 ? $", +{u.San} Şan" : "") + $"){ChatUi.Escape(title)}[/color]");
+                    SmokeLog($"Başarım açıldı: {u.Id} ({u.Name}, +{u.Points} puan)");
+                    return true;
+                }
+                case AchievementError err:
+                    _hud.Error(err.Code == AchievementErrorCodes.UnknownTitle ? "Bu unvan sende yok." : Texts.ErrorCode(err.Code), 2.5);
+                    return true;
+                case WorldEventState st:
+                    _eventBanner.SetState(st);
+                    return true;
+                case WorldEventNotice n:
+                    if (n.Text.Length > 0)
+                    {
+                        _hud.Flash(n.Text, 4);
+                        Chat.Add(ChatChannel.System, $"[color=#{EventColor.ToHtml(false)}]{ChatUi.Escape(n.Text)}[/color]");
+                    }
+                    SmokeLog($"Dünya olayı: {n.EventId} {n.Kind}");
+                    return true;
+                case WorldEventReward r:
+                {
+                    var parts = new List<string> { $"katkın {r.Contribution}" };
+                    if (r.San > 0) parts.Add($"+{r.San} Şan");
+                    if (r.Gold > 0) parts.Add($"+{r.Gold} akçe");
+                    parts.AddRange(r.Items.Select(RewardText));
+                    Chat.Add(ChatChannel.System, $"[color=#{EventColor.ToHtml(false)}][b]{ChatUi.Escape(r.Name)} ödülü:[/b] {ChatUi.Escape(string.Join(", ", parts))}[/color]");
+                    SmokeLog($"Olay ödülü: {r.EventId} katkı {r.Contribution}, {r.San} Şan, {r.Gold} akçe, {r.Items.Length} eşya");
+                    return true;
+                }
+            }
+            return false;
+        }
+
         private void InitAudio()
         {
             _moodTimer = 0;
@@ -417,8 +484,8 @@ namespace Evvelia.Client
             {
                 // Arenaya girince patron müziği, çıkınca bozkırın ezgisi geri döner.
                 mood = new Vector2(_pos.X, _pos.Z).DistanceTo(YalmavuzArena) < YalmavuzMusicRadius
-                    ? MusicMood.SteppeBoss : (night ? MusicMood.NightSteppe : MusicMood.Steppe);
-                amb = night ? AmbientMood.NightSteppe : AmbientMood.Steppe;
+                    ? MusicMood.Yalmavuz : (night ? MusicMood.YaylaNight : MusicMood.Yayla);
+                amb = night ? AmbientMood.YaylaNight : AmbientMood.Yayla;
             }
             else if (new Vector2(_pos.X, _pos.Z).DistanceTo(WorldBuilder.CaveCenter) < WorldBuilder.CaveWallRadius)
             {
@@ -426,8 +493,8 @@ namespace Evvelia.Client
             }
             else
             {
-                mood = night ? MusicMood.Night : MusicMood.Camp;
-                amb = night ? AmbientMood.Night : AmbientMood.Quiet;
+                mood = night ? MusicMood.Night : MusicMood.Day;
+                amb = night ? AmbientMood.SteppeNight : AmbientMood.SteppeDay;
             }
 
             // War music replaces the map's music only on map 1 and never indoors.
@@ -781,11 +848,11 @@ namespace Evvelia.Client
             _bossHideAt = -1d;
             switch (be.Kind)
             {
-                case BossEventKind.Engage:
+                case BossEventKind.Engaged:
                     _bossPhase = 0;
                     _bossEnraged = false;
                     break;
-                case BossEventKind.Enrage:
+                case BossEventKind.Phase:
                     // Phase only moves up, so an out-of-order enrage with a lower phase cannot
                     // lower the shown phase.
                     _bossPhase = Math.Max(_bossPhase, be.Phase);

@@ -572,7 +572,7 @@ public static partial class WorldBuilder
     /// <summary>Ember particles drifting up from the zone interior: the zone atmosphere.</summary>
     private static CpuParticles3D Embers(float size)
     {
-        Gradient fade = new();
+        Godot.Gradient fade = new();
         fade.SetColor(0, new Color(1f, 0.45f, 0.2f, 0f));
         fade.AddPoint(0.2f, new Color(1f, 0.4f, 0.2f, 0.9f));
         fade.SetColor(1, new Color(0.6f, 0.15f, 0.5f, 0f));

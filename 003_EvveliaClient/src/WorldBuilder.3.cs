@@ -1,5 +1,4 @@
 using Godot;
-using EvveliaVector3 = Evvelia.Shared.Math.EvveliaVector3;
 using Evvelia.Shared.Zone;
 using System;
 using System.Linq;
@@ -206,7 +205,7 @@ public static partial class WorldBuilder
 
     private static CpuParticles3D Sparks(Color a, Color b, float radius, float y)
     {
-        var ramp = new Gradient();
+        var ramp = new Godot.Gradient();
         // The particles fade from nearly opaque color a to fully transparent color b over their
         // lifetime.
         ramp.SetColor(0, new Color(a, 0.95f)); ramp.SetColor(1, new Color(b, 0));

@@ -197,13 +197,13 @@ public static partial class WorldBuilder
             // one kit banner each, a touch leaning; a procedural pole with cloth
             // when the pack isn't there.
             var banner = Models.Prop(SancakKit,
-                side == Side.Ak ? "sancak_ak" : "sancak_boz", 1.0f, wind: true);
+                side == Side.AkBoylar ? "sancak_ak" : "sancak_boz", 1.0f, wind: true);
             if (banner != null)
             {
                 // These angles match the Ak and non-Ak main gates passed to BuildGateMarks.
                 // Atan2(cos, sin) turns a map angle into a yaw, so both banners face that camp's
                 // main gate. The ±0.12 rad sets them leaning slightly apart.
-                float angle = side == Side.Ak ? 0.785f : 3.927f;
+                float angle = side == Side.AkBoylar ? 0.785f : 3.927f;
                 banner.Position = new Vector3(bx, 0, 0);
                 banner.Rotation = new Vector3(0,
                     Mathf.Atan2(Mathf.Cos(angle), Mathf.Sin(angle)) + (main0 ? 0.12f : -0.12f), 0);
@@ -224,7 +224,7 @@ public static partial class WorldBuilder
             pole.AddChild(new MeshInstance3D
             {
                 Mesh = new SphereMesh { Radius = 0.16f, Height = 0.32f },
-                MaterialOverride = Mat(side == Side.Ak ? "d9b24a" : "7a1e18", 0.4f),
+                MaterialOverride = Mat(side == Side.AkBoylar ? "d9b24a" : "7a1e18", 0.4f),
                 Position = new Vector3(0, 7.3f, 0)
             });
             var cloth = Models.Prop("res://assets/props/fantasy_props.glb", "Banner_1_Cloth", 1.2f, wind: true);
@@ -318,7 +318,7 @@ public static partial class WorldBuilder
 
         // Each of the four openings carries its gate marks.
         BuildGateMarks(n, side, 20.5f, new[] { 0.785f, 2.356f, 3.927f, 5.498f },
-            side == Side.Ak ? 0.785f : 3.927f);
+            side == Side.AkBoylar ? 0.785f : 3.927f);
         // camp fire — stones, logs, flames, sparks, sound and light.
         var cookfire = new Node3D { Position = new Vector3(0, 0, -6) };
         // A fire pit — 8 stones encircling the embers.
@@ -366,7 +366,7 @@ public static partial class WorldBuilder
     /// <summary>The hearth's flame — an additive cluster of particles rising upward.</summary>
     internal static CpuParticles3D Flames()
     {
-        var grad = new Gradient();
+        var grad = new Godot.Gradient();
         grad.SetColor(0, new Color(1.0f, 0.85f, 0.4f, 0.9f));
         grad.SetColor(1, new Color(0.9f, 0.2f, 0.05f, 0.0f));
         // Negative gravity makes the particles accelerate upward. The colour ramp fades them to
@@ -432,7 +432,7 @@ public static partial class WorldBuilder
         // CustomOtagRadius. Smaller radii use the yurt model, scaled by radius over 2.7.
         bool otag = radius >= BayTerekBaseRadius;
         string kit = otag ? "otag_" : "yurt_";
-        string name = kit + (side == Side.Ak ? "ak" : "boz");
+        string name = kit + (side == Side.AkBoylar ? "ak" : "boz");
         var y = Models.Prop(YurtKit, name, radius / (otag ? CustomOtagRadius : 2.7f),
             wind: true);
         if (y != null) FeltValue(y);
@@ -485,7 +485,7 @@ public static partial class WorldBuilder
     private static void BuildGateMarks(Node3D camp, Side side,
         float ringR, float[] gates, float mainGate)
     {
-        bool ak = side == Side.Ak;
+        bool ak = side == Side.AkBoylar;
         foreach (float g in gates)
         {
             var dir = new Vector2(Mathf.Cos(g), Mathf.Sin(g));
@@ -529,7 +529,7 @@ public static partial class WorldBuilder
         var node = new Node3D { Scale = Vector3.One * s };
         var wall = Mat("cdc2a6", 1.0f);       // wall felt
         var top = Mat("bfae8c", 1.0f);        // roof felt
-        var band = Mat(side == Side.Ak ? "4f86b8" : "8e2a24", 0.9f);
+        var band = Mat(side == Side.AkBoylar ? "4f86b8" : "8e2a24", 0.9f);
         var wood = Mat("6b4a2e", 0.9f);
         node.AddChild(new MeshInstance3D
         {

@@ -85,7 +85,7 @@ public partial class WorldEventBanner : CanvasLayer
     /// </summary>
     public void SetState(WorldEventState s)
     {
-        if (s.Phase == WorldEventPhase.None)
+        if (s.Phase == WorldEventPhase.Idle)
         {
             _states.Remove(s.EventId);
             foreach (var key in _totals.Keys.Where(x => x.StartsWith(s.EventId + "/")).ToList())

@@ -44,7 +44,7 @@ public partial class WorldMapWindow : CanvasLayer
         var mapFrame = new PanelContainer { Name = "HaritaCerceve" };
         mapFrame.AddThemeStyleboxOverride("panel",
             HudStyle.Flat(new Color("0f0d0a"), HudStyle.Bronze, 2, 3, 3, 3));
-        Map = new Minimap(dark: true, size: 480) { Name = "DunyaHaritasiCizim" };
+        Map = new Minimap(full: true, sidePx: 480) { Name = "DunyaHaritasiCizim" };
         mapFrame.AddChild(Map);
         pad.AddChild(mapFrame);
 

@@ -51,6 +51,8 @@ public static class HudStyle
     public static readonly Color WellBg = new(0.060f, 0.050f, 0.040f, 1.0f);
     public static readonly Color Muted = new("a89c84");
     public static readonly Color TextLight = new("ece2c8");
+    public static readonly Color TextDark = new("bfb196");     // okunmuş, sönük metin (koyu zeminde)
+    public static readonly Color Parchment = new("f3e6c4");    // parşömen rengi gövde metni
     public static readonly Color Bad = new("ff7a66");
     public static readonly Color Good = new("7fdc8a");
     public static readonly Color ManaBlue = new("4aa8e8");
@@ -241,12 +243,12 @@ public static class HudStyle
         float w = Mathf.Max(1.5f, rr * 0.09f);
         switch (cls)
         {
-            case CharacterClass.Warrior:
+            case CharacterClass.Alp:
                 ci.DrawLine(ctr + new Vector2(-s, s), ctr + new Vector2(s * 0.8f, -s * 0.8f), c, w * 1.3f, true);
                 ci.DrawLine(ctr + new Vector2(-s * 0.75f, s * 0.15f), ctr + new Vector2(-s * 0.15f, s * 0.75f), c, w, true);
                 ci.DrawCircle(ctr + new Vector2(-s * 1.02f, s * 1.02f), w * 0.9f, c);
                 break;
-            case CharacterClass.Mage:
+            case CharacterClass.Kam:
                 ci.DrawArc(ctr + new Vector2(s * 0.35f, 0), s * 1.05f, Mathf.Pi * 0.62f, Mathf.Pi * 1.38f, 16, c, w, true);
                 ci.DrawLine(ctr + new Vector2(-s * 0.45f, -s * 0.97f), ctr + new Vector2(-s * 0.45f, s * 0.97f), new Color(c, 0.7f), w * 0.6f, true);
                 ci.DrawLine(ctr + new Vector2(-s * 0.9f, 0), ctr + new Vector2(s, 0), c, w * 0.8f, true);
