@@ -346,6 +346,70 @@ namespace Evvelia.Client
             for (int s = 0; s < 2; s++) _ankleRest[s] = (toSkel * _skel.GetBoneGlobalRest(_feet[s].Item3)).Origin.Y;
         }
 
+        /// <summary>Non-human feet: a foot the animator marks as planted is pinned where it touched
+        /// down (on the terrain under it) and let go again over <see cref="ReleaseSeconds"/>; a
+        /// swinging foot keeps <see cref="SwingClear"/> above the ground. The hips come down as far
+        /// as a pinned foot needs to stay within reach, plus any stomp dip.</summary>
+        void ProcessFeet(float dt, Transform3D inv, Vector3 up, float upS)
+        {
+            var toWorld = _skel.GlobalTransform;
+            float gy = _ground.GlobalTransform.Basis.Y.Length();
+            StompNow = 0;
+            if (_stompT >= 0)
+            {
+                _stompT += dt;
+                // Down over StompDown, back up over StompUp, then the dip is over.
+                if (_stompT > StompDown + StompUp) _stompT = -1;
+                else StompNow = _stompDepth * (_stompT < StompDown
+                    ? Mathf.SmoothStep(0, 1, _stompT / StompDown)
+                    : 1 - Mathf.SmoothStep(0, 1, (_stompT - StompDown) / StompUp));
+            }
+            var want = new Vector3[2];
+            float need = 0;
+            for (int s = 0; s < 2; s++)
+            {
+                var (top, _, foot) = _feet[s];
+                var posed = toWorld * _skel.GetBoneGlobalPose(foot).Origin;
+                float rest = _ankleRest[s] * gy;
+                bool plant = FootLock && Planted[s];
+                // The touch-down spot is taken once, when the foot plants; it is kept while the
+                // pin fades out, so a lifted foot eases back into its clip.
+                if (plant && !_locked[s]) _lockAt[s] = posed;
+                _locked[s] = plant;
+                _lockW[s] = Mathf.MoveToward(_lockW[s], plant ? 1f : 0f, dt / ReleaseSeconds);
+                var w = posed;
+                if (_lockW[s] > 0.001f)
+                    w = posed.Lerp(new Vector3(_lockAt[s].X, GroundY(_lockAt[s]) + rest, _lockAt[s].Z), _lockW[s]);
+                else
+                {
+                    // A free foot is only ever lifted: onto the terrain, and clear of it mid-swing.
+                    float floor = GroundY(posed) + rest + (FootLock ? SwingClear : 0);
+                    if (w.Y < floor) w.Y = floor;
+                }
+                want[s] = w;
+                // Reach is the posed leg length, stretched as far as AimLeg allows.
+                var hip = toWorld * _skel.GetBoneGlobalPose(top).Origin;
+                float reach = hip.DistanceTo(posed) * StretchMax;
+                float d = hip.DistanceTo(w);
+                if (d > reach) need = Mathf.Max(need, Mathf.Min(d - reach, rest + 0.3f));
+            }
+            // The hips settle towards what the pinned feet need instead of jumping there; a
+            // near-zero error snaps to 0 so the rig can turn off.
+            _pelvisE = Mathf.Lerp(_pelvisE, need, 1f - Mathf.Exp(-dt * 12f));
+            if (Mathf.Abs(_pelvisE) < 0.002f && need == 0) _pelvisE = 0;
+            PelvisNow = _pelvisE + StompNow;
+            if (_hips >= 0 && PelvisNow > 0.0005f)
+            {
+                var p = _skel.GetBonePosePosition(_hips);
+                int ppar = _skel.GetBoneParent(_hips);
+                // As in the crouch: world-down turned into the parent's frame, in skeleton units.
+                var shift = ppar < 0 ? -up : _skel.GetBoneGlobalPose(ppar).Basis.Inverse() * -up;
+                _skel.SetBonePosePosition(_hips, p + shift * PelvisNow * upS);
+            }
+            // The targets were taken before the hips moved, so aiming the legs keeps the feet there.
+            for (int s = 0; s < 2; s++) AimLeg(_feet[s].Item1, _feet[s].Item3, inv * want[s]);
+        }
+
         /// <summary>One downward displacement of the pelvis, eased over <see cref="StompDown"/>
         /// then back over <see cref="StompUp"/>.</summary>
         public void Stomp(float depth) { if (!HasFeet || depth <= 0) return; _stompT = 0; _stompDepth = depth; }

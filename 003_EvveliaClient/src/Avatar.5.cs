@@ -22,6 +22,51 @@ public partial class Avatar
         return window;
     }
 
+    /// <summary>Hedefsiz yetenek (gösterim sahneleri): sunucunun SkillUsed'ı gibi döküm biter, klip
+    /// oynar ve yeteneğin efekti vuruş anında önüne düşer.</summary>
+    public void Cast(string skillId)
+    {
+        StopCast();
+        float lead = PlaySkill(skillId);
+        if (lead <= 0f || !IsInsideTree()) { SkillFx.Play(skillId, this, null, null, 0f); return; }
+        var t = CreateTween();
+        t.TweenInterval(lead);
+        t.TweenCallback(Callable.From(() => SkillFx.Play(skillId, this, null, null, 0f)));
+    }
+
+    /// <summary>Menzilli saldırı (gösterim sahneleri): saldırı klibi, vuruş anında silah kitinden
+    /// <paramref name="projectile"/> modeli göğüsten <paramref name="at"/> noktasına uçar; model
+    /// yoksa bir atış izi çizilir.</summary>
+    public void RangedAttack(Vector3 at, string projectile, bool heavy)
+    {
+        float lead = PlayAttack();
+        var from = GlobalPosition + Vector3.Up * Mathf.Min(Height * 0.6f, 2.5f);
+        if (GetParent() is Node3D world && from.DistanceSquaredTo(at) > 0.01f
+            && Models.Prop(WeaponKit, projectile, heavy ? 1.3f : 1f) is { } shot)
+        {
+            world.AddChild(shot);
+            shot.Position = world.ToLocal(from);
+            shot.LookAt(at, Vector3.Up);
+            shot.Visible = lead <= 0f;
+            var t = shot.CreateTween();
+            t.TweenInterval(lead);
+            t.TweenCallback(Callable.From(() => shot.Visible = true));
+            // Arrows fly at 40 m/s, heavy shots a little slower.
+            t.TweenProperty(shot, "position", world.ToLocal(at), Mathf.Max(0.06f, from.DistanceTo(at) / (heavy ? 30f : 40f)));
+            t.TweenCallback(Callable.From(shot.QueueFree));
+        }
+        else Vfx.SpeedLine(from, at, heavy ? Vfx.War : Vfx.Arrow);
+    }
+
+    /// <summary>Ölüm (gösterim sahneleri): sunucunun Death'i gibi parlama, toz ve ölüm.</summary>
+    public void PlayDeath()
+    {
+        if (Dead) return;
+        HitFlash(false);
+        Vfx.DeathDust(GlobalPosition, Height, BodyRadius, false);
+        SetDead(true);
+    }
+
     // Yarıda kesme: oynatılan klibi bırak, saldırı beklemesini sıfırla.
     public void InterruptCastClip()
     {

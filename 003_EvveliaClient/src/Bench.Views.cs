@@ -13,9 +13,9 @@ public partial class Bench : Node3D
     public record View(string Name, int Map, Vector3 From, Vector3 At, float Hour, Vector3? Player = null);
 
     /// <summary>
-    /// Görünümler, koşu sırasıyla. Sahneli görünümlerde (binek_yakin, tug_gece, uyari_yamac,
-    /// magara_patron, mesale_*) Extras kamerayı kendisi kurar; buradaki poz o zaman yalnız
-    /// başlangıçtır (mesale_* için aranan meşaleye yakın nokta).
+    /// Görünümler, koşu sırasıyla (binek_yakin en sonda). Sahneli görünümlerde (binek_yakin,
+    /// tug_gece, uyari_yamac, magara_patron, mesale_*) Extras kamerayı kendisi kurar; buradaki poz
+    /// o zaman yalnız başlangıçtır (mesale_* için aranan meşaleye yakın nokta).
     /// </summary>
     public static readonly IReadOnlyList<View> Views = new View[]
     {
@@ -37,7 +37,6 @@ public partial class Bench : Node3D
         // Karakterler.
         new("yagmur_karakter", 1, new Vector3(105.6f, 1.6f, 105), new Vector3(105.6f, 1.1f, 100), 11f),
         new("karakter_kalabalik", 1, new Vector3(105.4f, 2.4f, 107.5f), new Vector3(105.4f, 1f, 98.5f), 11f),
-        new("binek_yakin", 1, new Vector3(150, 1.6f, 157), new Vector3(154, 1.3f, 150), 10f),
         // Savaş.
         new("evvelia_savas", 1, new Vector3(119, 3.5f, 191), new Vector3(127.5f, 1f, 184), 17f),
         new("savas_yagmur", 1, new Vector3(119, 3.5f, 191), new Vector3(127.5f, 1f, 184), 15f),
@@ -60,5 +59,8 @@ public partial class Bench : Node3D
         // Bay Terek Yaylası.
         new("yayla", 4, new Vector3(122, 2.2f, 211), new Vector3(127, 1f, 200), 11f),
         new("yayla_patron", 4, new Vector3(124, 7f, 58), new Vector3(121, 4f, 32), 13f),
+        // Last: its MountDriver moves whatever camera is current, and the freed world still runs
+        // for the first frame of the next view, so a view after this one would lose its pose.
+        new("binek_yakin", 1, new Vector3(150, 1.6f, 157), new Vector3(154, 1.3f, 150), 10f),
     };
 }

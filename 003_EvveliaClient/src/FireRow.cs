@@ -20,13 +20,13 @@ public partial class FireRow : Button
         // Undiscovered fires and the one the player stands at cannot be picked, so only those two
         // cases take the disabled style.
         Disabled = !f.Discovered || here;
-        AddThemeStyleboxOverride("normal", HudStyle.Flat(f.Discovered ? new Color("241b13") : new Color("171210"), HudStyle.BronzeDark));
-        AddThemeStyleboxOverride("hover", HudStyle.Flat(HudStyle.Leather, HudStyle.Bronze));
-        AddThemeStyleboxOverride("pressed", HudStyle.Flat(new Color("4a3620"), HudStyle.GoldBright, 2));
-        AddThemeStyleboxOverride("hover_pressed", HudStyle.Flat(new Color("55402a"), HudStyle.GoldBright, 2));
+        AddThemeStyleboxOverride("normal", HudStyle.Flat(f.Discovered ? new Color("241b13") : new Color("171210"), HudStyle.BronzeDark, 1, 4));
+        AddThemeStyleboxOverride("hover", HudStyle.Flat(HudStyle.Leather, HudStyle.Bronze, 1, 4));
+        AddThemeStyleboxOverride("pressed", HudStyle.Flat(new Color("4a3620"), HudStyle.GoldBright, 2, 4));
+        AddThemeStyleboxOverride("hover_pressed", HudStyle.Flat(new Color("55402a"), HudStyle.GoldBright, 2, 4));
         // When disabled, the current fire gets a green frame, while undiscovered ones get a dark
         // one.
-        AddThemeStyleboxOverride("disabled", HudStyle.Flat(here ? new Color("1b2a1c") : new Color("171210"), here ? new Color("3c6a40") : new Color("2e2418")));
+        AddThemeStyleboxOverride("disabled", HudStyle.Flat(here ? new Color("1b2a1c") : new Color("171210"), here ? new Color("3c6a40") : new Color("2e2418"), 1, 4));
         AddThemeStyleboxOverride("focus", new StyleBoxEmpty());
         TooltipText = f.Discovered ? f.Name : "Keşfedilmedi: ateşin 10 m yakınına git";
     }

@@ -171,7 +171,7 @@ public static class ItemTooltip
 		// Bold only when there is hint text; an empty label still keeps the footer's price pushed
 		// to the right by ExpandFill.
 		Label action = Label(hint, 11, hintColor, hint.Length > 0);
-		action.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+		action.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
 		foot.AddChild(action);
 		if (t.SellPrice > 0)
 		{
@@ -194,7 +194,7 @@ public static class ItemTooltip
 	{
 		var col = Column(SideWidth);
 
-		var badgeWrap = new PanelContainer { SizeFlagsHorizontal = SizeFlags.ShrinkBegin };
+		var badgeWrap = new PanelContainer { SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin };
 		badgeWrap.AddThemeStyleboxOverride("panel", HudStyle.Flat(HudStyle.Leather, HudStyle.Bronze, 1, 3, 5, 0));
 		badgeWrap.AddChild(Label("Takılı", 10, HudStyle.GoldBright, true));
 		col.AddChild(badgeWrap);
@@ -226,7 +226,7 @@ public static class ItemTooltip
 	public static string TypeLine(ItemTemplateInfo t)
 	{
 		string type = Texts.ItemTypeName(t.Type);
-		string slot = t.Slot != ItemSlot.None ? Texts.SlotName(t.Slot) : "";
+		string slot = t.Slot != EquipSlot.None ? Texts.SlotName(t.Slot) : "";
 		// The slot is left out when it is empty or reads the same as the type name, so no word
 		// appears twice.
 		return Texts.Rarity(t.Rarity) + " · " + type + (slot.Length > 0 && slot != type ? " · " + slot : "");
@@ -253,7 +253,7 @@ public static class ItemTooltip
 			// shows as a green ▲.
 			var row = new HBoxContainer();
 			Label lab = Label($"Vuruş aralığı {s.AttackSpeed:0.0} sn", 12, HudStyle.TextLight);
-			lab.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+			lab.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
 			row.AddChild(lab);
 			// No delta when the worn item has no interval (not a weapon) or the two differ by
 			// 0.001 or less, so rounding noise never shows an arrow.
@@ -276,7 +276,7 @@ public static class ItemTooltip
 			string val = now <= 0 ? $"— {what}" : percent ? $"+%{now * 100:0.#} {what}" : $"+{now:0} {what}";
 			var row = new HBoxContainer();
 			Label lab = Label(val, index == main ? 13 : 12, index == main ? Colors.White : HudStyle.Good, index == main);
-			lab.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+			lab.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
 			row.AddChild(lab);
 			// Differences of 0.0001 or less count as equal and get no arrow. Crit is a fraction,
 			// so 0.05 against 0.02 shows "▲ +%3".
@@ -368,7 +368,7 @@ public static class ItemTooltip
 	internal static Control Box(Control content)
 	{
 		// A flat transparent panel, no border.
-		var panel = new PanelContainer { SizeFlagsVertical = SizeFlags.ShrinkBegin };
+		var panel = new PanelContainer { SizeFlagsVertical = Control.SizeFlags.ShrinkBegin };
 		panel.AddThemeStyleboxOverride("panel", HudStyle.Flat(new Color(0, 0, 0, 0), new Color(0, 0, 0, 0), 0, 0, 2, 2));
 		panel.AddChild(content);
 		return panel;
@@ -389,7 +389,7 @@ public static class ItemTooltip
 
 	internal static Control Icon(ItemTemplateInfo t, float size)
 	{
-		var frame = new PanelContainer { CustomMinimumSize = new Vector2(size, size), SizeFlagsVertical = SizeFlags.ShrinkBegin };
+		var frame = new PanelContainer { CustomMinimumSize = new Vector2(size, size), SizeFlagsVertical = Control.SizeFlags.ShrinkBegin };
 		// Items with rarity above zero get a thicker rarity-coloured frame.
 		frame.AddThemeStyleboxOverride("panel", HudStyle.SlotFlat(ItemState.RarityColor(t.Rarity), t.Rarity > 0 ? 2 : 1));
 		// The icon is drawn 4 pixels smaller than the frame to leave room for its border.

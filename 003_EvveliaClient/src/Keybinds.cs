@@ -96,7 +96,7 @@ public static class Keybinds
         var g = Get(a);
         // Only the Chat action gets the numpad alias, and only while it is still bound to Enter;
         // rebinding Chat elsewhere drops it.
-        return g == physical || (a == GameAction.Chat && g == Key.Enter && physical == Key.Kpenter);
+        return g == physical || (a == GameAction.Chat && g == Key.Enter && physical == Key.KpEnter);
     }
 
     /// <summary>Is the bound key physically held right now? (Walk slot.)</summary>

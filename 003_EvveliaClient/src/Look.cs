@@ -160,7 +160,7 @@ public static class Look
     }
 
     /// <summary>Son işlem kaliteye göre: parıltı ortadan, ortam gölgesi ve hacimsel sis yüksekte.</summary>
-    public static void ApplyQuality(Environment env, int quality)
+    public static void ApplyQuality(Godot.Environment env, int quality)
     {
         env.GlowEnabled = quality >= 1;
         env.SsaoEnabled = quality >= 2;

@@ -65,7 +65,7 @@ public partial class MailRow : Button
         DrawString(bold, new Vector2(x + sz.X + HudStyle.Px(8), p + 13), _m.From, HorizontalAlignment.Left,
             Size.X - x - p - sz.X - HudStyle.Px(8), HudStyle.Px(14), new Color(HudStyle.TextDark, fade * 0.85f));
         string body = (_m.Body.Length > 0 ? _m.Body : "(mesaj yok)") +
-            (_m.Attachments.Count > 0 ? $"  · {_m.Attachments.Count} ek" : "");
+            (_m.Items.Length > 0 ? $"  · {_m.Items.Length} ek" : "");
         DrawString(serif, new Vector2(x, p + 40), Fit(serif, body, HudStyle.Px(15), Size.X - x - p),
             HorizontalAlignment.Left, -1, HudStyle.Px(15), new Color((_m.Read ? HudStyle.TextDark : HudStyle.Parchment), fade));
     }

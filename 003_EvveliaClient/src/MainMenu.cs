@@ -235,7 +235,7 @@ public partial class MainMenu : Node3D
         {
             var v = Engine.GetVersionInfo();
             return $"\n\n[color=#{Ui.Muted.ToHtml(false)}]Godot {v["major"].AsInt32()}.{v["minor"].AsInt32()}.{v["patch"].AsInt32()}" +
-                $" · .NET {Environment.Version} · protokol 24[/color]";
+                $" · .NET {System.Environment.Version} · protokol 24[/color]";
         }
     }
 

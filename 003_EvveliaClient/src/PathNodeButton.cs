@@ -86,7 +86,7 @@ public partial class PathNodeButton : Control
         // Empty text means a mini copy, which gets no tooltip.
         if (forText.Length == 0) return null;
         var box = ItemTooltip.Column(240);
-        box.AddChild(ItemTooltip.Label(Node.Name, 14, HudStyle.GoldBright, shadow: true));
+        box.AddChild(ItemTooltip.Label(Node.Name, 14, HudStyle.GoldBright, bold: true));
         box.AddChild(ItemTooltip.Label($"{Node.Tier}. kat · rütbe {Status.Rank}/{Node.MaxRank}", 11, HudStyle.Gold));
         box.AddChild(new HSeparator());
         foreach (var (t, c) in PathTexts.EffectLines(Node, Status.Rank))

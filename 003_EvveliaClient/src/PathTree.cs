@@ -123,7 +123,7 @@ namespace Evvelia.Client
                 // An offset of 0.55 of the node width starts and ends the arrow just outside each
                 // node's square.
                 var p1 = a + dir * req.Size.X * 0.55f; var p2 = b - dir * n.Size.X * 0.55f;
-                bool done = req.Status.Unlocked > 0;
+                bool done = req.Status.Rank > 0;
                 if (done) DrawLine(p1, p2, HudStyle.GoldBright, 3, true);
                 else
                 {

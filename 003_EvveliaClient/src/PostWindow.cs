@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using LiteNetLib;
+using Evvelia.Shared;
 using Evvelia.Shared.Protocol;
 
 namespace Evvelia.Client;

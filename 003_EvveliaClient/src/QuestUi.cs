@@ -76,7 +76,7 @@ public partial class QuestUi : CanvasLayer
     public override void _Ready()
     {
         Layer = 2;
-        _root = new Control { MouseFilter = MouseFilterEnum.Ignore, Theme = HudStyle.GameTheme };
+        _root = new Control { MouseFilter = Control.MouseFilterEnum.Ignore, Theme = HudStyle.GameTheme };
         _root.SetAnchorsPreset(Control.LayoutPreset.FullRect);
         AddChild(_root);
         BuildOffer();
@@ -153,7 +153,7 @@ public partial class QuestUi : CanvasLayer
 
         var scroll = new ScrollContainer { CustomMinimumSize = new Vector2(510, 230), HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled };
         offerScroll = scroll;
-        _offerDetail = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        _offerDetail = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         _offerDetail.AddThemeConstantOverride("separation", 6);
         scroll.AddChild(_offerDetail);
         box.AddChild(scroll);
@@ -175,20 +175,20 @@ public partial class QuestUi : CanvasLayer
         box.AddChild(columns);
 
         listScroll = new ScrollContainer { CustomMinimumSize = new Vector2(230, 380), HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled };
-        _logList = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        _logList = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         _logList.AddThemeConstantOverride("separation", 4);
         listScroll.AddChild(_logList);
         columns.AddChild(listScroll);
 
         detailScroll = new ScrollContainer { CustomMinimumSize = new Vector2(440, 380), HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled };
-        _logDetail = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        _logDetail = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         _logDetail.AddThemeConstantOverride("separation", 6);
         detailScroll.AddChild(_logDetail);
         columns.AddChild(detailScroll);
 
         var foot = new HBoxContainer();
         _logFooter = Ui.Label("", 13, Ui.Muted);
-        _logFooter.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+        _logFooter.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         foot.AddChild(_logFooter);
         _logButtons = new HBoxContainer();
         _logButtons.AddThemeConstantOverride("separation", 8);
@@ -202,20 +202,20 @@ public partial class QuestUi : CanvasLayer
 
     private void BuildTracker()
     {
-        _tracker = new PanelContainer { MouseFilter = MouseFilterEnum.Ignore };
+        _tracker = new PanelContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
         _tracker.AddThemeStyleboxOverride("panel", new StyleBoxFlat
         {
             BgColor = new Color(0.05f, 0.06f, 0.05f, 0.45f),
             CornerRadiusTopLeft = 6, CornerRadiusTopRight = 6, CornerRadiusBottomLeft = 6, CornerRadiusBottomRight = 6,
             ContentMarginLeft = 10, ContentMarginRight = 10, ContentMarginTop = 6, ContentMarginBottom = 8
         });
-        _trackerBox = new VBoxContainer { MouseFilter = MouseFilterEnum.Ignore, CustomMinimumSize = new Vector2(260, 0) };
+        _trackerBox = new VBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore, CustomMinimumSize = new Vector2(260, 0) };
         _trackerBox.AddThemeConstantOverride("separation", 2);
         _tracker.AddChild(_trackerBox);
         // Küçük harita (layer 1) alanı varsa altına iner, yoksa köşeye gelir.
         var layer = new CanvasLayer { Layer = 1, Name = "GorevIzleyici" };
         AddChild(layer);
-        var host = new Control { MouseFilter = MouseFilterEnum.Ignore, Theme = HudStyle.GameTheme };
+        var host = new Control { MouseFilter = Control.MouseFilterEnum.Ignore, Theme = HudStyle.GameTheme };
         host.SetAnchorsPreset(Control.LayoutPreset.FullRect);
         layer.AddChild(host);
         host.AddChild(_tracker);
@@ -231,7 +231,7 @@ public partial class QuestUi : CanvasLayer
 
     private void BuildToast()
     {
-        _toast = new VBoxContainer { MouseFilter = MouseFilterEnum.Ignore, Visible = false };
+        _toast = new VBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore, Visible = false };
         _toast.AddThemeConstantOverride("separation", 2);
         _toastTitle = Ui.Title("", 34, new Color("ffd75e"));
         _toastTitle.HorizontalAlignment = HorizontalAlignment.Center;
@@ -529,7 +529,7 @@ public partial class QuestUi : CanvasLayer
         if (Active.Count > 0)
         {
             var h = Ui.Title("Görevler", 16, Ui.Accent);
-            h.MouseFilter = MouseFilterEnum.Ignore;
+            h.MouseFilter = Control.MouseFilterEnum.Ignore;
             _trackerBox.AddChild(h);
         }
         // Only the first TrackerMax quests are shown. The rest are summarised in one line below.
@@ -548,13 +548,13 @@ public partial class QuestUi : CanvasLayer
                 // shows a title and no step.
                 if (i != e.Step) continue;   // aktif adım
                 var st = e.Quest.Steps[i];
-                var row = new HBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
+                var row = new HBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
                 row.AddThemeConstantOverride("separation", 6);
                 row.AddChild(Outline(Ui.Label("   • " + StepLine(st, Counter(e, i)), 13, new Color("ece6d2"))));
                 if (st.Type == QuestStepType.Goto && st.Positions.Length > 0)
                 {
                     // Pusula oku (ayak üstü kalemlerinde olduğu gibi): "yön" düz ok değil artık.
-                    var arrow = new DirArrow { CustomMinimumSize = new Vector2(18, 18), MouseFilter = MouseFilterEnum.Ignore };
+                    var arrow = new DirArrow { CustomMinimumSize = new Vector2(18, 18), MouseFilter = Control.MouseFilterEnum.Ignore };
                     var dist = Outline(Ui.Label("", 13, new Color("9fd8ff")));
                     row.AddChild(arrow);
                     row.AddChild(dist);
@@ -573,7 +573,7 @@ public partial class QuestUi : CanvasLayer
     /// <summary>Tracker satırını okunaklı yapar: doku üstünde kontur.</summary>
     private static Label Outline(Label l)
     {
-        l.MouseFilter = MouseFilterEnum.Ignore;
+        l.MouseFilter = Control.MouseFilterEnum.Ignore;
         l.AddThemeColorOverride("font_outline_color", new Color(0, 0, 0, 0.85f));
         l.AddThemeConstantOverride("outline_size", 5);
         return l;
@@ -731,7 +731,7 @@ public partial class QuestUi : CanvasLayer
         var icon = Icons.ItemIcon(t, it.TemplateId, 34, 2);
         row.AddChild(icon);
         var name = Ui.Label((t?.Name ?? it.TemplateId) + (it.Quantity > 1 ? $" ×{it.Quantity}" : ""), 15, t is null ? null : ItemState.RarityColor(t.Rarity));
-        name.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+        name.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         if (t is not null)
         {
             // Tooltip: ad, simge ve seçim kutusu aynı açıklamayı gösterir.
@@ -819,7 +819,7 @@ public partial class QuestUi : CanvasLayer
             row.AddChild(MarkerGlyph(g.State));
             var l = Ui.Label($"{ItemTooltip.Fit(g.Name, 18)} · {g.Dist:0} m", 13, g.State == QuestMarker.LowLevel ? Ui.Muted : Ui.TextColor);
             l.TooltipText = MarkerText(g.State);    // satır da okunur (efsane tek-kaynak)
-            l.MouseFilter = MouseFilterEnum.Pass;
+            l.MouseFilter = Control.MouseFilterEnum.Pass;
             row.AddChild(l);
             _logList.AddChild(row);
         }
@@ -846,7 +846,7 @@ public partial class QuestUi : CanvasLayer
         var l = HudStyle.Bold(glyph, 17, color, 4);
         l.CustomMinimumSize = new Vector2(14, 0); l.HorizontalAlignment = HorizontalAlignment.Center;
         l.TooltipText = MarkerText(m);
-        l.MouseFilter = MouseFilterEnum.Pass;
+        l.MouseFilter = Control.MouseFilterEnum.Pass;
         return l;
     }
 
@@ -988,7 +988,7 @@ public partial class QuestUi : CanvasLayer
         var active = TrackedDailies.ToList();
         if (active.Count == 0) return;
         var title = Ui.Title("Günlük İşler", 15, Ui.Accent);
-        title.MouseFilter = MouseFilterEnum.Ignore;
+        title.MouseFilter = Control.MouseFilterEnum.Ignore;
         _trackerBox.AddChild(title);
         foreach (var d in active)
         {

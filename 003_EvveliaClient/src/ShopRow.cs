@@ -43,11 +43,11 @@ public partial class ShopRow : PanelContainer
         h.AddThemeConstantOverride("separation", 8);
         AddChild(h);
 
-        h.AddChild(t is null ? Icons.ItemIcon(null, id, HudStyle.Px(44), scale: 2) : ItemTooltip.Icon(t, HudStyle.Px(44)));
+        h.AddChild(t is null ? Icons.ItemIcon(null, id, HudStyle.Px(44), 2) : ItemTooltip.Icon(t, HudStyle.Px(44)));
         var mid = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill, MouseFilter = MouseFilterEnum.Ignore, Alignment = BoxContainer.AlignmentMode.Center };
         mid.AddThemeConstantOverride("separation", 0);
         h.AddChild(mid);
-        mid.AddChild(ItemTooltip.Label(ItemTooltip.Fit(t?.Name ?? id), 12, t is null ? HudStyle.TextLight : ItemState.RarityColor(t.Rarity), bold: true));
+        mid.AddChild(ItemTooltip.Label(ItemTooltip.Fit(t?.Name ?? id, 34), 12, t is null ? HudStyle.TextLight : ItemState.RarityColor(t.Rarity), bold: true));
         if (sub is not null)
             mid.AddChild(ItemTooltip.Label(sub, 10, HudStyle.Muted));
         else if (t is not null)
@@ -95,7 +95,7 @@ public partial class ShopRow : PanelContainer
         // A custom click action replaces buying entirely, shift included.
         if (_click is not null) _click();
         else if (mb.ShiftPressed) _ui.AskBuy(_id, _t, _price);
-        else _ui.Buy(_id);
+        else _ui.Buy(_id, 1);
         // Sound and AcceptEvent follow every left press the row handles, so the click does not
         // reach controls behind it.
         Sfx.Ui("ui_click");
@@ -106,8 +106,8 @@ public partial class ShopRow : PanelContainer
     {
         // Rows without a template fall back to the plain TooltipText.
         if (_t is null || _ui is null) return null;
-        var col = ItemTooltip.Column();
-        col.AddChild(ItemTooltip.Build(_t, _ui.State, new(1, 0, InShop: true, ClassName: _ui.Class, PlayerLevel: _ui.Level)));
+        var col = ItemTooltip.Column(ItemTooltip.Width);
+        col.AddChild(ItemTooltip.Build(_t, _ui.State, new(1, 0, InBag: false, Class: _ui.Class, Level: _ui.Level)));
         // Hint text mirrors the click handling in _GuiInput.
         col.AddChild(ItemTooltip.Label(_click is null ? $"Fiyat: {_price} {Texts.Currency(_currency)} · Tık: 1 al · Shift+tık: adet"
             : $"Geri al: {_price} {Texts.Currency(_currency)} · Tık", 11, HudStyle.GoldText));

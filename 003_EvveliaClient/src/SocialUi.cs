@@ -335,7 +335,7 @@ public partial class SocialUi : CanvasLayer
             : "Çevrimdışı", 12,
             awayZone ? new Color("c9a6ff") : dead ? new Color("ff9a8a") : farZone ? new Color("9fc3d6") : Ui.Muted));
         // Can çubuğu + çevrimdışı/ölüm kilidi.
-        var hp = new HudBar(Ui.HpColor, 200f, compact ? 11 : 12, barHeight: 9) { LowThreshold = 0.30f, ShowPercent = GameSettings.BarPercent };
+        var hp = new HudBar(Ui.HpColor, 200f, compact ? 11 : 12, fontSize: 9) { LowThreshold = 0.30f, ShowPercent = GameSettings.BarPercent };
         if (!m.Online)
             hp.SetOverride("");               // çevrimdışı
         else if (dead)
@@ -344,7 +344,7 @@ public partial class SocialUi : CanvasLayer
         // as an empty bar.
         hp.Set(m.Hp, Math.Max(1, m.MaxHp), true);
         stack.AddChild(hp);
-        var mpBar = new HudBar(Ui.MpColor, 200f, compact ? 4 : 5, barHeight: 12) { NoText = true };
+        var mpBar = new HudBar(Ui.MpColor, 200f, compact ? 4 : 5, fontSize: 12) { NoText = true };
         mpBar.Set(m.Mp, Math.Max(1, m.MaxMp), true);
         stack.AddChild(mpBar);
         // An aura row is registered only for online members with a known entity id, because auras
@@ -423,7 +423,7 @@ public partial class SocialUi : CanvasLayer
         var box = new Godot.VBoxContainer();
         box.AddThemeConstantOverride("separation", 10);
         _invitePanel.AddChild(box);
-        box.AddChild(Ui.Title("Parti daveti"));
+        box.AddChild(Ui.Title("Parti daveti", 20));
         _inviteText = Ui.Label("");
         box.AddChild(_inviteText);
         _inviteTime = Ui.Label("", 13, Ui.Muted);
@@ -496,7 +496,7 @@ public partial class SocialUi : CanvasLayer
         _friendsWin.AddChild(box);
         // Başlık + kapat (×) satırı.
         var head = new Godot.HBoxContainer();
-        var titleLabel = Ui.Title("Arkadaşlar");
+        var titleLabel = Ui.Title("Arkadaşlar", 20);
         titleLabel.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         head.AddChild(titleLabel);
         _friendCount = Ui.Label("", 13, Ui.Muted);

@@ -268,7 +268,7 @@ public partial class World : Node3D, INetHandler
 		switch (ce.Kind)
 		{
 			case CombatEventKind.Hit:
-				FloatingText.Spawn(this, at, ce.Amount.ToString(), ce.TargetId == a ? FloatKind.Hit : FloatKind.Normal, scale);
+				FloatingText.Spawn(this, at, ce.Amount.ToString(), ce.TargetId == a ? FloatKind.DamageTaken : FloatKind.Damage, scale);
 				break;
 			case CombatEventKind.Crit:
 				FloatingText.Spawn(this, at, $"{ce.Amount}!", FloatKind.Crit, scale);

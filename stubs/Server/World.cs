@@ -148,7 +148,7 @@ public sealed class Player : Entity
         return new PlayerStats(c.Level, c.Xp, Content.XpToNext(c.Level), Hp, MaxHp, 100, 100, 10 + c.Level * 2, 5,
             0.05f, 1f, Class == CharacterClass.Alp ? 2.5f : 18f, Content.SkillsOf(c.Class, c.Level),
             Content.BaseStats(c.Class).Zip(c.Allocated, (a, b) => a + b).ToArray(), c.Allocated.ToArray(),
-            c.FreePoints, 100, 0.3f, c.San);
+            c.FreePoints, 100, 0.3f, c.San, new int[Content.SkillsOf(c.Class, c.Level).Length]);
     }
 }
 

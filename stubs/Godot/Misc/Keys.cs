@@ -13,8 +13,6 @@ public enum Key : long
     Backspace = 4194308,
     Enter = 4194309,
     KpEnter = 4194310,
-    /// <summary>Not a Godot name: the client writes <c>Key.Kpenter</c> (Keybinds.cs), an alias of <see cref="KpEnter"/>.</summary>
-    Kpenter = KpEnter,
     Insert = 4194311,
     Delete = 4194312,
     Pause = 4194313,
