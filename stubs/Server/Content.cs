@@ -37,7 +37,31 @@ public static partial class Content
         new(id, name, "", type, EquipSlot.None, ItemRarity.Common, Array.Empty<CharacterClass>(), 1,
             default, stack, buy, sell, use, "");
 
-    public static readonly ItemTemplateInfo[] Items =
+    /// <summary>Every item: the base ones here, and each job group's own (<c>Items*</c> in its Content.*.cs).</summary>
+    public static ItemTemplateInfo[] Items => _items ??= AllItems();
+    static ItemTemplateInfo[]? _items;
+
+    static ItemTemplateInfo[] AllItems()
+    {
+        var list = new List<ItemTemplateInfo>(BaseItems);
+        ItemsCombat(list); ItemsQuests(list); ItemsSmith(list); ItemsCraft(list); ItemsMounts(list);
+        ItemsMail(list); ItemsAchievements(list); ItemsBoy(list); ItemsSocial(list); ItemsTrade(list); ItemsZones(list);
+        return list.ToArray();
+    }
+
+    static partial void ItemsCombat(List<ItemTemplateInfo> items);
+    static partial void ItemsQuests(List<ItemTemplateInfo> items);
+    static partial void ItemsSmith(List<ItemTemplateInfo> items);
+    static partial void ItemsCraft(List<ItemTemplateInfo> items);
+    static partial void ItemsMounts(List<ItemTemplateInfo> items);
+    static partial void ItemsMail(List<ItemTemplateInfo> items);
+    static partial void ItemsAchievements(List<ItemTemplateInfo> items);
+    static partial void ItemsBoy(List<ItemTemplateInfo> items);
+    static partial void ItemsSocial(List<ItemTemplateInfo> items);
+    static partial void ItemsTrade(List<ItemTemplateInfo> items);
+    static partial void ItemsZones(List<ItemTemplateInfo> items);
+
+    static readonly ItemTemplateInfo[] BaseItems =
     {
         Gear("bakir_kilic", "Bakır Kılıç", ItemType.Weapon, EquipSlot.Weapon, 1, 6, 0, 40, new[] { CharacterClass.Alp }),
         Gear("demir_kilic", "Demir Kılıç", ItemType.Weapon, EquipSlot.Weapon, 1, 9, 0, 90, new[] { CharacterClass.Alp }),
@@ -55,10 +79,14 @@ public static partial class Content
         Stack("kurt_disi", "Kurt Dişi", ItemType.Junk, 0, 5),
     };
 
-    static readonly Dictionary<string, ItemTemplateInfo> ById = Items.ToDictionary(i => i.Id);
-    public static ItemTemplateInfo? Item(string? id) => id != null ? ById.GetValueOrDefault(id) : null;
+    static Dictionary<string, ItemTemplateInfo>? _byId;
+    public static ItemTemplateInfo? Item(string? id) => id != null ? (_byId ??= Items.ToDictionary(i => i.Id)).GetValueOrDefault(id) : null;
 
-    public static ItemCatalog Catalog { get; } = new(Items);
+    public static ItemCatalog Catalog => _catalog ??= new(Items, Upgrades());
+    static ItemCatalog? _catalog;
+
+    static UpgradeRulesInfo? Upgrades() { UpgradeRulesInfo? rules = null; UpgradeRules(ref rules); return rules; }
+    static partial void UpgradeRules(ref UpgradeRulesInfo? rules);
 
     public static string StarterWeapon(CharacterClass cls) => cls switch
     {
@@ -140,10 +168,22 @@ public static partial class Content
         }
     }
 
-    public static IEnumerable<Spawn> SpawnsOf(int map) => map switch
+    /// <summary>A map's placements: the camps and wolves here, and each job group's own (<c>Spawns*</c>).</summary>
+    public static IEnumerable<Spawn> SpawnsOf(int map)
     {
-        1 => Camp(Side.AkBoylar, "ak", 64, 64, 1).Concat(Camp(Side.BozkurtBoylari, "boz", 448, 448, -1))
-            .Concat(Wolves(64, 64)).Concat(Wolves(448, 448)),
-        _ => Enumerable.Empty<Spawn>(),
-    };
+        var list = new List<Spawn>();
+        if (map == 1)
+            list.AddRange(Camp(Side.AkBoylar, "ak", 64, 64, 1).Concat(Camp(Side.BozkurtBoylari, "boz", 448, 448, -1))
+                .Concat(Wolves(64, 64)).Concat(Wolves(448, 448)));
+        SpawnsCombat(map, list); SpawnsQuests(map, list); SpawnsCraft(map, list); SpawnsMail(map, list);
+        SpawnsBoy(map, list); SpawnsZones(map, list);
+        return list;
+    }
+
+    static partial void SpawnsCombat(int map, List<Spawn> spawns);
+    static partial void SpawnsQuests(int map, List<Spawn> spawns);
+    static partial void SpawnsCraft(int map, List<Spawn> spawns);
+    static partial void SpawnsMail(int map, List<Spawn> spawns);
+    static partial void SpawnsBoy(int map, List<Spawn> spawns);
+    static partial void SpawnsZones(int map, List<Spawn> spawns);
 }

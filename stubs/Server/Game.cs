@@ -40,7 +40,60 @@ public sealed partial class Game : INetEventListener
         _accounts = accounts;
         _port = port;
         _net = new NetManager(this) { AutoRecycle = true, DisconnectTimeout = 15000 };
+        Register();
     }
+
+    // Each job group lives in its own Game.*.cs file and hooks itself in here: its requests, what
+    // it sends on entering a zone, what a kill means to it, and its per-tick work.
+    readonly List<Func<Player, IMessage, bool>> _handlers = new();
+    readonly List<Action<Player>> _onEnterZone = new();
+    readonly List<Action<Player, Npc>> _onKill = new();
+    readonly List<Action<double>> _onTick = new();
+    readonly Dictionary<string, Action<Player, string[]>> _gm = new();
+
+    void Register()
+    {
+        _handlers.Add(HandleCore);
+        RegisterGm();
+        RegisterCombat();
+        RegisterItems();
+        RegisterQuests();
+        RegisterSmith();
+        RegisterCraft();
+        RegisterMounts();
+        RegisterPaths();
+        RegisterMail();
+        RegisterAchievements();
+        RegisterBoy();
+        RegisterSocial();
+        RegisterTrade();
+        RegisterZones();
+    }
+
+    partial void RegisterGm();
+    partial void RegisterCombat();
+    partial void RegisterItems();
+    partial void RegisterQuests();
+    partial void RegisterSmith();
+    partial void RegisterCraft();
+    partial void RegisterMounts();
+    partial void RegisterPaths();
+    partial void RegisterMail();
+    partial void RegisterAchievements();
+    partial void RegisterBoy();
+    partial void RegisterSocial();
+    partial void RegisterTrade();
+    partial void RegisterZones();
+
+    /// <summary>A GM command, e.g. <c>akçe</c>: handler(player, words after the command).</summary>
+    public void Gm(string command, Action<Player, string[]> handler) => _gm[command] = handler;
+    public void OnEnterZone(Action<Player> hook) => _onEnterZone.Add(hook);
+    public void OnKill(Action<Player, Npc> hook) => _onKill.Add(hook);
+    public void OnTick(Action<double> hook) => _onTick.Add(hook);
+    public void Handles(Func<Player, IMessage, bool> handler) => _handlers.Add(handler);
+
+    /// <summary>Tells every group that <paramref name="killer"/> killed <paramref name="victim"/>.</summary>
+    public void Killed(Player killer, Npc victim) { foreach (var h in _onKill) h(killer, victim); }
 
     public long Tick { get; private set; }
     public double Now => _clock.Elapsed.TotalSeconds;
@@ -62,7 +115,8 @@ public sealed partial class Game : INetEventListener
             {
                 next += 1.0 / TickRate;
                 Tick++;
-                foreach (var z in _zones.Values) z.Update(1.0 / TickRate);
+                foreach (var z in _zones.Values.ToArray()) z.Update(1.0 / TickRate);
+                foreach (var t in _onTick) t(1.0 / TickRate);
             }
             Thread.Sleep(2);
         }
@@ -174,13 +228,14 @@ public sealed partial class Game : INetEventListener
     }
 
     /// <summary>What a player needs after entering a zone (on login and after every zone change).</summary>
-    void SendZoneState(Player p)
+    public void SendZoneState(Player p)
     {
         Send(p, p.Stats());
         Send(p, Content.Catalog);
         Send(p, p.Character.Inventory());
         Send(p, new TimeOfDay(Content.Hour(Now), Content.DayLengthSeconds, GameConstants.IsNight(Content.Hour(Now))));
         Send(p, new EntitySpawn(p.Zone.Entities.Where(e => e != p).Select(e => e.Info()).ToArray()));
+        foreach (var h in _onEnterZone) h(p);
     }
 
     void LeaveWorld(Player p)
@@ -195,6 +250,13 @@ public sealed partial class Game : INetEventListener
 
     /// <summary>In-world requests; false when nobody handles the message.</summary>
     bool HandleInWorld(Player p, IMessage msg)
+    {
+        foreach (var h in _handlers)
+            if (h(p, msg)) return true;
+        return false;
+    }
+
+    bool HandleCore(Player p, IMessage msg)
     {
         switch (msg)
         {
@@ -247,4 +309,28 @@ public sealed partial class Game : INetEventListener
     }
 
     public IEnumerable<Player> AllPlayers => _zones.Values.SelectMany(z => z.Players);
+
+    /// <summary>To every player in the zone.</summary>
+    public void Broadcast(Zone z, IMessage m) { foreach (var p in z.Players) Send(p, m); }
+
+    /// <summary>To every player within <paramref name="range"/> of the entity (itself included).</summary>
+    public void SendNear(Entity e, IMessage m, float range = 60)
+    {
+        foreach (var p in e.Zone.Players)
+            if (p == e || p.DistanceTo(e) <= range) Send(p, m);
+    }
+
+    /// <summary>Sends the changed bag/equipment slots.</summary>
+    public void SendSlots(Player p, IEnumerable<ItemSlotInfo> slots)
+    {
+        var list = slots.ToArray();
+        if (list.Length > 0) Send(p, new InventoryUpdate(list));
+    }
+
+    /// <summary>Changes the player's gold and tells them why.</summary>
+    public void AddGold(Player p, long delta, string reason)
+    {
+        p.Character.Gold += delta;
+        Send(p, new GoldUpdate(p.Character.Gold, delta, reason));
+    }
 }

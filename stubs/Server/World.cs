@@ -5,7 +5,7 @@ using Evvelia.Shared.Protocol;
 namespace Evvelia.Server;
 
 /// <summary>A character of an account; lives as long as the server process.</summary>
-public sealed class Character
+public sealed partial class Character
 {
     public const int BagSize = 30;
 
@@ -74,6 +74,36 @@ public sealed class Character
     }
 
     public int Count(string templateId) => Bag.OfType<ItemSlotInfo>().Where(s => s.TemplateId == templateId).Sum(s => s.Quantity);
+
+    /// <summary>How an emptied slot travels in InventoryUpdate (quantity 0).</summary>
+    public static ItemSlotInfo Emptied(ItemContainer container, int slot) => new(container, slot, Guid.Empty, "", 0);
+
+    /// <summary>Takes up to <paramref name="quantity"/> from a bag slot (all when 0); the slot as it is now.</summary>
+    public ItemSlotInfo TakeFromSlot(int slot, int quantity = 0)
+    {
+        var s = Bag[slot] ?? throw new ArgumentException("empty slot");
+        if (quantity <= 0 || quantity >= s.Quantity) { Bag[slot] = null; return Emptied(ItemContainer.Bag, slot); }
+        Bag[slot] = s with { Quantity = s.Quantity - quantity };
+        return Bag[slot]!.Value;
+    }
+
+    /// <summary>Takes <paramref name="quantity"/> of a template from the bag; the changed slots, or null
+    /// (and nothing taken) when there are not that many.</summary>
+    public List<ItemSlotInfo>? Take(string templateId, int quantity)
+    {
+        if (Count(templateId) < quantity) return null;
+        var changed = new List<ItemSlotInfo>();
+        for (int i = 0; i < Bag.Length && quantity > 0; i++)
+            if (Bag[i] is { } s && s.TemplateId == templateId)
+            {
+                int take = Math.Min(quantity, s.Quantity);
+                changed.Add(TakeFromSlot(i, take));
+                quantity -= take;
+            }
+        return changed;
+    }
+
+    public int FreeSlot() => Array.FindIndex(Bag, s => s == null);
 }
 
 public abstract class Entity
@@ -110,7 +140,7 @@ public abstract class Entity
     public virtual void Update(double dt) { }
 }
 
-public sealed class Player : Entity
+public sealed partial class Player : Entity
 {
     public Player(Game game, Session? session, Character c) : base(c.Name, EntityKind.Player, "")
     {
@@ -153,7 +183,7 @@ public sealed class Player : Entity
 }
 
 /// <summary>An NPC or creature placed by the zone's content.</summary>
-public sealed class Npc : Entity
+public sealed partial class Npc : Entity
 {
     public Npc(Content.Spawn spawn) : base(spawn.Name, spawn.Kind, spawn.Template)
     {
@@ -195,7 +225,7 @@ public sealed class Npc : Entity
     }
 }
 
-public sealed class Zone
+public sealed partial class Zone
 {
     readonly Dictionary<long, Entity> _entities = new();
     long _nextId = 1;
