@@ -464,7 +464,7 @@ public partial class QuestUi : CanvasLayer
 
         foreach (var e in Active)
         {
-            var done = e.State == QuestState.Completed;
+            var done = e.State == QuestState.ReadyToComplete;
             var b = new Button { Text = e.Quest.Title + (done ? " (bitti)" : ""), ToggleMode = true, ButtonPressed = e.Quest.Id == _logSelected,
                 Alignment = HorizontalAlignment.Left, FocusMode = Control.FocusModeEnum.None, ClipText = true,
                 CustomMinimumSize = new Vector2(220, 0) };
@@ -484,7 +484,7 @@ public partial class QuestUi : CanvasLayer
         Header(_logDetail, entry.Quest);
         Paragraph(_logDetail, entry.Quest.Summary, new Color("e8dcb0"));
         Steps(_logDetail, entry.Quest, entry);
-        if (entry.State == QuestState.Completed)
+        if (entry.State == QuestState.ReadyToComplete)
             _logDetail.AddChild(Ui.Label("Tamamlandı — teslim edilebilir", 16, Ui.Ok));
         Rewards(_logDetail, entry.Quest.Rewards, chooser: true, selectable: false);
         Paragraph(_logDetail, entry.Quest.Text, Ui.Muted);
@@ -535,9 +535,9 @@ public partial class QuestUi : CanvasLayer
         // Only the first TrackerMax quests are shown. The rest are summarised in one line below.
         foreach (var e in Active.Take(TrackerMax))
         {
-            var title = Outline(Ui.Label(e.Quest.Title, 15, e.State == QuestState.Completed ? Ui.Ok : new Color("f0d890")));
+            var title = Outline(Ui.Label(e.Quest.Title, 15, e.State == QuestState.ReadyToComplete ? Ui.Ok : new Color("f0d890")));
             _trackerBox.AddChild(title);
-            if (e.State == QuestState.Completed)
+            if (e.State == QuestState.ReadyToComplete)
             {
                 _trackerBox.AddChild(Outline(Ui.Label("   Tamamlandı — teslim edilebilir", 13, Ui.Ok)));
                 continue;
@@ -677,7 +677,7 @@ public partial class QuestUi : CanvasLayer
             {
                 // Steps before the current one, and every step of a completed quest, show as full
                 // regardless of their counters.
-                var done = i < entry.Step || entry.State == QuestState.Completed;
+                var done = i < entry.Step || entry.State == QuestState.ReadyToComplete;
                 line = StepLine(st, done ? st.Count : Counter(entry, i)) + (done ? "  — tamam" : "");
                 color = done ? Ui.Ok : (i == entry.Step ? new Color("f3ecd6") : Ui.Muted);
             }

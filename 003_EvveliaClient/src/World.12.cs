@@ -223,10 +223,13 @@ public partial class World : Node3D, INetHandler
         if (failure is null && Mathf.Abs(_smokeJumpPeak - tepe) > 0.05f) failure = $"tepe {_smokeJumpPeak:0.00} m (beklenen {tepe:0.00})";
         if (failure is null && _smokeJumpMountedDone && Mathf.Abs(_smokeJumpMountedPeak - tepe * 0.8f) > 0.05f)
             failure = $"at sırtında tepe {_smokeJumpMountedPeak:0.00} m (beklenen {tepe * 0.8f:0.00})";
-        if (failure is null && _smokeJumpMountedDone && _smokeJumpHorseClip != "Gallop")
+        // Clips play only on a model's animator: without the model art (no animator) they are not
+        // checked, as the footstep check (World.11) is not.
+        bool clips = _player.Animator != null;
+        if (failure is null && clips && _smokeJumpMountedDone && _smokeJumpHorseClip != "Gallop")
             failure = $"at havada {_smokeJumpHorseClip} oynadı";
         foreach (var clip in new[] { "Jump_Start", "Jump_Loop", "Jump_Land" })
-            if (failure is null && !_smokeJumpClips.Contains(clip)) failure = $"{clip} oynamadı ({string.Join(",", _smokeJumpClips)})";
+            if (failure is null && clips && !_smokeJumpClips.Contains(clip)) failure = $"{clip} oynamadı ({string.Join(",", _smokeJumpClips)})";
         if (failure is null && _smokeJumpRunAir < 4.8f)
             failure = $"havada yatay hız düştü ({_smokeJumpRunAir:0.0} m/sn)";
         // Any server position correction during the phase fails the test, since it means the

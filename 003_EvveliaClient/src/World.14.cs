@@ -428,7 +428,7 @@ public partial class World : Node3D, INetHandler
     private Vector3 SanAgasiHint => MySide != Side.BozkurtBoylari ? new Vector3(80f, 0f, 72f) : new Vector3(432f, 0f, 440f);
 
     private Avatar? SmokeNpc(Func<Avatar, bool> which) =>
-        _remotes.Values.Select(r => r.Avatar).FirstOrDefault(which);
+        _remotes.Values.Select(r => r.Avatar).Where(which).OrderBy(a => a.Position.DistanceTo(_pos)).FirstOrDefault();
 
     /// <summary>Flat direction towards the NPC (or the hint while it is not in view); null once within
     /// <paramref name="near"/> of it.</summary>

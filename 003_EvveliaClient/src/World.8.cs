@@ -65,7 +65,7 @@ public partial class World : Node3D, INetHandler
                     // Only the transition into Completed is announced, so a repeated Completed
                     // progress for an already completed quest falls through to the per-step
                     // flashes instead.
-                    if (progress.State == QuestState.Completed && was != QuestState.Completed)
+                    if (progress.State == QuestState.ReadyToComplete && was != QuestState.ReadyToComplete)
                     {
                         _hud.Flash($"{quest.Title}: Tamamlandı — teslim edilebilir", 4d);
                         Chat.System($"{quest.Title}: Tamamlandı — teslim edilebilir.");

@@ -33,9 +33,9 @@ public static partial class WorldBuilder
                 case "bay_terek":   // the great tree with a warm light beside it
                 {
                     if (o.Center is not { Count: 2 }) break;
-                    // The zone's landmark is always built: a plain tree when the kit is missing.
+                    // The zone's landmark node always stands: a blank placeholder when the kit's art is missing.
                     var r = Models.Prop("res://assets/custom/yayla.glb", "bay_terek", o.Radius / BayTerekBaseRadius)
-                        ?? BayTerekTree(o.Radius);
+                        ?? new Node3D();
                     r.Name = "BayTerek";
                     r.Position = OnGround(new Vector3(o.Center[0], -0.05f, o.Center[1]));
                     r.Rotation = new Vector3(0f, 0.3f, 0f);

@@ -349,22 +349,6 @@ public static partial class WorldBuilder
 
     /// <summary>A plain great tree for the Bay Terek obstacle when the plateau kit is missing: a
     /// trunk as wide as the obstacle and a broad crown high above it.</summary>
-    private static Node3D BayTerekTree(float radius)
-    {
-        var tree = new Node3D();
-        tree.AddChild(new MeshInstance3D
-        {
-            Mesh = new CylinderMesh { TopRadius = radius * 0.55f, BottomRadius = radius, Height = radius * 3f, RadialSegments = 12 },
-            MaterialOverride = Mat("5a4634", 1f), Position = new Vector3(0f, radius * 1.5f, 0f),
-        });
-        tree.AddChild(new MeshInstance3D
-        {
-            Mesh = new SphereMesh { Radius = radius * 2.6f, Height = radius * 3.4f, RadialSegments = 16, Rings = 8 },
-            MaterialOverride = Mat("4f6b3c", 1f), Position = new Vector3(0f, radius * 4.2f, 0f),
-        });
-        return tree;
-    }
-
     /// <summary>The noise the plateau's snow and the footstep surfaces are both read from.</summary>
     private static FastNoiseLite TerrainNoise() => new() { Seed = 11, Frequency = 0.012f, FractalOctaves = 4 };
 }

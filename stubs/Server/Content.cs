@@ -9,6 +9,7 @@ public static partial class Content
 {
     public const float MapSize = 512;
     public const int PointsPerLevel = 5;
+    public const int MaxLevel = 30;
     public const float DayLengthSeconds = 1440;
     public static readonly int[] Maps = { 1, 2, 4 };
 

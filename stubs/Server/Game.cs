@@ -49,6 +49,7 @@ public sealed partial class Game : INetEventListener
     readonly List<Action<Player>> _onEnterZone = new();
     readonly List<Action<Player, Npc>> _onKill = new();
     readonly List<Action<double>> _onTick = new();
+    readonly List<Action<Player>> _onLevel = new();
     readonly Dictionary<string, Action<Player, string[]>> _gm = new();
 
     void Register()
@@ -90,6 +91,26 @@ public sealed partial class Game : INetEventListener
     public void OnEnterZone(Action<Player> hook) => _onEnterZone.Add(hook);
     public void OnKill(Action<Player, Npc> hook) => _onKill.Add(hook);
     public void OnTick(Action<double> hook) => _onTick.Add(hook);
+    /// <summary>After a player's level changed (XP or GM): groups resend what depends on it.</summary>
+    public void OnLevelChanged(Action<Player> hook) => _onLevel.Add(hook);
+
+    /// <summary>Sets the level, tells the zone and resends the player's stats.</summary>
+    public void SetLevel(Player p, int level)
+    {
+        p.Character.Level = Math.Clamp(level, 1, Content.MaxLevel);
+        p.Character.Xp = 0;
+        Broadcast(p.Zone, new LevelUp(p.Id, p.Character.Level));
+        Send(p, p.Stats());
+        foreach (var h in _onLevel) h(p);
+    }
+
+    /// <summary>Moves a player within its zone (a hard snap on the client).</summary>
+    public void Teleport(Player p, float x, float z)
+    {
+        p.X = Math.Clamp(x, 0, Content.MapSize);
+        p.Z = Math.Clamp(z, 0, Content.MapSize);
+        Send(p, new PositionCorrection(p.AckSeq, new Vec3(p.X, float.NaN, p.Z), p.Rotation));
+    }
     public void Handles(Func<Player, IMessage, bool> handler) => _handlers.Add(handler);
 
     /// <summary>Tells every group that <paramref name="killer"/> killed <paramref name="victim"/>.</summary>
@@ -266,6 +287,8 @@ public sealed partial class Game : INetEventListener
             case ChatSend cs:
                 OnChat(p, cs);
                 return true;
+            case UiOpened:
+                return true;   // telemetry: nothing to answer
         }
         return false;
     }
@@ -298,12 +321,18 @@ public sealed partial class Game : INetEventListener
                 break;
         }
         var line = new ChatMessage(cs.Channel, p.Id, p.Name, p.Character.Side, text, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), target);
-        foreach (var o in audience) Send(o, line);
+        // The whisper's target gets no target name: that is how the client knows whom /r answers.
+        foreach (var o in audience) Send(o, o != p && cs.Channel == ChatChannel.Whisper ? line with { TargetName = null! } : line);
     }
 
     /// <summary>Party and Boy chat; null (after an error to the sender) when there is none.</summary>
     IEnumerable<Player>? ChatAudience(Player p, ChatChannel channel)
     {
+        switch (channel)
+        {
+            case ChatChannel.Party: return PartyChatAudience(p);
+            case ChatChannel.Boy: return BoyChatAudience(p);
+        }
         Send(p, new ChatError(ChatErrorCodes.InvalidChannel));
         return null;
     }

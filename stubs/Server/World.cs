@@ -157,7 +157,7 @@ public sealed partial class Player : Entity
 
     public override EntityInfo Info() => base.Info() with
     {
-        Cape = Character.Cape, Title = Character.Title, BodyType = Character.BodyType,
+        Cape = Character.Cape, Title = Character.Title, BodyType = Character.BodyType, Mount = MountId,
     };
 
     /// <summary>The client predicts its own movement; the stand-in accepts it within the map.</summary>

@@ -12,10 +12,12 @@ static class Repo
     public static string Client => Path.Combine(Root, "003_EvveliaClient");
     public static string Bin(string dll) => Path.Combine(AppContext.BaseDirectory, dll);
 
-    static string Find()
+    static string Find([System.Runtime.CompilerServices.CallerFilePath] string source = "")
     {
-        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
-            if (File.Exists(Path.Combine(d.FullName, "Evvelia.sln"))) return d.FullName;
+        // Above the test binaries, else above this source file (builds with another artifacts path).
+        foreach (var start in new[] { AppContext.BaseDirectory, Path.GetDirectoryName(source) ?? "" })
+            for (var d = new DirectoryInfo(start); d != null; d = d.Parent)
+                if (File.Exists(Path.Combine(d.FullName, "Evvelia.sln"))) return d.FullName;
         throw new InvalidOperationException("Evvelia.sln not found above " + AppContext.BaseDirectory);
     }
 
