@@ -15,6 +15,9 @@ public partial class MailboxButton : Button
         CustomMinimumSize = new Vector2(36, 28);
         AddThemeFontSizeOverride("font_size", 14);
         ExpandIcon = true;
+        // Without the icon art the word "Ulak" must not widen the HUD's top-right panel past the
+        // 36 px the icon takes (it then overlaps a boss's health panel at 1280 px).
+        ClipText = true;
         SetUnread(0);
     }
 

@@ -427,7 +427,6 @@ public partial class Minimap : Control
         // These counts are only measured and exposed. They never move or hide anything, and the
         // 0.5 px slack keeps markers that just touch from being counted.
         int overlaps = 0, badgeOverlaps = 0;
-        Vector2 half = new(BadgeR, BadgeR);
         for (int i = 0; i < _placed.Count; i++)
         {
             for (int j = i + 1; j < _placed.Count; j++)
@@ -438,7 +437,9 @@ public partial class Minimap : Control
             }
             if (_placed[i].N < 2)
                 continue;
-            Rect2 box = new(_placed[i].Badge - half, half * 2f);
+            // The badge is drawn as a circle of BadgeR (Badge), so it is tested as one: a square
+            // reaches past the circle that the layout keeps clear and counted overlaps nobody sees.
+            Vector2 badgeAt = _placed[i].Badge;
             for (int j = 0; j < _placed.Count; j++)
             {
                 if (j == i)
@@ -446,18 +447,12 @@ public partial class Minimap : Control
                 Placed other = _placed[j];
                 // Badge against badge is counted once per pair (j > i). Badge against another
                 // marker is counted from each cluster's side.
-                if (other.N > 1 && j > i && box.Intersects(new Rect2(other.Badge - half, half * 2f)))
+                if (other.N > 1 && j > i && badgeAt.DistanceTo(other.Badge) < 2f * BadgeR - 0.5f)
                     badgeOverlaps++;
-                // Finds the point of the badge's square nearest the other marker's centre, which
-                // is a circle-versus-box test.
-                Vector2 nearest = new(Mathf.Clamp(other.P.X, box.Position.X, box.End.X),
-                    Mathf.Clamp(other.P.Y, box.Position.Y, box.End.Y));
-                if (nearest.DistanceTo(other.P) < other.R - 0.5f)
+                if (badgeAt.DistanceTo(other.P) < BadgeR + other.R - 0.5f)
                     badgeOverlaps++;
             }
-            Vector2 nearestToPlayer = new(Mathf.Clamp(center.X, box.Position.X, box.End.X),
-                Mathf.Clamp(center.Y, box.Position.Y, box.End.Y));
-            if (nearestToPlayer.DistanceTo(center) < 8.5f)
+            if (badgeAt.DistanceTo(center) < BadgeR + 8.5f)
                 badgeOverlaps++;
         }
         OverlapCount = overlaps;

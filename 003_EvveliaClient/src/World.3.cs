@@ -31,7 +31,7 @@ public partial class World : Node3D, INetHandler
 				_hud.SetSkills(ps.Skills);
 				// Liste değiştiyse (ya da ilk yüklemeyse) yetenek kitabı yeniden kurulur.
 				var book = old == null || old.Skills.Length != ps.Skills.Length
-					|| old.Skills.Where((s, i) => s.Id != ps.Skills[i].Id).Any();
+					|| old.Skills.Where((s, i) => s.Id != ps.Skills[i].Id || s.Locked != ps.Skills[i].Locked).Any();
 				if (book) _skillBook.SetSkills(ps.Skills);
 				if (old != null)
 					for (var i = 0; i < ps.Skills.Length; i++)

@@ -144,7 +144,7 @@ public sealed partial class Game
     {
         var node = g.Node;
         var res = Content.Resource(node.TemplateId)!;
-        // Someone else took it first, or the bag filled while channelling.
+        // Someone else took it first; below, the bag may have filled while channelling.
         if (node.Dead || node.Zone != p.Zone) { StopGather(p, CraftErrorCodes.Depleted); return; }
         int quantity = Random.Shared.Next(res.Min, res.Max + 1);
         if (p.Character.Give(res.ItemId, quantity) is not { } slots) { StopGather(p, CraftErrorCodes.BagFull); return; }

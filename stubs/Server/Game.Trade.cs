@@ -26,7 +26,10 @@ public sealed class Trade
 /// <summary>One side's offer: the bag slots with the instance each held when offered, and gold.</summary>
 public sealed class TradeSide
 {
-    public List<(int Slot, Guid ItemId)> Slots { get; set; } = new();
+    public List<(int Slot, Guid ItemId, int Quantity)> Slots { get; set; } = new();
+    /// <summary>The slot still holds what was offered (an instance used, sold or moved since does not).</summary>
+    public static bool Holds(Character c, (int Slot, Guid ItemId, int Quantity) s) =>
+        c.Bag[s.Slot] is { } i && i.ItemId == s.ItemId && i.Quantity == s.Quantity;
     public long Gold { get; set; }
     public bool Locked { get; set; }
     public bool Confirmed { get; set; }
@@ -139,7 +142,7 @@ public sealed partial class Game
         }
         if (error != null) { Send(p, new TradeError(error)); return; }
         var side = t.SideOf(p);
-        side.Slots = slots.Select(s => (s, bag[s]!.Value.ItemId)).ToList();
+        side.Slots = slots.Select(s => (s, bag[s]!.Value.ItemId, bag[s]!.Value.Quantity)).ToList();
         side.Gold = gold;
         NewTradeRevision(t);
         SendTradeState(t);
@@ -182,9 +185,8 @@ public sealed partial class Game
         bool changed = false;
         foreach (var (who, side) in new[] { (t.A, t.SideA), (t.B, t.SideB) })
         {
-            var bag = who.Character.Bag;
             int before = side.Slots.Count;
-            side.Slots = side.Slots.Where(s => bag[s.Slot]?.ItemId == s.ItemId).ToList();
+            side.Slots = side.Slots.Where(s => TradeSide.Holds(who.Character, s)).ToList();
             if (side.Slots.Count != before || side.Gold > who.Character.Gold)
             {
                 side.Gold = Math.Min(side.Gold, who.Character.Gold);
@@ -293,7 +295,7 @@ public sealed partial class Game
     }
 
     static TradeOffer OfferOf(Character c, TradeSide side) => new(
-        side.Slots.Where(s => c.Bag[s.Slot]?.ItemId == s.ItemId)
+        side.Slots.Where(s => TradeSide.Holds(c, s))
             .Select(s => c.Bag[s.Slot]!.Value)
             .Select(i => new TradeItemInfo(i.Slot, i.ItemId, i.TemplateId, i.Quantity, i.Upgrade)).ToArray(),
         side.Gold, side.Locked, side.Confirmed);

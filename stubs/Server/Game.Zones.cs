@@ -11,6 +11,9 @@ public sealed partial class Player
 {
     /// <summary>MoveInputs before this (server clock) are still the old zone's: they are dropped.</summary>
     public double MovesFromNewZoneAt { get; set; }
+    /// <summary>Where the player's last accepted MoveInput put it; since when inputs are dropped as stale.</summary>
+    public (float X, float Z)? LastMoveAt { get; set; }
+    public double StaleSince { get; set; }
 
     /// <summary>A fresh world on the client counts its MoveInputs from 1 again.</summary>
     public void ResetMoveSequence() { AckSeq = 0; State = MoveState.Idle; }
@@ -39,8 +42,9 @@ public sealed partial class Game
 
     partial void RegisterZones()
     {
-        // Ahead of the core handler: the old world's last MoveInputs must not move the player in the new zone.
-        _handlers.Insert(0, (p, msg) => msg is MoveInput && Now < p.MovesFromNewZoneAt);
+        // Ahead of the core handler: MoveInputs the client sent before it heard of a zone change or a
+        // server-side move (GM teleport, respawn) would put the player back where it was.
+        _handlers.Insert(0, (p, msg) => msg is MoveInput mi && StaleMove(p, mi));
         Handles(OnZoneRequest);
         OnEnterZone(p =>
         {
@@ -73,6 +77,23 @@ public sealed partial class Game
     }
 
     // ---- zone changes ----
+
+    /// <summary>True for a MoveInput that predates the server's last move of the player: everything in
+    /// the first half second of a new zone, and positions far from where the server put the player
+    /// since its last input (for at most two seconds, in case the two never meet).</summary>
+    bool StaleMove(Player p, MoveInput mi)
+    {
+        if (Now < p.MovesFromNewZoneAt) return true;
+        bool placed = p.LastMoveAt is { } last && p.DistanceTo(last.X, last.Z) > 3;
+        if (placed && p.DistanceTo(mi.Position.X, mi.Position.Z) > 8)
+        {
+            if (p.StaleSince == 0) p.StaleSince = Now;
+            if (Now - p.StaleSince < 2) return true;
+        }
+        p.StaleSince = 0;
+        p.LastMoveAt = (mi.Position.X, mi.Position.Z);
+        return false;
+    }
 
     partial void ChangeZoneTo(Player p, int map, float x, float z, string reason) =>
         MoveToZone(p, ZoneOf(map), x, z, p.Rotation, reason);

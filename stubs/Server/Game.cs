@@ -50,6 +50,7 @@ public sealed partial class Game : INetEventListener
     readonly List<Action<Player, Npc>> _onKill = new();
     readonly List<Action<double>> _onTick = new();
     readonly List<Action<Player>> _onLevel = new();
+    readonly List<Action<Player>> _onLeave = new();
     readonly Dictionary<string, Action<Player, string[]>> _gm = new();
 
     void Register()
@@ -91,6 +92,8 @@ public sealed partial class Game : INetEventListener
     public void OnEnterZone(Action<Player> hook) => _onEnterZone.Add(hook);
     public void OnKill(Action<Player, Npc> hook) => _onKill.Add(hook);
     public void OnTick(Action<double> hook) => _onTick.Add(hook);
+    /// <summary>Before a player leaves the world (log out, disconnect, another character).</summary>
+    public void OnLeaveWorld(Action<Player> hook) => _onLeave.Add(hook);
     /// <summary>After a player's level changed (XP or GM): groups resend what depends on it.</summary>
     public void OnLevelChanged(Action<Player> hook) => _onLevel.Add(hook);
 
@@ -261,6 +264,7 @@ public sealed partial class Game : INetEventListener
 
     void LeaveWorld(Player p)
     {
+        foreach (var h in _onLeave) h(p);
         var c = p.Character;
         c.ZoneId = p.Zone.Id;
         c.Position = (p.X, p.Z);

@@ -110,7 +110,7 @@ public class QuestsTests
     }
 
     [Fact]
-    public void StatPoints_PendingStopsAtTheFreePoints_ApplyAllocates_AndNoneLeftIsRefused()
+    public void StatPoints_PendingStopsAtTheFreePoints_ApplyAllocates_NoneLeftIsRefused_AndAMerchantResetsThem()
     {
         using var server = new GameServer();
         using var c = new ClientTree("--server " + server.Url);
@@ -140,6 +140,21 @@ public class QuestsTests
 
         items.AllocateStat(StatType.Guc);
         Assert.Equal(Texts.StatError(StatErrorCodes.NoPoints), notice);
+
+        // Next to a merchant, with its shop open, the points come back for the reset's price.
+        bool ak = Net.I.Entered!.Character.Side == Side.AkBoylar;
+        Net.I.Send(new GmCommand("akçe Puanci 200"));
+        Net.I.Send(new GmCommand(ak ? "ışınla 70 58" : "ışınla 442 454"));
+        c.Until(() => items.State.Gold >= 200, what: "gold");
+        var merchant = c.Find<Avatar>(a => a.TemplateId == (ak ? "ak_tuccar" : "boz_tuccar"));
+        Net.I.Send(new NpcInteract(merchant.EntityId));
+        c.Until(() => items.ShopMerchantId == merchant.EntityId, what: "shop open");
+        long gold = items.State.Gold;
+        c.Press("Statları sıfırla (100 akçe)");
+        c.Find<ConfirmationDialog>(d => d.Visible).EmitSignal(AcceptDialog.SignalName.Confirmed);
+        c.Until(() => items.FreePoints == free, what: "points back");
+        c.Until(() => items.State.Gold == gold - 100, what: "reset paid");
+        Assert.True(c.Button("Statları sıfırla (100 akçe)").Disabled);
     }
 
     // ---- the client's own rules: what the tracker, the log and the offer show ----
