@@ -24,7 +24,8 @@ namespace GodotHost
             // A close request (Ctrl+C, SIGTERM) reaches the nodes as NOTIFICATION_WM_CLOSE_REQUEST.
             int closeRequests = 0;
             Console.CancelKeyPress += (_, e) => { e.Cancel = true; Interlocked.Increment(ref closeRequests); };
-            AppDomain.CurrentDomain.ProcessExit += (_, _) => Interlocked.Increment(ref closeRequests);
+            using var term = System.Runtime.InteropServices.PosixSignalRegistration.Create(
+                System.Runtime.InteropServices.PosixSignal.SIGTERM, c => { c.Cancel = true; Interlocked.Increment(ref closeRequests); });
 
             var clock = Stopwatch.StartNew();
             double last = 0;

@@ -17,19 +17,17 @@ public static partial class Content
 
     public static IReadOnlyList<Quest> Quests => _quests ??= new[]
     {
-        WolfHunt("ak_kurt_sinamasi", "ak_ayaz_ata", Side.AkBoylar, 64, 64),
-        WolfHunt("bozkurt_kurt_sinamasi", "boz_kara_boke", Side.BozkurtBoylari, 448, 448),
+        WolfHunt("ak_kurt_sinamasi", "ak_ayaz_ata", Side.AkBoylar),
+        WolfHunt("bozkurt_kurt_sinamasi", "boz_kara_boke", Side.BozkurtBoylari),
     };
     static Quest[]? _quests;
 
     public static Quest? QuestById(string? id) => Quests.FirstOrDefault(q => q.Id == id);
 
     /// <summary>The side's opening quest: thin out the Kara Kurt pack around the camp.</summary>
-    static Quest WolfHunt(string id, string giver, Side side, float cx, float cz)
+    static Quest WolfHunt(string id, string giver, Side side)
     {
-        // The compass points at the pack around this camp (its spawn points).
-        var dens = Wolves(cx, cz).Select(s => new Vec3(s.X, 0, s.Z)).ToArray();
-        var step = new QuestStepInfo(QuestStepType.Kill, "kara_kurt", new[] { "kara_kurt" }, "Kara Kurt", 3, dens, 0,
+        var step = new QuestStepInfo(QuestStepType.Kill, "kara_kurt", new[] { "kara_kurt" }, "Kara Kurt", 3, Array.Empty<Vec3>(), 0,
             "Kara Kurt öldür");
         var rewards = new QuestRewardInfo(150, 40, new[] { new QuestRewardItem("kimiz", 2) },
             new[] { new QuestRewardItem("kece_bork", 1), new QuestRewardItem("deri_eldiven", 1) });

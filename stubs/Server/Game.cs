@@ -316,8 +316,9 @@ public sealed partial class Game : INetEventListener
             case ChatChannel.Whisper:
                 var to = AllPlayers.FirstOrDefault(o => NameRules.ToNameKey(o.Name) == NameRules.ToNameKey(cs.TargetName ?? ""));
                 if (to == null) { Send(p, new ChatError(ChatErrorCodes.NotOnline)); return; }
+                if (to == p) { Send(p, new ChatError(ChatErrorCodes.InvalidTarget)); return; }
                 target = to.Name;
-                audience = to == p ? new[] { p } : new[] { p, to };
+                audience = new[] { p, to };
                 break;
             default:
                 if (ChatAudience(p, cs.Channel) is not { } group) return;
