@@ -27,7 +27,10 @@ public static partial class Content
     /// <summary>The side's opening quest: thin out the Kara Kurt pack around the camp.</summary>
     static Quest WolfHunt(string id, string giver, Side side)
     {
-        var step = new QuestStepInfo(QuestStepType.Kill, "kara_kurt", new[] { "kara_kurt" }, "Kara Kurt", 3, Array.Empty<Vec3>(), 0,
+        // Where the side's pack lives: the tracker, map and compass point there.
+        var (cx, cz) = CampOf(side);
+        var pack = Wolves(cx, cz).Select(w => new Vec3(w.X, float.NaN, w.Z)).ToArray();
+        var step = new QuestStepInfo(QuestStepType.Kill, "kara_kurt", new[] { "kara_kurt" }, "Kara Kurt", 3, pack, 6,
             "Kara Kurt öldür");
         var rewards = new QuestRewardInfo(150, 40, new[] { new QuestRewardItem("kimiz", 2) },
             new[] { new QuestRewardItem("kece_bork", 1), new QuestRewardItem("deri_eldiven", 1) });
