@@ -3,6 +3,10 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 
+// The end-to-end runs each start a server and a client; side by side on a small machine they
+// starve each other's frames, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Evvelia.Tests;
 
 /// <summary>Paths of the repository and of the programs built beside the tests.</summary>
