@@ -1,5 +1,4 @@
 using Evvelia.Client;
-using Evvelia.ClientCore;
 using Evvelia.Shared;
 using Evvelia.Shared.Protocol;
 using Godot;
@@ -82,86 +81,26 @@ public class BoyTests
 
     // ---- the Boy window and the personal bank against the server ----
 
-    /// <summary>A second player, connected with the client core only.</summary>
-    sealed class SecondPlayer : IDisposable
-    {
-        readonly GameConnection _g = new();
-        readonly List<IMessage> _seen = new();
-
-        public SecondPlayer(GameServer server, string user, string name)
-        {
-            var auth = new AuthApi(server.Url);
-            auth.RegisterAsync(user, "parola123").Wait();
-            var login = auth.LoginAsync(user, "parola123").Result;
-            _g.ConnectAsync(login.GameHost, login.GamePort).Wait();
-            _g.Send(new Hello(24, login.Ticket));
-            Assert.True(_g.WaitForAsync<HelloResult>().Result.Ok);
-            _g.Send(new CreateCharacter(name, Side.AkBoylar, CharacterClass.Mergen, 0));
-            var created = _g.WaitForAsync<CreateCharacterResult>().Result;
-            Assert.True(created.Ok, created.Error);
-            Id = created.Character.Id;
-            _g.Send(new SelectCharacter(Id));
-            _g.WaitForAsync<EnterWorld>().Wait();
-        }
-
-        public long Id { get; }
-        public void Send(IMessage m) => _g.Send(m);
-
-        /// <summary>The first message of a kind seen since the last Forget (read without waiting).</summary>
-        public T? Got<T>(Func<T, bool>? match = null) where T : class, IMessage
-        {
-            while (_g.TryRead(out var m)) _seen.Add(m);
-            return _seen.OfType<T>().FirstOrDefault(x => match?.Invoke(x) ?? true);
-        }
-
-        public void Forget() { Got<IMessage>(); _seen.Clear(); }
-        public void Dispose() { _g.Disconnect(); _g.Dispose(); }
-    }
-
-    static LineEdit Field(ClientTree c, string placeholderStart) =>
-        c.Find<LineEdit>(l => l.IsVisibleInTree() && l.PlaceholderText.StartsWith(placeholderStart));
-
-    /// <summary>Register, log in, create a character and enter the world through the screens.</summary>
-    static void EnterWorld(ClientTree c, string url, string user, string name)
-    {
-        c.Press("Oyna");
-        c.Until(() => c.Tree.CurrentScene is Login, what: "login screen");
-        c.Step(3);
-        Field(c, "http").Text = url;
-        Field(c, "küçük harf").Text = user;
-        Field(c, "en az").Text = "parola123";
-        c.Press("Kayıt ol");
-        c.Until(() => c.Shows("Kayıt tamam"), what: "registration");
-        c.Press("Giriş yap");
-        c.Until(() => c.Tree.CurrentScene is CharacterSelect, what: "character select");
-        c.Until(() => c.Shows("Henüz karakterin yok"), what: "empty character list");
-        Field(c, "3–16").Text = name;
-        c.Press("Oluştur");
-        c.Until(() => c.Find<ItemList>().ItemCount == 1, what: "created character");
-        c.Press("Oyuna gir");
-        c.Until(() => c.Tree.CurrentScene is World, 30, "world");
-        c.Until(() => c.Tree.CurrentScene is World && c.All().OfType<Avatar>().Any(a => a.IsBanker), 30, "the camp's NPCs");
-    }
-
     [Fact]
     public void BoyWindow_InvitesRanksAndRemovesAMember_AndThePersonalBankKeepsADeposit()
     {
         using var server = new GameServer();
         using var c = new ClientTree("--server " + server.Url);
-        EnterWorld(c, server.Url, "boy_han", "Boyhan");
-        using var second = new SecondPlayer(server, "boy_er", "Boyer");
+        c.EnterWorld(server.Url, "boy_han", "Boyhan");
+        c.Until(() => c.Tree.CurrentScene is World && c.All().OfType<Avatar>().Any(a => a.IsBanker), 30, "the camp's NPCs");
+        using var second = new SecondPlayer(server, "boy_er", "Boyer", @class: CharacterClass.Mergen);
         var w = c.Find<BoyWindow>();
 
         // Found a boy from the window (100 akçe; the kit has 50).
         Net.I.Send(new GmCommand("akce Boyhan 500"));
         w.Toggle();
-        Field(c, "Boy adı").Text = "Gece Kurtlar";
+        c.Field("Boy adı").Text = "Gece Kurtlar";
         c.Until(() => !c.Button("Boy kur").Disabled, what: "a valid name");
         c.Press("Boy kur");
         c.Until(() => w.Boy is { Members.Length: 1 } && w.MyRank == BoyRank.Han, what: "the new boy");
 
         // Invite the second character; it accepts.
-        Field(c, "Karakter adı").Text = "Boyer";
+        c.Field("Karakter adı").Text = "Boyer";
         c.Press("Davet et");
         BoyInviteReceived? invite = null;
         c.Until(() => (invite = second.Got<BoyInviteReceived>()) != null, what: "the invite");

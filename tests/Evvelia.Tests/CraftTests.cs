@@ -97,7 +97,8 @@ public class CraftWindowTests
     {
         using var server = new GameServer();
         using var c = new ClientTree("--server " + server.Url);
-        EnterWorld(c, server.Url, "zanaat_pencere", "Kazanci");
+        c.EnterWorld(server.Url, "zanaat_pencere", "Kazanci");
+        c.Until(() => c.Find<ItemsUi>().State?.Loaded == true, what: "the inventory");
         var craftUi = c.Find<CraftUi>();
         var quests = c.Find<QuestUi>();
         var items = c.Find<ItemsUi>().State;
@@ -109,7 +110,7 @@ public class CraftWindowTests
 
         // At the Kam with an empty bag: the window lists both professions and the cauldron's recipes.
         GoTo(c, me, kam.Position);
-        Key(c, Godot.Key.K);
+        c.Key(Godot.Key.K);
         Assert.True(craftUi.IsOpen);
         Assert.True(c.Shows("Otacılık"));
         Assert.True(c.Shows("Ot Hekimliği — Sv 1"));
@@ -168,34 +169,5 @@ public class CraftWindowTests
         Net.I.Send(new GmCommand($"ışınla {x} {z}"));
         c.Until(() => new Vector2(me.Position.X - at.X, me.Position.Z - at.Z).Length() < 2.5f, what: "the hop");
         c.Step(10);
-    }
-
-    static void Key(ClientTree c, Godot.Key key)
-    {
-        c.Tree.Root.PushInput(new InputEventKey { Keycode = key, PhysicalKeycode = key, Pressed = true });
-        c.Step(2);
-    }
-
-    static void EnterWorld(ClientTree c, string url, string user, string name)
-    {
-        c.Press("Oyna");
-        c.Until(() => c.Tree.CurrentScene is Login, what: "login screen");
-        c.Step(3);
-        LineEdit Field(string placeholderStart) =>
-            c.Find<LineEdit>(l => l.IsVisibleInTree() && l.PlaceholderText.StartsWith(placeholderStart));
-        Field("http").Text = url;
-        Field("küçük harf").Text = user;
-        Field("en az").Text = "parola123";
-        c.Press("Kayıt ol");
-        c.Until(() => c.Shows("Kayıt tamam"), what: "registration");
-        c.Press("Giriş yap");
-        c.Until(() => c.Tree.CurrentScene is CharacterSelect, what: "character select");
-        c.Until(() => c.Shows("Henüz karakterin yok"), what: "empty character list");
-        Field("3–16").Text = name;
-        c.Press("Oluştur");
-        c.Until(() => c.Find<ItemList>().ItemCount == 1, what: "created character");
-        c.Press("Oyuna gir");
-        c.Until(() => c.Tree.CurrentScene is World, 30, "world");
-        c.Until(() => c.Find<ItemsUi>().State?.Loaded == true, what: "the inventory");
     }
 }

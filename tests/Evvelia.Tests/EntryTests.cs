@@ -11,18 +11,6 @@ public class ClientCollection { }
 [Collection("client")]
 public class EntryTests
 {
-    static LineEdit Field(ClientTree c, string placeholderStart) =>
-        c.Find<LineEdit>(l => l.IsVisibleInTree() && l.PlaceholderText.StartsWith(placeholderStart));
-
-    static void LoginScreen(ClientTree c, string url, string user, string pass)
-    {
-        c.Until(() => c.Tree.CurrentScene is Login, what: "login screen");
-        c.Step(3);
-        Field(c, "http").Text = url;
-        Field(c, "küçük harf").Text = user;
-        Field(c, "en az").Text = pass;
-    }
-
     [Fact]
     public void PlainStart_ShowsTheMainMenu_AndPlayLeadsToLogin()
     {
@@ -41,16 +29,16 @@ public class EntryTests
         using var c = new ClientTree("--server " + server.Url);
         c.Press("Oyna");
 
-        LoginScreen(c, server.Url, "", "parola123");
+        c.LoginScreen(server.Url, "", "parola123");
         c.Press("Giriş yap");
         Assert.True(c.Shows(Texts.ErrorCode("invalid_username")));
-        Field(c, "küçük harf").Text = "ayaz_kam";
-        Field(c, "en az").Text = "kisa";
+        c.Field("küçük harf").Text = "ayaz_kam";
+        c.Field("en az").Text = "kisa";
         c.Press("Giriş yap");
         Assert.True(c.Shows(Texts.ErrorCode("invalid_password")));
         Assert.DoesNotContain("Dumanl", server.Log);
 
-        Field(c, "en az").Text = "yanlis-parola";
+        c.Field("en az").Text = "yanlis-parola";
         c.Press("Giriş yap");
         c.Until(() => c.Shows(Texts.ErrorCode("invalid_credentials")), what: "invalid_credentials text");
         Assert.IsType<Login>(c.Tree.CurrentScene);
@@ -62,14 +50,10 @@ public class EntryTests
         using var server = new GameServer();
         using var c = new ClientTree("--server " + server.Url);
         c.Press("Oyna");
-        LoginScreen(c, server.Url, "boke_han", "parola123");
-        c.Press("Kayıt ol");
-        c.Until(() => c.Shows("Kayıt tamam"), what: "registration");
-        c.Press("Giriş yap");
-        c.Until(() => c.Tree.CurrentScene is CharacterSelect, what: "character select");
+        c.SignIn(server.Url, "boke_han");
         c.Until(() => c.Shows("Henüz karakterin yok"), what: "empty character list");
 
-        var name = Field(c, "3–16");
+        var name = c.Field("3–16");
         name.Text = "Ay4z";
         c.Press("Oluştur");
         Assert.True(c.Shows(Texts.ErrorCode("invalid_name")));
@@ -83,7 +67,7 @@ public class EntryTests
         c.Press("Oyuna gir");
         c.Until(() => c.Tree.CurrentScene is World, 30, "world");
         c.Step(10);
-        c.Tree.Root.PushInput(new InputEventKey { Keycode = Key.Escape, PhysicalKeycode = Key.Escape, Pressed = true });
+        c.Key(Key.Escape, frames: 0);
         c.Press(Texts.GameMenuLogout);
         c.Find<ConfirmationDialog>(d => d.Visible).EmitSignal(AcceptDialog.SignalName.Confirmed);
         c.Until(() => c.Tree.CurrentScene is Login, what: "back at login");

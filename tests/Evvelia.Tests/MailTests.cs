@@ -67,22 +67,6 @@ public class MailTests
         Assert.False(send.Disabled);
     }
 
-    static void LoginAs(ClientTree c, string url, string user, bool register)
-    {
-        c.Until(() => c.Tree.CurrentScene is Login, what: "login screen");
-        c.Step(3);
-        c.Find<LineEdit>(l => l.IsVisibleInTree() && l.PlaceholderText.StartsWith("http")).Text = url;
-        c.Find<LineEdit>(l => l.IsVisibleInTree() && l.PlaceholderText.StartsWith("küçük harf")).Text = user;
-        c.Find<LineEdit>(l => l.IsVisibleInTree() && l.PlaceholderText.StartsWith("en az")).Text = "parola123";
-        if (register)
-        {
-            c.Press("Kayıt ol");
-            c.Until(() => c.Shows("Kayıt tamam"), what: "registration");
-        }
-        c.Press("Giriş yap");
-        c.Until(() => c.Tree.CurrentScene is CharacterSelect, what: "character select");
-    }
-
     static void Enter(ClientTree c, int index)
     {
         var list = c.Find<ItemList>();
@@ -112,9 +96,9 @@ public class MailTests
         using var server = new GameServer();
         using var c = new ClientTree("--server " + server.Url);
         c.Press("Oyna");
-        LoginAs(c, server.Url, "ulak_iki", register: true);
+        c.SignIn(server.Url, "ulak_iki");
         c.Until(() => c.Shows("Henüz karakterin yok"), what: "empty character list");
-        var name = c.Find<LineEdit>(l => l.IsVisibleInTree() && l.PlaceholderText.StartsWith("3–16"));
+        var name = c.Field("3–16");
         foreach (var n in new[] { "Yazanhan", "Alanhan" })
         {
             name.Text = n;
@@ -141,10 +125,10 @@ public class MailTests
         Assert.Equal(0, items.Count("kimiz"));
 
         post.Close();
-        c.Tree.Root.PushInput(new InputEventKey { Keycode = Key.Escape, PhysicalKeycode = Key.Escape, Pressed = true });
+        c.Key(Key.Escape, frames: 0);
         c.Press(Texts.GameMenuLogout);
         c.Find<ConfirmationDialog>(d => d.Visible).EmitSignal(AcceptDialog.SignalName.Confirmed);
-        LoginAs(c, server.Url, "ulak_iki", register: false);
+        c.SignIn(server.Url, "ulak_iki", register: false);
 
         // Alanhan sees one unread letter on the HUD, opens it at the post and takes everything.
         Enter(c, 1);

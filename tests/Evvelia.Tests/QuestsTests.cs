@@ -21,49 +21,19 @@ public class QuestsTests
 
     // ---- in the world, against the server ----
 
-    static LineEdit Field(ClientTree c, string placeholderStart) =>
-        c.Find<LineEdit>(l => l.IsVisibleInTree() && l.PlaceholderText.StartsWith(placeholderStart));
-
-    /// <summary>Registers, creates a character and enters the world through the client's screens.</summary>
-    static void EnterWorld(ClientTree c, GameServer server, string user, string name)
-    {
-        c.Press("Oyna");
-        c.Until(() => c.Tree.CurrentScene is Login, what: "login screen");
-        c.Step(3);
-        Field(c, "http").Text = server.Url;
-        Field(c, "küçük harf").Text = user;
-        Field(c, "en az").Text = "parola123";
-        c.Press("Kayıt ol");
-        c.Until(() => c.Shows("Kayıt tamam"), what: "registration");
-        c.Press("Giriş yap");
-        c.Until(() => c.Tree.CurrentScene is CharacterSelect, what: "character select");
-        c.Until(() => c.Shows("Henüz karakterin yok"), what: "empty character list");
-        Field(c, "3–16").Text = name;
-        c.Press("Oluştur");
-        c.Until(() => c.Find<ItemList>().ItemCount == 1, what: "created character");
-        c.Press("Oyuna gir");
-        c.Until(() => c.Tree.CurrentScene is World, 30, "world");
-        c.Until(() => c.Find<ItemsUi>().Level > 0, what: "player stats");
-    }
-
-    static void Key(ClientTree c, Key key)
-    {
-        c.Tree.Root.PushInput(new InputEventKey { Keycode = key, PhysicalKeycode = key, Pressed = true });
-        c.Step(2);
-    }
-
     [Fact]
     public void QuestLog_ListsTheTakenQuestWithItsProgress_AndAbandoningRemovesIt()
     {
         using var server = new GameServer();
         using var c = new ClientTree("--server " + server.Url);
-        EnterWorld(c, server, "gunluk_kam", "Gunlukcu");
+        c.EnterWorld(server.Url, "gunluk_kam", "Gunlukcu");
+        c.Until(() => c.Find<ItemsUi>().Level > 0, what: "player stats");
         var quests = c.Find<QuestUi>();
         string questId = Net.I.Entered!.Character.Side == Side.AkBoylar ? "ak_kurt_sinamasi" : "bozkurt_kurt_sinamasi";
         Net.I.Send(new GmCommand($"görev Gunlukcu {questId}"));
         c.Until(() => quests.Active.Count == 1, what: "quest in the log");
 
-        Key(c, Godot.Key.L);
+        c.Key(Godot.Key.L);
         Assert.True(quests.LogVisible);
         var entry = c.Find<Button>(b => b.IsVisibleInTree() && b.Text.StartsWith("Kurt"));
         Assert.Equal("Kurt Sınaması", entry.Text);
@@ -83,8 +53,9 @@ public class QuestsTests
     {
         using var server = new GameServer();
         using var c = new ClientTree("--server " + server.Url);
-        EnterWorld(c, server, "bildiren_alp", "Bildiren");
-        Key(c, Godot.Key.Escape);
+        c.EnterWorld(server.Url, "bildiren_alp", "Bildiren");
+        c.Until(() => c.Find<ItemsUi>().Level > 0, what: "player stats");
+        c.Key(Godot.Key.Escape);
         c.Press("Geri bildirim");
         var form = c.Find<FeedbackForm>();
         Assert.True(form.Visible);
@@ -115,7 +86,8 @@ public class QuestsTests
     {
         using var server = new GameServer();
         using var c = new ClientTree("--server " + server.Url);
-        EnterWorld(c, server, "puanci_mergen", "Puanci");
+        c.EnterWorld(server.Url, "puanci_mergen", "Puanci");
+        c.Until(() => c.Find<ItemsUi>().Level > 0, what: "player stats");
         var items = c.Find<ItemsUi>();
         string? notice = null;
         items.Notice += (text, _) => notice = text;

@@ -60,7 +60,6 @@ public class SmithTests
         Assert.Equal(new[] { "+10 → +11 saldırı", "+46 → +50 can", "+%5.8 → +%6.2 kritik" }, ItemState.StatLines(now, next));
         Assert.Equal("+3 olunca (taban statlar +%24):", Texts.SmithNext(3, rules.StatPercentPerLevel));
     }
-
 }
 
 [Collection("client")]
@@ -71,15 +70,16 @@ public class SmithWindowTests
     {
         using var server = new GameServer();
         using var c = new ClientTree("--server " + server.Url);
-        EnterWorld(c, server.Url, "demirci_pencere", "Kustemir");
+        c.EnterWorld(server.Url, "demirci_pencere", "Kustemir");
+        c.Until(() => c.Find<ItemsUi>().State?.Upgrades != null, what: "the item catalog");
 
         var me = c.Find<Avatar>(a => a.IsLocal);
         Avatar? smith = null;
         c.Until(() => (smith = c.All().OfType<Avatar>().Where(a => a.IsSmith)
             .OrderBy(a => a.Position.DistanceTo(me.Position)).FirstOrDefault()) != null, what: "a smith in view");
         var ui = c.Find<ItemsUi>();
-        Gm(c, $"ışınla {(smith!.Position.X + 1.5f).ToString(CultureInfo.InvariantCulture)} {smith.Position.Z.ToString(CultureInfo.InvariantCulture)}");
-        Gm(c, "akçe Kustemir 500");
+        c.Gm($"ışınla {(smith!.Position.X + 1.5f).ToString(CultureInfo.InvariantCulture)} {smith.Position.Z.ToString(CultureInfo.InvariantCulture)}");
+        c.Gm("akçe Kustemir 500");
         c.Until(() => me.Position.DistanceTo(smith.Position) < 3 && ui.State.Gold >= 500, what: "teleport and gold");
 
         Net.I.Send(new NpcInteract(smith.EntityId));
@@ -100,30 +100,5 @@ public class SmithWindowTests
         ui.Upgrade();
         c.Until(() => c.Shows(Texts.ItemError(ItemErrorCodes.NoMaterials)), what: "the refusal");
         Assert.Equal(0, ui.State.Equipment[(int)EquipSlot.Weapon]!.Value.Upgrade);
-    }
-
-    static void Gm(ClientTree c, string text) => Net.I.Send(new GmCommand(text));
-
-    static void EnterWorld(ClientTree c, string url, string user, string name)
-    {
-        c.Press("Oyna");
-        c.Until(() => c.Tree.CurrentScene is Login, what: "login screen");
-        c.Step(3);
-        LineEdit Field(string placeholderStart) =>
-            c.Find<LineEdit>(l => l.IsVisibleInTree() && l.PlaceholderText.StartsWith(placeholderStart));
-        Field("http").Text = url;
-        Field("küçük harf").Text = user;
-        Field("en az").Text = "parola123";
-        c.Press("Kayıt ol");
-        c.Until(() => c.Shows("Kayıt tamam"), what: "registration");
-        c.Press("Giriş yap");
-        c.Until(() => c.Tree.CurrentScene is CharacterSelect, what: "character select");
-        c.Until(() => c.Shows("Henüz karakterin yok"), what: "empty character list");
-        Field("3–16").Text = name;
-        c.Press("Oluştur");
-        c.Until(() => c.Find<ItemList>().ItemCount == 1, what: "created character");
-        c.Press("Oyuna gir");
-        c.Until(() => c.Tree.CurrentScene is World, 30, "world");
-        c.Until(() => c.Find<ItemsUi>().State?.Upgrades != null, what: "the item catalog");
     }
 }

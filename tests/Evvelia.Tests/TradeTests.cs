@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using Evvelia.Client;
-using Evvelia.ClientCore;
 using Evvelia.Shared;
 using Evvelia.Shared.Protocol;
 using Godot;
@@ -103,68 +102,14 @@ public class TradeWindowTests
 
     // ---- a trade cancelled by one side, against the server ----
 
-    /// <summary>The other trader, connected with the client core only.</summary>
-    sealed class Trader : IDisposable
-    {
-        readonly GameConnection _g = new();
-        readonly List<IMessage> _seen = new();
-
-        public Trader(GameServer server, string user, string name)
-        {
-            var auth = new AuthApi(server.Url);
-            auth.RegisterAsync(user, "parola123").Wait();
-            var login = auth.LoginAsync(user, "parola123").Result;
-            _g.ConnectAsync(login.GameHost, login.GamePort).Wait();
-            _g.Send(new Hello(24, login.Ticket));
-            Assert.True(_g.WaitForAsync<HelloResult>().Result.Ok);
-            _g.Send(new CreateCharacter(name, Side.AkBoylar, CharacterClass.Alp, 0));
-            var created = _g.WaitForAsync<CreateCharacterResult>().Result;
-            Assert.True(created.Ok, created.Error);
-            _g.Send(new SelectCharacter(created.Character.Id));
-            _g.WaitForAsync<EnterWorld>().Wait();
-        }
-
-        public void Send(IMessage m) => _g.Send(m);
-
-        public IEnumerable<T> All<T>() where T : IMessage
-        {
-            while (_g.TryRead(out var m)) _seen.Add(m);
-            return _seen.OfType<T>();
-        }
-
-        public void Dispose() { _g.Disconnect(); _g.Dispose(); }
-    }
-
-    static LineEdit Field(ClientTree c, string placeholderStart) =>
-        c.Find<LineEdit>(l => l.IsVisibleInTree() && l.PlaceholderText.StartsWith(placeholderStart));
-
-    static void EnterWorld(ClientTree c, string url, string user, string name)
-    {
-        c.Press("Oyna");
-        c.Until(() => c.Tree.CurrentScene is Login, what: "login screen");
-        c.Step(3);
-        Field(c, "http").Text = url;
-        Field(c, "küçük harf").Text = user;
-        Field(c, "en az").Text = "parola123";
-        c.Press("Kayıt ol");
-        c.Until(() => c.Shows("Kayıt tamam"), what: "registration");
-        c.Press("Giriş yap");
-        c.Until(() => c.Tree.CurrentScene is CharacterSelect, what: "character select");
-        c.Until(() => c.Shows("Henüz karakterin yok"), what: "empty character list");
-        Field(c, "3–16").Text = name;
-        c.Press("Oluştur");
-        c.Until(() => c.Find<ItemList>().ItemCount == 1, what: "created character");
-        c.Press("Oyuna gir");
-        c.Until(() => c.Tree.CurrentScene is World && c.All().OfType<TradeUi>().FirstOrDefault()?.State is { Loaded: true }, 30, "world");
-    }
-
     [Fact]
     public void Trade_CancelledByOneSide_LeavesBothBagsAsTheyWere()
     {
         using var server = new GameServer();
         using var c = new ClientTree("--server " + server.Url);
-        EnterWorld(c, server.Url, "takas_iptal", "Iptalhan");
-        using var other = new Trader(server, "takas_oteki", "Otekihan");
+        c.EnterWorld(server.Url, "takas_iptal", "Iptalhan");
+        c.Until(() => c.Tree.CurrentScene is World && c.All().OfType<TradeUi>().FirstOrDefault()?.State is { Loaded: true }, 30, "world");
+        using var other = new SecondPlayer(server, "takas_oteki", "Otekihan");
         var ui = c.Find<TradeUi>();
         var me = other.All<EntitySpawn>().SelectMany(s => s.Entities).Single(e => e.Name == "Iptalhan");
 

@@ -1,5 +1,4 @@
 using Evvelia.Client;
-using Evvelia.ClientCore;
 using Evvelia.Shared.Protocol;
 using Godot;
 
@@ -10,12 +9,6 @@ namespace Evvelia.Tests;
 [Collection("client")]
 public class UiTests
 {
-    static void Key(ClientTree c, Key key)
-    {
-        c.Tree.Root.PushInput(new InputEventKey { Keycode = key, PhysicalKeycode = key, Pressed = true });
-        c.Step(2);
-    }
-
     /// <summary>The control beside a settings row's label (the window builds each row as label + control).</summary>
     static T Row<T>(ClientTree c, string label) where T : Control =>
         c.All(c.Find<SettingsWindow>(w => w.Visible)).OfType<Label>().First(l => l.Text == label)
@@ -50,7 +43,7 @@ public class UiTests
         var credits = c.Find<RichTextLabel>(r => r.IsVisibleInTree());
         Assert.Contains("Emeği Geçenler", credits.GetParsedText());
         Assert.Contains("protokol 24", credits.GetParsedText());
-        Key(c, Godot.Key.Escape);
+        c.Key(Godot.Key.Escape);
         Assert.False(credits.IsVisibleInTree());
 
         c.Press("Çıkış");
@@ -89,21 +82,21 @@ public class UiTests
             var map = Row<Button>(c, Keybinds.ActionName(GameAction.Map));
             map.EmitSignal(BaseButton.SignalName.Pressed);
             Assert.StartsWith("Bir tuşa bas", map.Text);
-            Key(c, Godot.Key.Escape);
+            c.Key(Godot.Key.Escape);
             Assert.Equal("M", map.Text);
             Assert.True(window.Visible);
             map.EmitSignal(BaseButton.SignalName.Pressed);
-            Key(c, Godot.Key.B);
+            c.Key(Godot.Key.B);
             Assert.Equal("B", map.Text);
             Assert.Equal(Godot.Key.B, Keybinds.Get(GameAction.Map));
 
             // A key another action has: both keep it, and both rows say so.
             map.EmitSignal(BaseButton.SignalName.Pressed);
-            Key(c, Godot.Key.K);
+            c.Key(Godot.Key.K);
             Assert.True(c.Shows("Çakışma: " + Keybinds.ActionName(GameAction.Crafting)));
             Assert.True(c.Shows("Çakışma: " + Keybinds.ActionName(GameAction.Map)));
             map.EmitSignal(BaseButton.SignalName.Pressed);
-            Key(c, Godot.Key.B);
+            c.Key(Godot.Key.B);
             Assert.False(c.Shows("Çakışma"));
         }
 
@@ -130,33 +123,20 @@ public class UiTests
 
     // ---- in the world, against the server ----
 
-    static LineEdit Field(ClientTree c, string placeholderStart) =>
-        c.Find<LineEdit>(l => l.IsVisibleInTree() && l.PlaceholderText.StartsWith(placeholderStart));
-
     /// <summary>Signs in through the client's screens (registering first when asked), creates the
-    /// character when the list lacks it, and enters the world with it.</summary>
+    /// character when the list lacks it (unlike ClientTree.EnterWorld, it may be the account's second),
+    /// and enters the world with it.</summary>
     static void EnterWorld(ClientTree c, GameServer server, string user, string name, bool register = true)
     {
         c.Press("Oyna");
-        c.Until(() => c.Tree.CurrentScene is Login, what: "login screen");
-        c.Step(3);
-        Field(c, "http").Text = server.Url;
-        Field(c, "küçük harf").Text = user;
-        Field(c, "en az").Text = "parola123";
-        if (register)
-        {
-            c.Press("Kayıt ol");
-            c.Until(() => c.Shows("Kayıt tamam"), what: "registration");
-        }
-        c.Press("Giriş yap");
-        c.Until(() => c.Tree.CurrentScene is CharacterSelect, what: "character select");
+        c.SignIn(server.Url, user, register);
         c.Until(() => c.Shows("Henüz karakterin yok") || c.Find<ItemList>().ItemCount > 0, what: "character list");
         var list = c.Find<ItemList>();
         int at = Enumerable.Range(0, list.ItemCount).FirstOrDefault(i => list.GetItemText(i).StartsWith(name), -1);
         if (at < 0)
         {
             int count = list.ItemCount;
-            Field(c, "3–16").Text = name;
+            c.Field("3–16").Text = name;
             c.Press("Oluştur");
             c.Until(() => list.ItemCount == count + 1, what: "created character");
             at = Enumerable.Range(0, list.ItemCount).First(i => list.GetItemText(i).StartsWith(name));
@@ -182,62 +162,62 @@ public class UiTests
         var hud = c.Find<Hud>();
 
         // Esc: the game menu; "Oyuna dön" closes it.
-        Key(c, Godot.Key.Escape);
+        c.Key(Godot.Key.Escape);
         Assert.True(menus.MenuVisible);
         c.Press("Oyuna dön");
         Assert.False(menus.MenuVisible);
 
         // Settings from the game menu: a rebinding there is what help lists and what the game uses.
-        Key(c, Godot.Key.Escape);
+        c.Key(Godot.Key.Escape);
         c.Press("Ayarlar");
         Assert.True(menus.SettingsVisible);
         c.Find<SettingsWindow>().ShowTab(2);
         var mapKey = Row<Button>(c, Keybinds.ActionName(GameAction.Map));
         mapKey.EmitSignal(BaseButton.SignalName.Pressed);
-        Key(c, Godot.Key.B);
-        Key(c, Godot.Key.Escape);
+        c.Key(Godot.Key.B);
+        c.Key(Godot.Key.Escape);
         Assert.False(menus.SettingsVisible);
         Assert.False(menus.MenuVisible);
 
         // Help: F1, and the game menu's "Yardım"; it lists the key map as it is now.
-        Key(c, Godot.Key.F1);
+        c.Key(Godot.Key.F1);
         Assert.True(menus.HelpVisible);
         var help = c.Find<HelpWindow>();
         var rows = c.All(help).OfType<HBoxContainer>()
             .Select(r => r.GetChildren().OfType<Label>().Select(l => l.Text).ToArray()).Where(t => t.Length == 2).ToList();
         Assert.Contains(new[] { "B", Keybinds.ActionName(GameAction.Map) }, rows);
         Assert.Contains(new[] { "F1", Keybinds.ActionName(GameAction.Help) }, rows);
-        Key(c, Godot.Key.F1);
+        c.Key(Godot.Key.F1);
         Assert.False(menus.HelpVisible);
-        Key(c, Godot.Key.Escape);
+        c.Key(Godot.Key.Escape);
         c.Press("Yardım");
         Assert.True(menus.HelpVisible && !menus.MenuVisible);
-        Key(c, Godot.Key.Escape);
+        c.Key(Godot.Key.Escape);
         Assert.False(menus.HelpVisible);
 
         // The game menu's feedback form.
-        Key(c, Godot.Key.Escape);
+        c.Key(Godot.Key.Escape);
         c.Press("Geri bildirim");
         Assert.True(c.Find<FeedbackForm>().Visible);
-        Key(c, Godot.Key.Escape);
+        c.Key(Godot.Key.Escape);
         Assert.False(c.Find<FeedbackForm>().Visible);
 
         // F3: the debug panel with the position and the connection.
-        Key(c, Godot.Key.F3);
+        c.Key(Godot.Key.F3);
         Assert.True(hud.DebugVisible);
         c.Step(30);
         Assert.True(c.Shows("Bağlantı: bağlı"));
         Assert.True(c.Shows("Konum: "));
-        Key(c, Godot.Key.F3);
+        c.Key(Godot.Key.F3);
         Assert.False(hud.DebugVisible);
 
         // The world map: the rebound key (M no longer), Esc, and a click on the minimap.
         var map = c.Find<WorldMapWindow>();
-        Key(c, Godot.Key.M);
+        c.Key(Godot.Key.M);
         Assert.False(map.WindowVisible);
-        Key(c, Godot.Key.B);
+        c.Key(Godot.Key.B);
         Assert.True(map.WindowVisible);
-        Key(c, Godot.Key.Escape);
+        c.Key(Godot.Key.Escape);
         Assert.False(map.WindowVisible);
         hud.Minimap._GuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true });
         Assert.True(map.WindowVisible);
@@ -258,8 +238,8 @@ public class UiTests
         Assert.Equal(Compass.Bearing(wolf - me), hud.Compass.Goal!.Value, 1);
 
         // Quit from the game menu, after its confirmation.
-        Key(c, Godot.Key.Escape);   // closes the map
-        Key(c, Godot.Key.Escape);
+        c.Key(Godot.Key.Escape);   // closes the map
+        c.Key(Godot.Key.Escape);
         c.Press("Oyundan çık");
         c.Find<ConfirmationDialog>(d => d.Visible).EmitSignal(AcceptDialog.SignalName.Confirmed);
         try { c.Until(() => c.Tree.QuitRequested, 5, "quit"); }
@@ -276,7 +256,7 @@ public class UiTests
             EnterWorld(c, server, "kitap_kam", "Kitapci");
             var book = c.Find<SkillBook>();
             var bar = c.Find<Hud>().Bar;
-            Key(c, Godot.Key.Y);
+            c.Key(Godot.Key.Y);
             Assert.True(book.WindowVisible);
             SkillBookCard Card(string id) => c.All(book).OfType<SkillBookCard>().Single(k => k.Skill.Id == id);
             Assert.Equal(Evvelia.Shared.CharacterClass.Kam, Net.I.Entered!.Character.Class);   // the screen's first class
@@ -292,7 +272,7 @@ public class UiTests
             Assert.Equal("6", c.All(Card("kam_ulgen_isigi")).OfType<Button>().Single(b => b.Name == "Cip").Text);
 
             // Its key uses it (on oneself, no target needed); the server's SkillUsed starts its cooldown.
-            Key(c, Godot.Key.Key6);
+            c.Key(Godot.Key.Key6);
             c.Until(() => bar.Slot(5).FindChildren("*", "Label", true, false).OfType<Label>().Any(l => l.Text == "10" || l.Text == "9"),
                 what: "Ülgen Işığı's cooldown on its slot");
         }
@@ -331,9 +311,9 @@ public class UiTests
             Assert.True(c.Shows(Tutorial.StepText(TutorialStep.Move)));
 
             // Walk a few steps.
-            Input.ParseInputEvent(new InputEventKey { Keycode = Godot.Key.W, PhysicalKeycode = Godot.Key.W, Pressed = true });
+            c.Hold(Godot.Key.W, true);
             c.Until(() => card.Current != TutorialStep.Move || c.Shows("Tamam!"), what: "walked");
-            Input.ParseInputEvent(new InputEventKey { Keycode = Godot.Key.W, PhysicalKeycode = Godot.Key.W, Pressed = false });
+            c.Hold(Godot.Key.W, false);
             c.Until(() => At(2), what: "step 2");
 
             // Zoom the camera out (mouse wheel).
@@ -341,11 +321,11 @@ public class UiTests
                 c.Tree.Root.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.WheelDown, Pressed = true });
             c.Until(() => At(3), what: "step 3");
 
-            Key(c, Godot.Key.Tab);
+            c.Key(Godot.Key.Tab);
             c.Until(() => At(4), what: "step 4 (target)");
-            Key(c, Godot.Key.R);
+            c.Key(Godot.Key.R);
             c.Until(() => At(5), what: "step 5 (attack)");
-            Key(c, Godot.Key.Key1);
+            c.Key(Godot.Key.Key1);
             c.Until(() => At(6), what: "step 6 (skill)");
             c.Press("Geç");
             c.Until(() => At(7), what: "step 7 (skip loot)");
@@ -369,51 +349,19 @@ public class UiTests
         }
     }
 
-    /// <summary>Another player, connected with the client core only.</summary>
-    sealed class Other : IDisposable
-    {
-        readonly GameConnection _g = new();
-        readonly List<IMessage> _seen = new();
-
-        public Other(GameServer server, string user, string name, Evvelia.Shared.Side side)
-        {
-            var auth = new AuthApi(server.Url);
-            auth.RegisterAsync(user, "parola123").Wait();
-            var login = auth.LoginAsync(user, "parola123").Result;
-            _g.ConnectAsync(login.GameHost, login.GamePort).Wait();
-            _g.Send(new Hello(24, login.Ticket));
-            Assert.True(_g.WaitForAsync<HelloResult>().Result.Ok);
-            _g.Send(new CreateCharacter(name, side, Evvelia.Shared.CharacterClass.Alp, 0));
-            var created = _g.WaitForAsync<CreateCharacterResult>().Result;
-            Assert.True(created.Ok, created.Error);
-            _g.Send(new SelectCharacter(created.Character.Id));
-            _g.WaitForAsync<EnterWorld>().Wait();
-        }
-
-        public void Send(IMessage m) => _g.Send(m);
-
-        public IEnumerable<T> All<T>() where T : IMessage
-        {
-            while (_g.TryRead(out var m)) _seen.Add(m);
-            return _seen.OfType<T>();
-        }
-
-        public void Dispose() { _g.Disconnect(); _g.Dispose(); }
-    }
-
     [Fact]
     public void Chat_TabsCommandsChannelsWhispersFeedbackAndGm()
     {
         using var server = new GameServer();
         using var c = new ClientTree("--server " + server.Url);
         EnterWorld(c, server, "sohbet_kam", "Sohbetci");
-        using var other = new Other(server, "fisildar", "Fisildar", Net.I.Entered!.Character.Side);
+        using var other = new SecondPlayer(server, "fisildar", "Fisildar", Net.I.Entered!.Character.Side);
         var chat = c.Find<ChatUi>();
         var log = c.All(chat).OfType<RichTextLabel>().Single();
         var input = c.All(chat).OfType<LineEdit>().Single();
         void Type(string line)
         {
-            if (!chat.Typing) Key(c, Godot.Key.Enter);   // after a channel switch the line stays open
+            if (!chat.Typing) c.Key(Godot.Key.Enter);   // after a channel switch the line stays open
             Assert.True(chat.Typing);
             input.Text = line;
             input.EmitSignal(LineEdit.SignalName.TextSubmitted, line);
@@ -499,10 +447,10 @@ public class UiTests
         {
             // The project itself has no servers.cfg: the built-in default.
             ToLogin(c);
-            Assert.Equal(ClientSettings.FallbackServerUrl, Field(c, "http").Text);
-            Field(c, "http").Text = server.Url;
-            Field(c, "küçük harf").Text = "adres_kam";
-            Field(c, "en az").Text = "parola123";
+            Assert.Equal(ClientSettings.FallbackServerUrl, c.Field("http").Text);
+            c.Field("http").Text = server.Url;
+            c.Field("küçük harf").Text = "adres_kam";
+            c.Field("en az").Text = "parola123";
             c.Press("Kayıt ol");
             c.Until(() => c.Shows("Kayıt tamam"), what: "registration");
             c.Press("Giriş yap");
@@ -515,9 +463,9 @@ public class UiTests
         using (var c = new ClientTree(dataHome: home))
         {
             ToLogin(c);
-            Assert.Equal(server.Url, Field(c, "http").Text);
-            Assert.Equal("adres_kam", Field(c, "küçük harf").Text);
-            Field(c, "en az").Text = "parola123";
+            Assert.Equal(server.Url, c.Field("http").Text);
+            Assert.Equal("adres_kam", c.Field("küçük harf").Text);
+            c.Field("en az").Text = "parola123";
             c.Press("Giriş yap");
             c.Until(() => c.Tree.CurrentScene is CharacterSelect, what: "character select");
         }

@@ -38,29 +38,6 @@ public class ZonesTests
 [Collection("client")]
 public class ZonesClientTests
 {
-    static void EnterWorld(ClientTree c, string url, string user)
-    {
-        c.Press("Oyna");
-        c.Until(() => c.Tree.CurrentScene is Login, what: "login screen");
-        c.Step(3);
-        LineEdit Field(string placeholder) => c.Find<LineEdit>(l => l.IsVisibleInTree() && l.PlaceholderText.StartsWith(placeholder));
-        Field("http").Text = url;
-        Field("küçük harf").Text = user;
-        Field("en az").Text = "parola123";
-        c.Press("Kayıt ol");
-        c.Until(() => c.Shows("Kayıt tamam"), what: "registration");
-        c.Press("Giriş yap");
-        c.Until(() => c.Tree.CurrentScene is CharacterSelect, what: "character select");
-        c.Until(() => c.Shows("Henüz karakterin yok"), what: "empty character list");
-        Field("3–16").Text = "Kayrakhan";
-        c.Press("Oluştur");
-        c.Until(() => c.Find<ItemList>().ItemCount == 1, what: "created character");
-        c.Press("Oyuna gir");
-        c.Until(() => c.Tree.CurrentScene is World, 30, "world");
-    }
-
-    static void Gm(string text) => Net.I.Send(new GmCommand(text));
-
     static Avatar Portal(ClientTree c, string id)
     {
         Avatar? found = null;
@@ -69,15 +46,12 @@ public class ZonesClientTests
         return found!;
     }
 
-    static void Key(Key key, bool pressed) =>
-        Input.ParseInputEvent(new InputEventKey { Keycode = key, PhysicalKeycode = key, Pressed = pressed });
-
     [Fact]
     public void FarPortalIsRefused_HoldingPShowsTheWarScoreboard_AndTheDungeonPanelListsItsEncounters()
     {
         using var server = new GameServer();
         using var c = new ClientTree("--server " + server.Url);
-        EnterWorld(c, server.Url, "kayrak_han");
+        c.EnterWorld(server.Url, "kayrak_han", "Kayrakhan");
         c.Step(30);
 
         // From the camp the Gök Yolu is far away: the server refuses, the client words it.
@@ -85,24 +59,24 @@ public class ZonesClientTests
         c.Until(() => c.Shows(Texts.InstanceError("too_far", "")), what: "too_far refusal");
 
         // The border war: started by a GM, the player inside its region, P held.
-        Gm("savaş başlat");
+        c.Gm("savaş başlat");
         var war = c.Find<WarHud>();
         c.Until(() => war.Active, what: "war state");
-        Key(World.ScoreboardKey, true);
+        c.Hold(World.ScoreboardKey, true);
         c.Until(() => war.ScoreboardVisible && c.Shows("Henüz bir sınır savaşı kaydı yok."), what: "empty scoreboard");
-        Key(World.ScoreboardKey, false);
+        c.Hold(World.ScoreboardKey, false);
         c.Until(() => !war.ScoreboardVisible, what: "scoreboard hidden on release");
-        Gm("ışınla 280 200");
-        Key(World.ScoreboardKey, true);
+        c.Gm("ışınla 280 200");
+        c.Hold(World.ScoreboardKey, true);
         c.Until(() => war.ScoreboardVisible && c.All(war).OfType<Label>().Any(l => l.Text == "Kayrakhan" && l.IsVisibleInTree()),
             what: "scoreboard with my row");
-        Key(World.ScoreboardKey, false);
+        c.Hold(World.ScoreboardKey, false);
         c.Until(() => !war.ScoreboardVisible, what: "scoreboard hidden on release");
-        Gm("savaş bitir");
+        c.Gm("savaş bitir");
         c.Until(() => war.ScoreboardVisible && c.Shows("Skor tablosu — Berabere"), what: "final scoreboard");
 
         // To Erlik'in Eşiği, in through Erlik'in Kapısı: the panel lists the dungeon's fights.
-        Gm("ışınla 128 34 2");
+        c.Gm("ışınla 128 34 2");
         c.Until(() => Net.I.MapId == 2 && c.Tree.CurrentScene is World w && w.IsInsideTree(), 30, "Erlik'in Eşiği");
         Net.I.Send(new PortalInteract(Portal(c, "erlik_kapisi").EntityId));
         c.Until(() => Net.I.InInstance && c.Shows("Kemik Salonu  3/3") && c.Shows("Sütunlu Salon  2/2")

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Evvelia.Client;
 using Godot;
 
 namespace Evvelia.Tests;
@@ -49,6 +50,61 @@ sealed class ClientTree : IDisposable
     public Button Button(string text) => Find<Button>(b => b.Text == text && b.IsVisibleInTree());
     public void Press(string text) => Button(text).EmitSignal(BaseButton.SignalName.Pressed);
     public bool Shows(string text) => All().OfType<Label>().Any(l => l.IsVisibleInTree() && l.Text.Contains(text));
+
+    /// <summary>The visible text field whose placeholder starts so.</summary>
+    public LineEdit Field(string placeholderStart) =>
+        Find<LineEdit>(l => l.IsVisibleInTree() && l.PlaceholderText.StartsWith(placeholderStart));
+
+    /// <summary>A key press through the root viewport, then a few frames.</summary>
+    public void Key(Godot.Key key, int frames = 2)
+    {
+        Tree.Root.PushInput(new InputEventKey { Keycode = key, PhysicalKeycode = key, Pressed = true });
+        Step(frames);
+    }
+
+    /// <summary>A key pressed or released as the engine's input state sees it (held keys, movement).</summary>
+    public void Hold(Godot.Key key, bool pressed) =>
+        Input.ParseInputEvent(new InputEventKey { Keycode = key, PhysicalKeycode = key, Pressed = pressed });
+
+    /// <summary>A GM command, as the chat's /gm sends it.</summary>
+    public void Gm(string command) => Net.I.Send(new Evvelia.Shared.Protocol.GmCommand(command));
+
+    /// <summary>Waits for the login screen and fills in the server, the user name and the password.</summary>
+    public void LoginScreen(string url, string user, string password = "parola123")
+    {
+        Until(() => Tree.CurrentScene is Login, what: "login screen");
+        Step(3);
+        Field("http").Text = url;
+        Field("küçük harf").Text = user;
+        Field("en az").Text = password;
+    }
+
+    /// <summary>From the login screen to the character list, registering first when asked.</summary>
+    public void SignIn(string url, string user, bool register = true)
+    {
+        LoginScreen(url, user);
+        if (register)
+        {
+            Press("Kayıt ol");
+            Until(() => Shows("Kayıt tamam"), what: "registration");
+        }
+        Press("Giriş yap");
+        Until(() => Tree.CurrentScene is CharacterSelect, what: "character select");
+    }
+
+    /// <summary>From the main menu: signs in (registering first when asked), creates the account's first
+    /// character and enters the world with it; returns once the World is the current scene.</summary>
+    public void EnterWorld(string url, string user, string name, bool register = true)
+    {
+        Press("Oyna");
+        SignIn(url, user, register);
+        Until(() => Shows("Henüz karakterin yok"), what: "empty character list");
+        Field("3–16").Text = name;
+        Press("Oluştur");
+        Until(() => Find<ItemList>().ItemCount == 1, what: "created character");
+        Press("Oyuna gir");
+        Until(() => Tree.CurrentScene is World, 30, "world");
+    }
 
     public void Dispose()
     {
