@@ -231,16 +231,19 @@ public sealed partial class Game
         var idle = new WorldEventState(def.Id, def.Name, WorldEventPhase.Idle, 0, e.Wave, def.Waves, 0, 0, def.Sites);
         foreach (var o in AllPlayers)
         {
+            // The reward goes out before the end notice, so a client that stops on the notice has it.
+            if (e.Contribution.TryGetValue(o.Character, out int kills))
+            {
+                long san = def.SanBase + def.SanPerKill * kills, gold = def.GoldPerKill * kills;
+                Send(o, new WorldEventReward(def.Id, def.Name, kills, san, gold, Array.Empty<QuestRewardItem>()));
+                o.Character.San += san;
+                Send(o, new SanUpdate(san, o.Character.San, "olay"));
+                Send(o, o.Stats());
+                if (gold > 0) AddGold(o, gold, "olay");
+                if (kills > 0) Advance(o, Content.AchievementCounter.Events, n => n + 1);
+            }
             Send(o, new WorldEventNotice(def.Id, WorldEventNoticeKind.Ended, $"{def.Name} sona erdi."));
             Send(o, idle);
-            if (!e.Contribution.TryGetValue(o.Character, out int kills)) continue;
-            long san = def.SanBase + def.SanPerKill * kills, gold = def.GoldPerKill * kills;
-            Send(o, new WorldEventReward(def.Id, def.Name, kills, san, gold, Array.Empty<QuestRewardItem>()));
-            o.Character.San += san;
-            Send(o, new SanUpdate(san, o.Character.San, "olay"));
-            Send(o, o.Stats());
-            if (gold > 0) AddGold(o, gold, "olay");
-            if (kills > 0) Advance(o, Content.AchievementCounter.Events, n => n + 1);
         }
         Console.WriteLine($"[sunucu] dünya olayı bitti: {def.Id}");
     }
