@@ -8,8 +8,8 @@ namespace Evvelia.Client;
 
 /// <summary>
 /// Karakter önizlemesi (karakter seçimi ve karakter penceresi): sınıfın, boy birliğinin ve
-/// bedenin Avatar'ı, kendi 3B dünyası olan bir görünümde, ışık ve kamerayla. Görünüm
-/// (kenarsız gömülü pencere) her karede bu denetimin dikdörtgenine oturtulur.
+/// bedenin Avatar'ı, kendi 3B dünyası olan bir alt görünümde (SubViewport), ışık ve kamerayla.
+/// Görünüm bu denetimi doldurur.
 /// </summary>
 public partial class CharacterPreview : Control
 {
@@ -40,7 +40,7 @@ public partial class CharacterPreview : Control
     public int GearPieces => _avatar?.GearPieces ?? 0;
     public int ArmorPieces => _avatar?.ArmorPieces ?? 0;
 
-    private Window _view = null!;
+    private SubViewport _view = null!;
     private Node3D _stage = null!;
     private Avatar? _avatar;
     private (CharacterClass Class, Side Side, byte Body)? _shown;
@@ -53,18 +53,11 @@ public partial class CharacterPreview : Control
         MouseFilter = MouseFilterEnum.Ignore;
         // Its own World3D keeps the figure, light and camera out of the game world; the clear
         // background lets this control's backdrop show through.
-        _view = new Window
-        {
-            Name = "OnizlemeGorunumu",
-            Borderless = true,
-            Unresizable = true,
-            Transient = true,
-            TransparentBg = true,
-            GuiDisableInput = true,
-            World3D = new World3D(),
-            Visible = false,
-        };
-        AddChild(_view);
+        var holder = new SubViewportContainer { Name = "OnizlemeGorunumu", Stretch = true, MouseFilter = MouseFilterEnum.Ignore };
+        holder.SetAnchorsPreset(LayoutPreset.FullRect);
+        AddChild(holder);
+        _view = new SubViewport { TransparentBg = true, GuiDisableInput = true, World3D = new World3D() };
+        holder.AddChild(_view);
         _stage = new Node3D { Name = "Sahne" };
         _view.AddChild(_stage);
         _stage.AddChild(new WorldEnvironment
@@ -159,24 +152,6 @@ public partial class CharacterPreview : Control
             _avatar.SetPath(_path);
             _avatar.SetArmor(look);
         }
-    }
-
-    public override void _Process(double delta)
-    {
-        // The view follows this control: hidden with it, and moved and sized onto its rectangle
-        // (the windows it sits in can be dragged).
-        var show = IsVisibleInTree() && _avatar != null;
-        if (_view.Visible != show)
-        {
-            _view.Visible = show;
-        }
-        if (!show)
-        {
-            return;
-        }
-        var rect = GetGlobalRect();
-        _view.Position = (Vector2I)rect.Position;
-        _view.Size = (Vector2I)rect.Size;
     }
 
     public override void _Draw()
