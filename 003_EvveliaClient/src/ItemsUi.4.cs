@@ -18,26 +18,33 @@ public partial class ItemsUi : CanvasLayer
         // integer division truncates.
         if (State.Bag[fromSlot] is not { Quantity: > 1 } source) return;
         string name = State.Template(source.TemplateId)?.Name ?? source.TemplateId;
+        AskAmount("Yığını böl", "Böl", $"{name} ×{source.Quantity}: kaç tanesi ayrılsın?", "BolAdet",
+            source.Quantity - 1, source.Quantity / 2, n => Net.I.Send(new SplitStack(fromSlot, toSlot, n)));
+    }
+
+    /// <summary>A dialog asking how many (1..<paramref name="max"/>), then <paramref name="send"/> with the answer.</summary>
+    private void AskAmount(string title, string ok, string question, string spinName, int max, int value, Action<int> send)
+    {
         var dialog = new ConfirmationDialog
         {
-            Title = "Yığını böl",
-            OkButtonText = "Böl",
+            Title = title,
+            OkButtonText = ok,
             CancelButtonText = "Vazgeç",
             Theme = HudStyle.GameTheme,
         };
         var box = new VBoxContainer();
-        box.AddChild(Ui.Label($"{name} ×{source.Quantity}: kaç tanesi ayrılsın?"));
+        box.AddChild(Ui.Label(question));
         var spin = new SpinBox
         {
             MinValue = 1,
-            MaxValue = source.Quantity - 1,
-            Value = source.Quantity / 2,
+            MaxValue = max,
+            Value = value,
             Rounded = true,
-            Name = "BolAdet",
+            Name = spinName,
         };
         box.AddChild(spin);
         dialog.AddChild(box);
-        dialog.Confirmed += () => Net.I.Send(new SplitStack(fromSlot, toSlot, (int)spin.Value));
+        dialog.Confirmed += () => send((int)spin.Value);
         // Freed on any hide, whether confirmed or cancelled, so each split request builds a new
         // dialog.
         dialog.VisibilityChanged += () => { if (!dialog.Visible) dialog.QueueFree(); };

@@ -292,30 +292,7 @@ public partial class ItemsUi
             return;
         }
         string name = State.Template(stack.TemplateId)?.Name ?? stack.TemplateId;
-        var dialog = new ConfirmationDialog
-        {
-            Title = "Kaç tane?",
-            OkButtonText = "Taşı",
-            CancelButtonText = "Vazgeç",
-            Theme = HudStyle.GameTheme,
-        };
-        var box = new VBoxContainer();
-        box.AddChild(Ui.Label($"{name} ×{stack.Quantity}: kaç tanesi taşınsın?"));
-        var spin = new SpinBox
-        {
-            MinValue = 1,
-            MaxValue = max,
-            Value = Math.Max(1, max / 2),
-            Rounded = true,
-            Name = "AmbarAdet",
-        };
-        box.AddChild(spin);
-        dialog.AddChild(box);
-        dialog.Confirmed += () => send((int)spin.Value);
-        dialog.VisibilityChanged += () => { if (!dialog.Visible) dialog.QueueFree(); };
-        _root.AddChild(dialog);
-        dialog.PopupCentered();
-        spin.GetLineEdit().GrabFocus();
-        spin.GetLineEdit().SelectAll();
+        AskAmount("Kaç tane?", "Taşı", $"{name} ×{stack.Quantity}: kaç tanesi taşınsın?", "AmbarAdet",
+            max, Math.Max(1, max / 2), send);
     }
 }

@@ -59,23 +59,9 @@ public static partial class WorldBuilder
                 sm.Uv1Scale = new Vector3(tiles * (size + 160f) / size, tiles * (size + 160f) / size, 1f);
             }
         }
-        if (!Terrain.IsFlat)
-        {
-            // Terrain parameters are only bound for the shader path. The return means sloped zones
-            // never get the flat plane below.
-            if (mat is ShaderMaterial slopedsm) BindTerrain(slopedsm);
-            BuildTerrainMesh(root, mat, ForestRadius);
-            return;
-        }
-        // Overshoot the range so the edge is never visible.
-        root.AddChild(new MeshInstance3D
-        {
-            Mesh = new PlaneMesh { Size = new Vector2(size + 160f, size + 160f) },
-            MaterialOverride = mat,
-            Position = new Vector3(size / 2f, 0f, size / 2f),
-            Name = "Zemin",
-            CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
-        });
+        // Terrain parameters are only bound for the shader path, and only sloped zones use them.
+        if (!Terrain.IsFlat && mat is ShaderMaterial slopedsm) BindTerrain(slopedsm);
+        AddGroundPlane(root, size, mat);
     }
 
     /// <summary>The surface for stonework: the stone shader when available, otherwise a TRIPLANAR

@@ -125,8 +125,8 @@ public static partial class WorldBuilder
         return _heightTex = ImageTexture.CreateFromImage(img);
     }
 
-    /// <summary>The ground: one plane over a flat zone, the terrain mesh otherwise. Both reach
-    /// past the edges so the border is never seen.</summary>
+    /// <summary>The ground: one plane over a flat zone, the terrain mesh otherwise (sloped zones
+    /// never get the plane). Both overshoot the range so the edge is never visible.</summary>
     private static void AddGroundPlane(Node3D root, float size, Material mat)
     {
         if (!Terrain.IsFlat)

@@ -82,9 +82,7 @@ public sealed partial class Game
     {
         var c = p.Character;
         if (c.PathId == null) return PathErrorCodes.NothingToReset;
-        if (p.Zone.Find(npcId) is not Npc { Kind: EntityKind.Npc or EntityKind.Merchant or EntityKind.QuestGiver } npc
-            || p.DistanceTo(npc) > PathResetRange)
-            return PathErrorCodes.TooFar;
+        if (!TownspersonNear(p, npcId, PathResetRange)) return PathErrorCodes.TooFar;
         long cost = Content.PathResetCost(c.PathResets);
         if (c.Gold < cost) return PathErrorCodes.NoGold;
         if (p.Dead) return PathErrorCodes.Dead;

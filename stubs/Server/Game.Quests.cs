@@ -273,8 +273,7 @@ public sealed partial class Game
         var c = p.Character;
         long cost = p.Stats().ResetCost;
         string? error = p.Dead ? StatErrorCodes.Dead
-            : p.Zone.Find(npcId) is not Npc { Kind: EntityKind.Merchant or EntityKind.Npc or EntityKind.QuestGiver } npc
-              || p.DistanceTo(npc) > QuestNpcRange ? StatErrorCodes.TooFar
+            : !TownspersonNear(p, npcId, QuestNpcRange) ? StatErrorCodes.TooFar
             : c.Allocated.Sum() == 0 ? StatErrorCodes.NothingToReset
             : c.Gold < cost ? StatErrorCodes.NoGold
             : null;

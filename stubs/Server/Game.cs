@@ -344,6 +344,11 @@ public sealed partial class Game : INetEventListener
 
     public IEnumerable<Player> AllPlayers => _zones.Values.SelectMany(z => z.Players);
 
+    /// <summary>Whether a townsperson (merchant, NPC or quest giver) with that id stands within
+    /// <paramref name="range"/>: where resets of stats and paths are done.</summary>
+    public static bool TownspersonNear(Player p, long id, float range) =>
+        p.Zone.Find(id) is Npc { Kind: EntityKind.Merchant or EntityKind.Npc or EntityKind.QuestGiver } npc && p.DistanceTo(npc) <= range;
+
     /// <summary>To every player in the zone.</summary>
     public void Broadcast(Zone z, IMessage m) { foreach (var p in z.Players) Send(p, m); }
 

@@ -1,6 +1,5 @@
 // Stand-in for the Godot engine API (Godot 4 C#): Callable, the deferred-call queue, and
 // property access by Godot's snake_case paths ("modulate:a", "instance_shader_parameters/x").
-using System.Globalization;
 using System.Reflection;
 
 namespace Godot;
@@ -104,7 +103,6 @@ public static class MessageQueue
 {
     static readonly Queue<Action> Queue = new();
     public static void Push(Action a) { lock (Queue) Queue.Enqueue(a); }
-    public static int Count { get { lock (Queue) return Queue.Count; } }
 
     /// <summary>Runs every queued call, including calls queued while flushing.</summary>
     public static void Flush()
@@ -187,6 +185,4 @@ internal static class PropertyPath
         else if (v.GetType().GetProperty(Pascal(sub)) is { CanWrite: true } p) p.SetValue(v, value.As(p.PropertyType));
         return v;
     }
-
-    internal static string Format(double d) => d.ToString(CultureInfo.InvariantCulture);
 }
