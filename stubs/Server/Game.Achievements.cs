@@ -50,7 +50,6 @@ public sealed partial class Game
         });
         OnTick(_ => EventTick());
         Gm("başarım", GmAchievement);
-        Gm("basarim", GmAchievement);
         Gm("olay", GmWorldEvent);
     }
 

@@ -34,7 +34,6 @@ public sealed partial class Game
         OnKill(QuestKill);
         OnLevelChanged(SendQuestMarkers);
         Gm("görev", GmQuest);
-        Gm("gorev", GmQuest);
     }
 
     bool OnQuestMessage(Player p, IMessage msg)

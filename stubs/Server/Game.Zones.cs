@@ -53,7 +53,6 @@ public sealed partial class Game
         });
         OnTick(_ => ZonesTick());
         Gm("savaş", GmWar);
-        Gm("savas", GmWar);
         Content.LootTables["kar_kurdu"] = new(8, 20, new Content.LootDrop("kar_postu", 1, 1), new Content.LootDrop("kurt_disi", 1, 2, 0.5f));
         Content.LootTables["erlik_yasavulu"] = new(120, 200, new Content.LootDrop("yasavul_muhru", 1, 1));
         // The dungeon's creatures stay dead for the run.

@@ -27,7 +27,6 @@ public readonly partial struct Callable
     public GodotObject? Target => _target;
     public StringName Method => _method ?? new StringName();
     public Delegate? Delegate => _delegate;
-    public bool IsNull => _delegate == null && _method == null;
     public bool IsValid() => _delegate != null || (_target != null && GodotObject.IsInstanceValid(_target) && FindMethod(_target.GetType(), _method!, -1) != null);
 
     public static Callable From(Action action) => new(action);

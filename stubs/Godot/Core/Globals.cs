@@ -12,8 +12,6 @@ public static partial class GD
 
     public static void Print(string what) => Console.WriteLine(what);
     public static void Print(params object[] what) => Console.WriteLine(string.Concat(what.Select(Str)));
-    public static void PrintRich(params object[] what) => Print(what);
-    public static void PrintErr(params object[] what) => Console.Error.WriteLine(string.Concat(what.Select(Str)));
     public static void PushError(string message) => Console.Error.WriteLine("ERROR: " + message);
     public static void PushError(params object[] what) => PushError(string.Concat(what.Select(Str)));
     public static void PushWarning(string message) => Console.Error.WriteLine("WARNING: " + message);
@@ -45,22 +43,10 @@ public static partial class OS
     public static string[] CmdlineArgs { get; set; } = System.Array.Empty<string>();
     public static string[] UserArgs { get; set; } = System.Array.Empty<string>();
 
-    public static string[] GetCmdlineArgs() => CmdlineArgs;
     public static string[] GetCmdlineUserArgs() => UserArgs;
     public static string GetName() => "Linux";
     public static string GetExecutablePath() => System.Environment.ProcessPath ?? "";
     public static bool HasEnvironment(string variable) => System.Environment.GetEnvironmentVariable(variable) != null;
-    public static string GetEnvironment(string variable) => System.Environment.GetEnvironmentVariable(variable) ?? "";
-    public static void SetEnvironment(string variable, string value) => System.Environment.SetEnvironmentVariable(variable, value);
-    public static string GetUserDataDir() => ProjectSettings.UserPath;
-    public static int GetProcessorCount() => System.Environment.ProcessorCount;
-    public static string GetLocale() => "tr_TR";
-    public static string GetLocaleLanguage() => "tr";
-    public static bool IsDebugBuild() => true;
-    public static int GetProcessId() => System.Environment.ProcessId;
-    public static ulong GetStaticMemoryUsage() => (ulong)GC.GetTotalMemory(false);
-    public static void DelayMsec(int msec) => Thread.Sleep(msec);
-    public static Error ShellOpen(string uri) => Error.Unavailable;
 
     /// <summary>A headless debug run: no export template, so the client reads its files from res://.</summary>
     public static bool HasFeature(string tagName) => tagName is "linux" or "pc" or "64" or "x86_64" or "debug" or "editor_runtime";
@@ -72,12 +58,6 @@ public static partial class Time
     public static ulong GetTicksMsec() => (ulong)Clock.ElapsedMilliseconds;
     public static ulong GetTicksUsec() => (ulong)(Clock.ElapsedTicks * 1_000_000.0 / Stopwatch.Frequency);
     public static double GetUnixTimeFromSystem() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
-    public static string GetDatetimeStringFromSystem(bool utc = false, bool useSpace = false) =>
-        (utc ? DateTime.UtcNow : DateTime.Now).ToString(useSpace ? "yyyy-MM-dd HH:mm:ss" : "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
-    public static string GetTimeStringFromSystem(bool utc = false) =>
-        (utc ? DateTime.UtcNow : DateTime.Now).ToString("HH:mm:ss", CultureInfo.InvariantCulture);
-    public static string GetDateStringFromSystem(bool utc = false) =>
-        (utc ? DateTime.UtcNow : DateTime.Now).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 }
 
 public static partial class ProjectSettings
@@ -95,17 +75,7 @@ public static partial class ProjectSettings
         return path;
     }
 
-    public static string LocalizePath(string path)
-    {
-        var full = Path.GetFullPath(path);
-        var res = Path.GetFullPath(ResPath) + Path.DirectorySeparatorChar;
-        return full.StartsWith(res) ? "res://" + full[res.Length..].Replace('\\', '/') : path;
-    }
-
-    public static Variant GetSetting(string name, Variant defaultValue = default) =>
-        Settings.TryGetValue(name, out var v) ? v : defaultValue;
     public static void SetSetting(string name, Variant value) => Settings[name] = value;
-    public static bool HasSetting(string name) => Settings.ContainsKey(name);
 }
 
 /// <summary>Loads resources from res:// (the project folder). A missing file gives null, as in
@@ -155,7 +125,6 @@ public partial class PackedScene : Resource
     public Func<Node?>? Make { get; set; }
     public Node? Instantiate(GenEditState editState = GenEditState.Disabled) => Make?.Invoke();
     public T? Instantiate<T>(GenEditState editState = GenEditState.Disabled) where T : class => Instantiate() as T;
-    public bool CanInstantiate() => Make != null;
 
     public enum GenEditState : long { Disabled = 0, Instance = 1, Main = 2, MainInherited = 3 }
 }
@@ -197,7 +166,6 @@ public static partial class RenderingServer
 {
     public enum ShadowQuality : long { Hard = 0, SoftVeryLow = 1, SoftLow = 2, SoftMedium = 3, SoftHigh = 4, SoftUltra = 5, Max = 6 }
     public enum RenderingInfo : long { TotalObjectsInFrame = 0, TotalPrimitivesInFrame = 1, TotalDrawCallsInFrame = 2, TextureMemUsed = 3, BufferMemUsed = 4, VideoMemUsed = 5 }
-    public enum GlobalShaderParameterType : long { Bool = 0, Float = 4, Vec2 = 5, Vec3 = 6, Vec4 = 7, Color = 14, Sampler2D = 24 }
 
     internal static readonly RenderingServerInstance Instance = new();
     public static GodotObject Singleton => Instance;
@@ -213,8 +181,6 @@ public static partial class RenderingServer
 
     static readonly Dictionary<string, Variant> Globals = new();
     public static void GlobalShaderParameterSet(StringName name, Variant value) => Globals[name] = value;
-    public static Variant GlobalShaderParameterGet(StringName name) => Globals.TryGetValue(name, out var v) ? v : default;
-    public static void GlobalShaderParameterAdd(StringName name, GlobalShaderParameterType type, Variant defaultValue) => Globals[name] = defaultValue;
     public static ulong GetRenderingInfo(RenderingInfo info) => 0;
     public static string GetVideoAdapterName() => "Headless stand-in";
     public static string GetVideoAdapterVendor() => "none";
@@ -223,9 +189,7 @@ public static partial class RenderingServer
     public static double ViewportGetMeasuredRenderTimeCpu(Rid viewport) => 0;
     public static double ViewportGetMeasuredRenderTimeGpu(Rid viewport) => 0;
     public static void DirectionalSoftShadowFilterSetQuality(ShadowQuality quality) { }
-    public static void PositionalSoftShadowFilterSetQuality(ShadowQuality quality) { }
     public static void DirectionalShadowAtlasSetSize(int size, bool is16Bits) { }
-    public static void ForceDraw(bool swapBuffers = true, double frameStep = 0) { }
 }
 
 /// <summary>The display server. By default it is Godot's "headless" one (no window, no frames
@@ -238,8 +202,6 @@ public static partial class DisplayServer
     /// <summary>True in the host's display mode: frames are drawn and the window has a size.</summary>
     public static bool Drawing { get; set; }
     static WindowMode _mode = WindowMode.Windowed;
-    static VSyncMode _vsync = VSyncMode.Enabled;
-    static Vector2I _position;
 
     public static string GetName() => Drawing ? "x11" : "headless";
     public static Vector2I WindowGetSize(int windowId = 0) =>
@@ -250,19 +212,8 @@ public static partial class DisplayServer
     }
     public static WindowMode WindowGetMode(int windowId = 0) => Drawing ? _mode : WindowMode.Minimized;
     public static void WindowSetMode(WindowMode mode, int windowId = 0) => _mode = mode;
-    public static Vector2I WindowGetPosition(int windowId = 0) => _position;
-    public static void WindowSetPosition(Vector2I position, int windowId = 0) => _position = position;
-    public static void WindowSetVsyncMode(VSyncMode vsyncMode, int windowId = 0) => _vsync = vsyncMode;
-    public static VSyncMode WindowGetVsyncMode(int windowId = 0) => _vsync;
-    public static void WindowSetTitle(string title, int windowId = 0) { }
-    public static void WindowSetMinSize(Vector2I minSize, int windowId = 0) { }
+    public static void WindowSetPosition(Vector2I position, int windowId = 0) { }
+    public static void WindowSetVsyncMode(VSyncMode vsyncMode, int windowId = 0) { }
     public static Rect2I ScreenGetUsableRect(int screen = -1) => Drawing ? new Rect2I(0, 0, 1920, 1040) : new Rect2I();
-    public static Vector2I ScreenGetSize(int screen = -1) => Drawing ? new Vector2I(1920, 1080) : Vector2I.Zero;
-    public static float ScreenGetScale(int screen = -1) => 1;
-    public static int GetScreenCount() => Drawing ? 1 : 0;
     public static Key KeyboardGetKeycodeFromPhysical(Key keycode) => keycode;
-    public static void MouseSetMode(Input.MouseModeEnum mouseMode) { }
-    public static string ClipboardGet() => _clipboard;
-    public static void ClipboardSet(string clipboard) => _clipboard = clipboard;
-    static string _clipboard = "";
 }

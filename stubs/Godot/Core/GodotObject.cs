@@ -7,7 +7,6 @@ namespace Godot;
 
 public partial class GodotObject : IDisposable
 {
-    public const long NotificationPostinitialize = 0;
     public const long NotificationPredelete = 1;
 
     static ulong _nextId = 1;
@@ -38,7 +37,6 @@ public partial class GodotObject : IDisposable
     public void Dispose() { GC.SuppressFinalize(this); }
 
     public virtual void _Notification(int what) { }
-    public void Notification(int what, bool reversed = false) => _Notification(what);
 
     public virtual string GetClass() => GodotClassName(GetType());
 
@@ -62,22 +60,16 @@ public partial class GodotObject : IDisposable
         _meta != null && _meta.TryGetValue(name, out var v) ? v : @default;
     public bool HasMeta(StringName name) => _meta?.ContainsKey(name) == true;
     public void RemoveMeta(StringName name) => _meta?.Remove(name);
-    public Godot.Collections.Array<StringName> GetMetaList() =>
-        new(_meta?.Keys.Select(k => new StringName(k)) ?? Enumerable.Empty<StringName>());
 
     // ---- properties by name (snake_case as in Godot, or the C# name) ----
     public void Set(StringName property, Variant value) => PropertyPath.Set(this, property, value);
     public Variant Get(StringName property) => PropertyPath.Get(this, property);
-    public void SetDeferred(StringName property, Variant value) => MessageQueue.Push(() => Set(property, value));
 
     // ---- calls by name ----
     public Variant Call(StringName method, params Variant[] args) => new Callable(this, method).Call(args);
     public void CallDeferred(StringName method, params Variant[] args) => new Callable(this, method).CallDeferred(args);
-    public bool HasMethod(StringName method) => Callable.FindMethod(GetType(), method, -1) != null;
 
     // ---- signals ----
-    public bool HasSignal(StringName signal) => FindSignalField(GetType(), signal) != null;
-
     /// <summary>Raises the C# event of that name (the stand-in's signals are C# events) and
     /// resumes every <see cref="ToSignal"/> awaiter on it.</summary>
     public Error EmitSignal(StringName signal, params Variant[] args)
@@ -186,7 +178,6 @@ public partial class Resource : RefCounted
 {
     public string ResourcePath { get; set; } = "";
     public string ResourceName { get; set; } = "";
-    public bool ResourceLocalToScene { get; set; }
 
     public event Action? Changed;
 

@@ -14,29 +14,12 @@ public partial class Node : GodotObject
 {
     public const long NotificationEnterTree = 10;
     public const long NotificationExitTree = 11;
-    public const long NotificationMovedInParent = 12;
     public const long NotificationReady = 13;
-    public const long NotificationPaused = 14;
-    public const long NotificationUnpaused = 15;
-    public const long NotificationPhysicsProcess = 16;
-    public const long NotificationProcess = 17;
     public const long NotificationParented = 18;
     public const long NotificationUnparented = 19;
-    public const long NotificationSceneInstantiated = 20;
     public const long NotificationDragBegin = 21;
     public const long NotificationDragEnd = 22;
-    public const long NotificationPathRenamed = 23;
-    public const long NotificationChildOrderChanged = 24;
-    public const long NotificationInternalProcess = 25;
-    public const long NotificationWMMouseEnter = 1002;
-    public const long NotificationWMMouseExit = 1003;
-    public const long NotificationWMWindowFocusIn = 1004;
-    public const long NotificationWMWindowFocusOut = 1005;
     public const long NotificationWMCloseRequest = 1006;
-    public const long NotificationWMGoBackRequest = 1007;
-    public const long NotificationWMSizeChanged = 1008;
-    public const long NotificationApplicationFocusIn = 2016;
-    public const long NotificationApplicationFocusOut = 2017;
 
     public enum ProcessModeEnum : long { Inherit = 0, Pausable = 1, WhenPaused = 2, Always = 3, Disabled = 4 }
     public enum InternalMode : long { Disabled = 0, Front = 1, Back = 2 }
@@ -91,21 +74,16 @@ public partial class Node : GodotObject
     public Node? Owner { get; set; }
     public string SceneFilePath { get; set; } = "";
     public ProcessModeEnum ProcessMode { get; set; }
-    public int ProcessPriority { get; set; }
-    public string EditorDescription { get; set; } = "";
-    public bool UniqueNameInOwner { get; set; }
 
     // ---- virtuals ----
     public virtual void _EnterTree() { }
     public virtual void _ExitTree() { }
     public virtual void _Ready() { }
     public virtual void _Process(double delta) { }
-    public virtual void _PhysicsProcess(double delta) { }
     public virtual void _Input(InputEvent @event) { }
     public virtual void _ShortcutInput(InputEvent @event) { }
     public virtual void _UnhandledInput(InputEvent @event) { }
     public virtual void _UnhandledKeyInput(InputEvent @event) { }
-    public virtual string[] _GetConfigurationWarnings() => System.Array.Empty<string>();
 
     /// <summary>Engine-side per-frame work (timers and the like), before _Process.</summary>
     internal virtual void EngineProcess(double delta) { }
@@ -199,12 +177,6 @@ public partial class Node : GodotObject
         OnChildAdded(node);
     }
 
-    public void AddSibling(Node sibling, bool forceReadableName = false)
-    {
-        _parent?.AddChild(sibling, forceReadableName);
-        if (_parent != null) _parent.MoveChild(sibling, GetIndex() + 1);
-    }
-
     HashSet<Node>? _front;
     bool IsFront(Node c) => _front?.Contains(c) == true;
 
@@ -267,7 +239,6 @@ public partial class Node : GodotObject
     }
     public T GetNode<T>(NodePath path) where T : class => (GetNode(path) as T)!;
     public T? GetNodeOrNull<T>(NodePath path) where T : class => GetNodeOrNull(path) as T;
-    public bool HasNode(NodePath path) => GetNodeOrNull(path) != null;
 
     public Node? GetNodeOrNull(NodePath path)
     {
@@ -325,20 +296,12 @@ public partial class Node : GodotObject
 
     // ---- groups ----
     public void AddToGroup(StringName group, bool persistent = false) => (_groups ??= new()).Add(group);
-    public void RemoveFromGroup(StringName group) => _groups?.Remove(group);
     public bool IsInGroup(StringName group) => _groups?.Contains(group) == true;
-    public Array<StringName> GetGroups() => new(_groups?.Select(g => new StringName(g)) ?? Enumerable.Empty<StringName>());
 
     // ---- processing ----
     public void SetProcess(bool enable) => _processing = enable;
     public bool IsProcessing() => _processing;
-    public void SetPhysicsProcess(bool enable) { }
-    public bool IsPhysicsProcessing() => false;
-    public void SetProcessInput(bool enable) { }
-    public void SetProcessUnhandledInput(bool enable) { }
-    public void SetProcessInternal(bool enable) { }
     public double GetProcessDeltaTime() => TreeRef?.LastDelta ?? 0;
-    public double GetPhysicsProcessDeltaTime() => 1.0 / 60;
 
     internal bool CanProcess()
     {
@@ -453,12 +416,6 @@ public partial class Node : GodotObject
         t.BindNode(this);
         SceneTree.AllTweens.Add(t);
         return t;
-    }
-
-    public void PrintTreePretty()
-    {
-        void P(Node n, string indent) { GD.Print(indent + n.Name); foreach (var c in n._children) P(c, indent + "  "); }
-        P(this, "");
     }
 
     internal IEnumerable<Node> Subtree()

@@ -3,13 +3,7 @@ namespace Godot;
 
 public partial class Node3D : Node
 {
-    public const long NotificationTransformChanged = 2000;
-    public const long NotificationEnterWorld = 41;
-    public const long NotificationExitWorld = 42;
     public const long NotificationVisibilityChanged = 43;
-    public const long NotificationLocalTransformChanged = 44;
-
-    public enum RotationEditModeEnum : long { Euler = 0, Quaternion = 1, Basis = 2 }
 
     public event Action? VisibilityChanged;
 
@@ -27,8 +21,6 @@ public partial class Node3D : Node
     public Node3D() { }
 
     public bool TopLevel { get; set; }
-    public RotationEditModeEnum RotationEditMode { get; set; }
-    public EulerOrder RotationOrder { get; set; } = EulerOrder.Yxz;
 
     void EnsureParts()
     {
@@ -152,32 +144,8 @@ public partial class Node3D : Node
         GlobalTransform = g;
     }
 
-    public void LookAtFromPosition(Vector3 position, Vector3 target, Vector3? up = null, bool useModelFront = false)
-    {
-        GlobalPosition = position;
-        LookAt(target, up, useModelFront);
-    }
-
     public void Rotate(Vector3 axis, float angle) => Transform = new Transform3D(new Basis(axis, angle) * _xform.Basis, _xform.Origin);
     public void RotateObjectLocal(Vector3 axis, float angle) => Transform = new Transform3D(_xform.Basis * new Basis(axis, angle), _xform.Origin);
-    public void RotateX(float angle) => Rotate(Vector3.Right, angle);
-    public void RotateY(float angle) => Rotate(Vector3.Up, angle);
-    public void RotateZ(float angle) => Rotate(Vector3.Back, angle);
-    public void Translate(Vector3 offset) => Position += _xform.Basis * offset;
-    public void TranslateObjectLocal(Vector3 offset) => Position += _xform.Basis * offset;
-    public void GlobalTranslate(Vector3 offset) => GlobalPosition += offset;
-    public void GlobalRotate(Vector3 axis, float angle)
-    {
-        var g = GlobalTransform;
-        g.Basis = new Basis(axis, angle) * g.Basis;
-        GlobalTransform = g;
-    }
-    public void ScaleObjectLocal(Vector3 scale) => Basis = _xform.Basis * Basis.FromScale(scale);
-    public void OrthoNormalize() => Basis = _xform.Basis.Orthonormalized();
-    public void SetIdentity() => Transform = Transform3D.Identity;
-    public void ForceUpdateTransform() { }
-    public void SetNotifyTransform(bool enable) { }
-    public void SetNotifyLocalTransform(bool enable) { }
 
     private protected override object? SaveGlobalTransform() => GlobalTransform;
     private protected override void RestoreGlobalTransform(object saved) => GlobalTransform = (Transform3D)saved;

@@ -48,7 +48,6 @@ public partial class SceneTree : MainLoop
     public Window Root { get; }
     public Node? CurrentScene { get; set; }
     public bool AutoAcceptQuit { get; set; } = true;
-    public bool QuitOnGoBack { get; set; } = true;
     public bool Paused { get; set; }
     public bool QuitRequested => _quit;
     public int ExitCode { get; private set; }
@@ -85,9 +84,6 @@ public partial class SceneTree : MainLoop
         return ChangeSceneToNode(scene);
     }
 
-    public Error ChangeSceneToPacked(PackedScene packed) =>
-        packed.Instantiate() is { } n ? ChangeSceneToNode(n) : Error.CantCreate;
-
     /// <summary>As in Godot 4: the old scene leaves the tree now; at the end of the frame it is
     /// freed and the new scene is added and made current.</summary>
     Error ChangeSceneToNode(Node scene)
@@ -112,8 +108,6 @@ public partial class SceneTree : MainLoop
         return Error.Ok;
     }
 
-    public Error ReloadCurrentScene() => Error.Ok;
-
     public SceneTreeTimer CreateTimer(double timeSec, bool processAlways = true, bool processInPhysics = false, bool ignoreTimeScale = false)
     {
         var t = new SceneTreeTimer { TimeLeft = timeSec };
@@ -130,15 +124,8 @@ public partial class SceneTree : MainLoop
 
     public Godot.Collections.Array<Node> GetNodesInGroup(StringName group) =>
         new(Root.Subtree().Where(n => n.IsInGroup(group)));
-    public Node? GetFirstNodeInGroup(StringName group) => Root.Subtree().FirstOrDefault(n => n.IsInGroup(group));
-    public bool HasGroup(StringName name) => Root.Subtree().Any(n => n.IsInGroup(name));
-    public void CallGroup(StringName group, StringName method, params Variant[] args)
-    {
-        foreach (var n in GetNodesInGroup(group)) n.Call(method, args);
-    }
 
     public int GetNodeCount() => Root.Subtree().Count();
-    public ulong GetFrame() => Engine.GetProcessFrames();
 
     public void Quit(int exitCode = 0)
     {
@@ -251,14 +238,11 @@ public partial class SceneTreeTimer : RefCounted
 /// <summary>Timer node: counts down while processing and emits Timeout.</summary>
 public partial class Timer : Node
 {
-    public enum TimerProcessCallback : long { Physics = 0, Idle = 1 }
-
     public event Action? Timeout;
     public double WaitTime { get; set; } = 1;
     public bool OneShot { get; set; }
     public bool Autostart { get; set; }
     public bool Paused { get; set; }
-    public TimerProcessCallback ProcessCallback { get; set; } = TimerProcessCallback.Idle;
     public double TimeLeft { get; private set; }
     bool _running;
 
@@ -275,7 +259,6 @@ public partial class Timer : Node
     }
 
     public void Stop() { _running = false; TimeLeft = 0; }
-    public bool IsStopped() => !_running;
 
     private protected override void OnEnterTree()
     {
@@ -316,8 +299,6 @@ public sealed class FrameSync : SynchronizationContext
         done.Wait();
     }
 
-    public override SynchronizationContext CreateCopy() => this;
-
     public static void Drain()
     {
         int n = Queue.Count;
@@ -340,11 +321,8 @@ public static partial class Engine
     public static MainLoop GetMainLoop() => MainLoop!;
     public static int MaxFps { get; set; }
     public static double TimeScale { get; set; } = 1;
-    public static int PhysicsTicksPerSecond { get; set; } = 60;
     public static ulong GetProcessFrames() => _frames;
-    public static ulong GetFramesDrawn() => DisplayServer.Drawing ? _frames : 0;
     public static double GetFramesPerSecond() => _fps;
-    public static bool IsEditorHint() => false;
     public static Godot.Collections.Dictionary GetVersionInfo() => new() { ["major"] = 4, ["minor"] = 4, ["patch"] = 1 };
     internal static double Seconds => Clock.Elapsed.TotalSeconds;
 

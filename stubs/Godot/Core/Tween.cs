@@ -6,7 +6,6 @@ public partial class Tween : RefCounted
     public enum TransitionType : long { Linear = 0, Sine = 1, Quint = 2, Quart = 3, Quad = 4, Expo = 5, Elastic = 6, Cubic = 7, Circ = 8, Bounce = 9, Back = 10, Spring = 11 }
     public enum EaseType : long { In = 0, Out = 1, InOut = 2, OutIn = 3 }
     public enum TweenPauseMode : long { Bound = 0, Stop = 1, Process = 2 }
-    public enum TweenProcessMode : long { Physics = 0, Idle = 1 }
 
     public event Action? Finished;
     public event Action<long>? StepFinished;
@@ -29,15 +28,10 @@ public partial class Tween : RefCounted
 
     public Tween BindNode(Node node) { _bound = node; _boundSet = true; return this; }
     public Tween SetParallel(bool parallel = true) { _parallel = parallel; return this; }
-    public Tween Parallel() { _nextParallel = true; return this; }
     public Tween Chain() { _nextParallel = false; _chainNext = true; return this; }
-    public Tween SetLoops(int loops = 0) { _loops = loops; return this; }
-    public Tween SetSpeedScale(float speed) { _speed = speed; return this; }
     public Tween SetTrans(TransitionType trans) { DefaultTrans = trans; return this; }
     public Tween SetEase(EaseType ease) { DefaultEase = ease; return this; }
     public Tween SetPauseMode(TweenPauseMode mode) => this;
-    public Tween SetProcessMode(TweenProcessMode mode) => this;
-    public Tween SetIgnoreTimeScale(bool ignore = true) => this;
     bool _chainNext;
 
     public void Kill() { _killed = true; _running = false; }
@@ -46,9 +40,6 @@ public partial class Tween : RefCounted
     public void Play() { if (!_killed) { _running = true; if (!SceneTree.AllTweens.Contains(this)) SceneTree.AllTweens.Add(this); } }
     public bool IsRunning() => _running && !_killed;
     public bool IsValid() => !_killed;
-    public int GetLoopsLeft() => _loops <= 0 ? -1 : _loops - _loopsDone;
-    public double GetTotalElapsedTime() => _elapsed;
-    double _elapsed;
 
     T Append<T>(T tweener) where T : Tweener
     {
@@ -77,7 +68,6 @@ public partial class Tween : RefCounted
         if (_boundSet && _bound != null && !_bound.IsInsideTree()) return true;
         if (_steps.Count == 0) { _killed = true; return false; }
         double left = delta * _speed;
-        _elapsed += left;
         while (left >= 0 && !_killed)
         {
             var step = _steps[_current];
@@ -198,9 +188,6 @@ public partial class PropertyTweener : Tweener
     }
 
     public PropertyTweener From(Variant value) { _from = value; _hasFrom = true; return this; }
-    public PropertyTweener FromCurrent() { _fromCurrent = true; return this; }
-    public PropertyTweener AsRelative() { _relative = true; return this; }
-    public PropertyTweener SetDelay(double delay) { _delay = delay; return this; }
     public PropertyTweener SetTrans(Tween.TransitionType trans) { _trans = trans; return this; }
     public PropertyTweener SetEase(Tween.EaseType ease) { _ease = ease; return this; }
 
@@ -263,7 +250,6 @@ public partial class CallbackTweener : Tweener
     readonly Callable _callback;
     double _delay, _t;
     internal CallbackTweener(Callable callback) => _callback = callback;
-    public CallbackTweener SetDelay(double delay) { _delay = delay; return this; }
     internal override void Start() { Done = false; _t = 0; }
     internal override double Advance(double delta)
     {
@@ -294,7 +280,6 @@ public partial class MethodTweener : Tweener
         _duration = duration;
     }
 
-    public MethodTweener SetDelay(double delay) { _delay = delay; return this; }
     public MethodTweener SetTrans(Tween.TransitionType trans) { _trans = trans; return this; }
     public MethodTweener SetEase(Tween.EaseType ease) { _ease = ease; return this; }
 

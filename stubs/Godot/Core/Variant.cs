@@ -140,7 +140,6 @@ public readonly partial struct Variant : IEquatable<Variant>
         _ => 0,
     };
     public float AsSingle() => (float)AsDouble();
-    public float AsFloat() => (float)AsDouble();
     public string AsString() => _obj switch
     {
         null => "",
@@ -151,7 +150,6 @@ public readonly partial struct Variant : IEquatable<Variant>
         _ => Convert.ToString(_obj, CultureInfo.InvariantCulture) ?? "",
     };
     public StringName AsStringName() => new(AsString());
-    public NodePath AsNodePath() => new(AsString());
     public Vector2 AsVector2() => (Vector2)As(typeof(Vector2))!;
     public Vector2I AsVector2I() => (Vector2I)As(typeof(Vector2I))!;
     public Vector3 AsVector3() => (Vector3)As(typeof(Vector3))!;
@@ -162,14 +160,11 @@ public readonly partial struct Variant : IEquatable<Variant>
     public Transform3D AsTransform3D() => (Transform3D)As(typeof(Transform3D))!;
     public Rect2 AsRect2() => (Rect2)As(typeof(Rect2))!;
     public GodotObject AsGodotObject() => (_obj as GodotObject)!;
-    public Callable AsCallable() => _obj is Callable c ? c : default;
     public Collections.Array AsGodotArray() => _obj as Collections.Array ?? new Collections.Array();
     public Collections.Dictionary AsGodotDictionary() => _obj as Collections.Dictionary ?? new Collections.Dictionary();
     public byte[] AsByteArray() => (byte[])As(typeof(byte[]))!;
     public int[] AsInt32Array() => (int[])As(typeof(int[]))!;
-    public long[] AsInt64Array() => (long[])As(typeof(long[]))!;
     public float[] AsFloat32Array() => (float[])As(typeof(float[]))!;
-    public double[] AsFloat64Array() => (double[])As(typeof(double[]))!;
     public string[] AsStringArray() => (string[])As(typeof(string[]))!;
     public Vector2[] AsVector2Array() => (Vector2[])As(typeof(Vector2[]))!;
     public Vector3[] AsVector3Array() => (Vector3[])As(typeof(Vector3[]))!;
@@ -281,13 +276,8 @@ public sealed partial class NodePath : IEquatable<NodePath>
     public static implicit operator NodePath(string s) => new(s);
     public static implicit operator string(NodePath? p) => p?._path ?? "";
     public bool IsEmpty => _path.Length == 0;
-    public bool IsAbsolute() => _path.StartsWith('/');
     string NodePart => _path.Split(':')[0];
-    public int GetNameCount() => NodePart.Split('/', StringSplitOptions.RemoveEmptyEntries).Length;
     public StringName GetName(int idx) => NodePart.Split('/', StringSplitOptions.RemoveEmptyEntries)[idx];
-    public int GetSubNameCount() => _path.Split(':').Length - 1;
-    public StringName GetSubName(int idx) => _path.Split(':')[idx + 1];
-    public string GetConcatenatedNames() => NodePart;
     public string GetConcatenatedSubNames() => string.Join(":", _path.Split(':').Skip(1));
     public bool Equals(NodePath? other) => other is not null && other._path == _path;
     public override bool Equals(object? obj) => obj is NodePath p && Equals(p);

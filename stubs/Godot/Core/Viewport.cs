@@ -6,7 +6,6 @@ public partial class Viewport : Node
 {
     public enum Msaa : long { Disabled = 0, Msaa2X = 1, Msaa4X = 2, Msaa8X = 3, Max = 4 }
     public enum ScreenSpaceAAEnum : long { Disabled = 0, Fxaa = 1, Smaa = 2, Max = 3 }
-    public enum Scaling3DModeEnum : long { Bilinear = 0, Fsr = 1, Fsr2 = 2 }
 
     public event Action? SizeChanged;
     public event Action<Control>? GuiFocusChanged;
@@ -17,17 +16,11 @@ public partial class Viewport : Node
     ViewportTexture? _texture;
 
     public float Scaling3DScale { get; set; } = 1;
-    public Scaling3DModeEnum Scaling3DMode { get; set; }
     public Msaa Msaa3D { get; set; }
-    public Msaa Msaa2D { get; set; }
     public ScreenSpaceAAEnum ScreenSpaceAA { get; set; }
     public int PositionalShadowAtlasSize { get; set; } = 2048;
-    public bool UseTaa { get; set; }
-    public bool UseDebanding { get; set; }
     public bool TransparentBg { get; set; }
-    public bool HandleInputLocally { get; set; } = true;
     public bool GuiDisableInput { get; set; }
-    public float MeshLodThreshold { get; set; } = 1;
 
     internal virtual Vector2I ViewSize => new(1280, 720);
 
@@ -35,9 +28,7 @@ public partial class Viewport : Node
     public Camera3D? GetCamera3D() => CurrentCamera;
     public Control? GuiGetFocusOwner() => FocusOwner != null && FocusOwner.IsInsideTree() ? FocusOwner : null;
     public Control? GuiGetHoveredControl() => null;
-    public void GuiReleaseFocus() => FocusOwner?.ReleaseFocus();
     public bool GuiIsDragSuccessful() => false;
-    public bool GuiIsDragging() => false;
     public Vector2 GetMousePosition() => Vector2.Zero;
     public Rid GetViewportRid() => new(this);
     public ViewportTexture GetTexture() => _texture ??= new ViewportTexture(this);
@@ -102,9 +93,6 @@ public partial class ViewportTexture : Texture2D
 public partial class Window : Viewport
 {
     public enum ModeEnum : long { Windowed = 0, Minimized = 1, Maximized = 2, Fullscreen = 3, ExclusiveFullscreen = 4 }
-    public enum ContentScaleModeEnum : long { Disabled = 0, CanvasItems = 1, Viewport = 2 }
-    public enum ContentScaleAspectEnum : long { Ignore = 0, Keep = 1, KeepWidth = 2, KeepHeight = 3, Expand = 4 }
-    public enum WindowInitialPosition : long { Absolute = 0, CenterPrimaryScreen = 1, CenterMainWindowScreen = 2 }
 
     public event Action? VisibilityChanged;
     public event Action? CloseRequested;
@@ -131,20 +119,14 @@ public partial class Window : Viewport
     }
     public Vector2I Position { get; set; }
     public Vector2I MinSize { get; set; }
-    public Vector2I MaxSize { get; set; }
     public ModeEnum Mode { get; set; }
     public bool Exclusive { get; set; }
     public bool Transient { get; set; }
     public bool Unresizable { get; set; }
     public bool Borderless { get; set; }
-    public bool AlwaysOnTop { get; set; }
     public bool WrapControls { get; set; }
     public bool PopupWindow { get; set; }
     public float ContentScaleFactor { get; set; } = 1;
-    public ContentScaleModeEnum ContentScaleMode { get; set; }
-    public ContentScaleAspectEnum ContentScaleAspect { get; set; }
-    public Vector2I ContentScaleSize { get; set; }
-    public WindowInitialPosition InitialPosition { get; set; }
     public Theme? Theme { get; set; }
 
     public bool Visible
@@ -162,7 +144,6 @@ public partial class Window : Viewport
 
     public void Show() => Visible = true;
     public void Hide() => Visible = false;
-    public bool IsVisible() => Visible;
 
     public void Popup(Rect2I? rect = null)
     {
@@ -177,12 +158,9 @@ public partial class Window : Viewport
         Popup();
     }
 
-    public void PopupCenteredRatio(float ratio = 0.8f) => Popup();
-    public void PopupCenteredClamped(Vector2I? minsize = null, float fallbackRatio = 0.75f) => PopupCentered(minsize);
     public void ResetSize() { }
     public void GrabFocus() { }
     public bool HasFocus() => false;
-    public void MoveToForeground() { }
 
     readonly Dictionary<string, int> _fontSizes = new();
     public void AddThemeFontSizeOverride(StringName name, int fontSize) => _fontSizes[name] = fontSize;
@@ -200,7 +178,6 @@ public partial class CanvasLayer : Node
     public Vector2 Offset { get; set; }
     public float Rotation { get; set; }
     public Vector2 Scale { get; set; } = Vector2.One;
-    public bool FollowViewportEnabled { get; set; }
     public Transform2D Transform { get; set; } = Transform2D.Identity;
     public bool Visible
     {
@@ -220,13 +197,10 @@ public partial class CanvasLayer : Node
 public partial class CanvasItem : Node
 {
     public enum TextureFilterEnum : long { ParentNode = 0, Nearest = 1, Linear = 2, NearestWithMipmaps = 3, LinearWithMipmaps = 4, NearestWithMipmapsAnisotropic = 5, LinearWithMipmapsAnisotropic = 6 }
-    public enum TextureRepeatEnum : long { ParentNode = 0, Disabled = 1, Enabled = 2, Mirror = 3 }
-    public enum ClipChildrenMode : long { Disabled = 0, Only = 1, AndDraw = 2 }
 
     public const long NotificationDraw = 30;
     public const long NotificationVisibilityChanged = 31;
     public const long NotificationEnterCanvas = 32;
-    public const long NotificationExitCanvas = 33;
 
     public event Action? Draw;
     public event Action? VisibilityChanged;
@@ -263,18 +237,9 @@ public partial class CanvasItem : Node
 
     public Color Modulate { get; set; } = Colors.White;
     public Color SelfModulate { get; set; } = Colors.White;
-    public bool ShowBehindParent { get; set; }
     public bool TopLevel { get; set; }
-    public int ZIndex { get; set; }
-    public bool ZAsRelative { get; set; } = true;
-    public bool YSortEnabled { get; set; }
-    public int LightMask { get; set; } = 1;
-    public uint VisibilityLayer { get; set; } = 1;
     public Material? Material { get; set; }
-    public bool UseParentMaterial { get; set; }
     public TextureFilterEnum TextureFilter { get; set; }
-    public TextureRepeatEnum TextureRepeat { get; set; }
-    public ClipChildrenMode ClipChildren { get; set; }
 
     public void Show() => Visible = true;
     public void Hide() => Visible = false;
@@ -323,10 +288,7 @@ public partial class CanvasItem : Node
 
     public virtual void _Draw() { }
 
-    public Rid GetCanvasItem() => new(this);
     public Rect2 GetViewportRect() => GetViewport()?.GetVisibleRect() ?? new Rect2();
     public Vector2 GetGlobalMousePosition() => GetViewport()?.GetMousePosition() ?? Vector2.Zero;
-    public virtual Vector2 GetLocalMousePosition() => GetGlobalMousePosition();
     public void SetInstanceShaderParameter(StringName name, Variant value) { }
-    public void SetNotifyTransform(bool enable) { }
 }

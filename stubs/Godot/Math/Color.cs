@@ -104,8 +104,6 @@ public struct Color : IEquatable<Color>
     /// <summary>Relative luminance (Rec. 709 weights); meaningful for linear colors.</summary>
     public readonly float Luminance => 0.2126f * R + 0.7152f * G + 0.0722f * B;
 
-    public static Color Color8(byte r8, byte g8, byte b8, byte a8 = 255) => new(r8 / 255f, g8 / 255f, b8 / 255f, a8 / 255f);
-
     public static Color FromHsv(float hue, float saturation, float value, float alpha = 1f)
     {
         if (saturation == 0f) return new Color(value, value, value, alpha); // Achromatic (gray).

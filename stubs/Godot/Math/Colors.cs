@@ -13,7 +13,6 @@ public static class Colors
     public static Color Gray => NamedColors["GRAY"];
     public static Color DimGray => NamedColors["DIMGRAY"];
     public static Color Red => NamedColors["RED"];
-    public static Color Yellow => NamedColors["YELLOW"];
 
     // Keys are upper case without separators; Color.Named normalizes names the same way.
     private static readonly Dictionary<string, Color> NamedColors = new()

@@ -117,11 +117,6 @@ public static partial class Mathf
     public static float InverseLerp(float from, float to, float weight) => (weight - from) / (to - from);
     public static double InverseLerp(double from, double to, double weight) => (weight - from) / (to - from);
 
-    public static float Remap(float value, float inFrom, float inTo, float outFrom, float outTo)
-        => Lerp(outFrom, outTo, InverseLerp(inFrom, inTo, value));
-    public static double Remap(double value, double inFrom, double inTo, double outFrom, double outTo)
-        => Lerp(outFrom, outTo, InverseLerp(inFrom, inTo, value));
-
     /// <summary>The shortest signed angle from <paramref name="from"/> to <paramref name="to"/>, in -Pi..Pi.</summary>
     public static float AngleDifference(float from, float to)
     {

@@ -56,11 +56,6 @@ public struct Rect2 : IEquatable<Rect2>
         return new Rect2(topLeft, _size.Abs());
     }
 
-    public readonly bool Encloses(Rect2 b)
-        => b._position.X >= _position.X && b._position.Y >= _position.Y
-           && b._position.X + b._size.X <= _position.X + _size.X
-           && b._position.Y + b._size.Y <= _position.Y + _size.Y;
-
     public readonly Vector2 GetCenter() => _position + _size * 0.5f;
 
     /// <summary>Grows every side outwards by <paramref name="by"/> (shrinks if negative).</summary>

@@ -47,7 +47,6 @@ public partial class ConfigFile : RefCounted
 
     public bool HasSection(string section) => _values.ContainsKey(section);
     public bool HasSectionKey(string section, string key) => _values.TryGetValue(section, out var s) && s.ContainsKey(key);
-    public string[] GetSections() => _values.Keys.ToArray();
 
     public string[] GetSectionKeys(string section)
     {
@@ -59,13 +58,6 @@ public partial class ConfigFile : RefCounted
     public void EraseSection(string section)
     {
         if (!_values.Remove(section)) GD.PushError($"Cannot erase nonexistent section \"{section}\".");
-    }
-
-    public void EraseSectionKey(string section, string key)
-    {
-        if (!_values.TryGetValue(section, out var s)) { GD.PushError($"Cannot erase key \"{key}\" from nonexistent section \"{section}\"."); return; }
-        if (!s.Remove(key)) { GD.PushError($"Cannot erase nonexistent key \"{key}\" from section \"{section}\"."); return; }
-        if (s.Count == 0) _values.Remove(section);
     }
 
     public void Clear() => _values.Clear();

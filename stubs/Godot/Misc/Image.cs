@@ -76,8 +76,6 @@ public partial class Image : Resource
     public Vector2I GetSize() => new(_width, _height);
     public Format GetFormat() => _format;
     public bool IsEmpty() => _width == 0 || _height == 0;
-    public bool HasMipmaps() => _mipmaps;
-    public byte[] GetData() => (byte[])_data.Clone();
 
     /// <summary>Mipmaps are not kept (nothing samples them); this only records that they exist.</summary>
     public Error GenerateMipmaps(bool renormalize = false)
@@ -99,8 +97,6 @@ public partial class Image : Resource
         return Decode(y * _width + x);
     }
 
-    public Color GetPixelv(Vector2I point) => GetPixel(point.X, point.Y);
-
     public void SetPixel(int x, int y, Color color)
     {
         if ((uint)x >= (uint)_width || (uint)y >= (uint)_height)
@@ -111,20 +107,10 @@ public partial class Image : Resource
         Encode(y * _width + x, color);
     }
 
-    public void SetPixelv(Vector2I point, Color color) => SetPixel(point.X, point.Y, color);
-
     public void Fill(Color color)
     {
         if (IsEmpty()) return;
         FillSpan(0, 0, _width, _height, color);
-    }
-
-    public void FillRect(Rect2I rect, Color color)
-    {
-        int x0 = Math.Max(rect.Position.X, 0), y0 = Math.Max(rect.Position.Y, 0);
-        int x1 = Math.Min(rect.Position.X + rect.Size.X, _width), y1 = Math.Min(rect.Position.Y + rect.Size.Y, _height);
-        if (x1 <= x0 || y1 <= y0) return;
-        FillSpan(x0, y0, x1 - x0, y1 - y0, color);
     }
 
     void FillSpan(int x0, int y0, int w, int h, Color color)

@@ -6,19 +6,14 @@ namespace Godot;
 /// keys and buttons and then dispatches the event to the scene tree's root viewport.</summary>
 public static partial class Input
 {
-    public enum MouseModeEnum : long { Visible = 0, Hidden = 1, Captured = 2, Confined = 3, ConfinedHidden = 4, Max = 5 }
-
     static readonly HashSet<Key> KeysDown = new();
     static readonly HashSet<Key> PhysicalKeysDown = new();
     static MouseButtonMask _mouseMask;
-
-    public static MouseModeEnum MouseMode { get; set; }
 
     public static bool IsKeyPressed(Key keycode) => KeysDown.Contains(keycode);
     public static bool IsPhysicalKeyPressed(Key keycode) => PhysicalKeysDown.Contains(keycode);
     public static bool IsMouseButtonPressed(MouseButton button) =>
         button is >= MouseButton.Left and <= MouseButton.Xbutton2 && (_mouseMask & (MouseButtonMask)(1L << ((int)button - 1))) != 0;
-    public static bool IsActionPressed(StringName action, bool exactMatch = false) => false;
 
     /// <summary>Records key and button state, then hands the event to the root viewport.</summary>
     public static void ParseInputEvent(InputEvent @event)

@@ -7,11 +7,6 @@ public partial class InputEvent : Resource
 {
     public InputEvent() { }
 
-    public bool IsPressed() => PressedState;
-    public bool IsEcho() => EchoState;
-    public bool IsReleased() => !PressedState && !CanceledState;
-    public bool IsCanceled() => CanceledState;
-
     private protected virtual bool PressedState => false;
     private protected virtual bool CanceledState => false;
     private protected virtual bool EchoState => false;
@@ -19,25 +14,12 @@ public partial class InputEvent : Resource
 
 public partial class InputEventFromWindow : InputEvent
 {
-    public long WindowId { get; set; }
 }
 
 public partial class InputEventWithModifiers : InputEventFromWindow
 {
     public bool ShiftPressed { get; set; }
-    public bool AltPressed { get; set; }
     public bool CtrlPressed { get; set; }
-    public bool MetaPressed { get; set; }
-
-    public KeyModifierMask GetModifiersMask()
-    {
-        KeyModifierMask m = 0;
-        if (ShiftPressed) m |= KeyModifierMask.MaskShift;
-        if (AltPressed) m |= KeyModifierMask.MaskAlt;
-        if (CtrlPressed) m |= KeyModifierMask.MaskCtrl;
-        if (MetaPressed) m |= KeyModifierMask.MaskMeta;
-        return m;
-    }
 }
 
 public partial class InputEventKey : InputEventWithModifiers
@@ -51,9 +33,6 @@ public partial class InputEventKey : InputEventWithModifiers
 
     private protected override bool PressedState => Pressed;
     private protected override bool EchoState => Echo;
-
-    public Key GetKeycodeWithModifiers() => (Key)((long)Keycode | (long)GetModifiersMask());
-    public string AsTextKeycode() => OS.GetKeycodeString(GetKeycodeWithModifiers());
 }
 
 public partial class InputEventMouse : InputEventWithModifiers
@@ -65,7 +44,6 @@ public partial class InputEventMouse : InputEventWithModifiers
 
 public partial class InputEventMouseButton : InputEventMouse
 {
-    public float Factor { get; set; } = 1f;
     public MouseButton ButtonIndex { get; set; }
     public bool Canceled { get; set; }
     public bool Pressed { get; set; }
@@ -78,5 +56,4 @@ public partial class InputEventMouseButton : InputEventMouse
 public partial class InputEventMouseMotion : InputEventMouse
 {
     public Vector2 Relative { get; set; }
-    public Vector2 Velocity { get; set; }
 }

@@ -14,7 +14,6 @@ public partial class Texture2D : Texture
     public virtual int GetWidth() => 0;
     public virtual int GetHeight() => 0;
     public Vector2 GetSize() => new(GetWidth(), GetHeight());
-    public virtual bool HasAlpha() => false;
     public virtual Image? GetImage() => null;
 }
 
@@ -65,15 +64,8 @@ public partial class ImageTexture : Texture2D
         _image = (Image)image.Duplicate();
     }
 
-    public void SetSizeOverride(Vector2I size)
-    {
-        _sizeOverride = size;
-        EmitChanged();
-    }
-
     public override int GetWidth() => _sizeOverride.X > 0 ? _sizeOverride.X : _image?.GetWidth() ?? 0;
     public override int GetHeight() => _sizeOverride.Y > 0 ? _sizeOverride.Y : _image?.GetHeight() ?? 0;
-    public override bool HasAlpha() => _image?.GetFormat() is Image.Format.La8 or Image.Format.Rgba8;
 
     /// <summary>A copy of the texture's pixels (Godot reads them back from the GPU).</summary>
     public override Image? GetImage() => _image == null ? null : (Image)_image.Duplicate();

@@ -12,10 +12,8 @@ public partial class Animation : Resource
         Value = 0, Position3D = 1, Rotation3D = 2, Scale3D = 3, BlendShape = 4, Method = 5, Bezier = 6, Audio = 7, Animation = 8,
     }
     public enum InterpolationType : long { Nearest = 0, Linear = 1, Cubic = 2, LinearAngle = 3, CubicAngle = 4 }
-    public enum UpdateMode : long { Continuous = 0, Discrete = 1, Capture = 2 }
     public enum LoopModeEnum : long { None = 0, Linear = 1, Pingpong = 2 }
     public enum LoopedFlag : long { None = 0, End = 1, Start = 2 }
-    public enum FindMode : long { Nearest = 0, Approx = 1, Exact = 2 }
 
     sealed class Key
     {
@@ -28,15 +26,13 @@ public partial class Animation : Resource
     {
         public TrackType Type;
         public NodePath Path = new();
-        public bool Enabled = true;
         public InterpolationType Interpolation = InterpolationType.Linear;
         public bool LoopWrap = true;
-        public UpdateMode Update = UpdateMode.Continuous;
         public List<Key> Keys = new();
 
         public Track Clone() => new()
         {
-            Type = Type, Path = Path, Enabled = Enabled, Interpolation = Interpolation, LoopWrap = LoopWrap, Update = Update,
+            Type = Type, Path = Path, Interpolation = Interpolation, LoopWrap = LoopWrap,
             Keys = Keys.Select(k => new Key { Time = k.Time, Value = k.Value, Transition = k.Transition }).ToList(),
         };
     }
@@ -64,11 +60,6 @@ public partial class Animation : Resource
         return atPosition;
     }
 
-    public void RemoveTrack(int trackIdx)
-    {
-        if (Get(trackIdx, "remove_track") != null) { _tracks.RemoveAt(trackIdx); EmitChanged(); }
-    }
-
     public void Clear()
     {
         _tracks.Clear();
@@ -81,26 +72,6 @@ public partial class Animation : Resource
     public TrackType TrackGetType(int trackIdx) => Get(trackIdx, "track_get_type")?.Type ?? TrackType.Value;
     public NodePath TrackGetPath(int trackIdx) => Get(trackIdx, "track_get_path")?.Path ?? new NodePath();
     public void TrackSetPath(int trackIdx, NodePath path) { if (Get(trackIdx, "track_set_path") is { } t) t.Path = path; }
-    public int FindTrack(NodePath path, TrackType type) => _tracks.FindIndex(t => t.Type == type && t.Path == path);
-    public void TrackSetEnabled(int trackIdx, bool enabled) { if (Get(trackIdx, "track_set_enabled") is { } t) t.Enabled = enabled; }
-    public bool TrackIsEnabled(int trackIdx) => Get(trackIdx, "track_is_enabled")?.Enabled ?? false;
-    public void TrackSetInterpolationType(int trackIdx, InterpolationType interpolation)
-    {
-        if (Get(trackIdx, "track_set_interpolation_type") is { } t) t.Interpolation = interpolation;
-    }
-    public InterpolationType TrackGetInterpolationType(int trackIdx) => Get(trackIdx, "track_get_interpolation_type")?.Interpolation ?? InterpolationType.Nearest;
-    public void TrackSetInterpolationLoopWrap(int trackIdx, bool interpolation)
-    {
-        if (Get(trackIdx, "track_set_interpolation_loop_wrap") is { } t) t.LoopWrap = interpolation;
-    }
-    public bool TrackGetInterpolationLoopWrap(int trackIdx) => Get(trackIdx, "track_get_interpolation_loop_wrap")?.LoopWrap ?? false;
-    public void ValueTrackSetUpdateMode(int trackIdx, UpdateMode mode) { if (Get(trackIdx, "value_track_set_update_mode") is { } t) t.Update = mode; }
-    public UpdateMode ValueTrackGetUpdateMode(int trackIdx) => Get(trackIdx, "value_track_get_update_mode")?.Update ?? UpdateMode.Continuous;
-
-    public void CopyTrack(int trackIdx, Animation toAnimation)
-    {
-        if (Get(trackIdx, "copy_track") is { } t && toAnimation != null) toAnimation._tracks.Add(t.Clone());
-    }
 
     // ---- keys ----
 
@@ -126,16 +97,8 @@ public partial class Animation : Resource
         return t;
     }
 
-    public int PositionTrackInsertKey(int trackIdx, double time, Vector3 position) =>
-        Typed(trackIdx, TrackType.Position3D, "position_track_insert_key") is { } t ? Insert(t, time, position, 1) : -1;
     public int RotationTrackInsertKey(int trackIdx, double time, Quaternion rotation) =>
         Typed(trackIdx, TrackType.Rotation3D, "rotation_track_insert_key") is { } t ? Insert(t, time, rotation, 1) : -1;
-    public int ScaleTrackInsertKey(int trackIdx, double time, Vector3 scale) =>
-        Typed(trackIdx, TrackType.Scale3D, "scale_track_insert_key") is { } t ? Insert(t, time, scale, 1) : -1;
-    public int BlendShapeTrackInsertKey(int trackIdx, double time, float amount) =>
-        Typed(trackIdx, TrackType.BlendShape, "blend_shape_track_insert_key") is { } t ? Insert(t, time, amount, 1) : -1;
-    public int TrackInsertKey(int trackIdx, double time, Variant key, float transition = 1) =>
-        Get(trackIdx, "track_insert_key") is { } t ? Insert(t, time, key, transition) : -1;
 
     public int TrackGetKeyCount(int trackIdx) => Get(trackIdx, "track_get_key_count")?.Keys.Count ?? -1;
 
@@ -148,38 +111,8 @@ public partial class Animation : Resource
         return null;
     }
 
-    public double TrackGetKeyTime(int trackIdx, int keyIdx) => KeyAt(trackIdx, keyIdx, "track_get_key_time")?.Time ?? -1;
     public Variant TrackGetKeyValue(int trackIdx, int keyIdx) => KeyAt(trackIdx, keyIdx, "track_get_key_value")?.Value ?? default;
     public void TrackSetKeyValue(int trackIdx, int key, Variant value) { if (KeyAt(trackIdx, key, "track_set_key_value") is { } k) k.Value = value; }
-    public float TrackGetKeyTransition(int trackIdx, int keyIdx) => KeyAt(trackIdx, keyIdx, "track_get_key_transition")?.Transition ?? -1;
-    public void TrackSetKeyTransition(int trackIdx, int keyIdx, float transition)
-    {
-        if (KeyAt(trackIdx, keyIdx, "track_set_key_transition") is { } k) k.Transition = transition;
-    }
-
-    public void TrackRemoveKey(int trackIdx, int keyIdx)
-    {
-        if (KeyAt(trackIdx, keyIdx, "track_remove_key") != null) { _tracks[trackIdx].Keys.RemoveAt(keyIdx); EmitChanged(); }
-    }
-
-    public void TrackRemoveKeyAtTime(int trackIdx, double time)
-    {
-        int k = TrackFindKey(trackIdx, time, FindMode.Approx);
-        if (k >= 0) TrackRemoveKey(trackIdx, k);
-    }
-
-    /// <summary>The last key at or before <paramref name="time"/> (Nearest), or only a key at
-    /// that time (Approx/Exact); -1 if none.</summary>
-    public int TrackFindKey(int trackIdx, double time, FindMode findMode = FindMode.Nearest, bool limit = false, bool backward = false)
-    {
-        var t = Get(trackIdx, "track_find_key");
-        if (t == null) return -1;
-        int k = Find(t.Keys, time);
-        if (findMode == FindMode.Nearest) return k;
-        if (k < 0) return -1;
-        double eps = findMode == FindMode.Exact ? 0 : 1e-5;
-        return Math.Abs(t.Keys[k].Time - time) <= eps ? k : -1;
-    }
 
     static int Find(List<Key> keys, double time)
     {
@@ -270,31 +203,6 @@ public partial class Animation : Resource
         return a.Value.AsVector3().Lerp(b.Value.AsVector3(), w);
     }
 
-    public float BlendShapeTrackInterpolate(int trackIdx, double timeSec, bool backward = false)
-    {
-        var t = Typed(trackIdx, TrackType.BlendShape, "blend_shape_track_interpolate");
-        if (t == null || !Bracket(t, timeSec, out var a, out var b, out float w)) return 0;
-        return Mathf.Lerp(a.Value.AsSingle(), b.Value.AsSingle(), w);
-    }
-
-    /// <summary>Numbers, vectors, quaternions and colors interpolate; anything else steps.</summary>
-    public Variant ValueTrackInterpolate(int trackIdx, double timeSec, bool backward = false)
-    {
-        var t = Get(trackIdx, "value_track_interpolate");
-        if (t == null || !Bracket(t, timeSec, out var a, out var b, out float w)) return default;
-        if (ReferenceEquals(a, b) || t.Update == UpdateMode.Discrete) return a.Value;
-        return (a.Value.Obj, b.Value.Obj) switch
-        {
-            (double x, double y) => Mathf.Lerp(x, y, w),
-            (long x, long y) => (long)Math.Round(Mathf.Lerp((double)x, y, w)),
-            (Vector2 x, Vector2 y) => x.Lerp(y, w),
-            (Vector3 x, Vector3 y) => x.Lerp(y, w),
-            (Quaternion x, Quaternion y) => x.Slerp(y, w),
-            (Color x, Color y) => x.Lerp(y, w),
-            _ => a.Value,
-        };
-    }
-
     public override Resource Duplicate(bool subresources = false)
     {
         var copy = (Animation)base.Duplicate(subresources);
@@ -324,12 +232,6 @@ public partial class AnimationLibrary : Resource
         if (!_anims.Remove(name)) GD.PushError($"remove_animation: animation '{name}' not found.");
     }
 
-    public void RenameAnimation(StringName name, StringName newname)
-    {
-        if (!_anims.Remove(name, out var a)) { GD.PushError($"rename_animation: animation '{name}' not found."); return; }
-        _anims[newname] = a;
-    }
-
     public bool HasAnimation(StringName name) => _anims.ContainsKey(name);
 
     public Animation? GetAnimation(StringName name)
@@ -341,15 +243,11 @@ public partial class AnimationLibrary : Resource
 
     public Array<StringName> GetAnimationList() =>
         new(_anims.Keys.OrderBy(k => k, StringComparer.Ordinal).Select(k => new StringName(k)));
-
-    public int GetAnimationListSize() => _anims.Count;
 }
 
 public partial class AnimationMixer : Node
 {
     public enum AnimationCallbackModeProcess : long { Physics = 0, Idle = 1, Manual = 2 }
-    public enum AnimationCallbackModeMethod : long { Deferred = 0, Immediate = 1 }
-    public enum AnimationCallbackModeDiscrete : long { Dominant = 0, Recessive = 1, ForceContinuous = 2 }
 
     public delegate void AnimationFinishedEventHandler(StringName animName);
     public delegate void AnimationStartedEventHandler(StringName animName);
@@ -370,14 +268,8 @@ public partial class AnimationMixer : Node
     private protected readonly List<(string Name, AnimationLibrary Library)> Libraries = new();
 
     public bool Active { get; set; } = true;
-    public bool Deterministic { get; set; }
-    public bool ResetOnSave { get; set; } = true;
     public NodePath RootNode { get; set; } = new("..");
-    public NodePath RootMotionTrack { get; set; } = new();
-    public int AudioMaxPolyphony { get; set; } = 32;
     public AnimationCallbackModeProcess CallbackModeProcess { get; set; } = AnimationCallbackModeProcess.Idle;
-    public AnimationCallbackModeMethod CallbackModeMethod { get; set; }
-    public AnimationCallbackModeDiscrete CallbackModeDiscrete { get; set; } = AnimationCallbackModeDiscrete.Recessive;
 
     public Error AddAnimationLibrary(StringName name, AnimationLibrary library)
     {
@@ -391,23 +283,6 @@ public partial class AnimationMixer : Node
         return Error.Ok;
     }
 
-    public void RemoveAnimationLibrary(StringName name)
-    {
-        int i = Libraries.FindIndex(l => l.Name == name);
-        if (i < 0) { GD.PushError($"remove_animation_library: library '{name}' not found."); return; }
-        Libraries.RemoveAt(i);
-        EmitSignal(nameof(AnimationLibrariesUpdated));
-        EmitSignal(nameof(AnimationListChanged));
-    }
-
-    public void RenameAnimationLibrary(StringName name, StringName newname)
-    {
-        int i = Libraries.FindIndex(l => l.Name == name);
-        if (i < 0) { GD.PushError($"rename_animation_library: library '{name}' not found."); return; }
-        Libraries[i] = (newname, Libraries[i].Library);
-        Libraries.Sort((x, y) => string.CompareOrdinal(x.Name, y.Name));
-    }
-
     public bool HasAnimationLibrary(StringName name) => Libraries.Exists(l => l.Name == name);
 
     public AnimationLibrary? GetAnimationLibrary(StringName name)
@@ -416,8 +291,6 @@ public partial class AnimationMixer : Node
         GD.PushError($"get_animation_library: library '{name}' not found.");
         return null;
     }
-
-    public Array<StringName> GetAnimationLibraryList() => new(Libraries.Select(l => new StringName(l.Name)));
 
     /// <summary>"lib/name" names an animation of library "lib"; a plain name is in library "".</summary>
     private protected Animation? Find(string name)
@@ -459,8 +332,6 @@ public partial class AnimationMixer : Node
         base.EngineProcess(delta);
         if (Active && CallbackModeProcess != AnimationCallbackModeProcess.Manual) AdvanceClock(delta);
     }
-
-    public void ClearCaches() { }
 }
 
 /// <summary>Plays animations by name: the playback position advances with time (and loops or
@@ -490,8 +361,6 @@ public partial class AnimationPlayer : AnimationMixer
 
     public string Autoplay { get; set; } = "";
     public float SpeedScale { get; set; } = 1;
-    public double PlaybackDefaultBlendTime { get; set; }
-    public bool MovieQuitOnFinish { get; set; }
 
     /// <summary>The playing animation's name, "" when stopped; setting it plays that animation.</summary>
     public string CurrentAnimation
@@ -538,7 +407,6 @@ public partial class AnimationPlayer : AnimationMixer
     }
 
     public bool IsPlaying() => _playing;
-    public float GetPlayingSpeed() => _playing ? SpeedScale * _customSpeed : 0;
 
     public void Play(StringName? name = null, double customBlend = -1, float customSpeed = 1, bool fromEnd = false)
     {
@@ -562,8 +430,6 @@ public partial class AnimationPlayer : AnimationMixer
         EmitSignal(nameof(AnimationStarted), (StringName)_assigned);
     }
 
-    public void PlayBackwards(StringName? name = null, double customBlend = -1) => Play(name, customBlend, -1, true);
-
     public void Pause() => _playing = false;
 
     public void Stop(bool keepState = false)
@@ -577,8 +443,6 @@ public partial class AnimationPlayer : AnimationMixer
     }
 
     public void Queue(StringName name) => _queue.Add(name);
-    public string[] GetQueue() => _queue.ToArray();
-    public void ClearQueue() => _queue.Clear();
 
     public void Seek(double seconds, bool update = false, bool updateOnly = false)
     {

@@ -3,7 +3,7 @@
 // is decoded or mixed) and the audio effects the client uses.
 namespace Godot;
 
-/// <summary>The bus layout: bus 0 is "Master"; buses have a name, volume, send, mute/solo/bypass
+/// <summary>The bus layout: bus 0 is "Master"; buses have a name, volume, send, mute
 /// and an effect list with per-effect enabled flags. Nothing is mixed.</summary>
 public static partial class AudioServer
 {
@@ -12,7 +12,7 @@ public static partial class AudioServer
         public string Name = "";
         public float VolumeDb;
         public string Send = "Master";
-        public bool Mute, Solo, Bypass;
+        public bool Mute;
         public readonly List<(AudioEffect Effect, bool Enabled)> Effects = new();
     }
 
@@ -55,33 +55,17 @@ public static partial class AudioServer
         else Buses.Insert(atPosition, bus);
     }
 
-    public static void RemoveBus(int index)
-    {
-        if (index == 0) { GD.PushError("remove_bus: the Master bus cannot be removed."); return; }
-        if (At(index, "remove_bus") != null) Buses.RemoveAt(index);
-    }
-
     public static int GetBusIndex(StringName busName) => Buses.FindIndex(b => b.Name == busName);
-    public static string GetBusName(int busIdx) => At(busIdx, "get_bus_name")?.Name ?? "";
 
     public static void SetBusName(int busIdx, string name)
     {
         if (At(busIdx, "set_bus_name") is { } bus && bus.Name != name) bus.Name = UniqueName(name, busIdx);
     }
 
-    public static int GetBusChannels(int busIdx) => At(busIdx, "get_bus_channels") != null ? 1 : 0;
     public static void SetBusVolumeDb(int busIdx, float volumeDb) { if (At(busIdx, "set_bus_volume_db") is { } b) b.VolumeDb = volumeDb; }
     public static float GetBusVolumeDb(int busIdx) => At(busIdx, "get_bus_volume_db")?.VolumeDb ?? 0;
-    public static void SetBusVolumeLinear(int busIdx, float volumeLinear) => SetBusVolumeDb(busIdx, Mathf.LinearToDb(volumeLinear));
-    public static float GetBusVolumeLinear(int busIdx) => Mathf.DbToLinear(GetBusVolumeDb(busIdx));
     public static void SetBusSend(int busIdx, StringName send) { if (At(busIdx, "set_bus_send") is { } b) b.Send = send; }
-    public static StringName GetBusSend(int busIdx) => At(busIdx, "get_bus_send")?.Send ?? "";
-    public static void SetBusSolo(int busIdx, bool enable) { if (At(busIdx, "set_bus_solo") is { } b) b.Solo = enable; }
-    public static bool IsBusSolo(int busIdx) => At(busIdx, "is_bus_solo")?.Solo ?? false;
     public static void SetBusMute(int busIdx, bool enable) { if (At(busIdx, "set_bus_mute") is { } b) b.Mute = enable; }
-    public static bool IsBusMute(int busIdx) => At(busIdx, "is_bus_mute")?.Mute ?? false;
-    public static void SetBusBypassEffects(int busIdx, bool enable) { if (At(busIdx, "set_bus_bypass_effects") is { } b) b.Bypass = enable; }
-    public static bool IsBusBypassingEffects(int busIdx) => At(busIdx, "is_bus_bypassing_effects")?.Bypass ?? false;
 
     public static void AddBusEffect(int busIdx, AudioEffect effect, int atPosition = -1)
     {
@@ -97,12 +81,6 @@ public static partial class AudioServer
         if (effectIdx >= 0 && effectIdx < bus.Effects.Count) return true;
         GD.PushError($"{what}: effect index {effectIdx} out of range ({bus.Effects.Count} effects).");
         return false;
-    }
-
-    public static void RemoveBusEffect(int busIdx, int effectIdx)
-    {
-        var bus = At(busIdx, "remove_bus_effect");
-        if (ValidEffect(bus, effectIdx, "remove_bus_effect")) bus!.Effects.RemoveAt(effectIdx);
     }
 
     public static int GetBusEffectCount(int busIdx) => At(busIdx, "get_bus_effect_count")?.Effects.Count ?? 0;
@@ -130,7 +108,6 @@ public partial class AudioStream : Resource
 {
     /// <summary>The stream's length in seconds; 0 when unknown (nothing is decoded).</summary>
     public virtual double GetLength() => 0;
-    public virtual bool IsMonophonic() => false;
     internal virtual bool Loops => false;
 }
 
@@ -138,10 +115,6 @@ public partial class AudioStreamOggVorbis : AudioStream
 {
     public AudioStreamOggVorbis() { }
     public bool Loop { get; set; }
-    public double LoopOffset { get; set; }
-    public double Bpm { get; set; }
-    public int BeatCount { get; set; }
-    public int BarBeats { get; set; } = 4;
     internal override bool Loops => Loop;
 }
 
@@ -180,8 +153,6 @@ internal sealed class AudioPlayback
 
 public partial class AudioStreamPlayer : Node
 {
-    public enum MixTargetEnum : long { Stereo = 0, Surround = 1, Center = 2 }
-
     public event Action? Finished;
 
     public new class SignalName : Node.SignalName
@@ -195,12 +166,8 @@ public partial class AudioStreamPlayer : Node
 
     public AudioStream? Stream { get; set; }
     public float VolumeDb { get; set; }
-    public float VolumeLinear { get => Mathf.DbToLinear(VolumeDb); set => VolumeDb = Mathf.LinearToDb(value); }
     public float PitchScale { get; set; } = 1;
     public bool Autoplay { get; set; }
-    public bool StreamPaused { get => _playback.Paused; set => _playback.Paused = value; }
-    public MixTargetEnum MixTarget { get; set; }
-    public int MaxPolyphony { get; set; } = 1;
     public StringName Bus { get; set; } = "Master";
 
     public bool Playing
@@ -213,8 +180,6 @@ public partial class AudioStreamPlayer : Node
     public void Play(float fromPosition = 0) => _playback.Start(this, Stream, fromPosition);
     public void Stop() => _playback.Stop();
     public void Seek(float toPosition) { if (_playback.Playing) _playback.Position = Math.Max(0, toPosition); }
-    public float GetPlaybackPosition() => (float)_playback.Position;
-    public bool HasStreamPlayback() => _playback.Playing;
 
     private protected override void OnEnterTree()
     {
@@ -254,20 +219,13 @@ public partial class AudioStreamPlayer3D : Node3D
     public AudioStream? Stream { get; set; }
     public AttenuationModelEnum AttenuationModel { get; set; }
     public float VolumeDb { get; set; }
-    public float VolumeLinear { get => Mathf.DbToLinear(VolumeDb); set => VolumeDb = Mathf.LinearToDb(value); }
     public float UnitSize { get; set; } = 10;
     public float MaxDb { get; set; } = 3;
     public float PitchScale { get; set; } = 1;
     public bool Autoplay { get; set; }
-    public bool StreamPaused { get => _playback.Paused; set => _playback.Paused = value; }
     public float MaxDistance { get; set; }
-    public int MaxPolyphony { get; set; } = 1;
     public float PanningStrength { get; set; } = 1;
     public StringName Bus { get; set; } = "Master";
-    public uint AreaMask { get; set; } = 1;
-    public bool EmissionAngleEnabled { get; set; }
-    public float EmissionAngleDegrees { get; set; } = 45;
-    public float EmissionAngleFilterAttenuationDb { get; set; } = -12;
     public float AttenuationFilterCutoffHz { get; set; } = 5000;
     public float AttenuationFilterDb { get; set; } = -24;
     public DopplerTrackingEnum DopplerTracking { get; set; }
@@ -282,8 +240,6 @@ public partial class AudioStreamPlayer3D : Node3D
     public void Play(float fromPosition = 0) => _playback.Start(this, Stream, fromPosition);
     public void Stop() => _playback.Stop();
     public void Seek(float toPosition) { if (_playback.Playing) _playback.Position = Math.Max(0, toPosition); }
-    public float GetPlaybackPosition() => (float)_playback.Position;
-    public bool HasStreamPlayback() => _playback.Playing;
 
     private protected override void OnEnterTree()
     {
@@ -326,11 +282,9 @@ public partial class AudioEffectReverb : AudioEffect
 {
     public AudioEffectReverb() { }
     public float PredelayMsec { get; set; } = 150;
-    public float PredelayFeedback { get; set; } = 0.4f;
     public float RoomSize { get; set; } = 0.8f;
     public float Damping { get; set; } = 0.5f;
     public float Spread { get; set; } = 1;
-    public float Hipass { get; set; }
     public float Dry { get; set; } = 1;
     public float Wet { get; set; } = 0.5f;
 }

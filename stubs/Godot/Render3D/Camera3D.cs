@@ -20,7 +20,6 @@ public partial class Camera3D : Node3D
     public float Size { get; set; } = 1;
     public float Near { get; set; } = 0.05f;
     public float Far { get; set; } = 4000;
-    public Vector2 FrustumOffset { get; set; }
     public ProjectionType Projection { get; set; }
     public KeepAspectEnum KeepAspect { get; set; } = KeepAspectEnum.Height;
     public uint CullMask { get; set; } = 0xFFFFF;
@@ -177,14 +176,4 @@ public partial class Camera3D : Node3D
 
     public Vector3 ProjectRayNormal(Vector2 screenPoint) =>
         (GetCameraTransform().Basis * ProjectLocalRayNormal(screenPoint)).Normalized();
-
-    /// <summary>The world point at <paramref name="zDepth"/> in front of the camera under a screen point.</summary>
-    public Vector3 ProjectPosition(Vector2 screenPoint, float zDepth)
-    {
-        if (zDepth == 0 && Projection != ProjectionType.Orthogonal) return GlobalTransform.Origin;
-        var vp = ViewportSize;
-        var he = HalfExtents(vp, zDepth);
-        var p = new Vector2(screenPoint.X / vp.X * 2 - 1, (1 - screenPoint.Y / vp.Y) * 2 - 1) * he;
-        return GetCameraTransform() * new Vector3(p.X, p.Y, -zDepth);
-    }
 }

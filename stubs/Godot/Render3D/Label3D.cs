@@ -14,12 +14,8 @@ public partial class Label3D : GeometryInstance3D
     public bool Shaded { get; set; }
     public bool DoubleSided { get; set; } = true;
     public bool NoDepthTest { get; set; }
-    public bool FixedSize { get; set; }
     public AlphaCutMode AlphaCut { get; set; }
     public float AlphaScissorThreshold { get; set; } = 0.5f;
-    public float AlphaHashScale { get; set; } = 1;
-    public BaseMaterial3D.AlphaAntiAliasing AlphaAntialiasingMode { get; set; }
-    public float AlphaAntialiasingEdge { get; set; }
     public BaseMaterial3D.TextureFilterEnum TextureFilter { get; set; } = BaseMaterial3D.TextureFilterEnum.LinearWithMipmaps;
     public int RenderPriority { get; set; }
     public int OutlineRenderPriority { get; set; } = -1;
@@ -31,11 +27,8 @@ public partial class Label3D : GeometryInstance3D
     public int OutlineSize { get; set; } = 12;
     public HorizontalAlignment HorizontalAlignment { get; set; } = HorizontalAlignment.Center;
     public VerticalAlignment VerticalAlignment { get; set; } = VerticalAlignment.Center;
-    public bool Uppercase { get; set; }
-    public float LineSpacing { get; set; }
     public TextServer.AutowrapMode AutowrapMode { get; set; }
     public float Width { get; set; } = 500;
-    public string Language { get; set; } = "";
 
     /// <summary>An approximate box: 0.55·FontSize per character and 1.2·FontSize per line, in pixels
     /// scaled by PixelSize, centered on the offset.</summary>
@@ -54,8 +47,6 @@ public partial class SpriteBase3D : GeometryInstance3D
 
     public bool Centered { get; set; } = true;
     public Vector2 Offset { get; set; }
-    public bool FlipH { get; set; }
-    public bool FlipV { get; set; }
     public Color Modulate { get; set; } = Colors.White;
     public float PixelSize { get; set; } = 0.01f;
     public BaseMaterial3D.BillboardModeEnum Billboard { get; set; }
@@ -63,12 +54,8 @@ public partial class SpriteBase3D : GeometryInstance3D
     public bool Shaded { get; set; }
     public bool DoubleSided { get; set; } = true;
     public bool NoDepthTest { get; set; }
-    public bool FixedSize { get; set; }
     public AlphaCutMode AlphaCut { get; set; }
     public float AlphaScissorThreshold { get; set; } = 0.5f;
-    public float AlphaHashScale { get; set; } = 1;
-    public BaseMaterial3D.AlphaAntiAliasing AlphaAntialiasingMode { get; set; }
-    public float AlphaAntialiasingEdge { get; set; }
     public BaseMaterial3D.TextureFilterEnum TextureFilter { get; set; } = BaseMaterial3D.TextureFilterEnum.LinearWithMipmaps;
     public int RenderPriority { get; set; }
 
@@ -92,7 +79,6 @@ public partial class Sprite3D : SpriteBase3D
     public int Hframes { get; set; } = 1;
     public int Vframes { get; set; } = 1;
     public int Frame { get; set; }
-    public Vector2I FrameCoords { get; set; }
     public bool RegionEnabled { get; set; }
     public Rect2 RegionRect { get; set; }
 

@@ -33,15 +33,11 @@ public partial class Mesh : Resource
 
     public enum BlendShapeMode : long { Normalized = 0, Relative = 1 }
 
-    public Vector2I LightmapSizeHint { get; set; }
-
     public virtual int GetSurfaceCount() => 0;
 
     /// <summary>The surface's arrays indexed by <see cref="ArrayType"/> (Nil where absent);
     /// an empty array for a bad index, as Godot logs and returns.</summary>
     public virtual Array SurfaceGetArrays(int surfIdx) => new();
-
-    public virtual Array<Array> SurfaceGetBlendShapeArrays(int surfIdx) => new();
 
     public virtual Material? SurfaceGetMaterial(int surfIdx) => null;
 
@@ -145,37 +141,12 @@ public partial class ArrayMesh : Mesh
     public PrimitiveType SurfaceGetPrimitiveType(int surfIdx) =>
         ValidSurface(surfIdx, "surface_get_primitive_type") ? _surfaces[surfIdx].Primitive : PrimitiveType.Points;
 
-    public int SurfaceGetArrayLen(int surfIdx) =>
-        ValidSurface(surfIdx, "surface_get_array_len") ? _surfaces[surfIdx].Arrays[(int)ArrayType.Vertex].AsVector3Array().Length : -1;
-
-    public int SurfaceGetArrayIndexLen(int surfIdx) =>
-        ValidSurface(surfIdx, "surface_get_array_index_len") ? _surfaces[surfIdx].Arrays[(int)ArrayType.Index].AsInt32Array().Length : -1;
-
-    public string SurfaceGetName(int surfIdx) => ValidSurface(surfIdx, "surface_get_name") ? _surfaces[surfIdx].Name : "";
-
     public void SurfaceSetName(int surfIdx, string name)
     {
         if (ValidSurface(surfIdx, "surface_set_name")) _surfaces[surfIdx].Name = name;
     }
 
-    public int SurfaceFindByName(string name) => _surfaces.FindIndex(s => s.Name == name);
-
-    public void SurfaceRemove(int surfIdx)
-    {
-        if (ValidSurface(surfIdx, "surface_remove")) { _surfaces.RemoveAt(surfIdx); EmitChanged(); }
-    }
-
-    public void ClearSurfaces()
-    {
-        _surfaces.Clear();
-        EmitChanged();
-    }
-
     public int GetBlendShapeCount() => _blendShapes.Count;
-    public void AddBlendShape(StringName name) => _blendShapes.Add(name);
-    public StringName GetBlendShapeName(int index) => index >= 0 && index < _blendShapes.Count ? _blendShapes[index] : new StringName();
-    public void SetBlendShapeName(int index, StringName name) { if (index >= 0 && index < _blendShapes.Count) _blendShapes[index] = name; }
-    public void ClearBlendShapes() => _blendShapes.Clear();
 
     public override Aabb GetAabb()
     {
@@ -185,9 +156,6 @@ public partial class ArrayMesh : Mesh
         for (int i = 1; i < _surfaces.Count; i++) box = box.Merge(_surfaces[i].Aabb);
         return box;
     }
-
-    public void RegenNormalMaps() { }
-    public Error LightmapUnwrap(Transform3D transform, float texelSize) => Error.Ok;
 
     public override Resource Duplicate(bool subresources = false)
     {
@@ -236,21 +204,7 @@ public partial class ImporterMesh : Resource
     }
 
     public int GetSurfaceCount() => _surfaces.Count;
-    public Array GetSurfaceArrays(int surfaceIdx) =>
-        surfaceIdx >= 0 && surfaceIdx < _surfaces.Count ? Mesh.CopyArrays(_surfaces[surfaceIdx].Arrays) : new Array();
-    public Mesh.PrimitiveType GetSurfacePrimitiveType(int surfaceIdx) =>
-        surfaceIdx >= 0 && surfaceIdx < _surfaces.Count ? _surfaces[surfaceIdx].Primitive : Mesh.PrimitiveType.Points;
-    public Material? GetSurfaceMaterial(int surfaceIdx) =>
-        surfaceIdx >= 0 && surfaceIdx < _surfaces.Count ? _surfaces[surfaceIdx].Material : null;
-    public void SetSurfaceMaterial(int surfaceIdx, Material? material)
-    {
-        if (surfaceIdx >= 0 && surfaceIdx < _surfaces.Count) _surfaces[surfaceIdx].Material = material;
-    }
-    public string GetSurfaceName(int surfaceIdx) =>
-        surfaceIdx >= 0 && surfaceIdx < _surfaces.Count ? _surfaces[surfaceIdx].Name : "";
-    public int GetSurfaceLodCount(int surfaceIdx) => 0;
     public int GetBlendShapeCount() => _blendShapes.Count;
-    public void AddBlendShape(string name) => _blendShapes.Add(name);
     public void Clear() { _surfaces.Clear(); _blendShapes.Clear(); }
 
     public void GenerateLods(float normalMergeAngle, float normalSplitAngle, Array boneTransformArray) { }
@@ -278,9 +232,6 @@ public partial class PrimitiveMesh : Mesh
 {
     public Material? Material { get; set; }
     public Aabb CustomAabb { get; set; }
-    public bool FlipFaces { get; set; }
-    public bool AddUV2 { get; set; }
-    public float Uv2Padding { get; set; } = 2;
 
     public override int GetSurfaceCount() => 1;
 
@@ -293,8 +244,6 @@ public partial class PrimitiveMesh : Mesh
         return arrays;
     }
 
-    public Array GetMeshArrays() => SurfaceGetArrays(0);
-
     public override Material? SurfaceGetMaterial(int surfIdx) => surfIdx == 0 ? Material : null;
 
     public override void SurfaceSetMaterial(int surfIdx, Material? material)
@@ -305,8 +254,6 @@ public partial class PrimitiveMesh : Mesh
     public override Aabb GetAabb() => CustomAabb != default ? CustomAabb : PrimitiveAabb();
 
     private protected virtual Aabb PrimitiveAabb() => new();
-
-    public void RequestUpdate() { }
 
     private protected static Aabb Centered(Vector3 size) => new(-size * 0.5f, size);
 }
@@ -355,7 +302,6 @@ public partial class SphereMesh : PrimitiveMesh
     public float Height { get; set; } = 1;
     public int RadialSegments { get; set; } = 64;
     public int Rings { get; set; } = 32;
-    public bool IsHemisphere { get; set; }
     private protected override Aabb PrimitiveAabb() => Centered(new Vector3(Radius * 2, Height, Radius * 2));
 }
 
@@ -412,7 +358,6 @@ public partial class TorusMesh : PrimitiveMesh
 public partial class PrismMesh : PrimitiveMesh
 {
     public PrismMesh() { }
-    public float LeftToRight { get; set; } = 0.5f;
     public Vector3 Size { get; set; } = Vector3.One;
     public int SubdivideWidth { get; set; }
     public int SubdivideHeight { get; set; }

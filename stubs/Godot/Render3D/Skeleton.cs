@@ -5,8 +5,6 @@ namespace Godot;
 
 public partial class Skeleton3D : Node3D
 {
-    public const long NotificationUpdateSkeleton = 50;
-
     public enum ModifierCallbackModeProcessEnum : long { Physics = 0, Idle = 1, Manual = 2 }
 
     sealed class Bone
@@ -24,8 +22,6 @@ public partial class Skeleton3D : Node3D
 
     public Skeleton3D() { }
 
-    public float MotionScale { get; set; } = 1;
-    public bool ShowRestOnly { get; set; }
     public ModifierCallbackModeProcessEnum ModifierCallbackModeProcess { get; set; } = ModifierCallbackModeProcessEnum.Idle;
 
     bool Valid(int boneIdx, string what)
@@ -35,41 +31,15 @@ public partial class Skeleton3D : Node3D
         return false;
     }
 
-    public int AddBone(string name)
-    {
-        if (string.IsNullOrEmpty(name) || name.Contains(':') || name.Contains('/'))
-        {
-            GD.PushError($"add_bone: invalid bone name '{name}'.");
-            return -1;
-        }
-        _bones.Add(new Bone { Name = name });
-        return _bones.Count - 1;
-    }
-
-    public void ClearBones() => _bones.Clear();
     public int GetBoneCount() => _bones.Count;
     public int FindBone(string name) => _bones.FindIndex(b => b.Name == name);
     public string GetBoneName(int boneIdx) => Valid(boneIdx, "get_bone_name") ? _bones[boneIdx].Name : "";
-    public void SetBoneName(int boneIdx, string name) { if (Valid(boneIdx, "set_bone_name")) _bones[boneIdx].Name = name; }
     public int GetBoneParent(int boneIdx) => Valid(boneIdx, "get_bone_parent") ? _bones[boneIdx].Parent : -1;
-
-    public void SetBoneParent(int boneIdx, int parentIdx)
-    {
-        if (!Valid(boneIdx, "set_bone_parent")) return;
-        if (parentIdx >= boneIdx || parentIdx < -1) { GD.PushError("set_bone_parent: a parent must come before its child."); return; }
-        _bones[boneIdx].Parent = parentIdx;
-    }
 
     public int[] GetBoneChildren(int boneIdx) =>
         Valid(boneIdx, "get_bone_children") ? Enumerable.Range(0, _bones.Count).Where(i => _bones[i].Parent == boneIdx).ToArray() : System.Array.Empty<int>();
 
-    public int[] GetParentlessBones() => Enumerable.Range(0, _bones.Count).Where(i => _bones[i].Parent < 0).ToArray();
-
-    public bool IsBoneEnabled(int boneIdx) => Valid(boneIdx, "is_bone_enabled") && _bones[boneIdx].Enabled;
-    public void SetBoneEnabled(int boneIdx, bool enabled = true) { if (Valid(boneIdx, "set_bone_enabled")) _bones[boneIdx].Enabled = enabled; }
-
     public Transform3D GetBoneRest(int boneIdx) => Valid(boneIdx, "get_bone_rest") ? _bones[boneIdx].Rest : Transform3D.Identity;
-    public void SetBoneRest(int boneIdx, Transform3D rest) { if (Valid(boneIdx, "set_bone_rest")) _bones[boneIdx].Rest = rest; }
 
     public Transform3D GetBoneGlobalRest(int boneIdx)
     {
@@ -101,11 +71,6 @@ public partial class Skeleton3D : Node3D
         b.Position = pose.Origin;
         b.Rotation = pose.Basis.GetRotationQuaternion();
         b.Scale = pose.Basis.Scale;
-    }
-
-    public void ResetBonePose(int boneIdx)
-    {
-        if (Valid(boneIdx, "reset_bone_pose")) SetBonePose(boneIdx, _bones[boneIdx].Rest);
     }
 
     public void ResetBonePoses()
@@ -259,36 +224,13 @@ public partial class Skin : Resource
         return false;
     }
 
-    public void AddBind(int bone, Transform3D pose) => _binds.Add(new Bind { Bone = bone, Name = new StringName(), Pose = pose });
-    public void AddNamedBind(string name, Transform3D pose) => _binds.Add(new Bind { Bone = -1, Name = name, Pose = pose });
-
-    public void SetBindCount(int bindCount)
-    {
-        if (bindCount < 0) return;
-        while (_binds.Count > bindCount) _binds.RemoveAt(_binds.Count - 1);
-        while (_binds.Count < bindCount) _binds.Add(new Bind { Bone = -1, Name = new StringName(), Pose = Transform3D.Identity });
-    }
-
     public int GetBindCount() => _binds.Count;
-    public void ClearBinds() => _binds.Clear();
 
     public int GetBindBone(int bindIndex) => Valid(bindIndex, "get_bind_bone") ? _binds[bindIndex].Bone : -1;
-    public void SetBindBone(int bindIndex, int bone)
-    {
-        if (Valid(bindIndex, "set_bind_bone")) _binds[bindIndex] = _binds[bindIndex] with { Bone = bone };
-    }
 
     public StringName GetBindName(int bindIndex) => Valid(bindIndex, "get_bind_name") ? _binds[bindIndex].Name : new StringName();
-    public void SetBindName(int bindIndex, StringName name)
-    {
-        if (Valid(bindIndex, "set_bind_name")) _binds[bindIndex] = _binds[bindIndex] with { Name = name };
-    }
 
     public Transform3D GetBindPose(int bindIndex) => Valid(bindIndex, "get_bind_pose") ? _binds[bindIndex].Pose : Transform3D.Identity;
-    public void SetBindPose(int bindIndex, Transform3D pose)
-    {
-        if (Valid(bindIndex, "set_bind_pose")) _binds[bindIndex] = _binds[bindIndex] with { Pose = pose };
-    }
 
     public override Resource Duplicate(bool subresources = false)
     {

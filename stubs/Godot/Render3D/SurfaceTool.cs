@@ -95,29 +95,6 @@ public partial class SurfaceTool : RefCounted
     public void SetColor(Color color) { if (Attribute(Mesh.ArrayFormat.FormatColor, "set_color")) _lastColor = color; }
     public void SetNormal(Vector3 normal) { if (Attribute(Mesh.ArrayFormat.FormatNormal, "set_normal")) _lastNormal = normal; }
     public void SetUV(Vector2 uV) { if (Attribute(Mesh.ArrayFormat.FormatTexUV, "set_uv")) _lastUV = uV; }
-    public void SetUV2(Vector2 uV2) { if (Attribute(Mesh.ArrayFormat.FormatTexUV2, "set_uv2")) _lastUV2 = uV2; }
-    public void SetBones(int[] bones) { if (Attribute(Mesh.ArrayFormat.FormatBones, "set_bones")) _lastBones = (int[])bones.Clone(); }
-    public void SetWeights(float[] weights) { if (Attribute(Mesh.ArrayFormat.FormatWeights, "set_weights")) _lastWeights = (float[])weights.Clone(); }
-    public void SetSmoothGroup(uint index) => _lastSmoothGroup = index;
-
-    public void SetCustom(int channelIndex, Color customColor)
-    {
-        if (channelIndex < 0 || channelIndex > 3) { GD.PushError("set_custom: channel index out of range."); return; }
-        if (_customFormat[channelIndex] == CustomFormat.Max) { GD.PushError("set_custom: call SetCustomFormat first."); return; }
-        if (Attribute((Mesh.ArrayFormat)(64L << channelIndex), "set_custom")) _lastCustom[channelIndex] = customColor;
-    }
-
-    public void SetCustomFormat(int channelIndex, CustomFormat format)
-    {
-        if (channelIndex >= 0 && channelIndex <= 3) _customFormat[channelIndex] = format;
-    }
-
-    public CustomFormat GetCustomFormat(int channelIndex) => channelIndex >= 0 && channelIndex <= 3 ? _customFormat[channelIndex] : CustomFormat.Max;
-
-    public void SetSkinWeightCount(SkinWeightCount count) => _skinWeights = count;
-    public SkinWeightCount GetSkinWeightCount() => _skinWeights;
-    public void SetMaterial(Material? material) => _material = material;
-    public Mesh.PrimitiveType GetPrimitiveType() => _primitive;
 
     public void AddVertex(Vector3 vertex)
     {
@@ -153,22 +130,6 @@ public partial class SurfaceTool : RefCounted
         if (index < 0) { GD.PushError("add_index: negative index."); return; }
         _format |= Mesh.ArrayFormat.FormatIndex;
         _indices.Add(index);
-    }
-
-    public void AddTriangleFan(Vector3[] vertices, Vector2[]? uvs = null, Color[]? colors = null, Vector2[]? uv2s = null,
-        Vector3[]? normals = null)
-    {
-        if (_primitive != Mesh.PrimitiveType.Triangles) { GD.PushError("add_triangle_fan: the primitive must be triangles."); return; }
-        if (vertices.Length < 3) { GD.PushError("add_triangle_fan: needs at least 3 vertices."); return; }
-        void Add(int n)
-        {
-            if (colors is { Length: > 0 }) SetColor(colors[n]);
-            if (uvs is { Length: > 0 }) SetUV(uvs[n]);
-            if (uv2s is { Length: > 0 }) SetUV2(uv2s[n]);
-            if (normals is { Length: > 0 }) SetNormal(normals[n]);
-            AddVertex(vertices[n]);
-        }
-        for (int i = 0; i < vertices.Length - 2; i++) { Add(0); Add(i + 1); Add(i + 2); }
     }
 
     /// <summary>Shares identical vertices and builds the index array.</summary>
@@ -239,52 +200,6 @@ public partial class SurfaceTool : RefCounted
     /// <summary>Godot's Plane(p1, p2, p3) normal for a clockwise triangle.</summary>
     static Vector3 PlaneNormal(Vector3 p1, Vector3 p2, Vector3 p3) => (p1 - p3).Cross(p1 - p2).Normalized();
 
-    /// <summary>Per-vertex tangents from the UVs and normals (accumulated per triangle and
-    /// orthogonalized), with the bitangent sign in w.</summary>
-    public void GenerateTangents()
-    {
-        if ((_format & Mesh.ArrayFormat.FormatTexUV) == 0 || (_format & Mesh.ArrayFormat.FormatNormal) == 0)
-        {
-            GD.PushError("generate_tangents: needs UVs and normals.");
-            return;
-        }
-        if (_primitive != Mesh.PrimitiveType.Triangles) { GD.PushError("generate_tangents: the primitive must be triangles."); return; }
-        var verts = _vertices.ToArray();
-        var tan = new Vector3[verts.Length];
-        var bin = new Vector3[verts.Length];
-        IEnumerable<(int, int, int)> Tris()
-        {
-            if (_indices.Count > 0)
-                for (int i = 0; i + 2 < _indices.Count; i += 3) yield return (_indices[i], _indices[i + 1], _indices[i + 2]);
-            else
-                for (int i = 0; i + 2 < verts.Length; i += 3) yield return (i, i + 1, i + 2);
-        }
-        foreach (var (i0, i1, i2) in Tris())
-        {
-            if (i0 >= verts.Length || i1 >= verts.Length || i2 >= verts.Length) continue;
-            Vector3 e1 = verts[i1].Position - verts[i0].Position, e2 = verts[i2].Position - verts[i0].Position;
-            Vector2 d1 = verts[i1].UV - verts[i0].UV, d2 = verts[i2].UV - verts[i0].UV;
-            float det = d1.X * d2.Y - d2.X * d1.Y;
-            if (Math.Abs(det) < 1e-12f) continue;
-            float r = 1f / det;
-            var t = (e1 * d2.Y - e2 * d1.Y) * r;
-            var b = (e2 * d1.X - e1 * d2.X) * r;
-            foreach (int i in new[] { i0, i1, i2 }) { tan[i] += t; bin[i] += b; }
-        }
-        for (int i = 0; i < verts.Length; i++)
-        {
-            var n = verts[i].Normal;
-            var t = (tan[i] - n * n.Dot(tan[i])).Normalized();
-            verts[i].Tangent = t;
-            verts[i].Binormal = n.Cross(t).Dot(bin[i]) < 0 ? -n.Cross(t) : n.Cross(t);
-        }
-        _vertices.Clear();
-        _vertices.AddRange(verts);
-        _format |= Mesh.ArrayFormat.FormatTangent;
-    }
-
-    public void OptimizeIndicesForCache() { }
-
     public Aabb GetAabb() => Mesh.AabbOf(_vertices.Select(v => v.Position).ToArray());
 
     public void CreateFrom(Mesh existing, int surface)
@@ -293,34 +208,6 @@ public partial class SurfaceTool : RefCounted
         CreateFromArrays(existing.SurfaceGetArrays(surface),
             existing is ArrayMesh am ? am.SurfaceGetPrimitiveType(surface) : Mesh.PrimitiveType.Triangles);
         _material = existing.SurfaceGetMaterial(surface);
-    }
-
-    public void AppendFrom(Mesh existing, int surface, Transform3D transform)
-    {
-        var arrays = existing.SurfaceGetArrays(surface);
-        int baseIndex = _vertices.Count;
-        var added = new List<Vertex>();
-        var addedIdx = new List<int>();
-        ReadArrays(arrays, added, addedIdx);
-        if (!_begun) { _begun = true; _primitive = existing is ArrayMesh am ? am.SurfaceGetPrimitiveType(surface) : Mesh.PrimitiveType.Triangles; }
-        var normalBasis = transform.Basis.Inverse().Transposed();
-        foreach (var v0 in added)
-        {
-            var v = v0;
-            v.Position = transform * v.Position;
-            v.Normal = (normalBasis * v.Normal).Normalized();
-            v.Tangent = (transform.Basis * v.Tangent).Normalized();
-            v.Binormal = (transform.Basis * v.Binormal).Normalized();
-            _vertices.Add(v);
-        }
-        if (addedIdx.Count > 0 || _indices.Count > 0)
-        {
-            if (_indices.Count == 0) for (int i = 0; i < baseIndex; i++) _indices.Add(i);
-            if (addedIdx.Count > 0) foreach (int i in addedIdx) _indices.Add(i + baseIndex);
-            else for (int i = 0; i < added.Count; i++) _indices.Add(i + baseIndex);
-        }
-        _format |= Mesh.FormatOf(arrays);
-        _first = _vertices.Count == 0;
     }
 
     public void CreateFromArrays(Array arrays, Mesh.PrimitiveType primitiveType = Mesh.PrimitiveType.Triangles)

@@ -5,7 +5,6 @@ namespace Godot;
 public partial class Gradient : Resource
 {
     public enum InterpolationModeEnum : long { Linear = 0, Constant = 1, Cubic = 2 }
-    public enum ColorSpace : long { Srgb = 0, LinearSrgb = 1, Oklab = 2 }
 
     struct Point
     {
@@ -19,7 +18,6 @@ public partial class Gradient : Resource
     public Gradient() { }
 
     public InterpolationModeEnum InterpolationMode { get; set; }
-    public ColorSpace InterpolationColorSpace { get; set; }
 
     /// <summary>As in Godot, setting the offsets resizes the point list (new points are black at 0).</summary>
     public float[] Offsets
@@ -65,14 +63,6 @@ public partial class Gradient : Resource
     {
         _points.Add(new Point { Offset = offset, Color = color });
         _sorted = false;
-        EmitChanged();
-    }
-
-    public void RemovePoint(int point)
-    {
-        if (!Valid(point, "remove_point")) return;
-        if (_points.Count <= 1) { GD.PushError("remove_point: a gradient keeps at least one point."); return; }
-        _points.RemoveAt(point);
         EmitChanged();
     }
 
@@ -173,7 +163,6 @@ public partial class Curve : Resource
     public float MaxValue { get; set; } = 1;
     public float MinDomain { get; set; }
     public float MaxDomain { get; set; } = 1;
-    public int BakeResolution { get; set; } = 100;
 
     public int PointCount
     {
@@ -184,13 +173,6 @@ public partial class Curve : Resource
             if (_points.Count > value) _points.RemoveRange(value, _points.Count - value);
             while (_points.Count < value) _points.Add(new Point());
         }
-    }
-
-    bool Valid(int index, string what)
-    {
-        if (index >= 0 && index < _points.Count) return true;
-        GD.PushError($"{what}: point index {index} out of range ({_points.Count} points).");
-        return false;
     }
 
     /// <summary>Inserts the point in x order (x kept in the domain) and returns its index.</summary>
@@ -215,38 +197,6 @@ public partial class Curve : Resource
         UpdateAutoTangents(ret);
         EmitChanged();
         return ret;
-    }
-
-    public void RemovePoint(int index)
-    {
-        if (!Valid(index, "remove_point")) return;
-        _points.RemoveAt(index);
-        EmitChanged();
-    }
-
-    public void ClearPoints()
-    {
-        _points.Clear();
-        EmitChanged();
-    }
-
-    public Vector2 GetPointPosition(int index) => Valid(index, "get_point_position") ? _points[index].Position : Vector2.Zero;
-
-    public void SetPointValue(int index, float y)
-    {
-        if (!Valid(index, "set_point_value")) return;
-        _points[index].Position.Y = y;
-        UpdateAutoTangents(index);
-        EmitChanged();
-    }
-
-    public int SetPointOffset(int index, float offset)
-    {
-        if (!Valid(index, "set_point_offset")) return -1;
-        var p = _points[index];
-        _points.RemoveAt(index);
-        int i = AddPoint(new Vector2(offset, p.Position.Y), p.LeftTangent, p.RightTangent, p.LeftMode, p.RightMode);
-        return i;
     }
 
     void UpdateAutoTangents(int i)
@@ -303,7 +253,6 @@ public partial class Curve : Resource
         return a.Position.Y * omt * omt * omt + yac * omt * omt * t * 3 + ybc * omt * t * t * 3 + b.Position.Y * t * t * t;
     }
 
-    public float SampleBaked(float offset) => Sample(offset);
     public void Bake() { }
 
     public override Resource Duplicate(bool subresources = false)
@@ -319,7 +268,6 @@ public partial class GradientTexture1D : Texture2D
     public GradientTexture1D() { }
     public Gradient? Gradient { get; set; }
     public int Width { get; set; } = 256;
-    public bool UseHdr { get; set; }
     public override int GetWidth() => Width;
     public override int GetHeight() => 1;
 }
@@ -333,7 +281,6 @@ public partial class GradientTexture2D : Texture2D
     public Gradient? Gradient { get; set; }
     public int Width { get; set; } = 64;
     public int Height { get; set; } = 64;
-    public bool UseHdr { get; set; }
     public FillEnum Fill { get; set; }
     public Vector2 FillFrom { get; set; }
     public Vector2 FillTo { get; set; } = new(1, 0);
@@ -344,11 +291,8 @@ public partial class GradientTexture2D : Texture2D
 
 public partial class CurveTexture : Texture2D
 {
-    public enum TextureModeEnum : long { Rgb = 0, Red = 1 }
-
     public CurveTexture() { }
     public int Width { get; set; } = 256;
-    public TextureModeEnum TextureMode { get; set; }
     public Curve? Curve { get; set; }
     public override int GetWidth() => Width;
     public override int GetHeight() => 1;
@@ -360,14 +304,8 @@ public partial class NoiseTexture2D : Texture2D
     public NoiseTexture2D() { }
     public int Width { get; set; } = 512;
     public int Height { get; set; } = 512;
-    public bool Invert { get; set; }
-    public bool In3DSpace { get; set; }
     public bool GenerateMipmaps { get; set; } = true;
     public bool Seamless { get; set; }
-    public float SeamlessBlendSkirt { get; set; } = 0.1f;
-    public bool AsNormalMap { get; set; }
-    public float BumpStrength { get; set; } = 8;
-    public bool Normalize { get; set; } = true;
     public Gradient? ColorRamp { get; set; }
     public Noise? Noise { get; set; }
 

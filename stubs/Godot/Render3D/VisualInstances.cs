@@ -6,27 +6,15 @@ namespace Godot;
 public partial class VisualInstance3D : Node3D
 {
     public uint Layers { get; set; } = 1;
-    public float SortingOffset { get; set; }
-    public bool SortingUseAabbCenter { get; set; } = true;
 
     /// <summary>The local bounding box of what this instance draws.</summary>
     public virtual Aabb GetAabb() => new();
 
-    public void SetLayerMaskValue(int layerNumber, bool value)
-    {
-        if (layerNumber < 1 || layerNumber > 20) { GD.PushError("set_layer_mask_value: layer number must be 1..20."); return; }
-        Layers = value ? Layers | (1u << (layerNumber - 1)) : Layers & ~(1u << (layerNumber - 1));
-    }
-
-    public bool GetLayerMaskValue(int layerNumber) =>
-        layerNumber >= 1 && layerNumber <= 20 && (Layers & (1u << (layerNumber - 1))) != 0;
 }
 
 public partial class GeometryInstance3D : VisualInstance3D
 {
     public enum ShadowCastingSetting : long { Off = 0, On = 1, DoubleSided = 2, ShadowsOnly = 3 }
-    public enum GIModeEnum : long { Disabled = 0, Static = 1, Dynamic = 2 }
-    public enum LightmapScaleEnum : long { Scale1X = 0, Scale2X = 1, Scale4X = 2, Scale8X = 3, Max = 4 }
     public enum VisibilityRangeFadeModeEnum : long { Disabled = 0, Self = 1, Dependencies = 2 }
 
     readonly Dictionary<string, Variant> _instanceParams = new();
@@ -37,11 +25,6 @@ public partial class GeometryInstance3D : VisualInstance3D
     public ShadowCastingSetting CastShadow { get; set; } = ShadowCastingSetting.On;
     public float ExtraCullMargin { get; set; }
     public Aabb CustomAabb { get; set; }
-    public float LodBias { get; set; } = 1;
-    public bool IgnoreOcclusionCulling { get; set; }
-    public GIModeEnum GIMode { get; set; } = GIModeEnum.Static;
-    public LightmapScaleEnum GILightmapScale { get; set; }
-    public float GILightmapTexelScale { get; set; } = 1;
     public float VisibilityRangeBegin { get; set; }
     public float VisibilityRangeBeginMargin { get; set; }
     public float VisibilityRangeEnd { get; set; }
@@ -117,8 +100,6 @@ public partial class MeshInstance3D : GeometryInstance3D
 
     public override Aabb GetAabb() => _mesh?.GetAabb() ?? new Aabb();
 
-    public void CreateTrimeshCollision() { }
-    public void CreateConvexCollision(bool clean = true, bool simplify = false) { }
     public int GetBlendShapeCount() => _mesh is ArrayMesh am ? am.GetBlendShapeCount() : 0;
 }
 
@@ -126,7 +107,6 @@ public partial class MeshInstance3D : GeometryInstance3D
 public partial class MultiMesh : Resource
 {
     public enum TransformFormatEnum : long { Transform2D = 0, Transform3D = 1 }
-    public enum PhysicsInterpolationQualityEnum : long { Fast = 0, High = 1 }
 
     Transform3D[] _xforms = System.Array.Empty<Transform3D>();
     Color[] _colors = System.Array.Empty<Color>();
@@ -136,12 +116,9 @@ public partial class MultiMesh : Resource
     public MultiMesh() { }
 
     public TransformFormatEnum TransformFormat { get; set; } = TransformFormatEnum.Transform2D;
-    public bool UseColors { get; set; }
-    public bool UseCustomData { get; set; }
     public Mesh? Mesh { get; set; }
     public int VisibleInstanceCount { get; set; } = -1;
     public Aabb CustomAabb { get; set; }
-    public PhysicsInterpolationQualityEnum PhysicsInterpolationQuality { get; set; }
 
     /// <summary>Setting the count reallocates the instance data (reset to identity), as in Godot.</summary>
     public int InstanceCount
@@ -170,27 +147,6 @@ public partial class MultiMesh : Resource
 
     public Transform3D GetInstanceTransform(int instance) =>
         Valid(instance, "get_instance_transform") ? _xforms[instance] : Transform3D.Identity;
-
-    public void SetInstanceTransform2D(int instance, Transform2D transform)
-    {
-        if (!Valid(instance, "set_instance_transform_2d")) return;
-        _xforms[instance] = new Transform3D(new Vector3(transform.X.X, transform.X.Y, 0), new Vector3(transform.Y.X, transform.Y.Y, 0),
-            new Vector3(0, 0, 1), new Vector3(transform.Origin.X, transform.Origin.Y, 0));
-    }
-
-    public void SetInstanceColor(int instance, Color color)
-    {
-        if (Valid(instance, "set_instance_color")) _colors[instance] = color;
-    }
-
-    public Color GetInstanceColor(int instance) => Valid(instance, "get_instance_color") ? _colors[instance] : Colors.White;
-
-    public void SetInstanceCustomData(int instance, Color customData)
-    {
-        if (Valid(instance, "set_instance_custom_data")) _custom[instance] = customData;
-    }
-
-    public Color GetInstanceCustomData(int instance) => Valid(instance, "get_instance_custom_data") ? _custom[instance] : new Color();
 
     /// <summary>The mesh's box placed at every instance.</summary>
     public Aabb GetAabb()

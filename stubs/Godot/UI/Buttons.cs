@@ -111,8 +111,6 @@ public partial class BaseButton : Control
         EmitSignal(nameof(Toggled), on);
     }
 
-    public bool IsPressed() => _pressed;
-
     /// <summary>What a click does (Godot's on_action_event): a toggle button flips (respecting its
     /// group), then Pressed is emitted.</summary>
     private protected virtual void Activate()
@@ -157,7 +155,6 @@ public partial class ButtonGroup : Resource
     public bool AllowUnpress { get; set; }
 
     public Godot.Collections.Array<BaseButton> GetButtons() => new(Buttons.Where(b => !b.Freed));
-    public BaseButton? GetPressedButton() => Buttons.FirstOrDefault(b => !b.Freed && b.ButtonPressed);
 }
 
 public partial class Button : BaseButton
@@ -192,7 +189,6 @@ public partial class Button : BaseButton
     public HorizontalAlignment IconAlignment { get; set; } = HorizontalAlignment.Left;
     public VerticalAlignment VerticalIconAlignment { get; set; } = VerticalAlignment.Center;
     public new Control.TextDirection TextDirection { get; set; }
-    public string Language { get; set; } = "";
 
     public bool ClipText
     {
@@ -357,14 +353,6 @@ public partial class OptionButton : Button
         UpdateMinimumSize();
     }
 
-    public void AddIconItem(Texture2D texture, string label, int id = -1)
-    {
-        bool firstSelectable = !HasSelectableItems();
-        _popup.AddIconRadioCheckItem(texture, label, id);
-        if (firstSelectable) Select(ItemCount - 1);
-        UpdateMinimumSize();
-    }
-
     public void AddSeparator(string text = "") => _popup.AddSeparator(text);
 
     public void Clear()
@@ -425,24 +413,12 @@ public partial class OptionButton : Button
     public bool IsItemDisabled(int idx) => _popup.IsItemDisabled(idx);
     public void SetItemDisabled(int idx, bool disabled) => _popup.SetItemDisabled(idx, disabled);
     public bool IsItemSeparator(int idx) => _popup.IsItemSeparator(idx);
-    public int GetSelectedId() => _current < 0 ? -1 : GetItemId(_current);
-    public Variant GetSelectedMetadata() => _current < 0 ? default : GetItemMetadata(_current);
 
     public bool HasSelectableItems()
     {
         for (int i = 0; i < ItemCount; i++)
             if (!_popup.IsItemDisabled(i) && !_popup.IsItemSeparator(i)) return true;
         return false;
-    }
-
-    public int GetSelectableItem(bool fromLast = false)
-    {
-        for (int k = 0; k < ItemCount; k++)
-        {
-            int i = fromLast ? ItemCount - 1 - k : k;
-            if (!_popup.IsItemDisabled(i) && !_popup.IsItemSeparator(i)) return i;
-        }
-        return -1;
     }
 
     /// <summary>Sized for the longest item (when FitToLongestItem) plus the arrow.</summary>

@@ -5,7 +5,6 @@ namespace Godot;
 public partial class CanvasItem
 {
     const TextServer.JustificationFlag DefaultJustification = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound;
-    const TextServer.LineBreakFlag DefaultBreaks = TextServer.LineBreakFlag.Mandatory | TextServer.LineBreakFlag.WordBound;
 
     /// <summary>Moves the item to the end of its parent's children, so it is drawn on top.</summary>
     public void MoveToFront()
@@ -17,26 +16,18 @@ public partial class CanvasItem
     public void DrawPolyline(Vector2[] points, Color color, float width = -1, bool antialiased = false) { }
     public void DrawPolyline(ReadOnlySpan<Vector2> points, Color color, float width, bool antialiased) { }
     public void DrawArc(Vector2 center, float radius, float startAngle, float endAngle, int pointCount, Color color, float width = -1, bool antialiased = false) { }
-    public void DrawMultiline(Vector2[] points, Color color, float width = -1, bool antialiased = false) { }
     public void DrawRect(Rect2 rect, Color color, bool filled = true, float width = -1, bool antialiased = false) { }
     public void DrawRect(Rect2 rect, Color color, bool filled, float width) { }
     public void DrawCircle(Vector2 position, float radius, Color color, bool filled = true, float width = -1, bool antialiased = false) { }
     public void DrawCircle(Vector2 position, float radius, Color color) { }
-    public void DrawTexture(Texture2D texture, Vector2 position, Color? modulate = null) { }
     public void DrawTextureRect(Texture2D texture, Rect2 rect, bool tile, Color? modulate = null, bool transpose = false) { }
     public void DrawTextureRectRegion(Texture2D texture, Rect2 rect, Rect2 srcRect, Color? modulate = null, bool transpose = false, bool clipUV = true) { }
     public void DrawStyleBox(StyleBox styleBox, Rect2 rect) { }
-    public void DrawPolygon(Vector2[] points, Color[] colors, Vector2[]? uvs = null, Texture2D? texture = null) { }
     public void DrawColoredPolygon(Vector2[] points, Color color, Vector2[]? uvs = null, Texture2D? texture = null) { }
 
     public void DrawString(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1,
         int fontSize = 16, Color? modulate = null, TextServer.JustificationFlag justificationFlags = DefaultJustification,
         TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) { }
-
-    public void DrawMultilineString(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left,
-        float width = -1, int fontSize = 16, int maxLines = -1, Color? modulate = null, TextServer.LineBreakFlag brkFlags = DefaultBreaks,
-        TextServer.JustificationFlag justificationFlags = DefaultJustification, TextServer.Direction direction = TextServer.Direction.Auto,
-        TextServer.Orientation orientation = TextServer.Orientation.Horizontal) { }
 
     public void DrawStringOutline(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left,
         float width = -1, int fontSize = 16, int size = 1, Color? modulate = null, TextServer.JustificationFlag justificationFlags = DefaultJustification,

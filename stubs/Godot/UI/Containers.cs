@@ -156,16 +156,6 @@ public partial class BoxContainer : Container
         set { _vertical = value; UpdateMinimumSize(); QueueSort(); }
     }
 
-    public Control AddSpacer(bool begin)
-    {
-        var c = new Control { MouseFilter = MouseFilterEnum.Pass };
-        if (_vertical) c.SizeFlagsVertical = SizeFlags.ExpandFill;
-        else c.SizeFlagsHorizontal = SizeFlags.ExpandFill;
-        AddChild(c);
-        if (begin) MoveChild(c, 0);
-        return c;
-    }
-
     private protected override Vector2 BuiltinMinimumSize()
     {
         int sep = GetThemeConstant("separation");
@@ -478,9 +468,6 @@ public partial class ScrollContainer : Container
         MouseFilter = MouseFilterEnum.Stop;
     }
 
-    public bool FollowFocus { get; set; }
-    public bool DrawFocusBorder { get; set; }
-
     public ScrollMode HorizontalScrollMode
     {
         get => _hMode;
@@ -491,19 +478,6 @@ public partial class ScrollContainer : Container
     {
         get => _vMode;
         set { _vMode = value; UpdateMinimumSize(); QueueSort(); }
-    }
-
-    /// <summary>The scroll offsets, clamped to the content that overflows the view.</summary>
-    public int ScrollHorizontal
-    {
-        get => _scrollH;
-        set { _scrollH = Math.Clamp(value, 0, MaxScroll().X); QueueSort(); }
-    }
-
-    public int ScrollVertical
-    {
-        get => _scrollV;
-        set { _scrollV = Math.Clamp(value, 0, MaxScroll().Y); QueueSort(); }
     }
 
     Vector2 ViewSize() => Size - GetThemeStylebox("panel").GetMinimumSize();
@@ -523,17 +497,6 @@ public partial class ScrollContainer : Container
     {
         var over = ContentSize() - ViewSize();
         return new Vector2I(Math.Max(0, (int)over.X), Math.Max(0, (int)over.Y));
-    }
-
-    public void EnsureControlVisible(Control control)
-    {
-        if (control == null || !IsAncestorOf(control)) return;
-        var view = GetGlobalRect();
-        var r = control.GetGlobalRect();
-        if (r.Position.Y < view.Position.Y) ScrollVertical -= (int)(view.Position.Y - r.Position.Y);
-        else if (r.End.Y > view.End.Y) ScrollVertical += (int)(r.End.Y - view.End.Y);
-        if (r.Position.X < view.Position.X) ScrollHorizontal -= (int)(view.Position.X - r.Position.X);
-        else if (r.End.X > view.End.X) ScrollHorizontal += (int)(r.End.X - view.End.X);
     }
 
     /// <summary>Godot's ScrollContainer minimum size: only axes whose scrolling is disabled need
@@ -707,15 +670,11 @@ public partial class TabContainer : Container
         set { _tabsVisible = value; _tabBar.Visible = value; UpdateMinimumSize(); QueueSort(); }
     }
     public bool UseHiddenTabsForMinSize { get; set; }
-    public FocusModeEnum TabFocusMode { get => _tabBar.FocusMode; set => _tabBar.FocusMode = value; }
     public bool DeselectEnabled { get => _tabBar.DeselectEnabled; set => _tabBar.DeselectEnabled = value; }
 
     public TabBar GetTabBar() => _tabBar;
     public int GetTabCount() => _tabs.Count;
     public int GetPreviousTab() => _tabBar.GetPreviousTab();
-    public Control? GetCurrentTabControl() => CurrentTab >= 0 && CurrentTab < _tabs.Count ? _tabs[CurrentTab] : null;
-    public Control? GetTabControl(int tabIdx) => tabIdx >= 0 && tabIdx < _tabs.Count ? _tabs[tabIdx] : null;
-    public int GetTabIdxFromControl(Control control) => _tabs.IndexOf(control);
     public void SetTabTitle(int tabIdx, string title) { _tabBar.SetTabTitle(tabIdx, title); UpdateMinimumSize(); }
     public string GetTabTitle(int tabIdx) => _tabBar.GetTabTitle(tabIdx);
     public void SetTabDisabled(int tabIdx, bool disabled) => _tabBar.SetTabDisabled(tabIdx, disabled);

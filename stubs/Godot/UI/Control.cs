@@ -30,24 +30,10 @@ public partial class Control : CanvasItem
     public enum GrowDirection : long { Begin = 0, End = 1, Both = 2 }
     public enum Anchor : long { Begin = 0, End = 1 }
 
-    public enum LayoutDirectionEnum : long
-    {
-        Inherited = 0, ApplicationLocale = 1, Ltr = 2, Rtl = 3, SystemLocale = 4, Max = 5, Locale = 1,
-    }
-
     public enum TextDirection : long { Auto = 0, Ltr = 1, Rtl = 2, Inherited = 3 }
 
     public const long NotificationResized = 40;
-    public const long NotificationMouseEnter = 41;
-    public const long NotificationMouseExit = 42;
-    public const long NotificationFocusEnter = 43;
-    public const long NotificationFocusExit = 44;
     public const long NotificationThemeChanged = 45;
-    public const long NotificationScrollBegin = 47;
-    public const long NotificationScrollEnd = 48;
-    public const long NotificationLayoutDirectionChanged = 49;
-    public const long NotificationMouseEnterSelf = 60;
-    public const long NotificationMouseExitSelf = 61;
 
     public delegate void GuiInputEventHandler(InputEvent @event);
 
@@ -179,8 +165,6 @@ public partial class Control : CanvasItem
         set { if (_stretchRatio == value) return; _stretchRatio = value; OnSizeFlagsChanged(); }
     }
 
-    public LayoutDirectionEnum LayoutDirection { get; set; }
-
     // ---------------------------------------------------------------- input, focus, tooltip state
 
     public MouseFilterEnum MouseFilter { get; set; } = MouseFilterEnum.Stop;
@@ -191,12 +175,10 @@ public partial class Control : CanvasItem
     // ---------------------------------------------------------------- virtuals
 
     public virtual Vector2 _GetMinimumSize() => Vector2.Zero;
-    public virtual bool _HasPoint(Vector2 point) => new Rect2(Vector2.Zero, Size).HasPoint(point);
     public virtual Variant _GetDragData(Vector2 atPosition) => default;
     public virtual bool _CanDropData(Vector2 atPosition, Variant data) => false;
     public virtual void _DropData(Vector2 atPosition, Variant data) { }
     public virtual GodotObject _MakeCustomTooltip(string forText) => null!;
-    public virtual string _GetTooltip(Vector2 atPosition) => TooltipText;
     public virtual void _GuiInput(InputEvent @event) { }
 
     /// <summary>The class's own minimum size (Godot's C++ get_minimum_size). Plain controls ask the
@@ -286,8 +268,6 @@ public partial class Control : CanvasItem
         return GetViewport()?.GetVisibleRect() ?? new Rect2();
     }
 
-    public Vector2 GetParentAreaSize() => GetParentAnchorableRect().Size;
-
     void SetAnchorSide(int side, float anchor, bool keepOffset, bool pushOpposite)
     {
         var parent = GetParentAnchorableRect();
@@ -367,23 +347,6 @@ public partial class Control : CanvasItem
         }
         SetPosition(local, keepOffsets);
     }
-
-    public void SetBegin(Vector2 position)
-    {
-        _offset[L] = position.X;
-        _offset[T] = position.Y;
-        SizeChanged();
-    }
-
-    public void SetEnd(Vector2 position)
-    {
-        _offset[R] = position.X;
-        _offset[B] = position.Y;
-        SizeChanged();
-    }
-
-    public Vector2 GetBegin() => new(_offset[L], _offset[T]);
-    public Vector2 GetEnd() => new(_offset[R], _offset[B]);
 
     /// <summary>Sets position and size in the parent's space, with the anchors reset to the top-left
     /// (what containers do to their children).</summary>
@@ -537,8 +500,6 @@ public partial class Control : CanvasItem
         return (origin, _scale);
     }
 
-    public Rect2 GetRect() => new(_posCache, _sizeCache);
-
     public Rect2 GetGlobalRect()
     {
         var (o, s) = GlobalXform();
@@ -546,15 +507,6 @@ public partial class Control : CanvasItem
     }
 
     public Vector2 GetScreenPosition() => GlobalXform().Origin;
-
-    public override Vector2 GetLocalMousePosition()
-    {
-        var (o, s) = GlobalXform();
-        var m = GetGlobalMousePosition() - o;
-        return new Vector2(s.X != 0 ? m.X / s.X : 0, s.Y != 0 ? m.Y / s.Y : 0);
-    }
-
-    public bool IsLayoutRtl() => LayoutDirection == LayoutDirectionEnum.Rtl;
 
     // ---------------------------------------------------------------- focus
 
@@ -582,7 +534,6 @@ public partial class Control : CanvasItem
 
     // ---------------------------------------------------------------- tooltip, drag, mouse
 
-    public string GetTooltip(Vector2 atPosition = default) => _GetTooltip(atPosition);
     public void SetDragPreview(Control control) { }
 
     // ---------------------------------------------------------------- tree hooks
@@ -696,33 +647,6 @@ public partial class Control : CanvasItem
         OverrideChanged();
     }
 
-    public void AddThemeIconOverride(StringName name, Texture2D texture)
-    {
-        if (texture == null) _iconOverrides.Remove(name); else _iconOverrides[name] = texture;
-        OverrideChanged();
-    }
-
-    public void RemoveThemeColorOverride(StringName name) { if (_colorOverrides.Remove(name)) OverrideChanged(); }
-    public void RemoveThemeConstantOverride(StringName name) { if (_constantOverrides.Remove(name)) OverrideChanged(); }
-    public void RemoveThemeFontOverride(StringName name) { if (_fontOverrides.Remove(name)) OverrideChanged(); }
-    public void RemoveThemeFontSizeOverride(StringName name) { if (_fontSizeOverrides.Remove(name)) OverrideChanged(); }
-    public void RemoveThemeStyleboxOverride(StringName name) { if (_styleboxOverrides.Remove(name)) OverrideChanged(); }
-    public void RemoveThemeIconOverride(StringName name) { if (_iconOverrides.Remove(name)) OverrideChanged(); }
-
-    public bool HasThemeColorOverride(StringName name) => _colorOverrides.ContainsKey(name);
-    public bool HasThemeConstantOverride(StringName name) => _constantOverrides.ContainsKey(name);
-    public bool HasThemeFontOverride(StringName name) => _fontOverrides.ContainsKey(name);
-    public bool HasThemeFontSizeOverride(StringName name) => _fontSizeOverrides.ContainsKey(name);
-    public bool HasThemeStyleboxOverride(StringName name) => _styleboxOverrides.ContainsKey(name);
-    public bool HasThemeIconOverride(StringName name) => _iconOverrides.ContainsKey(name);
-
-    public Color GetThemeColor(StringName name, StringName? themeType = null)
-    {
-        if (UsesOwnOverrides(themeType) && _colorOverrides.TryGetValue(name, out var v)) return v;
-        return ThemeLookup.Find(this, themeType, (t, type) => t.HasColor(name, type), (t, type) => t.GetColor(name, type),
-            () => ThemeDB.GetDefaultTheme().GetColor(name, TypeOrClass(themeType)));
-    }
-
     public int GetThemeConstant(StringName name, StringName? themeType = null)
     {
         if (UsesOwnOverrides(themeType) && _constantOverrides.TryGetValue(name, out var v)) return v;
@@ -758,28 +682,9 @@ public partial class Control : CanvasItem
             () => ThemeDB.FallbackIcon!);
     }
 
-    public bool HasThemeColor(StringName name, StringName? themeType = null) =>
-        (UsesOwnOverrides(themeType) && _colorOverrides.ContainsKey(name)) || ThemeLookup.Has(this, themeType, (t, type) => t.HasColor(name, type));
-    public bool HasThemeConstant(StringName name, StringName? themeType = null) =>
-        (UsesOwnOverrides(themeType) && _constantOverrides.ContainsKey(name)) || ThemeLookup.Has(this, themeType, (t, type) => t.HasConstant(name, type));
-    public bool HasThemeFont(StringName name, StringName? themeType = null) =>
-        (UsesOwnOverrides(themeType) && _fontOverrides.ContainsKey(name)) || ThemeLookup.Has(this, themeType, (t, type) => t.HasFont(name, type));
-    public bool HasThemeFontSize(StringName name, StringName? themeType = null) =>
-        (UsesOwnOverrides(themeType) && _fontSizeOverrides.ContainsKey(name)) || ThemeLookup.Has(this, themeType, (t, type) => t.HasFontSize(name, type));
-    public bool HasThemeStylebox(StringName name, StringName? themeType = null) =>
-        (UsesOwnOverrides(themeType) && _styleboxOverrides.ContainsKey(name)) || ThemeLookup.Has(this, themeType, (t, type) => t.HasStylebox(name, type));
-    public bool HasThemeIcon(StringName name, StringName? themeType = null) =>
-        (UsesOwnOverrides(themeType) && _iconOverrides.ContainsKey(name)) || ThemeLookup.Has(this, themeType, (t, type) => t.HasIcon(name, type));
-
     /// <summary>The default font of the nearest theme that has one, else the fallback font.</summary>
     public Font GetThemeDefaultFont() =>
         ThemeLookup.Owners(this).FirstOrDefault(t => t.HasDefaultFont())?.DefaultFont ?? ThemeDB.FallbackFont;
-
-    public int GetThemeDefaultFontSize() =>
-        ThemeLookup.Owners(this).FirstOrDefault(t => t.HasDefaultFontSize())?.DefaultFontSize ?? ThemeDB.FallbackFontSize;
-
-    public float GetThemeDefaultBaseScale() =>
-        ThemeLookup.Owners(this).FirstOrDefault(t => t.HasDefaultBaseScale())?.DefaultBaseScale ?? ThemeDB.FallbackBaseScale;
 
     bool UsesOwnOverrides(StringName? themeType)
     {
@@ -787,9 +692,6 @@ public partial class Control : CanvasItem
         string tt = themeType;
         return tt == GodotClassName(GetType()) || (!_themeTypeVariation.IsEmpty && tt == (string)_themeTypeVariation);
     }
-
-    string TypeOrClass(StringName? themeType) =>
-        themeType == null || themeType.IsEmpty ? GodotClassName(GetType()) : themeType;
 
     /// <summary>Godot class name used as the theme type (the nearest engine class).</summary>
     internal string ThemeClassName => GodotClassName(GetType());

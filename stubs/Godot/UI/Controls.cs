@@ -66,8 +66,6 @@ public partial class TextureRect : Control
     }
 
     public StretchModeEnum StretchMode { get; set; }
-    public bool FlipH { get; set; }
-    public bool FlipV { get; set; }
 
     /// <summary>Godot's TextureRect minimum size: the texture's size (KeepSize), nothing
     /// (IgnoreSize), or one side taken from the other side of the current size.</summary>
@@ -183,13 +181,6 @@ public partial class TabBar : Control
         QueueRedraw();
     }
 
-    public void ClearTabs()
-    {
-        _tabs.Clear();
-        _current = _previous = -1;
-        UpdateMinimumSize();
-    }
-
     Tab? At(int i) => i >= 0 && i < _tabs.Count ? _tabs[i] : null;
 
     internal void SetTabTitle(int tabIdx, string title, bool custom)
@@ -288,8 +279,6 @@ public partial class ItemList : Control
         return _items.Count - 1;
     }
 
-    public int AddIconItem(Texture2D icon, bool selectable = true) => AddItem("", icon, selectable);
-
     public void RemoveItem(int idx)
     {
         if (At(idx) == null) return;
@@ -338,16 +327,6 @@ public partial class ItemList : Control
         QueueRedraw();
     }
 
-    public void DeselectAll()
-    {
-        foreach (var it in _items) it.Selected = false;
-        _current = -1;
-        QueueRedraw();
-    }
-
-    public bool IsSelected(int idx) => At(idx)?.Selected == true;
-    public bool IsAnythingSelected() => _items.Any(i => i.Selected);
-
     public int[] GetSelectedItems()
     {
         var list = new List<int>();
@@ -360,15 +339,10 @@ public partial class ItemList : Control
     public void SetItemText(int idx, string text) { if (At(idx) is { } it) { it.Text = text ?? ""; Changed(); } }
     public Texture2D? GetItemIcon(int idx) => At(idx)?.Icon;
     public void SetItemIcon(int idx, Texture2D icon) { if (At(idx) is { } it) { it.Icon = icon; Changed(); } }
-    public bool IsItemSelectable(int idx) => At(idx)?.Selectable == true;
-    public void SetItemSelectable(int idx, bool selectable) { if (At(idx) is { } it) it.Selectable = selectable; }
     public bool IsItemDisabled(int idx) => At(idx)?.Disabled == true;
     public void SetItemDisabled(int idx, bool disabled) { if (At(idx) is { } it) it.Disabled = disabled; }
     public Variant GetItemMetadata(int idx) => At(idx)?.Metadata ?? default;
     public void SetItemMetadata(int idx, Variant metadata) { if (At(idx) is { } it) it.Metadata = metadata; }
-    public string GetItemTooltip(int idx) => At(idx)?.Tooltip ?? "";
-    public void SetItemTooltip(int idx, string tooltip) { if (At(idx) is { } it) it.Tooltip = tooltip ?? ""; }
-    public void EnsureCurrentIsVisible() { }
 
     /// <summary>The panel stylebox, plus the items' height (and widest text) when AutoHeight /
     /// AutoWidth.</summary>

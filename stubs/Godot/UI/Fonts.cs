@@ -18,8 +18,6 @@ public partial class Font : Resource
     /// <summary>Extra spacing (glyph, space, top, bottom); only a FontVariation sets it.</summary>
     private protected virtual int Spacing(TextServer.SpacingType spacing) => 0;
 
-    public int GetSpacing(TextServer.SpacingType spacing) => Spacing(spacing);
-
     /// <summary>Ascent plus descent: about 1.2 x size, in whole pixels as a real font's metrics are.</summary>
     public float GetHeight(int fontSize = 16) => GetAscent(fontSize) + GetDescent(fontSize);
 
@@ -48,20 +46,6 @@ public partial class Font : Resource
         if (alignment == HorizontalAlignment.Fill && width > 0) w = width;
         var size = new Vector2(w, GetHeight(fontSize));
         return orientation == TextServer.Orientation.Vertical ? new Vector2(size.Y, size.X) : size;
-    }
-
-    public Vector2 GetMultilineStringSize(string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1, int fontSize = 16,
-        int maxLines = -1, TextServer.LineBreakFlag brkFlags = TextServer.LineBreakFlag.Mandatory | TextServer.LineBreakFlag.WordBound,
-        TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound,
-        TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal)
-    {
-        var mode = (brkFlags & TextServer.LineBreakFlag.WordBound) != 0 ? TextServer.AutowrapMode.WordSmart
-            : (brkFlags & TextServer.LineBreakFlag.GraphemeBound) != 0 ? TextServer.AutowrapMode.Arbitrary : TextServer.AutowrapMode.Off;
-        var lines = WrapLines(text ?? "", fontSize, width, mode);
-        if (maxLines >= 0 && lines.Count > maxLines) lines = lines.Take(maxLines).ToList();
-        float w = lines.Count == 0 ? 0 : lines.Max(l => LineWidth(l, fontSize));
-        if (alignment == HorizontalAlignment.Fill && width > 0) w = width;
-        return new Vector2(w, Math.Max(1, lines.Count) * GetHeight(fontSize));
     }
 
     public Vector2 GetCharSize(long @char, int fontSize) =>
@@ -133,27 +117,15 @@ public partial class Font : Resource
 public partial class FontFile : Font
 {
     public byte[] Data { get; set; } = System.Array.Empty<byte>();
-    public string FontName { get; set; } = "";
     public bool GenerateMipmaps { get; set; }
-    public TextServer.FontAntialiasing Antialiasing { get; set; } = TextServer.FontAntialiasing.Gray;
     public TextServer.Hinting Hinting { get; set; } = TextServer.Hinting.Light;
     public TextServer.SubpixelPositioning SubpixelPositioning { get; set; } = TextServer.SubpixelPositioning.Auto;
-    public bool MultichannelSignedDistanceField { get; set; }
-
-    /// <summary>Nothing is decoded: the file only has to exist.</summary>
-    public Error LoadDynamicFont(string path)
-    {
-        if (!File.Exists(ProjectSettings.GlobalizePath(path))) return Error.FileNotFound;
-        ResourcePath = path;
-        return Error.Ok;
-    }
 }
 
 public partial class FontVariation : Font
 {
     public Font? BaseFont { get; set; }
     public Godot.Collections.Dictionary VariationOpentype { get; set; } = new();
-    public float VariationEmbolden { get; set; }
     public Transform2D VariationTransform { get; set; } = Transform2D.Identity;
     int _sg, _ss, _st, _sb;
 
@@ -161,17 +133,6 @@ public partial class FontVariation : Font
     public int SpacingSpace { get => _ss; set { _ss = value; UiCache.Bump(); } }
     public int SpacingTop { get => _st; set { _st = value; UiCache.Bump(); } }
     public int SpacingBottom { get => _sb; set { _sb = value; UiCache.Bump(); } }
-
-    public void SetSpacing(TextServer.SpacingType spacing, int value)
-    {
-        switch (spacing)
-        {
-            case TextServer.SpacingType.Glyph: SpacingGlyph = value; break;
-            case TextServer.SpacingType.Space: SpacingSpace = value; break;
-            case TextServer.SpacingType.Top: SpacingTop = value; break;
-            case TextServer.SpacingType.Bottom: SpacingBottom = value; break;
-        }
-    }
 
     private protected override int Spacing(TextServer.SpacingType spacing) => spacing switch
     {
@@ -186,7 +147,6 @@ public partial class FontVariation : Font
 /// <summary>The text server: only its enums and the OpenType tag helper are used.</summary>
 public partial class TextServer : RefCounted
 {
-    public enum FontAntialiasing : long { None = 0, Gray = 1, Lcd = 2 }
     public enum Direction : long { Auto = 0, Ltr = 1, Rtl = 2, Inherited = 3 }
     public enum Orientation : long { Horizontal = 0, Vertical = 1 }
 
@@ -198,12 +158,6 @@ public partial class TextServer : RefCounted
     }
 
     public enum AutowrapMode : long { Off = 0, Arbitrary = 1, Word = 2, WordSmart = 3 }
-
-    [Flags]
-    public enum LineBreakFlag : long
-    {
-        None = 0, Mandatory = 1, WordBound = 2, GraphemeBound = 4, Adaptive = 8, TrimEdgeSpaces = 16, TrimIndent = 32,
-    }
 
     public enum OverrunBehavior : long { NoTrimming = 0, TrimChar = 1, TrimWord = 2, TrimEllipsis = 3, TrimWordEllipsis = 4 }
 

@@ -140,14 +140,8 @@ public partial class PopupMenu : Popup
     void Changed() => EmitSignal(nameof(MenuChanged));
 
     public void AddItem(string label, int id = -1, Key accel = Key.None) => Add(new Item { Text = label ?? "" }, id);
-    public void AddIconItem(Texture2D texture, string label, int id = -1, Key accel = Key.None) =>
-        Add(new Item { Text = label ?? "", Icon = texture }, id);
-    public void AddCheckItem(string label, int id = -1, Key accel = Key.None) =>
-        Add(new Item { Text = label ?? "", Checkable = true }, id);
     public void AddRadioCheckItem(string label, int id = -1, Key accel = Key.None) =>
         Add(new Item { Text = label ?? "", Checkable = true, RadioCheckable = true }, id);
-    public void AddIconRadioCheckItem(Texture2D texture, string label, int id = -1, Key accel = Key.None) =>
-        Add(new Item { Text = label ?? "", Icon = texture, Checkable = true, RadioCheckable = true }, id);
     public void AddSeparator(string label = "", int id = -1) => Add(new Item { Text = label ?? "", Separator = true }, id);
 
     public void RemoveItem(int index)
@@ -168,25 +162,15 @@ public partial class PopupMenu : Popup
     public string GetItemText(int index) => At(index)?.Text ?? "";
     public void SetItemText(int index, string text) { if (At(index) is { } it) { it.Text = text ?? ""; Changed(); } }
     public int GetItemId(int index) => At(index)?.Id ?? 0;
-    public void SetItemId(int index, int id) { if (At(index) is { } it) it.Id = id; }
     public int GetItemIndex(int id) => _items.FindIndex(i => i.Id == id);
     public Texture2D? GetItemIcon(int index) => At(index)?.Icon;
     public void SetItemIcon(int index, Texture2D icon) { if (At(index) is { } it) it.Icon = icon; }
     public bool IsItemDisabled(int index) => At(index)?.Disabled == true;
     public void SetItemDisabled(int index, bool disabled) { if (At(index) is { } it) it.Disabled = disabled; }
-    public bool IsItemChecked(int index) => At(index)?.Checked == true;
     public void SetItemChecked(int index, bool @checked) { if (At(index) is { } it) it.Checked = @checked; }
-    public void ToggleItemChecked(int index) { if (At(index) is { } it) it.Checked = !it.Checked; }
-    public bool IsItemCheckable(int index) => At(index)?.Checkable == true;
-    public void SetItemAsCheckable(int index, bool enable) { if (At(index) is { } it) { it.Checkable = enable; it.RadioCheckable = false; } }
-    public bool IsItemRadioCheckable(int index) => At(index)?.RadioCheckable == true;
-    public void SetItemAsRadioCheckable(int index, bool enable) { if (At(index) is { } it) { it.Checkable = enable; it.RadioCheckable = enable; } }
     public bool IsItemSeparator(int index) => At(index)?.Separator == true;
-    public void SetItemAsSeparator(int index, bool enable) { if (At(index) is { } it) it.Separator = enable; }
     public Variant GetItemMetadata(int index) => At(index)?.Metadata ?? default;
     public void SetItemMetadata(int index, Variant metadata) { if (At(index) is { } it) it.Metadata = metadata; }
-    public string GetItemTooltip(int index) => At(index)?.Tooltip ?? "";
-    public void SetItemTooltip(int index, string tooltip) { if (At(index) is { } it) it.Tooltip = tooltip ?? ""; }
 
     /// <summary>What choosing an item does (Godot's activate_item): the menu hides unless told not
     /// to for that kind of item, then IdPressed and IndexPressed are emitted.</summary>
@@ -272,7 +256,6 @@ public partial class AcceptDialog : Window, IWrapControls
     }
 
     public bool DialogHideOnOk { get; set; } = true;
-    public bool DialogCloseOnEscape { get; set; } = true;
 
     public bool DialogAutowrap
     {
@@ -281,7 +264,6 @@ public partial class AcceptDialog : Window, IWrapControls
     }
 
     public Button GetOkButton() => _ok;
-    public Label GetLabel() => _label;
 
     /// <summary>A button in the row: on the right of the others or at the left end; when pressed it
     /// emits CustomAction with <paramref name="action"/> (if any).</summary>
@@ -300,18 +282,6 @@ public partial class AcceptDialog : Window, IWrapControls
         var b = AddButton(name, false);
         b.Pressed += CancelPressed;
         return b;
-    }
-
-    public void RemoveButton(Button button)
-    {
-        if (button == null || button == _ok || button.GetParentOrNull<Node>() != _buttons) return;
-        _buttons.RemoveChild(button);
-        ChildControlsChanged();
-    }
-
-    public void RegisterTextEnter(LineEdit lineEdit)
-    {
-        if (lineEdit != null) lineEdit.TextSubmitted += _ => OkPressed();
     }
 
     void OkPressed()
@@ -412,6 +382,4 @@ public partial class ConfirmationDialog : AcceptDialog
         get => _cancel.Text;
         set => _cancel.Text = value;
     }
-
-    public Button GetCancelButton() => _cancel;
 }

@@ -164,9 +164,6 @@ public partial class Slider : Range
     }
 
     public bool Editable { get; set; } = true;
-    public bool Scrollable { get; set; } = true;
-    public int TickCount { get; set; }
-    public bool TicksOnBorders { get; set; }
 
     private protected override Vector2 BuiltinMinimumSize()
     {
@@ -203,7 +200,6 @@ public partial class SpinBox : Range
 
     public HorizontalAlignment Alignment { get => _lineEdit.Alignment; set => _lineEdit.Alignment = value; }
     public bool Editable { get => _lineEdit.Editable; set => _lineEdit.Editable = value; }
-    public bool UpdateOnTextChanged { get; set; }
     public bool SelectAllOnFocus { get => _lineEdit.SelectAllOnFocus; set => _lineEdit.SelectAllOnFocus = value; }
 
     public string Prefix
@@ -271,8 +267,6 @@ public partial class SpinBox : Range
 
 public partial class ProgressBar : Range
 {
-    public enum FillModeEnum : long { BeginToEnd = 0, EndToBegin = 1, TopToBottom = 2, BottomToTop = 3 }
-
     bool _showPercentage = true;
 
     public ProgressBar()
@@ -280,9 +274,6 @@ public partial class ProgressBar : Range
         SizeFlagsVertical = SizeFlags.ShrinkBegin;
         Step = 0.01;
     }
-
-    public FillModeEnum FillMode { get; set; }
-    public bool Indeterminate { get; set; }
 
     public bool ShowPercentage
     {

@@ -4,13 +4,7 @@ namespace Godot;
 
 public partial class SubViewport : Viewport
 {
-    public enum UpdateMode : long { Disabled = 0, Once = 1, WhenVisible = 2, WhenParentVisible = 3, Always = 4 }
-    public enum ClearMode : long { Always = 0, Never = 1, Once = 2 }
-
     public Vector2I Size { get; set; } = new(512, 512);
-    public Vector2I Size2DOverride { get; set; }
-    public UpdateMode RenderTargetUpdateMode { get; set; } = UpdateMode.WhenVisible;
-    public ClearMode RenderTargetClearMode { get; set; }
 
     internal override Vector2I ViewSize => Size;
 }

@@ -41,9 +41,6 @@ public partial class Label : Control
     public TextServer.AutowrapMode AutowrapMode { get => _autowrap; set { _autowrap = value; Changed(); } }
     public bool ClipText { get => _clip; set { _clip = value; Changed(); } }
     public TextServer.OverrunBehavior TextOverrunBehavior { get => _overrun; set { _overrun = value; Changed(); } }
-    public bool Uppercase { get => _uppercase; set { _uppercase = value; Changed(); } }
-    public int LinesSkipped { get => _linesSkipped; set { _linesSkipped = value; Changed(); } }
-    public int MaxLinesVisible { get => _maxLinesVisible; set { _maxLinesVisible = value; Changed(); } }
     public new Control.TextDirection TextDirection { get; set; }
 
     public int VisibleCharacters
@@ -88,13 +85,6 @@ public partial class Label : Control
     }
 
     public int GetLineCount() => Lines().Count;
-
-    public int GetVisibleLineCount()
-    {
-        int n = Math.Max(0, GetLineCount() - _linesSkipped);
-        if (_maxLinesVisible >= 0) n = Math.Min(n, _maxLinesVisible);
-        return n;
-    }
 
     /// <summary>Printable characters (spaces and newlines left out).</summary>
     public int GetTotalCharacterCount() => _text.Count(c => !char.IsWhiteSpace(c));
@@ -188,7 +178,6 @@ public partial class LineEdit : Control
 
     public bool Editable { get; set; } = true;
     public bool KeepEditingOnTextSubmit { get; set; }
-    public bool ExpandToTextLength { get => _expandToText; set { _expandToText = value; UpdateMinimumSize(); } }
     public bool ContextMenuEnabled { get; set; } = true;
     public bool ClearButtonEnabled { get; set; }
     public bool SelectingEnabled { get; set; } = true;
@@ -196,7 +185,6 @@ public partial class LineEdit : Control
     public bool SelectAllOnFocus { get; set; }
     public bool CaretBlink { get; set; }
     public bool Secret { get; set; }
-    public string SecretCharacter { get; set; } = "•";
     public new Control.TextDirection TextDirection { get; set; }
 
     public int CaretColumn
@@ -251,7 +239,6 @@ public partial class LineEdit : Control
 
     public void Deselect() => _selFrom = _selTo = -1;
     public bool HasSelection() => _selFrom >= 0 && _selTo > _selFrom;
-    public string GetSelectedText() => HasSelection() ? _text[_selFrom.._selTo] : "";
 
     public void DeleteText(int fromColumn, int toColumn)
     {
@@ -267,21 +254,12 @@ public partial class LineEdit : Control
         if (_caret < _text.Length) DeleteText(_caret, _caret + 1);
     }
 
-    public void Edit()
-    {
-        if (!Editable || _editing) return;
-        _editing = true;
-        EmitSignal(nameof(EditingToggled), true);
-    }
-
     public void Unedit()
     {
         if (!_editing) return;
         _editing = false;
         EmitSignal(nameof(EditingToggled), false);
     }
-
-    public bool IsEditing() => _editing;
 
     void TextEdited()
     {
@@ -396,7 +374,6 @@ public partial class TextEdit : Control
     public bool SelectingEnabled { get; set; } = true;
     public LineWrappingMode WrapMode { get; set; }
     public TextServer.AutowrapMode AutowrapMode { get; set; } = TextServer.AutowrapMode.WordSmart;
-    public bool ScrollFitContentHeight { get => _fitHeight; set { _fitHeight = value; UpdateMinimumSize(); } }
     public bool CaretBlink { get; set; }
     public new Control.TextDirection TextDirection { get; set; }
 
@@ -405,37 +382,12 @@ public partial class TextEdit : Control
     public int GetLineCount() => LineArray.Length;
     public string GetLine(int line) => line >= 0 && line < GetLineCount() ? LineArray[line] : "";
 
-    public void SetLine(int line, string newText)
-    {
-        var lines = LineArray;
-        if (line < 0 || line >= lines.Length) return;
-        lines[line] = newText ?? "";
-        _text = string.Join('\n', lines);
-        Edited(line, line);
-    }
-
     public void Clear()
     {
         _text = "";
         _caretLine = _caretColumn = 0;
         QueueRedraw();
         EmitSignal(nameof(TextSet));
-    }
-
-    public int GetCaretLine(int caretIndex = 0) => _caretLine;
-    public int GetCaretColumn(int caretIndex = 0) => _caretColumn;
-
-    public void SetCaretLine(int line, bool adjustViewport = true, bool canBeHidden = true, int wrapIndex = 0, int caretIndex = 0)
-    {
-        _caretLine = Math.Clamp(line, 0, GetLineCount() - 1);
-        _caretColumn = Math.Min(_caretColumn, GetLine(_caretLine).Length);
-        EmitSignal(nameof(CaretChanged));
-    }
-
-    public void SetCaretColumn(int column, bool adjustViewport = true, int caretIndex = 0)
-    {
-        _caretColumn = Math.Clamp(column, 0, GetLine(_caretLine).Length);
-        EmitSignal(nameof(CaretChanged));
     }
 
     int CaretOffset()
@@ -460,7 +412,6 @@ public partial class TextEdit : Control
 
     public void Deselect(int caretIndex = -1) { }
     public bool HasSelection(int caretIndex = -1) => false;
-    public string GetSelectedText(int caretIndex = -1) => "";
 
     void Edited(int fromLine, int toLine)
     {
@@ -518,9 +469,6 @@ public partial class TextEdit : Control
 
 public partial class RichTextLabel : Control
 {
-    public enum ListType : long { Numbers = 0, Letters = 1, Roman = 2, Dots = 3 }
-    public enum MetaUnderline : long { Never = 0, Always = 1, OnHover = 2 }
-
     public delegate void MetaClickedEventHandler(Variant meta);
 
     public event MetaClickedEventHandler? MetaClicked;
@@ -629,11 +577,8 @@ public partial class RichTextLabel : Control
         }
     }
 
-    int _scrollLine;
-
     void ContentChanged()
     {
-        if (ScrollFollowing) _scrollLine = Math.Max(0, GetLineCount() - 1);
         if (_fitContent) UpdateMinimumSize();
         QueueRedraw();
     }
@@ -643,7 +588,6 @@ public partial class RichTextLabel : Control
     {
         _parsed.Clear();
         _stack.Clear();
-        _scrollLine = 0;
         ContentChanged();
     }
 
@@ -738,50 +682,13 @@ public partial class RichTextLabel : Control
         return cut < 0 ? tag : tag[..cut];
     }
 
-    public void PushColor(Color color) => _stack.Add("color");
-    public void PushFontSize(int fontSize) => _stack.Add("font_size");
-    public void PushFont(Font font, int fontSize = 0) => _stack.Add("font");
-    public void PushBold() => _stack.Add("b");
-    public void PushItalics() => _stack.Add("i");
-    public void PushMono() => _stack.Add("code");
-    public void PushUnderline() => _stack.Add("u");
-    public void PushMeta(Variant data, MetaUnderline underlineMode = MetaUnderline.Always, string tooltip = "") => _stack.Add("url");
-
-    public void PushParagraph(HorizontalAlignment alignment, TextDirection baseDirection = TextDirection.Auto, string language = "") =>
-        _stack.Add("p");
-
-    public void PushIndent(int level)
-    {
-        _parsed.Append('\t');
-        _stack.Add("indent");
-    }
-
-    public void PushList(int level, ListType type, bool capitalize, string bullet = "•")
-    {
-        _parsed.Append('\t');
-        _stack.Add("ul");
-    }
-
     public void Pop()
     {
         if (_stack.Count > 0) _stack.RemoveAt(_stack.Count - 1);
     }
 
-    public void PopAll() => _stack.Clear();
-
     public string GetParsedText() => _parsed.ToString();
     public int GetTotalCharacterCount() => _parsed.ToString().Count(c => c != '\n');
-    public int GetParagraphCount() => _parsed.ToString().Split('\n').Length;
-
-    public bool RemoveParagraph(int paragraph, bool noInvalidate = false)
-    {
-        var paras = _parsed.ToString().Split('\n').ToList();
-        if (paragraph < 0 || paragraph >= paras.Count) return false;
-        paras.RemoveAt(paragraph);
-        _parsed.Clear().Append(string.Join('\n', paras));
-        ContentChanged();
-        return true;
-    }
 
     Font BodyFont() => GetThemeFont("normal_font");
     int BodyFontSize() => GetThemeFontSize("normal_font_size");
@@ -793,7 +700,6 @@ public partial class RichTextLabel : Control
     }
 
     public int GetLineCount() => _parsed.Length == 0 ? 0 : Lines().Count;
-    public int GetVisibleLineCount() => GetLineCount();
 
     float LineStep() => BodyFont().GetHeight(BodyFontSize()) + GetThemeConstant("line_separation");
 
@@ -804,9 +710,6 @@ public partial class RichTextLabel : Control
         var lines = Lines();
         return lines.Count == 0 ? 0 : (int)lines.Max(l => BodyFont().LineWidth(l, BodyFontSize()));
     }
-
-    public void ScrollToLine(int line) => _scrollLine = Math.Clamp(line, 0, Math.Max(0, GetLineCount() - 1));
-    public void ScrollToParagraph(int paragraph) => _scrollLine = Math.Max(0, paragraph);
 
     /// <summary>Godot's RichTextLabel minimum size: the "normal" stylebox, plus the content when
     /// FitContent (only 1 px wide when wrapping).</summary>

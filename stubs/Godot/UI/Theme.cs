@@ -30,12 +30,6 @@ public partial class Theme : Resource
         set { _defaultFontSize = value; Touch(); }
     }
 
-    public float DefaultBaseScale
-    {
-        get => _defaultBaseScale;
-        set { _defaultBaseScale = value; Touch(); }
-    }
-
     /// <summary>Every edit: controls re-measure, and the resource emits Changed.</summary>
     void Touch()
     {
@@ -52,25 +46,17 @@ public partial class Theme : Resource
     // ---- colors ----
     public void SetColor(StringName name, StringName themeType, Color color) { _colors[K(name, themeType)] = color; Touch(); }
     public Color GetColor(StringName name, StringName themeType) => _colors.TryGetValue(K(name, themeType), out var c) ? c : new Color(0, 0, 0, 1);
-    public bool HasColor(StringName name, StringName themeType) => _colors.ContainsKey(K(name, themeType));
     public void ClearColor(StringName name, StringName themeType) { _colors.Remove(K(name, themeType)); Touch(); }
 
     // ---- constants ----
     public void SetConstant(StringName name, StringName themeType, int constant) { _constants[K(name, themeType)] = constant; Touch(); }
     public int GetConstant(StringName name, StringName themeType) => _constants.TryGetValue(K(name, themeType), out var c) ? c : 0;
     public bool HasConstant(StringName name, StringName themeType) => _constants.ContainsKey(K(name, themeType));
-    public void ClearConstant(StringName name, StringName themeType) { _constants.Remove(K(name, themeType)); Touch(); }
 
     // ---- fonts: a theme with a default font has every font ----
-    public void SetFont(StringName name, StringName themeType, Font font)
-    {
-        if (font == null) _fonts.Remove(K(name, themeType)); else _fonts[K(name, themeType)] = font;
-        Touch();
-    }
     public Font GetFont(StringName name, StringName themeType) =>
         _fonts.TryGetValue(K(name, themeType), out var f) ? f : _defaultFont ?? ThemeDB.FallbackFont;
     public bool HasFont(StringName name, StringName themeType) => _fonts.ContainsKey(K(name, themeType)) || HasDefaultFont();
-    public void ClearFont(StringName name, StringName themeType) { _fonts.Remove(K(name, themeType)); Touch(); }
 
     // ---- font sizes: a theme with a default size has every size ----
     public void SetFontSize(StringName name, StringName themeType, int fontSize) { _fontSizes[K(name, themeType)] = fontSize; Touch(); }
@@ -78,17 +64,10 @@ public partial class Theme : Resource
         _fontSizes.TryGetValue(K(name, themeType), out var s) && s > 0 ? s : HasDefaultFontSize() ? _defaultFontSize : ThemeDB.FallbackFontSize;
     public bool HasFontSize(StringName name, StringName themeType) =>
         (_fontSizes.TryGetValue(K(name, themeType), out var s) && s > 0) || HasDefaultFontSize();
-    public void ClearFontSize(StringName name, StringName themeType) { _fontSizes.Remove(K(name, themeType)); Touch(); }
 
     // ---- icons ----
-    public void SetIcon(StringName name, StringName themeType, Texture2D texture)
-    {
-        if (texture == null) _icons.Remove(K(name, themeType)); else _icons[K(name, themeType)] = texture;
-        Touch();
-    }
     public Texture2D GetIcon(StringName name, StringName themeType) => _icons.TryGetValue(K(name, themeType), out var t) ? t : ThemeDB.FallbackIcon!;
     public bool HasIcon(StringName name, StringName themeType) => _icons.ContainsKey(K(name, themeType));
-    public void ClearIcon(StringName name, StringName themeType) { _icons.Remove(K(name, themeType)); Touch(); }
 
     // ---- styleboxes ----
     public void SetStylebox(StringName name, StringName themeType, StyleBox texture)
@@ -98,16 +77,8 @@ public partial class Theme : Resource
     }
     public StyleBox GetStylebox(StringName name, StringName themeType) => _styleboxes.TryGetValue(K(name, themeType), out var s) ? s : ThemeDB.FallbackStylebox;
     public bool HasStylebox(StringName name, StringName themeType) => _styleboxes.ContainsKey(K(name, themeType));
-    public void ClearStylebox(StringName name, StringName themeType) { _styleboxes.Remove(K(name, themeType)); Touch(); }
 
     // ---- type variations ----
-    public void SetTypeVariation(StringName themeType, StringName baseType)
-    {
-        if (baseType == null || baseType.IsEmpty) _variations.Remove(themeType);
-        else _variations[themeType] = baseType;
-        Touch();
-    }
-    public void ClearTypeVariation(StringName themeType) { _variations.Remove(themeType); Touch(); }
     public StringName GetTypeVariationBase(StringName themeType) => _variations.TryGetValue(themeType, out var b) ? b : new StringName();
 
     /// <summary>Copies every item of <paramref name="other"/> into this theme (other's win), and its
@@ -173,11 +144,8 @@ public static partial class ThemeDB
         get => _fallbackFontSize;
         set { _fallbackFontSize = value; UiCache.Bump(); }
     }
-    public static float FallbackBaseScale { get; set; } = 1;
     public static StyleBox FallbackStylebox { get; set; } = new StyleBoxEmpty();
     public static Texture2D? FallbackIcon { get; set; }
-
-    public static Theme? GetProjectTheme() => null;
 
     public static Theme GetDefaultTheme() => _default ??= MakeDefaultTheme();
 
@@ -254,11 +222,6 @@ public partial class StyleBox : Resource
     public float ContentMarginRight { get => _cr; set { _cr = value; UiCache.Bump(); } }
     public float ContentMarginBottom { get => _cb; set { _cb = value; UiCache.Bump(); } }
 
-    public void SetContentMarginAll(float offset)
-    {
-        ContentMarginLeft = ContentMarginTop = ContentMarginRight = ContentMarginBottom = offset;
-    }
-
     /// <summary>The style's own margin on a side (left, top, right, bottom), used where the content
     /// margin is unset (negative): the border of a flat box, the texture margin of a texture box.</summary>
     private protected virtual float StyleMargin(int side) => 0;
@@ -285,7 +248,6 @@ public partial class StyleBoxFlat : StyleBox
 {
     public Color BgColor { get; set; } = new(0.6f, 0.6f, 0.6f, 1);
     public bool DrawCenter { get; set; } = true;
-    public Vector2 Skew { get; set; }
     int _bl, _bt, _br, _bb;
 
     public int BorderWidthLeft { get => _bl; set { _bl = value; UiCache.Bump(); } }
@@ -293,12 +255,10 @@ public partial class StyleBoxFlat : StyleBox
     public int BorderWidthRight { get => _br; set { _br = value; UiCache.Bump(); } }
     public int BorderWidthBottom { get => _bb; set { _bb = value; UiCache.Bump(); } }
     public Color BorderColor { get; set; } = new(0.8f, 0.8f, 0.8f, 1);
-    public bool BorderBlend { get; set; }
     public int CornerRadiusTopLeft { get; set; }
     public int CornerRadiusTopRight { get; set; }
     public int CornerRadiusBottomRight { get; set; }
     public int CornerRadiusBottomLeft { get; set; }
-    public int CornerDetail { get; set; } = 8;
     public float ExpandMarginLeft { get; set; }
     public float ExpandMarginTop { get; set; }
     public float ExpandMarginRight { get; set; }
@@ -306,13 +266,6 @@ public partial class StyleBoxFlat : StyleBox
     public Color ShadowColor { get; set; } = new(0, 0, 0, 0.6f);
     public int ShadowSize { get; set; }
     public Vector2 ShadowOffset { get; set; }
-    public bool AntiAliasing { get; set; } = true;
-    public float AntiAliasingSize { get; set; } = 1;
-
-    public void SetBorderWidthAll(int width) => BorderWidthLeft = BorderWidthTop = BorderWidthRight = BorderWidthBottom = width;
-    public int GetBorderWidthMin() => Math.Min(Math.Min(BorderWidthLeft, BorderWidthTop), Math.Min(BorderWidthRight, BorderWidthBottom));
-    public void SetCornerRadiusAll(int radius) => CornerRadiusTopLeft = CornerRadiusTopRight = CornerRadiusBottomRight = CornerRadiusBottomLeft = radius;
-    public void SetExpandMarginAll(float size) => ExpandMarginLeft = ExpandMarginTop = ExpandMarginRight = ExpandMarginBottom = size;
 
     private protected override float StyleMargin(int side) =>
         side switch { 0 => BorderWidthLeft, 1 => BorderWidthTop, 2 => BorderWidthRight, _ => BorderWidthBottom };
@@ -335,8 +288,6 @@ public partial class StyleBoxLine : StyleBox
 
 public partial class StyleBoxTexture : StyleBox
 {
-    public enum AxisStretchMode : long { Stretch = 0, Tile = 1, TileFit = 2 }
-
     public Texture2D? Texture { get; set; }
     float _tl, _tt, _tr, _tb;
 
@@ -348,14 +299,9 @@ public partial class StyleBoxTexture : StyleBox
     public float ExpandMarginTop { get; set; }
     public float ExpandMarginRight { get; set; }
     public float ExpandMarginBottom { get; set; }
-    public AxisStretchMode AxisStretchHorizontal { get; set; }
-    public AxisStretchMode AxisStretchVertical { get; set; }
     public Rect2 RegionRect { get; set; }
     public Color ModulateColor { get; set; } = new(1, 1, 1, 1);
     public bool DrawCenter { get; set; } = true;
-
-    public void SetTextureMarginAll(float size) => TextureMarginLeft = TextureMarginTop = TextureMarginRight = TextureMarginBottom = size;
-    public void SetExpandMarginAll(float size) => ExpandMarginLeft = ExpandMarginTop = ExpandMarginRight = ExpandMarginBottom = size;
 
     private protected override float StyleMargin(int side) =>
         side switch { 0 => TextureMarginLeft, 1 => TextureMarginTop, 2 => TextureMarginRight, _ => TextureMarginBottom };
