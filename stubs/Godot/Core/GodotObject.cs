@@ -137,8 +137,6 @@ public partial class GodotObject : IDisposable
         public static readonly StringName Free = "Free";
     }
 
-    public class PropertyName { }
-
     public override string ToString() => $"<{GetClass()}#{_id}>";
 }
 
@@ -199,16 +197,10 @@ public sealed class ScriptPathAttribute : Attribute
     public string Path { get; }
 }
 
-[AttributeUsage(AttributeTargets.Class | AttributeTargets.Property | AttributeTargets.Field)]
-public sealed class GlobalClassAttribute : Attribute { }
-
 [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
 public sealed class ExportAttribute : Attribute
 {
     public ExportAttribute(PropertyHint hint = PropertyHint.None, string hintString = "") { }
 }
-
-[AttributeUsage(AttributeTargets.Delegate)]
-public sealed class SignalAttribute : Attribute { }
 
 public enum PropertyHint { None = 0, Range = 1 }

@@ -13,7 +13,6 @@ public partial class Animation : Resource
     }
     public enum InterpolationType : long { Nearest = 0, Linear = 1, Cubic = 2, LinearAngle = 3, CubicAngle = 4 }
     public enum LoopModeEnum : long { None = 0, Linear = 1, Pingpong = 2 }
-    public enum LoopedFlag : long { None = 0, End = 1, Start = 2 }
 
     sealed class Key
     {

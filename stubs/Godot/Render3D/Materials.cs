@@ -51,7 +51,6 @@ public partial class BaseMaterial3D : Material
         Nearest = 0, Linear = 1, NearestWithMipmaps = 2, LinearWithMipmaps = 3, NearestWithMipmapsAnisotropic = 4,
         LinearWithMipmapsAnisotropic = 5, Max = 6,
     }
-    public enum DetailUV : long { UV1 = 0, UV2 = 1 }
     public enum TransparencyEnum : long { Disabled = 0, Alpha = 1, AlphaScissor = 2, AlphaHash = 3, AlphaDepthPrePass = 4, Max = 5 }
     public enum ShadingModeEnum : long { Unshaded = 0, PerPixel = 1, PerVertex = 2, Max = 3 }
     public enum BlendModeEnum : long { Mix = 0, Add = 1, Sub = 2, Mul = 3, PremultAlpha = 4 }

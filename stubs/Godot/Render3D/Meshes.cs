@@ -15,11 +15,6 @@ public partial class Mesh : Resource
         Custom2 = 8, Custom3 = 9, Bones = 10, Weights = 11, Index = 12, Max = 13,
     }
 
-    public enum ArrayCustomFormat : long
-    {
-        Rgba8Unorm = 0, Rgba8Snorm = 1, RgHalf = 2, RgbaHalf = 3, RFloat = 4, RgFloat = 5, RgbFloat = 6, RgbaFloat = 7, Max = 8,
-    }
-
     [Flags]
     public enum ArrayFormat : long
     {

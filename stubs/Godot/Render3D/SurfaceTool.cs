@@ -1,6 +1,5 @@
 // Stand-in for the Godot engine API (Godot 4 C#): SurfaceTool, which builds mesh arrays vertex
-// by vertex (normals, tangents, indexing and commit to an ArrayMesh work as in Godot).
-using Godot.Collections;
+// by vertex (normals, indexing and commit to an ArrayMesh work as in Godot).
 using Array = Godot.Collections.Array;
 
 namespace Godot;

@@ -28,8 +28,6 @@ public partial class Control : CanvasItem
 
     public enum MouseFilterEnum : long { Stop = 0, Pass = 1, Ignore = 2 }
     public enum GrowDirection : long { Begin = 0, End = 1, Both = 2 }
-    public enum Anchor : long { Begin = 0, End = 1 }
-
     public enum TextDirection : long { Auto = 0, Ltr = 1, Rtl = 2, Inherited = 3 }
 
     public const long NotificationResized = 40;

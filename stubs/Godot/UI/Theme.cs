@@ -5,8 +5,6 @@ namespace Godot;
 
 public partial class Theme : Resource
 {
-    public enum DataType : long { Color = 0, Constant = 1, Font = 2, FontSize = 3, Icon = 4, Stylebox = 5, Max = 6 }
-
     Dictionary<(string, string), Color> _colors = new();
     Dictionary<(string, string), int> _constants = new();
     Dictionary<(string, string), Font> _fonts = new();
