@@ -95,6 +95,7 @@ public partial class AnimShots : Node3D
                         new Vector3(x0 + 5.25f, 0, z) + new Vector3(0, 2.2f, 8.2f), new Vector3(x0 + 5.25f, 0, z) + new Vector3(0, 0.95f, 0), new Vector3(x0 + 5.25f, 0, z));
                 foreach (Node tn in temp) tn.QueueFree();
                 temp.Clear();
+                if (hero != null) hero.Visible = false;
             }
 
             // Tek oyunculu plan: oyuncuyu öne al.
@@ -103,6 +104,7 @@ public partial class AnimShots : Node3D
                 // The hero moves 6 m toward +z, in front of the row, so the other avatars queued
                 // for freeing do not get into its shot.
                 hero.Position += new Vector3(0, 0, 6);
+                hero.Visible = true;
                 Vector3 hp = hero.Position;
                 await Shot(file, hp + new Vector3(-2.6f, Spacing, 1.2f), hp + new Vector3(0, 1, 0), hp);
                 hero.QueueFree();
