@@ -47,7 +47,7 @@ public partial class Audio : Node
     public int ActiveVoices =>
         _voices3.Count(v => v.Playing) + _voices2.Count(v => v.Playing);
 
-    public MusicMood Mood { get; private set; } = MusicMood.Menu;
+    public MusicMood Mood { get; private set; }
     public AmbientMood Ambient { get; private set; } = AmbientMood.None;
     public bool CombatLayer => _combatOn;
 
