@@ -108,7 +108,7 @@ public partial class FireWindow : CanvasLayer
     /// </summary>
     public void Toggle() { _win!.Visible = !_win.Visible; if (_win.Visible) Net.I.Send(new FireListRequest(), DeliveryMethod.ReliableOrdered); }
     /// <summary>Görünürse pencereyi kapatır ve true döner.</summary>
-    public bool Close() => _win!.Visible && (_win.Visible = false);
+    public bool Close() => _win!.Visible && !(_win.Visible = false);
     /// <summary>
     /// The duration is clamped to at least 0.1 s so the bar's 1 - left/_channelLen never divides by
     /// zero. The progress clock is _now, which _Process advances, so the bar moves only while this

@@ -166,6 +166,13 @@ public class UiTests
         Assert.True(menus.MenuVisible);
         c.Press("Oyuna dön");
         Assert.False(menus.MenuVisible);
+        // Esc with a window open closes only that window.
+        var fires = c.Find<FireWindow>();
+        c.Key(Godot.Key.T);
+        Assert.True(fires.WindowVisible);
+        c.Key(Godot.Key.Escape);
+        Assert.False(fires.WindowVisible);
+        Assert.False(menus.MenuVisible);
 
         // Settings from the game menu: a rebinding there is what help lists and what the game uses.
         c.Key(Godot.Key.Escape);
