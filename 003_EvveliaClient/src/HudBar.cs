@@ -94,7 +94,7 @@ public partial class HudBar : Control
     public void SetRatio(float ratio, bool instant = false)
     {
         // An instant set skips all animation; processing stays on only so the low pulse can run.
-        if (instant) { _target = _shown = _trail = ratio; QueueRedraw(); SetProcess(LowThreshold > 0f && ratio > 0f && ratio < LowThreshold); return; }
+        if (instant) { _target = _shown = _trail = ratio; _warn.Visible = false; QueueRedraw(); SetProcess(LowThreshold > 0f && ratio > 0f && ratio < LowThreshold); return; }
         if (Mathf.IsEqualApprox(ratio, _target)) return;
         if (ratio < _target)   // kayıp: iz bir süre eski yerinde kalsın
         {
