@@ -94,7 +94,10 @@ public partial class Login : Control, INetHandler
     public void OnMessage(IMessage message)
     {
         if (message is ErrorMessage e)
+        {
             Ui.SetStatus(_status, Texts.ErrorCode(e.Code), isError: true);
+            SetBusy(false);
+        }
     }
 
     bool Validate(out string url, out string user, out string pass)
