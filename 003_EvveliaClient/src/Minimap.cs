@@ -90,6 +90,7 @@ public partial class Minimap : Control
     {
         // Another minimap (world map open/close) may have changed the saved zoom while this one was hidden.
         GameSettings.Changed += OnSettingsChanged;
+        OnSettingsChanged();
         // Unsubscribes when leaving the tree so the static event holds no stale control.
         TreeExiting += () => GameSettings.Changed -= OnSettingsChanged;
     }
