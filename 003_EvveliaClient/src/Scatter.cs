@@ -14,7 +14,11 @@ public sealed class Scatter
 	/// VisibleTo and VisibleFrom of 0 mean no upper or lower distance limit. Cell is the grid size
 	/// used for batching.
 	/// </summary>
-	public readonly record struct Kind(float VisibleTo, bool Shadows, float Cell, float VisibleFrom = 0f, bool Lod = false);
+	public readonly record struct Kind(float VisibleTo, bool Shadows, float Cell, float VisibleFrom = 0f, bool Lod = false)
+	{
+		/// <summary>Keeps crags distinct from other kinds that share the same distance and cell values.</summary>
+		internal bool IsCrag { get; init; }
+	}
 
 	public const float LodSwapHalf = 8f;
 
@@ -28,7 +32,7 @@ public sealed class Scatter
 	public static readonly Kind TreeFar = new(640f, false, 128f, 105f, Lod: true);
 	public static readonly Kind DecorFar = new(0f, false, 128f, 90f, Lod: true);
 	public static readonly Kind Horizon = new(0f, false, 128f, 40f, Lod: true);
-	public static readonly Kind Crag = new(0f, false, 128f, 0f, Lod: false);
+	public static readonly Kind Crag = new(0f, false, 128f, 0f, Lod: false) { IsCrag = true };
 
 	public static readonly Kind Landmark = new(0f, true, 64f, 0f, Lod: false);
 	public static readonly Kind Bush = new(120f, false, 32f, 0f, Lod: false);
