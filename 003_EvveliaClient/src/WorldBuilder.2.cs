@@ -561,7 +561,7 @@ public static partial class WorldBuilder
         Godot.Gradient fade = new();
         fade.SetColor(0, new Color(1f, 0.45f, 0.2f, 0f));
         fade.AddPoint(0.2f, new Color(1f, 0.4f, 0.2f, 0.9f));
-        fade.SetColor(1, new Color(0.6f, 0.15f, 0.5f, 0f));
+        fade.SetColor(2, new Color(0.6f, 0.15f, 0.5f, 0f));
         // Preprocess equals Lifetime, so the embers are already fully spread on the first frame.
         // That works out to 900 / 9 = 100 spawned per second.
         return new CpuParticles3D
