@@ -50,8 +50,20 @@ public partial class Gradient : Resource
         while (_points.Count < n) _points.Add(new Point { Offset = 0, Color = new Color(0, 0, 0, 1) });
     }
 
+    /// <summary>As in Godot, points are sorted by offset before an index is used or a color sampled,
+    /// so an index counts from the lowest offset even right after AddPoint.</summary>
+    void Sort()
+    {
+        if (_sorted) return;
+        var sorted = _points.OrderBy(p => p.Offset).ToList();
+        _points.Clear();
+        _points.AddRange(sorted);
+        _sorted = true;
+    }
+
     bool Valid(int point, string what)
     {
+        Sort();
         if (point >= 0 && point < _points.Count) return true;
         GD.PushError($"{what}: point index {point} out of range ({_points.Count} points).");
         return false;
@@ -92,18 +104,11 @@ public partial class Gradient : Resource
         EmitChanged();
     }
 
-    /// <summary>The color at <paramref name="offset"/>: Godot's lookup (points sorted by offset on
-    /// first use) and linear, constant or cubic interpolation.</summary>
+    /// <summary>The color at <paramref name="offset"/>: Godot's lookup and linear, constant or cubic interpolation.</summary>
     public Color Sample(float offset)
     {
         if (_points.Count == 0) return new Color(0, 0, 0, 1);
-        if (!_sorted)
-        {
-            var sorted = _points.OrderBy(p => p.Offset).ToList();
-            _points.Clear();
-            _points.AddRange(sorted);
-            _sorted = true;
-        }
+        Sort();
         int low = 0, high = _points.Count - 1, middle = 0;
         while (low <= high)
         {
