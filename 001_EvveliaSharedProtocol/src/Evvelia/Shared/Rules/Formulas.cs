@@ -9,9 +9,9 @@ namespace Evvelia.Shared;
 /// </summary>
 public static class Formulas
 {
-    // Jump arc: the avatar lands at t = 0.65 s (Avatar.6) and the jump smoke reads the peak at
+    // Jump arc: the avatar lands at t = 0.65 s (Avatar.NpcProps.cs) and the jump smoke reads the peak at
     // t = 0.325 s, so the arc is a parabola symmetric about the middle. A running jump has to
-    // pass 0.72 m for its screenshot (World.12), so the peak on foot is 0.9 m; mounted it is 80%
+    // pass 0.72 m for its screenshot (World.MailSmoke.cs), so the peak on foot is 0.9 m; mounted it is 80%
     // of that (the smoke checks tepe × 0.8).
     private const float JumpDuration = 0.65f;
     private const float JumpPeak = 0.9f;
@@ -34,7 +34,7 @@ public static class Formulas
 
     /// <summary>
     /// (dx, dz) yönüne bakan yaw (radyan). Godot düzeninde ileri −Z'dir, bu yüzden atan2(−dx, −dz);
-    /// istemcinin kendi yönü de böyle hesaplanır (World.5).
+    /// istemcinin kendi yönü de böyle hesaplanır (World.Movement.cs).
     /// </summary>
     public static float YawFromDirection(float dx, float dz) => MathF.Atan2(-dx, -dz);
 

@@ -224,7 +224,7 @@ public partial class World : Node3D, INetHandler
         if (failure is null && _smokeJumpMountedDone && Mathf.Abs(_smokeJumpMountedPeak - tepe * 0.8f) > 0.05f)
             failure = $"at sırtında tepe {_smokeJumpMountedPeak:0.00} m (beklenen {tepe * 0.8f:0.00})";
         // Clips play only on a model's animator: without the model art (no animator) they are not
-        // checked, as the footstep check (World.11) is not.
+        // checked, as the footstep check (World.ShopSmoke.cs) is not.
         bool clips = _player.Animator != null;
         if (failure is null && clips && _smokeJumpMountedDone && _smokeJumpHorseClip != "Gallop")
             failure = $"at havada {_smokeJumpHorseClip} oynadı";
