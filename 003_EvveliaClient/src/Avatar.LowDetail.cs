@@ -395,7 +395,7 @@ public partial class Avatar
         Shader = new Shader { Code =
             "shader_type spatial;\r\n" +
             "render_mode unshaded, blend_mix, depth_draw_never, cull_back, shadows_disabled;\r\n" +
-            "// M29-04 temas gölgesi: serin koyu (§ gölge mavi-mor), ortası yoğun, kenara yumuşak sönen yuvarlak leke\r\n" +
+            "// temas gölgesi: serin koyu (§ gölge mavi-mor), ortası yoğun, kenara yumuşak sönen yuvarlak leke\r\n" +
             "uniform vec4 color : source_color = vec4(0.05, 0.05, 0.09, 0.72);\r\n" +
             "uniform float core = 2.0; // çekirdek üssü (küçük = geniş/koyu çekirdek)\r\n" +
             "void fragment() {\r\n" +

@@ -169,7 +169,7 @@ public partial class Avatar : Node3D
         uniform float dashes = 0.0;    // >0: kesikli halka (düşman); renkten bağımsız biçim farkı
         uniform float strength = 1.0;  // 1 seçili, ~0.45 fare üstünde
         uniform float pulse = 1.0;
-        uniform float thin = 1.0;      // M29-03: 1 seçim halkası; < 1 ince taraf halkası (parti/düşman)
+        uniform float thin = 1.0;      // 1 seçim halkası; < 1 ince taraf halkası (parti/düşman)
         void fragment() {
             vec2 p = UV * 2.0 - 1.0;
             float r = length(p);

@@ -694,7 +694,7 @@ public static class Texts
     public static string SmithCost(long cost, long gold) => $"Bedel: {cost} {Gold} (akçen: {gold})";
     public static string SmithMaterial(string name, int have, int need) => $"{name}: {have}/{need}";
     /// <summary>
-    /// The bonus scales linearly with level: 0.04 per level at +3 shows "%12".
+    /// The bonus is in percent and scales linearly with level: 4 per level at +3 shows "%12".
     /// </summary>
     public static string SmithNext(int level, float percentPerLevel) =>
         $"+{level} olunca (taban statlar +%{percentPerLevel * level:0}):";

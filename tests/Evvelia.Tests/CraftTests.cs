@@ -6,7 +6,7 @@ using Godot;
 
 namespace Evvelia.Tests;
 
-/// <summary>Gathering, crafting and daily tasks (issue 10): the --craft run, the crafting window and a
+/// <summary>Gathering, crafting and daily tasks: the --craft run, the crafting window and a
 /// daily claim against the server, and what the client's CraftState says can be made from the bag.</summary>
 public class CraftTests
 {

@@ -5,7 +5,7 @@ using Godot;
 
 namespace Evvelia.Tests;
 
-/// <summary>Quests, stat points and the feedback form (issue 8).</summary>
+/// <summary>Quests, stat points and the feedback form.</summary>
 [Collection("client")]
 public class QuestsTests
 {

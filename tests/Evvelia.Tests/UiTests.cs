@@ -4,7 +4,7 @@ using Godot;
 
 namespace Evvelia.Tests;
 
-/// <summary>The menus, windows and commands no autotest mode reaches (issue 20), run from their start
+/// <summary>The menus, windows and commands no autotest mode reaches, run from their start
 /// as a user would: keys through the root viewport, buttons pressed, labels read.</summary>
 [Collection("client")]
 public class UiTests
