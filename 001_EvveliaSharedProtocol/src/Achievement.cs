@@ -3,7 +3,7 @@ using MemoryPack;
 namespace Evvelia.Shared.Protocol
 {
     /// <summary>
-    /// 업적 목록
+    /// Achievement list
     /// </summary>
     [MemoryPackable]
     public partial record AchievementList(
@@ -13,7 +13,7 @@ namespace Evvelia.Shared.Protocol
         int Points) : IMessage;
 
     /// <summary>
-    /// 업적 달성 알림
+    /// Achievement unlocked notice
     /// </summary>
     [MemoryPackable]
     public partial record AchievementUnlocked(
@@ -25,13 +25,13 @@ namespace Evvelia.Shared.Protocol
         int Points) : IMessage;
 
     /// <summary>
-    /// 칭호 선택
+    /// Title selection
     /// </summary>
     [MemoryPackable]
     public partial record TitleSelect(string Title) : IMessage;
 
     /// <summary>
-    /// 업적 에러
+    /// Achievement error
     /// </summary>
     [MemoryPackable]
     public partial record AchievementError(string Code) : IMessage;

@@ -2,7 +2,7 @@ using MemoryPack;
 
 namespace Evvelia.Shared.Protocol;
 
-// ==================== 보이 이벤트 메시지 ====================
+// ==================== Boy event messages ====================
 
 [MemoryPackable]
 public partial record BoyInfo(
@@ -13,7 +13,7 @@ public partial record BoyInfo(
     BoyMemberInfo[] Members) : IMessage;
 
 /// <summary>
-/// 보이원 퇴장 알림
+/// Boy member left notice
 /// </summary>
 [MemoryPackable]
 public partial record BoyLeft(
@@ -21,14 +21,14 @@ public partial record BoyLeft(
     string Reason) : IMessage;
 
 /// <summary>
-/// 보이 시스템 에러
+/// Boy system error
 /// </summary>
 [MemoryPackable]
 public partial record BoyError(
     string Code) : IMessage;
 
 /// <summary>
-/// 엔터티에 타각된 보이 정보
+/// Boy info stamped on an entity
 /// </summary>
 [MemoryPackable]
 public partial record EntityBoy(

@@ -2,15 +2,15 @@ using MemoryPack;
 
 namespace Evvelia.Shared.Protocol
 {
-    /// <summary>로그인 보상 수령 요청 (Client → Lobby)</summary>
+    /// <summary>Login reward claim request (Client → Lobby)</summary>
     [MemoryPackable]
     public partial record DailyClaim(int Index) : IMessage;
 
-    /// <summary>로그인 보상 수령 완료 (Lobby → Client)</summary>
+    /// <summary>Login reward claimed (Lobby → Client)</summary>
     [MemoryPackable]
     public partial record DailyClaimed(int Index, long Gold, long Xp, QuestRewardItem[] Items) : IMessage;
 
-    /// <summary>로그인 보상 에러 (Lobby → Client)</summary>
+    /// <summary>Login reward error (Lobby → Client)</summary>
     [MemoryPackable]
     public partial record DailyError(string Code) : IMessage;
 }

@@ -6,6 +6,6 @@ namespace Evvelia.Shared.Protocol;
 [MemoryPackable]
 public partial record struct FireInfo(string Id, string Name, float X, float Z, bool Discovered, long Cost);
 
-/// <summary>Server → Client (Stop 진입): zone fires + cooldown.</summary>
+/// <summary>Server → Client (on entering a Stop): zone fires + cooldown.</summary>
 [MemoryPackable]
 public partial record FireList(int ZoneId, FireInfo[] Fires, string NearFireId, float CooldownSeconds) : IMessage;

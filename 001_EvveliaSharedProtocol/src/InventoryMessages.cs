@@ -3,7 +3,7 @@ using MemoryPack;
 namespace Evvelia.Shared.Protocol;
 
 /// <summary>
-/// 인벤토리 전체.
+/// Full inventory.
 /// </summary>
 [MemoryPackable]
 public partial record InventoryFull(
@@ -17,13 +17,13 @@ public partial record InventoryFull(
     int BagCapacity = 30) : IMessage;
 
 /// <summary>
-/// 인벤토리 변경분.
+/// Inventory changes.
 /// </summary>
 [MemoryPackable]
 public partial record InventoryUpdate(ItemSlotInfo[] Slots) : IMessage;
 
 /// <summary>
-/// Gold 변경.
+/// Gold change.
 /// </summary>
 [MemoryPackable]
 public partial record GoldUpdate(long Gold, long Delta, string Reason) : IMessage;

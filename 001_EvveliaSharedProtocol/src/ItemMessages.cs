@@ -3,7 +3,7 @@ using MemoryPack;
 namespace Evvelia.Shared.Protocol;
 
 /// <summary>
-/// 物品目录。
+/// Item catalog.
 /// </summary>
 [MemoryPackable]
 public partial record ItemCatalog(

@@ -3,7 +3,7 @@ using MemoryPack;
 namespace Evvelia.Shared.Protocol;
 
 /// <summary>
-/// 아이템 정적 템플릿 DTO.
+/// Static item template DTO.
 /// </summary>
 [MemoryPackable]
 public partial record ItemTemplateInfo(

@@ -5,7 +5,7 @@ using MemoryPack;
 namespace Evvelia.Shared.Protocol;
 
 /// <summary>
-/// 1통 또는 전체 우편함 비우기.
+/// Empties one mail or the whole mailbox.
 /// </summary>
 [MemoryPack.MemoryPackable]
 public partial record MailTake(long PostId, long MailId, int Slot) : IMessage
@@ -22,19 +22,19 @@ public partial record MailTake(long PostId, long MailId, int Slot) : IMessage
 }
 
 /// <summary>
-/// unread → opened 상태 전이.
+/// unread → opened state transition.
 /// </summary>
 [MemoryPack.MemoryPackable]
 public partial record MailRead(long MailId) : IMessage;
 
 /// <summary>
-/// 1통 삭제.
+/// Deletes one mail.
 /// </summary>
 [MemoryPack.MemoryPackable]
 public partial record MailDelete(long PostId, long MailId) : IMessage;
 
 /// <summary>
-/// 우편 변경. Mail이 null이면 삭제, non-null이면 갱신.
+/// Mail change. A null Mail means it was deleted; a non-null one means it was updated.
 /// </summary>
 [MemoryPack.MemoryPackable]
 public partial record MailUpdate(long MailId, MailInfo? Mail) : IMessage;

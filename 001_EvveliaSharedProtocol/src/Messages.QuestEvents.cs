@@ -2,64 +2,64 @@ using MemoryPack;
 
 namespace Evvelia.Shared.Protocol
 {
-    /// <summary>퀘스트 진행 이벤트가 서버에서 일어난 의미. 클라 UI가 “어떤 카피를 띄울지” 고르는 단서.</summary>
+    /// <summary>What a quest progress event that happened on the server means. The client UI uses it to pick “which text to show”.</summary>
     public enum QuestEventKind : byte
     {
-        /// <summary>알 수 없음/초기값.</summary>
+        /// <summary>Unknown/initial value.</summary>
         None = 0,
-        /// <summary>일반 스텝이 시작됨.</summary>
+        /// <summary>A regular step began.</summary>
         StepBegan = 1,
-        /// <summary>내 웨이브가 시작됨.</summary>
+        /// <summary>My wave began.</summary>
         WaveBegan = 2,
-        /// <summary>내가 웨이브를 클리어함.</summary>
+        /// <summary>I cleared the wave.</summary>
         WaveCleared = 3,
-        /// <summary>방어전이 시작됨. WardEntityId = 내가 지킬 상자.</summary>
+        /// <summary>Floor defence began. WardEntityId = the chest I must guard.</summary>
         FloorDefenceStarted = 4,
-        /// <summary>방어전 웨이브가 시작됨.</summary>
+        /// <summary>A floor defence wave began.</summary>
         FloorDefenceWaveBegan = 5,
-        /// <summary>방어전 웨이브가 끝나고 쿨다운에 들어갔다. SecondsLeft = 다음 웨이브까지 남은 초.</summary>
+        /// <summary>A floor defence wave ended and the cooldown began. SecondsLeft = seconds left until the next wave.</summary>
         FloorDefenceWaveCooldown = 6,
-        /// <summary>이번 층 방어전에서 내가 탈락했다(상자 파괴).</summary>
+        /// <summary>I was eliminated from this floor's defence (chest destroyed).</summary>
         FloorDefenceEliminated = 7,
-        /// <summary>최종 보물 보상이 생성됐다.</summary>
+        /// <summary>The final treasure reward chest spawned.</summary>
         RewardChestSpawned = 8,
-        /// <summary>퀘스트가 완료됐다.</summary>
+        /// <summary>The quest was completed.</summary>
         QuestCompleted = 9,
-        /// <summary>퀘스트 내러티브의 한 행(Text)을 그대로 로그에 보낸다.</summary>
+        /// <summary>Sends one line (Text) of the quest narrative to the log as is.</summary>
         NarrativeLine = 10,
     }
 
     /// <summary>
-    /// 서버가 클라에게 보내는 “퀘스트가 지금 뭘 하는지” 알림.
+    /// Notice the server sends the client about “what the quest is doing now”.
     /// </summary>
     [MemoryPackable]
     public partial record QuestStepEvent(
         string QuestId,
         int Step,
         QuestEventKind Kind,
-        /// <summary>관련 상자 id(Ward/보상 등). 없으면 0.</summary>
+        /// <summary>Id of the related chest (ward, reward, etc.). 0 if none.</summary>
         long WardEntityId,
-        /// <summary>방어전 웨이브 관련 정수(없으면 0).</summary>
+        /// <summary>Floor defence wave number (0 if none).</summary>
         int Wave,
-        /// <summary>방어전 총 라운드. 없으면 0.</summary>
+        /// <summary>Total floor defence waves. 0 if none.</summary>
         int Waves,
-        /// <summary>쿨다운 남은 초(FloorDefenceWaveCooldown). 없으면 0.</summary>
+        /// <summary>Cooldown seconds left (FloorDefenceWaveCooldown). 0 if none.</summary>
         float SecondsLeft,
-        /// <summary>화면에 보일 문구.</summary>
+        /// <summary>Text to show on screen.</summary>
         string Text
     ) : IMessage;
 
     /// <summary>
-    /// 클라가 패널을 열었음을 알린다.
+    /// Tells the server that the client opened a panel.
     /// </summary>
     [MemoryPackable]
     public partial record UiOpened(UiPanel Panel) : IMessage;
 
     /// <summary>
-    /// 피드백 종류.
-    /// <para>① 버그/요청.</para>
-    /// <para>② 타이틀화면 전환.</para>
-    /// <para>③ SFX 켜기/끄기.</para>
+    /// Feedback kind.
+    /// <para>① Bug/request.</para>
+    /// <para>② Title-screen switch.</para>
+    /// <para>③ SFX on/off.</para>
     /// </summary>
     public enum FeedbackKind : byte
     {
@@ -86,16 +86,16 @@ namespace Evvelia.Shared.Protocol
     }
 
     /// <summary>
-    /// 클라 피드백(버그/요청/타이틀·SFX 토글)을 서버로 보낸다.
+    /// Sends client feedback (bug/request, title and SFX toggles) to the server.
     /// </summary>
     [MemoryPackable]
     public partial record FeedbackSubmit(
         FeedbackKind Kind,
-        /// <summary>본문. 토글류는 빈 문자열.</summary>
+        /// <summary>Body text. Empty string for toggles.</summary>
         string Text,
-        /// <summary>클라 버전. 토글류는 빈 문자열.</summary>
+        /// <summary>Client version. Empty string for toggles.</summary>
         string ClientVersion,
-        /// <summary>최근 로그. 버그/요청 제출 시에만 포함(나머지는 빈 배열).</summary>
+        /// <summary>Recent log. Included only when a bug/request is submitted (an empty array otherwise).</summary>
         string[] RecentLog
     ) : IMessage;
 }

@@ -2,5 +2,5 @@ using MemoryPack;
 namespace Evvelia.Shared.Protocol;
 
 [MemoryPackable]
-/// <summary>objectChannel の開始通知</summary>
+/// <summary>Start notice for objectChannel</summary>
 public partial record ObjectChannel(long EntityId, long ObjectEntityId, float Duration) : IMessage;

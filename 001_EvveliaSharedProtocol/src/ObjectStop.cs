@@ -2,5 +2,5 @@ using MemoryPack;
 namespace Evvelia.Shared.Protocol;
 
 [MemoryPackable]
-/// <summary>objectChannel の中断通知</summary>
+/// <summary>Interruption notice for objectChannel</summary>
 public partial record ObjectStop(long EntityId, long ObjectEntityId, string Reason) : IMessage;

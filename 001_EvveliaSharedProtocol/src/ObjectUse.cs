@@ -2,5 +2,5 @@ using MemoryPack;
 namespace Evvelia.Shared.Protocol;
 
 [MemoryPackable]
-/// <summary>Entity の「使用」</summary>
+/// <summary>“Use” of an Entity</summary>
 public partial record ObjectUse(long ObjectEntityId) : IMessage;

@@ -2,6 +2,6 @@ using MemoryPack;
 
 namespace Evvelia.Shared.Protocol;
 
-/// <summary>Информация о профессии. Description — для UI.</summary>
+/// <summary>Information about a profession. Description — for the UI.</summary>
 [MemoryPackable]
 public partial record ProfessionInfo(string Id, string Name, ProfessionKind Kind, string Description);

@@ -2,7 +2,7 @@ using MemoryPack;
 
 namespace Evvelia.Shared.Protocol;
 
-/// <summary>Каталог ресурсов для зоны.</summary>
+/// <summary>Resource catalog entry for a zone.</summary>
 [MemoryPackable]
 public partial record ResourceInfo(
     string Id,

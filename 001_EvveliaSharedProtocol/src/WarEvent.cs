@@ -3,8 +3,8 @@ using MemoryPack;
 namespace Evvelia.Shared.Protocol;
 
 /// <summary>
-/// 전장에서 일어난 일을 클라이언트에 알리는 이벤트. 종류, 진영, 관련 지점,
-/// 그리고 선택적인 설명 문구를 싣는다.
+/// An event that tells the client what happened on the battlefield. It carries the kind, side, related point
+/// and an optional description text.
 /// </summary>
 [MemoryPackable]
 public partial record WarEvent(

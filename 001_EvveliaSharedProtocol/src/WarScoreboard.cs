@@ -3,14 +3,14 @@ using MemoryPack;
 namespace Evvelia.Shared.Protocol;
 
 /// <summary>
-/// 전장 세션의 진영별 점수판을 요청한다. 실어 보내는 값은 없다.
+/// Requests the per-side scoreboard of the battlefield session. It carries no values.
 /// </summary>
 [MemoryPackable]
 public partial record WarScoreboardRequest : IMessage;
 
 /// <summary>
-/// 진영 점수판의 <i>개인</i> 행. 인물 식별값·이름·진영·직업과 함께
-/// 처치·전사·점령 횟수, 점수, 정신력(<see cref="San"/>)을 싣는다.
+/// A <i>personal</i> row of the side scoreboard. Along with the character id, name, side and class
+/// it carries the kill, death and capture counts, the score and Şan (<see cref="San"/>).
 /// </summary>
 [MemoryPackable]
 public partial record struct WarScoreRow(

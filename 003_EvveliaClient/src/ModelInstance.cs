@@ -3,44 +3,44 @@ using Godot;
 namespace Evvelia.Client;
 
 /// <summary>
-/// Экземпляр 3D‑модели инстанцированной на сцене, содержащий корневой узел Godot,
-/// управление анимациями и опциональную ссылку на палитру шейдера (<see cref="ShaderMaterial"/>).
+/// An instance of a 3D model instantiated in the scene, holding the Godot root node,
+/// animation control and an optional reference to the shader palette (<see cref="ShaderMaterial"/>).
 /// </summary>
 /// <remarks>
-/// Корень модели должен быть <see cref="Node3D"/>.
+/// The model root must be a <see cref="Node3D"/>.
 /// </remarks>
 /// <seealso cref="ModelAnimator"/>
 public sealed class ModelInstance
 {
     /// <summary>
-    /// Корневой узел 3D‑модели в дереве сцены Godot.
+    /// Root node of the 3D model in the Godot scene tree.
     /// </summary>
     /// <remarks>
-    /// Корень должен быть <see cref="Node3D"/>. Преобразования корня (позиция/вращение)
-    /// управляют положением и ориентацией модели на сцене.
+    /// The root must be a <see cref="Node3D"/>. The root's transforms (position/rotation)
+    /// control the model's position and orientation in the scene.
     /// </remarks>
     public Node3D Root { get; }
 
     /// <summary>
-    /// Аниматор экземпляра, управляет проигрыванием анимаций.
+    /// The instance's animator; it controls animation playback.
     /// </summary>
     /// <remarks>
-    /// Создаётся из <see cref="AnimationPlayer"/> и <see cref="ModelKind"/>.
-    /// Если анимационный плеер не передан, свойство будет <c>null</c>.
+    /// Created from an <see cref="AnimationPlayer"/> and a <see cref="ModelKind"/>.
+    /// If no animation player is passed, the property is <c>null</c>.
     /// </remarks>
     public ModelAnimator? Animator { get; }
 
     /// <summary>
-    /// Материал палитры модели, если он задан.
+    /// The model's palette material, if one is set.
     /// </summary>
     public ShaderMaterial? Palette { get; init; }
 
     /// <summary>
-    /// Инициализирует экземпляр модели с заданным корневым узлом и анимационным плеером.
+    /// Initializes the model instance with the given root node and animation player.
     /// </summary>
-    /// <param name="root">Корневой узел 3D-модели в дереве сцены Godot.</param>
-    /// <param name="player">Анимационный плеер модели; может отсутствовать.</param>
-    /// <param name="kind">Вид модели (определяет набор анимаций).</param>
+    /// <param name="root">Root node of the 3D model in the Godot scene tree.</param>
+    /// <param name="player">Animation player of the model; may be absent.</param>
+    /// <param name="kind">Model kind (decides the set of animations).</param>
     public ModelInstance(Node3D root, AnimationPlayer? player, ModelKind kind)
     {
         // The root is stored as given, with no null check. Palette is not set here; it can be

@@ -3,8 +3,8 @@ using Godot;
 namespace Evvelia.Client;
 
 /// <summary>
-/// 월드 라벨 유틸 — `PixelsPerMeter`는 라벨 위치의 화면 픽셀 밀도(= 카메라 높이/원근), `ClampScale`은 거리와 관계없이 1080p 기준으로 일정한 읽힘을 보장하고,
-/// `RoleIcon`은 역할 마크를 SDF로 절차 생성한다(에셋 없음).
+/// World label utilities — `PixelsPerMeter` is the screen pixel density at the label's position (= camera height/perspective), `ClampScale` keeps labels equally readable at 1080p whatever the distance,
+/// and `RoleIcon` generates the role marks procedurally from SDFs (no assets).
 /// </summary>
 public static class WorldText {
     /// <summary>
@@ -22,19 +22,19 @@ public static class WorldText {
         distance = Mathf.Max(0.5f, cam.GlobalPosition.DistanceTo(at));
         float halfH = vp.GetVisibleRect().Size.Y;
         if (cam.Projection == Camera3D.ProjectionType.Orthogonal)
-            return halfH / Mathf.Max(0.01f, cam.Size); // ortho: size는 수직 높이 — PPM 상수
+            return halfH / Mathf.Max(0.01f, cam.Size); // ortho: size is the vertical height — PPM is constant
         // Visible height in meters at distance d is 2·d·tan(fov/2). For example, a 1080 px view
         // with a 75° fov at d = 10 covers about 15.35 m, which gives about 70 px per meter.
         return halfH / (2f * distance * Mathf.Tan(Mathf.DegToRad(cam.Fov) * 0.5f));
     }
 
-    /// <summary>원하는 월드 높이 `worldHeight`를 실제 픽셀이 `minPx1080..maxPx1080`(1080p 기준) 사이에 들도록 클램프한 스케일을 돌려준다.</summary>
+    /// <summary>Returns the scale that clamps the wanted world height `worldHeight` so its actual pixels fall between `minPx1080..maxPx1080` (at 1080p).</summary>
     public static float ClampScale(Viewport vp, Vector3 at, float worldHeight, float minPx1080, float maxPx1080, out float distance) {
         float ppm = PixelsPerMeter(vp, at, out distance);
         // With no camera it falls back to a scale of 1, so the label keeps its authored size.
         if (ppm <= 0f || vp == null)
             return 1f;
-        float k = vp.GetVisibleRect().Size.Y / 1080f; // 창 비율 보정
+        float k = vp.GetVisibleRect().Size.Y / 1080f; // window size correction
         float px = worldHeight * ppm;
         // The scale is clamped pixels divided by actual pixels. For example, 0.5 m at 70 px/m is
         // 35 px, which sits inside 24..48 and so gives a scale of 1. At 2160 px k is 2, the
@@ -51,7 +51,7 @@ public static class WorldText {
     /// </summary>
     private static readonly System.Collections.Generic.Dictionary<Role, Texture2D> Cache = new();
 
-    /// <summary>역할 마크(64×64, 투명 배경 도장). 결과는 세션 동안 공유.</summary>
+    /// <summary>Role mark (64×64 stamp on a transparent background). The result is shared for the session.</summary>
     public static Texture2D RoleIcon(Role role) {
         // None has no mark, so it returns null and is never cached.
         if (role == Role.None)
@@ -64,7 +64,7 @@ public static class WorldText {
         return tex;
     }
 
-    // — SDF 프리미티브 —
+    // — SDF primitives —
     private static float Circle(Vector2 p, Vector2 c, float r) => p.DistanceTo(c) - r;
     private static float Box(Vector2 p, Vector2 c, Vector2 half, float round = 0f) {
         // Shrinking the half-size by `round` and subtracting it again turns the corners into arcs
@@ -88,50 +88,50 @@ public static class WorldText {
         Color ink = new("f2c45a"), rim = new("b07a3a"), paper = new("f1e3bf"), dark = new("4a2e14");
         Vector2 V(float x, float y) => new(x, y);
         switch (role) {
-            case Role.Merchant: // 동전 — 금색, 가운데 네모 구멍
+            case Role.Merchant: // coin — gold, square hole in the middle
                 return new[] {
                     (new Sdf(p => Mathf.Max(Circle(p, V(32, 32), 24f), -Box(p, V(32, 32), V(7, 7)))), ink),
                     (new Sdf(p => Mathf.Max(Mathf.Abs(Circle(p, V(32, 32), 18f)) - 1.6f, -Box(p, V(32, 32), V(9, 9)))), rim),
                 };
-            case Role.HorseTrader: // 말굽 + 못 구멍 — 철회색
+            case Role.HorseTrader: // horseshoe + nail holes — iron grey
                 return new[] {
                     (new Sdf(p => Mathf.Max(Mathf.Abs(Circle(p, V(32, 30), 17f)) - 6f, -Box(p, V(32, 54), V(10, 14)))), new Color("c9ced6")),
                     (new Sdf(p => Mathf.Min(Circle(p, V(16, 26), 2f), Mathf.Min(Circle(p, V(48, 26), 2f), Circle(p, V(32, 13), 2f)))), dark),
                 };
-            case Role.Smith: // 모루 — 회색
+            case Role.Smith: // anvil — grey
                 return new[] { (new Sdf(p => Mathf.Min(Mathf.Min(Box(p, V(34, 22), V(18, 6), 2f), Capsule(p, V(8, 19), V(18, 22), 4f)), Mathf.Min(Box(p, V(34, 34), V(8, 7), 0f), Box(p, V(34, 47), V(17, 5), 2f)))), new Color("b9bec6")) };
-            case Role.San: // 깃대 + 붉은 깃발
+            case Role.San: // flagpole + red flag
                 return new[] {
                     (new Sdf(p => Capsule(p, V(16, 8), V(16, 58), 3f)), rim),
                     (new Sdf(p => Mathf.Max(Box(p, V(36, 22), V(18, 12), 0f), -Diamond(p, V(54, 22), 8f))), new Color("d24a3a")),
                     (new Sdf(p => Circle(p, V(16, 7), 4f)), ink),
                 };
-            case Role.Banker: // 금고
+            case Role.Banker: // strongbox
                 return new[] {
                     (new Sdf(p => Box(p, V(32, 36), V(23, 16), 3f)), new Color("a8743c")),
                     (new Sdf(p => Box(p, V(32, 26), V(23, 2))), dark),
                     (new Sdf(p => Box(p, V(32, 33), V(4, 5), 1f)), ink),
                 };
-            case Role.Post: // 서신 — 흰 봉투 + 붉은 인장
+            case Role.Post: // letter — white envelope + red seal
                 return new[] {
                     (new Sdf(p => Box(p, V(32, 34), V(24, 16), 2f)), paper),
                     (new Sdf(p => Mathf.Min(Capsule(p, V(10, 21), V(32, 37), 1.6f), Capsule(p, V(54, 21), V(32, 37), 1.6f))), dark),
                     (new Sdf(p => Circle(p, V(32, 38), 5f)), new Color("c0392b")),
                 };
-            case Role.Quest: // 두루마리 + 글씨
+            case Role.Quest: // scroll + writing
                 return new[] {
                     (new Sdf(p => Box(p, V(32, 32), V(15, 20), 1f)), paper),
                     (new Sdf(p => Mathf.Min(Capsule(p, V(13, 12), V(51, 12), 5f), Capsule(p, V(13, 52), V(51, 52), 5f))), rim),
                     (new Sdf(p => Mathf.Min(Box(p, V(32, 26), V(9, 1.3f)), Mathf.Min(Box(p, V(30, 32), V(7, 1.3f)), Box(p, V(32, 38), V(9, 1.3f))))), dark),
                 };
-            case Role.Object: // 다이아 + 십자 — 금색
+            case Role.Object: // diamond + cross — gold
                 return new[] { (new Sdf(p => Mathf.Min(Diamond(p, V(32, 32), 13f), Mathf.Min(Box(p, V(32, 32), V(2.5f, 24), 2f), Box(p, V(32, 32), V(24, 2.5f), 2f)))), ink) };
-            case Role.Portal: // 고리 + 다이아 — 보라
+            case Role.Portal: // ring + diamond — purple
                 return new[] {
                     (new Sdf(p => Mathf.Abs(Circle(p, V(32, 32), 18f)) - 5f), new Color("d9a6ff")),
                     (new Sdf(p => Diamond(p, V(32, 32), 6f)), new Color("f4e2ff")),
                 };
-            case Role.Party: // 둥근 사각 + 마름모 점
+            case Role.Party: // rounded square + diamond dot
                 return new[] { (new Sdf(p => Mathf.Max(Box(p, V(32, 30), V(18, 20), 5f), -Diamond(p, V(32, 32), 7f))), new Color("6fd6ff")), (new Sdf(p => Diamond(p, V(32, 32), 5f)), dark) };
             default:
                 return System.Array.Empty<(Sdf, Color)>();

@@ -5,10 +5,10 @@ using System.Collections.Generic;
 namespace Evvelia.Client;
 
 /// <summary>
-/// 예레살림(몸통 체인: Yele.1·Yele.2) 2-본 스프링 — 가속도·속도로 기울어지며 스프링으로 되돌아온다.
+/// YeleSalinim (horse mane chain: Yele.1, Yele.2), a two-bone spring — it leans with acceleration and speed and springs back.
 /// </summary>
 public partial class YeleSalinim : SkeletonModifier3D {
-    /// <summary>스프링을 거는 본 이름.</summary>
+    /// <summary>Names of the bones the spring acts on.</summary>
     private static readonly string[] Bones = { "Yele.1", "Yele.2" };
     /// <summary>
     /// Per-bone natural frequency in rad/s and damping ratio. Both ratios are below 1, so the
@@ -66,7 +66,7 @@ public partial class YeleSalinim : SkeletonModifier3D {
         // Requires two primed frames before velocity is trusted, because the first difference has
         // no valid previous position.
         if (_primed < 2 || pos.DistanceSquaredTo(_lastPos) > 4f) {
-            // 스폰 직후·텔레포트(2m 초과 이동)는 가짜 가속도이므로 건너뛴다
+            // Right after spawning and on a teleport (a move over 2 m) the acceleration is fake, so the frame is skipped
             _vSmooth = Vector3.Zero; _aSmooth = Vector3.Zero; _lastPos = pos; _primed++;
             return;
         }
@@ -92,7 +92,7 @@ public partial class YeleSalinim : SkeletonModifier3D {
         float aRight = _aSmooth.Dot(fwd) / 9.8f;
         float run = Mathf.Clamp(_speed / 6f, 0f, 1f);
         float bob = run * (0.07f * Mathf.Sin(_t * 9.1f) + 0.04f * Mathf.Sin(_t * 14.3f + 1.3f));
-        // 목표 기울기 — tanh로 ±MaxLean 안에서 부드럽게 포화
+        // Target lean — tanh saturates it smoothly within ±MaxLean
         float lean = MaxLean * Mathf.Tanh((aFwd * 0.45f + aRight * 0.25f + 0.1f * run + bob) / MaxLean);
 
         for (int i = 0; i < _bones.Length; i++) {
