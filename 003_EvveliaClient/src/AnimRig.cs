@@ -176,7 +176,7 @@ namespace Evvelia.Client
             {
                 // The yaw is split between neck (40%) and head (60%) so the two read as one turn;
                 // without a neck the head takes all of it.
-                if (_neck >= 0) Turn(_neck, up, HeadYaw * CrouchSeconds);
+                if (_neck >= 0) Turn(_neck, up, HeadYaw * 0.4f);
                 // With a neck, the head takes 60% of the yaw. Without one, it takes all of it.
                 if (_head >= 0) Turn(_head, up, HeadYaw * (_neck >= 0 ? 0.6f : 1f));
             }
@@ -482,10 +482,10 @@ namespace Evvelia.Client
         void InitFlinch()
         {
             var spec = _humanoid
-                ? new[] { ("spine_01", .30f), ("spine_02", .30f), ("spine_03", FlinchRecover), ("neck_01", .10f), ("Head", .10f) }
+                ? new[] { ("spine_01", .30f), ("spine_02", .30f), ("spine_03", 0.20f), ("neck_01", .10f), ("Head", .10f) }
                 : Giant
                 ? new[] { ("Body", .7f), ("Head", .3f) }
-                : new[] { ("Torso3", .25f), ("Neck1", .30f), ("Neck2", FlinchRecover), ("Abdomen", .30f), ("Torso", .35f), ("Neck", .15f), ("spine_02", .35f), ("spine_03", .30f), ("neck_01", .10f), ("Head", FlinchRecover) };
+                : new[] { ("Torso3", .25f), ("Neck1", .30f), ("Neck2", 0.20f), ("Abdomen", .30f), ("Torso", .35f), ("Neck", .15f), ("spine_02", .35f), ("spine_03", .30f), ("neck_01", .10f), ("Head", 0.20f) };
             var list = new List<(int, float)>();
             foreach (var (name, w) in spec)
             {

@@ -63,10 +63,10 @@ public partial class AnimShots : Node3D
             Avatar? hero = null;
             var temp = new List<Node>();
             // Clips go in groups of 8 per screenshot. Example: 13 clips make two shots of 8 and 5.
-            for (int start = 0; start < all.Length; start += 8)
+            for (int start = 0; start < all.Length; start += PerRow)
             {
                 float z = z0;
-                int count = Math.Min(8, all.Length - start);
+                int count = Math.Min(PerRow, all.Length - start);
                 var group = new List<(Avatar Av, string Anim)>();
                 for (int i = 0; i < count; i++)
                 {
@@ -91,7 +91,7 @@ public partial class AnimShots : Node3D
                     // end (0.98) so the fall is done, and every other clip at its midpoint.
                     a.FreezeClip(anim, anim == clip ? at : anim == "Death" ? 0.98f : 0.5f);
                 }
-                await Shot($"{96 + row}_{cls.ToString().ToLowerInvariant()}_klipler_{start / 8 + 1}",
+                await Shot($"{96 + row}_{cls.ToString().ToLowerInvariant()}_klipler_{start / PerRow + 1}",
                         new Vector3(x0 + 5.25f, 0, z) + new Vector3(0, 2.2f, 8.2f), new Vector3(x0 + 5.25f, 0, z) + new Vector3(0, 0.95f, 0), new Vector3(x0 + 5.25f, 0, z));
                 foreach (Node tn in temp) tn.QueueFree();
                 temp.Clear();
@@ -106,7 +106,7 @@ public partial class AnimShots : Node3D
                 hero.Position += new Vector3(0, 0, 6);
                 hero.Visible = true;
                 Vector3 hp = hero.Position;
-                await Shot(file, hp + new Vector3(-2.6f, Spacing, 1.2f), hp + new Vector3(0, 1, 0), hp);
+                await Shot(file, hp + new Vector3(-2.6f, 1.5f, 1.2f), hp + new Vector3(0, 1, 0), hp);
                 hero.QueueFree();
             }
             row++;
@@ -142,7 +142,7 @@ public partial class AnimShots : Node3D
             {
                 // Each class row is 2.6 m farther back and 0.35 m further right, so the rows
                 // overlap less from the camera.
-                Vector3 p = new(X0 + Spacing + i * 1.4f + c * 0.35f, 0, Z0 - c * 2.6f);
+                Vector3 p = new(X0 + 1.5f + i * 1.4f + c * 0.35f, 0, Z0 - c * 2.6f);
                 // Warrior tiers Epic and Unique use Side.BozkurtBoylari, while lower tiers and other classes
                 // use Side.AkBoylar.
                 Avatar a = Player(classes[c], p, classes[c] == CharacterClass.Alp && i >= 2 ? Side.BozkurtBoylari : Side.AkBoylar);
@@ -160,7 +160,7 @@ public partial class AnimShots : Node3D
         for (int i = 0; i < 4; i++)
         {
             CharacterClass cls = i == 3 ? CharacterClass.Mergen : classes[i];
-            Avatar a = Player(cls, new Vector3(X0 + Spacing + i * 1.6f, 0, Z0),
+            Avatar a = Player(cls, new Vector3(X0 + 1.5f + i * 1.6f, 0, Z0),
                               i == 0 ? Side.BozkurtBoylari : Side.AkBoylar);
             a.HoldWeapons(false);
             a.Rotation = new Vector3(0, -.6f, 0);
@@ -169,7 +169,7 @@ public partial class AnimShots : Node3D
             rest.Add(a);
         }
         await Frames(4);
-        Vector3 v0 = new(X0 + Spacing + 2.4f, 0, Z0);
+        Vector3 v0 = new(X0 + 1.5f + 2.4f, 0, Z0);
         await Shot("99_silahlar_kinda", v0 + new Vector3(-.6f, 2.2f, -5.6f), v0 + new Vector3(0, 1.1f, 0), v0);
         foreach (Avatar a in rest) a.QueueFree();
     }
@@ -231,7 +231,7 @@ public partial class AnimShots : Node3D
             Vector3 p = new(x0 + i * 1.2f, 0, z0);
             // Yaw π+0.5 turns the back of each figure toward the camera, which sits at -z. Each
             // class appears twice, Kok at tier 2 and Bey at tier 3.
-            Unit(classes[i / 2], p, i % 2 == 0 ? Side.AkBoylar : Side.BozkurtBoylari, 2 + i % 2, 3.6415927f);
+            Unit(classes[i / 2], p, i % 2 == 0 ? Side.AkBoylar : Side.BozkurtBoylari, 2 + i % 2, MathF.PI + 0.5f);
         }
         await Frames(3);
         foreach (Node n in temp) if (n is Avatar a) a.FreezeClip("Idle", .3f);
@@ -258,7 +258,7 @@ public partial class AnimShots : Node3D
         for (int i = 0; i < poses.Length; i++)
         {
             (CharacterClass cls, string anim, _) = poses[i];
-            Avatar av = Unit(cls, new Vector3(x0 + i * 1.3f, 0, z0), i % 2 == 0 ? Side.AkBoylar : Side.BozkurtBoylari, 1 + i % 3, 2.4415927f);
+            Avatar av = Unit(cls, new Vector3(x0 + i * 1.3f, 0, z0), i % 2 == 0 ? Side.AkBoylar : Side.BozkurtBoylari, 1 + i % 3, MathF.PI - 0.7f);
             if (anim is "Attack_Heavy" or "Bow_Draw" or "Cast_Area") av.HoldWeapons(true);
         }
         await Frames(3);
@@ -548,13 +548,13 @@ public partial class AnimShots : Node3D
                 Clear();
             }
             for (int i = 0; i < 3; i++)
-                Hero(classes[i], Side.AkBoylar, new Vector3(x0 + i * 1.15f, 0, z0), 2.6415927f, -1, false, body);
+                Hero(classes[i], Side.AkBoylar, new Vector3(x0 + i * 1.15f, 0, z0), MathF.PI - 0.5f, -1, false, body);
             for (int i = 0; i < 3; i++)
-                Hero(classes[i], Side.BozkurtBoylari, new Vector3(x0 + 3.7f + i * 1.15f, 0, z0), 3.6415927f, 1, false, body);
+                Hero(classes[i], Side.BozkurtBoylari, new Vector3(x0 + 3.7f + i * 1.15f, 0, z0), MathF.PI + 0.5f, 1, false, body);
             await Frames(3);
             Freeze();
             mid = Drop(new Vector3(x0 + 3.3f, 0, z0));
-            await Shot("231_karakter_boy" + k + "_" + Suffix, mid + new Vector3(0, Spacing, 5.6f), mid + new Vector3(0, .95f, 0), mid);
+            await Shot("231_karakter_boy" + k + "_" + Suffix, mid + new Vector3(0, 1.5f, 5.6f), mid + new Vector3(0, .95f, 0), mid);
             Clear();
             for (int i = 0; i < 3; i++)
                 Hero(classes[i], Side.AkBoylar, new Vector3(x0 + i * 1.1f, 0, z0), .35f, -1, false, body);
@@ -563,7 +563,7 @@ public partial class AnimShots : Node3D
             await Frames(3);
             Freeze();
             mid = Drop(new Vector3(x0 + 3, 0, z0));
-            await Shot("232_karakter_arka" + k + "_" + Suffix, mid + new Vector3(0, Spacing, -5.2f), mid + new Vector3(0, .95f, 0), mid);
+            await Shot("232_karakter_arka" + k + "_" + Suffix, mid + new Vector3(0, 1.5f, -5.2f), mid + new Vector3(0, .95f, 0), mid);
             Clear();
         }
 
@@ -575,14 +575,14 @@ public partial class AnimShots : Node3D
             {
                 // Each tier n puts a body-0 and a body-1 figure 0.75 m apart, and the pairs are
                 // 1.75 m apart. Example: n=3 has x0+5.25 and x0+6.0.
-                Hero(classes[ci], side, new Vector3(x0 + n * 1.75f, 0, z0), 2.8415928f, n, false, 0);
-                Hero(classes[ci], side, new Vector3(x0 + n * 1.75f + .75f, 0, z0), 2.8415928f, n, false, 1);
+                Hero(classes[ci], side, new Vector3(x0 + n * 1.75f, 0, z0), MathF.PI - 0.3f, n, false, 0);
+                Hero(classes[ci], side, new Vector3(x0 + n * 1.75f + .75f, 0, z0), MathF.PI - 0.3f, n, false, 1);
             }
             await Frames(3);
             Freeze();
             mid = Drop(new Vector3(x0 + 3, 0, z0));
             await Shot("232_karakter_kademe_" + clsName[ci] + "_kadin_" + Suffix, mid + new Vector3(0, 1.4f, 6.4f), mid + new Vector3(0, .95f, 0), mid);
-            await Shot("232_karakter_kademe_" + clsName[ci] + "_kadin_arka_" + Suffix, mid + new Vector3(0, Spacing, -6.4f), mid + new Vector3(0, 1, 0), mid);
+            await Shot("232_karakter_kademe_" + clsName[ci] + "_kadin_arka_" + Suffix, mid + new Vector3(0, 1.5f, -6.4f), mid + new Vector3(0, 1, 0), mid);
             Clear();
         }
 
@@ -613,7 +613,7 @@ public partial class AnimShots : Node3D
                 foreach (byte body in new byte[] { 0, 1 })
                 {
                     Vector3 p = Drop(new Vector3(x0 + 3, 0, z0));
-                    Avatar av = Hero(classes[cx], cx == 1 ? Side.BozkurtBoylari : Side.AkBoylar, p, 2.8415928f, cy, false, body);
+                    Avatar av = Hero(classes[cx], cx == 1 ? Side.BozkurtBoylari : Side.AkBoylar, p, MathF.PI - 0.3f, cy, false, body);
                     await Frames(3);
                     Freeze();
                     var (ratio, clip) = await MeasureStance(stance, av, p, $"{clsName[cx]} kademe {cy} {(body == 1 ? "kadın" : "erkek")}", cx * 2 + body, cy, body == 1);
@@ -633,7 +633,7 @@ public partial class AnimShots : Node3D
             // The NPCs are placed 7 per row, 1.25 m apart, and each next row is 1.7 m farther back
             // (-z). Example: i=9 goes to x0+2.5, z0-1.7.
             Vector3 p = Drop(new Vector3(x0 + i % 7 * 1.25f, 0, z0 - i / 7 * 1.7f));
-            Avatar npc = KarakterDemo.Npc(this, KarakterDemo.Npcs[i], p, 2.9415927f);
+            Avatar npc = KarakterDemo.Npc(this, KarakterDemo.Npcs[i], p, MathF.PI - 0.2f);
             npc.HideBar();
             npc.StripProps();
             temp.Add(npc);
@@ -649,7 +649,7 @@ public partial class AnimShots : Node3D
         {
             // First() throws if a name is missing from KarakterDemo.Npcs, so every name in close
             // must be there.
-            Avatar npc = KarakterDemo.Npc(this, KarakterDemo.Npcs.First(n => n.Item1 == close[i]),
+            Avatar npc = KarakterDemo.Npc(this, KarakterDemo.Npcs.First(n => n.Model == close[i]),
                 Drop(new Vector3(x0 + i * .85f, 0, z0)), MathF.PI + (i % 2 == 0 ? .3f : -.3f));
             npc.HideBar();
             npc.StripProps();
@@ -662,7 +662,7 @@ public partial class AnimShots : Node3D
         Clear();
 
         for (int i = 0; i < 3; i++)
-            Hero(classes[i], i == 0 ? Side.BozkurtBoylari : Side.AkBoylar, new Vector3(x0 + i * 1f, 0, z0), 2.7915928f, 2, true, 0);
+            Hero(classes[i], i == 0 ? Side.BozkurtBoylari : Side.AkBoylar, new Vector3(x0 + i * 1f, 0, z0), MathF.PI - 0.35f, 2, true, 0);
         await Frames(3);
         Freeze("Idle", .4f);
         mid = Drop(new Vector3(x0 + 1, 0, z0));
@@ -672,7 +672,7 @@ public partial class AnimShots : Node3D
         for (int i = 0; i < KarakterDemo.Npcs.Length; i++)
         {
             Vector3 p = Drop(new Vector3(x0 + i % 7 * 1.25f, 0, z0 - i / 7 * 1.7f));
-            Avatar npc = KarakterDemo.Npc(this, KarakterDemo.Npcs[i], p, 2.9415927f);
+            Avatar npc = KarakterDemo.Npc(this, KarakterDemo.Npcs[i], p, MathF.PI - 0.2f);
             npc.HideBar();
             npc.StripProps();
             temp.Add(npc);
@@ -686,7 +686,7 @@ public partial class AnimShots : Node3D
         string[] women = { "tuccar_ayaz_hatun", "boz_kam_tolun_hatun", "ak_kam_isil_ana", "san_agasi_alpagu" };
         for (int i = 0; i < women.Length; i++)
         {
-            Avatar npc = KarakterDemo.Npc(this, KarakterDemo.Npcs.First(n => n.Item1 == women[i]),
+            Avatar npc = KarakterDemo.Npc(this, KarakterDemo.Npcs.First(n => n.Model == women[i]),
                 Drop(new Vector3(x0 + i * .95f, 0, z0)), MathF.PI + (i % 2 == 0 ? .3f : -.3f));
             npc.HideBar();
             npc.StripProps();
@@ -701,8 +701,8 @@ public partial class AnimShots : Node3D
         string[] robe = { "san_agasi_alpagu", "ak_kam_isil_ana", "ak_ayaz_ata", "ak_toren_beyi" };
         for (int i = 0; i < robe.Length; i++)
         {
-            Avatar npc = KarakterDemo.Npc(this, KarakterDemo.Npcs.First(n => n.Item1 == robe[i]),
-                Drop(new Vector3(x0 + i * .95f, 0, z0)), 4.462389f);
+            Avatar npc = KarakterDemo.Npc(this, KarakterDemo.Npcs.First(n => n.Model == robe[i]),
+                Drop(new Vector3(x0 + i * .95f, 0, z0)), MathF.PI * 1.5f - 0.25f);
             npc.HideBar();
             npc.StripProps();
             temp.Add(npc);
@@ -714,17 +714,17 @@ public partial class AnimShots : Node3D
         Clear();
 
         for (int i = 0; i < 4; i++)
-            Hero(CharacterClass.Kam, i < 2 ? Side.AkBoylar : Side.BozkurtBoylari, new Vector3(x0 + i * 1f, 0, z0), 2.3561945f + i * .3f, i == 0 ? -1 : i, false, 0);
+            Hero(CharacterClass.Kam, i < 2 ? Side.AkBoylar : Side.BozkurtBoylari, new Vector3(x0 + i * 1f, 0, z0), MathF.PI * 0.75f + i * .3f, i == 0 ? -1 : i, false, 0);
         await Frames(3);
         Freeze("Walk", .35f);
-        mid = Drop(new Vector3(x0 + Spacing, 0, z0));
+        mid = Drop(new Vector3(x0 + 1.5f, 0, z0));
         await Shot("253_zirh_kam_cuppe_" + Suffix, mid + new Vector3(0, 1, 4.6f), mid + new Vector3(0, .8f, 0), mid);
         Clear();
 
         string[] fur = { "san_agasi_alpagu", "ak_ayaz_ata", "ak_toren_beyi", "yayla_kartalci" };
         for (int i = 0; i < fur.Length; i++)
         {
-            Avatar npc = KarakterDemo.Npc(this, KarakterDemo.Npcs.First(n => n.Item1 == fur[i]),
+            Avatar npc = KarakterDemo.Npc(this, KarakterDemo.Npcs.First(n => n.Model == fur[i]),
                 Drop(new Vector3(x0 + i * .8f, 0, z0)), MathF.PI + (i % 2 == 0 ? .5f : -.5f));
             npc.HideBar();
             npc.StripProps();
@@ -733,7 +733,7 @@ public partial class AnimShots : Node3D
         await Frames(3);
         Freeze();
         mid = Drop(new Vector3(x0 + 1.2f, 0, z0));
-        await Shot("254_npc_omuz_kurk_" + Suffix, mid + new Vector3(0, 1.75f, 2.3f), mid + new Vector3(0, Spacing, 0), mid);
+        await Shot("254_npc_omuz_kurk_" + Suffix, mid + new Vector3(0, 1.75f, 2.3f), mid + new Vector3(0, 1.5f, 0), mid);
         Clear();
 
         static Vector3 Drop(Vector3 p) => new(p.X, WorldBuilder.GroundAt(p.X, p.Z), p.Z);

@@ -38,33 +38,33 @@ public partial class Avatar : Node3D
             {
                 case "kara_kurt": if (!UseModel(Models.KaraKurt(), 1.05f)) BuildWolf(); break;
                 case "cor": if (!UseModel(Models.Cor(), 2f, 0.25f)) BuildCor(); break;
-                case "albasti": if (!UseModel(Models.Albasti(), 2.3f)) BuildUnknownNpc(SkillClipSeconds); break;
+                case "albasti": if (!UseModel(Models.Albasti(), 2.3f)) BuildUnknownNpc(1.6f); break;
                 case "yelbegen": if (!UseModel(Models.Yelbegen(), 4.2f)) BuildUnknownNpc(4.2f); break;
                 case "tepegoz": if (!UseModel(Models.Tepegoz(), 6.3f)) BuildUnknownNpc(6.3f); break;
-                case "kara_yek": if (!UseModel(Models.KaraYek(), 2.1f, 0.3f)) BuildUnknownNpc(SkillClipSeconds); break;
-                case "kormos": if (!UseModel(Models.Kormos(), SkillClipSeconds, 0.35f)) BuildUnknownNpc(SkillClipSeconds); break;
-                case "abasi": if (!UseModel(Models.Abasi(), BigFallHeight)) BuildUnknownNpc(BigFallHeight); break;
-                case "kemik_bekcisi": if (!UseModel(Models.KemikBekcisi(), HorseGallopFrom)) BuildUnknownNpc(HorseGallopFrom); break;
+                case "kara_yek": if (!UseModel(Models.KaraYek(), 2.1f, 0.3f)) BuildUnknownNpc(1.6f); break;
+                case "kormos": if (!UseModel(Models.Kormos(), 1.6f, 0.35f)) BuildUnknownNpc(1.6f); break;
+                case "abasi": if (!UseModel(Models.Abasi(), 3.4f)) BuildUnknownNpc(3.4f); break;
+                case "kemik_bekcisi": if (!UseModel(Models.KemikBekcisi(), 5.4f)) BuildUnknownNpc(5.4f); break;
                 case "yek_anasi": if (!UseModel(Models.YekAnasi(), 4.2f, 0.5f)) BuildUnknownNpc(4.2f); break;
                 case "erlik_yasavulu": if (!UseModel(Models.Yasavul(), 4.4f)) BuildUnknownNpc(4.4f); break;
-                case "kar_kurdu": if (!UseModel(Models.KarKurdu(), LowBlobScale)) BuildWolf(); break;
-                case "kirag_ruhu": if (!UseModel(Models.KiragRuhu(), 1.9f, 0.3f)) BuildUnknownNpc(SkillClipSeconds); break;
-                case "kara_kartal": if (!UseModel(Models.KaraKartal(), 3f, LowBlobScale)) BuildUnknownNpc(SkillClipSeconds); break;
-                case "bora_ruhu": if (!UseModel(Models.BoraRuhu(), 3f, MountBlend)) BuildUnknownNpc(3f); break;
+                case "kar_kurdu": if (!UseModel(Models.KarKurdu(), 1.2f)) BuildWolf(); break;
+                case "kirag_ruhu": if (!UseModel(Models.KiragRuhu(), 1.9f, 0.3f)) BuildUnknownNpc(1.6f); break;
+                case "kara_kartal": if (!UseModel(Models.KaraKartal(), 3f, 1.2f)) BuildUnknownNpc(1.6f); break;
+                case "bora_ruhu": if (!UseModel(Models.BoraRuhu(), 3f, 0.4f)) BuildUnknownNpc(3f); break;
                 case "balbal_bekcisi": if (!UseModel(Models.BalbalBekcisi(), 3.1f)) BuildUnknownNpc(3.1f); break;
                 case "cig_devi": if (!UseModel(Models.CigDevi(), 5.3f)) BuildUnknownNpc(5.3f); break;
                 case "yalmavuz_han": if (!UseModel(Models.YalmavuzHan(), 8.8f)) BuildUnknownNpc(8.8f); break;
                 // The aura is added only when the model loaded; the placeholder box gets none. The
                 // same holds for the two auras on the templates below.
                 case "kizil_ana": if (!UseModel(Models.KizilAna(), 3.8f)) BuildUnknownNpc(3.8f); else AddKizilAnaAura(); break;
-                case "ayaz_ruhu": if (!UseModel(Models.AyazRuhu(), 2.4f, 0.3f)) BuildUnknownNpc(SkillClipSeconds); break;
+                case "ayaz_ruhu": if (!UseModel(Models.AyazRuhu(), 2.4f, 0.3f)) BuildUnknownNpc(1.6f); break;
                 case "kara_ayaz": if (!UseModel(Models.KaraAyaz(), 5.2f, 0.5f)) BuildUnknownNpc(5.2f); else AddM24Aura(false); break;
                 case "ulu_karakus": if (!UseModel(Models.UluKarakus(), 6.4f, 1.8f)) BuildUnknownNpc(6.4f); else AddM24Aura(true); break;
                 // These two templates build their own bodies and fall back to a box when that
                 // fails.
                 case "balikci_ciragi": if (!BuildIrmak()) BuildUnknownNpc(1.55f); break;
                 case "kirmizi_ip_tuzagi": if (!BuildIpTuzagi()) BuildUnknownNpc(1.9f); break;
-                default: BuildUnknownNpc(SkillClipSeconds); break;
+                default: BuildUnknownNpc(1.6f); break;
             }
             // This list and the one for the two bird templates below do not overlap, so the second
             // assignment never overrides the first. Both apply only when a model with an animator
@@ -75,7 +75,7 @@ public partial class Avatar : Node3D
                     or "balbal_bekcisi" or "yalmavuz_han" or "kizil_ana" or "kara_ayaz")
                 _anim.IdleSpeed = 0.65f;
             if (_anim != null && TemplateId is "kara_kartal" or "ulu_karakus")
-                _anim.IdleSpeed = EtekFollow;
+                _anim.IdleSpeed = 0.6f;
             _nameColor = IsBoss ? new Color("ff9a5a")
                 : IsWardTemplate ? Ui.FriendlyNameColor : new Color("f08c7a");
         }
@@ -164,7 +164,7 @@ public partial class Avatar : Node3D
             Position = new Vector3(0, Mathf.Max(1.2f, Height) / 2f, 0) };
         // The selection body sits only on physics layer 2 with an empty mask. It can be hit by
         // picking rays on that layer but detects nothing itself.
-        var body = new StaticBody3D { CollisionLayer = 0x2, CollisionMask = 0, Name = "Secim" };
+        var body = new StaticBody3D { CollisionLayer = PickLayer, CollisionMask = 0, Name = "Secim" };
         body.AddChild(col);
         AddChild(body);
 
@@ -447,7 +447,7 @@ public partial class Avatar : Node3D
         Height = 0.6f;
         var coin = new StandardMaterial3D { AlbedoColor = new Color("e0b04a"), EmissionEnabled = true, Emission = new Color("ffcf5a"), EmissionEnergyMultiplier = 1.6f, Roughness = 0.5f };
         _visual.AddChild(new MeshInstance3D { Mesh = new SphereMesh { Radius = 0.3f, Height = 0.5f }, MaterialOverride = Mat(new Color("8b6a3a"), 0.9f), Position = new Vector3(0, 0.25f, 0) });
-        _visual.AddChild(new MeshInstance3D { Mesh = new CylinderMesh { TopRadius = 0.08f, BottomRadius = ImpactLead, Height = 0.16f }, MaterialOverride = coin, Position = new Vector3(0, 0.55f, 0) });
+        _visual.AddChild(new MeshInstance3D { Mesh = new CylinderMesh { TopRadius = 0.08f, BottomRadius = 0.14f, Height = 0.16f }, MaterialOverride = coin, Position = new Vector3(0, 0.55f, 0) });
         _visual.AddChild(new OmniLight3D { LightColor = new Color("ffcf5a"), LightEnergy = 1.2f, OmniRange = 2.5f, Position = new Vector3(0, 0.8f, 0) });
     }
 

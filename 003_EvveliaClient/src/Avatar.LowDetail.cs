@@ -12,13 +12,13 @@ public partial class Avatar
     {
         if (_anim == null || Dead || Kind != EntityKind.Player) return 0f;
         Arm();
-        var hashName = Models.SkillClips(Class, skillId).Item2;
-        if (!_anim.Has(hashName)) return 0f;
-        float speed = PlayerClipSpeed(hashName, 1f, SkillClipSeconds);
-        float window = Strike(hashName, speed);
+        var clip = Models.SkillClips(Class, skillId).Item2;
+        if (!_anim.Has(clip)) return 0f;
+        float speed = PlayerClipSpeed(clip, 1f, SkillClipSeconds);
+        float window = Strike(clip, speed);
         // The cooldown is the clip's real duration at the playback speed, clamped to a minimum of
         // 0.55 s.
-        _attackCooldown = Mathf.Clamp(_anim.Length(hashName) / speed, 0.55f, LowBlobScale);
+        _attackCooldown = Mathf.Clamp(_anim.Length(clip) / speed, 0.55f, 1.2f);
         return window;
     }
 
@@ -94,7 +94,7 @@ public partial class Avatar
     {
         Arm();
         if (_anim == null || Dead || _anim.Busy) return;
-        _anim.OneShot("Hit", LowBlobScale, 0f);
+        _anim.OneShot("Hit", 1.2f, 0f);
     }
 
     public void StopCast()
@@ -137,7 +137,7 @@ public partial class Avatar
                 Position = new Vector3(0, Height + 1.12f, 0),
                 Billboard = BaseMaterial3D.BillboardModeEnum.Enabled,
                 FontSize = 36, PixelSize = 0.007f, OutlineSize = 14,
-                OutlineModulate = new Color(HitStopSeconds, HitStopSeconds, 0.04f, 0.9f),
+                OutlineModulate = new Color(0.05f, 0.05f, 0.04f, 0.9f),
                 AutowrapMode = TextServer.AutowrapMode.WordSmart, Width = 420,
                 VerticalAlignment = VerticalAlignment.Bottom, Font = Ui.BodyFont,
                 NoDepthTest = false, RenderPriority = 2, OutlineRenderPriority = 1 };
@@ -149,7 +149,7 @@ public partial class Avatar
         _speech.Text = text;
         _speech.Modulate = shout ? new Color("ffb27a") : new Color("fff8e6");
         _speech.Visible = true;
-        _speechLeft = 6.0;
+        _speechLeft = SpeechSeconds;
     }
 
     // QC erişimi: balon görünürse metni, değilse null.
@@ -162,15 +162,15 @@ public partial class Avatar
         var p = GlobalPosition;
         float grad = WorldBuilder.Gradient(p.X, p.Z);
         float settle = _anim != null ? SettleCorpse((float)delta) : 0f;
-        // Corpses follow the death-settle offset, riders sink by at most MountBlend and walkers by
+        // Corpses follow the death-settle offset, riders sink by at most 0.4 m and walkers by
         // at most 0.22, so a steep slope never buries the feet deeply.
         float target = Dead && _anim != null ? settle
-            : Mounted ? -Mathf.Min(MountBlend, grad * 0.55f)
+            : Mounted ? -Mathf.Min(0.4f, grad * 0.55f)
             : -Mathf.Min(0.22f, grad * 0.3f);
         // Exponential smoothing that is frame-rate independent: each frame closes 1 -
-        // e^(-delta*LowFarHz) of the gap to the target, so the settle speed is the same at 30 or
+        // e^(-10·delta) of the gap to the target, so the settle speed is the same at 30 or
         // 144 FPS.
-        _footOffset = Mathf.Lerp(_footOffset, target, 1f - Mathf.Exp(-(float)delta * LowFarHz));
+        _footOffset = Mathf.Lerp(_footOffset, target, 1f - Mathf.Exp(-(float)delta * 10f));
         var rig = _anim?.Rig;
         if (rig != null) rig.SlopeFeet = grad > 0.06f && !Mounted && !Jumping && !Dead && NearCamera(SlopeDistance);
         _visual.Position = new Vector3(_visual.Position.X,
@@ -204,11 +204,11 @@ public partial class Avatar
             // A jump of more than 4 units in one frame is treated as a teleport and counts as zero
             // speed, so the locomotion blend is not thrown into a sprint.
             float rawSpeed = moved > 4f ? 0f : moved / (float)delta;
-            _speed = Mathf.Lerp(_speed, rawSpeed, 1f - Mathf.Exp(-(float)delta * LowFarHz));
+            _speed = Mathf.Lerp(_speed, rawSpeed, 1f - Mathf.Exp(-(float)delta * 10f));
             float yaw = Rotation.Y;
             float yawRate = _hasLastYaw ? Mathf.AngleDifference(_lastYaw, yaw) / (float)delta : 0f;
             _lastYaw = yaw; _hasLastYaw = true;
-            _anim.Tick((float)delta, _speed, _moveState, yawRate, NearCamera(GameSettings.LowCost ? 15f : 40f));
+            _anim.Tick((float)delta, _speed, _moveState, yawRate, NearCamera(GameSettings.LowCost ? LowRigDistance : RigDistance));
             int every = LowAnimEvery();
             // The phase argument spreads throttled avatars across frames by instance id, so they
             // don't all tick on the same frame. Throttle is still called with every==1 while
@@ -229,7 +229,7 @@ public partial class Avatar
         if (Kind == EntityKind.Loot)
         {
             _bob += (float)delta;
-            _visual.Position = new Vector3(0, HitStopSeconds + Mathf.Sin(_bob * 3f) * HitStopSeconds, 0);
+            _visual.Position = new Vector3(0, 0.05f + Mathf.Sin(_bob * 3f) * 0.05f, 0);
             _visual.Rotation = new Vector3(0, _bob * 0.8f, 0);
         }
         if (_marker is { Visible: true })
@@ -348,7 +348,7 @@ public partial class Avatar
         var gn = WorldBuilder.GroundNormal(p.X, p.Z);
         // On ground steeper than about 60° the blob lies flat instead of tilting into the wall.
         if (gn.Y < 0.5f) gn = Vector3.Up;
-        float r = Mathf.Max(0.42f, BodyRadius * MountedLift) * (Mounted ? 1.9f : 1f)
+        float r = Mathf.Max(0.42f, BodyRadius * 1.25f) * (Mounted ? 1.9f : 1f)
             * (FoeContact && !GameSettings.LowCost ? 1.5f : 1f)
             * (GameSettings.LowCost ? LowBlobScale : 1f);
         // Builds an orthonormal basis with the blob's up along the ground normal. right and fwd
@@ -368,7 +368,7 @@ public partial class Avatar
         var cam = GetViewport()?.GetCamera3D();
         if (cam == null) return 1;
         float dist = cam.GlobalPosition.DistanceSquaredTo(GlobalPosition);
-        if (dist < 9f) return 1;
+        if (dist < LowNearAnim * LowNearAnim) return 1;
         // The distances are squared: under 3 m every frame, 50 m and beyond none. Between them,
         // for example at 60 FPS and LowMidHz 20, every 3rd frame.
         if (dist >= 2500f) return 0;
@@ -441,7 +441,7 @@ public partial class Avatar
         if (!_etekApplied) return;
         _etekApplied = false;
         foreach (var e in _etek)
-            if (GodotObject.IsInstanceValid(e.Item1)) e.Item1.Transform = e.Item2;
+            if (GodotObject.IsInstanceValid(e.piece)) e.piece.Transform = e.rest;
     }
 
     private void TickEtek(double delta)
@@ -462,9 +462,9 @@ public partial class Avatar
             var boneRot = (_etekSkel.GetBoneGlobalPose(bone).Basis * restBasis.Inverse()).GetRotationQuaternion();
             // A slerp with a negative weight turns against the bone's rotation by 40% of it, so
             // the skirt plate lags behind the thigh instead of clipping through it.
-            var counter = Quaternion.Identity.Slerp(boneRot, -0.39999998f);
+            var counter = Quaternion.Identity.Slerp(boneRot, EtekFollow - 1f);
             var sway = new Quaternion(Vector3.Right, 0.035f * Mathf.Sin(t * 1.9f + phase) + 0.012f * Mathf.Sin(t * 4.3f + phase * 2f))
-                * new Quaternion(Vector3.Back, 0.025f * Mathf.Sin(t * AttackClipSeconds + phase * 1.7f));
+                * new Quaternion(Vector3.Back, 0.025f * Mathf.Sin(t * 1.3f + phase * 1.7f));
             var restRot = restBasis.GetRotationQuaternion();
             // The sway is conjugated by the rest rotation, so it acts in the bone's rest frame,
             // and it is then applied on top of the stored rest transform.
@@ -522,7 +522,7 @@ public partial class Avatar
                 0.35f + 0.45f * strength, 4 + (int)(5f * strength));
         }
         if (cam is OrbitCamera orbit && dist < StompShakeDistance)
-            orbit.Shake(FlinchLight * strength * (1f - dist / StompShakeDistance));
+            orbit.Shake(0.2f * strength * (1f - dist / StompShakeDistance));
     }
 
     // ---- Toynak sesleri --------------------------------------------------------------------
@@ -534,7 +534,7 @@ public partial class Avatar
             return;
         }
         float len = (float)_horseAp.CurrentAnimationLength;
-        if (len <= HitStopSeconds || _horseAp.CurrentAnimation != (StringName)_horseClip)
+        if (len <= 0.05f || _horseAp.CurrentAnimation != (StringName)_horseClip)
         {
             _horsePrev = -1f;
             return;
@@ -549,9 +549,9 @@ public partial class Avatar
         // previous value.
         if (prev < 0f) return;
         // The forward advance is taken modulo 1, so a loop wraparound still counts. Advances of
-        // MountBlend or more are treated as a seek or clip jump and fire nothing.
+        // 0.4 or more are treated as a seek or clip jump and fire nothing.
         float advance = Mathf.PosMod(phase - prev, 1f);
-        if (advance <= 0f || advance >= MountBlend) return;
+        if (advance <= 0f || advance >= 0.4f) return;
         bool gallop = _horseClip == "Gallop";
         var steps = gallop ? _horseGallopSteps : _horseWalkSteps;
         // Without gait data, the four hooves are spaced a quarter cycle apart from the contact
@@ -588,7 +588,7 @@ public partial class Avatar
                 audio.PlayAt(pos, sounds[hoof % sounds.Length], vol, ev.Pitch * (hoof >= 2 ? 0.96f : 1.03f), 0.03f);
             }
         }
-        Footstep.Step(pos, StepSpecies.Horse, IsLocal, -7f, hoof % 2);
+        Footstep.Step(pos, StepSpecies.Horse, IsLocal, HorseLayerDb, hoof % 2);
     }
 
     // ---- Ganimet ---------------------------------------------------------------------------
@@ -622,8 +622,8 @@ public partial class Avatar
 
     private static (float, float, float) PillarSpec(ItemRarity r) => r switch
     {
-        ItemRarity.Rare => (MaxPlateLift, 0.11f, 0.95f),
-        ItemRarity.Epic => (BigFallHeight, 0.12f, 0.95f),
+        ItemRarity.Rare => (2.5f, 0.11f, 0.95f),
+        ItemRarity.Epic => (3.4f, 0.12f, 0.95f),
         ItemRarity.Legendary => (4.6f, 0.16f, 0.95f),
         _ => (0f, 0f, 0f),
     };
@@ -641,10 +641,10 @@ public partial class Avatar
     {
         Node3D bag = Models.Prop("res://assets/props/fantasy_props.glb", "Bag", 0.85f, true);
         if (bag == null) return false;
-        Height = EtekFollow;
+        Height = 0.6f;
         // The seed comes from the low 8 bits of the name hash, giving 0–255 steps, so bags bob out
         // of phase with each other.
-        _lootSeed = (Name.ToString().GetHashCode() & 255) * HitStopSeconds;
+        _lootSeed = (Name.ToString().GetHashCode() & 255) * 0.05f;
         _lootBagGlow = new StandardMaterial3D { Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
             BlendMode = BaseMaterial3D.BlendModeEnum.Add, ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded };
         if (!GameSettings.LowCost)

@@ -74,7 +74,7 @@ public partial class Avatar : Node3D
     /// A NaN X marks that no position has been stored yet.
     /// </summary>
     private Vector3 _blobAt = new Vector3(float.NaN, 0, 0);
-    private readonly List<(Node3D p, Transform3D rest, int bi, float cap)> _etek = new();
+    private readonly List<(Node3D piece, Transform3D rest, int bone, float phase)> _etek = new();
 
     private Vector3 _lootBagBase = Vector3.One;
     private float _lootScaleKey = -1f;
@@ -83,8 +83,8 @@ public partial class Avatar : Node3D
     private string _horseClip = "";
     private float _mountT = 1f;
     private float _dismountT = -1f;
-    private float _horseWalk = 3.6f;
-    private float _horseGallop = 6f;
+    private float _horseWalk = HorseWalkSpeed;
+    private float _horseGallop = HorseGallopSpeed;
     private Gait.Step[] _horseWalkSteps = System.Array.Empty<Gait.Step>();
     private Gait.Step[] _horseGallopSteps = System.Array.Empty<Gait.Step>();
     /// <summary>

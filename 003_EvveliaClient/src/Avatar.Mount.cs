@@ -11,10 +11,10 @@ public partial class Avatar
 	private void AddM24Aura(bool karakus)
 	{
 		Color light = karakus ? new Color(0.9f, 0.45f, 2f) : new Color(0.35f, 0.9f, 2f);
-		float r = karakus ? 2.6f : MaxPlateLift;
+		float r = karakus ? 2.6f : 2.5f;
 		Node3D aura = new() { Name = "Aura" };
 		aura.AddChild(new MeshInstance3D {
-			Mesh = new TorusMesh { InnerRadius = r - FlinchLight, OuterRadius = r + 0.1f, Rings = 48, RingSegments = 4 },
+			Mesh = new TorusMesh { InnerRadius = r - 0.2f, OuterRadius = r + 0.1f, Rings = 48, RingSegments = 4 },
 			MaterialOverride = new StandardMaterial3D {
 				ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded, BlendMode = BaseMaterial3D.BlendModeEnum.Add,
 				Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
@@ -23,7 +23,7 @@ public partial class Avatar
 			Position = new Vector3(0f, 0.12f, 0f), Scale = new Vector3(1f, 0.04f, 1f),
 			CastShadow = GeometryInstance3D.ShadowCastingSetting.Off });
 		aura.AddChild(new MeshInstance3D {
-			Mesh = new CylinderMesh { TopRadius = r - FlinchLight, BottomRadius = r - FlinchLight, Height = 0.01f, RadialSegments = 48 },
+			Mesh = new CylinderMesh { TopRadius = r - 0.2f, BottomRadius = r - 0.2f, Height = 0.01f, RadialSegments = 48 },
 			MaterialOverride = new StandardMaterial3D {
 				ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded, BlendMode = BaseMaterial3D.BlendModeEnum.Add,
 				Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
@@ -32,21 +32,21 @@ public partial class Avatar
 			CastShadow = GeometryInstance3D.ShadowCastingSetting.Off });
 		OmniLight3D lamp = new() {
 			LightColor = karakus ? new Color("9a6aff") : new Color("7ad0ff"),
-			LightEnergy = AttackClipSeconds, OmniRange = 9f,
+			LightEnergy = 1.3f, OmniRange = 9f,
 			Position = new Vector3(0f, karakus ? 2.6f : 2.2f, 0f) };
 		aura.AddChild(lamp);
 		Gradient grad = new();
 		grad.SetColor(0, new Color(light.R * 0.5f, light.G * 0.5f, light.B * 0.5f, 0.85f));
 		grad.SetColor(1, new Color(light.R * 0.5f, light.G * 0.5f, light.B * 0.5f, 0f));
 		aura.AddChild(new CpuParticles3D {
-			Amount = 40, Lifetime = karakus ? 3.2f : HorseWalkSpeed,
-			Mesh = new QuadMesh { Size = karakus ? new Vector2(0.07f, FlinchLight) : new Vector2(0.11f, 0.11f),
+			Amount = 40, Lifetime = karakus ? 3.2f : 3.6f,
+			Mesh = new QuadMesh { Size = karakus ? new Vector2(0.07f, 0.2f) : new Vector2(0.11f, 0.11f),
 				Material = new StandardMaterial3D { ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded,
 					BlendMode = BaseMaterial3D.BlendModeEnum.Add, Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
 					BillboardMode = BaseMaterial3D.BillboardModeEnum.Particles, VertexColorUseAsAlbedo = true, AlbedoColor = light }},
-			EmissionShape = CpuParticles3D.EmissionShapeEnum.Sphere, EmissionSphereRadius = r * ScabbardCounter,
-			Direction = karakus ? Vector3.Down : Vector3.Up, Spread = SlopeDistance,
-			Gravity = new Vector3(0f, karakus ? -0.5f : MountBlend, 0f),
+			EmissionShape = CpuParticles3D.EmissionShapeEnum.Sphere, EmissionSphereRadius = r * 0.7f,
+			Direction = karakus ? Vector3.Down : Vector3.Up, Spread = 25f,
+			Gravity = new Vector3(0f, karakus ? -0.5f : 0.4f, 0f),
 			InitialVelocityMin = 0.3f, InitialVelocityMax = 0.9f, ColorRamp = grad,
 			Position = new Vector3(0f, karakus ? 2.4f : 0.3f, 0f) });
 		_visual.AddChild(aura);
@@ -159,7 +159,7 @@ public partial class Avatar
 		if (_mountT < 1f) { // biniş sürüyor
 			_mountT = Mathf.Min(1f, _mountT + dt / MountBlend);
 			float s = Mathf.SmoothStep(0f, 1f, _mountT);
-			_horse.Position = new Vector3(0.9f * (1f - Mathf.SmoothStep(0f, 1f, Mathf.Min(1f, _mountT * SkillClipSeconds))), 0f, 0f);
+			_horse.Position = new Vector3(MountSide * (1f - Mathf.SmoothStep(0f, 1f, Mathf.Min(1f, _mountT * 1.6f))), 0f, 0f);
 			if (_mountT >= 1f) {
 				_horse.Position = Vector3.Zero;
 				_modelRoot.Reparent(_riderSeat, false); // temas karesi: kök artık oturağa çocuk
@@ -172,10 +172,9 @@ public partial class Avatar
 		} else if (_dismountT >= 0f) { // iniş sürüyor
 			_dismountT = Mathf.Min(1f, _dismountT + dt / MountBlend);
 			float s = Mathf.SmoothStep(0f, 1f, _dismountT);
-			var a = _hopFrom;
-			var b = a.InterpolateWith(Standing, s);
+			var b = _hopFrom.InterpolateWith(Standing, s);
 			_modelRoot.Transform = b with { Origin = b.Origin + Vector3.Up * Mathf.Sin(s * Mathf.Pi) * 0.25f };
-			_horse.Position = new Vector3(0.9f * Mathf.SmoothStep(0f, 1f, Mathf.Max(0f, _dismountT * 1.4f - MountBlend)), 0f, 0f);
+			_horse.Position = new Vector3(MountSide * Mathf.SmoothStep(0f, 1f, Mathf.Max(0f, _dismountT * 1.4f - 0.4f)), 0f, 0f);
 			if (_dismountT >= 1f) {
 				// İniş bitti: bir toz bulutu.
 				if (NearCamera(60f))
@@ -281,7 +280,7 @@ public partial class Avatar
 		float speed = walk.Speed * root.Scale.X;
 		if (speed > 1f && speed < 8f) _horseWalk = speed;
 		float gall = gallop.Speed * root.Scale.X;
-		if (gall > 3f && gall < LowMidHz) _horseGallop = gall;
+		if (gall > 3f && gall < 20f) _horseGallop = gall;
 		_horseWalkContact = walk.LeftContact;
 		_horseGallopContact = gallop.LeftContact;
 		Gait.Step[] ScanHooves(string clip)
@@ -320,18 +319,18 @@ public partial class Avatar
 		_visual.Rotation = new Vector3(0, rng.RandfRange(0f, Mathf.Tau), 0);
 
 		switch (TemplateId) {
-			case "sifali_ot": BuildHerb(rng); _nodeFull.Scale = Vector3.One * 1.7f; _nodeRemnant.Scale = Vector3.One * 1.4f; Height = LowBlobScale; break;
-			case "demir_cevheri": BuildOre(rng); Height = AttackClipSeconds; break;
+			case "sifali_ot": BuildHerb(rng); _nodeFull.Scale = Vector3.One * 1.7f; _nodeRemnant.Scale = Vector3.One * 1.4f; Height = 1.2f; break;
+			case "demir_cevheri": BuildOre(rng); Height = 1.3f; break;
 			case "kayin_odunu": BuildLog(rng); Height = 1.1f; break;
-			case "kara_tas": BuildDarkStone(rng); Height = SkillClipSeconds; break;
+			case "kara_tas": BuildDarkStone(rng); Height = 1.6f; break;
 			default:
-				_nodeFull.AddChild(Part(RockMesh(rng, EtekFollow, ScabbardCounter, 7, 4), Mat(new Color("8a8a80"), 0.9f)));
+				_nodeFull.AddChild(Part(RockMesh(rng, 0.6f, 0.7f, 7, 4), Mat(new Color("8a8a80"), 0.9f)));
 				Height = 1f;
 				break;
 		}
 
 		_nodeGlint = Glint(NodeColors.GetValueOrDefault(TemplateId, new Color("f0e0a0")));
-		_nodeGlint.Position = new Vector3(0, Height * EtekFollow, 0);
+		_nodeGlint.Position = new Vector3(0, Height * 0.6f, 0);
 		AddChild(_nodeGlint);
 		_nameColor = new Color("b8e0a0");
 		NodeAvailable = hp > 0;
@@ -385,7 +384,7 @@ public partial class Avatar
 				_ => new Color("d0d0c0"),
 			};
 			_gatherBurst = new CpuParticles3D {
-				Amount = MaxPlates,
+				Amount = 10,
 				Lifetime = 0.7f,
 				OneShot = true,
 			};
@@ -404,7 +403,7 @@ public partial class Avatar
 			_gatherBurst.Gravity = new Vector3(0, -6f, 0);
 			_gatherBurst.InitialVelocityMin = 1.4f;
 			_gatherBurst.InitialVelocityMax = 2.6f;
-			_gatherBurst.ScaleAmountMin = EtekFollow;
+			_gatherBurst.ScaleAmountMin = 0.6f;
 			_gatherBurst.ScaleAmountMax = 1.4f;
 			_gatherBurst.Position = new Vector3(0, Height * 0.45f, 0);
 			AddChild(_gatherBurst);
@@ -429,16 +428,16 @@ public partial class Avatar
 		var leafMat2 = Mat(new Color("78b04e"), 0.85f);
 		leafMat2.CullMode = BaseMaterial3D.CullModeEnum.Disabled;
 		var stemMat = Mat(new Color("5b7a34"), 0.9f);
-		var petalMat = Mat(new Color("f2ead0"), ScabbardCounter);
-		var centerMat = Mat(new Color("e8b83a"), EtekFollow);
+		var petalMat = Mat(new Color("f2ead0"), 0.7f);
+		var centerMat = Mat(new Color("e8b83a"), 0.6f);
 
 		int clusters = rng.RandiRange(2, 3);
 		for (int c = 0; c < clusters; c++) {
 			Vector3 c0 = c == 0 ? Vector3.Zero : new Vector3(rng.RandfRange(-0.45f, 0.45f), 0f, rng.RandfRange(-0.45f, 0.45f));
 			float cscale = c == 0 ? 1f : rng.RandfRange(0.55f, 0.8f);
-			int rard = rng.RandiRange(7, MaxPlates);
-			for (int i = 0; i < rard; i++) {
-				float az = Mathf.Tau * i / rard + rng.RandfRange(-0.25f, 0.25f);
+			int leaves = rng.RandiRange(7, 10);
+			for (int i = 0; i < leaves; i++) {
+				float az = Mathf.Tau * i / leaves + rng.RandfRange(-0.25f, 0.25f);
 				float len = rng.RandfRange(0.35f, 0.55f) * cscale;
 				float tilt = rng.RandfRange(0.45f, 0.95f);
 				var leaf = Part(LeafMesh(len, len * 0.32f), i % 3 == 0 ? leafMat2 : leafMat);
@@ -468,7 +467,7 @@ public partial class Avatar
 		for (int i = 0; i < 6; i++) {
 			float a = Mathf.Tau * i / 6f + rng.RandfRange(-0.3f, 0.3f);
 			var spike = Part(new CylinderMesh { TopRadius = 0.010f, BottomRadius = 0.016f, Height = 0.1f, RadialSegments = 4, Rings = 1 }, burrMat);
-			spike.Position = new Vector3(Mathf.Cos(a) * 0.1f, HitStopSeconds, Mathf.Sin(a) * 0.1f);
+			spike.Position = new Vector3(Mathf.Cos(a) * 0.1f, 0.05f, Mathf.Sin(a) * 0.1f);
 			spike.Rotation = new Vector3(rng.RandfRange(-0.3f, 0.3f), 0, rng.RandfRange(-0.3f, 0.3f));
 			_nodeRemnant.AddChild(spike);
 		}

@@ -37,7 +37,7 @@ public partial class Avatar : Node3D
         {
             return Overlays[(c, hover, lowWardenShade, valueCap)] =
                 Look.FoeSelectRim(lowWardenShade, valueCap,
-                    hover ? c.Lerp(Colors.White, 0.35f) with { A = 0.45f } : (c * 0.85f) with { A = EtekFollow },
+                    hover ? c.Lerp(Colors.White, 0.35f) with { A = 0.45f } : (c * 0.85f) with { A = 0.6f },
                     hover ? 1.1f : 1.8f);
         }
 
@@ -49,7 +49,7 @@ public partial class Avatar : Node3D
         // İnce dış çerçeve sınıf renginde; hover rengi beyaza doğru açar.
         var outline = new Godot.ShaderMaterial { Shader = GD.Load<Godot.Shader>("res://shaders/outline.gdshader") };
         outline.SetShaderParameter("color", hover ? c.Lerp(Colors.White, 0.35f) : c);
-        outline.SetShaderParameter("width_px", hover ? AttackClipSeconds : 2.4f);
+        outline.SetShaderParameter("width_px", hover ? 1.3f : 2.4f);
         mat.NextPass = outline;
         return Overlays[(c, hover, lowWardenShade, valueCap)] = mat;
     }
@@ -103,7 +103,7 @@ public partial class Avatar : Node3D
                 : HudStyle.MarkObject);
         _ringMat.SetShaderParameter("color", c);
         // düşman halkası kesikli, dost halkası düz
-        _ringMat.SetShaderParameter("dashes", hostile ? FullPlateRange : 0f);
+        _ringMat.SetShaderParameter("dashes", hostile ? 12f : 0f);
         // ince hover / net hedef
         _ringMat.SetShaderParameter("strength", _targeted ? 1f : 0.42f);
         _ringMat.SetShaderParameter("pulse", _targeted ? 1f : 0f);
@@ -161,7 +161,7 @@ public partial class Avatar : Node3D
         _sideRing.Visible = want;
         if (!want || _sideRingMat == null) return;
         _sideRingMat.SetShaderParameter("color", partyMine ? HudStyle.PartyRing : HudStyle.FoeRing);
-        _sideRingMat.SetShaderParameter("dashes", partyMine ? 0f : FullPlateRange);
+        _sideRingMat.SetShaderParameter("dashes", partyMine ? 0f : 12f);
         _sideRingMat.SetShaderParameter("strength", 1f);
         _sideRingMat.SetShaderParameter("pulse", 0f);
         // parti halkası daha ince
@@ -186,7 +186,7 @@ public partial class Avatar : Node3D
         }
         // This exponential smoothing does not depend on frame rate; the lift snaps to its target
         // once within 0.002 so it stops drifting.
-        float liftK = 1f - Mathf.Exp(-(float)GetProcessDeltaTime() * LootPunchFar);
+        float liftK = 1f - Mathf.Exp(-(float)GetProcessDeltaTime() * 14f);
         _plateLift = Mathf.Abs(_plateLiftWant - _plateLift) < 0.002f
             ? _plateLiftWant : Mathf.Lerp(_plateLift, _plateLiftWant, liftK);
         float plateY = PlateBaseY + _plateLift;
@@ -203,7 +203,7 @@ public partial class Avatar : Node3D
         {
             bool small = Kind is EntityKind.ResourceNode or EntityKind.Loot;
             float scale = WorldText.ClampScale(vp, _nameplate.GlobalPosition,
-                _nameplate.FontSize * _nameplate.PixelSize, 11f, small ? StompShakeDistance : 15f, out float dist);
+                _nameplate.FontSize * _nameplate.PixelSize, NameMinPx, small ? 16f : NameMaxPx, out float dist);
             // Scale is written only on changes above 0.4 %, so tiny camera moves do not touch the
             // node every frame.
             if (Mathf.Abs(_nameplate.Scale.X - scale) > scale * 0.004f)
@@ -216,7 +216,7 @@ public partial class Avatar : Node3D
                     * WorldText.PixelsPerMeter(vp, _nameplate.GlobalPosition, out _) * scale
                     / Mathf.Max(0.01f, ui) * _subPlate.FontSize / _nameplate.FontSize;
                 // alt metin 11 px'in altına inmesin
-                float subScale = subPx > 0.01f ? Mathf.Max(1f, 11f / subPx) : 1f;
+                float subScale = subPx > 0.01f ? Mathf.Max(1f, SubMinPx / subPx) : 1f;
                 if (Mathf.Abs(_subPlate.Scale.X - subScale) > 0.01f)
                 {
                     _subPlate.Scale = new Vector3(subScale, subScale, subScale);
@@ -229,15 +229,15 @@ public partial class Avatar : Node3D
             // Alpha is rounded to fixed steps so the colour key below changes only now and then,
             // not on every small distance change.
             float alpha = focus || IsLocal ? 1f
-                : Mathf.Round((1f - (small ? Mathf.SmoothStep(StompDustDistance, 48f, dist) : Mathf.SmoothStep(60f, 85f, dist)))
-                    * StompDustDistance) / StompDustDistance;
+                : Mathf.Round((1f - (small ? Mathf.SmoothStep(32f, 48f, dist) : Mathf.SmoothStep(60f, 85f, dist)))
+                    * 32f) / 32f;
             _plateBaseA = alpha;
             // A fully faded plate is hidden, and declutter then skips it because it checks
             // Visible.
             if (alpha <= 0f) _nameplate.Visible = false;
             _plateShow = Mathf.MoveToward(_plateShow,
                 _plateKeep || focus || IsLocal || InMyParty ? 1f : 0f, (float)GetProcessDeltaTime() * 5f);
-            alpha = Mathf.Round(alpha * _plateShow * _plateDim * StompDustDistance) / StompDustDistance;
+            alpha = Mathf.Round(alpha * _plateShow * _plateDim * 32f) / 32f;
             Color tint = _nameplate.Modulate;
             tint.A = 1f;
             var key = (tint, alpha, _hovered && _subHint.Length > 0, Dead);
@@ -249,7 +249,7 @@ public partial class Avatar : Node3D
         if (_bar.Visible)
         {
             float barK = WorldText.ClampScale(vp, _bar.GlobalPosition, 1f * _barBaseScale.X,
-                40f * _barBaseScale.X, BarMaxPx * _barBaseScale.X, out float barDist);
+                BarMinPx * _barBaseScale.X, BarMaxPx * _barBaseScale.X, out float barDist);
             if (Mathf.Abs(_bar.Scale.X - _barBaseScale.X * barK) > 0.004f * barK)
                 _bar.Scale = _barBaseScale * barK;
             // The bar yields at 6 per second, so it fades in or out over about 0.17 s.
@@ -260,7 +260,7 @@ public partial class Avatar : Node3D
         var mk = _marker;
         if (mk is { Visible: true })
         {
-            float ms = WorldText.ClampScale(vp, mk.GlobalPosition, mk.FontSize * mk.PixelSize, 34f, LootHaloMinPx, out _);
+            float ms = WorldText.ClampScale(vp, mk.GlobalPosition, mk.FontSize * mk.PixelSize, 34f, 64f, out _);
             if (Mathf.Abs(mk.Scale.X - ms) > ms * 0.004f)
                 mk.Scale = new Vector3(ms, ms, ms);
             _markerY = plateY + MarkerOffset();
@@ -320,7 +320,7 @@ public partial class Avatar : Node3D
         if (!_bar.Visible || cam.IsPositionBehind(_bar.GlobalPosition)) return null;
         float pxPerM = WorldText.PixelsPerMeter(GetViewport(), _bar.GlobalPosition, out _);
         Vector2 center = cam.UnprojectPosition(_bar.GlobalPosition);
-        Vector2 size = new Vector2(1.04f * _bar.Scale.X, ImpactLead * _bar.Scale.Y) * pxPerM;
+        Vector2 size = new Vector2(1.04f * _bar.Scale.X, 0.14f * _bar.Scale.Y) * pxPerM;
         return new Rect2(center - size / 2f, size);
     }
 
@@ -399,7 +399,7 @@ public partial class Avatar : Node3D
             if (bar is { Visible: true, Fade: > 0.01f })
             {
                 Vector2 c = cam.UnprojectPosition(p.ToGlobal(new Vector3(0f, p.PlateBaseY - PlateY + 0.3f, 0f)));
-                float h = ImpactLead * bar.Scale.Y * pxPerM * 0.5f;
+                float h = 0.14f * bar.Scale.Y * pxPerM * 0.5f;
                 float w = 1.04f * bar.Scale.X * pxPerM;
                 bottom = Mathf.Max(bottom, c.Y + h);
                 dims = Mathf.Max(dims, w);
@@ -449,7 +449,7 @@ public partial class Avatar : Node3D
                         {
                             // The shift puts this rect's bottom 5 px above the other rect's top; a
                             // bottom at 300 against a top at 280 moves it up 25 px.
-                            float shift = pr.End.Y - q.Position.Y + 5f;
+                            float shift = pr.End.Y - q.Position.Y + PlateGapPx;
                             pr.Position -= new Vector2(0f, shift);
                             lift += shift;
                             hit = true;
@@ -509,7 +509,7 @@ public partial class Avatar : Node3D
                 Models.AttachToBone(model, "pelvis", tube,
                     new Transform3D(Basis.FromEuler(new Vector3(0f, Mathf.Pi / 2f, 0f)), pelvis + new Vector3(-0.2f, 0.04f, 0.08f)));
         }
-        AddUlakProp("ulak_istasyon", new Vector3(MountBlend, 0f, -2.5f), 0f, 1f);
+        AddUlakProp("ulak_istasyon", new Vector3(0.4f, 0f, -2.5f), 0f, 1f);
         AddUlakProp("ulak_direk", new Vector3(-2.5f, 0f, 0.3f), 15f, 1f);
         Node3D falcon = Models.Prop("res://assets/custom/ulak.glb", "ulak_sahin", 1f, true);
         if (falcon != null)
@@ -530,11 +530,11 @@ public partial class Avatar : Node3D
         _falconT += dt;
         // The product of two clamped sines is zero for much of the time, so the falcon rests at
         // -35° yaw between short movement spells.
-        float fade = Mathf.Max(0f, Mathf.Sin(_falconT * ScabbardCounter))
+        float fade = Mathf.Max(0f, Mathf.Sin(_falconT * 0.7f))
             * Mathf.Max(0f, Mathf.Sin(_falconT * 0.31f + 1f));
         _postFalcon.RotationDegrees = new Vector3(
             fade * 6f,
-            -35f + Mathf.Sin(_falconT * 0.45f) * SlopeDistance * fade,
+            -35f + Mathf.Sin(_falconT * 0.45f) * 25f * fade,
             Mathf.Sin(_falconT * 3f) * fade * 3f);
     }
 
@@ -553,8 +553,8 @@ public partial class Avatar : Node3D
         if (lowSwap) Look.SetOverlay(_modelRoot, FullOverlay);
         // The flash starts from the current value when that is higher, so a quick second hit does
         // not dim first.
-        _flashTween.TweenMethod(new Callable(this, MethodName.SetFlash), Mathf.Max(_flash, peak * EtekFollow), peak, 0.04);
-        _flashTween.TweenMethod(new Callable(this, MethodName.SetFlash), peak, 0f, crit ? 0.3 : JumpGrace)
+        _flashTween.TweenMethod(new Callable(this, MethodName.SetFlash), Mathf.Max(_flash, peak * 0.6f), peak, 0.04);
+        _flashTween.TweenMethod(new Callable(this, MethodName.SetFlash), peak, 0f, crit ? 0.3 : 0.2)
             .SetEase(Tween.EaseType.Out).SetTrans(Tween.TransitionType.Quad);
         if (lowSwap) _flashTween.TweenCallback(Callable.From(EndLowFlash));
     }

@@ -13,7 +13,7 @@ public partial class Avatar : Node3D
     static double JumpClock => Time.GetTicksUsec() / 1e6;
     public bool Jumping => _jumpPending || _jumpInAir;
     // True from jump start until arc end plus a short grace.
-    public bool JumpRecent => Jumping || JumpClock < _jumpStart + 0.65f + JumpGrace;
+    public bool JumpRecent => Jumping || JumpClock < _jumpStart + Formulas.JumpDuration + JumpGrace;
     // The avatar's current vertical jump offset (0 = grounded).
     public float JumpHeightNow { get; private set; }
 
@@ -67,7 +67,7 @@ public partial class Avatar : Node3D
                 RadialSegments = 14, Rings = 1, CapTop = false, CapBottom = false,
             };
             AddLootPart(LootPart(_lootPillar, 0, tint, strength, new Vector3(radius * 2f, height, radius * 2f),
-                0.4f + height * 0.5f), 6f, 8f, true);
+                0.4f + height * 0.5f), LootPillarMinPx, 8f, true);
         }
         _lootLight = new OmniLight3D
         {
@@ -128,7 +128,7 @@ public partial class Avatar : Node3D
         {
             if (!IsInstanceValid(mi)) continue;
             if (mi.MaterialOverride is ShaderMaterial mat)
-                mat.SetShaderParameter("punch", Mathf.SmoothStep(6f, LootPunchFar, dist));
+                mat.SetShaderParameter("punch", Mathf.SmoothStep(LootPunchNear, LootPunchFar, dist));
             // Growth is the ratio of wanted pixels to current pixels, clamped to [1, maxScale];
             // e.g. minPx 20 at uiScale 1.5 on a 2.2 m disc at 5 px/m gives 30/11 ≈ 2.73, under the
             // cap of 3, so parts never shrink below base and never exceed the cap.
@@ -246,7 +246,7 @@ public partial class Avatar : Node3D
     {
         if (Kind != EntityKind.Player || Dead) return;
         // A start older than the whole arc has nothing left to play.
-        if (JumpClock - start >= 0.65f) return;
+        if (JumpClock - start >= Formulas.JumpDuration) return;
         // Restarting mid-air: cancel the running jump clip first.
         if (_jumpInAir) _anim?.JumpCancel();
         // The stamp may lie in the past, so a late start joins the arc partway through.
@@ -294,7 +294,7 @@ public partial class Avatar : Node3D
             _jumpLooping = true;
             _anim?.JumpLoop();
         }
-        if (t >= 0.65f)
+        if (t >= Formulas.JumpDuration)
         {
             _jumpInAir = false;
             SetJumpHeight(0f);

@@ -614,11 +614,11 @@ public partial class Avatar : Node3D
             _attackAlt = !_attackAlt;
             clip = _attackAlt ? "Attack_Melee" : "Attack_Melee2";
         }
-        // For players, the speed is at least MountedLift and is high enough to fit the clip into
+        // For players, the speed is at least 1.25 and is high enough to fit the clip into
         // AttackClipSeconds. Example: a 1.2 s clip with 0.6 s max gives 2.0, if that is above the
         // minimum.
         speed = Kind == EntityKind.Player
-            ? PlayerClipSpeed(clip, MountedLift, AttackClipSeconds)
+            ? PlayerClipSpeed(clip, 1.25f, AttackClipSeconds)
             : TemplateId is "yelbegen" or "tepegoz" ? 0.8f : 1.1f;   // yavaşlatıcı kişilik vuruşu
         return Strike(clip, speed);
     }

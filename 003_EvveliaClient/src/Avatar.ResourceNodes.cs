@@ -50,9 +50,9 @@ public partial class Avatar
             {
                 Look.SetOverlay(_modelRoot, FullOverlay);  // ölü beden her zaman tam okunabilir
             }
-            SetModelParam("fade_out", 0.9f);
+            SetModelParam("fade_out", PaleGlow);
             SetModelParam("hit_flash", PaleLift);
-            SetTransparency(0.3f);  // beden yarı hayalet
+            SetTransparency(PaleAlpha);  // beden yarı hayalet
             _soul ??= Vfx.SoulMotes(this, 0.7f, 0.25f);
         }
         else
@@ -93,7 +93,7 @@ public partial class Avatar
         // The tween runs in parallel mode, and Chain() makes the EndRevive callback wait until the
         // 0.5 second fade has finished.
         _reviveTween.SetParallel(true);
-        _reviveTween.TweenMethod(new Callable(this, MethodName.SetReviveProgress), 0f, 1f, 0.5);
+        _reviveTween.TweenMethod(new Callable(this, MethodName.SetReviveProgress), 0f, 1f, ReviveSeconds);
         _reviveTween.Chain().TweenCallback(new Callable(this, MethodName.EndRevive));
         // The start values are applied at once, so the first frame does not flash the fully opaque
         // model before the tween has ticked.
@@ -108,7 +108,7 @@ public partial class Avatar
     public void SetReviveProgress(float t)
     {
         float rest = 1f - t;
-        SetTransparency(Mathf.Max(rest * rest, _deathLookShown ? 0.3f * rest : 0f));
+        SetTransparency(Mathf.Max(rest * rest, _deathLookShown ? PaleAlpha * rest : 0f));
         SetModelParam("fade_out", rest * 1.1f);
         SetModelParam("hit_flash", rest * 0.35f);
     }
@@ -119,9 +119,9 @@ public partial class Avatar
         SetTransparency(0f);
         // The settled values depend on the death look because the player may have died again while
         // the revive was playing.
-        SetModelParam("fade_out", _deathLookShown ? 0.9f : 0f);
+        SetModelParam("fade_out", _deathLookShown ? PaleGlow : 0f);
         SetModelParam("hit_flash", _deathLookShown ? PaleLift : 0f);
-        SetTransparency(_deathLookShown ? 0.3f : 0f);
+        SetTransparency(_deathLookShown ? PaleAlpha : 0f);
         if (!_deathLookShown && GameSettings.LowCost && !_targeted && !_hovered && !DissolveStarted && _modelRoot != null)
         {
             Look.SetOverlay(_modelRoot, BaseOverlay);
@@ -448,7 +448,7 @@ public partial class Avatar
             strap.Position = new Vector3(Mathf.Sin(a) * 0.28f, y, Mathf.Cos(a) * 0.28f);
             // 1.1707964 is π/2 − 0.4, so each strap is tilted 0.4 radians away from lying flat
             // across the log.
-            strap.Rotation = new Vector3(1.1707964f, a, 0f);
+            strap.Rotation = new Vector3(MathF.PI / 2 - 0.4f, a, 0f);
             log.AddChild(strap);
         }
         for (int i = 0; i < 2; i++)

@@ -13,12 +13,12 @@ namespace Evvelia.Client
                 return false;
             // Shrinks the whole model after loading, e.g. a scale of 1 becomes 0.84.
             if (_modelRoot != null) _modelRoot.Scale *= 0.84f;
-            Node3D s = (_visual as Node).GetChildOrNull<Node3D>(0, false);
+            Node3D s = _visual.GetChildOrNull<Node3D>(0, false);
             if (s != null) {
                 // When the rig has no such bone, fixed fallback positions are used, so the hat and
                 // rod still get placed.
                 Vector3 headP = (Models.BoneRestInRoot(s, "Head") ?? new Vector3(0f, 1.62f, 0f));
-                Vector3 hand = (Models.BoneRestInRoot(s, "hand_r") ?? new Vector3(-0.6f, 1.0f, FlinchLight));
+                Vector3 hand = (Models.BoneRestInRoot(s, "hand_r") ?? new Vector3(-0.6f, 1.0f, 0.2f));
                 Node3D scp = Models.Prop("res://assets/custom/coban.glb", "kalpak", 1f);
                 if (scp != null) Models.AttachToBone(s, "Head", scp,
                     new Transform3D(Basis.Identity, headP + new Vector3(0f, 0.1f, -0.01f)));

@@ -23,9 +23,9 @@ public partial class Avatar : Node3D
         // Fades over 0.35 s, which is faster than the 0.9 s sink, so the body is gone before it
         // finishes sinking.
         tween.TweenMethod(Callable.From<float>(SetFadeOut), 0f, 1f, 0.35);
-        // The body sinks by at least EtekFollow, or 55% of its height if that is greater, while it
+        // The body sinks by at least 0.6 m, or 55% of its height if that is greater, while it
         // flattens over 0.9 s.
-        tween.TweenProperty(_visual, "position:y", _visual.Position.Y - Mathf.Max(EtekFollow, Height * 0.55f), 0.9)
+        tween.TweenProperty(_visual, "position:y", _visual.Position.Y - Mathf.Max(0.6f, Height * 0.55f), 0.9)
             .SetEase(Tween.EaseType.In).SetTrans(Tween.TransitionType.Quad);
         tween.TweenProperty(_visual, "scale", _visual.Scale * new Vector3(1.08f, 0.35f, 1.08f), 0.9)
             .SetEase(Tween.EaseType.In);
@@ -38,7 +38,7 @@ public partial class Avatar : Node3D
     {
         // Dead bodies and rigs without an animator do not flinch.
         if (Dead || _anim?.Rig is not { } rig) return;
-        rig.Flinch(away, heavy ? 0.3f : FlinchLight);
+        rig.Flinch(away, heavy ? FlinchHeavy : FlinchLight);
     }
 
     /// <summary>Briefly freezes poses on blow land. While frozen, the body sinks into the ground
@@ -63,9 +63,9 @@ public partial class Avatar : Node3D
         {
             var foot = GlobalPosition;
             // The sample half-width grows with body height, but it stays between 0.5 and
-            // MaxPlateLift. This keeps short bodies from reading terrain noise and tall bodies
+            // 2.5 m. This keeps short bodies from reading terrain noise and tall bodies
             // from averaging over distant ground.
-            var span = Mathf.Clamp(Height * 0.35f, 0.5f, MaxPlateLift);
+            var span = Mathf.Clamp(Height * 0.35f, 0.5f, 2.5f);
             // Central differences give the slope. For example, heights of 1.2 at +span and 0.8 at
             // -span with span 0.5 give gx = 0.4.
             var gx = (WorldBuilder.HeightAt(foot.X + span, foot.Z) - WorldBuilder.HeightAt(foot.X - span, foot.Z)) / (2f * span);
@@ -89,7 +89,7 @@ public partial class Avatar : Node3D
                 settleLift = Mathf.Clamp(WorldBuilder.HeightAt(torso.X, torso.Z) - restY, -0.4f, 0.6f);
                 // Final cut: once the clip has settled at 0, the bone is in its resting place —
                 // whatever normal slipshod sampling still reports, the rise is measured from it.
-                if (Kind == EntityKind.Monster && _anim.DeathRemaining <= HitStopSeconds)
+                if (Kind == EntityKind.Monster && _anim.DeathRemaining <= 0.05f)
                 {
                     // Torso height above the ground under it, scaled by target.Y so that on a
                     // slope only the part along the surface normal counts toward the resting
@@ -128,8 +128,8 @@ public partial class Avatar : Node3D
         // tween.
         if (_anim == null || Height < BigFallHeight || !IsInsideTree() || _anim.DeathRemaining <= 0f) return;
         var tween = CreateTween();
-        // The wait is at least HitStopSeconds even if the clip reports an earlier impact.
-        tween.TweenInterval(Mathf.Max(HitStopSeconds, _anim.DeathImpactTime()));
+        // The wait is at least 0.05 s even if the clip reports an earlier impact.
+        tween.TweenInterval(Mathf.Max(0.05f, _anim.DeathImpactTime()));
         tween.TweenCallback(Callable.From(DeathThud));
     }
 
@@ -341,7 +341,7 @@ public partial class Avatar : Node3D
     /// <summary>Grip pose with blade downward at hip (character hangs a sword).</summary>
     private static Transform3D SwordAtHip(Vector3 pelvis) => new(
         Frame(new Vector3(0.1f, -0.8f, -0.6f), new Vector3(0, -0.6f, 0.8f)),
-        pelvis + new Vector3(FlinchLight, 0.02f, 0.1f));
+        pelvis + new Vector3(0.2f, 0.02f, 0.1f));
 
     /// <summary>Shield carried on back: rotate 180° around Y so the front faces character's world forward (−Z).</summary>
     private static Transform3D ShieldOnBack(Vector3 spine) => new(
@@ -356,7 +356,7 @@ public partial class Avatar : Node3D
     /// <summary>Quiver hung from right shoulder, bent to right hip.</summary>
     private static Transform3D QuiverOnBack(Vector3 spine) => new(
         Frame(new Vector3(-0.32f, 0.94f, -0.08f), new Vector3(0, 0, -1)),
-        spine + new Vector3(-0.16f, FlinchLight, -0.2f));
+        spine + new Vector3(-0.16f, 0.2f, -0.2f));
 
     /// <summary>Staff at right shoulder with spike up, butt end toward back.</summary>
     private static Transform3D StaffOnBackKam(Vector3 spine) => new(
@@ -568,7 +568,7 @@ public partial class Avatar : Node3D
         if (name != "" && Models.Prop(glb, name, scale, true) is { } prop)
         {
             // Rag asset hangs near empty base — set fabric against wind.
-            ((Node)_visual).AddChild(TemplateId == "ovaa" ? WorldBuilder.Ribbons(prop) : prop);
+            _visual.AddChild(TemplateId == "ovaa" ? WorldBuilder.Ribbons(prop) : prop);
             // The height is overridden only when the asset actually loaded.
             Height = height;
             // Only the hearth and the cauldron get fire, and the cauldron's is smaller.
@@ -597,7 +597,7 @@ public partial class Avatar : Node3D
             CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
             Name = "Isik",
         };
-        ((Node)_visual).AddChild(_objGlow);
+        _visual.AddChild(_objGlow);
     }
 
     /// <summary>In wells: stacked stone pile if asset is missing — no random rock artifacts, ground from its own level.</summary>
@@ -608,7 +608,7 @@ public partial class Avatar : Node3D
         // Three stacked rings, each narrower by 0.15 and raised by its 0.45 height.
         for (var i = 0; i < 3; i++)
         {
-            ((Node)_visual).AddChild(new MeshInstance3D
+            _visual.AddChild(new MeshInstance3D
             {
                 Mesh = new CylinderMesh
                 {
@@ -629,8 +629,8 @@ public partial class Avatar : Node3D
         fire.Amount = small ? 12 : 20;
         fire.EmissionSphereRadius = small ? 0.2f : 0.28f;
         fire.Position = new Vector3(0, small ? 0.2f : 0.15f, 0); // in mass hole below car
-        ((Node)_visual).AddChild(fire);
-        ((Node)_visual).AddChild(new FlickerLight
+        _visual.AddChild(fire);
+        _visual.AddChild(new FlickerLight
         {
             LightColor = new Color("ffa050"), BaseEnergy = small ? 0.9f : 1.4f, OmniRange = 6f,
             Position = new Vector3(0, 1.0f, 0),

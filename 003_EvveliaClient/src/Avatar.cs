@@ -298,7 +298,7 @@ public partial class Avatar : Node3D
         }
         var ws = Armor.WeaponsOf(look!);
         // When the second weapon is missing, the first one's rarity is used for both.
-        BuildGear(Class, ws.Item1.GetValueOrDefault(), ws.Item2 ?? ws.Item1.GetValueOrDefault());
+        BuildGear(Class, ws.R.GetValueOrDefault(), ws.L ?? ws.R.GetValueOrDefault());
         _armorPath = Armor.PathOf(look!);
         SetArmor(ok.Value);
     }
@@ -583,7 +583,7 @@ public partial class Avatar : Node3D
                 im.AddSurface(Mesh.PrimitiveType.Triangles, arr);
             }
             // LODs are generated for the body only; the armour set is built as a plain ArrayMesh.
-            im.GenerateLods(SlopeDistance, 60f, new Godot.Collections.Array());
+            im.GenerateLods(25f, 60f, new Godot.Collections.Array());
             am = im.GetMesh();
         }
         else

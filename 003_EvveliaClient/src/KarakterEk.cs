@@ -22,9 +22,9 @@ public static class KarakterEk
     {
         // The result holds one entry per attached piece: the bone-side parent, not the piece
         // itself.
-        var dussList = new System.Collections.Generic.List<Godot.Node>();
+        var attached = new System.Collections.Generic.List<Godot.Node>();
         var cn = cls switch { CharacterClass.Mergen => "mergen", CharacterClass.Kam => "kam", _ => "alp" };
-        var gm = side == Side.BozkurtBoylari ? "boz" : "ak";
+        var sideTag = side == Side.BozkurtBoylari ? "boz" : "ak";
         var pre = "ek_" + cn + "_";
         var hair = Models.PlayerHair(cls);
         // A negative look value means that slot has no armour. "female" needs both body type 1 and
@@ -38,7 +38,7 @@ public static class KarakterEk
             // For example "ek_kam_arka_x__Spine" gives parts ["arka", "x"] and bone "Spine". Names
             // without "__" or with a different part count are skipped.
             var parts = full[pre.Length..us].Split('_');
-            if (parts.Length != 2 || (parts[1] != gm && parts[1] != "x")) continue;
+            if (parts.Length != 2 || (parts[1] != sideTag && parts[1] != "x")) continue;
             var kind = parts[0];
             var ok = kind switch
             {
@@ -62,8 +62,8 @@ public static class KarakterEk
                 mesh.SetInstanceShaderParameter("hair_tint", new Color(hair.R, hair.G, hair.B, 1f));
             if (!Models.AttachToBone(model, bone, piece, Models.FitPiece(model, bone, rest)))
             { piece.Free(); continue; }
-            dussList.Add(piece.GetParent());
+            attached.Add(piece.GetParent());
         }
-        return dussList;
+        return attached;
     }
 }

@@ -770,7 +770,7 @@ public sealed class ModelAnimator
         else
         {
             _lookT = 0f;
-            _lookAmp = (_kind == ModelKind.Humanoid ? 0.6f : VariantBlend) * (_idleRng.Randf() < 0.5f ? 1 : -1);
+            _lookAmp = (_kind == ModelKind.Humanoid ? 0.6f : 0.4f) * (_idleRng.Randf() < 0.5f ? 1 : -1);
         }
     }
 

@@ -13,7 +13,7 @@ public static class Formulas
     // t = 0.325 s, so the arc is a parabola symmetric about the middle. A running jump has to
     // pass 0.72 m for its screenshot (World.MailSmoke.cs), so the peak on foot is 0.9 m; mounted it is 80%
     // of that (the smoke checks tepe × 0.8).
-    private const float JumpDuration = 0.65f;
+    public const float JumpDuration = 0.65f;
     private const float JumpPeak = 0.9f;
     private const float MountedJumpScale = 0.8f;
 
