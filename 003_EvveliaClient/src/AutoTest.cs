@@ -13,7 +13,7 @@ public partial class AutoTest : Node
 
     public string User { get; }
     public string Pass { get; }
-    public double TimeoutSeconds { get; set; } = 180;
+    public double TimeoutSeconds { get; set; } = DefaultTimeoutSeconds;
     public string Phase { get; set; } = "başlangıç";
     public bool LoginStarted { get; set; }
     public bool Done { get; private set; }

@@ -192,7 +192,7 @@ public partial class DayNight : Node
         Sun.LightColor = Sun.LightColor.Lerp(new Color(0.86f, 0.90f, 0.96f), 0.5f * rain2);
 
         Env.AmbientLightEnergy = Mathf.Lerp(
-            Mathf.Lerp(Mathf.Lerp(0.62f, 0.58f, dusk), 0.50f, night), 1.2f, CaveFactor);
+            Mathf.Lerp(Mathf.Lerp(0.62f, 0.58f, dusk), NightAmbient, night), 1.2f, CaveFactor);
         Env.AmbientLightSkyContribution = Mathf.Lerp(0.72f, 0.85f, night)
             * (1f - CaveFactor);
         Env.AmbientLightColor = new Color(0.56f, 0.68f, 0.9f)

@@ -103,11 +103,11 @@ public static class Footstep
         const int n = 32;
         for (int zi = 0; zi < n; zi++) for (int xi = 0; xi < n; xi++)
             counts[(int)SurfaceAt((xi + .5f) * size / n, (zi + .5f) * size / n)]++;
-        double ust = (Time.GetTicksUsec() - started) / 1024.0;
+        double usPerCall = (Time.GetTicksUsec() - started) / (double)(n * n);
         // Survey takes 32×32 = 1024 samples, so dividing by 1024 turns a count into a whole
         // percent and the total time into microseconds per SurfaceAt call. For example, 256 stone
         // hits print as stone=25%.
-        return string.Join(" ", SurfaceKeys.Select((k, i) => counts[i] > 0 ? $"{k}={counts[i] * 100 / 1024}%" : "").Where(t => t.Length > 0)) + $" ({ust:0.0}us/çağrı)";
+        return string.Join(" ", SurfaceKeys.Select((k, i) => counts[i] > 0 ? $"{k}={counts[i] * 100 / (n * n)}%" : "").Where(t => t.Length > 0)) + $" ({usPerCall:0.0}us/çağrı)";
     }
 
     private static bool Wood(Vector2 p)

@@ -80,7 +80,7 @@ public static class GameSettings
     };
 
     /// <summary>Skill VFX düzeyi.</summary>
-    public static (float Glow, float Length) VfxValues => Quality switch
+    public static (float Density, float Energy) VfxValues => Quality switch
     {
         0 => (0.5f, 1.15f),
         1 => (1.0f, 2.2f),
@@ -133,8 +133,8 @@ public static class GameSettings
     /// The "gok" theme never sees a far plane below 1800, whatever the view distance is.
     /// </summary>
     public static float CameraFar => WorldBuilder.Layout.Theme == "gok"
-        ? Mathf.Max(ViewDistanceValues.Item1, 1800f)
-        : ViewDistanceValues.Item1;
+        ? Mathf.Max(ViewDistanceValues.Distance, 1800f)
+        : ViewDistanceValues.Distance;
 
     /// <summary>
     /// Maps shadow level to terrain shadow steps: 0 gives 4, 1 gives 8, and 2 or 3 gives 12.
@@ -438,7 +438,7 @@ public static class GameSettings
                     d.DirectionalShadowMode = mode;
                 }
             }
-        DayNight.FogScale = ViewDistanceValues.Item2;
+        DayNight.FogScale = ViewDistanceValues.FogScale;
         foreach (Node n in scene.FindChildren("*", "Camera3D", true, false))
             if (n is OrbitCamera cam) cam.Far = CameraFar;
 
@@ -458,7 +458,7 @@ public static class GameSettings
         RenderingServer.GlobalShaderParameterSet("terrain_shadow", TerrainShadowSteps);
         // Wind is turned off only at the low preset.
         RenderingServer.GlobalShaderParameterSet("wind_strength", Quality == 0 ? 0f : 1f);
-        RenderingServer.GlobalShaderParameterSet("vfx_energy", VfxValues.Length);
+        RenderingServer.GlobalShaderParameterSet("vfx_energy", VfxValues.Energy);
         FlameFx.ApplyQuality(scene);
         Painted.ApplyQuality(Quality, Painting);
         Avatar.ApplyQualityAll();

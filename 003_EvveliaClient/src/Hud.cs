@@ -256,7 +256,7 @@ void fragment() {
 
     void BuildTopRight()
     {
-        _topRight = new TrimPanel(SlotCount);
+        _topRight = new TrimPanel(10);
         _root.AddChild(_topRight);
         var col = new VBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
         col.AddThemeConstantOverride("separation", 6);
@@ -334,7 +334,7 @@ void fragment() {
         col.AddThemeConstantOverride("separation", 8);
         _root.AddChild(col);
 
-        var panel = new TrimPanel(SlotCount) { MouseFilter = Control.MouseFilterEnum.Stop, Name = "OyuncuCercevesi" };
+        var panel = new TrimPanel(10) { MouseFilter = Control.MouseFilterEnum.Stop, Name = "OyuncuCercevesi" };
         panel.TooltipText = "Tıkla: sayı ↔ yüzde";
         panel.GuiInput += (e) =>
         {
@@ -408,7 +408,7 @@ void fragment() {
         col.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.CenterTop, Control.LayoutPresetMode.Minsize, 12);
         _targetColumn = col;
         BuildBossBar(col);
-        _targetPanel = new TrimPanel(SlotCount) { Visible = false, Name = "HedefCercevesi" };
+        _targetPanel = new TrimPanel(10) { Visible = false, Name = "HedefCercevesi" };
         col.AddChild(_targetPanel);
         var v = new VBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
         v.AddThemeConstantOverride("separation", 3);

@@ -176,8 +176,7 @@ public partial class Net : Node
             int shIdx = System.Array.IndexOf(args, "--shots");
             fr.Shots = shIdx >= 0 && shIdx + 1 < args.Length ? args[shIdx + 1] : "";
             fr.Name = "AnimOlcum";
-            var olc = fr;
-            Callable.From(() => { GetTree().CurrentScene?.QueueFree(); GetTree().Root.AddChild(olc); }).CallDeferred();
+            Callable.From(() => { GetTree().CurrentScene?.QueueFree(); GetTree().Root.AddChild(fr); }).CallDeferred();
             return;
         }
 

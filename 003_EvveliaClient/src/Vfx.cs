@@ -116,7 +116,7 @@ public static class Vfx
 
     /// <summary>Visual density: fewer sparks per burst on low-end devices. Read on every
     /// spawn so a changed setting takes effect immediately.</summary>
-    private static float Count => GameSettings.VfxValues.Item1;
+    private static float Count => GameSettings.VfxValues.Density;
 
     /// <summary>Whether a new effect fits under the cap, after dropping expired entries.</summary>
     private static bool Admit(Node parent)
@@ -297,11 +297,11 @@ public static class Vfx
         // The tilt is 0.25 to 0.5 radians with a random sign; the heavy arc uses -1.3 times it, so
         // the two arcs cross.
         var tilt = (float)GD.RandRange(.25, .5) * (GD.Randf() < .5f ? -1f : 1f);
-        Arc1(_root, at, dir, c, size, tilt, .26f, 0f);
-        if (heavy) Arc1(_root, at + Vector3.Up * .1f, dir, c, size * 1.08f, -tilt * 1.3f, .24f, .08f);
+        SlashArc(_root, at, dir, c, size, tilt, .26f, 0f);
+        if (heavy) SlashArc(_root, at + Vector3.Up * .1f, dir, c, size * 1.08f, -tilt * 1.3f, .24f, .08f);
     }
 
-    private static MeshInstance3D Arc1(Node parent, Vector3 at, Vector3 dir, Color c, float size, float tilt, float dur, float delay)
+    private static MeshInstance3D SlashArc(Node parent, Vector3 at, Vector3 dir, Color c, float size, float tilt, float dur, float delay)
     {
         // Shape 2 selects the crescent wipe in the shared additive shader; the progress parameter
         // from 0 to 1 drives that wipe.

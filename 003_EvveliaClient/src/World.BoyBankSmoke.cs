@@ -199,7 +199,7 @@ namespace Evvelia.Client
                     else if (into > 5.0) SmokeBoyFinish(at, $"defter gelmedi ({_itemsUi.BoyLogRows} satır)");
                     break;
                 case 8: // Ambar kapalı durum kartı.
-                    if (into < (at.Screenshots ? HitWindow : 0.2)) break;
+                    if (into < (at.Screenshots ? 1.2 : 0.2)) break;
                     if (Once())
                     {
                         _itemsUi.SmokeBoyLog(false);

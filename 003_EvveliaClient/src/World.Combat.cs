@@ -237,7 +237,7 @@ public partial class World : Node3D, INetHandler
 		{
 			_lastCombatMs = Godot.Time.GetTicksMsec();
 			if (_tutorial?.Visible == true && Net.I.AutoTest?.Screenshots == true)
-				Net.I.AutoTest!.UiShot("154_egitim_karti_savas", HitWindow);
+				Net.I.AutoTest!.UiShot("154_egitim_karti_savas", 1.2);
 		}
 	}
 

@@ -336,7 +336,7 @@ public partial class World : Node3D, INetHandler
         Vector3 to = from + _camera.ProjectRayNormal(screen) * 250f;
         // Collision mask 2 limits picking to the entity layer, so terrain doesn't block clicks.
         // The ray is 250 units long.
-        var q = PhysicsRayQueryParameters3D.Create(from, to, 2u);
+        var q = PhysicsRayQueryParameters3D.Create(from, to, Avatar.PickLayer);
         Godot.Collections.Dictionary hit = GetWorld3D().DirectSpaceState.IntersectRay(q);
         if (hit.Count == 0) return null;
         var col = hit["collider"].AsGodotObject() as Node;
@@ -431,7 +431,7 @@ public partial class World : Node3D, INetHandler
                 // Item cooldowns are checked locally by template id before the item is looked up
                 // in the bag.
                 if (_items.CooldownUntil.TryGetValue(action.Id, out double cd) && Clock < cd)
-                { _hud.Error("Bu eşya henüz beklemede."); return; }
+                { _hud.Error(Texts.ItemOnCooldown); return; }
                 int bagSlot = BagSlotOf(action.Id);
                 if (bagSlot >= 0) _itemsUi.Use(bagSlot);
                 else _hud.Error(Texts.ItemNoneLeft(_items.Template(action.Id)?.Name ?? action.Id));

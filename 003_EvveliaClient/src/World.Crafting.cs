@@ -169,22 +169,21 @@ public partial class World : Node3D, INetHandler
                 return true;
 
             case DailyProgress prg:
-                var upd2 = _craft.ApplyDailyProgress(prg);
                 // A null result from ApplyDailyProgress means nothing changed, and no UI update
                 // follows.
-                if (upd2 is { } vk)
+                if (_craft.ApplyDailyProgress(prg) is { } change)
                 {
                     _questUi.SetDailies(_craft.Dailies, _craft.DailyResetAt);
-                    var t = vk.Now;
+                    var t = change.Now;
                     // The completion flash and sound play only on the transition to done, not on
                     // every later progress message.
-                    if (CraftState.DailyDone(t) && !CraftState.DailyDone(vk.Was))
+                    if (CraftState.DailyDone(t) && !CraftState.DailyDone(change.Was))
                     {
                         _hud.Flash(Texts.DailyDone(t.Title), 5);
                         Chat.System(Texts.DailyDone(t.Title));
                         PlayEvent("daily_done");
                     }
-                    else if (t.Progress != vk.Was.Progress)
+                    else if (t.Progress != change.Was.Progress)
                         _hud.Flash($"{t.Title}: {Math.Min(t.Progress, t.Count)}/{t.Count}", 2.5);
                     SmokeLog($"Günlük iş ilerlemesi: {t.Title} {t.Progress}/{t.Count}");
                 }
@@ -287,10 +286,10 @@ public partial class World : Node3D, INetHandler
         Color color;
         if (!node.NodeAvailable)
         {
-            status = "Tükendi";
+            status = Texts.NodeDepleted;
             color = Ui.Muted;
         }
-        else if (_gatherNode == node.EntityId) (status, color) = ("Topluyorsun…", Ui.Ok);
+        else if (_gatherNode == node.EntityId) (status, color) = (Texts.NodeGatheringSelf, Ui.Ok);
         else if (busy) (status, color) = (Texts.NodeGatheringOther(key), Ui.HpLowColor);
         else (status, color) = (Texts.NodeGatherable(key), Ui.Ok);
         if (tpl == null) return new NodeTargetView(status, color, "", null);
@@ -327,7 +326,7 @@ public partial class World : Node3D, INetHandler
             // The 30 m search only picks the error text. It tells "nothing nearby" apart from "too
             // far".
             var near = NearestNode(30f);
-            _hud.Error(near == null ? "Yakında toplanacak bir şey yok." : near.DisplayName + ": " + Texts.CraftError("too_far"), 2);
+            _hud.Error(near == null ? Texts.NoNodeNear : near.DisplayName + ": " + Texts.CraftError("too_far"), 2);
             return false;
         }
         if (!node.NodeAvailable)
@@ -423,19 +422,19 @@ public partial class World : Node3D, INetHandler
         {
             // An entry is stale 1.5 s past its end time, or once its gatherer's entity is gone.
             // The local player is exempt from the second test.
-            if (now > g.Item3 + 1.5 || id != _enter.EntityId && Find(id) == null)
+            if (now > g.EndsAt + 1.5 || id != _enter.EntityId && Find(id) == null)
             {
                 _gathers.Remove(id);
                 Find(id)?.StopGather();
             }
-            else if (now >= g.Item4 && now <= g.Item3)
+            else if (now >= g.Show && now <= g.EndsAt)
             {
                 var next = g;
-                next.Item4 = now + 0.9;
+                next.Show = now + 0.9;
                 _gathers[id] = next;
-                var node = Find(g.Item1);
+                var node = Find(g.Node);
                 node?.GatherBurst();
-                var sound = "gather_tick." + g.Item2;
+                var sound = "gather_tick." + g.Item;
                 // Local ticks play as interface sound. Other gatherers' ticks play at their node,
                 // 0.5 m above it.
                 if (id == _enter.EntityId)
@@ -538,7 +537,7 @@ public partial class World : Node3D, INetHandler
     private async Task WorldShotThenSmoke(AutoTest at)
     {
         // Giriş kamerası da doğru olmalı.
-        await at.Shot("03b_giris_kamerasi", HitWindow);
+        await at.Shot("03b_giris_kamerasi", 1.2);
         CheckShotCamera(at, "03b");
 
         // Önce yurt uzak planı, sonra yakın planda arkadan görüş.

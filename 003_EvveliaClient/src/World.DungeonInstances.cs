@@ -127,7 +127,7 @@ public partial class World : Node3D, INetHandler
     {
         _kicks++;
         var caster = Find(ci.CasterId);
-        if (caster != null) FloatingText.Spawn(this, caster.GlobalPosition + Vector3.Up * (caster.Height + 1.2f), "Kesildi!", new Color("d9a6ff"), 64, 2);
+        if (caster != null) FloatingText.Spawn(this, caster.GlobalPosition + Vector3.Up * (caster.Height + 1.2f), Texts.Kicked, new Color("d9a6ff"), 64, 2);
         Chat.Add(ChatChannel.Combat, $"[color=#d9a6ff]{ChatUi.Escape(SkillName(ci.SkillId))} kesildi![/color]");
     }
 

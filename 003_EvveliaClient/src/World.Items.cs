@@ -36,7 +36,7 @@ public partial class World : Node3D, INetHandler
                     _items.Cape = cos.Cape;
                     _items.Title = cos.Title;
                     _player.SetCosmetic(cos.Cape, cos.Title);
-                    Sfx.Play(this, "handleCoins", -6, 0.05f, "SFX");
+                    Sfx.Play(this, Sfx.Coins, -6, 0.05f, Sfx.SfxBus);
                 }
                 else
                 {
@@ -83,7 +83,7 @@ public partial class World : Node3D, INetHandler
                 _items.Gold = update.Gold;
                 // A zero delta plays no sound, but the floating text and refresh still happen.
                 if (update.Delta != 0)
-                    Sfx.Play(this, update.Delta > 0 ? "handleCoins" : "handleCoins2", -9, 0.05f, "SFX");
+                    Sfx.Play(this, update.Delta > 0 ? Sfx.Coins : "handleCoins2", -9, 0.05f, Sfx.SfxBus);
                 _itemsUi.Refresh();
                 // The loot and sell tallies feed only the summary counters; other reasons just
                 // update the gold.
@@ -231,7 +231,7 @@ public partial class World : Node3D, INetHandler
         var name = _items.Template(r.TemplateId)?.Name ?? r.TemplateId;
         var success = r.Outcome == UpgradeOutcome.Success;
         // Başarı ve başarısızlık ayrı ses ve metin alır.
-        Sfx.Ui(success ? "upgrade_success" : "upgrade_fail", success ? -3 : -6);
+        Sfx.Ui(success ? Sfx.UpgradeSuccess : Sfx.UpgradeFail, success ? -3 : -6);
         var at = _player.GlobalPosition + Vector3.Up * (_player.Height + 1.2f);
         FloatingText.Spawn(this, at,
             success ? $"+{r.To} {name}" : r.Outcome == UpgradeOutcome.Downgraded ? $"+{r.To}…" : "Olmadı…",

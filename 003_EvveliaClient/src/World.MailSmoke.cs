@@ -98,9 +98,9 @@ public partial class World : Node3D, INetHandler
             float dir = MySide == Side.BozkurtBoylari ? 3.927f : 0.785f;
             _smokeJumpRunDir = new Vector3(Mathf.Cos(dir), 0, Mathf.Sin(dir));
         }
-        if (_smokeTime - _smokePhaseStart > 90)
+        if (_smokeTime - _smokePhaseStart > SmokeJumpSeconds)
         {
-            SmokeJumpFinish(at, $"{(double)90} sn içinde bitmedi (adım {_smokeJumpStep})");
+            SmokeJumpFinish(at, $"{SmokeJumpSeconds} sn içinde bitmedi (adım {_smokeJumpStep})");
             return null;
         }
 
@@ -120,7 +120,7 @@ public partial class World : Node3D, INetHandler
                 _smokeJumpPeak = Mathf.Max(_smokeJumpPeak, _player.JumpHeightNow);
                 // Havadayken ikinci basış sunucuda engellenmeli.
                 if (t > 1.15 && _jumpBlockReasons.GetValueOrDefault("airborne") == 0) PressJump();
-                if (!_player.Jumping && t > HitWindow)
+                if (!_player.Jumping && t > 1.2)
                 {
                     // This press comes right after landing, which is meant to hit the "cooldown"
                     // block that the finish check also requires; it must not count as a sent jump.
@@ -133,9 +133,9 @@ public partial class World : Node3D, INetHandler
 
             // 1: düz koş ve koşarken zıpla.
             case 1:
-                // Running for HitWindow before jumping gives the character time to reach full
+                // Running for 1.2 s before jumping gives the character time to reach full
                 // running speed, so the measured air speed reflects a running jump.
-                if (t < HitWindow) return _smokeJumpRunDir;
+                if (t < 1.2) return _smokeJumpRunDir;
                 if (Once())
                 {
                     _smokeJumpTakeoff = _pos;
@@ -165,7 +165,7 @@ public partial class World : Node3D, INetHandler
             // 2: ata bin
             case 2:
                 if (_player.Mounted && t > 0.5) Next(3);
-                else if (t > HitWindow && Once() && !_mountChanneling)
+                else if (t > 1.2 && Once() && !_mountChanneling)
                     ToggleMount();
                 else if (t > 8) SmokeJumpFinish(at, "ata binilemedi");
                 break;
@@ -196,7 +196,7 @@ public partial class World : Node3D, INetHandler
             // after 12 s.
             default: // bekleme: başkasının zıplaması görünsün
                 bool far = _remotes.Values.Any(r => r.Avatar.Kind == EntityKind.Player && FlatDistance.FlatDistanceTo(r.Avatar.Position, _pos) < 40);
-                if (t > HitWindow && (!far || _jumpRemote > 0 && !_remotes.Values.Any(r => r.Avatar.Jumping) || t > 12))
+                if (t > 1.2 && (!far || _jumpRemote > 0 && !_remotes.Values.Any(r => r.Avatar.Jumping) || t > 12))
                     SmokeJumpFinish(at);
                 break;
         }
@@ -289,10 +289,9 @@ public partial class World : Node3D, INetHandler
     {
         void Next() { _smokeMailStep++; _smokeMailStepAt = _smokeTime; _smokeMailSent = false; }
         bool Once() { if (_smokeMailSent) return false; _smokeMailSent = true; return true; }
-        const double SmokeMailChatSeconds = 150;
-        if (_smokeTime - _smokePhaseStart > SmokeMailChatSeconds)
+        if (_smokeTime - _smokePhaseStart > SmokeMailSeconds)
         {
-            SmokeMailFinish(at, $"{SmokeMailChatSeconds} sn içinde bitmedi (adım {_smokeMailStep})");
+            SmokeMailFinish(at, $"{SmokeMailSeconds} sn içinde bitmedi (adım {_smokeMailStep})");
             return null;
         }
         // A negative step time means the phase has just begun, so the step clock starts on this

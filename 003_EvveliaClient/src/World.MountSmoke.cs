@@ -17,9 +17,9 @@ public partial class World : Node3D, INetHandler
     private Vector3? SmokeMount(AutoTest at)
     {
         // Hard limit for the whole mount phase; the message records the step where it stopped.
-        if (_smokeTime - _smokePhaseStart > 150)
+        if (_smokeTime - _smokePhaseStart > SmokeMountSeconds)
         {
-            SmokeMountFinish(at, $"150 sn içinde bitmedi (adım {_smokeMountStep})");
+            SmokeMountFinish(at, $"{SmokeMountSeconds} sn içinde bitmedi (adım {_smokeMountStep})");
             return null;
         }
 
@@ -142,7 +142,7 @@ public partial class World : Node3D, INetHandler
 
                     // The next step is pushed back so the skill book screenshot can be taken
                     // before the action is used.
-                    _smokeMountStepAt = _smokeTime + (at.Screenshots ? HitWindow : 0.2);
+                    _smokeMountStepAt = _smokeTime + (at.Screenshots ? 1.2 : 0.2);
                     break;
                 }
 
@@ -423,7 +423,7 @@ public partial class World : Node3D, INetHandler
                     // Case 0 moves on to step 1 (accept) and case 3 moves on to step 4 (hand in),
                     // both triggered by the same open offer window.
                     _smokeQuestStep++;
-                    _smokeQuestWait = _smokeTime + (at.Screenshots ? HitWindow : 0.3);
+                    _smokeQuestWait = _smokeTime + (at.Screenshots ? 1.2 : 0.3);
                     if (_smokeQuestStep == 1)
                         at.ShotOnce("11_gorev_penceresi", 0.5);
                 }
@@ -603,7 +603,7 @@ public partial class World : Node3D, INetHandler
         // günlük penceresinin HUD ile örtüşmesi
         _smokeLogHud = WindowManager.HudOverlap(_questUi.LogWindow) ?? "yok";
         at.UiShot("153_gorev_gunlugu_hedef", 0.05);
-        await at.Shot("148_gorev_gunlugu_isaretler", InterpolationDelay);
+        await at.Shot("148_gorev_gunlugu_isaretler", 0.1);
         _questUi.ToggleLog();
     }
 

@@ -162,7 +162,7 @@ public partial class World : Node3D, INetHandler
         // Only a flat error over 2 m counts. Smaller drift is left alone so normal latency does
         // not cause constant nudging, and height is ignored because Clamp sets it from the ground
         // anyway.
-        if (diff.Length() > 2f)
+        if (diff.Length() > ReconcileThreshold)
         {
             _pendingCorrection = diff; // easing is the next Process frame
             _corrections++;
@@ -304,7 +304,7 @@ public partial class World : Node3D, INetHandler
 
         _sendTimer += delta;
         _sinceLastSend += delta;
-        double interval = InterpolationDelay;
+        double interval = 0.1;
         if (_sendTimer < interval) return;
         // The leftover time is kept but capped at one interval, so a long frame sends once instead
         // of firing a burst of catch-up sends.
@@ -407,7 +407,7 @@ public partial class World : Node3D, INetHandler
         // A non-empty reason means the travel was cancelled, so no arrival is expected.
         if (reason.Length > 0) { _fireChanneling = false; return; }
         _fireStopAt = FxNow;
-        FireBeacon.Burst(this, _pos + new Vector3(0, PlayerRadius, 0), new Color(2.2f, 1.7f, 0.8f), 26, 1.2f, 3.0f, 0.08f);
+        FireBeacon.Burst(this, _pos + new Vector3(0, 0.4f, 0), new Color(2.2f, 1.7f, 0.8f), 26, 1.2f, 3.0f, 0.08f);
         // The blink and the channel end can arrive in either order. If the blink came less than
         // 0.6 s before, this is the arrival. Otherwise OnFireBlink completes it within 2 s.
         if (FxNow - _lastBlinkAt < 0.6) OnFireArrival();

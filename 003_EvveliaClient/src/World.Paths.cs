@@ -360,9 +360,9 @@ public partial class World : Node3D, INetHandler
     {
         // The whole path test has a 60 second limit measured from the phase start, on top of each
         // step's own timeout.
-        if (_smokeTime - _smokePhaseStart > 60)
+        if (_smokeTime - _smokePhaseStart > SmokePathsSeconds)
         {
-            SmokePathsFinish(at, $"{60:0.#} sn içinde bitmedi (adım {_smokePathStep})");
+            SmokePathsFinish(at, $"{SmokePathsSeconds:0.#} sn içinde bitmedi (adım {_smokePathStep})");
             return null;
         }
         // -1 marks "step just began"; the step's clock starts on the first tick after NextStep.

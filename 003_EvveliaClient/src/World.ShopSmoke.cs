@@ -192,7 +192,7 @@ public partial class World {
 			$"equipped={(_statsCount > _smokeStatsBefore && _smokeEquipped.Length > 0 ? _smokeEquipped : "-")} item_errors={_itemErrors} " +
 			$"kills={_kills} xp={_xpGained} deaths={_deaths} errors={_skillErrors}{(codes.Length > 0 ? $"({codes})" : "")} " +
 			$"combat_events={_combatEvents} hits={_hitsDealt} skills_sent={_skillsUsed} " +
-			$"locked_slots={Enumerable.Range(0, 20).Count(_hud.SlotLocked)} bar={Enumerable.Range(0, 20).Count(i => !_hud.Bar.Layout[i].IsEmpty)}/{20} bar_saved={BarSavedMatches()} " +
+			$"locked_slots={Enumerable.Range(0, Hud.TotalSlots).Count(_hud.SlotLocked)} bar={Enumerable.Range(0, ActionBarLayout.Total).Count(i => !_hud.Bar.Layout[i].IsEmpty)}/{ActionBarLayout.Total} bar_saved={BarSavedMatches()} " +
 			(at.ArmorMode ? $"zirh={_smokeArmorLog} " : "") +
 			$"karakter={chr.Name} sınıf={Texts.ClassName(chr.Class)} taraf={Texts.SideName(chr.Side)} seviye={_level} " +
 			$"can={_hp}/{_maxHp} yürünen={_smokeWalked:0.0}m adım={Footstep.Triggered}/{Footstep.Played}({Footstep.LastKey}) yüzey=[{Footstep.Survey()}] MoveInput={_seq} snapshot={_snapshots} " +
@@ -217,8 +217,8 @@ public partial class World {
 		// Once returns true on the first call in each step, so commands and key presses are sent a
 		// single time while the step keeps polling.
 		bool Once() { if (_smokeDestanSent) return false; _smokeDestanSent = true; return true; }
-		if (_smokeTime - _smokePhaseStart > 60) {
-			SmokeDestanFinish(at, $"{60d} sn içinde bitmedi (adım {_smokeDestanStep})"); return null;
+		if (_smokeTime - _smokePhaseStart > SmokeDestanSeconds) {
+			SmokeDestanFinish(at, $"{SmokeDestanSeconds} sn içinde bitmedi (adım {_smokeDestanStep})"); return null;
 		}
 		// A negative start time means the step clock has not begun, so the first call anchors it.
 		if (_smokeDestanStepAt < 0) _smokeDestanStepAt = _smokeTime;
@@ -384,7 +384,7 @@ public partial class World {
 			at.Finish(false, $"M29-09 harita sınıfları gri tonda ayrışmıyor: {minDiff:0.00}");
 			return;
 		}
-		if (baked.Side > 1024) at.Finish(false, $"M29-09 harita dokusu {baked.Side}² > {1024}²");
+		if (baked.Side > 1024) at.Finish(false, $"M29-09 harita dokusu {baked.Side}² > 1024²");
 	}
 
 	private void InjectDemoParty() {

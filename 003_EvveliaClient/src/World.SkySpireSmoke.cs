@@ -38,7 +38,7 @@ public partial class World
                 await WaitFor(() => (_stats?.Level ?? 0) >= 20, 4);
                 _camera.Yaw = 0f;
                 _camera.Distance = 12f;
-                _camera.Pitch = JumpCameraFollow;
+                _camera.Pitch = 0.3f;
                 await at.Shot("78_gok_yolu", 1.5);
                 // The stage is advanced before using the portal, so the method started after the
                 // zone change runs stage 1 rather than repeating this one.
@@ -221,7 +221,7 @@ public partial class World
                     {
                         shotTaken = true;
                         _camera.Distance = 10f;
-                        _camera.Pitch = JumpCameraFollow;
+                        _camera.Pitch = 0.3f;
                         at.ShotOnce("79_yayla_savas", 0.8);
                     }
                     await Wait(0.25);

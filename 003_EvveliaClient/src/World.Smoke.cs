@@ -60,7 +60,7 @@ public partial class World
             {
                 // Two herbs are enough here, but only once no gather is in flight. This keeps an
                 // in-progress gather from being cut off by the step change.
-                if (_items.BagCount(SmokeHerb) >= 2 && _gatherNode == 0)
+                if (_items.BagCount(SmokeHerb) >= SmokeHerbsNeeded && _gatherNode == 0)
                 {
                     at.Log($"Yeterli ot: {_items.BagCount(SmokeHerb)} (toplama {_gatherDone}, kesilme {_gatherInterrupts}, hata {_gatherErrors})");
                     _smokeCraftStep = 1;
@@ -200,9 +200,9 @@ public partial class World
                     _craftUi.Select(SmokeRecipe);
                 }
                 var station = _craft.Station(SmokeStation);
-                // Item1 of StationStatus is treated as the station being usable. If it is missing
+                // Near of StationStatus is treated as the station being usable. If it is missing
                 // or unusable, the run fails at once instead of waiting.
-                if (station is null || !StationStatus(station).Item1)
+                if (station is null || !StationStatus(station).Near)
                 {
                     SmokeCraftFinish(at, "Kam Kazanı ustası yakında görünmüyor");
                     return null;
@@ -434,7 +434,7 @@ public partial class World
                 // hover opens a fresh one.
                 HoverAt(new Vector2(4, 4));
                 HoverAt(unusable.GetGlobalRect().GetCenter());
-                at.Log("İpucu (M23-16): kullanılamaz " + unusable.Template.Name + " → " + ItemTooltip.ActionHint(unusable.Template, _itemsUi.TipContext(unusable.Template, 1, 0, true, false)).Item1);
+                at.Log("İpucu (M23-16): kullanılamaz " + unusable.Template.Name + " → " + ItemTooltip.ActionHint(unusable.Template, _itemsUi.TipContext(unusable.Template, 1, 0, true, false)).Text);
                 at.UiShot("157_ipucu_kullanilamaz", 1.6);
                 return 2.4;
             }
@@ -573,7 +573,7 @@ public partial class World
         var probe = new ActionBarLayout();
         probe.Load(_enter!.Character.Id);
         // Matches only when a saved layout exists and all 20 bar slots equal the live HUD bar.
-        return probe.Loaded && Enumerable.Range(0, 20).All(i => probe[i] == _hud!.Bar.Layout[i]);
+        return probe.Loaded && Enumerable.Range(0, ActionBarLayout.Total).All(i => probe[i] == _hud!.Bar.Layout[i]);
     }
 
     private void StartSmoke()

@@ -138,7 +138,7 @@ public partial class World : Node3D, INetHandler
                     _camera.Distance = 7.5f;
                     _camera.Pitch = 0.3f;
                 }
-                else if (elapsed > 40)
+                else if (elapsed > SmokePartySeconds)
                 {
                     at.Log(partner + " ile parti kurulamadı");
                     _smokeSocialStep = 99;
@@ -224,14 +224,14 @@ public partial class World : Node3D, INetHandler
         }
         // _smokeFightStart stays negative until the first wolf is targeted; after that there are
         // 90 seconds to kill one, and before it there are 40 seconds to find one.
-        if (_smokeFightStart >= 0 && _smokeTime - _smokeFightStart > 90)
+        if (_smokeFightStart >= 0 && _smokeTime - _smokeFightStart > SmokeFightSeconds)
         {
-            SmokeFinish(at, $"{90} sn içinde kurt öldürülemedi");
+            SmokeFinish(at, $"{SmokeFightSeconds} sn içinde kurt öldürülemedi");
             return null;
         }
-        if (_smokeFightStart < 0 && _smokeTime - _smokePhaseStart > 40)
+        if (_smokeFightStart < 0 && _smokeTime - _smokePhaseStart > SmokeFindSeconds)
         {
-            at.Finish(false, $"{40} sn içinde Kara Kurt bulunamadı (görünen varlık: {_remotes.Count})");
+            at.Finish(false, $"{SmokeFindSeconds} sn içinde Kara Kurt bulunamadı (görünen varlık: {_remotes.Count})");
             return null;
         }
         return FightNearestWolf(at);

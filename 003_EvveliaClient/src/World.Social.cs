@@ -46,7 +46,7 @@ public partial class World : Node3D, INetHandler
                 at.Log($"Eşik: Sarığ Kam {(queen ? "görüldü" : "GÖRÜLMEDİ")}, geçitler: " +
                     string.Join(", ", _remotes.Values.Where(r => r.Avatar.Kind == EntityKind.Portal).Select(r => r.Avatar.DisplayName)));
                 if (!queen) throw new InvalidOperationException("Eşiğin görev vereni ya da geçidi görülmedi");
-                _camera.Yaw = 0.55f; _camera.Distance = 12f; _camera.Pitch = JumpCameraFollow;
+                _camera.Yaw = 0.55f; _camera.Distance = 12f; _camera.Pitch = 0.3f;
                 await at.Shot("27_erlik_esigi", 2.0);
                 if (at.DungeonShots)
                 {

@@ -127,9 +127,9 @@ public partial class World : Node3D, INetHandler
     private Vector3? SmokeTrade(AutoTest at)
     {
         // Phase timeout — a stuck exchange fails its transcript line.
-        if (_smokeTime - _smokePhaseStart > 150)
+        if (_smokeTime - _smokePhaseStart > SmokeTradeSeconds)
         {
-            SmokeTradeFinish(at, $"150 sn içinde bitmedi (adım {_smokeTradeStep}, son hata {_tradeLastError}, son kapanış {_tradeLastClose})");
+            SmokeTradeFinish(at, $"{SmokeTradeSeconds} sn içinde bitmedi (adım {_smokeTradeStep}, son hata {_tradeLastError}, son kapanış {_tradeLastClose})");
             return null;
         }
         TradeState? s = _trade.Current;
@@ -203,9 +203,9 @@ public partial class World : Node3D, INetHandler
                     }
                     // The requester offers exactly 4 gold and keeps resending it until the state
                     // shows that amount.
-                    if (o.Mine.Gold != 4)
+                    if (o.Mine.Gold != SmokeTradeGiveGold)
                     {
-                        _trade.SetGold(4);
+                        _trade.SetGold(SmokeTradeGiveGold);
                         SmokeTradeWait(0.5);
                         return null;
                     }
@@ -237,16 +237,16 @@ public partial class World : Node3D, INetHandler
                     // Accepter side: once the requester locks, raise the gold from 2 to 3 a single
                     // time. The change clears both locks on the server and lights the reset
                     // border.
-                    if (o.Theirs.Locked && !_smokeTradeBumped && o.Mine.Gold == 2)
+                    if (o.Theirs.Locked && !_smokeTradeBumped && o.Mine.Gold == SmokeTradeTakeGold1)
                     {
                         _smokeTradeBumped = true;            // the re-lock after the bump shows the
-                        at.Log($"Karşı taraf kilitledi: akçe {2} → {3} (kilitler sıfırlanmalı)");
-                        _trade.SetGold(3);                   // "değişti — onaylar sıfırlandı" border
+                        at.Log($"Karşı taraf kilitledi: akçe {SmokeTradeTakeGold1} → {SmokeTradeTakeGold2} (kilitler sıfırlanmalı)");
+                        _trade.SetGold(SmokeTradeTakeGold2);                   // "değişti — onaylar sıfırlandı" border
                         SmokeTradeWait(0.6);
                         return null;
                     }
                     // Until the bump the accepter's gold must be 2, and 3 after it.
-                    long want = _smokeTradeBumped ? 3 : 2;
+                    long want = _smokeTradeBumped ? SmokeTradeTakeGold2 : SmokeTradeTakeGold1;
                     if (o.Mine.Gold != want) { _trade.SetGold(want); SmokeTradeWait(0.5); return null; }
                     if (_smokeTradeBumped && o.Status == TradeStatus.Open && !o.Mine.Locked && o.Theirs.Items.Length > 0)
                     { at.Log($"Kilitle (r{o.Revision})"); _trade.Lock(); SmokeTradeWait(1.0); return null; }

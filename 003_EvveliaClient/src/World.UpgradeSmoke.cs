@@ -108,7 +108,7 @@ public partial class World : Node3D, INetHandler
                 {
                     at.Log($"Şan dükkânı açıldı: {agasi.DisplayName}, {_itemsUi.Shop.Items.Length} eşya, Şan {_items.San}");
                     at.ShotOnce("30_san_dukkani", 0.4);    // pencere açıkken
-                    _smokeUpStep = 9; _smokeUpWait = _smokeTime + (at.Screenshots ? HitWindow : 0.4);
+                    _smokeUpStep = 9; _smokeUpWait = _smokeTime + (at.Screenshots ? 1.2 : 0.4);
                     return null;
                 }
                 if (_smokeTime - _smokeUpAskAt > 3) { InteractMerchant(agasi); _smokeUpAskAt = _smokeTime; }
@@ -128,7 +128,7 @@ public partial class World : Node3D, INetHandler
                 // nothing is used.
                 var di = Array.FindIndex(_items.Bag, s => s?.TemplateId == "al_pelerin_boyasi");
                 if (di >= 0) { _itemsUi.CloseShop(); _itemsUi.Use(di); }
-                _smokeUpStep = 11; _smokeUpWait = _smokeTime + HitWindow; return null;
+                _smokeUpStep = 11; _smokeUpWait = _smokeTime + 1.2; return null;
             default: // pelerin görünüyor mu
                 // The cape check only records the result. A missing cape does not fail the round
                 // by itself.
@@ -190,19 +190,18 @@ public partial class World : Node3D, INetHandler
                 _tutorial?.QueueFree(); _tutorial = null;       // ipucu şeridi o sıra görüntüyü örtmesin
                 _visStep = 1; _visNext = _smokeTime + 1.4; break;
             case 1:
-                var n = near;
-                bool hint = n.PlateSubText.Contains("sağ tık", StringComparison.Ordinal);
-                at.Log($"[görsel] yakın levha: ölçek {n.PlateScale:0.00}, alt satır \"{n.PlateSubText}\", ipucu {(hint ? "var" : "YOK")}, halka {(n.Hovered ? "soluk" : "yok")}");
+                bool hint = near.PlateSubText.Contains("sağ tık", StringComparison.Ordinal);
+                at.Log($"[görsel] yakın levha: ölçek {near.PlateScale:0.00}, alt satır \"{near.PlateSubText}\", ipucu {(hint ? "var" : "YOK")}, halka {(near.Hovered ? "soluk" : "yok")}");
                 if (!hint) at.Log("[görsel] HATA: fare üstündeyken ipucu görünmedi");
                 at.UiShot("260_ad_levhasi_yakin", 0);
                 _visStep = 2; _visNext = _smokeTime + 0.6; break;
             case 2:
                 ForcedHover = null; _visStep = 3; _visNext = _smokeTime + 0.3; break;
             case 3:
-                var n2 = near; bool hint2 = n2.PlateSubText.Contains("sağ tık", StringComparison.Ordinal);
-                at.Log($"[görsel] fare çekilince alt satır \"{n2.PlateSubText}\", ipucu {(hint2 ? "HÂLÂ VAR (hata)" : "gizli")}");
+                bool hint2 = near.PlateSubText.Contains("sağ tık", StringComparison.Ordinal);
+                at.Log($"[görsel] fare çekilince alt satır \"{near.PlateSubText}\", ipucu {(hint2 ? "HÂLÂ VAR (hata)" : "gizli")}");
                 _camera.Distance = 24; _camera.Pitch = 0.42f;
-                _visStep = 4; _visNext = _smokeTime + HitWindow; break;
+                _visStep = 4; _visNext = _smokeTime + 1.2; break;
             case 4:    // uzak bakış: levha ölçek sınırları
                 // Escort entities are left out of the plate-scale count.
                 var list = _remotes.Values.Select(r => r.Avatar).Where(a => a.Kind != EntityKind.Escort).ToList();
@@ -228,8 +227,7 @@ public partial class World : Node3D, INetHandler
                 var target = FightNearestWolf(at);
                 _visMaxFloating = Math.Max(_visMaxFloating, FloatingText.ActiveCount);
                 if (FloatingText.ActiveCount >= 2) _visWorstOverlap = Mathf.Max(_visWorstOverlap, FloatingText.WorstOverlap(GetViewport()));
-                var tRv = Find(_targetId);
-                if (tRv is { } tA)
+                if (Find(_targetId) is { } tA)
                 {
                     if (tA.BarTrail > tA.BarShown + 0.01f) _visGhostSeen = true;
                     // The combat screenshot is taken only once, after at least two hits, with two
@@ -256,7 +254,7 @@ public partial class World : Node3D, INetHandler
         await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
         var img = GetViewport().GetTexture().GetImage();
         // Converts window units to image pixels, since the two differ when the viewport is scaled.
-        float px = (float)img.GetWidth() / (float)GetViewport().GetVisibleRect().Size.X;    // görüntü pikseli / pencere birimi
+        float px = img.GetWidth() / GetViewport().GetVisibleRect().Size.X;    // görüntü pikseli / pencere birimi
         var rect = map.GetGlobalRect();
         var win = new Rect2(rect.Position * px, rect.Size * px).Grow(14f * px);
         // The grown rectangle is clipped to the image so that GetRegion stays in bounds near the

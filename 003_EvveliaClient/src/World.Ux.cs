@@ -34,8 +34,8 @@ public partial class World
                 if (closed.Completed)
                 {
                     _tradesDone++;
-                    Chat.System("Takas tamamlandı.");
-                    _hud.Flash("Takas tamamlandı.", 2.5);
+                    Chat.System(Texts.TradeDone);
+                    _hud.Flash(Texts.TradeDone, 2.5);
                     PlayEvent("trade_done");
                 }
                 else
@@ -189,13 +189,13 @@ public partial class World
         // The camera defines ahead; the minimap and the needle below share the same heading.
         _hud.Compass.Heading = Compass.Bearing(new(cf.X, cf.Z));
 
-        // Marker lists are rebuilt only every InterpolationDelay seconds, but the map redraws
+        // Marker lists are rebuilt only every 0.1 s, but the map redraws
         // every frame. That way the player arrow and heading stay smooth while the markers lag
         // slightly.
         _mapTimer -= delta;
         if (_mapTimer <= 0)
         {
-            _mapTimer = InterpolationDelay;
+            _mapTimer = 0.1;
             FillMapMarkers(map);
         }
         map.QueueRedraw();
@@ -501,7 +501,7 @@ public partial class World
                     Chat.Add(ChatChannel.System,
                         $"[color=#{col.ToHtml(false)}][b]Sınır Savaşı:[/b] {ChatUi.Escape(ev.Text)}[/color]");
                 }
-                if (ev.Kind is WarEventKind.PointCaptured or WarEventKind.WorldBoss) Sfx.Ui("war_horn", -4f);
+                if (ev.Kind is WarEventKind.PointCaptured or WarEventKind.WorldBoss) Sfx.Ui(Sfx.WarHorn, -4f);
                 else Sfx.Ui("ui_click", -8f);
                 SmokeLog($"Savaş olayı: {ev.Kind} {ev.Side} {ev.PointId}");
                 return true;
@@ -581,7 +581,7 @@ public partial class World
         _instanceFooter.AutowrapMode = TextServer.AutowrapMode.WordSmart;
         col.AddChild(_instanceFooter);
 
-        var leave = new Button { Text = "Zindandan çık", FocusMode = Control.FocusModeEnum.None,
+        var leave = new Button { Text = Texts.InstanceLeaveButton, FocusMode = Control.FocusModeEnum.None,
             TooltipText = "Zindandan Erlik'in Eşiği'ne, kapının önüne dön." };
         leave.Pressed += () => Net.I.Send(new InstanceLeave());
         col.AddChild(leave);

@@ -123,8 +123,7 @@ public static partial class WorldBuilder
                     bool rockWall = o.Visual == "rock_wall";
                     // Only rock_wall draws from rng here. Changing that order shifts every later
                     // random value in this build.
-                    float wallTop = rockWall ? wallHeight + rng.RandfRange(0f, 3f) : wallHeight;
-                    float h = wallTop; // top y (legacy: wallHeight)
+                    float h = rockWall ? wallHeight + rng.RandfRange(0f, 3f) : wallHeight; // top y (legacy: wallHeight)
                     // ovaa = BoxMesh along wall. Height spans base-bury to h (cliff is taller).
                     // Terrain-conform: the ground is NOT flat (ridges/valleys), so a wall at a
                     // constant height floats over a ridge and buries itself in a valley. Sample the
@@ -184,7 +183,7 @@ public static partial class WorldBuilder
                             // Face of the wall at this distance along it.
                             Vector3 inner = a + dir * d + side * s * (o.Thickness / 2f + 0.25f);
                             // Not on a wall or another obstacle, whose face it would sink into.
-                            if (!Geometry.IsBlocked(inner.X + side.X * s * OvaaBaseRadius, inner.Z + side.Z * s * OvaaBaseRadius, 0.3f))
+                            if (!Geometry.IsBlocked(inner.X + side.X * s * 1.2f, inner.Z + side.Z * s * 1.2f, 0.3f))
                                 // The torch is placed relative to the ground where it is.
                                 obsHolder.AddChild(WallTorch(OnGround(inner), Mathf.Atan2(side.X * s, side.Z * s)));
                         }
@@ -583,10 +582,10 @@ public static partial class WorldBuilder
                 },
             },
             EmissionShape = CpuParticles3D.EmissionShapeEnum.Box,
-            EmissionBoxExtents = new Vector3(size / 2, OvaaBaseRadius, size / 2),
-            Position = new Vector3(size / 2, OvaaBaseRadius, size / 2),
+            EmissionBoxExtents = new Vector3(size / 2, 1.2f, size / 2),
+            Position = new Vector3(size / 2, 1.2f, size / 2),
             Direction = Vector3.Up,
-            Spread = SignNearHide,
+            Spread = 14f,
             Gravity = new Vector3(0.15f, 0.25f, 0f),
             InitialVelocityMin = 0.1f,
             InitialVelocityMax = 0.5f,

@@ -78,7 +78,7 @@ public static partial class WorldBuilder
                     var ridge = new MeshInstance3D();
                     if (rockyOk)
                         ridge.Mesh = new BoxMesh { Size = new Vector3(o.Thickness * 0.8f, height + high - low, len),
-                            SubdivideWidth = Mathf.CeilToInt(o.Thickness * 0.8f / OvaaBaseRadius),
+                            SubdivideWidth = Mathf.CeilToInt(o.Thickness * 0.8f / 1.2f),
                             SubdivideHeight = Mathf.CeilToInt((height + high - low) / 1.2f),
                             SubdivideDepth = Mathf.CeilToInt(len / 1.2f) };
                     else

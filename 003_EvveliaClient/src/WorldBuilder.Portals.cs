@@ -30,8 +30,8 @@ public static partial class WorldBuilder
                     if (p.TargetZone == (int)ZoneKind.SkySpire) { n.AddChild(SkyGate()); break; }
                     var kapi = Models.Prop(KemikKapiKit, "kemik_kapi");
                     if (kapi != null) n.AddChild(kapi);
-                    n.AddChild(PortalVeil(new Vector2(7.6f, 6.6f), new Color("3a0d2e"), ErlikPurple, BayTerekBaseRadius));
-                    n.AddChild(new OmniLight3D { LightColor = ErlikPurple, LightEnergy = 3, OmniRange = 14, Position = new Vector3(0, 3.5f, OvaaBaseRadius) });
+                    n.AddChild(PortalVeil(new Vector2(7.6f, 6.6f), new Color("3a0d2e"), ErlikPurple, 3.3f));
+                    n.AddChild(new OmniLight3D { LightColor = ErlikPurple, LightEnergy = 3, OmniRange = 14, Position = new Vector3(0, 3.5f, 1.2f) });
                     break;
                 case "exit":
                     n.AddChild(LightPillar(new Color("ffd98a"), 1.8f));
@@ -311,7 +311,7 @@ public static partial class WorldBuilder
     {
         var rng = new RandomNumberGenerator { Seed = 47 };
         var big = new FastNoiseLite { Seed = 9, Frequency = .05f, FractalOctaves = 2 };
-        float gf = GameSettings.GrassValues.Item1;
+        float gf = GameSettings.GrassValues.Cover;
         var hub = new Vector2(camp.Item1.X, camp.Item1.Y + 2);
         // The number of tries scales with the grass setting. For example, a factor of 0.5 gives
         // 2600 candidates, before any rejection.

@@ -32,7 +32,7 @@ public static partial class WorldBuilder
         // A fixed seed keeps the grass pattern the same on every load. The scrub loop reuses this
         // same field at 1.7× scale to carve clear patches.
         var grass = new FastNoiseLite { Seed = 5, Frequency = 0.045f, FractalOctaves = 2 };
-        float gScale = GameSettings.GrassValues.Item1;
+        float gScale = GameSettings.GrassValues.Cover;
         string[] wild =
         {
             "Grass_Common_Short", "Grass_Wispy_Tall", "Grass_Common_Short",
@@ -172,15 +172,15 @@ public static partial class WorldBuilder
         for (int i = 0; i < per; i++)
         {
             float t = (i + 0.5f) * 2.4f;
-            s.Add(pack, "cit_sade", Fence25(new Vector3(t, 0, 0), 0), Scatter.Border);
-            s.Add(pack, "cit_sade", Fence25(new Vector3(t, 0, size), 0), Scatter.Border);
+            s.Add(pack, "cit_sade", FencePiece(new Vector3(t, 0, 0), 0), Scatter.Border);
+            s.Add(pack, "cit_sade", FencePiece(new Vector3(t, 0, size), 0), Scatter.Border);
             // The x and z edges turn the piece a quarter turn so it runs along z.
-            s.Add(pack, "cit_sade", Fence25(new Vector3(0, 0, t), Mathf.Pi / 2), Scatter.Border);
-            s.Add(pack, "cit_sade", Fence25(new Vector3(size, 0, t), Mathf.Pi / 2), Scatter.Border);
+            s.Add(pack, "cit_sade", FencePiece(new Vector3(0, 0, t), Mathf.Pi / 2), Scatter.Border);
+            s.Add(pack, "cit_sade", FencePiece(new Vector3(size, 0, t), Mathf.Pi / 2), Scatter.Border);
         }
     }
 
-    private static Transform3D Fence25(Vector3 at, float yaw)
+    private static Transform3D FencePiece(Vector3 at, float yaw)
         => new(Basis.FromEuler(new Vector3(0, yaw, 0)), at);
 
     private static void BuildCamp(Node3D root, Vector3 at, string title,
@@ -309,7 +309,7 @@ public static partial class WorldBuilder
             float face2 = -ang + Mathf.Pi / 2;    // tangent to the ring
             // rare broken panel (cit | cit_kirik)
             wool.Add("res://assets/custom/m25.glb", rng.Randf() < 0.12f ? "cit_kirik" : "cit",
-                Fence25(p, face2), Scatter.Prop);
+                FencePiece(p, face2), Scatter.Prop);
         }
         // The ring goes into its own Scatter, built onto the root. Its positions are world
         // coordinates (they add at.X and at.Z), so it must not be parented to the camp node, or
@@ -428,9 +428,9 @@ public static partial class WorldBuilder
     /// </summary>
     private static Node3D? CustomYurt(Side side, float radius)
     {
-        // A radius of at least BayTerekBaseRadius picks the otag model, scaled by radius over
+        // A radius of at least 3.3 picks the otag model, scaled by radius over
         // CustomOtagRadius. Smaller radii use the yurt model, scaled by radius over 2.7.
-        bool otag = radius >= BayTerekBaseRadius;
+        bool otag = radius >= 3.3f;
         string kit = otag ? "otag_" : "yurt_";
         string name = kit + (side == Side.AkBoylar ? "ak" : "boz");
         var y = Models.Prop(YurtKit, name, radius / (otag ? CustomOtagRadius : 2.7f),

@@ -198,13 +198,13 @@ public static partial class WorldBuilder
             // Only a short south-facing face whose middle lies within 3 m of 14 m north of the
             // spawn gets the entry plaque.
             if (n.Z > 0.9f && Mathf.Abs((at + dir * (length / 2f)).Z - (doğum.Y - 14f)) < 3f && length < 16f)
-                Focus(holder, "tamga_levha", OnGround(mihrap) + n * 0.08f + new Vector3(0f, CustomOtagRadius, 0f), n, 1f, 0f);
+                Focus(holder, "tamga_levha", OnGround(mihrap) + n * 0.08f + new Vector3(0f, 3.6f, 0f), n, 1f, 0f);
             if (n.Z > 0.9f && length > 50f)
             {
                 // Uzun duvarda 18 m aralığına oturan, yüksekte ve ışıklı levha
                 float gc = Mathf.Round((c - 15f) / 18f);
                 mihrap = at + dir * Mathf.Clamp(gc * 18f + 15f, 3f, length - 3f);
-                Focus(holder, "tamga_levha", OnGround(mihrap) + n * 0.08f + new Vector3(0f, 4.6f, 0f), n, OvaaBaseRadius, 2.6f);
+                Focus(holder, "tamga_levha", OnGround(mihrap) + n * 0.08f + new Vector3(0f, 4.6f, 0f), n, 1.2f, 2.6f);
             }
         }
 
