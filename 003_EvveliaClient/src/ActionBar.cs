@@ -56,12 +56,12 @@ public partial class ActionBar : VBoxContainer
         row.AddThemeConstantOverride("separation", 0);
         _leftSpacer = new Control { MouseFilter = MouseFilterEnum.Ignore };
         row.AddChild(_leftSpacer);
-        var col22 = new VBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
-        col22.AddThemeConstantOverride("separation", 3);
-        col22.AddChild(Row(0, MainSize, out _));
+        var mainColumn = new VBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
+        mainColumn.AddThemeConstantOverride("separation", 3);
+        mainColumn.AddChild(Row(0, MainSize, out _));
         Xp.SizeFlagsHorizontal = SizeFlags.ExpandFill;       // ana çubuğun tam genişliği
-        col22.AddChild(Xp);
-        row.AddChild(col22);
+        mainColumn.AddChild(Xp);
+        row.AddChild(mainColumn);
         row.AddChild(new Control { CustomMinimumSize = new Vector2(HudStyle.Px(16), 0), MouseFilter = MouseFilterEnum.Ignore });
 
         _potionPanel = new TrimPanel(5, 5) { Name = "IksirCubugu", SizeFlagsVertical = SizeFlags.ShrinkBegin };

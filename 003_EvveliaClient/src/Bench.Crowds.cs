@@ -33,7 +33,7 @@ public partial class Bench : Node3D
             // Alp players stand 2.5 further along x and at z 183.5, nearer the wolves, while
             // ranged classes stay at 179.5. i % 3 staggers each row in depth.
             player.Position = new Vector3(121f + i * 1.3f + (melee ? 2.5f : 0f), 0f, (melee ? 183.5f : 179.5f) + i % 3 * 0.7f);
-            player.Rotation = new Vector3(0f, 2.670354f, 0f);
+            player.Rotation = new Vector3(0f, MathF.PI * 0.85f, 0f);
             world.AddChild(player);
             players.Add(player);
         }
@@ -192,8 +192,8 @@ public partial class Bench : Node3D
                     // Tuple order is (max of the first value, max of the second, min of the first,
                     // min of the second). The seed values make the first real pose set all four.
                     var range = posture.GetValueOrDefault(avatar.Class, (float.MinValue, float.MinValue, float.MaxValue, float.MaxValue));
-                    posture[avatar.Class] = (Mathf.Max(range.Item1, pose.Item1), Mathf.Max(range.Item2, pose.Item2),
-                        Mathf.Min(range.Item3, pose.Item1), Mathf.Min(range.Item4, pose.Item2));
+                    posture[avatar.Class] = (Mathf.Max(range.Item1, pose.pelvisZ), Mathf.Max(range.Item2, pose.dip),
+                        Mathf.Min(range.Item3, pose.pelvisZ), Mathf.Min(range.Item4, pose.dip));
                 }
             }
 

@@ -75,7 +75,7 @@ public partial class Bench : Node3D {
     var frames = new System.Collections.Generic.List<Image>();
     for (var n = 0; n < 6; n++) {
       // Timer of one third of a second: six frames span about two seconds.
-      await ToSignal(GetTree().CreateTimer(0.3333333333333333, true, false, false), Godot.SceneTreeTimer.SignalName.Timeout);
+      await ToSignal(GetTree().CreateTimer(1.0 / 3.0, true, false, false), Godot.SceneTreeTimer.SignalName.Timeout);
       await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
       frames.Add(GetViewport().GetTexture().GetImage().GetRegion(window));
     }

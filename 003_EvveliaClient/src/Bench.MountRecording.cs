@@ -20,10 +20,10 @@ public partial class Bench : Node3D
         var inv = CultureInfo.InvariantCulture;
 
         var frames = new List<Image>();
-        var legPeven = new List<float>();
-        var skale = new Dictionary<string, float>();
+        var pelvisToSeat = new List<float>();
+        var legClearance = new Dictionary<string, float>();
         var extLift = new Dictionary<string, (float lo, float hi)>();
-        var procX = new List<(string gait, int bone, float up, float cps)>();
+        var hoofSamples = new List<(string gait, int bone, float up, float cps)>();
         int blendFrames = 0;
 
         var horseSkel = rider.HorseNode?.FindChildren("*", "Skeleton3D", true, false).FirstOrDefault() as Skeleton3D;
@@ -38,7 +38,7 @@ public partial class Bench : Node3D
         var prv = new Dictionary<int, Vector3>();
         int runs = _mount.Runs;
 
-        var call = new (float T, string Aset, float Speed, MountDriver.CamMode Cam)[]
+        var call = new (float T, string Stage, float Speed, MountDriver.CamMode Cam)[]
         {
             (4.0f, "adim",    3.2f, MountDriver.CamMode.ThreeQuarter),
             (8.0f, "dortnal", 8.0f, MountDriver.CamMode.Side),
@@ -47,11 +47,11 @@ public partial class Bench : Node3D
             (13.1f, "inme",    0.0f, MountDriver.CamMode.ThreeQuarter),
             (14.7f, "binme",   0.0f, MountDriver.CamMode.ThreeQuarter),
         };
-        var gerilim = new Dictionary<string, (float SalMax, float SalToplam, int SalN)>();
+        var maneLean = new Dictionary<string, (float SalMax, float SalToplam, int SalN)>();
         ulong t0 = Time.GetTicksMsec();
         int gecis = -1;
-        float nsr = 0.0f;
-        var izlenen = new HashSet<string>();
+        float nextThumbAt = 0.0f;
+        var savedStills = new HashSet<string>();
         for (;;)
         {
             await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
@@ -77,36 +77,36 @@ public partial class Bench : Node3D
                 _mount.Speed = call[i].Speed;
                 _mount.Cam = call[i].Cam;
                 GD.Print(string.Format(inv, "[bench] binek_yakin aşama {0}: at klibi {1} ×{2:F2}, doğal yürüyüş/dörtnal {3:F2}/{4:F2} m/sn",
-                    call[Math.Max(0, i - 1)].Aset, rider.HorseClip, rider.HorseClipScale, rider.HorseGait.Item1, rider.HorseGait.Item2));
-                if (call[i].Aset == "inme") rider.SetMount(null);
-                if (call[i].Aset == "binme") rider.SetMount("boz_at");
+                    call[Math.Max(0, i - 1)].Stage, rider.HorseClip, rider.HorseClipScale, rider.HorseGait.walk, rider.HorseGait.gallop));
+                if (call[i].Stage == "inme") rider.SetMount(null);
+                if (call[i].Stage == "binme") rider.SetMount("boz_at");
             }
-            string n = call[i].Aset;
+            string n = call[i].Stage;
             // The turn goes one way until one second before the step ends, then the other way. For
             // "donus" (8–10 s) that is +0.9 up to 9 s and -0.9 after.
             _mount.TurnRate = n == "donus" ? (t < call[i].T - 1f ? 0.9f : -0.9f) : 0.0f;
             if (rider.MountBlending) blendFrames++;
 
             // Each named step saves its still only once. The times are chosen inside each step:
-            // 2.5 s falls in 0–4, 6.5 s in 4–8 and 9.4 s in 8–10. izlenen.Add below keeps a second
+            // 2.5 s falls in 0–4, 6.5 s in 4–8 and 9.4 s in 8–10. savedStills.Add below keeps a second
             // save from happening.
-            bool gerilme = ((n == "adim" && t > 2.5f) || (n == "dortnal" && t > 6.5f)
-                        || (n == "donus" && t > 9.4f)) && !izlenen.Contains(n);
+            bool stillDue = ((n == "adim" && t > 2.5f) || (n == "dortnal" && t > 6.5f)
+                        || (n == "donus" && t > 9.4f)) && !savedStills.Contains(n);
             // The viewport is read back only when a thumbnail is due or a still is wanted, because
             // every GetImage costs a GPU readback.
-            Image el = t >= nsr || gerilme ? GetViewport().GetTexture().GetImage() : null;
-            if (el is not null && gerilme && izlenen.Add(n))
-                el.SavePng(Path.Combine(Dir,
+            Image frame = t >= nextThumbAt || stillDue ? GetViewport().GetTexture().GetImage() : null;
+            if (frame is not null && stillDue && savedStills.Add(n))
+                frame.SavePng(Path.Combine(Dir,
                     Prefix + "binek_yakin_" + n switch { "adim" => "34_adim", "donus" => "donus", _ => "yan_dortnal" } + ".png"));
-            if (el is not null && t >= nsr)
+            if (frame is not null && t >= nextThumbAt)
             {
                 // Thumbnails are taken on a fixed clock of about three per second, not one per
                 // frame. About 14.7 s yields roughly 45 frames, and the strip later keeps the
                 // first 40.
-                nsr += 1f / 3f;
+                nextThumbAt += 1f / 3f;
                 // The full-size image may also have gone to a still, so a copy is resized instead
                 // of the original.
-                Image img = (Image)el.Duplicate();
+                Image img = (Image)frame.Duplicate();
                 img.Resize(192, 108, Image.Interpolation.Bilinear);
                 frames.Add(img);
             }
@@ -125,10 +125,10 @@ public partial class Bench : Node3D
                 // settled mane be compared with the stop as a whole.
                 string key = n == "dur" && t > call[i].T - 0.5f ? "dur_son" : n;
                 float lean = Mathf.Abs(mane.Lean(1));
-                var birik = gerilim.GetValueOrDefault(key);
+                var birik = maneLean.GetValueOrDefault(key);
                 // The max, the sum of squares and the count are kept, so the RMS can be found
                 // later as sqrt(sum / n).
-                gerilim[key] = (Mathf.Max(birik.SalMax, lean), birik.SalToplam + lean * lean, birik.SalN + 1);
+                maneLean[key] = (Mathf.Max(birik.SalMax, lean), birik.SalToplam + lean * lean, birik.SalN + 1);
             }
 
             if (rider.RiderSkeleton is { } rs)
@@ -137,7 +137,7 @@ public partial class Bench : Node3D
                 if (b >= 0 && rider.RiderSeat is { } seat)
                 {
                     var at = rs.GlobalTransform * rs.GetBoneGlobalPose(b).Origin;
-                    legPeven.Add(at.DistanceTo(seat.GlobalPosition));
+                    pelvisToSeat.Add(at.DistanceTo(seat.GlobalPosition));
 
                     foreach (string bn in new[] { "calf_l", "calf_r", "foot_l", "foot_r" })
                     {
@@ -146,7 +146,7 @@ public partial class Bench : Node3D
                         float clr = BarrelClearance(horseSkel, barrel, rs.GlobalTransform * rs.GetBoneGlobalPose(bi).Origin);
                         // Keeps the smallest clearance seen per bone. NaN results are skipped so
                         // they cannot clear the running minimum.
-                        if (!float.IsNaN(clr)) skale[bn] = Mathf.Min(skale.GetValueOrDefault(bn, float.MaxValue), clr);
+                        if (!float.IsNaN(clr)) legClearance[bn] = Mathf.Min(legClearance.GetValueOrDefault(bn, float.MaxValue), clr);
                     }
 
                     // The first second of walk and of gallop is skipped, so the speed-up from rest
@@ -170,7 +170,7 @@ public partial class Bench : Node3D
                 {
                     var at = horseSkel.GlobalTransform * (horseSkel.GetBoneGlobalPose(b) * loc);
                     if (prv.TryGetValue(b, out var onceki) && dt > 0.0f)
-                        procX.Add((n, b, at.Y - gz, new Vector2(at.X - onceki.X, at.Z - onceki.Z).Length() / dt / Mathf.Max(0.1f, _mount.Speed)));
+                        hoofSamples.Add((n, b, at.Y - gz, new Vector2(at.X - onceki.X, at.Z - onceki.Z).Length() / dt / Mathf.Max(0.1f, _mount.Speed)));
                     prv[b] = at;
                 }
             }
@@ -183,45 +183,45 @@ public partial class Bench : Node3D
         if (rider.RiderSkeleton?.GetParent() is Node3D riderNode) riderNode.Visible = false;
         await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
         await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
-        Image atsiz = GetViewport().GetTexture().GetImage();
-        atsiz.SavePng(Path.Combine(Dir, Prefix + "binek_yakin_ak_at.png"));
+        Image horseOnly = GetViewport().GetTexture().GetImage();
+        horseOnly.SavePng(Path.Combine(Dir, Prefix + "binek_yakin_ak_at.png"));
         // bos is the same view with the horse hidden. It acts as the background reference for
         // coverage, so the horse node must be visible again before the next step.
         Image bos = null;
-        if (rider.HorseNode is { } gizli)
+        if (rider.HorseNode is { } horseNode)
         {
-            gizli.Visible = false;
+            horseNode.Visible = false;
             await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
             await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
             bos = GetViewport().GetTexture().GetImage();
-            gizli.Visible = true;
+            horseNode.Visible = true;
         }
-        float sifirAride = HorseValueP99(atsiz, rider, bos);
-        float saydamDolgu = HorseValueP99(atsiz, rider, null);
+        float coverageP99 = HorseValueP99(horseOnly, rider, bos);
+        float coverageP99Plain = HorseValueP99(horseOnly, rider, null);
 
         float dayanma = float.NaN;
-        if (rider.HorseNode is { } hn && GetViewport().GetCamera3D() is { } kam
-            && world.FindChildren("*", "DirectionalLight3D", true, false).Cast<DirectionalLight3D>().FirstOrDefault() is { } gkl)
+        if (rider.HorseNode is { } hn && GetViewport().GetCamera3D() is { } cam
+            && world.FindChildren("*", "DirectionalLight3D", true, false).Cast<DirectionalLight3D>().FirstOrDefault() is { } sun)
         {
             // The mount is paused so that the horse stays put across the two captures that follow.
             _mount.SetProcess(false);
-            var gemi = gkl.GlobalBasis.Z with { Y = 0 };
+            var sunDir = sun.GlobalBasis.Z with { Y = 0 };
             // The light direction is flattened to the ground plane. If it points nearly straight
             // up or down, Vector3.Back is used instead.
-            gemi = gemi.LengthSquared() > 0.0001f ? gemi.Normalized() : Vector3.Back;
-            var somok = hn.GlobalPosition + hn.GlobalBasis * new Vector3(0, 1.25f, 0.75f);
-            kam.GlobalPosition = somok + gemi * 3.6f + Vector3.Up * 0.9f;
-            kam.LookAt(somok);
+            sunDir = sunDir.LengthSquared() > 0.0001f ? sunDir.Normalized() : Vector3.Back;
+            var rumpPoint = hn.GlobalPosition + hn.GlobalBasis * new Vector3(0, 1.25f, 0.75f);
+            cam.GlobalPosition = rumpPoint + sunDir * 3.6f + Vector3.Up * 0.9f;
+            cam.LookAt(rumpPoint);
             await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
             await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
-            Image yarayit = GetViewport().GetTexture().GetImage();
+            Image sunShot = GetViewport().GetTexture().GetImage();
             hn.Visible = false;
             await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
             await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
-            Image sdol = GetViewport().GetTexture().GetImage();
+            Image sunBackground = GetViewport().GetTexture().GetImage();
             hn.Visible = true;
-            yarayit.SavePng(Path.Combine(Dir, Prefix + "binek_yakin_ak_at_gunes.png"));
-            dayanma = HorseValueP99(yarayit, rider, sdol);
+            sunShot.SavePng(Path.Combine(Dir, Prefix + "binek_yakin_ak_at_gunes.png"));
+            dayanma = HorseValueP99(sunShot, rider, sunBackground);
             _mount.SetProcess(true);
         }
 
@@ -236,13 +236,13 @@ public partial class Bench : Node3D
         serit.SavePng(Path.Combine(Dir, Prefix + "binek_yakin_serit.png"));
 
         GD.Print(string.Format(inv, "[bench] binek_yakin leğen–eyer ortanca {0:F1} cm, en çok {1:F1} cm (kare {2})",
-            Median(legPeven) * 100f, legPeven.DefaultIfEmpty(float.NaN).Max() * 100f, legPeven.Count));
+            Median(pelvisToSeat) * 100f, pelvisToSeat.DefaultIfEmpty(float.NaN).Max() * 100f, pelvisToSeat.Count));
         GD.Print("[bench] binek_yakin bacak–gövde payı (cm, + dışarıda): "
-            + string.Join(", ", skale.Select(kv => string.Format(inv, "{0} {1:F1}", kv.Key, kv.Value * 100f))));
+            + string.Join(", ", legClearance.Select(kv => string.Format(inv, "{0} {1:F1}", kv.Key, kv.Value * 100f))));
         foreach (var (n, (lo, hi)) in extLift)
             GD.Print(string.Format(inv, "[bench] binek_yakin gövde iniş-kalkış {0}: {1:F1} cm", n, (hi - lo) * 100f));
         var kayma = new Dictionary<string, List<float>>();
-        foreach (var g in procX.GroupBy(x => (x.gait, x.bone)))
+        foreach (var g in hoofSamples.GroupBy(x => (x.gait, x.bone)))
         {
             // For each gait and hoof, only samples within 2.5 cm of that hoof's lowest point count
             // as ground contact.
@@ -253,12 +253,12 @@ public partial class Bench : Node3D
         }
         GD.Print(string.Format(inv, "[bench] binek_yakin gövde köşesi {0}", barrel.Length));
         GD.Print("[bench] binek_yakin yele yatması (ense, derece, en çok/kok): "
-            + string.Join(", ", gerilim.Select(kv => string.Format(inv, "{0} {1:F1}/{2:F1}", kv.Key,
+            + string.Join(", ", maneLean.Select(kv => string.Format(inv, "{0} {1:F1}/{2:F1}", kv.Key,
                 Mathf.RadToDeg(kv.Value.SalMax), Mathf.RadToDeg(Mathf.Sqrt(kv.Value.SalToplam / kv.Value.SalN))))));
         foreach (var (n, liste) in kayma)
             GD.Print(string.Format(inv, "[bench] binek_yakin toynak kayması {0}: ortanca %{1:F0} (örnek {2})", n, Median(liste) * 100f, liste.Count));
         GD.Print(string.Format(inv, "[bench] binek_yakin geçiş karesi {0}, ak at kaplama değer p99 %{1:F0} (dikdörtgen, eyer ve çiçek dahil %{3:F0}), güneşe bakan sağrı kaplama p99 %{4:F0}, şerit {2} kare",
-            blendFrames, sifirAride * 100f, frames.Count, saydamDolgu * 100f, dayanma * 100f));
+            blendFrames, coverageP99 * 100f, frames.Count, coverageP99Plain * 100f, dayanma * 100f));
     }
 
     // The upper median: for an even count it takes the higher of the two middle values. An

@@ -175,8 +175,8 @@ public partial class Bench : Node3D
                         half.Z * 100f, lift.Z * 100f, half.W * 100f, lift.W * 100f, slide * 100f,
                         (ClassIdle.RestHeight.GetValueOrDefault(node) - half.W) * 100f,
                         (ClassIdle.RestHeight.GetValueOrDefault(node) - lift.W) * 100f,
-                        ClassIdle.Worst.GetValueOrDefault(node).Item1 * 100f,
-                        ClassIdle.Worst.GetValueOrDefault(node).Item2 * 100f));
+                        ClassIdle.Worst.GetValueOrDefault(node).Head * 100f,
+                        ClassIdle.Worst.GetValueOrDefault(node).Sink * 100f));
             if (view.Name is "agac_yakin" or "orman_kiyi" or "evvelia_gun" or "kamp_meydani")
             {
                 var cells = world.FindChildren("*", "MultiMeshInstance3D", true, false).Cast<MultiMeshInstance3D>()

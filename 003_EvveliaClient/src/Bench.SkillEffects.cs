@@ -27,11 +27,11 @@ public partial class Bench
         // texture reflects the current visibility state.
         await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
         await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
-        Image withChars = ((Texture2D)GetViewport().GetTexture()).GetImage();
+        Image withChars = GetViewport().GetTexture().GetImage();
         foreach (Avatar a in avatars) a.Visible = false;
         await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
         await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
-        Image withoutChars = ((Texture2D)GetViewport().GetTexture()).GetImage();
+        Image withoutChars = GetViewport().GetTexture().GetImage();
         foreach (Avatar a in avatars) a.Visible = true;
         foreach (GpuParticles3D p in parts) p.SpeedScale = 1d;
         int w = withChars.GetWidth(), h = withChars.GetHeight();
@@ -150,7 +150,7 @@ public partial class Bench
                 await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
             }
             await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
-            Image shot = ((Texture2D)GetViewport().GetTexture()).GetImage();
+            Image shot = GetViewport().GetTexture().GetImage();
             shot.Resize(192, 108, Image.Interpolation.Bilinear);
             shot.Convert(Image.Format.Rgb8);
             thumbs.Add(shot);
@@ -196,8 +196,8 @@ public partial class Bench
             world.AddChild(caster);
             _skillCasters[cls] = caster;
         }
-        _skillWolf = Spawn(world, "Kara Kurt", "kara_kurt", 126.5f, 186.5f, 20, 2.984513f);
-        Spawn(world, "Kara Kurt", "kara_kurt", 130.4f, 188.6f, 20, 3.4557521f);
+        _skillWolf = Spawn(world, "Kara Kurt", "kara_kurt", 126.5f, 186.5f, 20, MathF.PI * 0.95f);
+        Spawn(world, "Kara Kurt", "kara_kurt", 130.4f, 188.6f, 20, MathF.PI * 1.1f);
     }
 
     /// <summary>
@@ -289,7 +289,7 @@ public partial class Bench
                             !ground.HasValue ? "" : string.Format(Ci, "merkezde efektin V ≥ 0,90 yaptığı piksel %{0:F2}, iç dolgu +{1:F2}", bright, fill)));
                     }
                     await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
-                    Image shot = ((Texture2D)GetViewport().GetTexture()).GetImage();
+                    Image shot = GetViewport().GetTexture().GetImage();
                     shot.Resize(160, 90, Image.Interpolation.Bilinear);
                     shot.Convert(Image.Format.Rgb8);
                     thumbs.Add(shot);
@@ -338,13 +338,13 @@ public partial class Bench
     private async Task<(float[] visible, Vector3 tint, float bright, float fill, Image frame)> Cover(IList<Avatar> targets, Vector3? ground, float radius)
     {
         await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
-        Image fx = ((Texture2D)GetViewport().GetTexture()).GetImage();
+        Image fx = GetViewport().GetTexture().GetImage();
         // Only the vfx nodes that are currently visible are hidden. Afterwards they are restored
         // only if they still exist, since effects can free themselves meanwhile.
         List<Node3D> hidden = GetTree().GetNodesInGroup("vfx").OfType<Node3D>().Where(n => n.Visible).ToList();
         foreach (Node3D n in hidden) n.Visible = false;
         await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
-        Image clean = ((Texture2D)GetViewport().GetTexture()).GetImage();
+        Image clean = GetViewport().GetTexture().GetImage();
         LastClean = clean;
         List<bool[]> masks = new List<bool[]>();
         foreach (Avatar t in targets) masks.Add(await KeyMask(t));
@@ -478,7 +478,7 @@ public partial class Bench
         foreach (MeshInstance3D m in meshes) m.MaterialOverride = _key;
         await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
         await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
-        Image keyed = ((Texture2D)GetViewport().GetTexture()).GetImage();
+        Image keyed = GetViewport().GetTexture().GetImage();
         // The target may have freed a piece meanwhile; only the ones still alive get their
         // material back.
         for (int i = 0; i < meshes.Count; i++)

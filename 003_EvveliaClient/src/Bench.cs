@@ -354,11 +354,11 @@ public partial class Bench : Node3D
     /// <summary>Yamaçtaki uyarı halkası — telegraf ve yanında bir binici.</summary>
     private (Vector3, Vector3) TelegraphDemo(Node3D world)
     {
-        var ran = new Vector2(150, 150);
-        var baki = new Vector2(330, 420);
+        var from = new Vector2(150, 150);
+        var to = new Vector2(330, 420);
         // The spot is picked between the two corner points with a radius of 7, matching the ring's
         // size.
-        var c = GroundDecal.CurvySpot(ran, baki, 7f);
+        var c = GroundDecal.CurvySpot(from, to, 7f);
 
         var ring = GroundDecal.Telegraph(c, 7f, new Color(1.00f, 0.16f, 0.08f), out var m);
 

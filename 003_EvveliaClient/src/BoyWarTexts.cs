@@ -83,7 +83,7 @@ public static class BoyWarTexts
     public const string ScoreboardTitle = "Skor tablosu";
     public const string ScoreboardEmpty = "Henüz bir sınır savaşı kaydı yok.";
     public const string GmUsage = "Kullanım: /gm <komut> (ör. /gm duyuru Merhaba)";
-    public static string BoyCost => $"Bedel: {100L} {"akçe"}";
+    public static string BoyCost => $"Bedel: 100 {Texts.Gold}";
 
     public static string RankName(BoyRank r) => r switch
     {
@@ -93,7 +93,7 @@ public static class BoyWarTexts
         _ => "",
     };
 
-    public static string MemberCount(int n) => $"Üye: {n}/{50}";
+    public static string MemberCount(int n) => $"Üye: {n}/50";
 
     public static string InviteText(BoyInviteReceived inv) => $"{inv.FromName} seni \"{inv.BoyName}\" boyuna çağırıyor.";
 
@@ -122,13 +122,13 @@ public static class BoyWarTexts
         "bank_not_empty" => ItemsUi.BoyBankErrorText(code),
         "invalid_tamga" => "Geçersiz tamga.",
         "already_in_boy" => "Zaten bir boydasın ya da o oyuncu bir boyda.",
-        "no_gold" => $"Akçen yetmiyor (boy kurmak {100L} {"akçe"}).",
+        "no_gold" => $"Akçen yetmiyor (boy kurmak 100 {Texts.Gold}).",
         "not_in_boy" => "Bir boyda değilsin.",
         "no_permission" => "Rütben buna yetmiyor.",
         "not_found" => "Oyuncu bulunamadı ya da çevrimiçi değil.",
         "self" => "Bunu kendine yapamazsın.",
         "other_side" => "Öbür taraftan biri boyuna giremez.",
-        "boy_full" => $"Boy dolu ({50} üye).",
+        "boy_full" => "Boy dolu (50 üye).",
         "target_busy" => "O oyuncu başka bir daveti yanıtlıyor.",
         "no_invite" => "Geçerli bir boy daveti yok (süresi dolmuş olabilir).",
         "not_member" => "O oyuncu boyunda değil.",

@@ -121,21 +121,21 @@ public partial class BoyWindow : CanvasLayer
         _createBox.AddThemeConstantOverride("separation", 8);
         v.AddChild(_createBox);
 
-        var intro = Ui.Label("Bir boyda değilsin. Kendi boyunu kur ya da bir Han'ın ya da Bey'in davetini bekle.", 14, Ui.Muted);
+        var intro = Ui.Label(BoyWarTexts.BoyNoneIntro, 14, Ui.Muted);
         intro.AutowrapMode = TextServer.AutowrapMode.WordSmart;
         intro.CustomMinimumSize = new Vector2(480, 0);
         _createBox.AddChild(intro);
 
-        _nameField = new LineEdit { PlaceholderText = "Boy adı (ör. Kara Kurtlar)", MaxLength = 20 };
+        _nameField = new LineEdit { PlaceholderText = BoyWarTexts.BoyNamePlaceholder, MaxLength = 20 };
         _nameField.TextChanged += _ => ValidateCreate();
         _nameField.TextSubmitted += _ => TryCreate();
         _nameField.GuiInput += e => EscapeReleases(_nameField, e);
         _createBox.AddChild(_nameField);
 
-        _nameHint = Ui.Label("3-20 harf; sözcükler arasında tek boşluk, rakam ve işaret yok.", 12, Ui.Muted);
+        _nameHint = Ui.Label(BoyWarTexts.BoyNameHint, 12, Ui.Muted);
         _createBox.AddChild(_nameHint);
 
-        _createBox.AddChild(Ui.Label("Tamganı seç:", 14));
+        _createBox.AddChild(Ui.Label(BoyWarTexts.BoyPickTamga, 14));
         _createBox.AddChild(TamgaGrid(_createTamgaButtons, i => { _pickedTamga = i; ValidateCreate(); }, () => _pickedTamga));
 
         var createRow = new HBoxContainer();
@@ -180,11 +180,11 @@ public partial class BoyWindow : CanvasLayer
         _inviteRow = new HBoxContainer();
         _inviteRow.AddThemeConstantOverride("separation", 6);
         _boyBox.AddChild(_inviteRow);
-        _inviteField = new LineEdit { PlaceholderText = "Karakter adı", SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, MaxLength = 16 };
+        _inviteField = new LineEdit { PlaceholderText = BoyWarTexts.BoyInvitePlaceholder, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, MaxLength = 16 };
         _inviteField.TextSubmitted += _ => InviteFromField();
         _inviteField.GuiInput += e => EscapeReleases(_inviteField, e);
         _inviteRow.AddChild(_inviteField);
-        var inviteButton = new Button { Text = "Davet et", FocusMode = Control.FocusModeEnum.None };
+        var inviteButton = new Button { Text = BoyWarTexts.BoyInviteButton, FocusMode = Control.FocusModeEnum.None };
         inviteButton.Pressed += InviteFromField;
         _inviteRow.AddChild(inviteButton);
 
@@ -202,7 +202,7 @@ public partial class BoyWindow : CanvasLayer
         var buttons = new HBoxContainer();
         buttons.AddThemeConstantOverride("separation", 8);
         _boyBox.AddChild(buttons);
-        _changeTamga = new Button { Text = "Tamgayı değiştir", FocusMode = Control.FocusModeEnum.None };
+        _changeTamga = new Button { Text = BoyWarTexts.BoyChangeTamga, FocusMode = Control.FocusModeEnum.None };
         _changeTamga.Pressed += () => _changeGrid.Visible = !_changeGrid.Visible;
         buttons.AddChild(_changeTamga);
         buttons.AddChild(new Control { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill });
@@ -222,7 +222,7 @@ public partial class BoyWindow : CanvasLayer
         grid.AddThemeConstantOverride("h_separation", 6);
         grid.AddThemeConstantOverride("v_separation", 6);
         var group = new ButtonGroup();
-        for (int i = 0; i < 12; i++)
+        for (int i = 0; i < BoyRules.TamgaCount; i++)
         {
             // Copies the loop variable so each closure keeps its own index.
             int index = i;
@@ -464,7 +464,7 @@ public partial class BoyWindow : CanvasLayer
             return list;
         }
         if (m.Online)
-            list.Add(("Fısılda", () => WhisperRequested?.Invoke(m.Name)));
+            list.Add((Texts.MenuWhisper, () => WhisperRequested?.Invoke(m.Name)));
 
         if (myRank == BoyRank.Han)
         {
@@ -554,7 +554,7 @@ public partial class BoyWindow : CanvasLayer
         v.AddChild(head);
         _inviteTamga = TamgaDraw.MakeControl(() => _invite?.Tamga ?? 0, () => TamgaColor, 40f, 3f);
         head.AddChild(_inviteTamga);
-        var title = Ui.Title("Boy daveti", 20);
+        var title = Ui.Title(BoyWarTexts.BoyInviteTitle, 20);
         title.VerticalAlignment = VerticalAlignment.Center;
         head.AddChild(title);
 
@@ -569,7 +569,7 @@ public partial class BoyWindow : CanvasLayer
         var accept = new Button { Text = "Kabul", FocusMode = Control.FocusModeEnum.None, CustomMinimumSize = new Vector2(110, 0) };
         accept.Pressed += AcceptInvite;
         buttons.AddChild(accept);
-        var decline = new Button { Text = "Reddet", FocusMode = Control.FocusModeEnum.None, CustomMinimumSize = new Vector2(110, 0) };
+        var decline = new Button { Text = BoyWarTexts.Decline, FocusMode = Control.FocusModeEnum.None, CustomMinimumSize = new Vector2(110, 0) };
         decline.Pressed += DeclineInvite;
         buttons.AddChild(decline);
 

@@ -57,12 +57,12 @@ public partial class CharacterSelect : Control, INetHandler
 
         var header = new HBoxContainer();
         header.AddThemeConstantOverride("separation", 12);
-        header.AddChild(Ui.Outlined(Ui.Title("Karakterini seç", 34, Ui.Accent), 6));
+        header.AddChild(Ui.Outlined(Ui.Title(Texts.CharSelectTitle, 34, Ui.Accent), 6));
         header.AddChild(new Control { SizeFlagsHorizontal = SizeFlags.ExpandFill });
         var account = Ui.Outlined(Ui.Label("Hesap: " + Net.I.Username, 15, Ui.Muted), 4);
         account.VerticalAlignment = VerticalAlignment.Center;
         header.AddChild(account);
-        _logout = new Godot.Button { Text = "Oturumu kapat" };
+        _logout = new Godot.Button { Text = Texts.CharLogout };
         _logout.Pressed += () => Net.I.ReturnToLogin("Oturum kapatıldı.");
         header.AddChild(_logout);
         content.AddChild(header);
@@ -77,7 +77,7 @@ public partial class CharacterSelect : Control, INetHandler
 
         _status = Ui.Status();
         content.AddChild(Ui.Outlined(_status, 4));
-        Ui.SetStatus(_status, "Karakterler yükleniyor…");
+        Ui.SetStatus(_status, Texts.CharLoading);
 
         // Selection must happen after BuildForm, since these methods index the button lists it
         // fills.
@@ -108,7 +108,7 @@ public partial class CharacterSelect : Control, INetHandler
         panel.AddChild(list);
 
         var header = new HBoxContainer();
-        var title = Ui.Title("Karakterlerin", 22);
+        var title = Ui.Title(Texts.CharListTitle, 22);
         title.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         header.AddChild(title);
         _slots = Ui.Label("", 13, Ui.Muted);
@@ -124,7 +124,7 @@ public partial class CharacterSelect : Control, INetHandler
         _list.ItemActivated += _ => OnEnter();
         list.AddChild(_list);
 
-        _enter = new Godot.Button { Text = "Oyuna gir", Disabled = true, CustomMinimumSize = new Vector2(0, 50) };
+        _enter = new Godot.Button { Text = Texts.CharEnter, Disabled = true, CustomMinimumSize = new Vector2(0, 50) };
         _enter.AddThemeFontSizeOverride("font_size", 20);
         var titleFont = Ui.TitleFont;
         if (titleFont != null) _enter.AddThemeFontOverride("font", titleFont);
@@ -166,10 +166,10 @@ public partial class CharacterSelect : Control, INetHandler
         form.AddThemeConstantOverride("separation", 7);
         panel.AddChild(form);
 
-        form.AddChild(Ui.Title("Yeni karakter", 22));
+        form.AddChild(Ui.Title(Texts.CharNewTitle, 22));
 
-        form.AddChild(Ui.Label("Ad", 14, Ui.Muted));
-        _name = Ui.Field($"{3}–{16} harf (Türkçe harfler olur)");
+        form.AddChild(Ui.Label(Texts.CharNameLabel, 14, Ui.Muted));
+        _name = Ui.Field($"{NameRules.CharacterNameMin}–{NameRules.CharacterNameMax} harf (Türkçe harfler olur)");
         // The field allows 20 characters although the hint says 16, so longer names reach
         // ValidateName and are reported there.
         _name.MaxLength = 20;
@@ -180,7 +180,7 @@ public partial class CharacterSelect : Control, INetHandler
         _nameHint.AutowrapMode = TextServer.AutowrapMode.WordSmart;
         form.AddChild(_nameHint);
 
-        form.AddChild(Ui.Label("Boy birliği", 14, Ui.Muted));
+        form.AddChild(Ui.Label(Texts.CharSideLabel, 14, Ui.Muted));
         var sideRow = new HBoxContainer();
         sideRow.AddThemeConstantOverride("separation", 8);
         form.AddChild(sideRow);
@@ -204,7 +204,7 @@ public partial class CharacterSelect : Control, INetHandler
         _sideLore.CustomMinimumSize = new Vector2(350, 54);
         form.AddChild(_sideLore);
 
-        form.AddChild(Ui.Label("Beden", 14, Ui.Muted));
+        form.AddChild(Ui.Label(Texts.CharBodyLabel, 14, Ui.Muted));
         var bodyRow = new HBoxContainer();
         bodyRow.AddThemeConstantOverride("separation", 8);
         form.AddChild(bodyRow);
@@ -223,7 +223,7 @@ public partial class CharacterSelect : Control, INetHandler
             _bodyButtons.Add(body);
         }
 
-        form.AddChild(Ui.Label("Sınıf", 14, Ui.Muted));
+        form.AddChild(Ui.Label(Texts.CharClassLabel, 14, Ui.Muted));
         var classRow = new HBoxContainer();
         classRow.AddThemeConstantOverride("separation", 8);
         form.AddChild(classRow);
@@ -268,7 +268,7 @@ public partial class CharacterSelect : Control, INetHandler
         form.AddChild(_classDesc);
 
         form.AddChild(new Control { SizeFlagsVertical = SizeFlags.ExpandFill });
-        _create = new Godot.Button { Text = "Oluştur", CustomMinimumSize = new Vector2(0, 44) };
+        _create = new Godot.Button { Text = Texts.CharCreate, CustomMinimumSize = new Vector2(0, 44) };
         _create.Pressed += OnCreate;
         form.AddChild(_create);
     }
@@ -320,7 +320,7 @@ public partial class CharacterSelect : Control, INetHandler
             _preview.SetArmor(ArmorLook.None, null);
             _preview.SetGear();
             var name = _name.Text.Trim();
-            _caption.Text = name.Length > 0 ? name : "Yeni karakter";
+            _caption.Text = name.Length > 0 ? name : Texts.CharNewTitle;
             _captionSub.Text = $"{Texts.ClassName(SelectedClass)} · {Texts.BodyName(SelectedBody)} · {Texts.SideName(SelectedSide)}";
         }
     }
@@ -330,12 +330,12 @@ public partial class CharacterSelect : Control, INetHandler
         var name = _name.Text.Trim();
         var problem = Texts.CharNameProblem(name);
         if (name.Length == 0)
-            Ui.SetStatus(_nameHint, $"{3}–{16} harf; boşluk, rakam ve işaret olmaz.");
+            Ui.SetStatus(_nameHint, $"{NameRules.CharacterNameMin}–{NameRules.CharacterNameMax} harf; boşluk, rakam ve işaret olmaz.");
         else if (problem != null)
             Ui.SetStatus(_nameHint, problem, true);
         else
         {
-            _nameHint.Text = "Ad uygun (alınmış olup olmadığına sunucu bakar).";
+            _nameHint.Text = Texts.CharNameOk;
             _nameHint.AddThemeColorOverride("font_color", Ui.Ok);
         }
         // The preview caption shows the typed name, so it is refreshed only while the form is
@@ -368,8 +368,8 @@ public partial class CharacterSelect : Control, INetHandler
                 _waiting = false;
                 SetCharacters(list.Characters);
                 Ui.SetStatus(_status, list.Characters.Length == 0
-                    ? "Henüz karakterin yok. Sağdaki formdan bir tane oluştur."
-                    : "Bir karakter seç ve oyuna gir (çift tık da olur).");
+                    ? Texts.CharEmpty
+                    : Texts.CharChoose);
                 AutoStep();
                 return;
             // This case must come before the plain CreateCharacterResult case: a success with a

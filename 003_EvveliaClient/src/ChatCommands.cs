@@ -70,7 +70,7 @@ public static class ChatCommands
                 return new ChatCommand(ChatCommandKind.SetChannel, ChatChannel.Whisper, "", to);
             }
             case "yanıtla" or "yanitla" or "r":
-                if (string.IsNullOrEmpty(lastWhisperer)) return Err("Henüz sana fısıldayan olmadı.");
+                if (string.IsNullOrEmpty(lastWhisperer)) return Err(Texts.NoWhisperer);
                 if (rest.Length > 0) return Message(ChatChannel.Whisper, rest, lastWhisperer);
                 return new ChatCommand(ChatCommandKind.SetChannel, ChatChannel.Whisper, "", lastWhisperer);
             case "invite" or "davet":
@@ -80,7 +80,7 @@ public static class ChatCommands
             case "takas" or "trade":
                 return rest.Length > 0
                     ? new ChatCommand(ChatCommandKind.Trade, ChatChannel.Say, "", Split(rest).to)
-                    : Err("Kullanım: /takas <ad>");
+                    : Err(Texts.TradeUsage);
             case "ayrıl" or "ayril" or "leave":
                 return new ChatCommand(ChatCommandKind.Leave);
             case "friend" or "arkadaş" or "arkadas":
@@ -94,7 +94,7 @@ public static class ChatCommands
             case "gm":
                 return rest.Length > 0
                     ? new ChatCommand(ChatCommandKind.Gm, ChatChannel.System, rest)
-                    : Err("Kullanım: /gm <komut> (ör. /gm duyuru Merhaba)");
+                    : Err(BoyWarTexts.GmUsage);
             case "bug" or "geri" or "hata" or "feedback" or "geribildirim":
             {
                 // Only "hata" and "bug" mark a bug report; the other aliases send plain feedback
@@ -106,13 +106,13 @@ public static class ChatCommands
                                      : "Kullanım: /geribildirim <metin>");
                 // Feedback may hold up to 500 characters, while chat messages stop at 200, and
                 // both limits apply after sanitizing.
-                if (text.Length > 500) return Err($"En fazla {500} karakter.");
+                if (text.Length > 500) return Err("En fazla 500 karakter.");
                 return new ChatCommand(ChatCommandKind.Feedback, ChatChannel.System, text, isBug ? "hata" : null);
             }
             case "yardım" or "yardim" or "help" or "?":
                 return new ChatCommand(ChatCommandKind.Help);
             default:
-                return Err("Bilinmeyen komut. /yardım yazarak komutları gör.");
+                return Err(Texts.UnknownCommand);
         }
     }
 

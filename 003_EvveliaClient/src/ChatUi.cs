@@ -121,7 +121,7 @@ public partial class ChatUi : Control
         row.AddChild(_tag);
         _input = new LineEdit
         {
-            PlaceholderText = "Yazmak için Enter (komutlar: /yardım)",
+            PlaceholderText = Texts.ChatPlaceholder,
             SizeFlagsHorizontal = SizeFlags.ExpandFill, MaxLength = 240,
             ContextMenuEnabled = false, CaretBlink = true,
         };
@@ -275,7 +275,7 @@ public partial class ChatUi : Control
     private void SetFilter(int index)
     {
         _filterIndex = index;
-        _filter = (ChatChannel?)Filters[index].Channel;
+        _filter = Filters[index].Channel;
         Rebuild();
         // SetFilter also runs when ApplyLayout restores the saved tab; in that case the index
         // already matches the settings, which avoids a save loop through GameSettings.Changed.

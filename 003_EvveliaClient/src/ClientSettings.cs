@@ -42,7 +42,7 @@ public static class ClientSettings
         // In an editor or development run this returns null, so saved settings are never
         // overridden there.
         if (!OS.HasFeature("template")) return null;
-        return ServerFile.Read(Path.Combine(Path.GetDirectoryName(OS.GetExecutablePath()) ?? "", "sunucu.cfg"));
+        return ServerFile.Read(Path.Combine(Path.GetDirectoryName(OS.GetExecutablePath()) ?? "", ServerFile.FileName));
     }
 
     public static (string ServerUrl, string Username) Load()

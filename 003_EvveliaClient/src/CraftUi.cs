@@ -122,7 +122,7 @@ public partial class CraftUi : CanvasLayer
 
         _root.AddChild(_win);
         _win.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.Center);
-        _win.VisibilityChanged += () => Sfx.Ui(_win.Visible ? "ui_open" : "ui_close", -16f);
+        _win.VisibilityChanged += () => Sfx.Ui(_win.Visible ? Sfx.WindowOpen : Sfx.WindowClose, -16f);
         WindowManager.Register(_win, "zanaat", WindowDock.Left, titleRow, () => Close());
     }
 
@@ -256,7 +256,7 @@ public partial class CraftUi : CanvasLayer
     private void RebuildProfessions()
     {
         Clear(_profRow);
-        if (Craft.Catalog == null) { _profRow.AddChild(Ui.Label("Zanaat bilgisi henüz gelmedi.", 14, Ui.Muted)); return; }
+        if (Craft.Catalog == null) { _profRow.AddChild(Ui.Label(Texts.CraftNoCatalog, 14, Ui.Muted)); return; }
         foreach (var p in Craft.Catalog.Professions)
         {
             var s = Craft.Skill(p.Id);
@@ -373,7 +373,7 @@ public partial class CraftUi : CanvasLayer
         var recipe = Craft.Recipe(Selected);
         if (recipe == null)
         {
-            _detail.AddChild(Ui.Label(Craft.Catalog == null ? "Zanaat bilgisi henüz gelmedi." : "Soldan bir tarif seç.", 15, Ui.Muted));
+            _detail.AddChild(Ui.Label(Craft.Catalog == null ? Texts.CraftNoCatalog : Texts.CraftNoRecipe, 15, Ui.Muted));
             _craftButton.Disabled = true;
             _maxButton.Disabled = true;
             return;

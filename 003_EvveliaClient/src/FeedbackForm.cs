@@ -154,7 +154,7 @@ public partial class FeedbackForm : CenterContainer
         // The count uses trimmed text, matching what Send submits; whitespace-only text counts as
         // 0 and keeps Send disabled.
         int n = _text.Text.Trim().Length;
-        _count.Text = $"{n}/{500}";
+        _count.Text = $"{n}/500";
         _count.AddThemeColorOverride("font_color", n > 500 ? HudStyle.Bad : HudStyle.Muted);
         // Send stays disabled while waiting, when empty, or above 500 characters, e.g. 501 shows
         // "501/500" in the bad colour.
@@ -195,7 +195,7 @@ public partial class FeedbackForm : CenterContainer
     public static string ResultText(string code) => code switch
     {
         "rate_limited" => "Biraz bekle: geri bildirim 30 saniyede bir (saatte 10) gönderilebilir.",
-        "too_long" => $"Geri bildirim en fazla {500} karakter.",
+        "too_long" => "Geri bildirim en fazla 500 karakter.",
         "empty" => "Geri bildirim boş olamaz.",
         _ => "Geri bildirim kaydedilemedi.",
     };

@@ -1,6 +1,5 @@
 using Godot;
 using Evvelia.Shared.Protocol;
-using GC = Godot.Container;
 
 namespace Evvelia.Client;
 
@@ -16,7 +15,7 @@ public partial class FireRow : Button
         ToggleMode = true;
         FocusMode = FocusModeEnum.None;
         CustomMinimumSize = new Vector2(0, HudStyle.Px(46));
-        SizeFlagsHorizontal = GC.SizeFlags.ExpandFill;
+        SizeFlagsHorizontal = SizeFlags.ExpandFill;
         // Undiscovered fires and the one the player stands at cannot be picked, so only those two
         // cases take the disabled style.
         Disabled = !f.Discovered || here;

@@ -49,21 +49,21 @@ public partial class GameMenu : CanvasLayer
 
         // The container only centres the panel; Ignore keeps its empty area from catching clicks.
         _menu = new CenterContainer { Visible = false, MouseFilter = Control.MouseFilterEnum.Ignore };
-        ((Control)_menu).SetAnchorsPreset(Control.LayoutPreset.FullRect);
+        _menu.SetAnchorsPreset(Control.LayoutPreset.FullRect);
         _root.AddChild(_menu);
-        var panel = Ui.Window("Oyun menüsü", out var body, CloseMenu);
+        var panel = Ui.Window(Texts.GameMenuTitle, out var body, CloseMenu);
         panel.CustomMinimumSize = new Vector2(340, 0);
         _menu.AddChild(panel);
-        Item("Oyuna dön", CloseMenu);
+        Item(Texts.GameMenuResume, CloseMenu);
         Item("Ayarlar", OpenSettings);
         // The menu closes first; ToggleMenu and help otherwise never show together.
-        Item("Yardım", () => { CloseMenu(); ToggleHelp(); }, Keybinds.Label(GameAction.Help));
+        Item(Texts.GameMenuHelp, () => { CloseMenu(); ToggleHelp(); }, Keybinds.Label(GameAction.Help));
         Item("Geri bildirim", OpenFeedback, "Hata ya da öneri gönder (/hata, /geribildirim)");
         body.AddChild(new HSeparator());
         // Only raises the event; logging out itself is left to whoever subscribes.
-        Item("Oturumu kapat", () => Confirm("Oturum kapatılsın mı? Giriş ekranına dönersin.",
+        Item(Texts.GameMenuLogout, () => Confirm(Texts.LogoutConfirm,
             () => LogoutRequested?.Invoke()));
-        Item("Oyundan çık", () => Confirm("Oyundan çıkılsın mı?", () => Shutdown.Quit(GetTree())));
+        Item(Texts.GameMenuQuit, () => Confirm(Texts.QuitConfirm, () => Shutdown.Quit(GetTree())));
 
         _settings = new SettingsWindow { Visible = false, DimBackground = false };
         // Reached from the menu, the menu is hidden by then, so the dim normally goes with
@@ -86,7 +86,7 @@ public partial class GameMenu : CanvasLayer
 
         _confirm = new ConfirmationDialog
         {
-            Title = "Oyun menüsü", OkButtonText = "Evet", CancelButtonText = "Vazgeç",
+            Title = Texts.GameMenuTitle, OkButtonText = Texts.Yes, CancelButtonText = "Vazgeç",
             Exclusive = true, Theme = Ui.Theme,
         };
         // Runs whichever action the last Confirm call stored; both callers overwrite it before

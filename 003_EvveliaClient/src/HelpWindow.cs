@@ -13,7 +13,7 @@ public partial class HelpWindow : CenterContainer
         // Fills the screen so the panel is centred on the whole view.
         SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
         MouseFilter = MouseFilterEnum.Ignore;     // boş alana tıklama oyuna geçsin
-        var panel = Ui.Window("Yardım: kontroller", out var body, () => Visible = false);
+        var panel = Ui.Window(Texts.HelpTitle, out var body, () => Visible = false);
         panel.CustomMinimumSize = new Vector2(720, 0);
         AddChild(panel);
 

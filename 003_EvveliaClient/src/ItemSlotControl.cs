@@ -234,7 +234,7 @@ public partial class ItemSlotControl : PanelContainer
         if (_box == null) return;
         bool hasItem = Item.HasValue && Template != null;
         // An empty slot uses rarity 0 and a 1 px bronze border.
-        ItemRarity rarity = (ItemRarity)(hasItem ? Template!.Rarity : (byte)0);
+        ItemRarity rarity = hasItem ? Template!.Rarity : ItemRarity.Common;
         int w = hasItem ? (rarity switch { ItemRarity.Good or ItemRarity.Rare => 2, ItemRarity.Epic => 3, _ => 1 }) : 1;
         _box.BorderWidthTop = _box.BorderWidthBottom = _box.BorderWidthRight = _box.BorderWidthLeft
             = _hover ? Math.Max(2, w) : w;

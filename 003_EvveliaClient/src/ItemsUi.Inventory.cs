@@ -157,7 +157,7 @@ public partial class ItemsUi : CanvasLayer
             // level.
             var deltas = ItemState.StatDeltas(ItemState.UpgradedStats(t, 0, State.Upgrades),
                 ItemState.UpgradedStats(current, worn.Value.Upgrade, State.Upgrades));
-            int better = deltas.Count(d => d.Item2);
+            int better = deltas.Count(d => d.good);
             int worse = deltas.Count - better;
             // 1 when every delta is a gain, 2 when every one is a loss, 3 for a mix; with no
             // deltas at all both counts are zero and the hint stays 3.

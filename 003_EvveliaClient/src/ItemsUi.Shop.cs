@@ -65,7 +65,7 @@ public partial class ItemsUi : CanvasLayer
 
         // While a Demirci window is open its item's origin slot is locked: the
         // item inside stays put until the server's result replaces the bag.
-        var smithOrigin = SmithItem is { Item1: ItemContainer.Bag } smith ? smith.Item2 : -1;
+        var smithOrigin = SmithItem is { Container: ItemContainer.Bag } smith ? smith.Slot : -1;
         for (var i = 0; i < _bagSlots.Length; i++)
         {
             var inv = State.Bag[i];
@@ -307,8 +307,8 @@ public partial class ItemsUi : CanvasLayer
         var san = s.Currency == ShopCurrency.San;
         _shopBalance.AddThemeColorOverride("font_color", san ? SanColor : HudStyle.GoldText);
         _shopHint.Text = san
-            ? "Şan eşyaları yalnızca Şan'la alınır, tüccara satılmaz. Dayanç, oyunculardan aldığın hasarı biraz azaltır."
-            : s.Smith ? "Demirci malzeme satar. Eşyanı yükseltmek için Demirci penceresine sürükle ya da çantada sağ tıkla." : "";
+            ? Texts.SanShopHint
+            : s.Smith ? Texts.SmithShopHint : "";
         _shopHint.Visible = _shopHint.Text.Length > 0;
         foreach (var child in _shopList.GetChildren())
         {

@@ -1,18 +1,18 @@
 using System.Collections.Generic;
 using Godot;
 using Evvelia.Shared;
-using O = Evvelia.Shared.Protocol;
+using Evvelia.Shared.Protocol;
 
 namespace Evvelia.Client;
 
 public partial class ItemsUi : CanvasLayer
 {
-    // ----- 창고 -----
-    private readonly ItemSlotControl[] _bankSlots = new ItemSlotControl[40];
-    private readonly ItemSlotControl[] _pouchSlots = new ItemSlotControl[2];
+    // ----- Bank -----
+    private readonly ItemSlotControl[] _bankSlots = new ItemSlotControl[ItemState.BankMaxSlots];
+    private readonly ItemSlotControl[] _pouchSlots = new ItemSlotControl[ItemState.PouchSlots];
 
-    // ----- 보이 대여 탭 -----
-    private readonly O.ItemSlotInfo?[] _boyItems = new O.ItemSlotInfo?[80];
+    // ----- Boy bank tabs -----
+    private readonly ItemSlotInfo?[] _boyItems = new ItemSlotInfo?[80];
     /// <summary>
     /// The 80 held items are shown 40 at a time, so each of the two tabs covers one half of them (2
     /// × 40 = 80).
@@ -20,7 +20,7 @@ public partial class ItemsUi : CanvasLayer
     private readonly ItemSlotControl[] _boySlots = new ItemSlotControl[40];
     private readonly Button[] _boyTabs = new Button[2];
 
-    // ----- 캐릭터 -----
+    // ----- Character -----
     private readonly Dictionary<EquipSlot, ItemSlotControl> _equipSlots = new();
     public string CharacterName { get; set; } = "";
     private readonly Label[] _statValues = new Label[5], _statNames = new Label[5];
@@ -31,9 +31,9 @@ public partial class ItemsUi : CanvasLayer
     /// </summary>
     private readonly int[] _pending = new int[5];
 
-    // ----- 보따리 -----
+    // ----- Bag -----
     private readonly Dictionary<string, Label> _derived = new();
-    private readonly ItemSlotControl[] _bagSlots = new ItemSlotControl[54];
+    private readonly ItemSlotControl[] _bagSlots = new ItemSlotControl[ItemState.BagSlots];
     /// <summary>
     /// Sorting moves are queued as source and target slot pairs and kept in order.
     /// </summary>

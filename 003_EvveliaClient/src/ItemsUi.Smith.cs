@@ -153,7 +153,7 @@ public partial class ItemsUi : CanvasLayer
         _smithNote.AutowrapMode = TextServer.AutowrapMode.WordSmart;
         _smithNote.CustomMinimumSize = new Vector2(370, 0);
         body.AddChild(_smithNote);
-        _smithButton = new Button { Text = "Yükselt", FocusMode = Control.FocusModeEnum.None,
+        _smithButton = new Button { Text = Texts.SmithButton, FocusMode = Control.FocusModeEnum.None,
             Name = "DemirciYukselt", CustomMinimumSize = new Vector2(0, 38) };
         _smithButton.Pressed += Upgrade;
         body.AddChild(_smithButton);
@@ -268,7 +268,7 @@ public partial class ItemsUi : CanvasLayer
             _smithName.AddThemeColorOverride("font_color", Ui.Muted);
             _smithChance.Text = "";
             _smithStats.Text =
-                "Yükseltmek istediğin silahı ya da zırhı buraya sürükle (ya da çantada sağ tıkla).";
+                Texts.SmithDropHint;
             _smithCost.Text = "";
             _smithNote.Text = "";
             _smithButton.Disabled = true;
@@ -339,13 +339,13 @@ public partial class ItemsUi : CanvasLayer
                 line.AddChild(buy);
             }
             else if (missing > 0)
-                line.AddChild(Ui.Label("canavardan düşer", 12, Ui.Muted));
+                line.AddChild(Ui.Label(Texts.SmithDropOnly, 12, Ui.Muted));
             _smithMats.AddChild(line);
             enough &= have >= mat.Count;
         }
         _smithNote.Text = cost.DowngradeOnFail
             ? Texts.SmithDowngrade(level - 1)
-            : "Başarısız olursa akçe ve malzeme gider; eşya yerinde kalır, seviyesi düşmez.";
+            : Texts.SmithSafe;
         // A request in flight keeps the button disabled even when everything is affordable.
         _smithButton.Disabled = !enough || _smithPending;
     }

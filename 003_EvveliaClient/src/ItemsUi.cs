@@ -280,7 +280,7 @@ public partial class ItemsUi : CanvasLayer
         };
         _previewHolder.AddChild(_preview);
         // Önceden istenen silah ve zırh görünümü önizleme kurulunca da uygulanır.
-        _preview.SetGear(_previewGear.Item1, _previewGear.Item2);
+        _preview.SetGear(_previewGear.main, _previewGear.off);
         if (_previewArmor is { } pending)
         {
             _preview.SetArmor(pending);

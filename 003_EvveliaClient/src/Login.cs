@@ -32,7 +32,7 @@ public partial class Login : Control, INetHandler
         col.AddThemeConstantOverride("separation", 10);
         panel.AddChild(col);
 
-        col.AddChild(Ui.Title("Ötüken", 48, Ui.Accent));
+        col.AddChild(Ui.Title(Texts.GameTitle, 48, Ui.Accent));
         col.AddChild(Ui.Label("Ötüken Eteği'ne hoş geldin, yolcu.", 15, Ui.Muted));
         col.AddChild(new HSeparator());
 
@@ -45,7 +45,7 @@ public partial class Login : Control, INetHandler
         col.AddChild(_user);
 
         col.AddChild(Ui.Label("Parola", 14, Ui.Muted));
-        _pass = Ui.Field($"en az {8} karakter", "", secret: true);
+        _pass = Ui.Field($"en az {NameRules.PasswordMin} karakter", "", secret: true);
         // Enter in the password box logs in; OnLogin's busy check keeps repeated presses from
         // sending more requests.
         _pass.TextSubmitted += _ => OnLogin();
@@ -66,7 +66,7 @@ public partial class Login : Control, INetHandler
 
         var back = new Button { Text = "← Ana menü", Flat = true, SizeFlagsHorizontal = SizeFlags.ShrinkBegin };
         back.AddThemeFontSizeOverride("font_size", 14);
-        back.Pressed += () => Net.I.GoTo("res://scenes/MainMenu.tscn");
+        back.Pressed += () => Net.I.GoTo(Net.MainMenuScene);
         col.AddChild(back);
 
         // Otomatik giriş düşmüşse nedenini göster (süren oyundan atılırken buraya düşülür).

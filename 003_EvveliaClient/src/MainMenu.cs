@@ -160,27 +160,27 @@ public partial class MainMenu : Node3D
         col.GrowVertical = Control.GrowDirection.Both;
         _ui.AddChild(col);
 
-        var title = Ui.Title("Ötüken", 112, Ui.Accent);
+        var title = Ui.Title(Texts.GameTitle, 112, Ui.Accent);
         Ui.Outlined(title, 10);
         col.AddChild(title);
-        var sub = Ui.Outlined(Ui.Label("Kutlu dağın eteğinde bir destan", 22, Ui.TextColor), 6);
+        var sub = Ui.Outlined(Ui.Label(Texts.GameTagline, 22, Ui.TextColor), 6);
         col.AddChild(sub);
         col.AddChild(new Control { CustomMinimumSize = new Vector2(0, 26) });
 
-        _play = AddButton("Oyna", OnPlay, 58, 26);
-        AddButton("Ayarlar", () =>
+        _play = AddButton(Texts.MenuPlay, OnPlay, 58, 26);
+        AddButton(Texts.MenuSettings, () =>
         {
             // Settings and credits close each other so only one large window is ever open at a
             // time.
             _credits.Visible = false;
             _settings.Open();
         }, size: 20);
-        AddButton("Emeği Geçenler", () =>
+        AddButton(Texts.MenuCredits, () =>
         {
             _settings.Visible = false;
             _credits.Visible = !_credits.Visible;
         }, size: 20);
-        AddButton("Çıkış", () => Shutdown.Quit(GetTree()));
+        AddButton(Texts.MenuQuit, () => Shutdown.Quit(GetTree()));
 
         // ayarlar ve emeği geçenler panelleri büyük pencere olarak üstte açılır
         _settings = new SettingsWindow { Visible = false };
@@ -210,7 +210,7 @@ public partial class MainMenu : Node3D
         // kapatma düğmesiyle gizlenen, ortalanmış pencere
         var center = new CenterContainer { Visible = false, MouseFilter = Control.MouseFilterEnum.Ignore };
         center.SetAnchorsPreset(Control.LayoutPreset.FullRect);
-        PanelContainer panel = Ui.Window("Emeği Geçenler", out VBoxContainer vbox, () => center.Visible = false, 28);
+        PanelContainer panel = Ui.Window(Texts.MenuCredits, out VBoxContainer vbox, () => center.Visible = false, 28);
         panel.CustomMinimumSize = new Vector2(820, 560);
         center.AddChild(panel);
         var body = new RichTextLabel

@@ -46,7 +46,7 @@ public partial class Minimap : Control
         TextureFilter = TextureFilterEnum.Linear;
         MouseFilter = full ? MouseFilterEnum.Ignore : MouseFilterEnum.Stop;
         TooltipText = full ? ""
-            : "Mini harita. Tekerlek ya da +/− ile yakınlaştır.\nSarı: görev · Yeşil: tüccar · Camgöbeği: parti · Kırmızı: düşman";
+            : Texts.MinimapTooltip;
         if (full)
             return;
 
@@ -148,7 +148,7 @@ public partial class Minimap : Control
             // The cave label appears only at zoom steps of 0.55 and above, where it has room.
             if (ppm >= 0.55f)
                 Label(ToMap(WorldBuilder.CaveCenter) + new Vector2(0, WorldBuilder.CaveWallRadius * ppm + 12),
-                    "Tepegöz Mağarası", new Color("d8cbb4"));
+                    Texts.MapCave, new Color("d8cbb4"));
         }
         DrawPortals(ppm);
         Feather(zone, beyond);

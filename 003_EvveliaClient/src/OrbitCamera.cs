@@ -26,7 +26,7 @@ public partial class OrbitCamera : Camera3D
     public const float MaxPitch = 1.35f;
     public const float Sensitivity = 0.006f;
 
-    public float Yaw { get; set; } = 3.926991f;
+    public float Yaw { get; set; } = MathF.PI * 1.25f;
     public float Pitch { get; set; } = 0.45f;
     public float Distance { get; set; } = DefaultDistance;
 

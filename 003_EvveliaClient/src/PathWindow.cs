@@ -175,13 +175,13 @@ public partial class PathWindow : CanvasLayer
     {
         // -1 cannot be a real point count, so the first state received always raises
         // FreePointsChanged, even when it holds 0 free points.
-        int prarev = State?.FreePoints ?? -1;
+        int oldFreePoints = State?.FreePoints ?? -1;
         State = s;
         // A pending confirmation was worded from the previous state, such as its cost and spent
         // points, so it is closed rather than left open with stale figures.
         _overlay.Visible = false;
         Rebuild();
-        if (s.FreePoints != prarev)
+        if (s.FreePoints != oldFreePoints)
             FreePointsChanged?.Invoke(PlayerLevel >= (Catalog?.PointsFromLevel ?? 10) ? s.FreePoints : 0);
     }
 

@@ -46,7 +46,7 @@ public partial class PostWindow : CanvasLayer
         var root = new Control { Theme = HudStyle.GameTheme, MouseFilter = Control.MouseFilterEnum.Ignore };
         root.SetAnchorsPreset(Control.LayoutPreset.FullRect);
         AddChild(root);
-        _win = GameWindow.Create("Ulak", out var content, out var depo, out _title, Close0);
+        _win = GameWindow.Create("Ulak", out var content, out var depo, out _title, HideAndLeavePost);
         _win.Name = "UlakPenceresi";
         _win.CustomMinimumSize = new Vector2(HudStyle.Px(840), HudStyle.Px(660));
         root.AddChild(_win);
@@ -134,7 +134,7 @@ public partial class PostWindow : CanvasLayer
         _composePage.AddChild(Ui.Label("Görev eşyası, binek ve Şan eşyası gönderilemez. Gelmeyen mektup 30 gün sonra sana döner.", 11, HudStyle.Muted));
         content.AddChild(_composePage);
 
-        WindowManager.Register(_win, "ulak", WindowDock.Left, depo, Close0);
+        WindowManager.Register(_win, "ulak", WindowDock.Left, depo, HideAndLeavePost);
         ShowPage(false);
     }
 
@@ -149,7 +149,7 @@ public partial class PostWindow : CanvasLayer
     }
 
     /// <summary>Pencereyi gizler ve ulakla bağı bırakır.</summary>
-    private void Close0()
+    private void HideAndLeavePost()
     {
         // A PostId of zero marks that the player is no longer at a post; UpdatePostage and Send
         // check it.
@@ -161,7 +161,7 @@ public partial class PostWindow : CanvasLayer
     {
         // The return value tells the caller whether Esc was used up by this window.
         var was = _win.Visible;
-        Close0();
+        HideAndLeavePost();
         return was;
     }
 

@@ -299,7 +299,7 @@ public partial class QuestUi : CanvasLayer
         if (offer is null) return;
 
         if (offer.Quests.Length == 0)
-            _offerList.AddChild(Ui.Label("Şimdilik sana verecek bir işim yok.", 15, Ui.Muted));
+            _offerList.AddChild(Ui.Label(Texts.QuestNoOffers, 15, Ui.Muted));
         foreach (var e in offer.Quests)
         {
             var mark = e.Status == QuestOfferStatus.Available ? "!" : "?";
@@ -344,13 +344,13 @@ public partial class QuestUi : CanvasLayer
                 }
                 case QuestOfferStatus.ReadyToComplete:
                 {
-                    var turnIn = HudStyle.Primary(new Button { Text = "Teslim et", FocusMode = Control.FocusModeEnum.None });
+                    var turnIn = HudStyle.Primary(new Button { Text = Texts.QuestTurnIn, FocusMode = Control.FocusModeEnum.None });
                     var needsChoice = q.Rewards.Choices.Length > 0;
                     // Hand-in stays disabled until a reward is picked. The radio Toggled handler
                     // in Rewards re-enables it by matching the button text, so the text "Teslim
                     // et" must stay identical in both places.
                     turnIn.Disabled = needsChoice && _choice < 0;
-                    turnIn.TooltipText = turnIn.Disabled ? "Ödülünü seç:" : "";
+                    turnIn.TooltipText = turnIn.Disabled ? Texts.QuestChooseReward : "";
                     // `_choice` is read when the button is pressed, not when it is built, so a
                     // pick made after the rebuild is still sent. Quests without choices always
                     // send -1.
@@ -367,7 +367,7 @@ public partial class QuestUi : CanvasLayer
         if (OfferExtra?.Invoke(offer) is { } extra)
             _offerButtons.AddChild(extra);
 
-        var close = new Button { Text = "Kapat", FocusMode = Control.FocusModeEnum.None };
+        var close = new Button { Text = Texts.QuestClose, FocusMode = Control.FocusModeEnum.None };
         close.Pressed += CloseOffer;
         _offerButtons.AddChild(close);
     }
@@ -452,14 +452,14 @@ public partial class QuestUi : CanvasLayer
         Clear(_logDetail);
         Clear(_logButtons);
         // The footer shows a fixed 20 as the limit.
-        _logFooter.Text = $"{Active.Count}/{20} görev · teslim edilen: {Completed.Count}";
+        _logFooter.Text = $"{Active.Count}/20 görev · teslim edilen: {Completed.Count}";
 
         // With no quests, the first daily is selected by default so the detail pane is not empty.
         if (_logSelected is null && Active.Count == 0 && Dailies.Length > 0)
             _logSelected = DailyKey(Dailies[0].Index);
 
         if (Active.Count == 0 && !DailySelected)
-            _logDetail.AddChild(Ui.Label("Alınmış görev yok. Başının üstünde sarı \"!\" olan görev verenlere sağ tıkla.", 15, Ui.Muted)
+            _logDetail.AddChild(Ui.Label(Texts.QuestNoneActive, 15, Ui.Muted)
                 .With(l => { l.AutowrapMode = TextServer.AutowrapMode.WordSmart; l.CustomMinimumSize = new Vector2(420, 0); }));
 
         foreach (var e in Active)
@@ -493,7 +493,7 @@ public partial class QuestUi : CanvasLayer
         var q = entry.Quest;
         abandon.Pressed += () => ConfirmAbandon(q);
         _logButtons.AddChild(abandon);
-        var close = new Button { Text = "Kapat", FocusMode = Control.FocusModeEnum.None };
+        var close = new Button { Text = Texts.QuestClose, FocusMode = Control.FocusModeEnum.None };
         close.Pressed += () => _logWin.Visible = false;
         _logButtons.AddChild(close);
     }
@@ -696,7 +696,7 @@ public partial class QuestUi : CanvasLayer
             box.AddChild(ItemRow(it, null));
         if (r.Choices.Length > 0 && chooser)
         {
-            box.AddChild(Ui.Label(selectable ? "Ödülünü seç:" : "Teslimde birini seçeceksin:", 14, Ui.Muted));
+            box.AddChild(Ui.Label(selectable ? Texts.QuestChooseReward : "Teslimde birini seçeceksin:", 14, Ui.Muted));
             var group = new ButtonGroup();
             for (int i = 0; i < r.Choices.Length; i++)
             {
@@ -714,7 +714,7 @@ public partial class QuestUi : CanvasLayer
                         // This avoids a full rebuild, which would reset the radio buttons. It
                         // finds the hand-in button by its text.
                         foreach (var b in _offerButtons.GetChildren(false).OfType<Button>())
-                            if (b.Text == "Teslim et") b.Disabled = false;
+                            if (b.Text == Texts.QuestTurnIn) b.Disabled = false;
                     };
                 }
                 box.AddChild(ItemRow(r.Choices[i], radio));
@@ -912,7 +912,7 @@ public partial class QuestUi : CanvasLayer
     {
         if (Dailies.Length == 0) return;
         if (Active.Count > 0) _logList.AddChild(new HSeparator());
-        var title = Ui.Title("Günlük İşler", 17, Ui.Accent);
+        var title = Ui.Title(Texts.DailyTitle, 17, Ui.Accent);
         _logList.AddChild(title);
         foreach (var d in Dailies)
         {
@@ -938,7 +938,7 @@ public partial class QuestUi : CanvasLayer
         // Cleared first, so the once-a-second timer stops touching a label from an earlier
         // rebuild.
         _dailyResetLabel = null;
-        var close = new Button { Text = "Kapat", FocusMode = Control.FocusModeEnum.None };
+        var close = new Button { Text = Texts.QuestClose, FocusMode = Control.FocusModeEnum.None };
         close.Pressed += () => _logWin.Visible = false;
         var d = Dailies.FirstOrDefault(x => DailyKey(x.Index) == _logSelected);
         if (d is null) { _logButtons.AddChild(close); return; }
@@ -987,7 +987,7 @@ public partial class QuestUi : CanvasLayer
     {
         var active = TrackedDailies.ToList();
         if (active.Count == 0) return;
-        var title = Ui.Title("Günlük İşler", 15, Ui.Accent);
+        var title = Ui.Title(Texts.DailyTitle, 15, Ui.Accent);
         title.MouseFilter = Control.MouseFilterEnum.Ignore;
         _trackerBox.AddChild(title);
         foreach (var d in active)

@@ -51,7 +51,7 @@ public partial class SettingsWindow : CenterContainer
         MouseFilter = DimBackground ? MouseFilterEnum.Stop : MouseFilterEnum.Ignore;
         Theme = Ui.Theme;
 
-        var window = Ui.Window("Ayarlar", out var body, Close);
+        var window = Ui.Window(Texts.SettingsTitle, out var body, Close);
         window.CustomMinimumSize = new Vector2(760, 560);
         AddChild(window);
 
@@ -61,17 +61,17 @@ public partial class SettingsWindow : CenterContainer
         // Controls are created while the flag is set, so any signal raised while building rows
         // cannot save settings.
         _building = true;
-        BuildGraphics(Page("Görüntü"));
-        BuildAudio(Page("Ses"));
-        BuildControls(Page("Kontroller", scroll: true));
-        BuildGameplay(Page("Oynanış"));
+        BuildGraphics(Page(Texts.TabGraphics));
+        BuildAudio(Page(Texts.TabAudio));
+        BuildControls(Page(Texts.TabControls, scroll: true));
+        BuildGameplay(Page(Texts.TabGameplay));
         _building = false;
 
         var bar = new HBoxContainer();
         bar.AddThemeConstantOverride("separation", 10);
         body.AddChild(bar);
 
-        var defaults = new Button { Text = "Varsayılana dön" };
+        var defaults = new Button { Text = Texts.SettingsDefaults };
         defaults.TooltipText = "Yalnızca açık sekmedeki ayarları varsayılana döndürür.";
         defaults.Pressed += ResetTab;
         bar.AddChild(defaults);
@@ -404,7 +404,7 @@ public partial class SettingsWindow : CenterContainer
     {
         foreach (var (a, (button, conflict)) in _keyRows)
         {
-            button.Text = _capturing == a ? "Bir tuşa bas… (Esc: vazgeç)" : Keybinds.Label(a);
+            button.Text = _capturing == a ? Texts.PressAKey : Keybinds.Label(a);
             // Recompute conflicts for every row, not just the rebound one. A single rebind can
             // create or clear a conflict on several other actions.
             var other = Keybinds.Conflicts(a).ToList();

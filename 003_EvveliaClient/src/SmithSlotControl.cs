@@ -66,7 +66,7 @@ public partial class SmithSlotControl : PanelContainer
             // This is the same idle border colour that _Ready sets, so clearing the slot restores
             // its initial look.
             _box.BorderColor = new Color("6b5a3a");
-            TooltipText = "Yükseltmek istediğin silahı ya da zırhı buraya sürükle (ya da çantada sağ tıkla).";
+            TooltipText = Texts.SmithDropHint;
         }
     }
 

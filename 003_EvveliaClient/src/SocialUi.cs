@@ -125,17 +125,17 @@ public partial class SocialUi : CanvasLayer
         // The invite item is offered when you have no party (the invite creates one) or when you
         // are its leader.
         if (!inMyParty && (Party == null || IsLeader))
-            items.Add(("Partiye davet et", () => Invite(name)));
+            items.Add((Texts.MenuInviteParty, () => Invite(name)));
         // "== true" treats a missing CanInviteToBoy delegate the same as a refusal.
         if (CanInviteToBoy?.Invoke(name) == true)
-            items.Add(("Boya davet et", () => BoyInviteRequested?.Invoke(name)));
-        items.Add(("Fısılda", () => WhisperRequested?.Invoke(name)));
+            items.Add((Texts.MenuInviteBoy, () => BoyInviteRequested?.Invoke(name)));
+        items.Add((Texts.MenuWhisper, () => WhisperRequested?.Invoke(name)));
         // The trade item appears only when something is subscribed, so it never shows without a
         // handler.
         if (TradeRequested is not null)
-            items.Add(("Takas teklif et", () => TradeRequested(name)));
+            items.Add((Texts.MenuTrade, () => TradeRequested(name)));
         if (!Friends.Any(f => NameEquals(f.Name, name)))
-            items.Add(("Arkadaş ekle", () => AddFriend(name)));
+            items.Add((Texts.MenuAddFriend, () => AddFriend(name)));
         return items;
     }
 
@@ -386,7 +386,7 @@ public partial class SocialUi : CanvasLayer
         }
         var items = new System.Collections.Generic.List<(string, System.Action)>();
         if (m.Online)
-            items.Add(("Fısılda", () => WhisperRequested?.Invoke(m.Name)));
+            items.Add((Texts.MenuWhisper, () => WhisperRequested?.Invoke(m.Name)));
         if (IsLeader)
         {
             // Only online members can be promoted; kicking works whether the member is online or
@@ -398,7 +398,7 @@ public partial class SocialUi : CanvasLayer
         // Members are compared with friends by character id; chat names go through NameEquals
         // instead.
         if (!Friends.Any(f => f.CharacterId == m.CharacterId))
-            items.Add(("Arkadaş ekle", () => AddFriend(m.Name)));
+            items.Add((Texts.MenuAddFriend, () => AddFriend(m.Name)));
         ShowMenu(m.Name, at, items.ToArray());
     }
 

@@ -1003,12 +1003,12 @@ public static class Texts
         if (name.Any(char.IsDigit)) return "Adda rakam olamaz.";
         // Accepts only ASCII letters plus the listed Turkish and circumflexed letters. Whitespace
         // and digits are already caught above, so this line reports every other symbol.
-        if (name.Any(c => !(c is >= 'a' and <= 'z' or >= 'A' and <= 'Z') && !"çğıöşüÇĞİÖŞÜâîûÂÎÛ".Contains(c))) return "Yalnızca harf kullanılabilir (Türkçe harfler olur).";
+        if (name.Any(c => !(c is >= 'a' and <= 'z' or >= 'A' and <= 'Z') && !NameRules.TurkishLetters.Contains(c))) return "Yalnızca harf kullanılabilir (Türkçe harfler olur).";
         // The length checks come after the character checks, so a short name with a bad character
         // gets the character message first. Length counts UTF-16 chars; each accepted letter is
         // one char.
-        if (name.Length < 3) return "En az 3 harf olmalı.";
-        if (name.Length > 16) return "En fazla 16 harf olabilir.";
+        if (name.Length < NameRules.CharacterNameMin) return "En az 3 harf olmalı.";
+        if (name.Length > NameRules.CharacterNameMax) return "En fazla 16 harf olabilir.";
         return null;
     }
     public const string CharEmpty = "Henüz karakterin yok. Sağdaki formdan bir tane oluştur.";

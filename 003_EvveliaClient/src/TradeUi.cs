@@ -60,7 +60,7 @@ public partial class TradeUi : CanvasLayer
 
     private void BuildWindow()
     {
-        _win = GameWindow.Create("Takas", out var vb, out var bottom, out _title, Cancel);
+        _win = GameWindow.Create(Texts.TradeTitle, out var vb, out var bottom, out _title, Cancel);
         _win.Name = "TakasPenceresi";
         _win.Visible = false;
         _root.AddChild(_win);
@@ -73,7 +73,7 @@ public partial class TradeUi : CanvasLayer
         sides.AddChild(Column(mine: false, out _theirStatus, out var theirGoldRow, out _theirName));
 
         goldRow.AddChild(new CoinIcon());
-        goldRow.AddChild(Ui.Label("Akçe:", 12, HudStyle.GoldText));
+        goldRow.AddChild(Ui.Label(Texts.TradeGoldLabel, 12, HudStyle.GoldText));
         _gold = new LineEdit
         {
             Name = "TakasAkce", Text = "0",
@@ -86,7 +86,7 @@ public partial class TradeUi : CanvasLayer
         goldRow.AddChild(_gold);
 
         theirGoldRow.AddChild(new CoinIcon());
-        theirGoldRow.AddChild(Ui.Label("Akçe:", 12, HudStyle.GoldText));
+        theirGoldRow.AddChild(Ui.Label(Texts.TradeGoldLabel, 12, HudStyle.GoldText));
         var theirGoldBox = new PanelContainer { CustomMinimumSize = new Vector2(HudStyle.Px(150), HudStyle.Px(34)) };
         theirGoldBox.AddThemeStyleboxOverride("panel", HudStyle.Well(4));
         _theirGold = HudStyle.Bold("0", 13, HudStyle.GoldText);
@@ -95,7 +95,7 @@ public partial class TradeUi : CanvasLayer
         theirGoldBox.AddChild(_theirGold);
         theirGoldRow.AddChild(theirGoldBox);
 
-        _flash = Ui.Label("Teklif değişti — onaylar sıfırlandı", 13, new Color("ffb347"));
+        _flash = Ui.Label(Texts.TradeChanged, 13, new Color("ffb347"));
         _flash.HorizontalAlignment = HorizontalAlignment.Center;
         _flash.AddThemeColorOverride("font_outline_color", Colors.Black);
         _flash.AddThemeConstantOverride("outline_size", 4);
@@ -137,7 +137,7 @@ public partial class TradeUi : CanvasLayer
     {
         var col = new VBoxContainer();
         col.AddThemeConstantOverride("separation", HudStyle.Px(8));
-        name = Ui.Title(mine ? "Sen" : "", HudStyle.Px(24), HudStyle.GoldBright);
+        name = Ui.Title(mine ? Texts.TradeYou : "", HudStyle.Px(24), HudStyle.GoldBright);
         col.AddChild(name);
         status = new TradeStatusStrip { Name = mine ? "BenimDurum" : "OnunDurum" };
         col.AddChild(status);
@@ -167,7 +167,7 @@ public partial class TradeUi : CanvasLayer
         var vb = new VBoxContainer();
         vb.AddThemeConstantOverride("separation", 10);
         _invitePanel.AddChild(vb);
-        vb.AddChild(Ui.Title("Takas isteği", 20, Ui.Accent));
+        vb.AddChild(Ui.Title(Texts.TradeInviteTitle, 20, Ui.Accent));
         _inviteText = Ui.Label("", 16);
         vb.AddChild(_inviteText);
         _inviteTime = Ui.Label("", 13, Ui.Muted);
@@ -175,10 +175,10 @@ public partial class TradeUi : CanvasLayer
         var row = new HBoxContainer { Alignment = BoxContainer.AlignmentMode.Center };
         row.AddThemeConstantOverride("separation", 12);
         vb.AddChild(row);
-        var accept = new Button { Text = "Kabul et", FocusMode = Control.FocusModeEnum.None, CustomMinimumSize = new Vector2(110, 0) };
+        var accept = new Button { Text = Texts.TradeAccept, FocusMode = Control.FocusModeEnum.None, CustomMinimumSize = new Vector2(110, 0) };
         accept.Pressed += AcceptInvite;
         row.AddChild(accept);
-        var decline = new Button { Text = "Reddet", FocusMode = Control.FocusModeEnum.None, CustomMinimumSize = new Vector2(110, 0) };
+        var decline = new Button { Text = Texts.TradeDecline, FocusMode = Control.FocusModeEnum.None, CustomMinimumSize = new Vector2(110, 0) };
         decline.Pressed += DeclineInvite;
         row.AddChild(decline);
         _invitePanel.GrowHorizontal = Control.GrowDirection.Both;
@@ -251,7 +251,7 @@ public partial class TradeUi : CanvasLayer
             // True only when locks or confirmations existed before and the new state is not locked
             // on both sides, which is the value SetState returns.
             noOneToConfirm = hadLocks && !(s.Mine.Locked && s.Theirs.Locked);
-            Flash(hadLocks ? "Teklif değişti — onaylar sıfırlandı" : "Teklif değişti");
+            Flash(hadLocks ? Texts.TradeChanged : Texts.TradeChangedSoft);
             if (hadLocks) { ResetFlashes++; _myStatus.FlashReset(); _theirStatus.FlashReset(); }
         }
         _win.Visible = true;
@@ -286,10 +286,10 @@ public partial class TradeUi : CanvasLayer
         _gold.Editable = !s.Mine.Confirmed;
         // Lock is allowed only in Open status; in Confirm status both sides are already locked.
         _lock.Disabled = s.Mine.Locked || s.Status != TradeStatus.Open;
-        _lock.Text = s.Mine.Locked ? "Kilitlendi" : "Kilitle";
+        _lock.Text = s.Mine.Locked ? Texts.TradeLocked : "Kilitle";
         _lock.TooltipText = s.Mine.Locked ? "Teklifler kilitli. Bir değişiklik iki kilidi de açar." : "Gördüğün iki teklifi kilitle.";
         _confirm.Disabled = s.Status != TradeStatus.Locked || s.Mine.Confirmed;
-        _confirm.Text = s.Mine.Confirmed ? "Onaylandı" : "Onayla";
+        _confirm.Text = s.Mine.Confirmed ? Texts.TradeConfirmed : "Onayla";
         _confirm.TooltipText = s.Status == TradeStatus.Locked ? "İkiniz de onaylayınca takas yapılır." : "Önce ikiniz de kilitlemelisiniz.";
     }
 
@@ -362,7 +362,7 @@ public partial class TradeUi : CanvasLayer
         if (State.Bag[bagSlot] is not { } it) return;
         if (!Tradeable(State.Template(it.TemplateId)))
         {
-            Notice?.Invoke("Bu eşya takas edilemez (görev eşyası, Şan takımı ya da binek).", true);
+            Notice?.Invoke(Texts.TradeNotTradeable, true);
             return;
         }
         // Eight is the length of the _mine slot array; anything past it would have no slot to show

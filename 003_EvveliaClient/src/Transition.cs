@@ -39,8 +39,8 @@ public partial class Transition : CanvasLayer
         col.AddThemeConstantOverride("separation", 14);
         col.SetAnchorsPreset(Control.LayoutPreset.FullRect);
         _loading.AddChild(col);
-        _title = Ui.Title("Ötüken", 72, Ui.Accent); _title.HorizontalAlignment = HorizontalAlignment.Center; col.AddChild(_title);
-        _sub = Ui.Label("Ötüken Eteği'ne yol alınıyor…", 18, Ui.Muted); _sub.HorizontalAlignment = HorizontalAlignment.Center; col.AddChild(_sub);
+        _title = Ui.Title(Texts.GameTitle, 72, Ui.Accent); _title.HorizontalAlignment = HorizontalAlignment.Center; col.AddChild(_title);
+        _sub = Ui.Label(Texts.LoadingWorld, 18, Ui.Muted); _sub.HorizontalAlignment = HorizontalAlignment.Center; col.AddChild(_sub);
         _dots = Ui.Label("", 24, Ui.Accent); _dots.HorizontalAlignment = HorizontalAlignment.Center; col.AddChild(_dots);
 
         var card = new PanelContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
@@ -85,7 +85,7 @@ public partial class Transition : CanvasLayer
         bool fast = Net.I.AutoTest != null;
         try
         {
-            _sub.Text = _subOverride ?? "Ötüken Eteği'ne yol alınıyor…"; _subOverride = null;
+            _sub.Text = _subOverride ?? Texts.LoadingWorld; _subOverride = null;
             if (loading && !_loading.Visible)
             {
                 _tips = Texts.AllTips();

@@ -88,7 +88,7 @@ public partial class Tutorial : PanelContainer
         head.AddChild(_title);
         _done = Ui.Label("", 14, HudStyle.Good);
         head.AddChild(_done);
-        var skip = HudStyle.Chip(new Button { Text = "Geç", TooltipText = "Bu adımı atla" });
+        var skip = HudStyle.Chip(new Button { Text = Texts.TutorialNext, TooltipText = "Bu adımı atla" });
         skip.AddThemeFontSizeOverride("font_size", 13);
         // Skipping advances at once, with no "Tamam!" delay or sound.
         skip.Pressed += () => Complete(instant: true);

@@ -1,6 +1,5 @@
 using System;
 using Godot;
-using Object = Godot.GodotObject;
 
 namespace Evvelia.Client;
 
@@ -277,7 +276,7 @@ public static class Ui
             // The state is updated before this early return, so a change that stays silent still
             // counts as seen and the next toggle plays the correct sound.
             if (!win.IsInsideTree() || Time.GetTicksMsec() - born < 500) return;
-            Sfx.Ui(shown ? "ui_open" : "ui_close", -16f, 1f);
+            Sfx.Ui(shown ? Sfx.WindowOpen : Sfx.WindowClose, -16f, 1f);
         };
     }
 

@@ -195,7 +195,7 @@ public partial class WarHud : CanvasLayer
 
         var head = new HBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
         box.AddChild(head);
-        _boardTitle = Ui.Title("Skor tablosu", 22);
+        _boardTitle = Ui.Title(BoyWarTexts.ScoreboardTitle, 22);
         _boardTitle.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         head.AddChild(_boardTitle);
         _boardScore = Ui.Label("", 16);
@@ -269,14 +269,14 @@ public partial class WarHud : CanvasLayer
             _boardGrid.RemoveChild(child);
             child.QueueFree();
         }
-        _boardTitle.Text = sb.Final ? "Skor tablosu — " + BoyWarTexts.Winner(sb.Winner) : "Skor tablosu";
+        _boardTitle.Text = sb.Final ? "Skor tablosu — " + BoyWarTexts.Winner(sb.Winner) : BoyWarTexts.ScoreboardTitle;
         _boardTitle.AddThemeColorOverride("font_color", sb.Final ? SideColor(sb.Winner) : Ui.Accent);
         _boardScore.Text = $"Ak {sb.ScoreAk} — {sb.ScoreBozkurt} Bozkurt";
         foreach (var h in BoyWarTexts.ScoreColumns) _boardGrid.AddChild(Ui.Label(h, 13, Ui.Accent));
         var rows = sb.Rows ?? [];
         if (rows.Length == 0)
         {
-            _boardGrid.AddChild(Ui.Label("Henüz bir sınır savaşı kaydı yok.", 13, Ui.Muted));
+            _boardGrid.AddChild(Ui.Label(BoyWarTexts.ScoreboardEmpty, 13, Ui.Muted));
             // Pads the row with empty cells so the grid's column count stays aligned with the
             // header.
             for (int i = 1; i < BoyWarTexts.ScoreColumns.Length; i++) _boardGrid.AddChild(new Control());
@@ -347,7 +347,7 @@ public partial class WarHud : CanvasLayer
             // SecondsLeft is the server value at the moment SetState ran; _age counts local time
             // since then, so the clock runs down between updates.
             _timer.Text = BoyWarTexts.Clock(State.SecondsLeft - _age);
-            string title = string.IsNullOrEmpty(State.RegionName) ? "Sınır Savaşı" : "Sınır Savaşı — " + State.RegionName;
+            string title = string.IsNullOrEmpty(State.RegionName) ? BoyWarTexts.WarTitle : "Sınır Savaşı — " + State.RegionName;
             var pos = PlayerPosition?.Invoke();
             if (pos is { } pp && State.RegionRadius > 0)
             {

@@ -174,7 +174,7 @@ public static class HudStyle
     public static StyleBoxFlat BarFill(Color c) => Flat(c, new Color(0f, 0f, 0f, 0f), 0, 2);
 
     public static StyleBox Tooltip()
-        => Textured("tooltip", FontBadge, 8) ?? Flat(new Color(0.08f, 0.065f, 0.05f, 0.98f), Bronze, 1, 5, FontBadge, 8);
+        => Textured("tooltip", 10, 8) ?? Flat(new Color(0.08f, 0.065f, 0.05f, 0.98f), Bronze, 1, 5, 10, 8);
 
     public static StyleBox Badge(Color bg)
         => Textured("badge", 3, 1) ?? Flat(bg, new Color(0f, 0f, 0f, 0.7f), 1, 3, 3, 0);
@@ -308,12 +308,12 @@ public static class HudStyle
     {
         var (bg, border) = state switch
         {
-            1 => ((Color)LeatherLight, (Color)GoldBright),
-            2 => ((Color)new Color("2a1e14"), (Color)Gold),
-            3 => ((Color)new Color("251d16"), (Color)BronzeDark),
-            _ => ((Color)Leather, (Color)Bronze),
+            1 => (LeatherLight, GoldBright),
+            2 => (new Color("2a1e14"), Gold),
+            3 => (new Color("251d16"), BronzeDark),
+            _ => (Leather, Bronze),
         };
-        return Flat(bg, border, 1, 4, FontBadge, 4);
+        return Flat(bg, border, 1, 4, 10, 4);
     }
 
     /// <summary>
@@ -322,9 +322,9 @@ public static class HudStyle
     /// </summary>
     public static T Primary<T>(T b) where T : Button
     {
-        b.AddThemeStyleboxOverride("normal", Flat(Gold, GoldBright, 1, 4, FontBadge, 4));
-        b.AddThemeStyleboxOverride("hover", Flat(GoldBright, new Color("fff1c4"), 1, 4, FontBadge, 4));
-        b.AddThemeStyleboxOverride("pressed", Flat(new Color("b8913f"), Gold, 1, 4, FontBadge, 4));
+        b.AddThemeStyleboxOverride("normal", Flat(Gold, GoldBright, 1, 4, 10, 4));
+        b.AddThemeStyleboxOverride("hover", Flat(GoldBright, new Color("fff1c4"), 1, 4, 10, 4));
+        b.AddThemeStyleboxOverride("pressed", Flat(new Color("b8913f"), Gold, 1, 4, 10, 4));
         b.AddThemeStyleboxOverride("disabled", ButtonBox(3));
         foreach (var key in new[] { "font_color", "font_hover_color", "font_pressed_color", "font_focus_color" })
         {
@@ -370,7 +370,7 @@ public static class HudStyle
             theme.DefaultFont = Ui.BodyFont;
         }
 
-        theme.SetStylebox("panel", "PanelContainer", WindowBox(FontBody, FontBadge));
+        theme.SetStylebox("panel", "PanelContainer", WindowBox(12, 10));
 
         theme.SetStylebox("panel", "TooltipPanel", Tooltip());
         theme.SetColor("font_color", "TooltipLabel", TextLight);
@@ -391,13 +391,13 @@ public static class HudStyle
             theme.SetColor("font_disabled_color", t, new Color("7a6c58"));
         }
 
-        var tabBox = Flat(Leather, Gold, 1, 4, FontBody, 4);
+        var tabBox = Flat(Leather, Gold, 1, 4, 12, 4);
         // The selected tab has no bottom border so it joins the panel beneath it.
         tabBox.BorderWidthBottom = 0;
         theme.SetStylebox("tab_selected", "TabContainer", tabBox);
-        theme.SetStylebox("tab_hovered", "TabContainer", Flat(new Color("2e2218"), Bronze, 1, 4, FontBody, 4));
-        theme.SetStylebox("tab_unselected", "TabContainer", Flat(new Color("1f1812"), BronzeDark, 1, 4, FontBody, 4));
-        theme.SetStylebox("tab_disabled", "TabContainer", Flat(new Color("1a1410"), new Color("3a2c1c"), 1, 4, FontBody, 4));
+        theme.SetStylebox("tab_hovered", "TabContainer", Flat(new Color("2e2218"), Bronze, 1, 4, 12, 4));
+        theme.SetStylebox("tab_unselected", "TabContainer", Flat(new Color("1f1812"), BronzeDark, 1, 4, 12, 4));
+        theme.SetStylebox("tab_disabled", "TabContainer", Flat(new Color("1a1410"), new Color("3a2c1c"), 1, 4, 12, 4));
         theme.SetStylebox("panel", "TabContainer", Flat(WellBg, BronzeDark, 1, 4, 8, 8));
         theme.SetColor("font_selected_color", "TabContainer", GoldBright);
         theme.SetColor("font_unselected_color", "TabContainer", Muted);

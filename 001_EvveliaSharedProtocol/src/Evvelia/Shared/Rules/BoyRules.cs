@@ -7,7 +7,7 @@ namespace Evvelia.Shared;
 public static class BoyRules
 {
     // The create form offers 12 tamgas (BoyWindow.TamgaGrid) and limits the name field to 20.
-    private const int TamgaCount = 12;
+    public const int TamgaCount = 12;
     private const int NameMin = 3;
     private const int NameMax = 20;
     private const int BankTabs = 2;

@@ -5,12 +5,12 @@ namespace Evvelia.Shared;
 /// <summary>Kullanıcı, parola ve karakter adı kuralları (Texts.ErrorCode ve CharNameProblem'deki metinler).</summary>
 public static class NameRules
 {
-    private const int CharacterNameMin = 3;
-    private const int CharacterNameMax = 16;
+    public const int CharacterNameMin = 3;
+    public const int CharacterNameMax = 16;
     private const int UsernameMin = 3;
     private const int UsernameMax = 20;
-    private const int PasswordMin = 8;
-    private const string TurkishLetters = "çğıöşüÇĞİÖŞÜâîûÂÎÛ";
+    public const int PasswordMin = 8;
+    public const string TurkishLetters = "çğıöşüÇĞİÖŞÜâîûÂÎÛ";
 
     /// <summary>
     /// Karakter adı: 3–16 letters; no spaces, digits or signs. Letters are ASCII plus the Turkish
