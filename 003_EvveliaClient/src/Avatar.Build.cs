@@ -58,8 +58,8 @@ public partial class Avatar : Node3D
                 // same holds for the two auras on the templates below.
                 case "kizil_ana": if (!UseModel(Models.KizilAna(), 3.8f)) BuildUnknownNpc(3.8f); else AddKizilAnaAura(); break;
                 case "ayaz_ruhu": if (!UseModel(Models.AyazRuhu(), 2.4f, 0.3f)) BuildUnknownNpc(1.6f); break;
-                case "kara_ayaz": if (!UseModel(Models.KaraAyaz(), 5.2f, 0.5f)) BuildUnknownNpc(5.2f); else AddM24Aura(false); break;
-                case "ulu_karakus": if (!UseModel(Models.UluKarakus(), 6.4f, 1.8f)) BuildUnknownNpc(6.4f); else AddM24Aura(true); break;
+                case "kara_ayaz": if (!UseModel(Models.KaraAyaz(), 5.2f, 0.5f)) BuildUnknownNpc(5.2f); else AddBossAura(false); break;
+                case "ulu_karakus": if (!UseModel(Models.UluKarakus(), 6.4f, 1.8f)) BuildUnknownNpc(6.4f); else AddBossAura(true); break;
                 // These two templates build their own bodies and fall back to a box when that
                 // fails.
                 case "balikci_ciragi": if (!BuildIrmak()) BuildUnknownNpc(1.55f); break;

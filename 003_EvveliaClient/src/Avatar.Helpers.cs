@@ -66,7 +66,7 @@ public partial class Avatar : Node3D
         _visual.AddChild(p);
     }
 
-    void AddM23Prop(string name, Vector3 pos, float yawDeg, float scale)
+    void AddCustomProp(string name, Vector3 pos, float yawDeg, float scale)
     {
         var p = Models.Prop("res://assets/custom/m23.glb", name, scale,
             keepShadow: true);

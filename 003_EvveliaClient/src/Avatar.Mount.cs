@@ -8,7 +8,7 @@ namespace Evvelia.Client;
 
 public partial class Avatar
 {
-	private void AddM24Aura(bool karakus)
+	private void AddBossAura(bool karakus)
 	{
 		Color light = karakus ? new Color(0.9f, 0.45f, 2f) : new Color(0.35f, 0.9f, 2f);
 		float r = karakus ? 2.6f : 2.5f;

@@ -320,7 +320,7 @@ public partial class Avatar : Node3D
     }
 
     // Quest givers' props: the töre bey, the woodcutter and the fisher. Returns false for others.
-    bool AddM23QuestGiverProps(Node3D model)
+    bool AddCampQuestGiverProps(Node3D model)
     {
         bool tore = Models.IsToreBeyi(TemplateId);
         bool woodcutter = TemplateId == "orman_kayrak";
@@ -395,10 +395,10 @@ public partial class Avatar : Node3D
                     new Transform3D(Basis.FromEuler(new Vector3(0f, 0f, 0.1f), EulerOrder.Yxz),
                         pelvis + new Vector3(-0.2f, 0.02f, 0.04f)));
         }
-        AddM23Prop("ambar_sandik", new Vector3(1.45f, 0f, 0.5f), -25f, 1.25f);
+        AddCustomProp("ambar_sandik", new Vector3(1.45f, 0f, 0.5f), -25f, 1.25f);
         // The second chest sits on top of the first, at 0.98 m, and is smaller.
-        AddM23Prop("ambar_sandik", new Vector3(1.4f, 0.98f, 0.5f), -5f, 0.85f);
-        AddM23Prop("ambar_sandik", new Vector3(-1.5f, 0f, 0.6f), 28f, 1f);
+        AddCustomProp("ambar_sandik", new Vector3(1.4f, 0.98f, 0.5f), -5f, 0.85f);
+        AddCustomProp("ambar_sandik", new Vector3(-1.5f, 0f, 0.6f), 28f, 1f);
     }
 
     // Kızıl Ana's aura: a glowing ground ring and disc, a red light and rising embers.

@@ -24,7 +24,7 @@ public partial class Avatar : Node3D
         // Horse herders and the special-model quest givers get their own props and skip everything
         // below.
         if (Models.IsHorseHerder(TemplateId)) { AddHerderProps(rig); return; }  // at sahipleri
-        if (AddM23QuestGiverProps(rig)) return;          // İD-14: oba-2 çizik sahipleri
+        if (AddCampQuestGiverProps(rig)) return;          // oba-2 çizik sahipleri
         if (_anim != null)
         {
             // Kam ŞAMANLIK mırıltısı (Idle_Shaman_Sway_Loop, UAL1'den enjekte);
@@ -75,7 +75,7 @@ public partial class Avatar : Node3D
             }
         }
         bool crowned = false;
-        if (TemplateId == "orman_kam_sarica")   // geyik tacı (İD-14/5)
+        if (TemplateId == "orman_kam_sarica")   // geyik tacı
         {
             var antler = Models.Prop("res://assets/custom/m23.glb", "geyik_tac", 1f, true);
             if (antler != null)

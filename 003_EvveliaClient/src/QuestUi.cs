@@ -11,7 +11,7 @@ namespace Evvelia.Client;
 /// Görev ekranları: teklif (NPC'de görev al/teslim et), günlük (aktif görevler),
 /// alttaki tracker ve yükseliş bildirimi.
 ///
-/// Kural (15 §6): HER metin Türkçe.
+/// Kural: HER metin Türkçe.
 /// </summary>
 public partial class QuestUi : CanvasLayer
 {
@@ -63,7 +63,7 @@ public partial class QuestUi : CanvasLayer
     public event Action<string>? AbandonRequested;
 
     public Func<int> PlayerLevel { get; set; } = () => 1;
-    /// <summary>Ayak üstü efekti pusulayı çevirir (HANDOFF §17).</summary>
+    /// <summary>Ayak üstü efekti pusulayı çevirir.</summary>
     public Func<(Vector3 Pos, Vector3 Forward, Vector3 Right)> View { get; set; } = () => (Vector3.Zero, Vector3.Forward, Vector3.Right);
 
     public QuestOffer? Offer { get; private set; }
@@ -83,7 +83,7 @@ public partial class QuestUi : CanvasLayer
         BuildLog();
         BuildTracker();
         BuildToast();
-        BuildM23();
+        BuildEventBar();
         RefreshTracker();
     }
 
@@ -250,7 +250,7 @@ public partial class QuestUi : CanvasLayer
 
     // --- veri ----------------------------------------------------------
 
-    /// <summary>M23 (15 §23): ayak üstü görev-olay çubuğu.</summary>
+    /// <summary>Ayak üstü görev-olay çubuğu.</summary>
     public QuestEventBar EventBar { get; private set; } = null!;
     public DailyTaskInfo[] Dailies { get; private set; } = [];
     /// <summary>Bugün kapanma anı.</summary>
@@ -525,7 +525,7 @@ public partial class QuestUi : CanvasLayer
         // Arrows point at labels that are about to be freed, so the list is rebuilt along with the
         // rows.
         _arrows.Clear();
-        _tracker.Visible = Active.Count > 0 || TrackedDailies.Any();     // (#34 M21f) günlük de izlenir
+        _tracker.Visible = Active.Count > 0 || TrackedDailies.Any();     // günlük de izlenir
         if (Active.Count > 0)
         {
             var h = Ui.Title("Görevler", 16, Ui.Accent);
@@ -584,12 +584,12 @@ public partial class QuestUi : CanvasLayer
     /// </summary>
     private static int Counter(QuestLogEntry e, int i) => i < e.Counters.Length ? e.Counters[i] : 0;
 
-    /// <summary>Adım satırı + var ise tek tıklamalık somut öneri (KL-E3, 15 §2.2).</summary>
+    /// <summary>Adım satırı + var ise tek tıklamalık somut öneri.</summary>
     private static string StepLine(QuestStepInfo st, int counter) =>
         (st.Type is QuestStepType.Kill or QuestStepType.Collect or QuestStepType.Interact
             ? $"{st.Text} {Math.Min(counter, st.Count)}/{st.Count}" : st.Text) + StepHint(st);
 
-    // --- ayak üstü bildirimler (M23a) -----------------------------------
+    // --- ayak üstü bildirimler -----------------------------------
 
     public override void _Process(double delta)
     {
@@ -603,14 +603,14 @@ public partial class QuestUi : CanvasLayer
         }
         ProcessDailies(delta);
         if (_arrows.Count == 0) return;
-        var (pos, fwd, right) = View();         // ekranda neredeysek, orayı düz ileri simgeliriz (HANDOFF §17)
+        var (pos, fwd, right) = View();         // ekranda neredeysek, orayı düz ileri simgeliriz
         foreach (var (arrow, dist, positions) in _arrows)
         {
             // Birden fazla noktası olanlar (seri görev: dağınık liderler) en yakına bakar.
             var t = positions.Select(p => new Vector3(p.X, 0, p.Z)).OrderBy(p => p.DistanceSquaredTo(pos)).First() - pos;
             t.Y = 0;
             var d = t.Length();
-            // Ekran-uzayı: sağ kenar = +X(ekran), üst = -Z(ileri) — köşeyi basan pusula (HANDOFF §17).
+            // Ekran-uzayı: sağ kenar = +X(ekran), üst = -Z(ileri) — köşeyi basan pusula.
             arrow.Angle = Mathf.Atan2(t.Dot(right), t.Dot(fwd));
             dist.Text = d < 1000f ? $"{d:0} m" : "";   // 1 km ve üstünde mesafe yazılmaz
         }
@@ -632,7 +632,7 @@ public partial class QuestUi : CanvasLayer
 
     private Color LevelColor(int questLevel)
     {
-        // HANDOFF §10.7: seviye takibinin renk dükümü — gri/yeşil/sarı/turuncu/kırmızı.
+        // Seviye takibinin renk dükümü — gri/yeşil/sarı/turuncu/kırmızı.
         var diff = questLevel - PlayerLevel();
         // Colour by level gap (quest level minus player level): 5 or more is red, 3 to 4 orange,
         // -2 to 2 yellow, -5 to -3 green, anything lower grey. For example, quest 12 against
@@ -759,11 +759,11 @@ public partial class QuestUi : CanvasLayer
         }
     }
 
-    // --- M23a: yakındaki görev verenler + görev-olay çubuğu --------------
+    // --- yakındaki görev verenler + görev-olay çubuğu --------------
 
     public Func<IEnumerable<(string Name, QuestMarker State, float Dist)>>? NearbyGivers { get; set; }
 
-    private void BuildM23()
+    private void BuildEventBar()
     {
         EventBar = new QuestEventBar();
         _root.AddChild(EventBar);
@@ -772,7 +772,7 @@ public partial class QuestUi : CanvasLayer
     }
 
     /// <summary>Bir görev-OLAY satırı geldi: ana çubuğa okunaklı bir imza — görevden
-    /// bağımsız (eşya kazanma dahil), aktif görev adımıyla güçlenir (M23, 15 §23).</summary>
+    /// bağımsız (eşya kazanma dahil), aktif görev adımıyla güçlenir.</summary>
     public void StepEvent(QuestStepEvent ev, Func<(int Got, int Need, string First)?>? ward)
     {
         var entry = Active.FirstOrDefault(a => a.Quest.Id == ev.QuestId);
@@ -793,7 +793,7 @@ public partial class QuestUi : CanvasLayer
         _ => "",
     };
 
-    /// <summary>M20 ui vitrini anahtarı → menü kısayolu.</summary>
+    /// <summary>Ui vitrini anahtarı → menü kısayolu.</summary>
     private static GameAction? UiKey(string id) => id switch
     {
         "canta" => GameAction.Inventory,
@@ -825,7 +825,7 @@ public partial class QuestUi : CanvasLayer
         }
     }
 
-    // --- M23a: simge efsanesi (15 §23.1; tek-kaynak) ---------------------
+    // --- simge efsanesi (tek-kaynak) ---------------------
     // Kural 5: simgeye ALTERNATİF metin verilir, renk tek anlam değildir.
 
     /// <summary>Tek simgenin alternatif metni (renk tek anlam değil — kural 5).</summary>
@@ -872,7 +872,7 @@ public partial class QuestUi : CanvasLayer
         return flow;
     }
 
-    // --- Günlük İşler (M26) ------------------------------------------------
+    // --- Günlük İşler ------------------------------------------------
 
     private bool DailySelected => _logSelected?.StartsWith(DailyPrefix, StringComparison.Ordinal) == true;
     // Tracker ödülü alınmış günlük işleri gizler.

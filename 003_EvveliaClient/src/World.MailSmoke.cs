@@ -81,7 +81,7 @@ public partial class World : Node3D, INetHandler
         return true;
     }
 
-    /// <summary>M16: otomatik sınama — otlakta gezinip zıplar, sunucu ve diğer istemci izler.</summary>
+    /// <summary>Otomatik sınama — otlakta gezinip zıplar, sunucu ve diğer istemci izler.</summary>
     private Vector3? SmokeJump(AutoTest at)
     {
         // Once returns true a single time per step, so each send or key press happens once even

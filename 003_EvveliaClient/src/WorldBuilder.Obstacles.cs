@@ -10,7 +10,7 @@ namespace Evvelia.Client;
 public static partial class WorldBuilder
 {
     /// <summary>AAA ground: a triplanar solid-noise shader that blends rocky and sandy strata by
-    /// height and slope, with soft contact shadows and a high-frequency normal add (zoneterrain.md §B.3).
+    /// height and slope, with soft contact shadows and a high-frequency normal add.
     /// Without the shader it falls back to the plain albedo/normal path.</summary>
     private static void UnderGround(Node3D root, float size, Color tint, float tiles,
         float ash = 0f, bool flagstone = false, float variety = 0f)
