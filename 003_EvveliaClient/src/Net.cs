@@ -245,7 +245,7 @@ public partial class Net : Node
             int pi = System.Array.IndexOf(args, "--autoparty");
             if (pi >= 0 && pi + 1 < args.Length) AutoTest.PartyWith = args[pi + 1];
 
-            ParseM6TestArgs(args, AutoTest);
+            ParseTestArgs(args, AutoTest);
 
             AddChild(AutoTest);
         }
@@ -253,7 +253,7 @@ public partial class Net : Node
 
     /// <summary>Parses the remaining client test flags of an --autotest run onto the AutoTest
     /// node; split out so Net._Ready stays readable as flags accumulate.</summary>
-    static void ParseM6TestArgs(string[] args, AutoTest at)
+    static void ParseTestArgs(string[] args, AutoTest at)
     {
         if (args.Contains("--quest")) { at.QuestMode = true; at.TimeoutSeconds = 600; }
         if (args.Contains("--armor")) { at.ArmorMode = true; }   // armor & model contract suite

@@ -520,7 +520,7 @@ public partial class World : Node3D, INetHandler
                 : (_tutorialMinRatio >= 0.8f, $"eğitim_kartı_solma: en düşük zemin/yazı oranı {_tutorialMinRatio:0.00} (≥ 0,80)");
             // Each special test mode runs its own sequence and returns, so the general smoke test
             // does not also start.
-            if (at.UiScreens) { UiScreens29(at); return; }
+            if (at.UiScreens) { ShowUiScreens(at); return; }
             if (at.Zone2Mode) { Zone2Smoke(at); return; }
             if (at.Zone4Mode) { Zone4Smoke(at); return; }
             // The screenshot path is not awaited. It starts the smoke test itself when its shots

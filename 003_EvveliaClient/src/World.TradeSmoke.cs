@@ -315,19 +315,19 @@ public partial class World : Node3D, INetHandler
     /// <summary>
     /// Toggle only when the state differs, so asking for the current state leaves the window alone.
     /// </summary>
-    private void ToggleMapWindow29(bool on) { if (_mapWin.WindowVisible != on) _mapWin.Toggle(); }
+    private void SetMapWindow(bool on) { if (_mapWin.WindowVisible != on) _mapWin.Toggle(); }
 
     /// <summary>ui_29 — drive every in-game screen on demand (the minimap, the world-map window, the quest
     /// log, the character window and the inventory), take a screenshot of each, audit the text sizes on
     /// them, and end with the cross-screen overlap probe.</summary>
-    private async void UiScreens29(AutoTest at)
+    private async void ShowUiScreens(AutoTest at)
     {
         // The async void entry catches every exception and turns it into a failed test, so nothing
         // escapes the caller.
-        try { await UiScreens29Run(at); }
+        try { await ShowUiScreensRun(at); }
         catch (Exception ex) { at.Finish(false, "m29ui: " + ex.Message); }
     }
-    private async System.Threading.Tasks.Task UiScreens29Run(AutoTest at)
+    private async System.Threading.Tasks.Task ShowUiScreensRun(AutoTest at)
     {
         // The default shot name "goto" is replaced with the m29ui prefix.
         string prefix = at.ShotName == "goto" ? "m29ui" : at.ShotName;
@@ -349,27 +349,27 @@ public partial class World : Node3D, INetHandler
                $"({_hud.Minimap.ClusterStats.Item1} simge, {_hud.Minimap.HiddenCount} gizli)");
 
         // World-map window: open, shoot, close again.
-        ToggleMapWindow29(true);
+        SetMapWindow(true);
         await Wait(0.6);
         await at.Shot(prefix + "_dunya_haritasi.jpg", 0.3);
-        ToggleMapWindow29(false);
+        SetMapWindow(false);
 
         _questUi.ToggleLog();
         await Wait(0.5);
         await at.Shot(prefix + "_gorev_gunlugu.jpg", 0.3);
-        TextAudit29(at, "görev günlüğü");
+        TextAudit(at, "görev günlüğü");
         _questUi.ToggleLog();
 
         _itemsUi.ToggleCharacter();
         await Wait(0.8);
         await at.Shot(prefix + "_karakter.jpg", 0.3);
-        TextAudit29(at, "karakter");
+        TextAudit(at, "karakter");
         _itemsUi.ToggleCharacter();
 
         _itemsUi.ShowInventory();
         await Wait(0.5);
         await at.Shot(prefix + "_canta.jpg", 0.3);
-        TextAudit29(at, "çanta");
+        TextAudit(at, "çanta");
         // Reopen the log and the character window, which were closed above, so all three screens
         // are up together.
         _questUi.ToggleLog();           // every screen visible: the probe's hardest case
@@ -377,7 +377,7 @@ public partial class World : Node3D, INetHandler
         _itemsUi.ShowInventory();
         await Wait(1.0);
         await at.Shot(prefix + "_hepsi_acik.jpg", 0.3);
-        TextAudit29(at, "hepsi açık");
+        TextAudit(at, "hepsi açık");
         var hudOv = HudOverlaps(out int hudBoxes);
         var winOv = new List<string>();
         foreach (var w in new Godot.Control?[] { _questUi.LogWindow, _itemsUi.InventoryWindow, _itemsUi.CharacterWindow })
@@ -391,7 +391,7 @@ public partial class World : Node3D, INetHandler
     /// <summary>ui_29 — floor-level text audit on whatever is open right now: count every visible Label /
     /// Button / RichTextLabel under the screens with non-empty text, record the smallest font size and the
     /// names of anything below the 13 px floor.</summary>
-    private void TextAudit29(AutoTest at, string what)
+    private void TextAudit(AutoTest at, string what)
     {
         var small = new Dictionary<string, int>(); int count = 0; int min = int.MaxValue;
         void Audit(Godot.Node n)
