@@ -283,7 +283,7 @@ public partial class World : Node3D, INetHandler
         };
     }
 
-    /// <summary>M16b: ulakçıya gider, kendine mektup yollar ve reddini bekler; sonra han ateşini
+    /// <summary>Ulakçıya gider, kendine mektup yollar ve reddini bekler; sonra han ateşini
     /// keşfedip ateşler arası yolculukla oraya gider.</summary>
     private Vector3? SmokeMail(AutoTest at)
     {

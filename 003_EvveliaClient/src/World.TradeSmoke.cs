@@ -311,15 +311,15 @@ public partial class World : Node3D, INetHandler
     }
 
     /// <summary>The world-map window, and a switch that opens or closes it to the wanted state.</summary>
-    private Godot.Control? MapWindow29 => _mapWin.Window;
+    private Godot.Control? MapWindowRoot => _mapWin.Window;
     /// <summary>
     /// Toggle only when the state differs, so asking for the current state leaves the window alone.
     /// </summary>
     private void SetMapWindow(bool on) { if (_mapWin.WindowVisible != on) _mapWin.Toggle(); }
 
-    /// <summary>ui_29 — drive every in-game screen on demand (the minimap, the world-map window, the quest
-    /// log, the character window and the inventory), take a screenshot of each, audit the text sizes on
-    /// them, and end with the cross-screen overlap probe.</summary>
+    /// <summary>Drives every in-game screen on demand (the minimap, the world-map window, the quest
+    /// log, the character window and the inventory), takes a screenshot of each, audits the text sizes on
+    /// them, and ends with the cross-screen overlap probe.</summary>
     private async void ShowUiScreens(AutoTest at)
     {
         // The async void entry catches every exception and turns it into a failed test, so nothing
@@ -388,7 +388,7 @@ public partial class World : Node3D, INetHandler
         at.Finish(true, "m29ui tamam");
     }
 
-    /// <summary>ui_29 — floor-level text audit on whatever is open right now: count every visible Label /
+    /// <summary>Floor-level text audit on whatever is open right now: count every visible Label /
     /// Button / RichTextLabel under the screens with non-empty text, record the smallest font size and the
     /// names of anything below the 13 px floor.</summary>
     private void TextAudit(AutoTest at, string what)
@@ -414,7 +414,7 @@ public partial class World : Node3D, INetHandler
             foreach (Godot.Node child in n.GetChildren()) Audit(child);
         }
         // When there is no map window, the audit walks from this node instead.
-        foreach (Godot.Node root in new Godot.Node[] { _questUi, _itemsUi, MapWindow29 ?? (Godot.Node)this })
+        foreach (Godot.Node root in new Godot.Node[] { _questUi, _itemsUi, MapWindowRoot ?? (Godot.Node)this })
             Audit(root);
         // A count of 0 reports 0 rather than int.MaxValue, and at most 12 small entries are
         // listed.
